@@ -1,0 +1,86 @@
+using System.Collections.Generic;
+using EVVONEX.Core;
+using EVVONEX.Core.Serialization;
+using System.IO;
+
+namespace EVVONEX.PELMEVEL.RTS
+{
+    /// <summary>
+    /// Command to check ambient spawn. 
+    /// </summary>
+    public sealed class CheckAmbientSpawnCommand : UserCommand
+    {
+        /// <summary>
+        /// The version of the file format written by this command.
+        /// </summary>
+        private const ushort cVersion = 1;
+
+        /// <summary>
+        /// Default constructor.  Only for deserialization.
+        /// </summary>
+        public CheckAmbientSpawnCommand()
+        {
+        }
+
+        /// <summary>
+        /// Returns true if the command can be executed on the given sim.
+        /// </summary>
+        /// <param name="sim">The sim.</param>
+        /// <param name="errors">List of strings that, if not null, will be filled with all places where requirements were not met.</param>
+        /// <returns></returns>
+        public override bool RequirementsMet(RTSSimulation sim, List<string> errors = null)
+        {
+            bool requirementsMet = true;
+
+            if (sim as RTSBuilderSim == null)
+            {
+                errors.ConditionallyAdd("Incorrect simulation type.");
+                requirementsMet = false;
+            }
+
+            return requirementsMet;
+        }
+
+        /// <summary>
+        /// Executes the command
+        /// </summary>
+        /// <param name="sim">The sim.</param>
+        protected override void Execute(RTSSimulation sim)
+        {
+            RTSBuilderSim builderSim = sim as RTSBuilderSim;
+            if (builderSim == null)
+            {
+                BFDebug.Assert("builderSim == null");
+                return;
+            }
+
+            builderSim.CheckAmbientSpawn(false);
+        }
+
+
+        /// <summary>
+        /// Stores the contents of the command into a BinaryWriter.
+        /// </summary>
+        /// <param name="registry">Registry to use to serialize object references.</param>
+        /// <param name="writer">Writer to store the data in.</param>
+        public override void Save(SerializationTypeRegistry registry, BinaryWriter writer)
+        {
+            base.Save(registry, writer);
+            writer.Write(cVersion);
+        }
+
+        /// <summary>
+        /// Populates the contents of the Command from a BinaryReader.
+        /// </summary>
+        /// <param name="registry">Registry to use to deserialize object references.</param>
+        /// <param name="reader">BinaryReader containing data previously written with Save.</param>
+        public override void Load(SerializationTypeRegistry registry, BinaryReader reader)
+        {
+            base.Load(registry, reader);
+            var version = reader.ReadVersion(cVersion);
+            if (version >= 1)
+            {
+            }
+        }
+    }
+}

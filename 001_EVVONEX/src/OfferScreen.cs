@@ -1,0 +1,15 @@
+using EVVONEX.PELMEVEL.RTS;
+using EVVONEX.PELMEVEL.RTS.ProtoData;
+using EVVONEX.PELMEVEL.UI;
+using DG.Tweening;
+using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
+
+public class OfferScreen : MonoBehaviour
+{
+    /// <summary>
+    /// Defaults to 100 when not set in the inspector.
+    /// </summary>
+    public int Priority = 100;
+}

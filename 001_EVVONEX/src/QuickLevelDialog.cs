@@ -1,0 +1,306 @@
+using System;
+using System.Collections.Generic;
+using EVVONEX.Anvil;
+using EVVONEX.Core.Localization;
+using EVVONEX.Core.Math;
+using EVVONEX.PELMEVEL.Core;
+using EVVONEX.PELMEVEL.RTS;
+using EVVONEX.PELMEVEL.RTS.ProtoData;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// Dialog that picks XP cards to bring a card to max level, shows the gain and any excess, and pays
+/// the fuse cost.
+/// </summary>
+public class QuickLevelDialog : DialogBase
+{
+	public TextMeshProUGUI Name;
+
+	public TextMeshProUGUI XPGainedText;
+
+	public TextMeshProUGUI XPExcessText;
+
+	public PlayableCard CardToImprove;
+
+	public CostText CostToImprove;
+
+	private RTSCardInstanceData CardData;
+
+	private List<int> _listToConsume = new List<int>();
+
+	private bool _overTolerance;
+
+	private int _wastedXP;
+
+	public override void Setup(object state, Action callback)
+	{
+		CardData = state as RTSCardInstanceData;
+		// num is the XP still needed. It goes negative when the chosen cards overshoot, and its
+		// negative is the excess.
+		int num = CardData.XPToMaxLevel - CardData.Xp;
+		// The allowed excess is PercentOverageAutoLevel percent of the XP needed. For example, 10%
+		// of 400 gives 40.
+		int num2 = ((long)num * (RTSData.ProtoGlobals.PercentOverageAutoLevel / FixedPointNumber.OneHundred)).ToInt();
+		List<RTSCardInstanceData> list = new List<RTSCardInstanceData>();
+		List<int> list2 = new List<int>();
+		List<int> list3 = new List<int>();
+		list = Anvil.BuilderSim.CardManager.GetUnlockedCardsWithTag(ProtoCard.Tags.xp, list);
+		// Iterates backwards so RemoveAt does not skip elements.
+		for (int num3 = list.Count - 1; num3 >= 0; num3--)
+		{
+			if (list[num3].Proto.IsStarUpMaterial || list[num3].Proto.mXPValue <= 0)
+			{
+				list.RemoveAt(num3);
+			}
+		}
+		// Ascending sort, so equal XP values sit next to each other for the grouping below.
+		list.Sort((RTSCardInstanceData a, RTSCardInstanceData b) => a.Proto.mXPValue.CompareTo(b.Proto.mXPValue));
+		int num4 = 0;
+		// list2 gets the distinct XP values and list3 gets how many cards have each, at the same
+		// index. For example, values 10, 10, 25 give [10, 25] and [2, 1].
+		for (int i = 0; i < list.Count; i++)
+		{
+			if (list2.Contains(list[i].Proto.mXPValue))
+			{
+				num4++;
+				continue;
+			}
+			if (num4 != 0)
+			{
+				list3.Add(num4);
+			}
+			list2.Add(list[i].Proto.mXPValue);
+			num4 = 1;
+		}
+		// The count for the last run is added after the loop ends.
+		if (list3.Count < list2.Count)
+		{
+			list3.Add(num4);
+		}
+		Dictionary<int, int> xpToUse = new Dictionary<int, int>();
+		// Greedy pass that keeps taking the largest card that still fits. With a need of 35 and
+		// cards 10, 10, 25, it takes 25 and then 10, ending at 0.
+		while (SelectLargestXPIndexUnderAmount(list2, list3, ref num, ref xpToUse) != -1)
+		{
+		}
+		if (num > 0)
+		{
+			// Any remainder is covered by adding the smallest card that exceeds it, which may
+			// overshoot.
+			while (SelectSmallestXPIndexOverAmount(list2, list3, ref num, ref xpToUse) != -1)
+			{
+			}
+		}
+		// Whenever the result still falls short or wastes more than the allowance, a single
+		// smallest card covering the whole need is tried.
+		if (num > 0 || num * -1 > num2)
+		{
+			if (num * -1 > num2)
+			{
+				_overTolerance = true;
+			}
+			int AmountNeeded = CardData.XPToMaxLevel - CardData.GetCurrentXP();
+			Dictionary<int, int> xpToUse2 = new Dictionary<int, int>();
+			if (SelectSmallestXPIndexOverAmount(list2, list3, ref AmountNeeded, ref xpToUse2) != -1)
+			{
+				// Even when over the allowance, that single card is used if it wastes less than
+				// the greedy result.
+				if (AmountNeeded * -1 > num2)
+				{
+					if (AmountNeeded * -1 < num * -1)
+					{
+						xpToUse = xpToUse2;
+						num = AmountNeeded;
+					}
+				}
+				else
+				{
+					_overTolerance = false;
+					xpToUse = xpToUse2;
+					num = AmountNeeded;
+				}
+			}
+		}
+		// Turns the chosen count per XP value into concrete inventory indices, taking the
+		// lower-valued cards first in sorted order.
+		for (int j = 0; j < list.Count; j++)
+		{
+			if (xpToUse.ContainsKey(list[j].Proto.mXPValue))
+			{
+				_listToConsume.Add(list[j].mInventoryIdx);
+				xpToUse[list[j].Proto.mXPValue]--;
+				if (xpToUse[list[j].Proto.mXPValue] == 0)
+				{
+					xpToUse.Remove(list[j].Proto.mXPValue);
+				}
+			}
+		}
+		// A shortfall shows only the XP actually gained, and an excess shows the XP needed to max.
+		int amount = ((num > 0) ? (CardData.XPToMaxLevel - num - CardData.Xp) : (CardData.XPToMaxLevel - CardData.Xp));
+		XPGainedText.text = $"+{amount} XP";
+		XPExcessText.text = ((num >= 0) ? string.Empty : $"{-1 * num} Excess");
+		Name.text = CardData.ProtoUX.FriendlyName;
+		FuseCardCommand fuseCardCommand = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, queueQuestIfFused: false);
+		Cost[] costs = fuseCardCommand.GetCosts(Anvil.BuilderSim);
+		if (costs != null && costs.Length > 0)
+		{
+			BuilderResourceCost obj = costs[0] as BuilderResourceCost;
+			CostToImprove.Setup(obj.Resource, obj.Amount);
+		}
+		// The preview shows the card at the sublevel it would reach after gaining this XP.
+		RuntimeCardReference r = new RuntimeCardReference(CardData.Proto.Id, CardData.Stars, RTSCardInstanceData.GetSublevel((CardData.GetAssociatedProto() as IProtoAssociatedWithCard).XPCurve, CardData.Xp + amount));
+		CardToImprove.SetupForInfo(r.CardProto, r);
+		_wastedXP = num;
+		base.Setup(state, callback);
+	}
+
+	public void AutolevelClicked()
+	{
+		// Does nothing for a card already at its max sublevel.
+		if (CardData == null || CardData.GetSublevel() == CardData.GetMaxSubLevel())
+		{
+			return;
+		}
+		if (_listToConsume.Count > 0)
+		{
+			if (!_overTolerance)
+			{
+				FuseCardCommand command = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, queueQuestIfFused: false);
+				List<string> failureReasons = new List<string>();
+				if (command.CanExecute(Anvil.BuilderSim, failureReasons))
+				{
+					OnExitButtonClicked();
+					Anvil.UxManager.ProcessBuilderCommand(command, null, null);
+					CardCollectionDialog topDialog = UIManager.Instance.GetTopDialog<CardCollectionDialog>();
+					if (topDialog != null)
+					{
+						topDialog.SetupCardInfo(CardData);
+					}
+				}
+				else if (command.RequirementsMet(Anvil.BuilderSim, null))
+				{
+					UIManager.Instance.PushDialog<GemUseDialog>(new GemUseDialog.SetupData
+					{
+						type = GemUseDialog.GemUseCases.NeedResources,
+						CommandToExecute = command,
+						GetResourceFirst = true,
+						ResourceType = RTSResource.cMaxResources,
+						callback = delegate
+						{
+							OnExitButtonClicked();
+							CardCollectionDialog topDialog2 = UIManager.Instance.GetTopDialog<CardCollectionDialog>();
+							if (topDialog2 != null)
+							{
+								topDialog2.SetupCardInfo(CardData);
+							}
+						}
+					}, null);
+				}
+			}
+			else
+			{
+				// The excess exceeds the allowance, so the player must confirm the wasted XP
+				// first.
+				UIManager.Instance.ShowMessageBox(MessageBox.ButtonState.CheckAndX, "Are you sure?", $"Doing this is going to waste {-1 * _wastedXP} XP, Continue?", "Yes", "Cancel", delegate
+				{
+					FuseCardCommand command2 = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, queueQuestIfFused: false);
+					List<string> failureReasons2 = new List<string>();
+					if (command2.CanExecute(Anvil.BuilderSim, failureReasons2))
+					{
+						OnExitButtonClicked();
+						Anvil.UxManager.ProcessBuilderCommand(command2, null, null);
+						CardCollectionDialog topDialog3 = UIManager.Instance.GetTopDialog<CardCollectionDialog>();
+						if (topDialog3 != null)
+						{
+							topDialog3.SetupCardInfo(CardData);
+						}
+					}
+					else if (command2.RequirementsMet(Anvil.BuilderSim, null))
+					{
+						UIManager.Instance.PushDialog<GemUseDialog>(new GemUseDialog.SetupData
+						{
+							type = GemUseDialog.GemUseCases.NeedResources,
+							CommandToExecute = command2,
+							GetResourceFirst = true,
+							ResourceType = RTSResource.cMaxResources,
+							callback = delegate
+							{
+								OnExitButtonClicked();
+								CardCollectionDialog topDialog4 = UIManager.Instance.GetTopDialog<CardCollectionDialog>();
+								if (topDialog4 != null)
+								{
+									topDialog4.SetupCardInfo(CardData);
+								}
+							}
+						}, null);
+					}
+				}, null);
+			}
+		}
+		else
+		{
+			UIManager.Instance.ShowMessageBox(MessageBox.ButtonState.CheckOnly, "No XP Cards", "Can't autolevel as you have no XP cards, battle to find more!", null, null);
+		}
+	}
+
+	/// <summary>
+	/// Adds one card, the smallest value that covers AmountNeeded and still has an unused copy, and
+	/// returns its index. Returns -1 when nothing qualifies or nothing is needed.
+	/// </summary>
+	public int SelectSmallestXPIndexOverAmount(List<int> Amounts, List<int> Counts, ref int AmountNeeded, ref Dictionary<int, int> xpToUse)
+	{
+		for (int i = 0; i < Amounts.Count; i++)
+		{
+			if (AmountNeeded <= 0)
+			{
+				return -1;
+			}
+			if (Amounts[i] >= AmountNeeded && (!xpToUse.ContainsKey(Amounts[i]) || Counts[i] - xpToUse[Amounts[i]] > 0))
+			{
+				if (xpToUse.ContainsKey(Amounts[i]))
+				{
+					xpToUse[Amounts[i]]++;
+				}
+				else
+				{
+					xpToUse.Add(Amounts[i], 1);
+				}
+				AmountNeeded -= Amounts[i];
+				return i;
+			}
+		}
+		return -1;
+	}
+
+	/// <summary>
+	/// Adds one card, the largest value not above AmountNeeded that still has an unused copy, and
+	/// returns its index, or -1 when none fits.
+	/// </summary>
+	public int SelectLargestXPIndexUnderAmount(List<int> Amounts, List<int> Counts, ref int AmountNeeded, ref Dictionary<int, int> xpToUse)
+	{
+		for (int num = Amounts.Count - 1; num >= 0; num--)
+		{
+			if (Amounts[num] <= AmountNeeded && (!xpToUse.ContainsKey(Amounts[num]) || Counts[num] - xpToUse[Amounts[num]] > 0))
+			{
+				if (xpToUse.ContainsKey(Amounts[num]))
+				{
+					xpToUse[Amounts[num]]++;
+				}
+				else
+				{
+					xpToUse.Add(Amounts[num], 1);
+				}
+				AmountNeeded -= Amounts[num];
+				return num;
+			}
+		}
+		return -1;
+	}
+
+	public override void OnExitButtonClicked()
+	{
+		base.OnExitButtonClicked();
+	}
+}
