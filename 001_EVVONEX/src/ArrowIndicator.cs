@@ -1,9 +1,6 @@
 using EVVONEX;
 using EVVONEX.UX;
-using EVVONEX.PELMEVEL.RTS.Data;
-using EVVONEX.PELMEVEL.RTS.Quest.Data;
 using EVVONEX.Anvil;
-using EVVONEX.PELMEVEL.Containers;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.UX.RTS;
 

@@ -1,6 +1,5 @@
 using UnityEngine;
 using EVVONEX.Anvil;
-using EVVONEX.UI;
 using EVVONEX.UX.RTS;
 using System;
 using System.Collections.Generic;

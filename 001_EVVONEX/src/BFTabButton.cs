@@ -1,4 +1,3 @@
-using BF.UNE;
 using System;
 using TMPro;
 using UnityEngine;

@@ -10,7 +10,6 @@ using EVVONEX.Anvil;
 using EVVONEX.UX.RTS;
 using EVVONEX.Core.Math;
 using EVVONEX.Core;
-using BF.Gamefab.UX.DataBinding;
 
 /// <summary>
 /// Build menu button for one building type: shows built/allowed count, highlights when more can be

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.AI;
-using UI;
 
 using EVVONEX;
 using EVVONEX.Anvil;

@@ -1,9 +1,7 @@
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.UX.RTS;
-using ProtoCore;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using EVVONEX.Anvil;
 using EVVONEX.Core.Localization;
-using EVVONEX.PELMEVEL.ARMY.RuleSet;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using TMPro;
 using UnityEngine;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using EVVONEX;
 using EVVONEX.Anvil;
 using EVVONEX.UX.RTS;
-using Boomlagoon.JSON;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using TMPro;

@@ -5,13 +5,9 @@ using EVVONEX.Core.Localization;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
-using EVVONEX.Ux.Engine;
-using EVVONEX.Ux.Engine.States;
-using GameLogicBindings;
+using static EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
 using UnityEngine;
 using UnityEngine.UI;
-using EVVONEX.Ux.Utility;
 using System.Collections.Generic;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using EVVONEX.Anvil.BuilderSim;
 using EVVONEX.Server;
 using TMPro;
 using UnityEngine;

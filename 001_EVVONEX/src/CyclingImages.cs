@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using EVVONEX.Core.Collections.Generic;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Unity;
-using EVVONEX.XNode;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;

@@ -4,7 +4,6 @@ using UnityEngine;
 
 using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Logging;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.UX.RTS;

@@ -1,11 +1,8 @@
 using EVVONEX;
 using EVVONEX.Anvil;
-using EVVONEX.Configuration;
 using EVVONEX.PELMEVEL;
 using EVVONEX.PELMEVEL.RTS;
-using EVVONEX.Interface;
 using EVVONEX.UX.RTS;
-using FastMath;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,19 +1,9 @@
 using UnityEngine;
 using UnityEngine.UI;
-using UT;
 using TMPro;
 using EVVONEX.Anvil;
 using EVVONEX.PELMEVEL;
-using EVVONEX.PELMEVEL.Achievements;
-using EVVONEX.PELMEVEL.Assets;
-using EVVONEX.PELMEVEL.Integration;
-using EVVONEX.PELMEVEL.Interfaces;
-using EVVONEX.PELMEVEL.Messaging;
-using EVVONEX.PELMEVEL.Profiles;
 using EVVONEX.PELMEVEL.RTS;
-using EVVONEX.PELMEVEL.Squads;
-using EVVONEX.PELMEVEL.Spy;
-using EVVONEX.Interface;
 using EVVONEX.UX.RTS;
 
 public class DialogBaseWorld : DialogBase

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using UT;
 
 /// <summary>
 /// Just a MessageBox with error specific setup.

@@ -1,5 +1,4 @@
 using UnityEngine;
-using FastMath;
 using UnityEngine.UI;
 
 /// <summary>

@@ -4,16 +4,10 @@ using System.Collections.Generic;
 using System.Linq;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.UX;
 using EVVONEX.Anvil;
 using EVVONEX.UX.RTS;
-using EVVONEX.MetagameServices;
 using EVVONEX.UX;
 using EVVONEX.Server;
-using EVVONEX.Info;
-using EVVONEX.Analytics;
-using EVVONEX.PELMEVEL.Battles;
-using EVVONEX.RemoteNotifications;
 using EVVONEX.Core;
 using EVVONEX.Core.Localization;
 

@@ -2,7 +2,6 @@ using EVVONEX.Anvil;
 using EVVONEX.Core;
 using EVVONEX.Core.Time;
 using EVVONEX.PELMEVEL.RTS;
-using EVVONEX.PELMEVEL.RTS.Behaviors;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Server;
 using System;

@@ -3,14 +3,6 @@ using EVVONEX;
 using EVVONEX.Core.Math;
 using EVVONEX.Core;
 using EVVONEX.PELMEVEL.RTS;
-using EVVONEX.PELMEVEL.RTS.ProtoData.ProtoCommands;
-using EVVONEX.PELMEVEL.RTS.Dict.Commands;
-using EVVONEX.PELMEVEL.RTS.Dict.Commands.Types;
-using EVVONEX.PELMEVEL.RTS.Dict.Commands.States;
-using EVVONEX.PELMEVEL.RTS.Dict.BuiltIn;
-using EVVONEX.PELMEVEL.RTS.Dict.Triggers.Api;
-using EVVONEX.PELMEVEL.RTS.Dict.Triggers.Types;
-using EVVONEX.PELMEVEL.RTS.Dict.Triggers;
 
 public class GatehouseUX : MonoBehaviour
 {

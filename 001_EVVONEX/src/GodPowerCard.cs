@@ -1,9 +1,7 @@
 using System;
 using EVVONEX.Anvil;
-using EVVONEX.Anvil.UX;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.UX;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

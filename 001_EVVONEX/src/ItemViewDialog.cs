@@ -7,7 +7,6 @@ using TMPro;
 using System.Collections.Generic;
 using System;
 using EVVONEX.Anvil;
-using BFInput;
 
 /// <summary>
 /// Dialog that shows one card's name, icon, stars and stats, either for an owned instance or, when

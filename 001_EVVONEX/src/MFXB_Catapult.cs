@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.AI;
 
 /// <summary>
 /// Records the start height and hands the death motion to MFX_Prefab.CatapultDeath.

@@ -1,6 +1,5 @@
 using UnityEngine;
 using EVVONEX.UX.RTS;
-using EVVONEX.UX.RTS.Elements;
 using EVVONEX.Anvil;
 
 /// <summary>

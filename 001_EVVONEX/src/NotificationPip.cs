@@ -1,5 +1,4 @@
 using UnityEngine;
-using BFValues;
 using TMPro;
 
 public class NotificationPip : MonoBehaviour 

@@ -1,7 +1,5 @@
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.UI;
-using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

@@ -1,7 +1,6 @@
 using EVVONEX.Anvil;
 using EVVONEX.Core;
 using EVVONEX.Core.Localization;
-using BF.Data;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using System;

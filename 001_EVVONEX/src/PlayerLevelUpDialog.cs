@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using EVVONEX;
 using EVVONEX.Anvil;
-using EVVONEX.PELMEVEL.RTS.CardSystem;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using TMPro;
 using UnityEngine;

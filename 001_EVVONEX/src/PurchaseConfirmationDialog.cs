@@ -1,9 +1,7 @@
 using UnityEngine;
 using TMPro;
 using System.Collections.Generic;
-using JalraTo.UnityEngine;
 using EVVONEX.Anvil;
-using BF;
 using EVVONEX.PELMEVEL;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
@@ -12,7 +10,6 @@ using EVVONEX.UX.RTS;
 using EVVONEX.Core;
 using EVVONEX.Core.Localization;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Prototypes;
 
 /// <summary>The purpose of this class is: drives the purchase confirmation dialog.</summary>
 public class PurchaseConfirmationDialog : DialogBaseWithListener

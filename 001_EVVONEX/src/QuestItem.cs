@@ -1,18 +1,14 @@
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Vectrosity;
 using System.Collections.Generic;
 using System.Linq;
-using JalraTo.UnityEngine;
 using EVVONEX.Anvil;
-using BF;
 using EVVONEX.PELMEVEL;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.UX.RTS;
 using EVVONEX.Core;
-using EVVONEX.Core.Prototypes;
 using EVVONEX.Core.Localization;
 
 /// <summary>The purpose of this class is: setup of individual quest items.</summary>

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using JalraTo.UnityEngine;
 using EVVONEX.Anvil;
 using EVVONEX.Core.Localization;
 using EVVONEX.PELMEVEL.RTS;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using EVVONEX.Anvil;
 using EVVONEX.Core.Localization;
 using EVVONEX.Core.Math;
-using EVVONEX.PELMEVEL.Core;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using TMPro;

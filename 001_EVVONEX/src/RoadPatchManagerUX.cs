@@ -7,7 +7,6 @@ using UnityEngine;
 using EVVONEX;
 using EVVONEX.Anvil;
 using EVVONEX.PELMEVEL.RTS;
-using EVVONEX.PELMEVEL.RTS.Events;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.UX.RTS;
 using EVVONEX.Core.Math;

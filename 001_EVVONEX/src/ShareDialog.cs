@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using JalraTo.UnityEngine;
 using EVVONEX.Anvil;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
@@ -10,7 +9,6 @@ using EVVONEX.Server;
 using EVVONEX.Core;
 using UnityEngine.Events;
 using EVVONEX.Core.Localization;
-using EVVONEX.Core.Prototypes;
 
 /// <summary>The purpose of this class is: drives the screen to share your accomplishments after leveling up.</summary>
 public class ShareDialog : DialogBase

@@ -7,7 +7,6 @@ using EVVONEX;
 using EVVONEX.Core;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.Services.ThirdPartyServices;
 using EVVONEX.Unity;
 using EVVONEX.UX;
 using EVVONEX.Util;

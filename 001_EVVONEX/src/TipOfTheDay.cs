@@ -2,7 +2,6 @@ using System;
 using EVVONEX;
 using EVVONEX.Anvil;
 using EVVONEX.Core;
-using EVVONEX.Core.Unity;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using TMPro;
 using UnityEngine;

@@ -4,8 +4,6 @@ using EVVONEX.Anvil;
 using EVVONEX.Core;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.Services.APIServices;
-using EVVONEX.PELMEVEL.Services.ThirdPartyServices;
 using EVVONEX.UX;
 using TMPro;
 using UnityEngine;

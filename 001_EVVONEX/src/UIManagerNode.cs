@@ -1,7 +1,6 @@
 using EVVONEX.Anvil;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.Unit;
 using EVVONEX.UX.RTS;
 using UnityEngine;
 

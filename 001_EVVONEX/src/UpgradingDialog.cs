@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BF;
 using EVVONEX.Anvil;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using UnityEngine;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.Anvil.LootOverlay;
 using EVVONEX.UX.RTS;
 using Anvil = EVVONEX.Anvil;
 

@@ -15,7 +15,6 @@ using EVVONEX.Core.Time;
 using EVVONEX.Server;
 using EVVONEX.Session;
 using EVVONEX.Unity;
-using EVVONEX.Unity.Utility;
 using EVVONEX.Config;
 using EVVONEX.UX;
 using EVVONEX.UX.RTS;

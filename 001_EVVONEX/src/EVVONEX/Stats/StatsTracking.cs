@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Security;
 using System.Text;
-using EVVONEX.Core.Gameplay.Abilities;
 using UnityEngine;
 
 namespace EVVONEX.Stats

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 
 using EVVONEX.Core;
 using EVVONEX.Core.Collections;
-using EVVONEX.Core.Data;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace EVVONEX.PELMEVEL.ProtoData

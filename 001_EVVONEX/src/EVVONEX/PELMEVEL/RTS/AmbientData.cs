@@ -1,6 +1,5 @@
 using EVVONEX.Core;
 using System.Collections.Generic;
-using EVVONEX.Core.Resource;
 using EVVONEX.Core.Serialization;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS.ProtoData;

@@ -8,7 +8,6 @@ using EVVONEX.Core;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.Networking.Protocol;
 
 using MiniJSON;
 

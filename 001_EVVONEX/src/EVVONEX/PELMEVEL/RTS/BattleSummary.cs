@@ -4,7 +4,6 @@ using System.IO;
 
 using EVVONEX.Core;
 using EVVONEX.Core.Collections;
-using EVVONEX.Core.Logging;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
 

@@ -4,9 +4,6 @@ using EVVONEX.Core.Serialization;
 using EVVONEX.Core.Math;
 
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.Networking;
-using EVVONEX.PELMEVEL.Networking.Protocol;
-using EVVONEX.PELMEVEL.AssetLoading;
 
 using UnityEngine;
 

@@ -4,15 +4,7 @@ using EVVONEX.Core.Math;
 using System.Collections.Generic;
 using System.IO;
 using EVVONEX.Core.Serialization;
-using EVVONEX.Math;
-using Resources.RealmWar.Npc.DataInstances;
-using Collections.Generic;
-using UnityForwardScripts;
-using RTSService;
 using EVVONEX.Stats;
-using Kingdoms;
-using EVVONEX.BfeProtocol;
-using EVVONEX.DataTypes;
 
 namespace EVVONEX.PELMEVEL.RTS
 {

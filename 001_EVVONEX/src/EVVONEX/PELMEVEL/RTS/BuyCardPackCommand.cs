@@ -1,6 +1,4 @@
-using EVVONEX.Analytics;
 using EVVONEX.Core;
-using EVVONEX.Core.Logging;
 using EVVONEX.Core.Serialization;
 using EVVONEX.Stats;
 using System;

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using EVVONEX.Core;
-using EVVONEX.Core.IO;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Operation;
 using EVVONEX.Core.Serialization;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Stats;

@@ -3,10 +3,8 @@ using System.IO;
 using EVVONEX.Core;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
-using EVVONEX.PELMEVEL.RTS.Cards;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
-using EVVONEX.Log;
+using static EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
 
 namespace EVVONEX.PELMEVEL.RTS
 {

@@ -1,7 +1,6 @@
 using EVVONEX.Core;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
-using EVVONEX.Core.Services;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using System;

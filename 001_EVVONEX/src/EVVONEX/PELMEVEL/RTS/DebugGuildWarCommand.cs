@@ -4,10 +4,8 @@ using System.IO;
 using EVVONEX.Core;
 using EVVONEX.Core.Serialization;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
-using EVVONEX.Log;
+using static EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
 using EVVONEX.Core.Math;
-using EVVONEX.PELMEVEL.RTS.Cards;
 
 namespace EVVONEX.PELMEVEL.RTS
 {

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using EVVONEX.Core;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.ObjectDefinitions;
 using EVVONEX.Core.Serialization;
-using EVVONEX.PELMEVEL.RTS.Cards;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
+using static EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
 
 namespace EVVONEX.PELMEVEL.RTS
 {

@@ -1,12 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
-using EVVONEX.Analytics;
 using EVVONEX.Core;
-using EVVONEX.Core.Debug;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.ObjectSystem;
 using EVVONEX.Core.Serialization;
-using EVVONEX.Core.Services.Network;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using EVVONEX.Core.Collections;
-using EVVONEX.Core.FileAccess;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
 using EVVONEX.PELMEVEL.RTS.ProtoData;

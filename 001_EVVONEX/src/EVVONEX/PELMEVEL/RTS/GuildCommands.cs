@@ -1,6 +1,5 @@
 using EVVONEX.Core;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

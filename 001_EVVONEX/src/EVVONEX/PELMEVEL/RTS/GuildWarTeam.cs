@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using EVVONEX.Core;
 using EVVONEX.Core.Serialization;
-using EVVONEX.PELMEVEL.NetSchema;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using TimeUtils = EVVONEX.Core.Time.TimeUtils;
 

@@ -3,7 +3,6 @@ using System;
 
 using EVVONEX.Core;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Debugging;
 
 namespace EVVONEX.PELMEVEL.RTS {
 	/// <summary>

@@ -2,7 +2,6 @@ using UnityEngine;
 
 using EVVONEX.Core;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Debugging;
 
 namespace EVVONEX.PELMEVEL.RTS {
     // new order takes:

@@ -3,7 +3,6 @@ namespace EVVONEX.PELMEVEL.RTS
 	using UnityEngine;
 	using EVVONEX;
 	using Core.Math;
-	using STB.Terrain;
 	
 	/// <summary>
 	/// Follows a path toward another battle object and repaths whenever the target drifts more than

@@ -1,7 +1,6 @@
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Time;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.UX;
 using System;
 
 namespace EVVONEX.PELMEVEL.RTS

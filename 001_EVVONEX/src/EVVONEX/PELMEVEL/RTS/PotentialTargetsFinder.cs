@@ -4,7 +4,6 @@ using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Time;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.Log;
 
 namespace EVVONEX.PELMEVEL.RTS {
     /// <summary>

@@ -9,7 +9,6 @@ using EVVONEX.Core;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
 using EVVONEX.Core.Time;
-using EVVONEX.Core.UI;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Stats;
 using UnityEngine;

@@ -1,12 +1,7 @@
 using System;
 using EVVONEX.Core.Collections;
-using EVVONEX.Core.Logging;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Profiling;
-using EVVONEX.PELMEVEL.RTS.Map;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.Core.Debugging;
-using EVVONEX.Core.Diagnostics;
 using EVVONEX.Core.Time;
 using FixedPointNumber = EVVONEX.Core.Math.FixedPointNumber;
 using EVVONEX.Core;

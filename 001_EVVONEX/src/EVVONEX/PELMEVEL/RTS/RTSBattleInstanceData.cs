@@ -2,13 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.ProtoData.Encounters;
-using EVVONEX.PELMEVEL.RTS.ProtoData.Events;
-using EVVONEX.PELMEVEL.RTS.ProtoData.Generators;
-using EVVONEX.PELMEVEL.RTS.ProtoData.Markers;
-using EVVONEX.PELMEVEL.RTS.ProtoData.Scripts;
-using EVVONEX.PELMEVEL.RTS.ProtoData.Units;
-using EVVONEX.PELMEVEL.RTS.ProtoData.World;
 using EVVONEX.Core.Serialization;
 using EVVONEX.Core.Math;
 

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using EVVONEX.Core.Math;
-using EVVONEX.PELMEVEL.RTS.IO;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.Shared.ProtoData;
-using EVVONEX.Utils;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

@@ -3,14 +3,7 @@ using System.Collections.Generic;
 using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Time;
-using EVVONEX.PELMEVEL.Cards;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.Input;
-using EVVONEX.RealityLayer;
-using EVVONEX.RealityLayer.Serialization;
-using EVVONEX.UI.Tower;
-using EVVONEX.UI.UX;
-using EVVONEX.Core.Rand;
 
 #pragma warning disable 1591
 namespace EVVONEX.PELMEVEL.RTS

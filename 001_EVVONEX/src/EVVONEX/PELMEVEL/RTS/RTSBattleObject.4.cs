@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using EVVONEX.Battle.Common;
-using EVVONEX.Battle.Grid;
 using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Random;
 using EVVONEX.Core.Time;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.SimInput;
 
 namespace EVVONEX.PELMEVEL.RTS
 {

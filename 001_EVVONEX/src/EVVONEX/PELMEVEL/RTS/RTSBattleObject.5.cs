@@ -1,9 +1,7 @@
 using System;
 using EVVONEX.Core;
-using EVVONEX.Core.Logging;
 using EVVONEX.Core.Math;
 using EVVONEX;
-using EVVONEX.Core.Debug;
 using EVVONEX.Core.Collections;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 

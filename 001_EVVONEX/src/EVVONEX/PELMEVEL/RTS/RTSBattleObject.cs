@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 
 using EVVONEX.Core;
-using EVVONEX.Core.IO;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Time;
 using EVVONEX.Core.Collections;
 
-using EVVONEX.PELMEVEL.RTS.Data;
-using EVVONEX.PELMEVEL.RTS.Pathing;
-using EVVONEX.PELMEVEL.RTS.Utilities;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace EVVONEX.PELMEVEL.RTS {

@@ -2,17 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using EVVONEX.Anvil;
-using EVVONEX.Bucket;
 using EVVONEX.Core;
 using EVVONEX.Core.Time;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Collections;
-using EVVONEX.Core.Text;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Stats;
-using EVVONEX.Triggers;
 using UnityEngine;
-using UXMessages;
 
 namespace EVVONEX.PELMEVEL.RTS
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
-using EVVONEX.CoreShared.ErrorDumping;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace EVVONEX.PELMEVEL.RTS

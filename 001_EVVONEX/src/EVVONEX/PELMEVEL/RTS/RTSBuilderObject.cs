@@ -5,10 +5,8 @@ using System.IO;
 
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
-using EVVONEX.Core.Sharding;
 using EVVONEX.Core.Time;
 
-using EVVONEX.PELMEVEL.RTS.Tutorial;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Stats;
 

@@ -6,7 +6,6 @@ using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Core.Time;
-using EVVONEX.Core.Utils;
 using EVVONEX.Stats;
 
 namespace EVVONEX.PELMEVEL.RTS

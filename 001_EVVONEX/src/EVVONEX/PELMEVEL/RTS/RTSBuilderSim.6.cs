@@ -4,18 +4,11 @@ using System.IO;
 
 using EVVONEX.Core;
 using EVVONEX.Core.Collections;
-using EVVONEX.Core.DebugOut;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
 using EVVONEX.Core.Time;
-using EVVONEX.EZECS;
-using EVVONEX.EZECS.ComponentSystem;
-using EVVONEX.EZECS.Simulations;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.IAP;
-using EVVONEX.Multiplayer;
 using EVVONEX.Stats;
-using EVVONEX.Storage;
 
 namespace EVVONEX.PELMEVEL.RTS
 {

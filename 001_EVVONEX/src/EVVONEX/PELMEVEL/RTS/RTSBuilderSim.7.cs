@@ -4,12 +4,9 @@ using System.Collections.Generic;
 
 using EVVONEX.Core.Serialization;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Random;
-using EVVONEX.Core.Events;
 using EVVONEX.Core;
 
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.ExtensionMethods;
 
 
 namespace EVVONEX.PELMEVEL.RTS

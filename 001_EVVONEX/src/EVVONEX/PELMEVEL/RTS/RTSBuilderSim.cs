@@ -6,8 +6,6 @@ using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
 using EVVONEX.PELMEVEL.RTS;
-using EVVONEX.PELMEVEL.RTS.Settings;
-using EVVONEX.Protos;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 

@@ -2,7 +2,6 @@ using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Time;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.UX;
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using EVVONEX.PELMEVEL.DataSchema;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace EVVONEX.PELMEVEL.RTS

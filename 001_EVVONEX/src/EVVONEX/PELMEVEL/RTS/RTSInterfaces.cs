@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.Core.MUD;
 using EVVONEX.Core.Serialization;
-using EVVONEX.PELMEVEL.RTS.MUD;
-using EVVONEX.Core.Statistics;
-using EVVONEX.Core.Logging;
 using EVVONEX.Core.Math;
 using EVVONEX.Stats;
 

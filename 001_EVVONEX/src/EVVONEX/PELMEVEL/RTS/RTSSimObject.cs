@@ -1,6 +1,5 @@
 using EVVONEX.Core;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Audio;
 using EVVONEX.Core.Collections;
 using EVVONEX.Core.Serialization;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using EVVONEX.Core;
 using EVVONEX.Core.Serialization;
-using EVVONEX.PELMEVEL.DataSchema;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace EVVONEX.PELMEVEL.RTS

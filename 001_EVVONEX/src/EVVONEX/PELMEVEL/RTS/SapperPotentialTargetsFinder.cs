@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Utilities;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace EVVONEX.PELMEVEL.RTS

@@ -3,7 +3,6 @@ using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using System.Collections.Generic;
-using UnityEngine.Assertions;
 
 namespace EVVONEX.PELMEVEL.RTS
 {

@@ -5,7 +5,6 @@ using System.IO;
 
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.Persona.Persistence;
 using EVVONEX.Core.Serialization;
 
 namespace EVVONEX.PELMEVEL.RTS

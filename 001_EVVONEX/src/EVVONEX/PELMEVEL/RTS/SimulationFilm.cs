@@ -6,7 +6,6 @@ using System.IO;
 using UnityEngine;
 
 using EVVONEX.Core.Collections;
-using EVVONEX.Core.FastShit;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
 

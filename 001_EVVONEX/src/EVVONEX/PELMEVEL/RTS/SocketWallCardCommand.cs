@@ -1,4 +1,3 @@
-using Collections.Generic;
 using System;
 using System.Collections.Generic;
 using System.IO;

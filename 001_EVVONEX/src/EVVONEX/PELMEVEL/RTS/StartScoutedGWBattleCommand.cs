@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using EVVONEX.Core;
-using EVVONEX.PELMEVEL.DataSchema;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace EVVONEX.PELMEVEL.RTS

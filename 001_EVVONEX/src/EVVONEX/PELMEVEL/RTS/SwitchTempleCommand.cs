@@ -5,14 +5,8 @@ using EVVONEX.Core;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
-using Resources;
 using EVVONEX.Core.Time;
-using Collections.Generic;
-using UnityForwardScripts;
 using EVVONEX.Stats;
-using Kingdoms;
-using EVVONEX.BfeProtocol;
-using EVVONEX.DataTypes;
 
 namespace EVVONEX.PELMEVEL.RTS
 {

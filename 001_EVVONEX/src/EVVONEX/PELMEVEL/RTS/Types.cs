@@ -3,10 +3,8 @@ using System.Collections.Generic;
 
 using EVVONEX.Core;
 using EVVONEX.Core.Collections;
-using EVVONEX.Core.Logging;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
-using EVVONEX.PELMEVEL.RTS.Dispatch;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace EVVONEX.PELMEVEL.RTS

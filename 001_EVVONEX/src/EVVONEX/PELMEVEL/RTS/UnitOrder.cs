@@ -6,7 +6,6 @@ namespace EVVONEX.PELMEVEL.RTS
 	using Core.Math;
 	using Core.Time;
 	using ProtoData;
-	using STB.Terrain;
 	
 	/// <summary>
 	/// Base for unit orders; Update drives the Finished and Canceled flags, subclasses only supply

@@ -1,6 +1,5 @@
 namespace EVVONEX.PELMEVEL.RTS
 {
-	using STB.Terrain;
 	
 	using System.Collections.Generic;
 	using System;

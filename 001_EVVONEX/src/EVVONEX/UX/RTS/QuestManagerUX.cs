@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.ProtoData.Enum;
 using EVVONEX.Core.Localization;
-using EVVONEX.UX.Data;
 using EVVONEX.Core.Math;
 
 namespace EVVONEX.UX.RTS

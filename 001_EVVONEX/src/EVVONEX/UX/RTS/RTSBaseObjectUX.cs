@@ -10,12 +10,10 @@ using Object = UnityEngine.Object;
 
 using EVVONEX.Core;
 using EVVONEX.Core.Collections;
-using EVVONEX.Core.Events;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.UX;
-using EVVONEX.UX.Utilities;
 using EVVONEX.Util;
 
 namespace EVVONEX.UX.RTS

@@ -1,8 +1,6 @@
 using System;
 using EVVONEX;
-using EVVONEX.PELMEVEL.Data;
 using EVVONEX.PELMEVEL.RTS;
-using Godville;
 using UnityEngine;
 
 namespace EVVONEX.UX.RTS

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using BF;
 using EVVONEX.Core;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
+using static EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
 using EVVONEX.UX.RTS;
 using UnityEngine;
 

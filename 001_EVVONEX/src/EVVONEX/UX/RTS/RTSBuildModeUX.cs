@@ -6,7 +6,6 @@ using EVVONEX.Core.Localization;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.PELMEVEL.SharedData;
 using EVVONEX.Anvil;
 using EVVONEX.Session;
 using EVVONEX.Util;

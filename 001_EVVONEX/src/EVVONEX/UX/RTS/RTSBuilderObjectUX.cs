@@ -1,10 +1,8 @@
 using EVVONEX;
-using EVVONEX.Core.Debugging;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.UI;
-using FlyOff;
+using static FlyOff;
 using System;
 using System.Collections.Generic;
 using TMPro;

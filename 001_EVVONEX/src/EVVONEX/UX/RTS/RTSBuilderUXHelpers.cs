@@ -1,24 +1,5 @@
 using EVVONEX.Anvil;
-using EVVONEX.PELMEVEL.BF;
 using EVVONEX.PELMEVEL.RTS;
-using EVVONEX.PELMEVEL.PlayState;
-using BF.Input;
-using BF.SDK.EnhancedDebugDisplay;
-using BF.Universal;
-using BF.Universal.Anvil.Connectivity;
-using BF.Universal.Assets;
-using BF.Universal.Client.SDK;
-using BF.Universal.Core;
-using BF.Universal.Enhanced;
-using BF.Universal.Enhanced.Settings;
-using BF.Universal.Enhanced.Unity;
-using BF.Universal.Instrumentation;
-using BF.Universal.Math;
-using BF.Universal.Misc;
-using BF.Universal.Serialization;
-using BF.Universal.Simulation;
-using BF.Universal.Storage;
-using BF.Universal.UX;
 
 namespace EVVONEX.UX.RTS
 {

@@ -1,4 +1,3 @@
-using EVVONEX.Data.View;
 
 namespace EVVONEX.PELMEVEL.RTS.ProtoData
 {

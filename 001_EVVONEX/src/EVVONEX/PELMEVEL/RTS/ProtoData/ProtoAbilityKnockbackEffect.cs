@@ -2,11 +2,7 @@ using System.IO;
 using EVVONEX.Core;
 using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Proto;
-using EVVONEX.Core.Proto.Entries;
-using EVVONEX.PELMEVEL.Base.Duplication;
 using EVVONEX.PELMEVEL.RTS;
-using EVVONEX.PELMEVEL.RTS.Battle;
 using UnityEngine;
 
 namespace EVVONEX.PELMEVEL.RTS.ProtoData

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using EVVONEX.Core;
 using EVVONEX.Core.Collections;
-using EVVONEX.Core.Serializer;
 using EVVONEX.Core.Math;
 
 namespace EVVONEX.PELMEVEL.RTS.ProtoData

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using EVVONEX.Core.Math;
-using RTSCore.Random;
 using EVVONEX.Core.Collections;
 using EVVONEX.Core;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using EVVONEX.Core;
 using EVVONEX.Core.Collections;
-using EVVONEX.Libert.AI.Path;
 
 namespace EVVONEX.PELMEVEL.RTS.ProtoData
 {

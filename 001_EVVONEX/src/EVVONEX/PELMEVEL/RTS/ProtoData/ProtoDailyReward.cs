@@ -1,6 +1,5 @@
 using System.IO;
 using EVVONEX.Core.Math;
-using RTSCore.Random;
 using EVVONEX.Core;
 
 namespace EVVONEX.PELMEVEL.RTS.ProtoData {

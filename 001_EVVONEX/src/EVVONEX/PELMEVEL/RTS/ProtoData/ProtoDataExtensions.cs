@@ -206,7 +206,6 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
    using System.Linq;
    using EVVONEX.Core.Collections;
    using EVVONEX.Core.Math;
-   using EVVONEX.Core.Parsing;
    using EVVONEX.Core.Time;
 
    public sealed class ProtoAvengeGlobals

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using EVVONEX.Core;
 using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Presentation;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace EVVONEX.PELMEVEL.RTS.ProtoData {

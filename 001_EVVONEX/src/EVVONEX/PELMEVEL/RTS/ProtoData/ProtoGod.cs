@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using EVVONEX.Core.Math;
 
-using EVVONEX.PELMEVEL.UI;
 
 namespace EVVONEX.PELMEVEL.RTS.ProtoData
 {

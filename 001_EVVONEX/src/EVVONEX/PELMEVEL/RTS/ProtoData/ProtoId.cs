@@ -3,7 +3,6 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
    using System;
    using System.Collections.Generic;
    using System.IO;
-   using EVVONEX.Core.Threading;
 
    /// <summary>
    /// Unique ID of a ProtoData object.

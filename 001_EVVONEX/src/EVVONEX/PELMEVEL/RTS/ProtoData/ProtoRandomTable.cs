@@ -2,7 +2,6 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 {
     using EVVONEX;
     using Core;
-    using Core.Protodata;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;

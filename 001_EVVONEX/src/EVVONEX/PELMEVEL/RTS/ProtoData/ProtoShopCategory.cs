@@ -1,4 +1,3 @@
-using EVVONEX.Core.Protodata;
 using System.Diagnostics;
 using System.IO;
 

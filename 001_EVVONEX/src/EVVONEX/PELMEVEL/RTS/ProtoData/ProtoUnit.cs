@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
-using EVVONEX.Core.Structures;
 
 namespace EVVONEX.PELMEVEL.RTS.ProtoData
 {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 
 using EVVONEX.Core;
 using EVVONEX.Core.Time;
-using EVVONEX.Core.Animations;
 using EVVONEX.Core.Math;
 using UD = UnityEngine.Debug;
 
