@@ -130,7 +130,7 @@ public class BFAnimationListener : MonoBehaviour
                         // "is" test only rejects null.
                         if (pss.Sounds[snd] is List<string> s)
                         {
-                            BFAudioManager.PlayCompositeSound(s, transform, bAllowRepeat: false);
+                            BFAudioManager.PlayCompositeSound(s, transform, allowMultipleRapidSounds: false);
                         }
                     }
                 }

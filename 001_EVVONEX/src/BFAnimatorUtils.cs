@@ -29,7 +29,7 @@ internal static class BFAnimatorUtils
     /// </summary>
     /// <param name="name"></param>
     /// <returns></returns>
-    public static int StringToHash(string name)
+    public static int StringToHash(this string name)
     {
         // All parameter hashes go through this one call, so they match those Animator gives for
         // the same name.

@@ -24,7 +24,7 @@ public class BFCardScrollPanel : BFScrollPanel
             }
             else
             {
-                var proto = d as ProtoData.ProtoCard;
+                var proto = d as EVVONEX.PELMEVEL.RTS.ProtoData.ProtoCard;
                 if(proto != null)
                 {
                     child.GetComponent<PlayableCard>().Setup(proto, null, PlayableCard.Mode.Normal);

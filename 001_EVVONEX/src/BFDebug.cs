@@ -251,6 +251,28 @@ public static class BFDebug
         }
     }
 
+    /// <summary>
+    /// A log line not tied to a channel, echoed to the console; left out unless ENABLE_BF_LOG is
+    /// defined, like the channel logs.
+    /// </summary>
+    [Conditional("ENABLE_BF_LOG")]
+    public static void Log(string message)
+    {
+        DumpToConsole(message);
+    }
+
+    [Conditional("ENABLE_BF_LOG")]
+    public static void Log(string format, params object[] args)
+    {
+        DumpToConsole(string.Format(format, args));
+    }
+
+    [Conditional("ENABLE_BF_LOG")]
+    public static void LogError(string message)
+    {
+        DumpToErrorConsole(message);
+    }
+
     [Conditional("ENABLE_BF_LOG")]
     public static void LogWarning(int channel, string format, params object[] args)
     {
@@ -518,7 +540,36 @@ public static class BFDebug
 
     public static void AssertWithException(bool condition, string message, Exception exception, bool call_callback) { AssertImpl(condition, message, exception, call_callback); }
 
-    public static void AssertWithException(string message, Exception exception, bool call_callback) { AssertImpl(false, message, exception, call_callback); }
+    public static void AssertWithException(string message, Exception exception, bool call_callback = true) { AssertImpl(false, message, exception, call_callback); }
+
+    /// <summary>
+    /// Asserts like Assert(bool) and hands the condition back, so a caller can both report and
+    /// branch on it: if (BFDebug.Verify(sim != null)) { ... }.
+    /// </summary>
+    public static bool Verify(bool condition)
+    {
+        if (!condition)
+        {
+            AssertImpl(false, "Verify Failed");
+        }
+        return condition;
+    }
+
+    /// <summary>
+    /// A warning not tied to a log channel; always echoed to the console.
+    /// </summary>
+    public static void Warning(string message)
+    {
+        DumpToWarningConsole(message);
+    }
+
+    /// <summary>
+    /// A developer note; echoed to the console.
+    /// </summary>
+    public static void DevLog(string message)
+    {
+        DumpToConsole(message);
+    }
     #endregion
 
     #region Memory Debugging

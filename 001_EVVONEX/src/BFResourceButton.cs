@@ -1,4 +1,5 @@
 using EVVONEX.Core.Math;
+using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using TMPro;
 using UnityEngine;

@@ -440,7 +440,7 @@ public class BuilderOverlay : DialogBaseWithListener, UnityEngine.EventSystems.I
 						if (string.IsNullOrEmpty(quest.SuggestGameFeedOnCompletion.Prompt))
 						{
 							// Quick share the feed if no text is claimed
-							FeedManagerUX.ShareFeedQuest(quest.SuggestGameFeedOnCompletion.ActionText);
+							FeedManagerUX.ShareFeedQuest(quest.SuggestGameFeedOnCompletion.ActionText, string.Empty);
 						}
 						else
 						{
@@ -532,7 +532,7 @@ public class BuilderOverlay : DialogBaseWithListener, UnityEngine.EventSystems.I
 					if (amb != null)
 					{
 						worldLocation = amb.GO.transform.position;
-						TerrainVisual.RoadPatchManager.RemoveAmbientSpawn(amb.Handle);
+						TerrainVisual.RoadPatchManager.RemoveAmbientSpawn(amb.Handle, false);
 						mBuildMode.GenerateRoadPatches();
 					}
 				}
@@ -874,7 +874,7 @@ public class BuilderOverlay : DialogBaseWithListener, UnityEngine.EventSystems.I
 		{
 			// something has gone terribly wrong
 			// might have been aggressive GC with the Build ux setup action
-			UIManager.Instance.PopDialog(this, false);//pop overlay off  we have no base mode
+			UIManager.Instance.PopDialog(this);//pop overlay off  we have no base mode
 			//Time to power down the BuilderSim since something is gone with our
 			//builder ux.
 			EVVONEX.Anvil.Anvil.UxManager.DeactivateBuilderEmulation(null);
@@ -1061,14 +1061,14 @@ public class BuilderOverlay : DialogBaseWithListener, UnityEngine.EventSystems.I
 
 		var popupTextProps = EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.LoadedData.GetProtoObject<EVVONEX.PELMEVEL.RTS.ProtoData.ProtoPropertyBag>("ui_info_popups", false);
 		string xpString = "Level: " + currentLevel + "\nFavor: " + xpSinceLastLevelUp + " / " + xpNeededForNextLevelUp + "\n" + popupTextProps.GetString("level");
-		ShowTooltip(XPSlider.gameObject, "Favor", xpString, useEnLargen: false);
+		ShowTooltip(XPSlider.gameObject, "Favor", xpString, false);
 	}
 
 	public void OnFoodClick()
 	{
 		// The shop does not open when food is at or above its cap.
-		if (EVVONEX.Anvil.Anvil.BuilderSim.GetResourceAmount(EVVONEX.PELMEVEL.RTS.ProtoData.RTSResource.food) >=
-		    EVVONEX.Anvil.Anvil.BuilderSim.GetResourceCap(EVVONEX.PELMEVEL.RTS.ProtoData.RTSResource.food)) // if full then don't show store
+		if (EVVONEX.Anvil.Anvil.BuilderSim.GetResourceAmount(EVVONEX.PELMEVEL.RTS.RTSResource.food) >=
+		    EVVONEX.Anvil.Anvil.BuilderSim.GetResourceCap(EVVONEX.PELMEVEL.RTS.RTSResource.food)) // if full then don't show store
 		{
 			return;
 		}
@@ -1094,13 +1094,13 @@ public class BuilderOverlay : DialogBaseWithListener, UnityEngine.EventSystems.I
 	public void OnLaurelClick()
 	{
 		var popupTextProps = EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.LoadedData.GetProtoObject<EVVONEX.PELMEVEL.RTS.ProtoData.ProtoPropertyBag>("ui_info_popups", false);
-		ShowTooltip(TrophySlider.gameObject, "Trophies", popupTextProps.GetString("laurels"), useEnLargen : false);
+		ShowTooltip(TrophySlider.gameObject, "Trophies", popupTextProps.GetString("laurels"), false);
 	}
 
 	public void OnCitizensClick()
 	{
 		var popupTextProps = EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.LoadedData.GetProtoObject<EVVONEX.PELMEVEL.RTS.ProtoData.ProtoPropertyBag>("ui_info_popups", false);
-		ShowTooltip(CitizenPanel.gameObject, "Minions", popupTextProps.GetString("citizens"), useEnLargen : false);
+		ShowTooltip(CitizenPanel.gameObject, "Minions", popupTextProps.GetString("citizens"), false);
 	}
 
 	public void OnLeaderboardClick()

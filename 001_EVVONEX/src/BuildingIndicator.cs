@@ -102,7 +102,7 @@ public class BuildingIndicator : MonoBehaviour
             }
             else 
             {
-                iconName = UIManager.GetResourceIconName(Building.ProtoBuilding.ResourceId.Proto.ResourceType);
+                iconName = UIManager.GetResourceIconName(((ProtoResource)Building.ProtoBuilding.ResourceId.Proto).ResourceType);
             }
             break;
             case ProtoBuilding.ProductionType.card:

@@ -474,7 +474,7 @@ public class CameraControl : MonoBehaviour
 
                 // A Snap return, or a return time of 0, teleports back after the hold delay.
                 // Otherwise the camera is tweened back over TimeToReturn.
-                if (node.HowToReturn == CameraCutsceneNode.ReturnType.Snap || node.TimeToReturn == 0)
+                if (node.HowToReturn == CameraCutsceneNode.ReturnType.JumpBackToOriginal || node.TimeToReturn == 0)
                 {
                     if (delayBeforeFlyBack > 0)
                     {
@@ -559,7 +559,7 @@ public class CameraControl : MonoBehaviour
                         this.transform.LookAt(this.CameraTarget);
                 }).setOnComplete(delegate () //This marks the first half of the pause.
                     {
-                        if (node.HowToReturn == CameraCutsceneNode.ReturnType.Snap || node.TimeToReturn == 0)
+                        if (node.HowToReturn == CameraCutsceneNode.ReturnType.JumpBackToOriginal || node.TimeToReturn == 0)
                         {
                             if (delayBeforeFlyBack > 0)
                             {

@@ -39,7 +39,7 @@ public class CampaignButton : MonoBehaviour
     /// Lazily resolved from the serialized name, so a button placed in the scene without Setup
     /// still finds its campaign.
     /// </summary>
-    private ProtoCampaign Campaign => _campaign ??= RTSData.LoadedData.GetProtoObject<ProtoCampaign>(_campaignName);
+    private ProtoCampaign Campaign => _campaign ?? (_campaign = RTSData.LoadedData.GetProtoObject<ProtoCampaign>(_campaignName));
 
     [SerializeField]
     private string _campaignName;

@@ -1328,7 +1328,7 @@ public class CardCollectionDialog : DialogBaseWithListener
             text += "\n(unlocks at " + skillLevel.RequiredStars + " stars)";
         }
 
-        uxBM.BuilderOverlay.ShowTooltip(stat, skill.Description, text);
+        uxBM.BuilderOverlay.ShowTooltip(stat, skill.Description, text, false);
     }
 
     public void SetupCardInfo(RTSCardInstanceData cardInstanceData)
@@ -1409,12 +1409,12 @@ public class CardCollectionDialog : DialogBaseWithListener
 
         if (refs.ProtoSpell != null)
         {
-            UIHelpers.SetupStatsForSpellCardUpgrade(refs, StatsContainer, StatsObject);
+            UIHelpers.SetupStatsForSpellCardUpgrade(refs, StatsContainer, StatsObject, RuntimeCardReference.Null);
             StatsContainer.gameObject.SetActive(true);
         }
         else if (refs.ProtoUnit != null)
         {
-            UIHelpers.SetupStatsForCardUpgrade(refs, StatsContainer, StatsObject);
+            UIHelpers.SetupStatsForCardUpgrade(refs, StatsContainer, StatsObject, RuntimeCardReference.Null);
             StatsContainer.gameObject.SetActive(true);
         }
         else

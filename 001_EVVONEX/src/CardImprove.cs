@@ -343,11 +343,11 @@ public class CardImprove : MonoBehaviour
 			if (instance.IsMaxLevel() && instance.IsMaxStars())
 			{
 				StarupButton.Init("Evolve", builderResourceCost2.Resource, builderResourceCost2.Amount);
-				Collection.StarUpHintText.text = ProtoGlobals.PromoteHintText;
+				Collection.StarUpHintText.text = RTSData.ProtoGlobals.PromoteHintText;
 			}
 			else
 			{
-				Collection.StarUpHintText.text = ProtoGlobals.StarUpHintText;
+				Collection.StarUpHintText.text = RTSData.ProtoGlobals.StarUpHintText;
 			}
 			// A second cost is shown as a separate wood cost, and only when it is above zero.
 			if (costs.Length > 1)
@@ -388,7 +388,7 @@ public class CardImprove : MonoBehaviour
 				}
 				else
 				{
-					ProtoStarLevel starLevel = ProtoGlobals.GetStarLevel(instance2.Stars);
+					ProtoStarLevel starLevel = RTSData.ProtoGlobals.GetStarLevel(instance2.Stars);
 					// XP a material grants scales linearly with its sublevel between the star
 					// level's base and max grant. Example: base 100, max 300, sublevel 3 of 5
 					// gives 100 + 200 * 2/4 = 200. A card whose max sublevel is 1 divides 0 by 0
@@ -399,7 +399,7 @@ public class CardImprove : MonoBehaviour
 				// being upgraded.
 				if ((object)instance2.Proto == (object)CardData.Proto)
 				{
-					zero *= ProtoGlobals.SameCardXPBonus;
+					zero *= RTSData.ProtoGlobals.SameCardXPBonus;
 				}
 				num += zero.ToInt();
 				flag = true;
@@ -576,11 +576,11 @@ public class CardImprove : MonoBehaviour
 		StarupButton.SetValid(fuseCardCommand.RequirementsMet(Anvil.BuilderSim, null));
 		if (CardData.IsMaxLevel() && CardData.IsMaxStars())
 		{
-			Collection.StarUpHintText.text = ProtoGlobals.PromoteHintText;
+			Collection.StarUpHintText.text = RTSData.ProtoGlobals.PromoteHintText;
 		}
 		else
 		{
-			Collection.StarUpHintText.text = ProtoGlobals.StarUpHintText;
+			Collection.StarUpHintText.text = RTSData.ProtoGlobals.StarUpHintText;
 		}
 	}
 
@@ -588,7 +588,7 @@ public class CardImprove : MonoBehaviour
 	{
 		StarupButton.gameObject.SetActive(value: false);
 		PowerupButton.gameObject.SetActive(value: true);
-		Collection.StarUpHintText.text = ProtoGlobals.LevelUpHintText;
+		Collection.StarUpHintText.text = RTSData.ProtoGlobals.LevelUpHintText;
 	}
 
 	public void Hide()

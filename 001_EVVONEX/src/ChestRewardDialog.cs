@@ -250,7 +250,7 @@ public class ChestRewardDialog : DialogBaseWorld
         EVVONEX.UX.RTS.RTSBuildModeUX mode = EVVONEX.Anvil.Anvil.ActiveUX as EVVONEX.UX.RTS.RTSBuildModeUX;
         if (mode != null)
         {
-            mode.QuestManager.FireEvent(new EventDescription(nameof(EVVONEX.PELMEVEL.RTS.EventLibrary.EventType.openCardPack), string.Empty, string.Empty, string.Empty));
+            mode.QuestManager.FireEvent(new EVVONEX.PELMEVEL.RTS.EventDescription(nameof(EVVONEX.PELMEVEL.RTS.EventLibrary.EventType.openCardPack), string.Empty, string.Empty, string.Empty));
         }
 
         CardsDealing = true;

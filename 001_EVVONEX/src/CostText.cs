@@ -1,5 +1,6 @@
 using EVVONEX.Anvil;
 using EVVONEX.Core.Math;
+using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using TMPro;
 using UnityEngine;

@@ -59,7 +59,7 @@ public class FX_Cerberus : MonoBehaviour
                 }
                 else
                 {
-                    MFX_Prefab.Spawn(flame, bone);
+                    MFX_Prefab.Spawn(flame, bone, true, false, false);
                 }
             }
         }
@@ -97,7 +97,7 @@ public class FX_Cerberus : MonoBehaviour
                 }
                 else
                 {
-                    var f = MFX_Prefab.Spawn(flame, bone);
+                    var f = MFX_Prefab.Spawn(flame, bone, true, false, false);
                     f.transform.Rotate(-50, 0, 0);
                 }
             }

@@ -574,7 +574,7 @@ public class GameFeedElement : MonoBehaviour
             PlayerLiked = true;
             FeedMessageData.PlayerLiked = true;
             Like.sprite = LikeFilled;
-            Anvil.Session.SendFeedback(FeedMessageData.Id, FeedMessageData.OwnerId, FeedMessageData.Timestamp, false, "like", FeedMessageData.FeedType);
+            Anvil.Session.SendFeedback(FeedMessageData.Id, FeedMessageData.OwnerId, FeedMessageData.Timestamp, false, "like", FeedMessageData.FeedType, string.Empty, null);
             FeedMessageData.NumLikes++;
             LikesCount.text = FeedMessageData.NumLikes.ToString();
         }

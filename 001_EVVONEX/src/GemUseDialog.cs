@@ -130,7 +130,7 @@ public class GemUseDialog : DialogBaseWithListener
                     else if (Data.ResourceType == RTSResource.food)
                     {
                         ProtoPropertyBag refillCost = RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>("food_refill_cost");
-                        mGemsNeeded = refillCost.GetInt("cost");
+                        mGemsNeeded = refillCost.GetInt("cost", 1);
                     }
                     else if (Data.ResourceType == RTSResource.keys)
                     {

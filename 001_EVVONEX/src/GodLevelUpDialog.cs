@@ -145,7 +145,7 @@ public class GodLevelUpDialog : DialogBaseWorld
         for (int lvl = 1; lvl <= card.Proto.MaxStars; ++lvl)
         {
             int maxSubLevel = 0;
-            if (card.Proto.TagBits[(uint)EVVONEX.PELMEVEL.RTS.ProtoTags.SpecialTags.Unit])
+            if (card.Proto.TagBits[(int)EVVONEX.PELMEVEL.RTS.ProtoTags.SpecialTags.Unit])
             {
                 maxSubLevel = card.Proto.TryGetUnitForLevel(lvl).MaxSubLevel;
             }

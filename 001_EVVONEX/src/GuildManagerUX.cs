@@ -265,14 +265,14 @@ public class GuildManagerUX
 					continue;
 				}
 
-				UIHelpers.AttemptToGetLongFromDictionary(value, "join", ref member.JoinedTimestamp);
+				UIHelpers.AttemptToGetLongFromDictionary(value, "join", ref member.JoinedTimestamp, false);
 				// Rank defaults to Member when the field is missing or cannot be parsed.
 				UIHelpers.AttemptToGetEnumFromDictionary<Guild.MemberType>(value, "rank", ref member.Rank, false);
 
 				if ( social != null )
 				{
 					Dictionary<string, object> memberSocialInfo = null;
-					UIHelpers.AttemptToGetDictionaryFromDictionary(social, member.BFID.ToString(), ref memberSocialInfo);
+					UIHelpers.AttemptToGetDictionaryFromDictionary(social, member.BFID.ToString(), ref memberSocialInfo, false);
 					if ( memberSocialInfo != null )
 					{
 						EVVONEX.PELMEVEL.RTS.UserInfo info = EVVONEX.PELMEVEL.RTS.UserInfo.CreateFrom(memberSocialInfo);

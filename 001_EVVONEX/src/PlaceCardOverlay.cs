@@ -427,7 +427,7 @@ public partial class PlaceCardOverlay : DialogBase
                 if (card.CardData.mAssociatedInstanceId != -1)
                 {
                     SelectedCard = null;
-                    Anvil.ActiveUX.TerrainVisual.ActiveCameraControl.PanToBuilding(ux);
+                    Anvil.ActiveUX.TerrainVisual.ActiveCameraControl.PanToBuilding(ux, 0.5f);
                 }
                 else
                 {

@@ -32,7 +32,7 @@ public class PlayableCard3D : MonoBehaviour, IPointerDownHandler, IPointerUpHand
         {
             if(mCardData == null && mCardIndex != -1)
             {
-                mCardData = Anvil.Anvil.BuilderSim.CardManager.GetInstance(mCardIndex);
+                mCardData = Anvil.BuilderSim.CardManager.GetInstance(mCardIndex);
                 CardProto = mCardData.Proto;                
                 return mCardData;
             }
@@ -479,7 +479,7 @@ public class PlayableCard3D : MonoBehaviour, IPointerDownHandler, IPointerUpHand
                     {
                         _dialog.EndCardReveal();
                     }
-                    Anvil.Anvil.ActiveUX.QuestManager.FireEvent(new EventDescription("rewardCardFlip", string.Empty, string.Empty, string.Empty));
+                    Anvil.ActiveUX.QuestManager.FireEvent(new EventDescription("rewardCardFlip", string.Empty, string.Empty, string.Empty));
                 });
             });
         }
@@ -517,7 +517,7 @@ public class PlayableCard3D : MonoBehaviour, IPointerDownHandler, IPointerUpHand
                     return;
                 }
 
-                var questManager = Anvil.Anvil.BuilderSim.QuestManager;
+                var questManager = Anvil.BuilderSim.QuestManager;
                 // Inspect is allowed once the first-time flow is finished, or during it only when
                 // long tap has not been disabled.
                 if (questManager.IsFTUEComplete || !questManager.LongTapDisabled)
@@ -718,7 +718,7 @@ public class PlayableCard3D : MonoBehaviour, IPointerDownHandler, IPointerUpHand
         {
             // mCardIndex is only reset when the player owns no instance of this proto; otherwise
             // it keeps whatever value it had before.
-            if (Anvil.Anvil.BuilderSim.CardManager.GetFirstInstanceofProtoID(protoCard.Id) == null)
+            if (Anvil.BuilderSim.CardManager.GetFirstInstanceofProtoID(protoCard.Id) == null)
             {
                 mCardIndex = -1;
             }

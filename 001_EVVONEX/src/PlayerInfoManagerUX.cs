@@ -74,7 +74,7 @@ public class PlayerInfoManagerUX
         return outList;
     }
 
-    public void GetNeededPlayerInfo(List<long> bfids, Action<List<UserInfo>> callback)
+    public void GetNeededPlayerInfo(List<long> bfids, Action<List<UserInfo>> callback = null)
     {
         List<long> neededInfos = GetNeededPlayerInfoList(bfids);
         if(neededInfos.Count > 0) // Contact server for players that aren't already in my PlayerInfoCache

@@ -767,7 +767,7 @@ public class QuestMessage : DialogBase
                                     showGodBG = protoQuest.DialogToShowOnActivation.ShowGodBG,
                                     closeWhenQuestCompletes = protoQuest.DialogToShowOnActivation.DismissWhenQuestCompletes,
                                     dialogClickSound = protoQuest.DialogToShowOnActivation.ButtonClickSound
-                                });
+                                }, null);
 								UIManager.Instance.HideQuestToaster();
 							}
 						}

@@ -54,7 +54,7 @@ public class ReplayFinishedDialog : DialogBase
         {
             // Replays the current battle behind a load screen, reusing the key from the battle
             // sim.
-            Anvil.Anvil.UxManager.StartBattleReplay(Anvil.Anvil.BattleReplay, Anvil.Anvil.BattleSim.FilmReplayKey, QueueTutorials: true);
+            Anvil.Anvil.UxManager.StartBattleReplay(Anvil.Anvil.BattleReplay, Anvil.Anvil.BattleSim.FilmReplayKey, true);
         }, "Loading Replay");
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 
 using EVVONEX.Core.Collections;
+using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using EVVONEX.Anvil;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using System;
 using UnityEngine;

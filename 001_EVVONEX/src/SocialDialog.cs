@@ -1246,7 +1246,7 @@ public class SocialDialog : DialogBaseWithListener
 			// client only.
 			if (message.bfid != -1 || message.gid != -1)
 			{
-				MailManagerUX.Instance.MarkMailRead(message.id);
+				MailManagerUX.Instance.MarkMailRead(new string[] { message.id });
 			}
 		}
 
@@ -1507,7 +1507,7 @@ public class SocialDialog : DialogBaseWithListener
 	private void SetupLeaderboard()
 	{
 		ProtoPropertyBag bag = RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>("player_rank_requirements");
-		int pvpRankReq = bag.GetInt("pvp_rank_req");
+		int pvpRankReq = bag.GetInt("pvp_rank_req", 0);
 
 		//lock 
 		bool pvpUnlocked = Anvil.BuilderSim.GetPlayerLevel() >= pvpRankReq;

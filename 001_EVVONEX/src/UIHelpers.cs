@@ -833,7 +833,7 @@ public class UIHelpers : MonoBehaviour
                     {
                         data = new StatData();
                         // The heal-versus-damage label follows the carried unit's behaviour.
-                        if (cardUnit.BehaviorId.Proto.IsHealer)
+                        if (((ProtoUnitBehavior)cardUnit.BehaviorId.Proto).IsHealer)
                         {
                             data.Title = "Healing:";
                             data.Icon = "Health_Icon";
@@ -1047,7 +1047,7 @@ public class UIHelpers : MonoBehaviour
 
         if (DPS > 0)
         {
-            if (cardRef.ProtoUnit.BehaviorId.Proto.IsHealer)
+            if (((ProtoUnitBehavior)cardRef.ProtoUnit.BehaviorId.Proto).IsHealer)
             {
                 statTypes.Add(MiniInfoObj.Types.Healing);
                 statValues.Add(DPS);
@@ -1220,7 +1220,7 @@ public class UIHelpers : MonoBehaviour
         if (DPS > 0)
         {
             var data = new StatData();
-            if (cardRef.ProtoUnit.BehaviorId.Proto.IsHealer)
+            if (((ProtoUnitBehavior)cardRef.ProtoUnit.BehaviorId.Proto).IsHealer)
             {
                 data.Title = "Healing:";
                 data.Icon = "Health_Icon";
@@ -1323,7 +1323,7 @@ public class UIHelpers : MonoBehaviour
             {
                 StatData data;
                 data = new StatData();
-                string resourceName = building.ResourceId.Proto.ResourceType.ToString();
+                string resourceName = ((ProtoResource)building.ResourceId.Proto).ResourceType.ToString();
                 // The first letter of the resource name is capitalised. For example, "gold"
                 // becomes "Gold per hour:".
                 data.Title = resourceName.Substring(0, 1).ToUpper() + resourceName.Substring(1) + " per hour:";
@@ -1337,7 +1337,7 @@ public class UIHelpers : MonoBehaviour
                     data.From = cardRef.ProductionRate;
                 }
 
-                data.Icon = UIManager.GetResourceIconName(building.ResourceId.Proto.ResourceType);
+                data.Icon = UIManager.GetResourceIconName(((ProtoResource)building.ResourceId.Proto).ResourceType);
                 if (unitBuilderObject != null)
                 {
                     // Account for a maximum of 1 boost
@@ -1346,7 +1346,7 @@ public class UIHelpers : MonoBehaviour
                         if ((unitBuilderObject.TaskCompletionTime - unitBuilderObject.TaskStartTime).TotalSeconds != unitBuilderObject.ProductionDuration.ToDouble())
                         {
                             ProtoEconomicBoost boost = Anvil.BuilderSim.CardManager.GetInstance(Anvil.BuilderSim.BoostCard).GetAssociatedProtoBoost();
-                            if (boost.ResourcesToAffect.Contains(RTSResource.All) || boost.ResourcesToAffect.Contains(building.ResourceId.Proto.ResourceType))
+                            if (boost.ResourcesToAffect.Contains(RTSResource.All) || boost.ResourcesToAffect.Contains(((ProtoResource)building.ResourceId.Proto).ResourceType))
                             {
                                 data.Title = resourceName.Substring(0, 1).ToUpper() + resourceName.Substring(1) + " per hour: ";
                                 // The rate is scaled by the boost percentage. For example, a rate
@@ -1948,6 +1948,15 @@ public class UIHelpers : MonoBehaviour
         int balanceSeconds = seconds - minutes * cSecondsPerMinute;
 
         return (minutes >= 1) ? String.Format("{0}:{1:D2}", minutes, balanceSeconds) : String.Format("0:{0:D2}", balanceSeconds);
+    }
+
+    /// <summary>
+    /// The error line the builder sim reports when the headquarters must be upgraded first (e.g.
+    /// to clear an expansion). Callers use it to tell that case from the errors they show.
+    /// </summary>
+    public static string GetHQUpgradeLine()
+    {
+        return ClearExpansionCommand.cPlayerRankNotSufficient;
     }
 
     public static void SetupContainer<T>(GameObject prefab, GameObject container, IList data, System.Action<T, int> setupCallback) where T : MonoBehaviour

@@ -1618,7 +1618,7 @@ public partial class UIManager : MonoBehaviour
     }
 
     public void ShowMessageBox(MessageBox.ButtonState btnState, LocalizedString title, LocalizedString message,
-        Action okCb, Action cancelCb)
+        Action okCb = null, Action cancelCb = null)
     {
         MessageBox.SetupState state = new MessageBox.SetupState(true);
         state.btnState = btnState;
@@ -1643,7 +1643,7 @@ public partial class UIManager : MonoBehaviour
     }
 
     public void ShowMessageBox(MessageBox.ButtonState btnState, LocalizedString title, LocalizedString message,
-        LocalizedString okButtonText, LocalizedString cancelButtonText, Action okCb, Action cancelCb)
+        LocalizedString okButtonText, LocalizedString cancelButtonText, Action okCb, Action cancelCb = null)
     {
         MessageBox.SetupState state = new MessageBox.SetupState(true);
         state.btnState = btnState;

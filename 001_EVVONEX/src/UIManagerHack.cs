@@ -1,3 +1,4 @@
+using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using System.Collections.Generic;
 using UnityEngine;

@@ -154,8 +154,8 @@ public sealed class UxManager
 
         // Load the terrain out of the cache
         TerrainAssetCache.LoadAsset<GameObject>(terrainPrefabName);
-        DefaultAssetCache.LoadAsset<GameObject>(god.TerrainBattleCamPrefab, this, null);
-        DefaultAssetCache.LoadAsset<GameObject>(god.TerrainCamPrefab, this, null);
+        DefaultAssetCache.LoadAsset<GameObject>(god.TerrainBattleCamPrefab, this);
+        DefaultAssetCache.LoadAsset<GameObject>(god.TerrainCamPrefab, this);
         // The mode queues its own preloads here so they are part of the same flush and wait as the
         // terrain and cameras.
         baseMode.PreloadAssets();
@@ -763,6 +763,20 @@ public sealed class UxManager
         EmulatedBattleSim.Dispose();
         EmulatedBattleSim.OnSimEvent -= HandleEmulatedBattleSimUxEvent;
         EmulatedBattleSim = null;
+    }
+
+    /// <summary>
+    /// Powers down the battle preview that runs from the builder sim (see StartBattleSimEmulation),
+    /// e.g. when the builder UX it serves is gone, then calls onDeactivated if one is given.
+    /// </summary>
+    public void DeactivateBuilderEmulation(Action onDeactivated)
+    {
+        CleanupBattleSimEmulation();
+
+        if (onDeactivated != null)
+        {
+            onDeactivated();
+        }
     }
 
     public void RefreshBattleSimEmulationWithArmy(RTSArmy army = null, RTSBuilderObject buildingToAdd = null, RTSBuilderObject upgradeBuildingToAdd = null)

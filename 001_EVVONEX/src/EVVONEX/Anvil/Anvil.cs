@@ -822,7 +822,7 @@ namespace EVVONEX.Anvil
 
 		private void UpdateUnpackRequests(Queue<BundleComp.UnpackRequest> unpackRequests)
 		{
-			while( unpackRequests.Count > 0 && unpackRequests.Peek().status >= BundleComp.UnpackRequestStatus.Done )
+			while( unpackRequests.Count > 0 && unpackRequests.Peek().status >= BundleComp.UnpackResult.Succeeded )
 			{
 				AssetManager.OnUnpackRequestComplete( unpackRequests.Dequeue() );
 			}
@@ -928,7 +928,7 @@ namespace EVVONEX.Anvil
 			var contentDownloadNextProgressStatUpdate = contentDownloadStartTime + ContentDownloadProgressStatInterval;
 			if ( contentRequests.Count > 0)
 			{
-				StatsTracking.DownloadType statsDownloadType = DeviceCompletedFirstContentDL ? StatsTracking.DownloadType.Foreground : StatsTracking.DownloadType.First;
+				StatsTracking.DownloadType statsDownloadType = DeviceCompletedFirstContentDL ? StatsTracking.DownloadType.Update : StatsTracking.DownloadType.Initial;
 				StatsTracking.LogContentDownloadBegin( statsDownloadType, assetGroupName );
 
 				LoadingBar.Setup( () => (float)ContentDownloader.NumCompletedBytes / (float)numBytesToDownload, () => string.Format( BuiltInStrings.Instance.DOWNLOAD_STATUS_MESSAGE, ( ContentDownloader.NumCompletedBytes / 1000000.0f ).ToString( "N1" ), ( numBytesToDownload / 1000000.0f ).ToString( "N1" ) ) );
@@ -1126,7 +1126,7 @@ namespace EVVONEX.Anvil
 		static public void PostLogin()
 		{
 			SetDisplaySettings("Default");
-			BuilderSim.StartSession( DateTime.UtcNow );
+			BuilderSim.StartSession( DateTime.UtcNow, Session.SessionID );
 
 			BFAudioManager.Cleanup();
 			CleanupPreloadedBundles();
@@ -1379,9 +1379,9 @@ namespace EVVONEX.Anvil
 
 				if( BuilderSim != null )
 				{
-					StatsTracking.LogZENVAVOSessionEnd();
-					StatsTracking.LogZENVAVOGuildStatus();
-					StatsTracking.LogZENVAVOCardSnapshot();
+					StatsTracking.LogBFESessionEnd();
+					StatsTracking.LogBFEGuildStatus();
+					StatsTracking.LogBFECardSnapshot();
 				}
 			}
 			else
@@ -1415,9 +1415,9 @@ namespace EVVONEX.Anvil
 
 				if( BuilderSim != null )
 				{
-					StatsTracking.LogZENVAVOSessionStart();
-					StatsTracking.LogZENVAVOGuildStatus();
-					StatsTracking.LogZENVAVOCardSnapshot();
+					StatsTracking.LogBFESessionStart();
+					StatsTracking.LogBFEGuildStatus();
+					StatsTracking.LogBFECardSnapshot();
 				}
 			}
 		}

@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace EVVONEX.Core {
   /// <summary>

@@ -120,11 +120,11 @@ namespace EVVONEX.Core {
 				//thank you http://www.codeproject.com/Articles/35376/Memset-and-Memcpy-Optimized-Techniques
 				int blockSize = cFastMemSetBlockSize;
 				int fromIndex = 0;
-				for(int blockFillLimit = Math.Min(blockSize, length); fromIndex < blockFillLimit; ++fromIndex) {
+				for(int blockFillLimit = System.Math.Min(blockSize, length); fromIndex < blockFillLimit; ++fromIndex) {
 					array[fromIndex] = fillValue;
 				}
 				while(fromIndex < length) {
-					int count = Math.Min(blockSize, length - fromIndex) * sizeOfT;
+					int count = System.Math.Min(blockSize, length - fromIndex) * sizeOfT;
 					Buffer.BlockCopy(array, 0, array, fromIndex * sizeOfT, count);
 
 					fromIndex += blockSize;
@@ -165,6 +165,25 @@ namespace EVVONEX.Core {
 
 			curr = (curr != null) ? list.AddBefore(curr, item) : list.AddLast(item);
 			return curr;
+		}
+
+		/// <summary>
+		/// Inserts the item in sorted order, scanning from the end: it goes after the last node that
+		/// does not compare greater than it, so items that compare equal keep their insertion order.
+		/// A null comparer uses Comparer&lt;T&gt;.Default (IComparable&lt;T&gt; or IComparable).
+		/// </summary>
+		public static LinkedListNode<T> SortedInsertFromLast<T>(this LinkedList<T> list, T item, IComparer<T> comparer=null) {
+			if (list == null) { throw new NullReferenceException("list is null"); }
+			if (comparer == null) {
+				comparer = Comparer<T>.Default;
+			}
+
+			LinkedListNode<T> curr = list.Last;
+			while (curr != null && comparer.Compare(curr.Value, item) > 0) {
+				curr = curr.Previous;
+			}
+
+			return (curr != null) ? list.AddAfter(curr, item) : list.AddFirst(item);
 		}
 
 		public static T PopFirst<T>(this LinkedList<T> list) {
@@ -418,6 +437,13 @@ namespace EVVONEX.Core {
 			return (str_.Length > 0) && (str_[str_.Length-1] == char_);
 		}
 
+		/// <summary>
+		/// string.Format with this string as the format: "{0} failed".Fmt(name).
+		/// </summary>
+		public static string Fmt(this string format, params object[] args) {
+			return string.Format(format, args);
+		}
+
 		public static bool Contains(this string str, char c) {
 			return !string.IsNullOrEmpty(str) && str.IndexOf(c) != -1;
 		}
@@ -492,7 +518,7 @@ namespace EVVONEX.Core {
 				} while (ch >= '0' && ch <= '9' && index < 1000000);
 	
 				// Record the index if it's the largest seen
-				maxIndex = Math.Max(maxIndex, index);
+				maxIndex = System.Math.Max(maxIndex, index);
 	
 				while (pos < length && (ch = format[pos]) == ' ') pos++;
 				int width = 0;
@@ -753,7 +779,7 @@ namespace EVVONEX.Core {
 			}
 		}
 
-		public static T ElementAtOrDefault<T>(this IList<T> list, int index, T defaultValue) {
+		public static T ElementAtOrDefault<T>(this IList<T> list, int index, T defaultValue=default(T)) {
 			if (list == null) {
 				return defaultValue;
 			}
@@ -769,7 +795,7 @@ namespace EVVONEX.Core {
 
 		#region numerics
 		
-		public static bool IsNumericValue(object value_) {
+		public static bool IsNumericValue(this object value_) {
 			return value_ == null || value_.GetType().IsNumericType();
 		}
 
@@ -802,7 +828,7 @@ namespace EVVONEX.Core {
 			return FixedPointNumber.Create(value.GetValueOrDefault());
 		}
 		// this is a dirty dirty evil function.  stop using this asap, and convert things to fpn if you CARE
-		public static FixedPointNumber ToFixedPointNumberStopUsingThisShit(object value_) {
+		public static FixedPointNumber ToFixedPointNumberStopUsingThisShit(this object value_) {
 			if (value_ == null) { return FixedPointNumber.Zero; }
 			if (value_ is FixedPointNumber) {
 				return (FixedPointNumber)value_;
@@ -840,7 +866,7 @@ namespace EVVONEX.Core {
 		#endregion
 
 		#region enums
-		public static bool TryParseEnum<TEnum>(string str, out TEnum value, bool ignoreCase=true) where TEnum : struct, IComparable, IFormattable, IConvertible {
+		public static bool TryParseEnum<TEnum>(this string str, out TEnum value, bool ignoreCase=true) where TEnum : struct, IComparable, IFormattable, IConvertible {
 			value = default(TEnum);
 			return TryParseEnumOpt(str, ref value, ignoreCase);
 		}

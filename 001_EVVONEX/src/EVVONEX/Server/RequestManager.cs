@@ -578,7 +578,7 @@ namespace EVVONEX.Server
 			if (sInstance == null)
 				return;
 
-			if (req.CurrentState != Request.State.NotRunning)
+			if (req.CurrentState != Request.State.Pending)
 				return;
 
 			// Bypasses the buckets, so there are no retries, no timeout tracking and no category

@@ -931,7 +931,7 @@ namespace EVVONEX.Session
                 else
                 {
                     var level = (TimedMetricTracker.LogLevels)(long)obj;
-                    level = (TimedMetricTracker.LogLevels)(level > TimedMetricTracker.LogLevels.Debug ? TimedMetricTracker.LogLevels.Debug : level < TimedMetricTracker.LogLevels.None ? TimedMetricTracker.LogLevels.None : level);
+                    level = (TimedMetricTracker.LogLevels)(level > TimedMetricTracker.LogLevels.Verbose ? TimedMetricTracker.LogLevels.Verbose : level < TimedMetricTracker.LogLevels.None ? TimedMetricTracker.LogLevels.None : level);
                     ClientMetrics.LogLevel = level;
                 }
                 if (res.JSONObject.TryGetValue("sid", out obj) && obj is string)

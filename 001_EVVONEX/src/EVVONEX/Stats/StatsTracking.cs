@@ -3963,7 +3963,7 @@ namespace EVVONEX.Stats
                 promotions += card.CardReference.CardProto.PromotionLevel.ToString();
                 stars += card.CardReference.Stars.ToString();
                 // The sell value is truncated to an integer.
-                aether += card.SellValue.ToInt();
+                aether += card.SellValue;
                 types += card.CardReference.CardProto.GetCardType();
             }
 

@@ -143,7 +143,7 @@ namespace EVVONEX.Unity
 		// @param <T> The unity asset type to load
 		public void LoadAsset<T>(string name, Action<T> callback) where T : class
 		{
-			LoadAsset<T>(name, null, callback == null ? null : (string assetName, T asset) => {
+			LoadAsset<T>(name, null, callback == null ? (Action<string, T>)null : (string assetName, T asset) => {
 				callback(asset);
 			});
 		}
@@ -152,7 +152,7 @@ namespace EVVONEX.Unity
 		// @param <T> The unity asset type to load
 		public void LoadAsset<T>(string name, object listener, Action<T> callback) where T : class
 		{
-			LoadAsset<T>(name, listener, callback == null ? null : (string assetName, T asset) => {
+			LoadAsset<T>(name, listener, callback == null ? (Action<string, T>)null : (string assetName, T asset) => {
 				callback(asset);
 			});
 		}

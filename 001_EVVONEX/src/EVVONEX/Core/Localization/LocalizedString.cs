@@ -11,7 +11,7 @@ namespace EVVONEX.Core.Localization {
 
     public LocalizedString() {
     }
-    private LocalizedString(string invalidString_) {
+    public LocalizedString(string invalidString_) {
       _string = invalidString_;
     }
     
@@ -76,6 +76,15 @@ namespace EVVONEX.Core.Localization {
     }
 
     #endregion
+
+
+    /// <summary>
+    /// The string used as a format, filled with the arguments (string.Format), as a new instance.
+    /// Example: "{0} gold" with 5 gives "5 gold".
+    /// </summary>
+    public LocalizedString Format(params object[] args_) {
+      return new LocalizedString( string.Format( ToString(), args_ ) );
+    }
 
 
     #region Operators

@@ -611,8 +611,8 @@ namespace EVVONEX.Core.Math
 		[DebuggerStepThrough] public static explicit operator float(FixedPointNumber n) { return n.ToFloat(); }
 		[DebuggerStepThrough] public static explicit operator double(FixedPointNumber n) { return n.ToDouble(); }
 
-		[DebuggerStepThrough] public static explicit operator FixedPointNumber(int n) { return Create(n); }
-		[DebuggerStepThrough] public static explicit operator FixedPointNumber(long n) { return Create(n); }
+		[DebuggerStepThrough] public static implicit operator FixedPointNumber(int n) { return Create(n); }
+		[DebuggerStepThrough] public static implicit operator FixedPointNumber(long n) { return Create(n); }
 		[DebuggerStepThrough] public static explicit operator FixedPointNumber(ulong n) { return Create((long)n); }
 		[DebuggerStepThrough] public static explicit operator FixedPointNumber(float n) { return Create(n); }
 		[DebuggerStepThrough] public static explicit operator FixedPointNumber(double n) { return Create(n); }

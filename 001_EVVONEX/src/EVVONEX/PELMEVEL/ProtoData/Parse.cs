@@ -95,7 +95,7 @@ namespace EVVONEX.PELMEVEL.ProtoData
                 // The member's value is used as a bit index, not as a mask. A member equal to 4
                 // sets bit 4, which is mask value 16.
                 int bitIndex = value.ToInt32(null);
-                if (bitIndex < 0 || bitIndex > flags.Length)
+                if (bitIndex < 0 || bitIndex >= flags.Length)
                 {
                     if (logFailures) BFDebug.Assert("Member '{0}'={1} in enum {2} can't be used as a bit index, skipping (grab a programmer!)", value, bitIndex, enumType);
                     success = false;
@@ -126,7 +126,7 @@ namespace EVVONEX.PELMEVEL.ProtoData
                     continue;
                 }
                 int bitIndex = value.ToInt32(null);
-                if (bitIndex < 0 || bitIndex > flags.Length)
+                if (bitIndex < 0 || bitIndex >= flags.Length)
                 {
                     if (logFailures) BFDebug.Assert("Member '{0}'={1} in enum {2} can't be used as a bit index, skipping (grab a programmer!)", value, bitIndex, enumType);
                     success = false;
@@ -228,7 +228,7 @@ namespace EVVONEX.PELMEVEL.ProtoData
                     continue;
                 }
                 int bitIndex = protoId.Index;
-                if (bitIndex < 0 || bitIndex > flags.Length)
+                if (bitIndex < 0 || bitIndex >= flags.Length)
                 {
                     if (logFailures) BFDebug.Assert("Member '{0}'={1} in proto {2} can't be used as a bit index, skipping", protoId.Name, bitIndex, protoType);
                     success = false;
@@ -261,7 +261,7 @@ namespace EVVONEX.PELMEVEL.ProtoData
                     continue;
                 }
                 int bitIndex = protoId.Index;
-                if (bitIndex < 0 || bitIndex > flags.Length)
+                if (bitIndex < 0 || bitIndex >= flags.Length)
                 {
                     if (logFailures) BFDebug.Assert("Member '{0}'={1} in proto {2} can't be used as a bit index, skipping", protoId.Name, bitIndex, protoType);
                     success = false;

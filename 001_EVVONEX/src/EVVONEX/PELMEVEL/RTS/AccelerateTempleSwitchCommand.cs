@@ -57,7 +57,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 templeSwitchCost += builderSim.GetPremiumCostForTime(remainingSwitchTime);
 			}
 
-            costs.Add(new BuilderResourceCost(RTSResource.DoubleDouble, templeSwitchCost));
+            costs.Add(new BuilderResourceCost(RTSResource.gems, templeSwitchCost));
 
 
 			result = costs.ToArray();

@@ -67,6 +67,20 @@ namespace EVVONEX.PELMEVEL.RTS
 		#region Buildings and Rewards
 		public int InitialBuildingCount;
 		public int BuildingsDestroyed;
+
+		/// <summary>
+		/// The part of the base destroyed, 0 to 1: destroyed buildings over the buildings that
+		/// counted at the start. Zero when none counted.
+		/// </summary>
+		public FixedPointNumber DamagePercent
+		{
+			get
+			{
+				if (InitialBuildingCount <= 0)
+					return FixedPointNumber.Zero;
+				return FixedPointNumber.Min(FixedPointNumber.One, FixedPointNumber.Create(BuildingsDestroyed) / FixedPointNumber.Create(InitialBuildingCount));
+			}
+		}
 		
 		public Dictionary<ProtoId, int> DestroyedBuildings = new Dictionary<ProtoId, int>();
 		

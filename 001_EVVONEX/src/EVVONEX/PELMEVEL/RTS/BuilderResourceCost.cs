@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using EVVONEX.PELMEVEL.RTS.ProtoData;
+using EVVONEX.Core;
 using EVVONEX.Core.Math;
 
 using UnityEngine;

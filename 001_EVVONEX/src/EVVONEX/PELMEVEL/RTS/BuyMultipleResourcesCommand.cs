@@ -171,7 +171,7 @@ namespace EVVONEX.PELMEVEL.RTS
             base.Save(registry, writer);
 
             writer.Write(cVersion);
-            writer.WriteList<int>(Resources);
+            writer.WriteList(Resources);
             writer.WriteList<FixedPointNumber>(Amounts);
         }
 
@@ -186,7 +186,7 @@ namespace EVVONEX.PELMEVEL.RTS
             ushort version = reader.ReadVersion(cVersion);
             if (version >= 1)
             {
-                Resources = reader.ReadList<int>(Resources);
+                Resources = reader.ReadList(Resources);
                 Amounts = reader.ReadList<FixedPointNumber>(Amounts);
             }
         }

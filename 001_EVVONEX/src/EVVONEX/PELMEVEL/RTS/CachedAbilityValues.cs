@@ -122,7 +122,7 @@ namespace EVVONEX.PELMEVEL.RTS {
 
             // Spell cards replace this default with the spell's UX, which skills may have changed.
             // Unit cards keep the ability's own UX.
-            AbilityUx = Proto.UxId.Proto; // default
+            AbilityUx = (ProtoAbilityUx)Proto.UxId.Proto; // default
             if( card != null ) {
                 if( card.IsSpellCard ) {
                     AbilityUx = refCard.ProtoSpell.AbilityUx; // may have been modified by skills
@@ -343,7 +343,7 @@ namespace EVVONEX.PELMEVEL.RTS {
                 return baseVal;
             }
 
-            if( param.GetParameterType() != ProtoAbilityEffectParameterType.FixedPoint ) {
+            if( param.GetParameterType() != ProtoAbilityEffectParameterType.FixedPointNumber ) {
                 return baseVal; // means mismatch between requested type and actual type, so don't apply any mods since we don't know what's being asked for
             }
 

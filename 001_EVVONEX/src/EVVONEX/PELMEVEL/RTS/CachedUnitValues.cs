@@ -102,10 +102,10 @@ namespace EVVONEX.PELMEVEL.RTS {
 
 			switch( effect.Property ) {
 			case UnitSkillPropertyType.ClearsDamageOverTime:
-				DamageOverTimeTypesCleared[(int)ProtoDamageOverTimeType.Damage] = true;
+				DamageOverTimeTypesCleared[(int)DamageOverTimeType.Damage] = true;
 				break;
 			case UnitSkillPropertyType.ClearsPoisonOverTime:
-				DamageOverTimeTypesCleared[(int)ProtoDamageOverTimeType.Poison] = true;
+				DamageOverTimeTypesCleared[(int)DamageOverTimeType.Poison] = true;
 				break;
             case UnitSkillPropertyType.IsBrieflyInvisibleToTowers:
                 IsBrieflyInvisibleToTowers = true;

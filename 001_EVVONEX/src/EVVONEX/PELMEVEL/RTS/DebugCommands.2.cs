@@ -370,7 +370,7 @@ namespace EVVONEX.PELMEVEL.RTS
             List<int> attackerLoot;
             EndBattleCommand.CalculateInstaWinData(builderSim.GeneratedBattle, out summary, out attackerLoot, map: Map);
 
-            builderSim.EndBattle(attackerLoot, summary, analytics: null);
+            builderSim.EndBattle(attackerLoot, summary);
 
             var bce = new BattleCompletedEvent()
             {

@@ -24,7 +24,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
       returnValue = new Cost[1]
       {
-        new BuilderResourceCost(ProtoGlobals.DefenseChestResource.ResourceType, FixedPointNumber.Create(ProtoGlobals.DefenseChestCost))
+        new BuilderResourceCost(RTSData.ProtoGlobals.DefenseChestResource.ResourceType, FixedPointNumber.Create(RTSData.ProtoGlobals.DefenseChestCost))
       };
 
       return returnValue;
@@ -54,7 +54,7 @@ namespace EVVONEX.PELMEVEL.RTS
         return;
       }
 
-      ProtoRandomTable rewardTable = ProtoGlobals.DefenseRewardChest;
+      ProtoRandomTable rewardTable = RTSData.ProtoGlobals.DefenseRewardChest;
 
       if (rewardTable != null)
       {

@@ -289,7 +289,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 return;
             }
             node.Lock(builderSim.Player.BFID, builderSim.Now);
-            team.DeductEnergy(builderSim.Player.BFID, builderSim.Now);
+            team.DeductEnergy(builderSim.Player.BFID, builderSim.Now, (node.ProtoID.Proto as ProtoGuildWar.ProtoGuildWarNode).EnergyCost);
         }
 
         private const ushort cVersion = 1;

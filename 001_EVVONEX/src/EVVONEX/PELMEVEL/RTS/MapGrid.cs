@@ -1063,21 +1063,21 @@ namespace EVVONEX.PELMEVEL.RTS
 			mTerrainsWorkingMemoryObstructions.Clear();
 
 			// static
-			MapGridObstructionsQuery query = MapGridObstructionsQuery.ForObstructions(mTerrainsWorkingMemoryStaticObstructions, true, appendCellResults: true, forDefender: false);
+			MapGridObstructionsQuery query = MapGridObstructionsQuery.ForObstructions(mTerrainsWorkingMemoryStaticObstructions, true, false, false);
 			if (LatestModifiedObstructionsIncludesStatics && mStaticObstructionCells.Cardinality > 0) // skip if no static obs
 			{
 				query.Execute(this);
 			}
 
 			// dynamic
-			query = MapGridObstructionsQuery.ForObstructions(mTerrainsWorkingMemoryDynamicObstructions, false, appendCellResults: true, forDefender: false);
+			query = MapGridObstructionsQuery.ForObstructions(mTerrainsWorkingMemoryDynamicObstructions, false, false, false);
 			if (DynamicObstructionCells.Cardinality > 0)
 			{
 				query.Execute(this);
 			}
 
 			// dynamic defender
-			query = MapGridObstructionsQuery.ForObstructions(mTerrainsWorkingMemoryDefenderDynamicObstructions, false, appendCellResults: true, forDefender: true);
+			query = MapGridObstructionsQuery.ForObstructions(mTerrainsWorkingMemoryDefenderDynamicObstructions, false, false, true);
 			if (DefenderDynamicObstructionCells.Cardinality > 0)
 			{
 				query.Execute(this);
@@ -2222,7 +2222,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			Vec2i16 nwCorner = ProtoMap.GetCornerPosition(povGridPos, povFootprint, CompassDirection.West );
 
 			if (ProtoMap.IsCellInGrid(swCorner))
-				for (Vec2i16 cellPos = swCorner - new Vec2i16(0, padFootprint.y); cellPos.x <= povExtents.x; cellPos.x += padFootprint.x)
+				for (Vec2i16 cellPos = swCorner - new Vec2i16((short)0, padFootprint.y); cellPos.x <= povExtents.x; cellPos.x += padFootprint.x)
 				{
 					if (!IsBoxInGrid(cellPos, padFootprintMinusOne))
 						break;
@@ -2272,7 +2272,7 @@ namespace EVVONEX.PELMEVEL.RTS
 				}
 
 			if (ProtoMap.IsCellInGrid(neCorner))
-				for (Vec2i16 cellPos = neCorner - new Vec2i16(padFootprint.x, 0); cellPos.x >= nwCorner.x; cellPos.x -= padFootprint.x)
+				for (Vec2i16 cellPos = neCorner - new Vec2i16(padFootprint.x, (short)0); cellPos.x >= nwCorner.x; cellPos.x -= padFootprint.x)
 				{
 					if (!IsBoxInGrid(cellPos, padFootprintMinusOne))
 						break;
@@ -2297,7 +2297,7 @@ namespace EVVONEX.PELMEVEL.RTS
 				}
 
 			if (ProtoMap.IsCellInGrid(nwCorner))
-				for (Vec2i16 cellPos = nwCorner - new Vec2i16(padFootprint.x, 0); cellPos.y >= swCorner.y; cellPos.y -= padFootprint.y)
+				for (Vec2i16 cellPos = nwCorner - new Vec2i16(padFootprint.x, (short)0); cellPos.y >= swCorner.y; cellPos.y -= padFootprint.y)
 				{
 					if (!IsBoxInGrid(cellPos, padFootprintMinusOne))
 						break;

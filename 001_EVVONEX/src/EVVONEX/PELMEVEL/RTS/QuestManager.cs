@@ -402,7 +402,7 @@ namespace EVVONEX.PELMEVEL.RTS {
         return true;
       }
 
-      return protoQuest.ActivationRequirementsNode.IsNodeComplete(mSimulation);
+      return protoQuest.ActivationRequirementsNode.IsNodeComplete(mSimulation, null);
     }
 
     public void CompleteQuestForFeed(ProtoFeedType feedType) {

@@ -41,6 +41,12 @@ namespace EVVONEX.PELMEVEL.RTS
 		private const int cFlags_CannotTakeDamageFtueHack_Bit = 23;
 		private const int cFlags_CannotBeHealed_Bit = 24;
 		private const int cFlags_IsProtectedFromSpells_Bit = 25;
+
+		/// <summary>
+		/// The instance ID that names no unit (the sim object's invalid ID, -1); effect args use it
+		/// for "no target".
+		/// </summary>
+		public const int cInvalidInstanceID = cInvalidSimObjectID;
 		#endregion
 
 		#region Methods
@@ -203,7 +209,7 @@ namespace EVVONEX.PELMEVEL.RTS
 		public FixedPointNumber HitpointsFraction { get { return mHitpoints / this.MaxHP; } }
 		
 		public RTSUnitGroup AssignedUnitGroup { get; private set; }
-		public int PositionInUnitGroup { get; private set; }
+		public int PositionInUnitGroup { get; internal set; }
 		
 		public TimeSpan LastAttackedTime { get; private set; }
 		public int LastAttackerSimId { get; private set; }

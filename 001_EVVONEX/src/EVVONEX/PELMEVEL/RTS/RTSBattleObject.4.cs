@@ -106,7 +106,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			}
 			if (!AttackingWithAbility && !MovedDirectly)
 			{
-				if (AIState == AIStateType.Idle || AIState == AIStateType.Invalid)
+				if (AIState == AIStateType.Idle || AIState == AIStateType.None)
 				{
 					bool shouldSelectAbility = false;
 					if (!HasReadyAbilities)

@@ -265,7 +265,7 @@ public sealed partial class RTSBattleObject :
         // A new twitch order is made only when the previous one has finished or been canceled, so
         // panic keeps producing short random moves.
         if (mCurrentOrder == null || mCurrentOrder.IsFinishedOrCanceled) {
-            ClearAIOrders(ignoreActiveAbilities: true);
+            ClearAIOrders(true);
             
             // Panic makes the unit twitch: ten random candidate positions at a distance of One /
             // Ten, which is 0.1.
@@ -462,7 +462,7 @@ public sealed partial class RTSBattleObject :
         FVector2 defendDestination = mDefendPosition;
         
         MoveWithPathOrder moveOrder = MoveWithPathOrder.Create(this, defendDestination, false, 
-            returnToDefendLocationOrder: true);
+            true);
         // If no path order can be built, the unit keeps its state and the move is tried again on a
         // later update.
         if (moveOrder == null) {
@@ -572,7 +572,7 @@ public sealed partial class RTSBattleObject :
         
         // Cleanup 
         Target = null;
-        ResetActiveAbilityStates(ignorePassives: false);
+        ResetActiveAbilityStates(false);
       
         // Defenders go back toward their post instead of chasing a fleeing target.
         AIState = AIStateType.MovingToIdle; // Defensive units are special like this
@@ -601,7 +601,7 @@ public sealed partial class RTSBattleObject :
         if (beginMovingToIdle) {            
             RTSBattleObject oldTarget = Target;            
             AIState = AIStateType.MovingToIdle;
-            ClearAIOrders(ignoreActiveAbilities: false);
+            ClearAIOrders(false);
             BeginDefenderMoveBackToIdle();            
         }
         
@@ -613,7 +613,7 @@ public sealed partial class RTSBattleObject :
         // The range check uses the current ability, or the first non-passive ability when none is
         // in use.
         bool inRange = IsTargetWithinRange(Target, out unitSqrDist, CurrentAbilityUsageOrFirstNonPassiveAbilityIndex);
-        return BeginAttackOnTarget(inRange, unitSqrDist, ignoreNotEnoughTargetsException: false);
+        return BeginAttackOnTarget(inRange, unitSqrDist, false);
     }
     #endregion
 
@@ -732,7 +732,7 @@ public sealed partial class RTSBattleObject :
                 if (!IsTargetWithinRange(nearestAlly, out sqrDist, 0) &&
                      mSimulation.Grid.Pather.ReachablePath(this, nearestAlly, out path))
                 {
-                    ClearAIOrders(ignoreActiveAbilities: true);
+                    ClearAIOrders(true);
                     MoveWithPathOrder order = new MoveWithPathOrder(this, nearestAlly, path, false);
                     if (order != null) {
                         order.IsPlayerOrder = false;
@@ -843,7 +843,7 @@ public sealed partial class RTSBattleObject :
     private void UpdateMinionPanicState() {
 
         if (mCurrentOrder == null || mCurrentOrder.IsFinishedOrCanceled) {
-            ClearAIOrders(ignoreActiveAbilities: true);
+            ClearAIOrders(true);
             
             int numberOfRandomPositions = 10;
             FixedPointNumber distance = FixedPointNumber.One / FixedPointNumber.Ten;
@@ -932,7 +932,7 @@ public sealed partial class RTSBattleObject :
         bool inRange = IsTargetWithinRange(Target, out targetSqrDist, CurrentAbilityUsageOrFirstNonPassiveAbilityIndex);
         // BeginAttackOnTarget moves the unit to Attacking only once it is in range. Switching
         // earlier would buffer an attack or ability that isn't needed.
-        if (BeginAttackOnTarget(inRange, targetSqrDist, ignoreNotEnoughTargetsException: false)) {
+        if (BeginAttackOnTarget(inRange, targetSqrDist, false)) {
             return;
         }
     }
@@ -1073,7 +1073,7 @@ public sealed partial class RTSBattleObject :
         
         // Cleanup 
         Target = null;
-        ClearAIOrders(ignoreActiveAbilities: false);
+        ClearAIOrders(false);
         AIState = AIStateType.MovingToIdle;
         return true;
     }

@@ -70,7 +70,7 @@ namespace EVVONEX.PELMEVEL.RTS
       };
       // Queue the command.  This is not a user action.
 
-      sim.QueueCommand( abilityCommand, queueAsUserAction: false );
+      sim.QueueCommand( abilityCommand, internalToSim: true );
     }
 
     public static void SimCommandBattleAutoStartCommand( this RTSBattleSim sim )
@@ -81,7 +81,7 @@ namespace EVVONEX.PELMEVEL.RTS
       };
 
       // Auto-start is raised by the simulation itself, so it is not recorded as a user action.
-      sim.QueueCommand( autoStartCmd, queueAsUserAction: false );
+      sim.QueueCommand( autoStartCmd, internalToSim: true );
     }
 
     public static void SimCommandInvokeUserActivatedAbility( this RTSBattleSim sim, RTSEffectArgs args )
@@ -95,7 +95,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
       // Forwards only the ability handle and the source unit. Target data in args is not used by
       // this command.
-      sim.QueueCommand( command, queueAsUserAction: false );
+      sim.QueueCommand( command, internalToSim: true );
     }
 
     public static void SimCommandExitBattle(this RTSBattleSim sim)

@@ -312,7 +312,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
                                 // GrantItem can add further items to extraItems. These are then
                                 // turned into card gains for logging.
-                                BuilderSim.GrantItem(result[iResult], ref extraItems, Position: this.Position);
+                                BuilderSim.GrantItem(result[iResult], ref extraItems, this.Position);
                             }
                             
                             List<RTSCardInstanceData> cardResult = BuilderSim.GetCardResult(extraItems);

@@ -75,7 +75,7 @@ namespace EVVONEX.PELMEVEL.RTS
 						}
 					}
 				}
-				List<RTSCardInstanceData> cardResult = base.GetCardResult(cards);
+				List<RTSCardInstanceData> cardResult = this.GetCardResult(cards);
 				if (cardResult.Count != 0)
 				{
 					// Card gains are stamped in whole seconds since the Unix epoch, taken from the

@@ -25,7 +25,7 @@ namespace EVVONEX.PELMEVEL.RTS
                     // Temple card match is used only once FTUE is complete; the first god whose
                     // TempleCardId equals the temple's card wins. With no match it falls through
                     // to the map god check below.
-                    foreach (var god in RTSData.LoadedData.GetProtoInstances<ProtoGod>())
+                    foreach (ProtoGod god in RTSData.LoadedData.GetProtoInstances<ProtoGod>())
                     {
                         if (building.AssociatedProtoCard != null && building.AssociatedProtoCard.Id.Equals(god.TempleCardId))
                         {
@@ -127,7 +127,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 {
                     var defenseProto = defense.GetAssociatedProtoBuilding();
 
-                    if (defenseProto.ResourceType == RTSResource.none)
+                    if (defenseProto.ResourceType == ProtoBuilding.ProductionType.none)
                     {
                         stars += defense.Stars;
                     }
@@ -234,7 +234,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 army = Army.Clone();
             }
 
-            var builderSim = CreateBuilderFromMap(map, Rand, SlotMachineRand, strict: false);
+            var builderSim = CreateBuilderFromMap(map, Rand, SlotMachineRand, false);
             var opponentData = OpponentBuilderData.CreateFromSim(builderSim);
 
             // Despite the name, isFTUE holds whether FTUE is complete. It is passed both to
@@ -566,10 +566,10 @@ namespace EVVONEX.PELMEVEL.RTS
             EndBattleFireEvents(won, summary, attackerTrophyDelta, claimedResources);
 
             // Store sim battle stats
-            RTSBattleInstanceData.BattleTypes battleType = RTSBattleInstanceData.BattleTypes.PvE;
+            RTSBattleInstanceData.BattleTypes battleType = RTSBattleInstanceData.BattleTypes.Scenario;
             // Avenge, guild-war and self battles count as PvP only when IsPvp is set. Everything
             // else counts as PvE.
-            battleType = mGeneratedBattle.IsPvp ? RTSBattleInstanceData.BattleTypes.PvP : battleType;
+            battleType = mGeneratedBattle.IsPvp ? RTSBattleInstanceData.BattleTypes.PVP : battleType;
             this.SimStats.StoreBattleResults(battleType, won, mGeneratedBattle.AttackerArmy);
         }
 
@@ -699,14 +699,14 @@ namespace EVVONEX.PELMEVEL.RTS
                 FixedPointNumber avengerGoldAndWood = claimedResources.Gold + claimedResources.Wood - avengerResources.Gold - avengerResources.Wood;
                 FixedPointNumber avengerSocialPoints = (avengerGoldAndWood * RTSData.ProtoGlobals.Avenge.ResourceToSocialConversion).AsWholeValue;
 
-                AddResource(RTSResource.gold, avengerResources.Gold, animate: false);
-                AddResource(RTSResource.wood, avengerResources.Wood, animate: false);
-                AddResource(RTSResource.honor, avengerSocialPoints, animate: false);
+                AddResource(RTSResource.gold, avengerResources.Gold);
+                AddResource(RTSResource.wood, avengerResources.Wood);
+                AddResource(RTSResource.honor, avengerSocialPoints);
             }
             else
             {
-                AddResource(RTSResource.gold, claimedResources.Gold, animate: false);
-                AddResource(RTSResource.wood, claimedResources.Wood, animate: false);
+                AddResource(RTSResource.gold, claimedResources.Gold);
+                AddResource(RTSResource.wood, claimedResources.Wood);
             }
         }
 
@@ -717,7 +717,7 @@ namespace EVVONEX.PELMEVEL.RTS
             // attacker's delta is applied locally.
             defenderTrophyDelta = -attackerTrophyDelta;
 
-            AddResource(RTSResource.trophies, FixedPointNumber.Create(attackerTrophyDelta), animate: false);
+            AddResource(RTSResource.trophies, FixedPointNumber.Create(attackerTrophyDelta));
         }
 
         private void EndBattleProcessPvp(RaidableResources claimedResources, BattleSummary summary, bool won, BattleSimReplay replay, out int attackerTrophyDelta)

@@ -91,7 +91,7 @@ namespace EVVONEX.PELMEVEL.RTS
         bool IsPositionValidForPlacement(BitSet placeableCells, Vec2i16 gridPos, Vec2i16 footprint)
         {
             bool validPosition = false;
-            foreach (GridCellPosition cell in Map.Cells(in gridPos, in footprint, true))
+            foreach (GridCellPosition cell in Map.Cells(gridPos, footprint, true))
             {
                 if (placeableCells[cell.Index])
                 {

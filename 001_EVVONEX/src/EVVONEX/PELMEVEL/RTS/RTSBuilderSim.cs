@@ -17,6 +17,17 @@ namespace EVVONEX.PELMEVEL.RTS
 
         public const int cMaxBuilderResources = 12;
 
+        // Slots of the capped resources in Resources/ResourceCap.
+        public const int cGoldTypeIndex = (int)RTSResource.gold;
+        public const int cWoodTypeIndex = (int)RTSResource.wood;
+        public const int cGemTypeIndex = (int)RTSResource.gems;
+        public const int cFoodTypeIndex = (int)RTSResource.food;
+
+        // Names of the proto resources that builder producers make.
+        public const string GOLD_CURRENCY = "gold";
+        public const string WOOD_CURRENCY = "wood";
+        public const string FOOD_CURRENCY = "food";
+
         public RTSCardManager CardManager;
 
         public ProtoId LastRareCardRecieved;

@@ -194,7 +194,7 @@ namespace EVVONEX.PELMEVEL.RTS
                                 if(unlocktable != null)
                                 {
                                     List<RandomItemResult> results = null;
-                                    builderSim.RollAndGrant(unlocktable, ref results, 1, false, default(FVector2));
+                                    builderSim.RollAndGrant(unlocktable, ref results, 1, false, default(EVVONEX.Core.Math.FVector2));
                                 }
                             }
 
@@ -236,7 +236,7 @@ namespace EVVONEX.PELMEVEL.RTS
                                     if(unlocktable != null)
                                     {
                                         List<RandomItemResult> results = null;
-                                        builderSim.RollAndGrant(unlocktable, ref results, 1, false, default(FVector2));
+                                        builderSim.RollAndGrant(unlocktable, ref results, 1, false, default(EVVONEX.Core.Math.FVector2));
                                     }
                                 }
                             }

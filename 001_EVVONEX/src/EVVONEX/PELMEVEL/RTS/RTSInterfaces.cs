@@ -132,7 +132,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 {
                     // The quest event carries the final level reached, not the level of this pass,
                     // so a multi-level gain reports the same level repeatedly.
-                    sim.QuestManager.OnEventFired(new EVVONEX.Core.Questing.EventDescription("godlevelup", godId.Name, newLevel.Level.ToString(), string.Empty));
+                    sim.QuestManager.OnEventFired(new EventDescription("godlevelup", godId.Name, newLevel.Level.ToString(), string.Empty));
                 }                
             }
 

@@ -53,8 +53,10 @@ namespace EVVONEX.PELMEVEL.RTS
             }
             else
             {
-                foreach (var kvp in protoEffect.SummonedUnits)
+                var summonedUnits = protoEffect.SummonedUnits;
+                while (summonedUnits.MoveNext())
                 {
+                    var kvp = summonedUnits.Current;
                     var protoUnit = (ProtoUnit)kvp.Key.Proto;
                     int count = kvp.Value;
                     // -1 means "use the unit's own squad size".

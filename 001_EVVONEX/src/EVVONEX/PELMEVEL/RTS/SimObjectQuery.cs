@@ -75,7 +75,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			ChangeTypeToBox(boxLowerLeftCorner, boxSize);
 		}
 
-		public SimObjectQuery(FVector2 point, FixedPointNumber radius, bool circular)
+		public SimObjectQuery(FVector2 point, FixedPointNumber radius, bool circular = true)
 		{
 			SetDefaultFlags();
 			ChangeTypeToRadius(point, radius, circular);

@@ -419,7 +419,7 @@ namespace EVVONEX.PELMEVEL.RTS {
 					continue; // we only select the command frames
 				}
 
-				this.mSim.QueueCommandDirectly( frame.Command, playback_: true, record_: false );
+				this.mSim.QueueCommandDirectly( frame.Command, true );
 				commandsProcessed = true;
 			} // end foreach
 

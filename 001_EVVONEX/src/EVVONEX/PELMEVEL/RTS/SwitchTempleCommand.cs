@@ -261,7 +261,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 ProtoPropertyBag proto = RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>(RTSGOD.FavorTempleSwitchCost);
                 // The cooldown is a whole number of seconds taken from the "time" entry of the
                 // same property bag as the cost.
-                builderSim.NextAllowedTempleSwitch = builderSim.Now + TimeSpan.FromSeconds(proto.GetInt("time"));
+                builderSim.NextAllowedTempleSwitch = builderSim.Now + TimeSpan.FromSeconds(proto.GetInt("time", 0));
 
                 
                 ProtoGod godToUnlock = builderSim.GetCurrentGod();
@@ -408,7 +408,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 // This event has to be sent after the temple has actually changed.
                 builderSim.QuestManager.OnEventFired(new EventDescription(
                                                            Static.cEventToken_TempleChange,
-                                                           building.ProtoBuilding.Name));
+                                                           building.ProtoBuilding.Name, string.Empty, string.Empty));
 
                 // -1 is passed as the last argument of the temple-changed event.
                 RTSBuilderEvents.SimEventTempleChanged(builderSim, building.InstanceID, -1);

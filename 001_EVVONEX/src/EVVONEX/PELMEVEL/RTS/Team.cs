@@ -18,7 +18,13 @@ namespace EVVONEX.PELMEVEL.RTS
     {
         None = -1,
         Attacker = 0,
-        Defender = 1
+        /// <summary>
+        /// The attacking army, the enemy of the base it attacks.
+        /// </summary>
+        Enemy = Attacker,
+        Defender = 1,
+        ///<summary>The number of teams; only for sizing by ToBitIndex.</summary>
+        cMaxCount = 2
     }
 
     public static class TeamExtensions

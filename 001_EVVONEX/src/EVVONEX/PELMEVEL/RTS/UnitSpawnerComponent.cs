@@ -340,7 +340,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			
 			sim.BuildUnitSpawnerCellStates(spawnedUnit);
 
-			var positions = grid.GetSurroundingCells(index, protoFootprint, spawnMinusOwnerFootprintSize, false, filter:null);
+			var positions = grid.GetSurroundingCells(index, protoFootprint, spawnMinusOwnerFootprintSize, false, null);
 			foreach (GridCellPosition spawnCell in positions)
 			{
 				if (!sim.LandingCellsForUnitSpawning[spawnCell.Index])

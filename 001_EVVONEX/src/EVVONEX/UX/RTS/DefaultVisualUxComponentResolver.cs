@@ -56,7 +56,7 @@ namespace EVVONEX.UX.RTS
             RTSBaseObjectUX rtsBaseObjectUX = rtsBaseObjectVisual.UXObject;
             // Chooses the building or unit proto by the object's kind; UXObject is expected to be
             // set on the visual.
-            ProtoPlaceableUx protoPlaceableUx = (rtsBaseObjectUX.IsBuilding ? rtsBaseObjectUX.ProtoBuildingUx : rtsBaseObjectUX.ProtoUnitUx);
+            ProtoPlaceableUx protoPlaceableUx = (rtsBaseObjectUX.IsBuilding ? (ProtoPlaceableUx)rtsBaseObjectUX.ProtoBuildingUx : rtsBaseObjectUX.ProtoUnitUx);
 
             ProtoUxComponent protoUxComponent;
             if (!protoPlaceableUx.TryGetUxComponent(uxComponentKey, out protoUxComponent))

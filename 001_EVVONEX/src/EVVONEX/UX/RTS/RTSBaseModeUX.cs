@@ -1658,7 +1658,7 @@ namespace EVVONEX.UX.RTS
 
             else
             {
-                var resourceHack = (EVVONEX.PELMEVEL.RTS.ProtoData.RTSResource)System.Enum.Parse(typeof(EVVONEX.PELMEVEL.RTS.ProtoData.RTSResource), resource);
+                var resourceHack = (EVVONEX.PELMEVEL.RTS.RTSResource)System.Enum.Parse(typeof(EVVONEX.PELMEVEL.RTS.RTSResource), resource);
                 var sprite = UIManager.GetHackSpriteByName(UIManager.GetResourceIconName(resourceHack));
                 if (sprite != null)
                 {

@@ -201,7 +201,7 @@ namespace EVVONEX.UX.RTS
 
         public RTSBaseObjectVisual Visual { get; protected set; }
 
-        protected Vec2i16 mGridPos = Vec2i16.Invalid;
+        protected Vec2i16 mGridPos = Vec2i16.NegativeOne;
 
         public GameObject RoadNode { private set; get; }
         
@@ -593,7 +593,7 @@ namespace EVVONEX.UX.RTS
             return mValidPos;
         }
 
-        public void SetGridPositionInternal( Vec2i16 pos, bool moving, bool snapVisual, bool validPos )
+        public void SetGridPositionInternal( Vec2i16 pos, bool moving = false, bool snapVisual = true, bool validPos = true )
         {
             mMoving  = moving;
             mGridPos = pos;
@@ -609,7 +609,7 @@ namespace EVVONEX.UX.RTS
             }
         }
 
-        public void UpdateGridPosition( bool snapToGrid )
+        public void UpdateGridPosition( bool snapToGrid = false )
         {
             Vector2 gridPosition = BaseModeUX.TerrainVisual.LocalToGridPosition( Visual.transform.localPosition );
             // Inverts SetGridPositionInternal, which centres the visual at gridPos + footprint /

@@ -65,7 +65,7 @@ namespace EVVONEX.UX.RTS
                 {
                     mCurrentTouchObject = visual.UXObject as RTSBattleObjectUX;
                     mCurrentTouchStartPos = position;
-                    if (visual.UXObject.ProtoUnit.Tags[ProtoData.ProtoUnitTag.Myth])
+                    if (visual.UXObject.ProtoUnit.Tags[EVVONEX.PELMEVEL.RTS.ProtoData.ProtoUnitTag.Myth])
                         hitMyth = true;
                 }
                 else if (ray.collider.gameObject == groundPlane)
@@ -107,7 +107,7 @@ namespace EVVONEX.UX.RTS
                 {
                     var card = sim.mAttackingArmy.BattleAbilities[BattleModeUX.SelectedCardIndex];
                     if (card != null && card.Ability.RootEffect != null &&
-                        card.Ability.RootEffect.Proto.Type == ProtoData.ProtoAbilityEffect.EffectType.Summon)
+                        card.Ability.RootEffect.Proto.Type == EVVONEX.PELMEVEL.RTS.ProtoData.ProtoAbilityEffect.EffectType.Summon)
                     {
                         BattleModeUX.GroundClicked(point);
                         return;

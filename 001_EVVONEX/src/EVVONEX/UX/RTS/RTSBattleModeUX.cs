@@ -556,7 +556,7 @@ namespace EVVONEX.UX.RTS
 
 				newProj.SetVisual(v);
 				newProj.SetParent(activeUX.TerrainVisual.EffectsParent);
-				newProj.GameObj.name = "bullet";
+				newProj.Visual.gameObject.name = "bullet";
 				newProj.Visual.transform.position = attacker.Visual.transform.position;
 				newProj.Visual.transform.rotation = attacker.Visual.transform.rotation;
 				newProj.TargetOffset = UnityEngine.Vector3.zero;
@@ -2122,7 +2122,7 @@ namespace EVVONEX.UX.RTS
 					return;
 				}
 
-				victim.NextLootEffect = mBattleSim.CurrentGameTime + ProtoGlobals.Battle.SecondsPerLootEffect;
+				victim.NextLootEffect = mBattleSim.CurrentGameTime + RTSData.ProtoGlobals.Battle.SecondsPerLootEffect;
 
 				// spawn the flying coins
 				if (e.GoldStolen > 0)

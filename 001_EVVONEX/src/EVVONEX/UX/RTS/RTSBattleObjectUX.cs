@@ -337,7 +337,7 @@ namespace EVVONEX.UX.RTS
         // RTSBaseUnitUX
         //
         //
-        public override void Setup( ProtoData.ProtoId protoId, bool isMaxLevel, RTSBaseModeUX baseMode, Action callback )
+        public override void Setup( ProtoId protoId, bool isMaxLevel, RTSBaseModeUX baseMode, Action callback )
         {
             base.Setup( protoId, isMaxLevel, baseMode, callback );
 
@@ -642,7 +642,7 @@ namespace EVVONEX.UX.RTS
             // back the fade-out through DoSuppressFadeOut.
             if(Unit!=null && Unit.WillDieWhenStunEnds() == false)
             {
-                float getUpTime = ProtoGlobals.Battle.KnockbackGetupTime.ToFloat();
+                float getUpTime = RTSData.ProtoGlobals.Battle.KnockbackGetupTime.ToFloat();
                 // Get-up starts early enough to end with the stun: a 3 s stun with 1 s get-up
                 // stops knockback at 2 s. Stuns shorter than the get-up stop at once.
                 float earlyStopTime = (float)duration.TotalSeconds - getUpTime;
@@ -1098,7 +1098,7 @@ namespace EVVONEX.UX.RTS
                 }
 
                 // Only start showing the cooldown bar if certain cooldown values are met.
-                if( totalCD > ProtoGlobals.Battle.SecondsToStartShowingCooldownWidget.ToTimeSpan() && protoAbility != null )
+                if( totalCD > RTSData.ProtoGlobals.Battle.SecondsToStartShowingCooldownWidget.ToTimeSpan() && protoAbility != null )
                 {
                     var abilityUx = (ProtoAbilityUx)protoAbility.UxId.Proto;
                     if(!abilityUx.IgnoreCooldownBar)
@@ -1338,7 +1338,7 @@ namespace EVVONEX.UX.RTS
             if (CanPlayAnims)
             {
                 String newState = "attack_01";
-                PlayAnim( newState, true, checkDead: true , isAttack: true );
+                PlayAnim( newState, true, true, true );
             }
             
             if ( AnimatorIsActiveAndEnabled )
@@ -1854,7 +1854,7 @@ namespace EVVONEX.UX.RTS
                     return;
                 }
             }
-            var go = ParentBattleUX.PlayEffectOnAttachPoint(path, String.Empty, Visual.gameObject, attachNode, offset);
+            var go = ParentBattleUX.PlayEffectOnAttachPoint(path, String.Empty, Visual.gameObject, attachNode, offset, Quaternion.identity);
             if ( go != null )
             {
                 mActiveFx.Add(go);

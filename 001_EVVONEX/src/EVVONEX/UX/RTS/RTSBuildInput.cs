@@ -511,7 +511,7 @@ namespace EVVONEX.UX.RTS
                         BuildModeUX.TerrainVisual.ActiveCameraControl.PreventScroll();
                         // A low EventSystem drag threshold lets UI scroll views react during a
                         // drag. OnTouchUp restores it to about 0.1 inch.
-                        FindObjectOfType<EventSystem>().pixelDragThreshold = 1; //HACK: otherwise neo islands and zodiac dialog can't scroll
+                        UnityEngine.Object.FindObjectOfType<EventSystem>().pixelDragThreshold = 1; //HACK: otherwise neo islands and zodiac dialog can't scroll
                     }
                 }
             }
@@ -592,7 +592,7 @@ namespace EVVONEX.UX.RTS
             // Restores the drag threshold to 0.1 inch worth of pixels, e.g. 16 pixels at 160 dpi.
             float fMaxDragDistInches = 0.1f;
             float fMaxDragDistPixels = (int)(Screen.dpi * fMaxDragDistInches);
-            FindObjectOfType<EventSystem>().pixelDragThreshold = (int)fMaxDragDistPixels;
+            UnityEngine.Object.FindObjectOfType<EventSystem>().pixelDragThreshold = (int)fMaxDragDistPixels;
         }
 
         public override void OnTouchMove(Vector3 position)

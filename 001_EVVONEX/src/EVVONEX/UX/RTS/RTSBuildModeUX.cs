@@ -1732,7 +1732,7 @@ namespace EVVONEX.UX.RTS
         /// and prohibited filters. It optionally pans the camera there and returns null if none
         /// match.
         /// </summary>
-        public RTSBuilderObjectUX SelectFamilyBuilding(QuestShowMeDefinition def, bool moveCamera)
+        public RTSBuilderObjectUX SelectFamilyBuilding(QuestShowMeDefinition def, bool moveCamera = true)
         {
             foreach (KeyValuePair<int, RTSBaseObjectUX> obj in SimIDToUnityMap)
             {
@@ -2185,8 +2185,10 @@ namespace EVVONEX.UX.RTS
                             {
                                 // Each summoned unit type gets its own spawner at the tap, with
                                 // its summon count.
-                                foreach (KeyValuePair<ProtoId, int> summonable in summonEffect.SummonedUnits)
+                                Dictionary<ProtoId, int>.Enumerator summonables = summonEffect.SummonedUnits;
+                                while (summonables.MoveNext())
                                 {
+                                    KeyValuePair<ProtoId, int> summonable = summonables.Current;
                                     ProtoId unitProto = summonable.Key;
                                     int count = summonable.Value;
 

@@ -102,7 +102,7 @@ namespace EVVONEX.UX.RTS
                 // entries.
                 while (numEffects < this.mDamageEffects.Count)
                 {
-                    Destroy(this.mDamageEffects[this.mDamageEffects.Count - 1].gameObject);
+                    UnityEngine.Object.Destroy(this.mDamageEffects[this.mDamageEffects.Count - 1].gameObject);
                     this.mDamageEffects.RemoveAt(this.mDamageEffects.Count - 1);
                 }
                 // Repair only progresses while at most one dialog is stacked and no title dialog
@@ -146,7 +146,7 @@ namespace EVVONEX.UX.RTS
             {
                 foreach (var fire in this.mDamageEffects)
                 {
-                    Destroy(fire.gameObject);
+                    UnityEngine.Object.Destroy(fire.gameObject);
                 }
                 this.mDamageEffects.Clear();
             }
@@ -194,7 +194,7 @@ namespace EVVONEX.UX.RTS
                     BFDebug.Assert(assetName + " failed to load");
                     return;
                 }
-                var obj = Instantiate(asset);
+                var obj = UnityEngine.Object.Instantiate(asset);
 
                 this.InitializeVisual(obj);
                 this.InitializeAnimator(obj);
@@ -205,7 +205,7 @@ namespace EVVONEX.UX.RTS
                 // also contains "barracks".
                 if (this.ProtoBuilding.IsProducer || this.ProtoBuilding.CanTrainUnits || this.ProtoBuilding.Family.Contains("temple") || this.ProtoBuilding.Family.Contains("blacksmith") || this.ProtoBuilding.Family.Contains("garrison"))
                 {
-                    var go = Instantiate(ParentBuilderUX.BuildingIndicatorPrefab);
+                    var go = UnityEngine.Object.Instantiate(ParentBuilderUX.BuildingIndicatorPrefab);
                     
                     var ind = go.GetComponent<BuildingIndicator>();
                     ind.SetBuilding(this, base.BaseModeUX.TerrainVisual);
@@ -292,7 +292,7 @@ namespace EVVONEX.UX.RTS
 
             ParentBuilderUX = buildMode as RTSBuildModeUX;
 
-            var obj = Instantiate(visualPrefab);
+            var obj = UnityEngine.Object.Instantiate(visualPrefab);
 
             this.InitializeVisual(obj);
             this.InitializeAnimator(obj);
@@ -300,7 +300,7 @@ namespace EVVONEX.UX.RTS
             
             if (this.ProtoBuilding.IsProducer || this.ProtoBuilding.CanTrainUnits || this.ProtoBuilding.Family.Contains("temple") || this.ProtoBuilding.Family.Contains("blacksmith") || this.ProtoBuilding.Family.Contains("garrison"))
             {
-                var go = Instantiate(ParentBuilderUX.BuildingIndicatorPrefab);
+                var go = UnityEngine.Object.Instantiate(ParentBuilderUX.BuildingIndicatorPrefab);
                 
                 var ind = go.GetComponent<BuildingIndicator>();
                 ind.SetBuilding(this, base.BaseModeUX.TerrainVisual);
@@ -529,12 +529,12 @@ namespace EVVONEX.UX.RTS
 
             if (this.mResourceIndicator != null)
             {
-                Destroy(this.mResourceIndicator.gameObject);
+                UnityEngine.Object.Destroy(this.mResourceIndicator.gameObject);
                 this.mResourceIndicator = null;
             }
             if (this.mBuildingIsBuildingIndicator != null)
             {
-                Destroy(this.mBuildingIsBuildingIndicator.gameObject);
+                UnityEngine.Object.Destroy(this.mBuildingIsBuildingIndicator.gameObject);
                 this.mBuildingIsBuildingIndicator = null;
             }
             if (this.mWorkerCitizens.Count != 0)
@@ -869,7 +869,7 @@ namespace EVVONEX.UX.RTS
             if (mBuildingIsBuildingIndicator != null)
             {
                 base.BaseModeUX.RemoveBuildingIsBuildingIndicator(mBuildingIsBuildingIndicator);
-                Destroy(mBuildingIsBuildingIndicator.gameObject);
+                UnityEngine.Object.Destroy(mBuildingIsBuildingIndicator.gameObject);
                 mBuildingIsBuildingIndicator = null;
             }
         }
@@ -889,7 +889,7 @@ namespace EVVONEX.UX.RTS
 
             mCreateBuildingIsBuildingIndicator = false;
 
-            var go = Instantiate(ParentBuilderUX.BuildingIsBuildingIndicatorPrefab);
+            var go = UnityEngine.Object.Instantiate(ParentBuilderUX.BuildingIsBuildingIndicatorPrefab);
             var ind = go.GetComponent<BuildingIsBuildingIndicator>();
             ind.SetBuilding(this, base.BaseModeUX.TerrainVisual);
             base.BaseModeUX.AddBuildingIsBuildingIndicator(ind);

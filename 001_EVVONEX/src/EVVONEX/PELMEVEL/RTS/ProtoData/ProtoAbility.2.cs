@@ -210,8 +210,8 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 
       // Effects are listed before RootEffect can be used, because mRootEffectIndex indexes into
       // this list.
-      reader.ReadList(Effects, ProtoAbilityEffect.Create);
-      reader.ReadList(Preconditions, ProtoAbilityPrecondition.Create);
+      reader.ReadList(ProtoAbilityEffect.Create, Effects);
+      reader.ReadList(ProtoAbilityPrecondition.Create, Preconditions);
 
       reader.ReadList(TargetPriorities);
       AssociatedProtoCard = reader.ReadProtoRef<ProtoCard>();
@@ -261,7 +261,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
     /// </summary>
     public bool CanAttackWalls(Team unitTeam)
     {
-      return unitTeam == Team.Enemy ? CanAttackWallsFlag : false;
+      return unitTeam == Team.Attacker ? CanAttackWallsFlag : false;
     }
 
     /// <summary>
@@ -387,7 +387,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
     /// </summary>
     public FixedPointNumber GetTargetPriorityAdjustment(Team myTeam, BitVector32 unitTags, Team unitTeam, FixedPointNumber health, out RelationType relation, out bool impossibleTarget, bool targetCharmed)
     {
-      relation = myTeam.GetRelationship(unitTeam);
+      relation = TeamExtensions.GetRelationship(myTeam, unitTeam);
       impossibleTarget = false;
 
       var retVal = cInitialTargetPriority;

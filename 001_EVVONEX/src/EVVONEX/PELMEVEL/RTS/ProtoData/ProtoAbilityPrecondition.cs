@@ -163,7 +163,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 
             // Only MaxRange bounds the grid search; MinRange is applied per object in the test
             // function.
-            mSimQuery.ChangeTypeToRadius(unit.CenterPoint, MaxRange, ignoreHeight: true);
+            mSimQuery.ChangeTypeToRadius(unit.CenterPoint, MaxRange, true);
             mSimQuery.SelfObject = unit;
             mSimQuery.TeamToRelate = unit.Team;
 

@@ -8,7 +8,7 @@ using EVVONEX.Core;
 namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 
 	[ProtoDataCategoryName("cards")]
-	public sealed class ProtoCard : ProtoBase {
+	public sealed partial class ProtoCard : ProtoBase {
 		
 		public const int cMaxCardLevel = 25; // This is just out of convenience	
 		public const int	cMaxEffects		= 1;

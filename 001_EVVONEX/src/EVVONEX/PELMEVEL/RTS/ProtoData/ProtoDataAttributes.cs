@@ -55,6 +55,22 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
   [System.Diagnostics.Conditional("BF_PROTO_RAWDATA_SERIALIZATION")]
   public class ProtoDataReferenceAttribute : Attribute
   {
+    public ProtoDataReferenceAttribute()
+    {
+    }
+
+    /// <summary>
+    /// Names the proto type the marked member refers to.
+    /// </summary>
+    public ProtoDataReferenceAttribute(Type referencedProtoType)
+    {
+      ReferencedProtoType = referencedProtoType;
+    }
+
+    /// <summary>
+    /// The proto type referred to, or null when the subclass's name says it.
+    /// </summary>
+    public Type ReferencedProtoType { get; private set; }
   }
 
   [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false)]

@@ -294,6 +294,11 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
       /// Loot effects remain on screen for this many seconds at a minimum.
       /// </summary>
       public TimeSpan SecondsPerLootEffect = TimeSpan.FromSeconds(2.0);
+      /// <summary>
+      /// Seconds left in a battle below which the time-remaining warning starts. Not in the data
+      /// file.
+      /// </summary>
+      public int CoolDownTimerTriggerBySeconds = 30;
 
       /// <summary>
       /// Collection of game speeds to apply in battle, based on powers of two.

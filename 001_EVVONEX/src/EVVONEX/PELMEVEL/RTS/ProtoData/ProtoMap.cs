@@ -1,6 +1,6 @@
 namespace EVVONEX.PELMEVEL.RTS.ProtoData
 {
-	[global::EVVONEX.Core.Editor.ProtoDataCategoryName("maps")]
+	[ProtoDataCategoryName("maps")]
 	public sealed class ProtoMap : global::EVVONEX.PELMEVEL.RTS.ProtoData.ProtoBase
 	{
 		public bool Visible = true;
@@ -60,7 +60,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 			get { return mUxId.Proto as global::EVVONEX.PELMEVEL.RTS.ProtoData.ProtoMapUx; }
 		}
 
-		public string FriendlyName
+		public override string FriendlyName
 		{
 			get { return MapUx.FriendlyName; }
 		}
@@ -361,7 +361,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 			}
 			else
 			{
-				global::EVVONEX.Core.BFDebug.Assert(placeableCells.Length == this.CellCountTotal);
+				global::BFDebug.Assert(placeableCells.Length == this.CellCountTotal);
 				placeableCells.Clear();
 			}
 
@@ -393,7 +393,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 				{
 					if (fringeLandCells.Length != placeableCells.Length)
 					{
-						global::EVVONEX.Core.BFDebug.Assert("fringeLandCells.Length == placeableCells.Length: {0} != {1}", fringeLandCells.Length, placeableCells.Length);
+						global::BFDebug.Assert("fringeLandCells.Length == placeableCells.Length: {0} != {1}", fringeLandCells.Length, placeableCells.Length);
 					}
 					else
 					{
@@ -465,7 +465,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 			}
 			else
 			{
-				global::EVVONEX.Core.BFDebug.Assert(deploymentCells.Length == CellCountTotal);
+				global::BFDebug.Assert(deploymentCells.Length == CellCountTotal);
 				deploymentCells.Clear();
 			}
 
@@ -526,7 +526,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 					EVVONEX.PELMEVEL.RTS.ProtoData.ProtoGridZoneArea deployArea = specialZone.Area;
 					// Only cell-list areas are intersected. A special zone of any other area type
 					// leaves the set unchanged.
-					if (deployArea.AreaType == EVVONEX.PELMEVEL.RTS.ProtoData.GridZoneAreaType.Cells)
+					if (deployArea.AreaType == EVVONEX.PELMEVEL.RTS.GridZoneAreaType.Cells)
 					{
 						// This narrows the set to the special zone's cells. Because it happens
 						// before the fringe cells are OR-ed in, fringe cells can still be added
@@ -564,7 +564,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 		{
 			if ((cellStates == null) || (cellStates.Length != CellCountTotal))
 			{
-				global::EVVONEX.Core.BFDebug.Assert("cellStates != null && cellStates.Length == CellCountTotal");
+				global::BFDebug.Assert("cellStates != null && cellStates.Length == CellCountTotal");
 				return;
 			}
 
@@ -596,7 +596,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 			// The lengths must match exactly, because the OR combines the two sets bit by bit.
 			if (cellStates.Length != fringeLandCells.Length)
 			{
-				global::EVVONEX.Core.BFDebug.Assert("cellStates.Length == fringeLandCells.Length: {0}", Name);
+				global::BFDebug.Assert("cellStates.Length == fringeLandCells.Length: {0}", Name);
 				return;
 			}
 			cellStates.Or(fringeLandCells);
@@ -610,7 +610,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 		{
 			if ((cellStates == null) || (cellStates.Length != CellCountTotal))
 			{
-				global::EVVONEX.Core.BFDebug.Assert("cellStates != null && cellStates.Length == CellCountTotal");
+				global::BFDebug.Assert("cellStates != null && cellStates.Length == CellCountTotal");
 				return;
 			}
 
@@ -763,14 +763,14 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 		{
 			if (null == cellStates)
 			{
-				global::EVVONEX.Core.BFDebug.Assert("cellStates != null");
+				global::BFDebug.Assert("cellStates != null");
 				return false;
 			}
 			// The state array may be longer than the grid, but not shorter, because indices go up
 			// to CellCountTotal - 1.
 			if (this.CellCountTotal > cellStates.Length)
 			{
-				global::EVVONEX.Core.BFDebug.Assert("CellCountTotal <= cellStates.Length: {0}", this.Name);
+				global::BFDebug.Assert("CellCountTotal <= cellStates.Length: {0}", this.Name);
 				return false;
 			}
 
@@ -798,12 +798,12 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 		{
 			if (null == cellStates)
 			{
-				global::EVVONEX.Core.BFDebug.Assert("cellStates != null");
+				global::BFDebug.Assert("cellStates != null");
 				return false;
 			}
 			if (this.CellCountTotal > cellStates.Length)
 			{
-				global::EVVONEX.Core.BFDebug.Assert("CellCountTotal <= cellStates.Length: {0}", this.Name);
+				global::BFDebug.Assert("CellCountTotal <= cellStates.Length: {0}", this.Name);
 				return false;
 			}
 
@@ -897,17 +897,17 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 		{
 			if (povCellIndex < 0 || povCellIndex >= this.CellCountTotal)
 			{
-				global::EVVONEX.Core.BFDebug.Assert("povCellIndex is out of range: {0}", povCellIndex);
+				global::BFDebug.Assert("povCellIndex is out of range: {0}", povCellIndex);
 				yield break;
 			}
 			if (povFootprint.IsNegative || povFootprint.x != povFootprint.y)
 			{
-				global::EVVONEX.Core.BFDebug.Assert("povFootprint is invalid: {0}", povFootprint);
+				global::BFDebug.Assert("povFootprint is invalid: {0}", povFootprint);
 				yield break;
 			}
 			if (padFootprint.IsNegative || padFootprint.x != padFootprint.y)
 			{
-				global::EVVONEX.Core.BFDebug.Assert("padFootprint is invalid: {0}", padFootprint);
+				global::BFDebug.Assert("padFootprint is invalid: {0}", padFootprint);
 				yield break;
 			}
 			// A non-empty corner must have exactly two direction bits. Anything else is cleared
@@ -916,7 +916,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 			{
 				if (startCorner.Cardinality != 2)
 				{
-					global::EVVONEX.Core.BFDebug.Assert("startCorner should consist of N|S and E|W direction: {0}. Defaulting to SW", startCorner.ToString<global::EVVONEX.PELMEVEL.RTS.CompassDirection>(global::EVVONEX.PELMEVEL.RTS.CompassDirection.cMaxCount, ",", true));
+					global::BFDebug.Assert("startCorner should consist of N|S and E|W direction: {0}. Defaulting to SW", startCorner.ToString<global::EVVONEX.PELMEVEL.RTS.CompassDirection>(global::EVVONEX.PELMEVEL.RTS.CompassDirection.cMaxCount, ",", true));
 					startCorner.Clear();
 				}
 			}
@@ -1177,11 +1177,11 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 							// returned, joined with commas, after the assert.
 							if (ParamBitVector.Cardinality != 1)
 							{
-								global::EVVONEX.Core.BFDebug.Assert("Kill params should only have one tag right now: {0}", tags);
+								global::BFDebug.Assert("Kill params should only have one tag right now: {0}", tags);
 							}
 							return tags;
 						default:
-							global::EVVONEX.Core.BFDebug.Assert("Unreachable: " + Type);
+							global::BFDebug.Assert("Unreachable: " + Type);
 							return string.Empty;
 					}
 				}
@@ -1204,7 +1204,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 
 		public sealed class BuildingPlacementData : IStreamSerializable
 		{
-			public global::EVVONEX.PELMEVEL.RTS.RuntimeCardReference RuntimeCardReference;
+			public global::EVVONEX.PELMEVEL.RTS.ProtoData.RuntimeCardReference RuntimeCardReference;
 			public global::EVVONEX.Core.Math.Vec2i16 Coords;
 			public global::EVVONEX.PELMEVEL.RTS.BuildingRotation Rotation;
 			public global::EVVONEX.PELMEVEL.RTS.ProtoData.ProtoId ExpansionTier;
@@ -1255,7 +1255,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 
 			public void Save(global::System.IO.BinaryWriter writer)
 			{
-				writer.Write<global::EVVONEX.PELMEVEL.RTS.RuntimeCardReference>(this.RuntimeCardReference);
+				writer.Write<global::EVVONEX.PELMEVEL.RTS.ProtoData.RuntimeCardReference>(this.RuntimeCardReference);
 				writer.Write<global::EVVONEX.Core.Math.Vec2i16>(Coords);
 				writer.Write7BitEncodedUInt32((uint)Rotation);
 
@@ -1283,7 +1283,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 
 			public void Load(global::System.IO.BinaryReader reader)
 			{
-				this.RuntimeCardReference = reader.Read<global::EVVONEX.PELMEVEL.RTS.RuntimeCardReference>();
+				this.RuntimeCardReference = reader.Read<global::EVVONEX.PELMEVEL.RTS.ProtoData.RuntimeCardReference>();
 				Coords = reader.Read<global::EVVONEX.Core.Math.Vec2i16>();
 				Rotation = (global::EVVONEX.PELMEVEL.RTS.BuildingRotation)reader.Read7BitEncodedUInt32();
 

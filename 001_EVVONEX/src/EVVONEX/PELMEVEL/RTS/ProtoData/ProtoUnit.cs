@@ -71,7 +71,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 		public string Family => mFamily;
 		public UnitTagsData TagsData => mTagsData;
 		
-		public BitVector32 Tags
+		public override BitVector32 Tags
 		{
 			get { return (BitVector32)mTagsData; }
 		}
@@ -265,7 +265,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 		public bool CanAttackWalls(Team myTeam)
 		{
 			// Only Player1 units ever attack walls, whatever the stored flag says.
-			return myTeam == Team.Player1 && CanAttackWallsFlag;
+			return myTeam == Team.Attacker && CanAttackWallsFlag;
 		}
 
 		/// <summary>

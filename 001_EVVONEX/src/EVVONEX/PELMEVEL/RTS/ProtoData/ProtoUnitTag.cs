@@ -14,7 +14,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
     /// Tag ids are used as bit positions in a BitVector32, so at most cMaxTags (32) tags can be
     /// told apart.
     /// </summary>
-    [EVVONEX.Core.ProtoDataCategoryName("unit_tags")]
+    [ProtoDataCategoryName("unit_tags")]
     public sealed class ProtoUnitTag : ProtoBase
     {
         public const int cMaxTags = 32;

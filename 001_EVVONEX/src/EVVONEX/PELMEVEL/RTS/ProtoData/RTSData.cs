@@ -468,6 +468,11 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
         public List<BitVector32> PossibleTerrainTypesSets { get; private set; }
         public List<ProtoCard>[] CardTagToProto { get; private set; }
 
+        /// <summary>
+        /// The battle globals of the chosen ProtoGlobals, or null before any are chosen.
+        /// </summary>
+        public ProtoBattleGlobals BattleData { get { return ProtoGlobals != null ? ProtoGlobals.Battle : null; } }
+
         List<string> mSaveFileProtoCategoryNames;
         List<List<string>> mSaveFileProtoPoolNames;
         List<int> mSaveFilePoolLoadOrder;

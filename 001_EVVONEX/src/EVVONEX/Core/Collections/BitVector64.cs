@@ -1,0 +1,317 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+
+namespace EVVONEX.Core.Collections
+{
+	/// <summary>
+	/// 64 flags in one value, addressed by bit index 0..63 (index 3 is the bit 1 &lt;&lt; 3). As with
+	/// BitVector32, the indexer takes a bit index, not a mask. A
+	/// struct: methods that change it (Set, Clear, the indexer setter) change the variable they are
+	/// called on, and a copy keeps its own bits.
+	/// </summary>
+	[Serializable]
+	public struct BitVector64 : IStreamSerializable, IEquatable<BitVector64>, IComparable<BitVector64>
+	{
+		public const int cLength = 64;
+
+		private ulong mData;
+
+		private BitVector64(ulong data)
+		{
+			mData = data;
+		}
+
+		public int Length
+		{
+			get { return cLength; }
+		}
+
+		public bool this[int index]
+		{
+			get
+			{
+				return (mData & Mask(index)) != 0;
+			}
+			set
+			{
+				if (value)
+				{
+					mData |= Mask(index);
+				}
+				else
+				{
+					mData &= ~Mask(index);
+				}
+			}
+		}
+
+		public void Set(int index, bool value)
+		{
+			this[index] = value;
+		}
+
+		/// <summary>
+		/// The enum's integer value is the bit index.
+		/// </summary>
+		public void Set<TEnum>(TEnum index, bool value) where TEnum : struct, IConvertible
+		{
+			this[index.ToInt32(null)] = value;
+		}
+
+		/// <summary>
+		/// Sets count bits from startIndex on. Example: SetBits(0, 5) sets bits 0 to 4.
+		/// </summary>
+		public void SetBits(int startIndex, int count)
+		{
+			for (int i = 0; i < count; ++i)
+			{
+				this[startIndex + i] = true;
+			}
+		}
+
+		public bool Test(int index)
+		{
+			return this[index];
+		}
+
+		public bool Test<TEnum>(TEnum index) where TEnum : struct, IConvertible
+		{
+			return this[index.ToInt32(null)];
+		}
+
+		public bool IsSet(int index)
+		{
+			return this[index];
+		}
+
+		public bool IsSet<TEnum>(TEnum index) where TEnum : struct, IConvertible
+		{
+			return this[index.ToInt32(null)];
+		}
+
+		public void Clear()
+		{
+			mData = 0;
+		}
+
+		/// <summary>
+		/// The bits set in both; this vector is left unchanged.
+		/// </summary>
+		public BitVector64 And(BitVector64 other)
+		{
+			return new BitVector64(mData & other.mData);
+		}
+
+		public int Cardinality
+		{
+			get { return PopCount(mData); }
+		}
+
+		public bool IsAllClear
+		{
+			get { return mData == 0; }
+		}
+
+		public bool IsNotZero
+		{
+			get { return mData != 0; }
+		}
+
+		public bool IsAllSet
+		{
+			get { return mData == ulong.MaxValue; }
+		}
+
+		/// <summary>
+		/// The first index after index whose bit equals state, or -1. Pass -1 to search from bit 0.
+		/// </summary>
+		public int NextBitIndex(int index, bool state = true)
+		{
+			return NextBitIndex(mData, index, state);
+		}
+
+		public int NextSetBitIndex(int index)
+		{
+			return NextBitIndex(mData, index, true);
+		}
+
+		public int NextClearBitIndex(int index)
+		{
+			return NextBitIndex(mData, index, false);
+		}
+
+		/// <summary>
+		/// The indices of the set bits, lowest first, as they were when this was read.
+		/// </summary>
+		public StateFilterEnumerator SetBitIndices
+		{
+			get { return new StateFilterEnumerator(this, true); }
+		}
+
+		/// <summary>
+		/// The indices of the clear bits, lowest first, as they were when this was read.
+		/// </summary>
+		public StateFilterEnumerator ClearBitIndices
+		{
+			get { return new StateFilterEnumerator(this, false); }
+		}
+
+		#region Equality and ordering
+
+		/// <summary>
+		/// Orders by the bits read as an unsigned number.
+		/// </summary>
+		public int CompareTo(BitVector64 other)
+		{
+			return mData.CompareTo(other.mData);
+		}
+
+		public bool Equals(BitVector64 other)
+		{
+			return mData == other.mData;
+		}
+
+		public override bool Equals(object obj)
+		{
+			return obj is BitVector64 && Equals((BitVector64)obj);
+		}
+
+		public override int GetHashCode()
+		{
+			return ((int)mData) ^ (int)(mData >> 32);
+		}
+
+		public static bool operator ==(BitVector64 lhs, BitVector64 rhs)
+		{
+			return lhs.mData == rhs.mData;
+		}
+
+		public static bool operator !=(BitVector64 lhs, BitVector64 rhs)
+		{
+			return lhs.mData != rhs.mData;
+		}
+
+		#endregion
+
+		#region IStreamSerializable
+
+		/// <summary>
+		/// The 64 bits as a 7-bit encoded UInt64: one byte while only bits 0..6 are set, ten at most.
+		/// </summary>
+		public void Save(BinaryWriter writer)
+		{
+			writer.Write7BitEncodedUInt64(mData);
+		}
+
+		public void Load(BinaryReader reader)
+		{
+			mData = reader.Read7BitEncodedUInt64();
+		}
+
+		#endregion
+
+		private static ulong Mask(int index)
+		{
+			if (index < 0 || index >= cLength)
+			{
+				throw new ArgumentOutOfRangeException("index", index, "BitVector64 index must be 0..63");
+			}
+			return 1UL << index;
+		}
+
+		private static int PopCount(ulong value)
+		{
+			value = value - ((value >> 1) & 0x5555555555555555UL);
+			value = (value & 0x3333333333333333UL) + ((value >> 2) & 0x3333333333333333UL);
+			return (int)((((value + (value >> 4)) & 0x0F0F0F0F0F0F0F0FUL) * 0x0101010101010101UL) >> 56);
+		}
+
+		private static int NextBitIndex(ulong data, int index, bool state)
+		{
+			if (!state)
+			{
+				data = ~data;
+			}
+			if (index >= cLength - 1)
+			{
+				return -1;
+			}
+			int start = index < 0 ? 0 : index + 1;
+			for (int i = start; i < cLength; ++i)
+			{
+				if ((data & (1UL << i)) != 0)
+				{
+					return i;
+				}
+			}
+			return -1;
+		}
+
+		/// <summary>
+		/// Walks the indices whose bit equals the chosen state, lowest first, over a copy of the bits
+		/// taken when it was made. Usable directly in foreach.
+		/// </summary>
+		public struct StateFilterEnumerator : IEnumerator<int>, IEnumerable<int>
+		{
+			private readonly ulong mData;
+			private readonly bool mState;
+			private int mCurrent;
+
+			public StateFilterEnumerator(BitVector64 vector, bool state)
+			{
+				mData = vector.mData;
+				mState = state;
+				mCurrent = -1;
+			}
+
+			public int Current
+			{
+				get { return mCurrent; }
+			}
+
+			object IEnumerator.Current
+			{
+				get { return mCurrent; }
+			}
+
+			public bool MoveNext()
+			{
+				if (mCurrent >= cLength)
+				{
+					return false;
+				}
+				int next = NextBitIndex(mData, mCurrent, mState);
+				mCurrent = next < 0 ? cLength : next;
+				return next >= 0;
+			}
+
+			public void Reset()
+			{
+				mCurrent = -1;
+			}
+
+			public void Dispose()
+			{
+			}
+
+			public StateFilterEnumerator GetEnumerator()
+			{
+				StateFilterEnumerator enumerator = this;
+				enumerator.Reset();
+				return enumerator;
+			}
+
+			IEnumerator<int> IEnumerable<int>.GetEnumerator()
+			{
+				return GetEnumerator();
+			}
+
+			IEnumerator IEnumerable.GetEnumerator()
+			{
+				return GetEnumerator();
+			}
+		}
+	}
+}

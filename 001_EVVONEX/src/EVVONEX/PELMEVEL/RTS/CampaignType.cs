@@ -1,0 +1,10 @@
+namespace EVVONEX.PELMEVEL.RTS
+{
+    /// <summary>
+    /// The kinds of campaign.
+    /// </summary>
+    public enum CampaignType
+    {
+        SinglePlayer
+    }
+}

@@ -1,0 +1,11 @@
+namespace EVVONEX.PELMEVEL.RTS
+{
+    /// <summary>
+    /// How a debug command changes an amount: adds to it or sets it.
+    /// </summary>
+    public enum ModifyOperation
+    {
+        Add,
+        Set
+    }
+}

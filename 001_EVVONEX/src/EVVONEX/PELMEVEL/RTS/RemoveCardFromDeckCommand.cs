@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.IO;
+
+using EVVONEX.Core;
+using EVVONEX.Core.Serialization;
+
+namespace EVVONEX.PELMEVEL.RTS
+{
+    /// <summary>
+    /// Empties slot Slot of the deck (a battle or a consumable slot).
+    /// The changed deck must pass the checks of SetDeckCommand.
+    /// </summary>
+    public sealed class RemoveCardFromDeckCommand : UserCommand
+    {
+        private const ushort cVersion = 1;
+
+        public int Slot = -1;
+
+        public RemoveCardFromDeckCommand()
+        {
+        }
+
+        public RemoveCardFromDeckCommand(int slot)
+        {
+            Slot = slot;
+        }
+
+        /// <summary>
+        /// The deck as it is after this command, or null (with the reason in errors) when the
+        /// command cannot change it.
+        /// </summary>
+        private List<int> GetNewDeck(RTSBuilderSim builderSim, List<string> errors)
+        {
+            RTSArmy army = builderSim.Army;
+            List<int> deck = new List<int>(army.BattleDeck);
+            int firstConsumableSlot = army.NumberOfCardsInDeck;
+            int slotCount = army.NumberOfCardsInDeck + army.NumberOfConsumableCardsInDeck;
+            while (deck.Count < slotCount)
+            {
+                deck.Add(-1);
+            }
+            if (Slot < 0 || Slot >= slotCount)
+            {
+                errors.ConditionallyAdd("Invalid deck slot.", true);
+                return null;
+            }
+            deck[Slot] = -1;
+            return deck;
+        }
+
+        public override bool RequirementsMet(RTSSimulation sim, List<string> errors = null)
+        {
+            RTSBuilderSim builderSim = sim as RTSBuilderSim;
+            if (builderSim == null)
+            {
+                errors.ConditionallyAdd("Incorrect simulation type.", true);
+                return false;
+            }
+
+            List<int> deck = GetNewDeck(builderSim, errors);
+            if (deck == null)
+            {
+                return false;
+            }
+            return new SetDeckCommand(deck).RequirementsMet(sim, errors);
+        }
+
+        protected override void Execute(RTSSimulation sim)
+        {
+            RTSBuilderSim builderSim = sim as RTSBuilderSim;
+            if (builderSim == null)
+            {
+                BFDebug.Assert("builderSim == null");
+                return;
+            }
+
+            List<int> deck = GetNewDeck(builderSim, null);
+            if (deck == null)
+            {
+                return;
+            }
+            builderSim.Army.BattleDeck = deck;
+            builderSim.Army.AssignBattleAbilities(builderSim.CardManager);
+        }
+
+        public override void Save(SerializationTypeRegistry registry, BinaryWriter writer)
+        {
+            base.Save(registry, writer);
+            writer.Write(cVersion);
+            writer.Write7BitEncodedInt32(Slot);
+        }
+
+        public override void Load(SerializationTypeRegistry registry, BinaryReader reader)
+        {
+            base.Load(registry, reader);
+            ushort version = reader.ReadVersion(cVersion);
+            if (version >= 1)
+            {
+                Slot = reader.Read7BitEncodedInt32();
+            }
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+
+/// <summary>
+/// A callback a UXTimerManager runs once its delay has passed. The callback gets the timer itself,
+/// so it can reschedule or inspect it; Stop cancels a timer that has not fired yet.
+/// </summary>
+public sealed class UXTimer
+{
+    private UXTimerManager mManager;
+    private Action<UXTimer> mCallback;
+    private float mInvokeTime;
+    private bool mNextFrame;
+
+    internal UXTimer(UXTimerManager manager, float invokeTime, bool nextFrame, Action<UXTimer> callback)
+    {
+        mManager = manager;
+        mInvokeTime = invokeTime;
+        mNextFrame = nextFrame;
+        mCallback = callback;
+    }
+
+    /// <summary>
+    /// Manager time (seconds of frame time summed by its Update) at which the callback runs.
+    /// </summary>
+    public float InvokeTime
+    {
+        get { return mInvokeTime; }
+    }
+
+    /// <summary>
+    /// True until the callback has run or the timer was stopped.
+    /// </summary>
+    public bool IsRunning
+    {
+        get { return mManager != null; }
+    }
+
+    /// <summary>
+    /// Set for DoNextFrame timers: they run on the first Update after the one they were made in,
+    /// whatever the frame time.
+    /// </summary>
+    internal bool NextFrame
+    {
+        get { return mNextFrame; }
+    }
+
+    /// <summary>
+    /// Cancels the timer; stopping a timer that already ran or was stopped does nothing.
+    /// </summary>
+    public void Stop()
+    {
+        if (mManager == null)
+        {
+            return;
+        }
+
+        UXTimerManager manager = mManager;
+        mManager = null;
+        manager.Remove(this);
+    }
+
+    /// <summary>
+    /// Detaches the timer from its manager and runs the callback once.
+    /// </summary>
+    internal void Invoke()
+    {
+        if (mManager == null)
+        {
+            return;
+        }
+
+        mManager = null;
+        if (mCallback != null)
+        {
+            mCallback(this);
+        }
+    }
+
+    internal void Detach()
+    {
+        mManager = null;
+    }
+}

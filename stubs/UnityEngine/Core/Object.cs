@@ -1,0 +1,243 @@
+// Stand-in for the Unity engine: UnityEngine.Object, the base of every engine object.
+// Unity's "== null" is true for a destroyed object; the bool conversion tests the same.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	/// <summary>Flags that hide an object from the editor or keep it from being saved (held only).</summary>
+	[Flags]
+	public enum HideFlags
+	{
+		None = 0,
+		HideInHierarchy = 1,
+		HideInInspector = 2,
+		DontSaveInEditor = 4,
+		NotEditable = 8,
+		DontSaveInBuild = 16,
+		DontUnloadUnusedAsset = 32,
+		DontSave = 52,
+		HideAndDontSave = 61,
+	}
+
+	/// <summary>Base class of every object the engine knows about.</summary>
+	public class Object
+	{
+		static int s_NextInstanceId = 1;
+
+		readonly int m_InstanceId;
+		internal bool m_Destroyed;
+		internal bool m_DestroyPending;
+		string m_Name;
+
+		public Object()
+		{
+			m_InstanceId = s_NextInstanceId++;
+			m_Name = "";
+		}
+
+		/// <summary>The object's name; for a component, the name of its GameObject.</summary>
+		public virtual string name
+		{
+			get { return m_Name; }
+			set { m_Name = value ?? ""; }
+		}
+
+		public HideFlags hideFlags { get; set; }
+
+		public int GetInstanceID()
+		{
+			return m_InstanceId;
+		}
+
+		/// <summary>True while the object has not been destroyed.</summary>
+		internal bool IsAlive
+		{
+			get { return !m_Destroyed; }
+		}
+
+		public override string ToString()
+		{
+			return name + " (" + GetType().FullName + ")";
+		}
+
+		public override bool Equals(object other)
+		{
+			if (!ReferenceEquals(other, null) && !(other is Object))
+				return false;
+			return CompareBaseObjects(this, other as Object);
+		}
+
+		public override int GetHashCode()
+		{
+			return m_InstanceId;
+		}
+
+		static bool CompareBaseObjects(Object x, Object y)
+		{
+			bool xNull = ReferenceEquals(x, null);
+			bool yNull = ReferenceEquals(y, null);
+			if (xNull && yNull)
+				return true;
+			if (yNull)
+				return !x.IsAlive;
+			if (xNull)
+				return !y.IsAlive;
+			return ReferenceEquals(x, y);
+		}
+
+		public static bool operator ==(Object x, Object y)
+		{
+			return CompareBaseObjects(x, y);
+		}
+
+		public static bool operator !=(Object x, Object y)
+		{
+			return !CompareBaseObjects(x, y);
+		}
+
+		public static implicit operator bool(Object exists)
+		{
+			return !CompareBaseObjects(exists, null);
+		}
+
+		// ---- Instantiate ----
+
+		public static Object Instantiate(Object original)
+		{
+			return ObjectCloner.Clone(original, null, false, null, null);
+		}
+
+		public static Object Instantiate(Object original, Transform parent)
+		{
+			return ObjectCloner.Clone(original, parent, false, null, null);
+		}
+
+		public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
+		{
+			return ObjectCloner.Clone(original, parent, instantiateInWorldSpace, null, null);
+		}
+
+		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
+		{
+			return ObjectCloner.Clone(original, null, true, position, rotation);
+		}
+
+		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
+		{
+			return ObjectCloner.Clone(original, parent, true, position, rotation);
+		}
+
+		public static T Instantiate<T>(T original) where T : Object
+		{
+			return (T)ObjectCloner.Clone(original, null, false, null, null);
+		}
+
+		public static T Instantiate<T>(T original, Transform parent) where T : Object
+		{
+			return (T)ObjectCloner.Clone(original, parent, false, null, null);
+		}
+
+		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+		{
+			return (T)ObjectCloner.Clone(original, parent, worldPositionStays, null, null);
+		}
+
+		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+		{
+			return (T)ObjectCloner.Clone(original, null, true, position, rotation);
+		}
+
+		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+		{
+			return (T)ObjectCloner.Clone(original, parent, true, position, rotation);
+		}
+
+		// ---- Destroy ----
+
+		/// <summary>Destroys the object at the end of the frame (or t seconds later).</summary>
+		public static void Destroy(Object obj)
+		{
+			Destroy(obj, 0f);
+		}
+
+		public static void Destroy(Object obj, float t)
+		{
+			if (ReferenceEquals(obj, null))
+				return;
+			if (obj is Transform)
+			{
+				Debug.LogError("Destroying the transform component is not allowed; destroy the GameObject instead (" + obj.name + ").");
+				return;
+			}
+			Engine.ScheduleDestroy(obj, t);
+		}
+
+		public static void DestroyImmediate(Object obj)
+		{
+			DestroyImmediate(obj, false);
+		}
+
+		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+		{
+			if (ReferenceEquals(obj, null))
+				return;
+			if (obj is Transform)
+			{
+				Debug.LogError("Destroying the transform component is not allowed; destroy the GameObject instead (" + obj.name + ").");
+				return;
+			}
+			Engine.DestroyNow(obj);
+		}
+
+		/// <summary>Called when the object is destroyed; the engine's own types tear down here.</summary>
+		internal virtual void OnDestroyInternal()
+		{
+			m_Destroyed = true;
+		}
+
+		/// <summary>There are no scene loads, so this only checks the object is a root and marks it.</summary>
+		public static void DontDestroyOnLoad(Object target)
+		{
+			GameObject go = target as GameObject;
+			if (go == null && target is Component)
+				go = ((Component)target).gameObject;
+			if (go != null)
+			{
+				if (go.transform.parent != null)
+					Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
+				go.m_DontDestroyOnLoad = true;
+			}
+		}
+
+		// ---- Find ----
+
+		public static T FindObjectOfType<T>() where T : Object
+		{
+			return (T)FindObjectOfType(typeof(T));
+		}
+
+		public static Object FindObjectOfType(Type type)
+		{
+			foreach (Object o in Engine.EnumerateLiveObjects(type))
+				return o;
+			return null;
+		}
+
+		public static T[] FindObjectsOfType<T>() where T : Object
+		{
+			List<T> result = new List<T>();
+			foreach (Object o in Engine.EnumerateLiveObjects(typeof(T)))
+				result.Add((T)o);
+			return result.ToArray();
+		}
+
+		public static Object[] FindObjectsOfType(Type type)
+		{
+			List<Object> result = new List<Object>();
+			foreach (Object o in Engine.EnumerateLiveObjects(type))
+				result.Add(o);
+			return result.ToArray();
+		}
+	}
+}

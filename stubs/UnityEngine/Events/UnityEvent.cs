@@ -1,0 +1,69 @@
+// Stand-in for the Unity engine: UnityEngine.Events.UnityEvent and its generic forms.
+using System;
+
+namespace UnityEngine.Events
+{
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) { AddDelegate(call); }
+        public void RemoveListener(UnityAction call) { RemoveDelegate(call); }
+
+        public void Invoke()
+        {
+            foreach (var d in GetDelegates())
+            {
+                try { ((UnityAction)d)(); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+    }
+
+    [Serializable]
+    public abstract class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) { AddDelegate(call); }
+        public void RemoveListener(UnityAction<T0> call) { RemoveDelegate(call); }
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (var d in GetDelegates())
+            {
+                try { ((UnityAction<T0>)d)(arg0); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+    }
+
+    [Serializable]
+    public abstract class UnityEvent<T0, T1> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1> call) { AddDelegate(call); }
+        public void RemoveListener(UnityAction<T0, T1> call) { RemoveDelegate(call); }
+
+        public void Invoke(T0 arg0, T1 arg1)
+        {
+            foreach (var d in GetDelegates())
+            {
+                try { ((UnityAction<T0, T1>)d)(arg0, arg1); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+    }
+
+    [Serializable]
+    public abstract class UnityEvent<T0, T1, T2> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1, T2> call) { AddDelegate(call); }
+        public void RemoveListener(UnityAction<T0, T1, T2> call) { RemoveDelegate(call); }
+
+        public void Invoke(T0 arg0, T1 arg1, T2 arg2)
+        {
+            foreach (var d in GetDelegates())
+            {
+                try { ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+    }
+}

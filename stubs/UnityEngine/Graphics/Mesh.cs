@@ -1,0 +1,123 @@
+// Stand-in for the Unity engine: Mesh (vertex data held as set) and MeshFilter.
+namespace UnityEngine
+{
+    public sealed class Mesh : Object
+    {
+        private Vector3[] mVertices = new Vector3[0];
+        private Vector3[] mNormals = new Vector3[0];
+        private Vector2[] mUv = new Vector2[0];
+        private Vector2[] mUv2 = new Vector2[0];
+        private Color[] mColors = new Color[0];
+        private int[] mTriangles = new int[0];
+
+        public Mesh()
+        {
+        }
+
+        public Vector3[] vertices
+        {
+            get { return (Vector3[])mVertices.Clone(); }
+            set { mVertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
+        }
+
+        public Vector3[] normals
+        {
+            get { return (Vector3[])mNormals.Clone(); }
+            set { mNormals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
+        }
+
+        public Vector2[] uv
+        {
+            get { return (Vector2[])mUv.Clone(); }
+            set { mUv = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
+        }
+
+        public Vector2[] uv2
+        {
+            get { return (Vector2[])mUv2.Clone(); }
+            set { mUv2 = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
+        }
+
+        public Color[] colors
+        {
+            get { return (Color[])mColors.Clone(); }
+            set { mColors = value != null ? (Color[])value.Clone() : new Color[0]; }
+        }
+
+        public int[] triangles
+        {
+            get { return (int[])mTriangles.Clone(); }
+            set { mTriangles = value != null ? (int[])value.Clone() : new int[0]; }
+        }
+
+        public int vertexCount => mVertices.Length;
+
+        /// <summary>The box around the vertices.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                if (mVertices.Length == 0)
+                    return new Bounds(Vector3.zero, Vector3.zero);
+                Vector3 min = mVertices[0], max = mVertices[0];
+                foreach (var v in mVertices)
+                {
+                    min = new Vector3(System.Math.Min(min.x, v.x), System.Math.Min(min.y, v.y), System.Math.Min(min.z, v.z));
+                    max = new Vector3(System.Math.Max(max.x, v.x), System.Math.Max(max.y, v.y), System.Math.Max(max.z, v.z));
+                }
+                return new Bounds((min + max) * 0.5f, max - min);
+            }
+        }
+
+        public void Clear()
+        {
+            mVertices = new Vector3[0];
+            mNormals = new Vector3[0];
+            mUv = new Vector2[0];
+            mUv2 = new Vector2[0];
+            mColors = new Color[0];
+            mTriangles = new int[0];
+        }
+
+        public void MarkDynamic()
+        {
+        }
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        private Mesh mMesh;
+        private bool mOwnMesh;
+
+        public Mesh sharedMesh
+        {
+            get { return mMesh; }
+            set { mMesh = value; mOwnMesh = false; }
+        }
+
+        /// <summary>This filter's own mesh: the shared mesh is copied on first read, as in Unity.</summary>
+        public Mesh mesh
+        {
+            get
+            {
+                if (!mOwnMesh && mMesh != null)
+                {
+                    var copy = new Mesh
+                    {
+                        name = mMesh.name + " Instance",
+                        vertices = mMesh.vertices,
+                        normals = mMesh.normals,
+                        uv = mMesh.uv,
+                        uv2 = mMesh.uv2,
+                        colors = mMesh.colors,
+                        triangles = mMesh.triangles,
+                    };
+                    mMesh = copy;
+                }
+                mOwnMesh = true;
+                return mMesh;
+            }
+            set { mMesh = value; mOwnMesh = true; }
+        }
+    }
+}

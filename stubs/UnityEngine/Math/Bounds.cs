@@ -1,0 +1,254 @@
+// Stand-in for the Unity engine: Bounds (axis-aligned box), Ray and Plane, computed for real.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+	/// <summary>An axis-aligned bounding box.</summary>
+	[Serializable]
+	public struct Bounds : IEquatable<Bounds>
+	{
+		Vector3 m_Center;
+		Vector3 m_Extents;
+
+		public Bounds(Vector3 center, Vector3 size)
+		{
+			m_Center = center;
+			m_Extents = size * 0.5f;
+		}
+
+		public Vector3 center { get { return m_Center; } set { m_Center = value; } }
+		public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
+		public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
+		public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
+		public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
+
+		public void SetMinMax(Vector3 min, Vector3 max)
+		{
+			m_Extents = (max - min) * 0.5f;
+			m_Center = min + m_Extents;
+		}
+
+		public void Encapsulate(Vector3 point)
+		{
+			SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+		}
+
+		public void Encapsulate(Bounds bounds)
+		{
+			Encapsulate(bounds.center - bounds.extents);
+			Encapsulate(bounds.center + bounds.extents);
+		}
+
+		public void Expand(float amount)
+		{
+			amount *= 0.5f;
+			m_Extents += new Vector3(amount, amount, amount);
+		}
+
+		public void Expand(Vector3 amount)
+		{
+			m_Extents += amount * 0.5f;
+		}
+
+		public bool Intersects(Bounds bounds)
+		{
+			Vector3 aMin = min, aMax = max, bMin = bounds.min, bMax = bounds.max;
+			return aMin.x <= bMax.x && aMax.x >= bMin.x && aMin.y <= bMax.y && aMax.y >= bMin.y && aMin.z <= bMax.z && aMax.z >= bMin.z;
+		}
+
+		public bool Contains(Vector3 point)
+		{
+			Vector3 lo = min, hi = max;
+			return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
+		}
+
+		public Vector3 ClosestPoint(Vector3 point)
+		{
+			Vector3 lo = min, hi = max;
+			return new Vector3(Mathf.Clamp(point.x, lo.x, hi.x), Mathf.Clamp(point.y, lo.y, hi.y), Mathf.Clamp(point.z, lo.z, hi.z));
+		}
+
+		public float SqrDistance(Vector3 point)
+		{
+			return (ClosestPoint(point) - point).sqrMagnitude;
+		}
+
+		public bool IntersectRay(Ray ray)
+		{
+			float distance;
+			return IntersectRay(ray, out distance);
+		}
+
+		/// <summary>Slab test; distance is where the ray enters (0 when it starts inside).</summary>
+		public bool IntersectRay(Ray ray, out float distance)
+		{
+			Vector3 lo = min, hi = max;
+			float tMin = float.NegativeInfinity;
+			float tMax = float.PositiveInfinity;
+			for (int i = 0; i < 3; i++)
+			{
+				float o = ray.origin[i];
+				float d = ray.direction[i];
+				if (Math.Abs(d) < 1e-12f)
+				{
+					if (o < lo[i] || o > hi[i])
+					{
+						distance = 0f;
+						return false;
+					}
+					continue;
+				}
+				float t1 = (lo[i] - o) / d;
+				float t2 = (hi[i] - o) / d;
+				if (t1 > t2)
+				{
+					float t = t1;
+					t1 = t2;
+					t2 = t;
+				}
+				tMin = Math.Max(tMin, t1);
+				tMax = Math.Min(tMax, t2);
+				if (tMin > tMax)
+				{
+					distance = 0f;
+					return false;
+				}
+			}
+			if (tMax < 0f)
+			{
+				distance = 0f;
+				return false;
+			}
+			distance = tMin > 0f ? tMin : 0f;
+			return true;
+		}
+
+		public static bool operator ==(Bounds lhs, Bounds rhs) { return lhs.center == rhs.center && lhs.extents == rhs.extents; }
+		public static bool operator !=(Bounds lhs, Bounds rhs) { return !(lhs == rhs); }
+
+		public bool Equals(Bounds other) { return center.Equals(other.center) && extents.Equals(other.extents); }
+		public override bool Equals(object other) { return other is Bounds && Equals((Bounds)other); }
+		public override int GetHashCode() { return center.GetHashCode() ^ (extents.GetHashCode() << 2); }
+
+		public override string ToString()
+		{
+			return "Center: " + m_Center + ", Extents: " + m_Extents;
+		}
+	}
+
+	/// <summary>A ray: an origin and a normalized direction.</summary>
+	public struct Ray
+	{
+		Vector3 m_Origin;
+		Vector3 m_Direction;
+
+		public Ray(Vector3 origin, Vector3 direction)
+		{
+			m_Origin = origin;
+			m_Direction = direction.normalized;
+		}
+
+		public Vector3 origin { get { return m_Origin; } set { m_Origin = value; } }
+		public Vector3 direction { get { return m_Direction; } set { m_Direction = value.normalized; } }
+
+		public Vector3 GetPoint(float distance)
+		{
+			return m_Origin + m_Direction * distance;
+		}
+
+		public override string ToString()
+		{
+			return string.Format(CultureInfo.InvariantCulture, "Origin: {0}, Dir: {1}", m_Origin, m_Direction);
+		}
+	}
+
+	/// <summary>An infinite plane: a normal and the distance from the origin along it.</summary>
+	public struct Plane
+	{
+		Vector3 m_Normal;
+		float m_Distance;
+
+		public Plane(Vector3 inNormal, Vector3 inPoint)
+		{
+			m_Normal = inNormal.normalized;
+			m_Distance = -Vector3.Dot(m_Normal, inPoint);
+		}
+
+		public Plane(Vector3 inNormal, float d)
+		{
+			m_Normal = inNormal.normalized;
+			m_Distance = d;
+		}
+
+		public Plane(Vector3 a, Vector3 b, Vector3 c)
+		{
+			m_Normal = Vector3.Normalize(Vector3.Cross(b - a, c - a));
+			m_Distance = -Vector3.Dot(m_Normal, a);
+		}
+
+		public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
+		public float distance { get { return m_Distance; } set { m_Distance = value; } }
+
+		public Plane flipped { get { return new Plane(-m_Normal, -m_Distance); } }
+
+		public void SetNormalAndPosition(Vector3 inNormal, Vector3 inPoint)
+		{
+			m_Normal = inNormal.normalized;
+			m_Distance = -Vector3.Dot(m_Normal, inPoint);
+		}
+
+		public void Set3Points(Vector3 a, Vector3 b, Vector3 c)
+		{
+			this = new Plane(a, b, c);
+		}
+
+		public void Flip()
+		{
+			m_Normal = -m_Normal;
+			m_Distance = -m_Distance;
+		}
+
+		public Vector3 ClosestPointOnPlane(Vector3 point)
+		{
+			float d = Vector3.Dot(m_Normal, point) + m_Distance;
+			return point - m_Normal * d;
+		}
+
+		public float GetDistanceToPoint(Vector3 point)
+		{
+			return Vector3.Dot(m_Normal, point) + m_Distance;
+		}
+
+		public bool GetSide(Vector3 point)
+		{
+			return Vector3.Dot(m_Normal, point) + m_Distance > 0f;
+		}
+
+		public bool SameSide(Vector3 inPt0, Vector3 inPt1)
+		{
+			float d0 = GetDistanceToPoint(inPt0);
+			float d1 = GetDistanceToPoint(inPt1);
+			return (d0 > 0f && d1 > 0f) || (d0 <= 0f && d1 <= 0f);
+		}
+
+		/// <summary>True when the ray hits the plane in front of its origin; enter is the distance along it.</summary>
+		public bool Raycast(Ray ray, out float enter)
+		{
+			float vdot = Vector3.Dot(ray.direction, m_Normal);
+			float ndot = -Vector3.Dot(ray.origin, m_Normal) - m_Distance;
+			if (Mathf.Approximately(vdot, 0f))
+			{
+				enter = 0f;
+				return false;
+			}
+			enter = ndot / vdot;
+			return enter > 0f;
+		}
+
+		public override string ToString()
+		{
+			return string.Format(CultureInfo.InvariantCulture, "(normal:{0}, distance:{1:F1})", m_Normal, m_Distance);
+		}
+	}
+}

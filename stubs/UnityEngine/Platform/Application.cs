@@ -1,0 +1,219 @@
+// Stand-in for the Unity engine: Application (platform, paths, version, quit, URLs, log event)
+// and the enums it reports. OpenURL only logs: nothing is opened.
+using System;
+using System.IO;
+
+namespace UnityEngine
+{
+	/// <summary>The platform the player runs on.</summary>
+	public enum RuntimePlatform
+	{
+		OSXEditor = 0,
+		OSXPlayer = 1,
+		WindowsPlayer = 2,
+		WindowsEditor = 7,
+		IPhonePlayer = 8,
+		Android = 11,
+		LinuxPlayer = 13,
+		LinuxEditor = 16,
+		WebGLPlayer = 17,
+	}
+
+	/// <summary>How the device reaches the network.</summary>
+	public enum NetworkReachability
+	{
+		NotReachable = 0,
+		ReachableViaCarrierDataNetwork = 1,
+		ReachableViaLocalAreaNetwork = 2,
+	}
+
+	/// <summary>The language of the device.</summary>
+	public enum SystemLanguage
+	{
+		English = 10,
+		French = 14,
+		German = 15,
+		Italian = 21,
+		Japanese = 22,
+		Korean = 23,
+		Portuguese = 28,
+		Russian = 30,
+		Spanish = 34,
+		ChineseSimplified = 40,
+		ChineseTraditional = 41,
+		Unknown = 42,
+	}
+
+	/// <summary>Facts about the running player, and quitting it.</summary>
+	public static class Application
+	{
+		public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+		static readonly object s_LogLock = new object();
+		static LogCallback s_LogHandlers;
+		static LogCallback s_LogHandlersThreaded;
+
+		/// <summary>Raised on the main thread for each log message.</summary>
+		public static event LogCallback logMessageReceived
+		{
+			add
+			{
+				lock (s_LogLock)
+					s_LogHandlers += value;
+			}
+			remove
+			{
+				lock (s_LogLock)
+					s_LogHandlers -= value;
+			}
+		}
+
+		/// <summary>Raised for each log message on whatever thread logged it.</summary>
+		public static event LogCallback logMessageReceivedThreaded
+		{
+			add
+			{
+				lock (s_LogLock)
+					s_LogHandlersThreaded += value;
+			}
+			remove
+			{
+				lock (s_LogLock)
+					s_LogHandlersThreaded -= value;
+			}
+		}
+
+		[ThreadStatic]
+		static bool s_InLogHandler;
+
+		internal static void RaiseLog(string condition, string stackTrace, LogType type)
+		{
+			if (s_InLogHandler)
+				return;
+			LogCallback main;
+			LogCallback threaded;
+			lock (s_LogLock)
+			{
+				main = s_LogHandlers;
+				threaded = s_LogHandlersThreaded;
+			}
+			s_InLogHandler = true;
+			try
+			{
+				if (threaded != null)
+					threaded(condition, stackTrace, type);
+				if (main != null)
+				{
+					if (Engine.IsMainThread)
+						main(condition, stackTrace, type);
+					else
+						Engine.Post(() => main(condition, stackTrace, type));
+				}
+			}
+			catch (Exception e)
+			{
+				Console.Out.WriteLine("Exception in a log handler: " + e);
+			}
+			finally
+			{
+				s_InLogHandler = false;
+			}
+		}
+
+		/// <summary>The platform reported to the game; LinuxPlayer unless the host sets another.</summary>
+		public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+
+		public static bool isEditor
+		{
+			get { return false; }
+		}
+
+		public static bool isPlaying
+		{
+			get { return true; }
+		}
+
+		public static bool isMobilePlatform
+		{
+			get { return platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer; }
+		}
+
+		public static bool isFocused { get; internal set; } = true;
+
+		public static bool runInBackground { get; set; }
+
+		/// <summary>Network reachability; the host can set NotReachable to play offline.</summary>
+		public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
+
+		public static int targetFrameRate { get; set; } = -1;
+
+		public static string version { get; set; } = "1.0";
+
+		public static string identifier { get; set; } = "com.example.game";
+
+		public static string productName { get; set; } = "Game";
+
+		public static string companyName { get; set; } = "";
+
+		public static string unityVersion
+		{
+			get { return "2017.4.0f1"; }
+		}
+
+		public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+
+		/// <summary>Writable per-user folder; Engine.PersistentDataPath, else a folder under the temp directory.</summary>
+		public static string persistentDataPath
+		{
+			get
+			{
+				string path = Engine.PersistentDataPath;
+				if (string.IsNullOrEmpty(path))
+				{
+					path = Path.Combine(Path.GetTempPath(), "unity-standin", "persistent");
+					Engine.PersistentDataPath = path;
+				}
+				Directory.CreateDirectory(path);
+				return path;
+			}
+		}
+
+		public static string temporaryCachePath
+		{
+			get
+			{
+				string path = Path.Combine(persistentDataPath, "cache");
+				Directory.CreateDirectory(path);
+				return path;
+			}
+		}
+
+		public static string dataPath
+		{
+			get { return Engine.ResourcesPath ?? AppDomain.CurrentDomain.BaseDirectory; }
+		}
+
+		public static string streamingAssetsPath
+		{
+			get { return Path.Combine(dataPath, "StreamingAssets"); }
+		}
+
+		/// <summary>Asks the player to quit after this frame (the host's Run loop stops).</summary>
+		public static void Quit()
+		{
+			Debug.Log("Application.Quit requested");
+			Engine.QuitRequested = true;
+		}
+
+		public static void Quit(int exitCode)
+		{
+			Quit();
+		}
+
+		/// <summary>Nothing is opened here; the URL is logged.</summary>
+		public static void OpenURL(string url)
+		{
+			Debug.Log("Application.OpenURL: " + url);
+		}
+	}
+}

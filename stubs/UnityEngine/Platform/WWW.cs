@@ -1,0 +1,582 @@
+// Stand-in for the Unity engine: WWW and WWWForm, doing real HTTP (GET without data, POST with
+// it, the given headers) on a background task, and file:// reads. A coroutine yielding a WWW
+// resumes when it is done. Also AssetBundle/AssetBundleRequest, which hold the assets a host
+// gives them: the engine's bundle format is not read here.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace UnityEngine
+{
+	/// <summary>A download (or upload with POST data) from a URL.</summary>
+	public class WWW : CustomYieldInstruction, IDisposable
+	{
+		static readonly HttpClient s_Client = CreateClient();
+
+		readonly string m_Url;
+		readonly CancellationTokenSource m_Cancel = new CancellationTokenSource();
+		volatile bool m_Done;
+		byte[] m_Bytes = new byte[0];
+		string m_Text;
+		string m_Error;
+		Dictionary<string, string> m_ResponseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		long m_BytesDownloaded;
+		bool m_Disposed;
+
+		static HttpClient CreateClient()
+		{
+			HttpClientHandler handler = new HttpClientHandler();
+			handler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+			handler.UseCookies = false;
+			HttpClient client = new HttpClient(handler);
+			client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
+			return client;
+		}
+
+		public WWW(string url) : this(url, (byte[])null, null)
+		{
+		}
+
+		public WWW(string url, WWWForm form) : this(url, form != null ? form.data : null, form != null ? form.headers : null)
+		{
+		}
+
+		public WWW(string url, byte[] postData) : this(url, postData, null)
+		{
+		}
+
+		/// <summary>GET when postData is null, else POST of postData; headers go on the request.</summary>
+		public WWW(string url, byte[] postData, Dictionary<string, string> headers)
+		{
+			m_Url = url;
+			Dictionary<string, string> copy = headers != null ? new Dictionary<string, string>(headers) : new Dictionary<string, string>();
+			Task.Run(() => Run(url, postData, copy));
+		}
+
+		public string url
+		{
+			get { return m_Url; }
+		}
+
+		public bool isDone
+		{
+			get { return m_Done; }
+		}
+
+		public override bool keepWaiting
+		{
+			get { return !m_Done; }
+		}
+
+		public float progress
+		{
+			get { return m_Done ? 1f : 0f; }
+		}
+
+		public float uploadProgress
+		{
+			get { return m_Done ? 1f : 0f; }
+		}
+
+		public int bytesDownloaded
+		{
+			get { return (int)Interlocked.Read(ref m_BytesDownloaded); }
+		}
+
+		/// <summary>Null on success; "404 Not Found" and the like for an HTTP error, or the failure.</summary>
+		public string error
+		{
+			get { return m_Done ? m_Error : null; }
+		}
+
+		public Dictionary<string, string> responseHeaders
+		{
+			get { return m_Done ? m_ResponseHeaders : new Dictionary<string, string>(); }
+		}
+
+		public byte[] bytes
+		{
+			get
+			{
+				if (!m_Done)
+				{
+					Debug.LogError("You are trying to load data from a www stream which has not completed the download yet.");
+					return new byte[0];
+				}
+				return m_Bytes;
+			}
+		}
+
+		public string text
+		{
+			get
+			{
+				if (!m_Done)
+				{
+					Debug.LogError("You are trying to load data from a www stream which has not completed the download yet.");
+					return "";
+				}
+				if (m_Text == null)
+				{
+					int start = m_Bytes.Length >= 3 && m_Bytes[0] == 0xEF && m_Bytes[1] == 0xBB && m_Bytes[2] == 0xBF ? 3 : 0;
+					m_Text = Encoding.UTF8.GetString(m_Bytes, start, m_Bytes.Length - start);
+				}
+				return m_Text;
+			}
+		}
+
+		/// <summary>A texture of the downloaded image's size (PNG header read; 8x8 otherwise). Pixels are not decoded.</summary>
+		public Texture2D texture
+		{
+			get
+			{
+				byte[] data = bytes;
+				int w = 8, h = 8;
+				if (data.Length >= 24 && data[0] == 0x89 && data[1] == (byte)'P' && data[2] == (byte)'N' && data[3] == (byte)'G')
+				{
+					w = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
+					h = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
+				}
+				Texture2D tex = new Texture2D(w, h);
+				tex.name = Path.GetFileNameWithoutExtension(m_Url ?? "");
+				return tex;
+			}
+		}
+
+		public AudioClip GetAudioClip()
+		{
+			AudioClip clip = new AudioClip();
+			clip.name = Path.GetFileNameWithoutExtension(m_Url ?? "");
+			return clip;
+		}
+
+		public AudioClip GetAudioClip(bool threeD)
+		{
+			return GetAudioClip();
+		}
+
+		public AudioClip GetAudioClip(bool threeD, bool stream)
+		{
+			return GetAudioClip();
+		}
+
+		/// <summary>The engine's bundle format is not read: logs the error Unity gives for data that is no bundle, and gives null.</summary>
+		public AssetBundle assetBundle
+		{
+			get
+			{
+				if (!m_Done)
+					return null;
+				Debug.LogError("The AssetBundle '" + m_Url + "' can't be loaded because it is not a valid AssetBundle.");
+				return null;
+			}
+		}
+
+		public void Dispose()
+		{
+			if (m_Disposed)
+				return;
+			m_Disposed = true;
+			m_Cancel.Cancel();
+		}
+
+		async Task Run(string url, byte[] postData, Dictionary<string, string> headers)
+		{
+			try
+			{
+				Uri uri;
+				if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
+				{
+					m_Error = "Malformed URL";
+					return;
+				}
+				if (uri.IsFile)
+				{
+					string path = uri.LocalPath;
+					if (!File.Exists(path))
+					{
+						m_Error = "Couldn't open file " + path;
+						return;
+					}
+					m_Bytes = File.ReadAllBytes(path);
+					Interlocked.Exchange(ref m_BytesDownloaded, m_Bytes.Length);
+					return;
+				}
+				using (HttpRequestMessage request = new HttpRequestMessage(postData != null ? HttpMethod.Post : HttpMethod.Get, uri))
+				{
+					if (postData != null)
+						request.Content = new ByteArrayContent(postData);
+					bool contentTypeSet = false;
+					foreach (KeyValuePair<string, string> kv in headers)
+					{
+						if (string.Equals(kv.Key, "Content-Type", StringComparison.OrdinalIgnoreCase))
+						{
+							if (request.Content != null)
+							{
+								request.Content.Headers.Remove("Content-Type");
+								request.Content.Headers.TryAddWithoutValidation("Content-Type", kv.Value);
+								contentTypeSet = true;
+							}
+							continue;
+						}
+						if (!request.Headers.TryAddWithoutValidation(kv.Key, kv.Value) && request.Content != null)
+							request.Content.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
+					}
+					if (request.Content != null && !contentTypeSet)
+						request.Content.Headers.TryAddWithoutValidation("Content-Type", "application/x-www-form-urlencoded");
+					using (HttpResponseMessage response = await s_Client.SendAsync(request, m_Cancel.Token).ConfigureAwait(false))
+					{
+						Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+						responseHeaders["STATUS"] = "HTTP/" + response.Version + " " + (int)response.StatusCode + " " + response.ReasonPhrase;
+						foreach (KeyValuePair<string, IEnumerable<string>> h in response.Headers)
+							responseHeaders[h.Key] = string.Join(", ", h.Value);
+						if (response.Content != null)
+						{
+							foreach (KeyValuePair<string, IEnumerable<string>> h in response.Content.Headers)
+								responseHeaders[h.Key] = string.Join(", ", h.Value);
+							m_Bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+						}
+						Interlocked.Exchange(ref m_BytesDownloaded, m_Bytes.Length);
+						m_ResponseHeaders = responseHeaders;
+						int code = (int)response.StatusCode;
+						if (code >= 400)
+							m_Error = code + " " + response.ReasonPhrase;
+					}
+				}
+			}
+			catch (OperationCanceledException)
+			{
+				m_Error = "Request aborted";
+			}
+			catch (HttpRequestException e)
+			{
+				m_Error = "Cannot connect to destination host (" + (e.InnerException != null ? e.InnerException.Message : e.Message) + ")";
+			}
+			catch (Exception e)
+			{
+				m_Error = e.Message;
+			}
+			finally
+			{
+				m_Done = true;
+			}
+		}
+
+		/// <summary>Percent-encodes a string for a URL (spaces as '+').</summary>
+		public static string EscapeURL(string s)
+		{
+			return EscapeURL(s, Encoding.UTF8);
+		}
+
+		public static string EscapeURL(string s, Encoding e)
+		{
+			if (s == null)
+				return null;
+			StringBuilder sb = new StringBuilder();
+			foreach (byte b in e.GetBytes(s))
+			{
+				char c = (char)b;
+				if ((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '-' || c == '_' || c == '.' || c == '*')
+					sb.Append(c);
+				else if (c == ' ')
+					sb.Append('+');
+				else
+					sb.Append('%').Append(((int)b).ToString("x2"));
+			}
+			return sb.ToString();
+		}
+
+		public static string UnEscapeURL(string s)
+		{
+			return UnEscapeURL(s, Encoding.UTF8);
+		}
+
+		public static string UnEscapeURL(string s, Encoding e)
+		{
+			if (s == null)
+				return null;
+			List<byte> bytes = new List<byte>();
+			for (int i = 0; i < s.Length; i++)
+			{
+				char c = s[i];
+				if (c == '+')
+				{
+					bytes.Add((byte)' ');
+				}
+				else if (c == '%' && i + 2 < s.Length)
+				{
+					bytes.Add(Convert.ToByte(s.Substring(i + 1, 2), 16));
+					i += 2;
+				}
+				else
+				{
+					bytes.AddRange(e.GetBytes(c.ToString()));
+				}
+			}
+			return e.GetString(bytes.ToArray());
+		}
+	}
+
+	/// <summary>Form fields for a POST: url-encoded, or multipart when binary data is added.</summary>
+	public class WWWForm
+	{
+		readonly List<string> m_Names = new List<string>();
+		readonly List<byte[]> m_Values = new List<byte[]>();
+		readonly List<string> m_FileNames = new List<string>();
+		readonly List<string> m_Types = new List<string>();
+		readonly string m_Boundary = "----unityformboundary" + Guid.NewGuid().ToString("N").Substring(0, 16);
+		bool m_ContainsFiles;
+
+		public void AddField(string fieldName, string value)
+		{
+			AddField(fieldName, value, Encoding.UTF8);
+		}
+
+		public void AddField(string fieldName, string value, Encoding e)
+		{
+			m_Names.Add(fieldName);
+			m_Values.Add(e.GetBytes(value ?? ""));
+			m_FileNames.Add(null);
+			m_Types.Add("text/plain; charset=\"" + e.WebName + "\"");
+		}
+
+		public void AddField(string fieldName, int i)
+		{
+			AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
+		}
+
+		public void AddBinaryData(string fieldName, byte[] contents)
+		{
+			AddBinaryData(fieldName, contents, null, null);
+		}
+
+		public void AddBinaryData(string fieldName, byte[] contents, string fileName)
+		{
+			AddBinaryData(fieldName, contents, fileName, null);
+		}
+
+		public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType)
+		{
+			m_ContainsFiles = true;
+			m_Names.Add(fieldName);
+			m_Values.Add(contents ?? new byte[0]);
+			m_FileNames.Add(fileName ?? fieldName + ".dat");
+			m_Types.Add(mimeType ?? "application/octet-stream");
+		}
+
+		public Dictionary<string, string> headers
+		{
+			get
+			{
+				Dictionary<string, string> h = new Dictionary<string, string>();
+				h["Content-Type"] = m_ContainsFiles ? "multipart/form-data; boundary=\"" + m_Boundary + "\"" : "application/x-www-form-urlencoded";
+				return h;
+			}
+		}
+
+		public byte[] data
+		{
+			get
+			{
+				if (!m_ContainsFiles)
+				{
+					StringBuilder sb = new StringBuilder();
+					for (int i = 0; i < m_Names.Count; i++)
+					{
+						if (i > 0)
+							sb.Append('&');
+						sb.Append(WWW.EscapeURL(m_Names[i])).Append('=').Append(WWW.EscapeURL(Encoding.UTF8.GetString(m_Values[i])));
+					}
+					return Encoding.UTF8.GetBytes(sb.ToString());
+				}
+				using (MemoryStream ms = new MemoryStream())
+				{
+					Action<string> write = s =>
+					{
+						byte[] b = Encoding.UTF8.GetBytes(s);
+						ms.Write(b, 0, b.Length);
+					};
+					for (int i = 0; i < m_Names.Count; i++)
+					{
+						write("--" + m_Boundary + "\r\n");
+						write("Content-Type: " + m_Types[i] + "\r\n");
+						write("Content-disposition: form-data; name=\"" + m_Names[i] + "\"");
+						if (m_FileNames[i] != null)
+							write("; filename=\"" + m_FileNames[i] + "\"");
+						write("\r\n\r\n");
+						ms.Write(m_Values[i], 0, m_Values[i].Length);
+						write("\r\n");
+					}
+					write("--" + m_Boundary + "--\r\n");
+					return ms.ToArray();
+				}
+			}
+		}
+	}
+
+	/// <summary>A bundle of assets. The engine's bundle files are not read; a bundle holds the assets given to it.</summary>
+	public class AssetBundle : Object
+	{
+		readonly List<Object> m_Assets = new List<Object>();
+
+		/// <summary>A bundle holding the given assets (for the host and tests).</summary>
+		public static AssetBundle Create(string name, params Object[] assets)
+		{
+			AssetBundle b = new AssetBundle();
+			b.name = name;
+			if (assets != null)
+				b.m_Assets.AddRange(assets);
+			return b;
+		}
+
+		/// <summary>The bundle format is not read here: gives null, logging why.</summary>
+		public static AssetBundle LoadFromFile(string path)
+		{
+			Debug.LogError("Unable to read header from archive file: " + path);
+			return null;
+		}
+
+		public static AssetBundle LoadFromMemory(byte[] binary)
+		{
+			Debug.LogError("Unable to read header from archive in memory.");
+			return null;
+		}
+
+		public bool isStreamedSceneAssetBundle
+		{
+			get { return false; }
+		}
+
+		public bool Contains(string name)
+		{
+			foreach (Object o in m_Assets)
+			{
+				if (o != null && string.Equals(o.name, name, StringComparison.OrdinalIgnoreCase))
+					return true;
+			}
+			return false;
+		}
+
+		public string[] GetAllAssetNames()
+		{
+			List<string> names = new List<string>();
+			foreach (Object o in m_Assets)
+			{
+				if (o != null)
+					names.Add(o.name);
+			}
+			return names.ToArray();
+		}
+
+		public Object LoadAsset(string name)
+		{
+			return LoadAsset(name, typeof(Object));
+		}
+
+		public T LoadAsset<T>(string name) where T : Object
+		{
+			return (T)LoadAsset(name, typeof(T));
+		}
+
+		public Object LoadAsset(string name, Type type)
+		{
+			string shortName = Path.GetFileNameWithoutExtension(name ?? "");
+			foreach (Object o in m_Assets)
+			{
+				if (o != null && type.IsInstanceOfType(o) && (string.Equals(o.name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(o.name, shortName, StringComparison.OrdinalIgnoreCase)))
+					return o;
+			}
+			return null;
+		}
+
+		public AssetBundleRequest LoadAssetAsync(string name)
+		{
+			return LoadAssetAsync(name, typeof(Object));
+		}
+
+		public AssetBundleRequest LoadAssetAsync<T>(string name)
+		{
+			return LoadAssetAsync(name, typeof(T));
+		}
+
+		public AssetBundleRequest LoadAssetAsync(string name, Type type)
+		{
+			AssetBundleRequest r = new AssetBundleRequest();
+			Object o = LoadAsset(name, type);
+			r.m_AllAssets = o != null ? new[] { o } : new Object[0];
+			Engine.CompleteNextFrame(r);
+			return r;
+		}
+
+		public Object[] LoadAllAssets()
+		{
+			return LoadAllAssets(typeof(Object));
+		}
+
+		public T[] LoadAllAssets<T>() where T : Object
+		{
+			List<T> list = new List<T>();
+			foreach (Object o in m_Assets)
+			{
+				T t = o as T;
+				if (t != null)
+					list.Add(t);
+			}
+			return list.ToArray();
+		}
+
+		public Object[] LoadAllAssets(Type type)
+		{
+			List<Object> list = new List<Object>();
+			foreach (Object o in m_Assets)
+			{
+				if (o != null && type.IsInstanceOfType(o))
+					list.Add(o);
+			}
+			return list.ToArray();
+		}
+
+		public AssetBundleRequest LoadAllAssetsAsync()
+		{
+			AssetBundleRequest r = new AssetBundleRequest();
+			r.m_AllAssets = LoadAllAssets();
+			Engine.CompleteNextFrame(r);
+			return r;
+		}
+
+		public void Unload(bool unloadAllLoadedObjects)
+		{
+			if (unloadAllLoadedObjects)
+			{
+				foreach (Object o in m_Assets)
+				{
+					if (!ReferenceEquals(o, null))
+						Object.DestroyImmediate(o);
+				}
+			}
+			m_Assets.Clear();
+			Object.DestroyImmediate(this);
+		}
+	}
+
+	/// <summary>An asynchronous load from an AssetBundle.</summary>
+	public class AssetBundleRequest : AsyncOperation
+	{
+		internal Object[] m_AllAssets = new Object[0];
+
+		public Object asset
+		{
+			get { return m_AllAssets.Length > 0 ? m_AllAssets[0] : null; }
+		}
+
+		public Object[] allAssets
+		{
+			get { return m_AllAssets; }
+		}
+	}
+}

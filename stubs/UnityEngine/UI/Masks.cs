@@ -1,0 +1,17 @@
+// Stand-in for the Unity engine: UnityEngine.UI.Mask and RectMask2D (they clip nothing here).
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class Mask : UIBehaviour
+    {
+        public bool showMaskGraphic { get; set; } = true;
+
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class RectMask2D : UIBehaviour
+    {
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+}

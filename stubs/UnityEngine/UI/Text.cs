@@ -1,0 +1,71 @@
+// Stand-in for the Unity engine: UnityEngine.UI.Text. Holds its string and settings; its preferred
+// size is estimated from the character count and font size (no glyphs are laid out).
+namespace UnityEngine.UI
+{
+    public class Text : MaskableGraphic
+    {
+        private string mText = "";
+
+        public virtual string text
+        {
+            get { return mText; }
+            set { mText = value ?? ""; }
+        }
+
+        public Font font { get; set; }
+
+        public int fontSize { get; set; } = 14;
+
+        public FontStyle fontStyle { get; set; } = FontStyle.Normal;
+
+        public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
+
+        public bool supportRichText { get; set; } = true;
+
+        public bool resizeTextForBestFit { get; set; }
+
+        public float lineSpacing { get; set; } = 1f;
+
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+
+        public VerticalWrapMode verticalOverflow { get; set; }
+
+        private string[] Lines => mText.Split('\n');
+
+        public float preferredWidth
+        {
+            get
+            {
+                int longest = 0;
+                foreach (var line in Lines)
+                    longest = System.Math.Max(longest, line.Length);
+                return longest * fontSize * 0.5f;
+            }
+        }
+
+        public float preferredHeight => Lines.Length * fontSize * lineSpacing;
+    }
+
+    public enum HorizontalWrapMode
+    {
+        Wrap = 0,
+        Overflow = 1,
+    }
+
+    public enum VerticalWrapMode
+    {
+        Truncate = 0,
+        Overflow = 1,
+    }
+}
+
+namespace UnityEngine
+{
+    public enum FontStyle
+    {
+        Normal = 0,
+        Bold = 1,
+        Italic = 2,
+        BoldAndItalic = 3,
+    }
+}
