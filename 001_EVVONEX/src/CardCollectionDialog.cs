@@ -557,7 +557,7 @@ public class CardCollectionDialog : DialogBaseWithListener
                 if (Fusion != null && (!cards[i].IsXpCard || cards[i].IsStarUpMaterial))
                     cards.RemoveAt(i);
             }
-            else if (_editDeckShowing && !cards[i].TagBits[(int)ProtoCard.Tags.playable])
+            else if (_editDeckShowing && !cards[i].TagBits[ProtoCard.ProtoCardTagBits.Battle_Pos])
                 cards.RemoveAt(i);
         }
 

@@ -328,13 +328,13 @@ public class CardImprove : MonoBehaviour
 	private void SetupFusionStats()
 	{
 		RTSCardInstanceData instance = Anvil.BuilderSim.CardManager.GetInstance(_currentCardIdx);
-		FuseCardCommand fuseCardCommand = new FuseCardCommand(_currentCardIdx, GetFusingCardIds(), failForGem: false);
+		FuseCardCommand fuseCardCommand = new FuseCardCommand(_currentCardIdx, GetFusingCardIds(), isStarUp: false);
 		if (fuseCardCommand.GetCosts(Anvil.BuilderSim) != null)
 		{
 			BuilderResourceCost builderResourceCost = fuseCardCommand.GetCosts(Anvil.BuilderSim)[0] as BuilderResourceCost;
 			PowerupButton.Init("Level Up", builderResourceCost.Resource, builderResourceCost.Amount);
 		}
-		FuseCardCommand fuseCardCommand2 = new FuseCardCommand(_currentCardIdx, GetFusingCardIds(), failForGem: true);
+		FuseCardCommand fuseCardCommand2 = new FuseCardCommand(_currentCardIdx, GetFusingCardIds(), isStarUp: true);
 		if (fuseCardCommand2.GetCosts(Anvil.BuilderSim) != null)
 		{
 			Cost[] costs = fuseCardCommand2.GetCosts(Anvil.BuilderSim);
@@ -572,7 +572,7 @@ public class CardImprove : MonoBehaviour
 		SetupStarStats(instance, CardToImproveLevelBefore, CardToImproveLevelAfter);
 		StarupButton.gameObject.SetActive(value: true);
 		PowerupButton.gameObject.SetActive(value: false);
-		FuseCardCommand fuseCardCommand = new FuseCardCommand(_currentCardIdx, GetFusingCardIds(), failForGem: true);
+		FuseCardCommand fuseCardCommand = new FuseCardCommand(_currentCardIdx, GetFusingCardIds(), isStarUp: true);
 		StarupButton.SetValid(fuseCardCommand.RequirementsMet(Anvil.BuilderSim, null));
 		if (CardData.IsMaxLevel() && CardData.IsMaxStars())
 		{

@@ -383,14 +383,14 @@ public class OtherPlayerActionMenu : DialogBase
             socialDialog.SwitchTab(SocialDialog.Tab.Profile, true);
             // The profile is always built with following set to true, whatever the real follow
             // state.
-            socialDialog.SetupProfile(UserInfo.CreateFrom(setupData.otherBFID, setupData.otherUserName, setupData.level, setupData.trophies, setupData.patron, setupData.mutual, following: true));
+            socialDialog.SetupProfile(UserInfo.CreateFrom(setupData.otherBFID, setupData.otherUserName, setupData.level, setupData.trophies, setupData.patron, setupData.mutual));
         }
         else
         {
             UIManager.Instance.PushDialog<SocialDialog>(new SocialDialog.SetupState
             {
                 Tab = SocialDialog.Tab.Profile,
-                User = UserInfo.CreateFrom(setupData.otherBFID, setupData.otherUserName, setupData.level, setupData.trophies, setupData.patron, setupData.mutual, following: true)
+                User = UserInfo.CreateFrom(setupData.otherBFID, setupData.otherUserName, setupData.level, setupData.trophies, setupData.patron, setupData.mutual)
             });
         }
     }
@@ -484,7 +484,7 @@ public class OtherPlayerActionMenu : DialogBase
                 // The follow is recorded locally and the label changes before the server answers.
                 // FollowResponse redraws the label from the local state if the request fails.
                 Anvil.Session.FollowUser(setupData.otherBFID, FollowResponse);
-                FollowerManagerUX.Instance.AddFollowing(UserInfo.CreateFrom(setupData.otherBFID, setupData.otherUserName, setupData.level, setupData.trophies, setupData.patron, setupData.mutual, following: true), false);
+                FollowerManagerUX.Instance.AddFollowing(UserInfo.CreateFrom(setupData.otherBFID, setupData.otherUserName, setupData.level, setupData.trophies, setupData.patron, setupData.mutual), false);
                 if (setupData.mutual)
                 {
                     FollowAction.text = "UNFRIEND";

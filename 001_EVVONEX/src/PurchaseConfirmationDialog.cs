@@ -126,7 +126,7 @@ public class PurchaseConfirmationDialog : DialogBaseWithListener
 				// Warns when the purchase would reach or pass the rank's slot limit (base plus
 				// purchasable). With a limit of 10, 8 owned and 5 bought, the box says only 2 will
 				// be received.
-				if (_shopItem.Type == ProtoShopItem.ProtoShopItemType.connectionslots && currentRank.ConnectionSlots + currentRank.PurchasableConnectionSlots <= Anvil.BuilderSim.ConnectionSlots + _shopItem.Quantity)
+				if (_shopItem.Type == ProtoShopItem.ProtoShopItemType.connections && currentRank.ConnectionSlots + currentRank.PurchasableConnectionSlots <= Anvil.BuilderSim.ConnectionSlots + _shopItem.Quantity)
 				{
 					UIManager.Instance.ShowMessageBox(MessageBox.ButtonState.CheckAndX, "Are you sure?", "You will only receive " + ((currentRank.ConnectionSlots + currentRank.PurchasableConnectionSlots) - Anvil.BuilderSim.ConnectionSlots) + " connection slots as you already have " + Anvil.BuilderSim.ConnectionSlots + "/" + (currentRank.ConnectionSlots + currentRank.PurchasableConnectionSlots), "Purchase", "Cancel",
 						delegate

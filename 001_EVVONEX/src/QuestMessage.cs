@@ -530,7 +530,7 @@ public class QuestMessage : DialogBase
                 {
                     switch (protoQuest.ActionsOnActivation[i].Type)
                     {
-                        case QuestActionOnActivationDefinition.ActionType.ClosePopup:
+                        case ProtoDialog.ProtoButtonAction.ProtoButtonActionType.Exit:
                         {
                             // An empty dialog name means close just the top dialog.
                             if (String.IsNullOrEmpty(protoQuest.ActionsOnActivation[i].DialogName))
@@ -567,7 +567,7 @@ public class QuestMessage : DialogBase
                             }
                             break;
                         }
-                        case QuestActionOnActivationDefinition.ActionType.OpenDialog:
+                        case ProtoDialog.ProtoButtonAction.ProtoButtonActionType.Push:
                         {
                             int actionNumber = i;
                             UIManager.Instance.DialogNameToPopLoadScreen = protoQuest.ActionsOnActivation[actionNumber].DialogName;
@@ -587,7 +587,7 @@ public class QuestMessage : DialogBase
                             });
                             break;
                         }
-                        case QuestActionOnActivationDefinition.ActionType.ShowDialog:
+                        case ProtoDialog.ProtoButtonAction.ProtoButtonActionType.GoTo:
                         {
                             if (UIManager.Instance.IsDialogOnStack(protoQuest.ActionsOnActivation[i].DialogName))
                             {

@@ -141,7 +141,7 @@ public class QuickLevelDialog : DialogBase
 		XPGainedText.text = $"+{amount} XP";
 		XPExcessText.text = ((num >= 0) ? string.Empty : $"{-1 * num} Excess");
 		Name.text = CardData.ProtoUX.FriendlyName;
-		FuseCardCommand fuseCardCommand = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, queueQuestIfFused: false);
+		FuseCardCommand fuseCardCommand = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, isStarUp: false);
 		Cost[] costs = fuseCardCommand.GetCosts(Anvil.BuilderSim);
 		if (costs != null && costs.Length > 0)
 		{
@@ -166,7 +166,7 @@ public class QuickLevelDialog : DialogBase
 		{
 			if (!_overTolerance)
 			{
-				FuseCardCommand command = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, queueQuestIfFused: false);
+				FuseCardCommand command = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, isStarUp: false);
 				List<string> failureReasons = new List<string>();
 				if (command.CanExecute(Anvil.BuilderSim, failureReasons))
 				{
@@ -204,7 +204,7 @@ public class QuickLevelDialog : DialogBase
 				// first.
 				UIManager.Instance.ShowMessageBox(MessageBox.ButtonState.CheckAndX, "Are you sure?", $"Doing this is going to waste {-1 * _wastedXP} XP, Continue?", "Yes", "Cancel", delegate
 				{
-					FuseCardCommand command2 = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, queueQuestIfFused: false);
+					FuseCardCommand command2 = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, isStarUp: false);
 					List<string> failureReasons2 = new List<string>();
 					if (command2.CanExecute(Anvil.BuilderSim, failureReasons2))
 					{

@@ -70,7 +70,7 @@ public class ShopItem : MonoBehaviour
         {
             Name.text = item.FriendlyName;
 
-            if (item.CostType == ProtoShopItem.ProtoShopItemCostType.dollars)
+            if (item.CostType == ProtoShopItem.ProtoShopItemCostType.IAP)
             {
                 CostTextField.SetupDollars(string.Format("${0:0.00}", item.CostAmount.ToFloat()));
             }

@@ -164,13 +164,13 @@ public class TemplateDialog : DialogBase
         {
             switch (actions[i].Type)
             {
-                case ProtoDialog.ProtoButtonAction.ActionType.Pop:
+                case ProtoDialog.ProtoButtonAction.ProtoButtonActionType.Exit:
                     clickActions.Add(() =>
                     {
                         UIManager.Instance.TopDialog.GetComponent<DialogBase>().OnExitButtonClicked();
                     });
                     break;
-                case ProtoDialog.ProtoButtonAction.ActionType.Push:
+                case ProtoDialog.ProtoButtonAction.ProtoButtonActionType.Push:
                     string dialogName = actions[i].DialogName;
                     string data = actions[i].ExtraData;
                     string typeData = actions[i].TypeData;

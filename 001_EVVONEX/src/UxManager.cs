@@ -643,7 +643,7 @@ public sealed class UxManager
         var simRankUpEvent = simEvent as RTSRankUpSimEvent;
         // Player rank-ups show the level from the rank proto as the target. God rank-ups use
         // Value2 from the event instead.
-        if (simRankUpEvent != null && simRankUpEvent.Type == (int)RTSRankUpSimEvent.RankUpType.Player)
+        if (simRankUpEvent != null && simRankUpEvent.Type == (int)RTSBuilderEvents.BuilderEvents.RankUp)
         {
             var protoRank = simRankUpEvent.ProtoId.Proto as ProtoPlayerRank;
 
@@ -658,7 +658,7 @@ public sealed class UxManager
                 });
         }
 
-        if (simRankUpEvent != null  && simRankUpEvent.Type == (int)RTSRankUpSimEvent.RankUpType.God)
+        if (simRankUpEvent != null  && simRankUpEvent.Type == (int)RTSBuilderEvents.BuilderEvents.GodLevelUp)
         {
             var protoGod = simRankUpEvent.ProtoId.Proto as ProtoGod;
 
@@ -675,7 +675,7 @@ public sealed class UxManager
         }
 
         var builderEvent = simEvent as RTSBuilderSimEvent;
-        if (builderEvent != null && builderEvent.Type == (int)RTSBuilderSimEvent.EventCodes.QuestMessage)
+        if (builderEvent != null && builderEvent.Type == (int)RTSBuilderEvents.BuilderEvents.QuestMessage)
         {
             
             QuestMessage.HandeQuestMessage(builderEvent, Anvil.Anvil.ActiveUX);

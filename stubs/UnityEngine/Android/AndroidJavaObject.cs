@@ -125,6 +125,10 @@ namespace UnityEngine
 		static AndroidJavaBridge()
 		{
 			AndroidPlatform.Register();
+			// The SDKs' Java side stands in the Plugins assembly, which this one cannot reference: load it by name.
+			var sdk = Type.GetType("AndroidSdkJavaClasses, Plugins");
+			if (sdk != null)
+				sdk.GetMethod("Register").Invoke(null, null);
 		}
 
 		/// <summary>

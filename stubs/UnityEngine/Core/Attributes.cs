@@ -135,8 +135,8 @@ namespace UnityEngine
 	{
 	}
 
-	/// <summary>Hides the field (or property) from the inspector; the project also puts it on type declarations, where it marks only.</summary>
-	[AttributeUsage(AttributeTargets.All, Inherited = true, AllowMultiple = false)]
+	/// <summary>Hides the field (or property) from the inspector; the project also puts it on an enum declaration (GodButton.SocketStates), where it marks only.</summary>
+	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property | AttributeTargets.Enum, Inherited = true, AllowMultiple = false)]
 	public sealed class HideInInspector : Attribute
 	{
 	}

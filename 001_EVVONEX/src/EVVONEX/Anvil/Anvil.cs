@@ -260,7 +260,7 @@ namespace EVVONEX.Anvil
 			{
 				return false;
 			}
-			return RTSData.ProtoGlobals.IsLogTypeRecorded( logType );
+			return RTSData.ProtoGlobals.IsLogTypeRecorded( (ProtoGlobals.UnityLogType)logType );
 		}
 
 		public static void Reset( string message )

@@ -166,7 +166,7 @@ namespace EVVONEX.PELMEVEL.RTS
             if (mKeywordsModified.IsAllClear)
                 return;
 
-            foreach (var keyword in HelperExtensions.GetProtosEnumerator<ProtoDamageKeyword>(mKeywordsModified))
+            foreach (ProtoDamageKeyword keyword in HelperExtensions.GetProtosEnumerator<ProtoDamageKeyword>(mKeywordsModified))
             {
                 int idx = keyword.Id.Index;
                 var modifier = mKeywordModifiers[idx];

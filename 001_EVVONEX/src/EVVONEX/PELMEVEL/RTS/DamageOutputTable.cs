@@ -76,7 +76,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
         internal void PopulateUserInterfaceData(DamageMatrixUserInterfaceData data)
         {
-            foreach(var dmgType in HelperExtensions.GetProtosEnumerator<ProtoDamageType>(DamageTypes))
+            foreach(ProtoDamageType dmgType in HelperExtensions.GetProtosEnumerator<ProtoDamageType>(DamageTypes))
             {
                 data.OutputTypes.Add(dmgType);
             }

@@ -157,13 +157,13 @@ namespace EVVONEX.PELMEVEL.RTS
         /// </summary>
         internal void PopulateUserInterfaceData( DamageMatrixUserInterfaceData data )
         {
-            foreach ( var dt in mTypeImmunities.GetProtosEnumerator<ProtoDamageType>() )
+            foreach ( ProtoDamageType dt in mTypeImmunities.GetProtosEnumerator<ProtoDamageType>() )
                 data.InputTypeImmunities.Add( dt );
             // Skipping here also avoids touching mTypeModifiers, which stays null until the first
             // real adjustment.
             if ( mTypesModified.IsAllClear )
                 return;
-            foreach ( var dt in mTypesModified.GetProtosEnumerator<ProtoDamageType>() )
+            foreach ( ProtoDamageType dt in mTypesModified.GetProtosEnumerator<ProtoDamageType>() )
             {
                 int i = dt.Id.Index;
                 FixedPointNumber resist = mTypeModifiers[i];

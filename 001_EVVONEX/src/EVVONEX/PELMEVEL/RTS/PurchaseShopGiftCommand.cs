@@ -106,7 +106,7 @@ namespace EVVONEX.PELMEVEL.RTS
 				{
 					this.mCosts = new Cost[] {	new BuilderResourceCost(item.CostResource.ResourceType, item.CostAmount, this.UseGems) };
 				}
-				else if (item.CostType == ProtoShopItem.ProtoShopItemCostType.iap)
+				else if (item.CostType == ProtoShopItem.ProtoShopItemCostType.IAP)
 				{
 					return null;
 				}

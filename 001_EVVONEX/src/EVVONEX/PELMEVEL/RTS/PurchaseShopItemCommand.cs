@@ -58,7 +58,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
 			ProtoShopItem item = mShopItem.Proto as ProtoShopItem;
 
-			if (item.CostType == ProtoShopItem.ProtoShopItemCostType.iap)
+			if (item.CostType == ProtoShopItem.ProtoShopItemCostType.IAP)
 			{
 				BFDebug.Log("IAPTrans: +++PSIC Checking Requirements");
 				foreach(string t in builderSim.Player.CompletedIAPTransactions)
@@ -140,7 +140,7 @@ namespace EVVONEX.PELMEVEL.RTS
 						this.mCosts = new Cost[] { new BuilderResourceCost(item.CostResource.ResourceType, item.CostAmount, UseGems) };
 					}
 				}
-				else if (item.CostType == ProtoShopItem.ProtoShopItemCostType.iap)
+				else if (item.CostType == ProtoShopItem.ProtoShopItemCostType.IAP)
 				{
 					return null;
 				}
@@ -167,7 +167,7 @@ namespace EVVONEX.PELMEVEL.RTS
 				return;
 			}
 
-			if (item.CostType == ProtoShopItem.ProtoShopItemCostType.iap)
+			if (item.CostType == ProtoShopItem.ProtoShopItemCostType.IAP)
 			{
 				// store transaction id to register purchase complete
 				if (builderSim.Player == null)
@@ -268,7 +268,7 @@ namespace EVVONEX.PELMEVEL.RTS
 									duplicateCardsResults.Add(res);
 								}
 							}
-							else if (!cardResult.TagBits[(uint)ProtoTags.TagIndex.Card_NPC])
+							else if (!cardResult.TagBits[(int)ProtoTags.TagIndex.Card_NPC])
 							{
 								if (builderSim.CardManager == null)
 								{

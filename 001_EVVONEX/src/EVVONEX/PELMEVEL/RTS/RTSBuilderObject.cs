@@ -59,7 +59,7 @@ namespace EVVONEX.PELMEVEL.RTS
         public FixedPointNumber ProductionRate { get { return RuntimeCardReference.ProductionRate; } }
 
 
-        public EVVONEX.PELMEVEL.RTS.ProtoData.ProtoBuilding.ProductionType CollectorType { get { return IsResourceCollector ? ProtoBuilding.ResourceType : EVVONEX.PELMEVEL.RTS.ProtoData.ProtoBuilding.ProductionType.Invalid; } }
+        public EVVONEX.PELMEVEL.RTS.ProtoData.ProtoBuilding.ProductionType CollectorType { get { return IsResourceCollector ? ProtoBuilding.ResourceType : EVVONEX.PELMEVEL.RTS.ProtoData.ProtoBuilding.ProductionType.none; } }
 
         public RTSBuildingTaskCommand TaskCommand { get; set; }
         public RTSBuildingTask Task { get { return TaskCommand != null ? TaskCommand.Task : RTSBuildingTask.Idle; } }
