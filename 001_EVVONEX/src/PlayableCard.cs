@@ -596,18 +596,18 @@
                     Cost.text = string.Empty;
                 }
             }
-            else if (protoCard.TagBits[ProtoCard.Tags.god] || protoCard.IsFakeCard)
+            else if (protoCard.TagBits[(int)ProtoCard.Tags.god] || protoCard.IsFakeCard)
             {
                 Cost.text = string.Empty;
                 ManaCostPip.SetActive(false);
                 Cost.gameObject.SetActive(false);
             }
-            else if (protoCard.TagBits[ProtoCard.Tags.skin])
+            else if (protoCard.TagBits[(int)ProtoCard.Tags.skin])
             {
                 Cost.text = string.Empty;
                 Name.gameObject.SetActive(true);
             }
-            else if (protoCard.TagBits[ProtoCard.Tags.fill])
+            else if (protoCard.TagBits[(int)ProtoCard.Tags.fill])
             {
                 Cost.text = string.Empty;
                 Name.gameObject.SetActive(true);
@@ -792,13 +792,13 @@
                     Cost.gameObject.SetActive(false);
                 }
             }
-            else if (protoCard.TagBits[ProtoCard.Tags.god])
+            else if (protoCard.TagBits[(int)ProtoCard.Tags.god])
             {
                 Cost.text = string.Empty;
                 ManaCostPip.SetActive(false);
                 Cost.gameObject.SetActive(false);
             }
-            else if (protoCard.TagBits[ProtoCard.Tags.skin])
+            else if (protoCard.TagBits[(int)ProtoCard.Tags.skin])
             {
                 Cost.text = string.Empty;
                 Name.gameObject.SetActive(true);
@@ -807,7 +807,7 @@
                 ManaCostPip.SetActive(false);
                 Cost.gameObject.SetActive(false);
             }
-            else if (protoCard.TagBits[ProtoCard.Tags.fill])
+            else if (protoCard.TagBits[(int)ProtoCard.Tags.fill])
             {
                 Level.text = string.Empty;
                 Cost.text = string.Empty;

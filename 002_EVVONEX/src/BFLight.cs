@@ -98,6 +98,50 @@ public partial class BFLight : MonoBehaviour
     }
 
     /// <summary>
+    /// The two camera-space points where the horizontal sight lines from the camera touch the
+    /// sphere at lightPos (camera space) with radius r, in the x/z plane at the light's height.
+    /// p0 is the one further left on screen, p1 the one further right (the camera looks down -z).
+    /// </summary>
+    private static void GetHorizontalViewAABBIntersection(Vector3 lightPos, float r, out Vector3 p0, out Vector3 p1)
+    {
+        float x0, z0, x1, z1;
+        GetAABBIntersection(new Vector2(lightPos.x, lightPos.z), r, out x0, out z0, out x1, out z1);
+
+        p0 = new Vector3(x0, lightPos.y, z0);
+        p1 = new Vector3(x1, lightPos.y, z1);
+
+        // Screen x grows with x / -z; compared without dividing.
+        if (x0 * -z1 > x1 * -z0)
+        {
+            Vector3 swap = p0;
+            p0 = p1;
+            p1 = swap;
+        }
+    }
+
+    /// <summary>
+    /// The two camera-space points where the vertical sight lines from the camera touch the
+    /// sphere at lightPos (camera space) with radius r, in the y/z plane at the light's x.
+    /// p0 is the lower one on screen, p1 the upper one.
+    /// </summary>
+    private static void GetVerticalViewAABBIntersection(Vector3 lightPos, float r, out Vector3 p0, out Vector3 p1)
+    {
+        float y0, z0, y1, z1;
+        GetAABBIntersection(new Vector2(lightPos.y, lightPos.z), r, out y0, out z0, out y1, out z1);
+
+        p0 = new Vector3(lightPos.x, y0, z0);
+        p1 = new Vector3(lightPos.x, y1, z1);
+
+        // Screen y grows with y / -z (upwards); compared without dividing.
+        if (y0 * -z1 > y1 * -z0)
+        {
+            Vector3 swap = p0;
+            p0 = p1;
+            p1 = swap;
+        }
+    }
+
+    /// <summary>
     /// Builds a screen rectangle from the light sphere's horizontal and vertical extents in camera
     /// space.
     /// </summary>

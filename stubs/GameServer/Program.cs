@@ -1,6 +1,8 @@
 // Stand-in for the game's server: a plain HTTP server on 127.0.0.1 that answers the requests the client
-// sends with well-formed JSON built from what it was sent. It keeps no game rules of its own: a new
-// player's state is made by the game's own builder sim from the shipped proto data.
+// sends (RTSSession.cs, RequestManager.cs) with well-formed JSON built from what it was sent. It keeps no
+// game rules of its own: a new player's state is made by the game's own builder sim from the shipped
+// proto data, uploaded commands are accepted as they come, and what it keeps (accounts, sessions, the
+// player's state) lives in memory for the run.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,12 +18,24 @@ namespace GameServer
 {
 	public static class Program
 	{
+		/// <summary>One player: the account a guest or Rave sign-in leads to.</summary>
+		sealed class Account
+		{
+			public long Bfid;
+			public string AccessToken;
+			public string RaveId;
+			public string GameState;
+			public int CommandBatches;
+		}
+
 		static string sResourcesFolder;
 		static string sProtoDataVersion;
 		static string sUrl;
 		static long sNextBfid = 1000;
-		static readonly ConcurrentDictionary<string, long> sAccounts = new ConcurrentDictionary<string, long>();
-		static readonly object sSimLock = new object();
+		static readonly object sLock = new object();
+		static readonly Dictionary<string, Account> sByToken = new Dictionary<string, Account>();
+		static readonly Dictionary<string, Account> sByRaveId = new Dictionary<string, Account>();
+		static readonly Dictionary<string, Account> sBySession = new Dictionary<string, Account>();
 
 		/// <summary>usage: GameServer PORT [RESOURCES_FOLDER]</summary>
 		public static int Main(string[] args)
@@ -31,10 +45,9 @@ namespace GameServer
 				Console.Error.WriteLine("usage: GameServer PORT [RESOURCES_FOLDER]");
 				return 2;
 			}
-			sResourcesFolder = args.Length > 1 ? args[1] : Path.Combine("001_EVVONEX", "src", "Assets", "Resources");
-			using (var listener = Start(port))
+			using (var listener = Start(port, args.Length > 1 ? args[1] : null))
 			{
-				Console.WriteLine("GameServer listening on " + sUrl);
+				Console.WriteLine("GameServer listening on " + sUrl + " (proto data version " + sProtoDataVersion + ")");
 				var stop = new ManualResetEventSlim();
 				Console.CancelKeyPress += delegate (object s, ConsoleCancelEventArgs e) { e.Cancel = true; stop.Set(); };
 				AppDomain.CurrentDomain.ProcessExit += delegate { stop.Set(); };
@@ -46,8 +59,7 @@ namespace GameServer
 		/// <summary>Starts serving on 127.0.0.1:port and returns the listener (dispose it to stop).</summary>
 		public static HttpListener Start(int port, string resourcesFolder = null)
 		{
-			if (resourcesFolder != null)
-				sResourcesFolder = resourcesFolder;
+			sResourcesFolder = resourcesFolder ?? sResourcesFolder ?? Path.Combine("001_EVVONEX", "src", "Assets", "Resources");
 			var config = ReadJson(Path.Combine(sResourcesFolder, "config.json"));
 			sProtoDataVersion = config.TryGetProperty("protoDataAppVersion", out var v) ? v.GetString() : "local";
 			sUrl = "http://127.0.0.1:" + port + "/";
@@ -77,20 +89,23 @@ namespace GameServer
 
 		static void Serve(HttpListenerContext context)
 		{
-			var fields = ReadFields(context.Request);
 			string path = context.Request.Url.AbsolutePath.TrimEnd('/');
 			Dictionary<string, object> reply;
 			int status = 200;
 			try
 			{
+				var fields = ReadFields(context.Request);
 				reply = Answer(path, fields);
 			}
 			catch (Exception e)
 			{
 				status = 500;
 				reply = new Dictionary<string, object> { { "error", e.GetType().Name + ": " + e.Message } };
+				Console.WriteLine("GameServer: " + path + " failed: " + e);
 			}
-			Console.WriteLine("GameServer: " + context.Request.HttpMethod + " " + path + " -> " + status);
+			object error;
+			Console.WriteLine("GameServer: " + context.Request.HttpMethod + " " + path + " -> " + status
+				+ (reply.TryGetValue("error", out error) ? " error " + error : ""));
 			byte[] body = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(reply));
 			context.Response.StatusCode = status;
 			context.Response.ContentType = "application/json";
@@ -99,57 +114,193 @@ namespace GameServer
 			context.Response.Close();
 		}
 
+		/// <summary>The request's fields: query string, then a url-encoded, multipart or JSON body.</summary>
 		static Dictionary<string, string> ReadFields(HttpListenerRequest request)
 		{
 			var fields = new Dictionary<string, string>();
-			string text = request.Url.Query.TrimStart('?');
-			if (request.HasEntityBody)
+			ReadUrlEncoded(request.Url.Query.TrimStart('?'), fields);
+			if (!request.HasEntityBody)
+				return fields;
+			byte[] body;
+			using (var memory = new MemoryStream())
 			{
-				using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-					text = text.Length > 0 ? text + "&" + reader.ReadToEnd() : reader.ReadToEnd();
+				request.InputStream.CopyTo(memory);
+				body = memory.ToArray();
 			}
+			string type = request.ContentType ?? "";
+			if (type.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase))
+				ReadMultipart(body, type, fields);
+			else if (type.StartsWith("application/json", StringComparison.OrdinalIgnoreCase))
+				ReadJsonFields(body, fields);
+			else
+				ReadUrlEncoded(Encoding.UTF8.GetString(body), fields);
+			return fields;
+		}
+
+		static void ReadUrlEncoded(string text, Dictionary<string, string> fields)
+		{
 			foreach (string pair in text.Split('&', StringSplitOptions.RemoveEmptyEntries))
 			{
 				int eq = pair.IndexOf('=');
 				string key = WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq));
 				fields[key] = eq < 0 ? "" : WebUtility.UrlDecode(pair.Substring(eq + 1));
 			}
-			return fields;
 		}
 
-		/// <summary>The reply to one request: keys the client reads, built from what it sent.</summary>
+		static void ReadMultipart(byte[] body, string contentType, Dictionary<string, string> fields)
+		{
+			int b = contentType.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
+			if (b < 0)
+				return;
+			string boundary = "--" + contentType.Substring(b + 9).Trim().Trim('"');
+			string text = Encoding.UTF8.GetString(body);
+			foreach (string part in text.Split(boundary))
+			{
+				int headerEnd = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+				if (headerEnd < 0)
+					continue;
+				string headers = part.Substring(0, headerEnd);
+				int n = headers.IndexOf("name=\"", StringComparison.OrdinalIgnoreCase);
+				if (n < 0)
+					continue;
+				string name = headers.Substring(n + 6, headers.IndexOf('"', n + 6) - n - 6);
+				string value = part.Substring(headerEnd + 4);
+				if (value.EndsWith("\r\n", StringComparison.Ordinal))
+					value = value.Substring(0, value.Length - 2);
+				fields[name] = value;
+			}
+		}
+
+		static void ReadJsonFields(byte[] body, Dictionary<string, string> fields)
+		{
+			try
+			{
+				using (var doc = JsonDocument.Parse(body))
+				{
+					if (doc.RootElement.ValueKind != JsonValueKind.Object)
+						return;
+					foreach (var property in doc.RootElement.EnumerateObject())
+						fields[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.GetRawText();
+				}
+			}
+			catch (JsonException)
+			{
+			}
+		}
+
+		static Dictionary<string, object> Error(string error)
+		{
+			return new Dictionary<string, object> { { "error", error } };
+		}
+
+		static string Field(Dictionary<string, string> fields, string name)
+		{
+			string value;
+			return fields.TryGetValue(name, out value) && value.Length > 0 ? value : null;
+		}
+
+		/// <summary>The reply to one request: the keys the client reads, built from what it sent.</summary>
 		static Dictionary<string, object> Answer(string path, Dictionary<string, string> fields)
 		{
-			fields.TryGetValue("access_token", out string token);
+			if (path.StartsWith("/client_config/", StringComparison.Ordinal))
+			{
+				// Anvil.DownloadContent (only with enableAssetBundles): this client is supported, assets are here.
+				return new Dictionary<string, object>
+				{
+					{ "supported_client", true },
+					{ "asset_url_base", sUrl + "assets/" },
+					{ "asset_manifest_version", "local" },
+				};
+			}
 			switch (path)
 			{
 				case "/account/create_guest_account":
-					token = Guid.NewGuid().ToString("N");
-					sAccounts[token] = Interlocked.Increment(ref sNextBfid);
-					return new Dictionary<string, object> { { "access_token", token } };
+					return new Dictionary<string, object> { { "access_token", NewAccount().AccessToken } };
 				case "/game/create_session":
-					if (string.IsNullOrEmpty(token) || !sAccounts.TryGetValue(token, out long bfid))
-						return new Dictionary<string, object> { { "error", "Unauthorized" } };
-					return new Dictionary<string, object>
-					{
-						{ "access_token", token },
-						{ "config", new Dictionary<string, object> { { "queue_size", 20 }, { "send_interval_secs", 5.0 } } },
-						{ "now_ticks", DateTime.UtcNow.Ticks.ToString() },
-						{ "session_token", Guid.NewGuid().ToString("N") },
-						{ "bfid", bfid },
-						{ "game_state", NewPlayerState() },
-						{ "asset_url_base", sUrl + "assets/" },
-						{ "protodata_app_version", sProtoDataVersion },
-					};
+					return CreateSession(fields);
+			}
+
+			// Every other request belongs to a session.
+			Account account;
+			lock (sLock)
+			{
+				string session = Field(fields, "session_token");
+				if (session == null || !sBySession.TryGetValue(session, out account))
+					return Error("Unauthorized");
+			}
+			switch (path)
+			{
+				case "/game/simulate":
+				case "/game/simulate/server":
+				case "/game/guild/war_simulate":
+					// The uploaded commands are accepted; they were made for the data version the session was given.
+					if (Field(fields, "protodata_app_version") != sProtoDataVersion)
+						return Error("InvalidProtodataVersion");
+					if (Field(fields, "commands") == null)
+						return Error("MissingCommands");
+					Interlocked.Increment(ref account.CommandBatches);
+					return new Dictionary<string, object>();
+				case "/game/attacks/get":
+					return new Dictionary<string, object> { { "attacks", new object[0] } };
 				default:
 					return new Dictionary<string, object>();
 			}
 		}
 
-		/// <summary>A new player's state: the game's builder sim created on the homeworld map.</summary>
-		static string NewPlayerState()
+		static Account NewAccount()
 		{
-			lock (sSimLock)
+			var account = new Account { Bfid = Interlocked.Increment(ref sNextBfid), AccessToken = Guid.NewGuid().ToString("N") };
+			lock (sLock)
+				sByToken[account.AccessToken] = account;
+			return account;
+		}
+
+		/// <summary>
+		/// /game/create_session: the account of the Rave id, else of the access token (binding the Rave id
+		/// to it); a Rave id that leads to no account answers UnknownRaveUUID, so the client makes a guest
+		/// account and comes back with its token.
+		/// </summary>
+		static Dictionary<string, object> CreateSession(Dictionary<string, string> fields)
+		{
+			string raveId = Field(fields, "rave_uuid");
+			string token = Field(fields, "access_token");
+			Account account = null;
+			lock (sLock)
+			{
+				if (raveId != null)
+					sByRaveId.TryGetValue(raveId, out account);
+				if (account == null && token != null)
+					sByToken.TryGetValue(token, out account);
+				if (account == null)
+					return Error(raveId != null ? "UnknownRaveUUID" : "Unauthorized");
+				if (raveId != null && account.RaveId == null)
+				{
+					account.RaveId = raveId;
+					sByRaveId[raveId] = account;
+				}
+			}
+			if (account.GameState == null)
+				account.GameState = NewPlayerState(account.Bfid);
+			string session = Guid.NewGuid().ToString("N");
+			lock (sLock)
+				sBySession[session] = account;
+			return new Dictionary<string, object>
+			{
+				{ "access_token", account.AccessToken },
+				{ "config", new Dictionary<string, object> { { "queue_size", 20 }, { "send_interval_secs", 5.0 } } },
+				{ "now_ticks", DateTime.UtcNow.Ticks.ToString() },
+				{ "session_token", session },
+				{ "bfid", account.Bfid },
+				{ "game_state", account.GameState },
+				{ "asset_url_base", sUrl + "assets/" },
+				{ "protodata_app_version", sProtoDataVersion },
+			};
+		}
+
+		/// <summary>A new player's state: the game's builder sim created on the homeworld map of the shipped data.</summary>
+		static string NewPlayerState(long bfid)
+		{
+			lock (sLock)
 			{
 				if (RTSData.LoadedData == null)
 				{
@@ -157,7 +308,8 @@ namespace GameServer
 					using (var stream = File.OpenRead(Path.Combine(sResourcesFolder, "protoData_app.bytes")))
 						RTSData.DeserializeFromBytes(stream);
 				}
-				var sim = RTSBuilderSim.Create(DateTime.UtcNow, DateTime.UtcNow.Ticks, -1, null, ProtoMap.HomeworldMap, false);
+				DateTime now = DateTime.UtcNow;
+				var sim = RTSBuilderSim.Create(now, now.Ticks, bfid, null, ProtoMap.HomeworldMap, false);
 				sim.ProtoDataVersion = sProtoDataVersion;
 				return sim.SerializeToBase64();
 			}

@@ -193,6 +193,8 @@ namespace ProtoDataGen
 			vector.Save(mWriter);
 		}
 
+		public void Bits(BitVector32 value) { value.Save(mWriter); }
+
 		/// <summary>A ProtoId ("category/name") or, for null, ProtoId.Null.</summary>
 		public void Ref(string path)
 		{
@@ -232,6 +234,561 @@ namespace ProtoDataGen
 			Int(values.Length);
 			foreach (float value in values)
 				Float(value);
+		}
+	}
+}
+
+namespace ProtoDataGen
+{
+	/// <summary>
+	/// What the file holds: the "main" globals, resources, unit tags, curves, the homeworld and a
+	/// campaign map, buildings (town centre, wall, temple, gold mine), a unit, their cards, the god
+	/// "zeus", player ranks and a quest. Each Write* method mirrors the Load of its class.
+	/// </summary>
+	public static class Content
+	{
+		/// <summary>Unit tag names (ProtoUnitTag's named tags); a tag's bit is its index here.</summary>
+		static readonly string[] sUnitTags =
+		{
+			"Internal", "HiddenInBattle", "Building", "Unselectable", "Catapult", "NotBuilding", "Wall", "InteriorWall",
+			"Defense", "AbilityBuffer", "Resource", "Mortal", "SandboxSpawner", "Siege", "Barracks", "Temple", "Flying",
+			"Myth", "Hero", "Headquarters", "GateHouse", "Decoration",
+		};
+
+		static int Tag(string name)
+		{
+			return Array.IndexOf(sUnitTags, name);
+		}
+
+		public static void Define(ProtoFile f)
+		{
+			f.Add("globals", "main", WriteGlobals);
+
+			// ProtoResource.Load: the RTSResource value as one byte.
+			AddResource(f, "gold", RTSResource.gold);
+			AddResource(f, "wood", RTSResource.wood);
+			AddResource(f, "gems", RTSResource.gems);
+			AddResource(f, "food", RTSResource.food);
+			AddResource(f, "trophies", RTSResource.trophies);
+			AddResource(f, "honor", RTSResource.honor);
+			AddResource(f, "keys", RTSResource.keys);
+
+			// ProtoUnitTag has no body.
+			foreach (string tag in sUnitTags)
+				f.Add("unit_tags", tag, b => { });
+
+			AddCurve(f, "xp_building", 100, 200, 400);
+			AddCurve(f, "xp_unit", 50, 100, 200);
+			AddCurve(f, "production_gold", 360, 480, 600);
+			AddCurve(f, "capacity_gold", 500, 800, 1200);
+			AddCurve(f, "health_building", 1000, 1200, 1500);
+			AddCurve(f, "health_wall", 400, 500, 600);
+			AddCurve(f, "health_unit", 100, 120, 150);
+			AddCurve(f, "damage_unit", 10, 12, 15);
+
+			// ProtoCardRarity.Load: name, code, badge icon, 3D badge, celebration text, play fx, sell value, fusion cost.
+			f.Add("card_rarity", "common", b => { b.Str("Common"); b.Str("common"); b.Str(""); b.Str(""); b.Str(""); b.Bool(false); b.Fixed(1); b.Fixed(1); });
+
+			// ProtoUnitBehavior.Load: flags, AI type, pathable areas (bit per TerrainType), wall cost, wall time, perception radius, knockback stun.
+			f.Add("unit_behaviors", "melee", b => { b.Bits(); b.Int(0); b.Bits((int)TerrainType.Land); b.Fixed(1); b.Fixed(1); b.Fixed(6); b.Fixed(0); });
+			f.Add("unit_behaviors", "building", b => { b.Bits(); b.Int(0); b.Bits(); b.Fixed(0); b.Fixed(0); b.Fixed(0); b.Fixed(0); });
+
+			// Buildings: each has its unit (the building's body in battle), its look, its card and the card's look.
+			AddBuilding(f, "town_center", "Town Center", "headquarters", 4, 4, "health_building", Tag("Headquarters"));
+			AddBuilding(f, "wall", "Wall", "wall", 1, 1, "health_wall", Tag("Wall"), Tag("Defense"));
+			AddBuilding(f, "temple_zeus", "Temple of Zeus", "temple", 3, 3, "health_building", Tag("Temple"));
+			AddBuilding(f, "gold_mine", "Gold Mine", "gold_mine", 2, 2, "health_building", Tag("Resource"), producing: "gold");
+
+			// A battle unit and its card.
+			f.Add("unit_ux", "hoplite", b => WriteUnitUx(b, "Units/Hoplite"));
+			f.Add("units", "hoplite", b => WriteUnit(b, null, "hoplite", "infantry", "melee", true, "hoplite", "health_unit", "damage_unit", Tag("Mortal")));
+			f.Add("card_ux", "hoplite", b => WriteCardUx(b, "Hoplite", "A spear fighter."));
+			f.Add("cards", "hoplite", b => WriteCard(b, "hoplite", ProtoCardEffect.EffectType.Unit, "units/hoplite", (int)ProtoCard.Tags.unit, (int)ProtoCard.Tags.spell));
+
+			// The god "zeus" (UxManager's default), its levels and the temple card it owns.
+			f.Add("god_level", "zeus_1", b => { b.Int(100); b.Int(1); b.Ref(null); b.Ref("god_level/zeus_2"); });
+			f.Add("god_level", "zeus_2", b => { b.Int(200); b.Int(2); b.Ref(null); b.Ref(null); });
+			f.Add("god", "zeus", WriteZeus);
+
+			// Player ranks: rank_1 (0 to 99 xp) and rank_2.
+			f.Add("player_ranks", "rank_1", b => WritePlayerRank(b, 1, 0, "player_ranks/rank_2"));
+			f.Add("player_ranks", "rank_2", b => WritePlayerRank(b, 2, 100, null));
+
+			// The homeworld and one campaign with one map.
+			f.Add("map_ux", "homeworld", b => WriteMapUx(b, "Olympus", "Your city.", "-1;-1;-1"));
+			f.Add("map_ux", "campaign_1_1", b => WriteMapUx(b, "The Shore", "A small camp on the shore.", "10;0;10"));
+			f.Add("maps", "homeworld", b => WriteMap(b, "homeworld", 40, 40, null, new[]
+			{
+				Placed("town_center", 18, 18), Placed("temple_zeus", 10, 10), Placed("gold_mine", 26, 12),
+				Placed("wall", 16, 24), Placed("wall", 17, 24), Placed("wall", 18, 24), Placed("wall", 19, 24),
+			}));
+			f.Add("maps", "campaign_1_1", b => WriteMap(b, "campaign_1_1", 30, 30, "campaign/campaign_1", new[]
+			{
+				Placed("town_center", 13, 13), Placed("gold_mine", 8, 8), Placed("wall", 12, 18), Placed("wall", 13, 18),
+			}));
+			// ProtoCampaignUX.Load: name, description, difficulty, scroll colour, pip colour, map image, icon, name position.
+			f.Add("campaign_ux", "campaign_1", b => { b.Str("The Coast"); b.Str("The first campaign."); b.Str("easy"); b.Str("#FFFFFF"); b.Str("#FFFFFF"); b.Id(null); b.Id(null); b.V3(0, 0, 0); });
+			// ProtoCampaign.Load: ux, reward, god, visible, required god.
+			f.Add("campaign", "campaign_1", b => { b.Ref("campaign_ux/campaign_1"); b.Ref(null); b.Str("zeus"); b.Bool(true); b.Str(""); });
+
+			f.Add("quests", "welcome", WriteEmptyQuest);
+		}
+
+		static void AddResource(ProtoFile f, string name, RTSResource resource)
+		{
+			f.Add("resources", name, b => b.Byte((byte)resource));
+		}
+
+		/// <summary>ProtoCurve.Load: a list of fixed-point values.</summary>
+		static void AddCurve(ProtoFile f, string name, params int[] values)
+		{
+			f.Add("curves", name, b =>
+			{
+				b.Int(values.Length);
+				foreach (int value in values)
+					b.Fixed(value);
+			});
+		}
+
+		static void AddBuilding(ProtoFile f, string name, string friendlyName, string family, int width, int height, string healthCurve, int tag, int tag2 = -1, string producing = null)
+		{
+			int[] tags = tag2 < 0 ? new[] { Tag("Building"), tag } : new[] { Tag("Building"), tag, tag2 };
+			f.Add("building_ux", name, b => WriteBuildingUx(b, "Buildings/" + name));
+			f.Add("buildings", name, b => WriteBuilding(b, name, family, width, height, producing));
+			f.Add("units", name, b => WriteUnit(b, name, name, family, "building", false, name, healthCurve, null, tags));
+			f.Add("card_ux", name, b => WriteCardUx(b, friendlyName, friendlyName + "."));
+			f.Add("cards", name, b => WriteCard(b, name, ProtoCardEffect.EffectType.Building, "buildings/" + name, (int)ProtoCard.Tags.building));
+		}
+
+		/// <summary>A building on a map: card, building, stars, sub-level, coordinates.</summary>
+		sealed class Placement
+		{
+			public string Building;
+			public int X, Y;
+		}
+
+		static Placement Placed(string building, int x, int y)
+		{
+			return new Placement { Building = building, X = x, Y = y };
+		}
+
+		/// <summary>ProtoGlobals.Load (ProtoDataExtensions.cs), with the game's own defaults where the class has them.</summary>
+		static void WriteGlobals(Body b)
+		{
+			var g = new ProtoGlobals();
+			b.Int(g.ShareVersion);
+			b.Bits((int)ProtoGlobals.UnityLogType.Error, (int)ProtoGlobals.UnityLogType.Assert, (int)ProtoGlobals.UnityLogType.Exception);
+			b.Int(g.RecordedUnityLogsBufferMaxCount);
+			WriteGameSpeeds(b);
+			b.Int(g.DebugDeviceOutputMaxLines);
+			b.Ref("maps/homeworld");
+			b.Ref("player_ranks/rank_1");
+			b.Ref(null); // guild war
+			b.Ref(null); // flare ability
+			b.Int(g.MaxHarvestableSpawns);
+			b.Int(g.MaxDaysToKeepAttackRecord);
+			b.Int(g.MaxAttackRecordsToKeep);
+			b.Int(g.CitizenWorkTime);
+			b.Int(g.RewardChestsLimit);
+			b.Time(g.RewardChestUnlockTime);
+			b.Time(g.BattleRefreshTime);
+			b.Ref(null); // reward chest table
+			b.Ref(null); // defense reward chest
+			b.Ref("resources/gold"); // defense chest resource
+			b.Int(g.DefenseChestResourceLimit);
+			b.Int(g.DefenseChestCost);
+			b.Int(g.DefenseWonReward);
+			b.Int(28); // days in the calendar reward
+			b.Int(g.UnsocketCost);
+			b.Int(g.DurabilityRecoveryRate);
+			b.Int(g.FoodRecoveryPeriod);
+			b.Fixed(1); // food recovery amount
+			b.Int(g.FuseBuilderWoodCost);
+			b.Int(g.FuseBattleGoldCost);
+			b.Int(g.FuseBuilderStarupWoodCost);
+			b.Int(g.FuseBattleStarupGoldCost);
+			b.Fixed(g.CardFuseSameRaritySkillXPMultiplier);
+			b.Fixed(g.SkillCardFuseSameRaritySkillXPMultiplier);
+			b.Fixed(g.DuplicateDifferentStarSkillXPMultiplier);
+			b.Fixed(g.DuplicateSameStarSkillXPMultiplier);
+			b.Fixed(g.SameCardXPBonus);
+			// star levels (ProtoStarLevel.Load): upgrade cost, honor cost, max sub-level, base xp, max xp, sell multiplier, stat bonus
+			b.Int(3);
+			for (int star = 1; star <= 3; star++)
+			{
+				b.Int(100 * star); b.Int(10 * star); b.Int(3); b.Fixed(10 * star); b.Fixed(100 * star); b.Fixed(star); b.Fixed(0);
+			}
+			b.Int(0); // interior wall gold costs
+			b.Int(0); // interior wall wood costs
+
+			var net = g.Networking; // ProtoNetworkingGlobals.Load
+			b.Bool(net.ApplicationPausedTimeThresholdForRestartEnabled);
+			b.Time(net.ApplicationPausedTimeThresholdForRestart);
+			b.Bool(net.ServerLoggingEnabled);
+			b.Int(net.NonSynchronousRequestMaxRetries);
+			b.Floats(net.NonSynchronousRequestRetryDelays.ToArray());
+			b.Float(net.NonSynchronousRequestTimeoutDelay);
+			b.Float(net.SynchronousRequestRetryDelay);
+			b.Time(net.SynchronousRequestTimeOutDelay);
+			b.Bits(net.SynchronousRequestCategories);
+
+			var path = g.PathFinding; // ProtoPathFindingGlobals.Load
+			b.Int(path.InitialNodeHeapSize);
+			b.Int(path.MaxPathFindOperationsPerFrame);
+			b.Int(path.MaxUnitsAllowedToSearchForTargetsPerFrame);
+			b.Int(path.WallsRemovedBeforePathRefresh);
+			b.Time(path.CachedPathsLifeTime);
+			b.Int(path.CachedPathsLifeTimeInBuildingsRemainingDiff);
+			b.Time(path.MaxNumberOfAttackUnitsHighWaterMarkLastUpdateCooldown);
+
+			var social = g.Social; // ProtoSocialGlobals.Load
+			b.Int(social.PointsForLike); b.Int(social.PointsForComment); b.Int(social.PointsForView); b.Int(social.PointsForReshare);
+			b.Int(social.PointsForThank); b.Int(social.PointsForGiftClaim); b.Int(social.PointsDailyCap);
+
+			// ProtoWorldManagerGlobals.Load: the shares of gold and wood at risk in PvP (storage, collector).
+			b.Fixed(FixedPointNumber.OneQuarter); b.Fixed(FixedPointNumber.OneQuarter); b.Fixed(FixedPointNumber.OneHalf); b.Fixed(FixedPointNumber.OneHalf);
+			// ProtoUnitGlobals.Load reads nothing.
+
+			var battle = g.Battle; // ProtoBattleGlobals.Load
+			b.Time(battle.EndGameDueToIdleUnitsTime);
+			b.Fixed(FixedPointNumber.OneTenth); // timed mana percent
+			b.Fixed(1); // timed mana multiplier
+			b.Fixed(battle.DefaultCooldown);
+			b.Int(battle.MaxConsumablesAllowedInBattle);
+			b.Fixed(1); // knockback get-up time
+			b.Fixed(1); // time per added mana
+			b.Fixed(1); // mana to add
+			b.Int(battle.DeployZoneWidth);
+			b.Int(battle.DeployZoneBuildingBuffer);
+			b.Fixed(battle.SecondsToAutoBattleStart);
+			b.Fixed(battle.AdjacentPerceptionRange);
+			b.Fixed(battle.SecondsToStartShowingCooldownWidget);
+			b.Time(battle.SecondsPerLootEffect);
+			b.Time(battle.PassiveVFXPerSecond);
+			WriteGameSpeeds(b);
+			WriteGameSpeeds(b);
+			b.Int(1); b.Fixed(50); b.Fixed(20); b.Bool(true); // Elo data: destruction percent, K, attacker wins
+
+			// ProtoAvengeGlobals.Load: resources to avenger, to avenged, resource to social conversion.
+			b.Fixed(FixedPointNumber.OneHalf); b.Fixed(FixedPointNumber.OneQuarter); b.Fixed(1);
+
+			// ProtoRenderGlobals.Load: display settings by name (ProtoDeviceDisplaySettings.Load).
+			b.Int(1);
+			b.Str("Default"); b.Int(1920); b.Int(1080); b.Float(1f); b.Float(0.5f); b.Int(1920); b.Int(1080);
+
+			b.Int(0); // ProtoStatObjectMap.Load: proto -> stat id
+			b.Int(0); // starting city expansions
+			b.Int(0); // starting city fringe expansions
+			b.Fixed(g.ReuseFriendCardCost);
+			b.Int(g.DailyRewardResetHour);
+			b.Fixed(g.PercentOverageAutoLevel);
+			b.Ref("resources/gold"); // card sell resource
+			b.Str("Star up this card."); b.Str("Promote this card."); b.Str("Level up this card.");
+			b.Int(g.CitizenCount);
+			b.Fixed(g.PerXPCost);
+		}
+
+		/// <summary>ProtoGameSpeeds.Load: speeds (name, multiplier), then the default index.</summary>
+		static void WriteGameSpeeds(Body b)
+		{
+			b.Int(2);
+			b.Str("1x"); b.Float(1f);
+			b.Str("2x"); b.Float(2f);
+			b.Int(0);
+		}
+
+		/// <summary>ProtoPlaceableUx.Load then ProtoBuildingUx.Load.</summary>
+		static void WriteBuildingUx(Body b, string visual)
+		{
+			WritePlaceableUx(b, visual);
+			b.StrOrEmpty(""); b.StrOrEmpty(""); b.StrOrEmpty(""); // destruction fx, scaffold prefab, melee damage fx
+			b.Bool(true); b.Bool(false); b.Bool(false); // dirt footprint, dirt road, rotate turret
+			b.Int(0); // void footprint
+			b.StrOrEmpty(""); b.StrOrEmpty(""); b.StrOrEmpty(""); // wall prefab, wall post prefab, wall centre prefab
+		}
+
+		/// <summary>ProtoPlaceableUx.Load then ProtoUnitUx.Load.</summary>
+		static void WriteUnitUx(Body b, string visual)
+		{
+			WritePlaceableUx(b, visual);
+			b.Int(1); // attack animations
+			b.Str(""); // summon fx
+			b.Fixed(0); // altitude
+			b.Id(null); // garrison icon
+			b.Fixed(1); // rotation speed scalar
+			b.Int(0); // target hot spot
+			b.Str(""); // defense material
+			b.Bool(false); b.Bool(false); // suppress fade-out, disable battle rotation
+		}
+
+		/// <summary>ProtoPlaceableUx.Load: icon, visual, sound set, blob shadows (off), ux components, fx prefabs, fx materials.</summary>
+		static void WritePlaceableUx(Body b, string visual)
+		{
+			b.Id(null); b.Str(visual); b.Ref(null); b.Bool(false); b.Int(0); b.Int(0); b.Int(0);
+		}
+
+		/// <summary>ProtoCardUX.Load.</summary>
+		static void WriteCardUx(Body b, string friendlyName, string description)
+		{
+			b.Str(friendlyName); b.Str(description); b.Str(""); // name, description, hint
+			b.Id(null); b.Id(null); b.Str(""); b.Id(null); // icon, type, odyssey icon, training icon
+			b.Bool(false); b.Str(""); // hidden, tab
+			b.Str(""); b.Str(""); b.Str(""); // power frame, card frame, 3D card frame
+			b.Int(0); // sort order
+			b.StrOrEmpty(""); b.StrOrEmpty(""); // favourite target, damage type
+			b.Int(0); // card tags
+		}
+
+		/// <summary>ProtoCard.Load: a card whose one effect is the building or unit it places.</summary>
+		static void WriteCard(Body b, string name, ProtoCardEffect.EffectType effect, string effectProto, params int[] tags)
+		{
+			b.Ref("card_ux/" + name);
+			b.Int(3); b.Int(1); // max stars, min stars
+			b.Bool(true); // can sell
+			b.Int(10); // xp value
+			b.Bits(tags);
+			b.Int(1); b.Int((int)effect); b.Ref(effectProto); // effects: type and proto
+			b.Int(0); // scenarios found in
+			b.Str(""); // god exclusive to
+			b.Bool(false); // pinned god card
+			b.Int(1); // unlocked at player level
+			b.Int(10); // base durability
+			b.Bool(false); b.Bool(false); // disposable, invoke on click
+			b.Ref(null); b.Ref(null); // category, use limit
+			b.Int(0); // deploy limit
+			b.Int(0); // skills
+			b.Ref("card_rarity/common");
+			b.Ref(null); // card which unlocks this card
+			b.Bool(false); // star-up material
+			b.Ref(null); b.Ref(null); // base card, upgrade to
+			b.Int(0); b.Ref(null); // promote cost, promote resource
+		}
+
+		/// <summary>ProtoPlaceable.Load then ProtoBuilding.Load.</summary>
+		static void WriteBuilding(Body b, string name, string family, int width, int height, string producing)
+		{
+			b.Vec(width, height); b.Vec(width, height); // footprint, action footprint
+			b.Ref("units/" + name); b.Ref("building_ux/" + name); b.Ref(null); // unit, ux, ux at max level
+			b.Int(1); // gutter
+			b.Int(1); // stars
+			b.Str(family);
+			b.Int(0); // pathing width modifier
+			b.Bool(true); // movable
+			b.Int((int)(producing != null ? ProtoBuilding.ProductionType.resource : ProtoBuilding.ProductionType.none));
+			b.Ref(producing != null ? "resources/" + producing : null);
+			// resource storage: every building lists gold and wood (IsGoldResourceStorage reads both keys)
+			b.Int(2); b.Byte((byte)RTSResource.gold); b.Int(0); b.Byte((byte)RTSResource.wood); b.Int(0);
+			b.Ref(null); // upgrade to
+			b.Ref("curves/xp_building");
+			b.Ref(null); // socketed card
+			b.Int(1); // required rank
+			b.Int(10); // xp value
+			b.Id(null); // foundation name
+			b.Ref(null); b.Ref(null); // build limit, building reward
+			b.Fixed(0); // mana value
+			b.Bits((int)TerrainType.Land); // placeable areas
+			b.Int(0); // placeable grid apps
+			b.Bits(); // trainable unit tags
+			b.Ref("cards/" + name);
+			b.Ref(producing != null ? "curves/production_" + producing : null);
+			b.Ref(producing != null ? "curves/capacity_" + producing : null);
+			b.Int(1); // weight for reward in battle
+			b.Fixed(10); b.Fixed(10); // gold reward, wood reward
+			b.Ref(null); // interior wall
+			b.Int(0); // corner width
+			b.Bool(false); // destroy on defender spawn
+			b.Fixed(1); b.Fixed(1); // raid weights gold, wood
+		}
+
+		/// <summary>ProtoPlaceable.Load then ProtoUnit.Load; building is the building the unit stands for (null for a battle unit).</summary>
+		static void WriteUnit(Body b, string building, string ux, string family, string behavior, bool canAttack, string card, string healthCurve, string damageCurve, params int[] tags)
+		{
+			b.Vec(1, 1); b.Vec(1, 1); // footprint, action footprint
+			b.Ref(building != null ? null : "unit_ux/" + ux); b.Ref(null); // ux, ux at max level
+			b.Int(1); // stars
+			b.StrOrEmpty(family);
+			b.Ref(building != null ? "buildings/" + building : null);
+			if (building == null)
+			{
+				b.Ref(null); // upgrade to
+				b.Ref("curves/xp_unit");
+			}
+			b.Ref("unit_behaviors/" + behavior);
+			b.Bool(canAttack);
+			b.Seconds(1); // summon time
+			b.Fixed(0); // cast time
+			b.Bits(tags);
+			b.Fixed(building != null ? 0 : 2); b.Fixed(building != null ? 0 : 2); b.Fixed(1); // move speed, in the builder, attack speed
+			b.Int(1); // population
+			b.Fixed(5); b.Fixed(5); b.Fixed(5); // defender leashes: guard, defense, activation range
+			b.Bits(); b.Bits(); // damage keywords, damage types
+			b.Int(0); // abilities
+			b.Ref(null); // summon ability
+			b.Ref("cards/" + card);
+			b.Fixed(0); b.Fixed(1); // min and max attack range
+			b.Fixed(1); // seconds per cell
+			b.Bool(false); // can attack walls
+			b.Ref(null); // upgraded from
+			b.Ref("curves/" + healthCurve);
+			b.Ref(damageCurve != null ? "curves/" + damageCurve : null);
+			b.Int(3); // max sub-level
+			b.Ref(null); // kill reward
+			b.Int(0); // activation cost
+			b.Seconds(0); b.Seconds(0); // cooldown, warm-up
+			b.Bool(false); // deploy anywhere
+		}
+
+		/// <summary>ProtoGod.Load.</summary>
+		static void WriteZeus(Body b)
+		{
+			b.Str("Gods/Zeus/Small"); b.Str("Gods/Zeus/Large"); b.Str("#3060C0"); b.Str("Gods/Zeus/Odyssey");
+			b.Str("Zeus"); b.Str("King of the gods."); b.Str("");
+			b.Ref("cards/temple_zeus"); // temple card
+			b.Ref(null); // granted on unlock
+			b.Ref("cards/hoplite"); // signature battle card
+			b.Ref(null); // god tower
+			b.Refs("cards/hoplite"); // exclusive cards
+			b.Refs(); b.Refs(); // defense, offense abilities
+			b.Str("Music/Zeus");
+			b.Ref("god_level/zeus_1");
+			b.Ref(null); // required quest
+			b.Strs("Choose Zeus."); b.Str(""); b.Str(""); b.Strs(); // flavour, sprite, backer sprite, voice
+			b.Fixed(0); // offense resources stolen bonus
+			b.Int(0); // defense resource rate bonuses
+			b.Str("Terrain/Zeus/Terrain"); b.Str("Terrain/Zeus/TerrainCam"); b.Str("Terrain/Zeus/TerrainBattleCam");
+			b.Str("Sound/Zeus/Ambient"); b.Str("Gods/Zeus/Versus");
+		}
+
+		/// <summary>ProtoPlayerRank.Load.</summary>
+		static void WritePlayerRank(Body b, int level, int requiredXp, string nextRank)
+		{
+			b.Int(level); b.Int(requiredXp);
+			b.Ref(null); // reward table
+			b.Int(100 * level); // food cap
+			b.Str("Rank " + level);
+			foreach (int cap in new[] { 4, 4, 3, 2, 1, 1 }) // building caps, one per ProtoBuilding.CapTags
+				b.Int(cap * level);
+			b.Int((int)RTSResource.gold); b.Int(100 * level); // rank-up resource and cost
+			b.Int(500 * level); b.Int(500 * level); // gold and wood loss caps
+			b.Int(10 * level); // xp reward
+			b.Ref(nextRank);
+			b.Fixed(10); // mana in battle
+			b.Refs(); b.Int32s(); // cards rewarded by buildings, their weights
+			b.Int(4); b.Int(2); // cards in deck, consumables in hand
+			b.Int(3 * level); b.Int(3 * level); // star limits deck, town
+			b.Refs(); // battle chest tables
+			b.Int(1000 * level); b.Int(1000 * level); // gold cap, wood cap
+			b.Fixed(5); // initial mana
+			b.Int(2); // matchmaking delta
+			b.Int(5); b.Int(5); // connection slots, purchasable
+			b.Int(4 * level); // expansion limit
+			b.Int(10); // interior wall cap
+			b.Int(180); // battle time
+			b.Int(10); b.Int(10); // gold and wood cost to refresh the opponent
+		}
+
+		/// <summary>ProtoMapUx.Load.</summary>
+		static void WriteMapUx(Body b, string friendlyName, string description, string worldMapPosition)
+		{
+			b.Str(friendlyName); b.Str(description);
+			b.Ref("god/zeus");
+			b.Str("Terrain/Grid");
+			b.Str(worldMapPosition);
+			b.Int(0); // pip slot
+			b.Str(""); // versus image
+		}
+
+		/// <summary>ProtoMap.Load.</summary>
+		static void WriteMap(Body b, string ux, int width, int height, string campaign, Placement[] buildings)
+		{
+			b.Ref("map_ux/" + ux);
+			b.Vec(width, height);
+			b.Refs(); // grid zones
+			b.Bool(true); // visible
+			b.Int(100); b.Int(0); b.Int(50); b.Int(0); // resource rewards, secondary rewards
+			b.Int(10); b.Int(5); // player xp rewards
+			b.Int(10); b.Int(5); // god xp rewards
+			b.Byte((byte)RTSResource.food); b.Byte((byte)RTSResource.gold); b.Byte((byte)RTSResource.wood); // resource to attack, to reward, second reward
+			b.Int(campaign != null ? 1 : 0); // cost to attack
+			b.Int(1); // player rank
+			b.Refs(); b.Refs(); // reward tables, secondary reward tables
+			b.Int(0); // star conditions
+			b.Int(buildings.Length);
+			foreach (Placement p in buildings)
+			{
+				// RuntimeCardReference.Load (version 4): card, proto, stars, sub-level
+				b.UShort(4); b.Ref("cards/" + p.Building); b.Ref("buildings/" + p.Building); b.Int(1); b.Int(1);
+				b.Vec(p.X, p.Y);
+				b.Int((int)BuildingRotation.None);
+				b.Bool(false); b.Bool(false); // no resources exposed for attack
+				b.Ref(null); // expansion tier
+				b.Int(0); // gatehouse corners
+			}
+			b.Ref(null); b.Int(0); // required unlock map, stars to unlock
+			b.Ref(campaign);
+			b.Int(3); // star limit
+			b.Int32s(); // expansions cleared
+			b.Int(0); b.Int(0); // player rank and god level required
+			b.Ref(null); b.Ref(null); b.Ref(null); // god for the god level, quest required, disabled when god unlocked
+			b.Int(1); // god level
+		}
+
+		/// <summary>ProtoQuest.Load with every flag false and every list empty.</summary>
+		static void WriteEmptyQuest(Body b)
+		{
+			b.Int(0); b.Int(0); // required quests, counters
+			b.Bool(false); b.Bool(false); b.Bool(false); // completion, activation, failure requirement nodes
+			for (int i = 0; i < 5; i++) b.Bool(false); // mark complete, in battle, optional, pandora offer, complete FTUE
+			for (int i = 0; i < 5; i++) b.Bool(false); // dialog, arrow, highlight, show-me, camera move definitions
+			for (int i = 0; i < 8; i++) b.Int(0); // button and building enable/disable lists
+			for (int i = 0; i < 28; i++) b.Bool(false); // movement, deselection, camera, fog, world node, home, game feed switches
+			for (int i = 0; i < 4; i++) b.Int(0); // show/hide UI lists
+			b.Int(0); // actions on activation
+			b.Bool(false); b.Bool(false); // display in quest viewer (no details follow), manager activated
+			b.Ref(null); b.Ref(null); // rewards on activation, on completion
+			b.Bool(false); b.Bool(false); // show me, end battle on activation
+			b.Ref(null); // parent quest
+			b.Bool(false); // AI battle
+			b.Ref(null); // ambient spawn
+			b.Int(0); // UX logic nodes
+			b.Bool(false); b.Bool(false); // PvE battle, feed suggestion
+			b.Bool(false); // social
+			b.Int(0); // limit
+			b.Fixed(0); // action delay
+			b.Id(null); b.Id(null); b.Id(null); // anim trigger, trigger target, anim bool
+			b.Bool(false); b.Bool(false); // enable, disable citizens
+			b.Id(null); // instakill target
+			b.Bool(false); // deployment
+			for (int i = 0; i < 5; i++) b.Bool(false); // clear deck, auto fill deck, show versus, temple visible, hide deploy zone
+			b.Int(0); // set deck
+			b.Bool(false); // JIT FTUE
+			b.Str(""); b.Str(""); // tip of the day, FTUE battle
+			b.Bool(false); b.Bool(false); // enable, disable long tap
+		}
+
+		/// <summary>RTSData.LoadPostprocessData.</summary>
+		public static void WritePostprocess(Body b)
+		{
+			b.Vec(1, 1); // largest unit footprint
+			b.Int32s(1); // possible unit footprints
+			b.Int32s(1); b.Int32s(); b.Int32s(); // by terrain: land, water, air
+			b.Int(1); b.Bits((int)TerrainType.Land); // possible terrain type sets
+			b.Refs("buildings/wall"); // walls
+			// player rank bands: start xp, end xp, rank, next rank
+			b.Int(2);
+			b.Int(0); b.Int(99); b.Ref("player_ranks/rank_1"); b.Ref("player_ranks/rank_2");
+			b.Int(100); b.Int(int.MaxValue); b.Ref("player_ranks/rank_2"); b.Ref(null);
+			b.Refs("player_ranks/rank_1"); // town centre ranks
+			// the cards of each ProtoCard.Tags value (RTSData keeps nine slots); a slot without cards is absent
+			for (int tag = 0; tag < 9; tag++)
+			{
+				string[] cards = tag == (int)ProtoCard.Tags.building ? new[] { "cards/town_center", "cards/wall", "cards/temple_zeus", "cards/gold_mine" }
+					: tag == (int)ProtoCard.Tags.unit || tag == (int)ProtoCard.Tags.spell ? new[] { "cards/hoplite" }
+					: null;
+				b.Bool(cards != null);
+				if (cards != null)
+					b.Refs(cards);
+			}
 		}
 	}
 }

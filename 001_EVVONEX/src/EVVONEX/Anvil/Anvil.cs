@@ -436,7 +436,7 @@ namespace EVVONEX.Anvil
 			else
 			{
                 UIManager.Instance.ShowErrorMessageBox(MessageBox.ButtonState.CheckOnly, BuiltInStrings.Instance.ERROR,
-                    errorMessage ?? BuiltInStrings.Instance.UNABLE_TO_DOWNLOAD_CONTENT, () => DownloadContent( assetGroupName, null, null, callback ) );
+                    errorMessage ?? BuiltInStrings.Instance.UNABLE_TO_DOWNLOAD_CONTENT, () => DownloadContent( assetGroupName, null, null, callback ), null );
 			}
 		}
 

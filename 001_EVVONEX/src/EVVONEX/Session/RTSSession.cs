@@ -322,7 +322,7 @@ namespace EVVONEX.Session
                         RequestManager.IsUnsupportedClient = true;
 
                         UIManager.Instance.HideConnectingPopUp();
-                        UIManager.Instance.ShowMessageBox(new MessageBox.SetupState(isEnabled: false)
+                        UIManager.Instance.ShowMessageBox(new MessageBox.SetupState(false)
                         {
                             btnState = MessageBox.ButtonState.CheckOnly,
                             title = BuiltInStrings.Instance.UNSUPPORTED_VERSION,
@@ -612,7 +612,7 @@ namespace EVVONEX.Session
             string cachedAccessToken,
             Action<string> callback)
         {
-            UIManager.Instance.ShowMessageBox(new MessageBox.SetupState(isEnabled: true)
+            UIManager.Instance.ShowMessageBox(new MessageBox.SetupState(true)
             {
                 btnState = MessageBox.ButtonState.CheckAndX,
                 title = BuiltInStrings.Instance.APP_NAME,
@@ -624,7 +624,7 @@ namespace EVVONEX.Session
                 disableHardwareBackButton = true,
                 okCb = delegate
                 {
-                    UIManager.Instance.ShowMessageBox(new MessageBox.SetupState(isEnabled: true)
+                    UIManager.Instance.ShowMessageBox(new MessageBox.SetupState(true)
                     {
                         btnState = MessageBox.ButtonState.CheckAndX,
                         title = BuiltInStrings.Instance.APP_NAME,
@@ -647,7 +647,7 @@ namespace EVVONEX.Session
                 },
                 cancelCb = delegate ()
                 {
-                    UIManager.Instance.ShowMessageBox(new MessageBox.SetupState(isEnabled: true)
+                    UIManager.Instance.ShowMessageBox(new MessageBox.SetupState(true)
                     {
                         btnState = MessageBox.ButtonState.CheckAndX,
                         title = BuiltInStrings.Instance.APP_NAME,

@@ -348,10 +348,10 @@ namespace EVVONEX.UX.RTS
 					var wallUX = ux.Visual.gameObject.GetComponent<GatehouseUX>();
 					if (wallUX != null)
 					{
-						wallUX.SetVisibility((simObject.GatehouseCorners & RTSBattleObject.eGatehouseCornerBit.NECornerBit) != 0
-						, (simObject.GatehouseCorners & RTSBattleObject.eGatehouseCornerBit.NWCornerBit) != 0
-						, (simObject.GatehouseCorners & RTSBattleObject.eGatehouseCornerBit.SECornerBit) != 0
-						, (simObject.GatehouseCorners & RTSBattleObject.eGatehouseCornerBit.SWCornerBit) != 0);
+						wallUX.SetVisibility((simObject.GatehouseCorners & RTSSimObject.cGatehouseNE) != 0
+						, (simObject.GatehouseCorners & RTSSimObject.cGatehouseNW) != 0
+						, (simObject.GatehouseCorners & RTSSimObject.cGatehouseSE) != 0
+						, (simObject.GatehouseCorners & RTSSimObject.cGatehouseSW) != 0);
 					}
 
 				}

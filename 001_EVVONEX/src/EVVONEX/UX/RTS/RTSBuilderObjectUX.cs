@@ -639,15 +639,15 @@ namespace EVVONEX.UX.RTS
                         {
                             if (Building.ProtoBuilding.ResourceId.Name == "gold")
                             {
-                                cit.ProtoSoundSet.HarvestGold.PlayCompositeSound();
+                                BFAudioManager.PlayCompositeSound(cit.ProtoSoundSet.HarvestGold);
                             }
                             else if (Building.ProtoBuilding.ResourceId.Name == "wood")
                             {
-                                cit.ProtoSoundSet.HarvestWood.PlayCompositeSound();
+                                BFAudioManager.PlayCompositeSound(cit.ProtoSoundSet.HarvestWood);
                             }
                             else if (Building.ProtoBuilding.ResourceId.Name == "food")
                             {
-                                cit.ProtoSoundSet.HarvestFood.PlayCompositeSound();
+                                BFAudioManager.PlayCompositeSound(cit.ProtoSoundSet.HarvestFood);
                             }
                         }
                     }
