@@ -323,7 +323,7 @@ namespace EVVONEX.PELMEVEL.RTS
     		// blow up if the given node cannot be attacked by someone
     		var nodeProto = (NetProtoData.ProtoGuildWarNode)nodeId.Proto;
     		// Only nodes that start in the DEFEND state can be defended.
-    		if (nodeProto.InitialState != NetProtoData.ProtoGuildWarNode.eInitialState.DEFEND)
+    		if (nodeProto.InitialState != NetProtoData.ProtoGuildWarNode.GuildNodeState.Defend)
         	{
         		return false;
         	}
@@ -500,7 +500,7 @@ namespace EVVONEX.PELMEVEL.RTS
 						{
 							var nodeProtoData1 = (NetProtoData.ProtoGuildWarNode)conn.Proto;
 							if (Nodes[conn].LastConquerorGID != Teams[teamIdx].GID &&
-								nodeProtoData1.InitialState == NetProtoData.ProtoGuildWarNode.eInitialState.DEFEND)
+								nodeProtoData1.InitialState == NetProtoData.ProtoGuildWarNode.GuildNodeState.Defend)
 							{
 								Nodes[conn].Attackable[teamIdx] = true;
 							}

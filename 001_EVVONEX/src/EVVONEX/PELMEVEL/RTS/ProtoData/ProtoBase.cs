@@ -9,7 +9,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
     /// each instance in file order. Subclasses call base.Load first and read their own fields
     /// after it.
     /// </summary>
-    public abstract class ProtoBase
+    public abstract class ProtoBase : IStreamSerializable
     {
         private ProtoId mId = ProtoId.Null;
         private string mName = string.Empty;
@@ -80,6 +80,14 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
         /// </summary>
         public virtual void Load(BinaryReader reader)
         {
+        }
+
+        /// <summary>
+        /// Proto data is only read by the client; writing it is not supported, as in RTSData.Save.
+        /// </summary>
+        public virtual void Save(BinaryWriter writer)
+        {
+            throw new System.NotSupportedException();
         }
 
         public override string ToString()

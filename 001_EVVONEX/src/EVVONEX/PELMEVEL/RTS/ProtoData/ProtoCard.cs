@@ -53,6 +53,10 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 			xp,
 			flare,
 			fake,
+			collectible,
+			god,
+			skin,
+			fill,
 			cMaxCount
 		}
 

@@ -137,7 +137,8 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
             public enum GuildNodeState {
                 Neutral,
                 Red,
-                Blue
+                Blue,
+                Defend
             }
 
             public enum MatchmakingBasis {

@@ -1,3 +1,5 @@
+using EVVONEX.Core;
+
 namespace EVVONEX.PELMEVEL.RTS.ProtoData
 {
 	[ProtoDataCategoryName("maps")]

@@ -28,6 +28,9 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
         public EventType Type = EventType.Generic;
         
 
+        /// <summary>The proto data category these events are listed under.</summary>
+        public string ReferenceCategory { get { return RTSData.GetProtoTypeInfo(GetType()).CategoryName; } }
+
         public ProtoScheduledEvent()
         {
         }

@@ -35,7 +35,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 
             this.PossibleTerrainTypesSets = new List<BitVector32>(4);
 
-            this.CardTagToProto = new List<ProtoCard>[9];
+            this.CardTagToProto = new List<ProtoCard>[(int)ProtoCard.Tags.cMaxCount];
             for(int i = 0, imax = this.CardTagToProto.Length; i < imax; i++) {
                 this.CardTagToProto[i] = new List<ProtoCard>();
             }
@@ -480,7 +480,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
         readonly List<ProtoId> mWallProtoIds = new List<ProtoId>();
         readonly List<PlayerRankLookupData> mPlayerRankLookup = new List<PlayerRankLookupData>();
         readonly List<ProtoId> mTownCenterRankProtoIds = new List<ProtoId>();
-        List<ProtoId>[] mCardTagToProtoId = new List<ProtoId>[9];
+        List<ProtoId>[] mCardTagToProtoId = new List<ProtoId>[(int)ProtoCard.Tags.cMaxCount];
         Dictionary<ProtoCardRarity, List<ProtoCard>> mCardRarityToCardsLookup = new Dictionary<ProtoCardRarity, List<ProtoCard>>();
 
         [Obsolete("Use ProtoId overload instead, not this string variant")]

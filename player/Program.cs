@@ -1,0 +1,127 @@
+// The host's part that Unity plays for the game: point the engine stand-in at the game's Resources
+// folder and a PlayerPrefs file, create the scene's root objects with the game's own components
+// (Anvil; UIManager with ToasterManager and FlyOffManager, its uGUI node and the LoadingScreen the
+// scene assigns), then run the engine's frames. The game does the rest: it reads its config, signs in,
+// logs in to the server at config's appUrl (start the server stand-in first) and enters builder mode.
+//
+// usage: Player [FRAMES] [--prefs FILE] [--unpaced] [--require-builder]
+//   FRAMES             frames to run (default 600, at 60 frames a second of real time unless --unpaced)
+//   --prefs FILE       the PlayerPrefs file (default: evvonex-player/PlayerPrefs in the temp folder)
+//   --require-builder  exit 1 if builder mode was not reached
+using System;
+using System.IO;
+using EVVONEX.Anvil;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Player
+{
+	public static class Program
+	{
+		public static int Main(string[] args)
+		{
+			int frames = 600;
+			bool paced = true;
+			bool requireBuilder = false;
+			string prefs = null;
+			for (int i = 0; i < args.Length; i++)
+			{
+				if (args[i] == "--prefs" && i + 1 < args.Length)
+					prefs = args[++i];
+				else if (args[i] == "--unpaced")
+					paced = false;
+				else if (args[i] == "--require-builder")
+					requireBuilder = true;
+				else if (!int.TryParse(args[i], out frames))
+				{
+					Console.Error.WriteLine("usage: Player [FRAMES] [--prefs FILE] [--unpaced] [--require-builder]");
+					return 2;
+				}
+			}
+
+			string dataFolder = Path.Combine(Path.GetTempPath(), "evvonex-player");
+			Directory.CreateDirectory(dataFolder);
+			Engine.ResourcesPath = Path.Combine(FindRoot(), "001_EVVONEX", "src", "Assets", "Resources");
+			Engine.PersistentDataPath = dataFolder;
+			Engine.PlayerPrefsPath = prefs ?? Path.Combine(dataFolder, "PlayerPrefs");
+			Console.WriteLine("Player: resources " + Engine.ResourcesPath + ", PlayerPrefs " + Engine.PlayerPrefsPath);
+
+			CreateScene();
+
+			int ran = 0;
+			int builderFrame = -1;
+			Engine.RunUntil(delegate
+			{
+				if (builderFrame < 0 && Anvil.BuilderMode)
+				{
+					builderFrame = ran;
+					Console.WriteLine("Player: builder mode at frame " + ran);
+				}
+				return ran++ >= frames;
+			}, frames + 1, Engine.DefaultDeltaTime, paced);
+
+			bool builder = Anvil.BuilderMode;
+			Console.WriteLine("Player: ran " + frames + " frames; builder mode " + (builder ? "yes, since frame " + builderFrame : "no")
+				+ (Anvil.BuilderSim != null ? "; builder sim time " + Anvil.BuilderSim.Now.ToString("u") : ""));
+			PlayerPrefs.Save();
+			return requireBuilder && !builder ? 1 : 0;
+		}
+
+		/// <summary>
+		/// The scene's root objects. Each is built inactive and activated once its fields are set, so
+		/// Awake sees what the scene would have assigned.
+		/// </summary>
+		static void CreateScene()
+		{
+			var ui = new GameObject("UIManager");
+			ui.SetActive(false);
+			var uiManager = ui.AddComponent<UIManager>();
+			ui.AddComponent<ToasterManager>();
+			ui.AddComponent<FlyOffManager>();
+
+			var uGui = new GameObject("uGUI");
+			uGui.transform.SetParent(ui.transform, false);
+			uGui.AddComponent<Canvas>();
+			uiManager.uGuiNode = uGui.AddComponent<UIManagerNode>();
+
+			var loading = new GameObject("LoadingScreen");
+			loading.transform.SetParent(ui.transform, false);
+			var loadingScreen = loading.AddComponent<LoadingScreen>();
+			loadingScreen.ScreenCanvas = loading.AddComponent<Canvas>();
+			loadingScreen.ScreenImage = NewChild<Image>(loading, "ScreenImage");
+			loadingScreen.LoadingText = NewChild<Text>(loading, "LoadingText");
+			var loadingBar = loading.AddComponent<LoadingBar>();
+			loadingBar.ProgressText = NewChild<Text>(loading, "ProgressText");
+			loadingBar.ProgressBar = NewChild<Slider>(loading, "ProgressBar");
+			uiManager.mLoadingScreen = loadingScreen;
+
+			var anvil = new GameObject("Anvil");
+			anvil.SetActive(false);
+			anvil.AddComponent<Anvil>();
+
+			ui.SetActive(true);
+			anvil.SetActive(true);
+		}
+
+		static T NewChild<T>(GameObject parent, string name) where T : Component
+		{
+			var child = new GameObject(name);
+			child.transform.SetParent(parent.transform, false);
+			return child.AddComponent<T>();
+		}
+
+		/// <summary>The repository root: the nearest folder up from here that holds EVVONEX.sln.</summary>
+		static string FindRoot()
+		{
+			foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
+			{
+				for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+				{
+					if (File.Exists(Path.Combine(dir.FullName, "EVVONEX.sln")))
+						return dir.FullName;
+				}
+			}
+			throw new DirectoryNotFoundException("EVVONEX.sln not found above " + Directory.GetCurrentDirectory());
+		}
+	}
+}
