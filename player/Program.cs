@@ -1,7 +1,8 @@
 // The host's part that Unity plays for the game: point the engine stand-in at the game's Resources
 // folder and a PlayerPrefs file, create the scene's root objects with the game's own components
-// (Anvil; UIManager with ToasterManager and FlyOffManager, its uGUI node and the LoadingScreen the
-// scene assigns), then run the engine's frames. The game does the rest: it reads its config, signs in,
+// (Anvil; UIManager with ToasterManager and FlyOffManager, its uGUI node, the quest toaster, the tooltips and the
+// LoadingScreen the scene assigns) and the audio controller prefabs the boot loads from Resources,
+// then run the engine's frames. The game does the rest: it reads its config, signs in,
 // logs in to the server at config's appUrl (start the server stand-in first) and enters builder mode.
 //
 // usage: Player [FRAMES] [--prefs FILE] [--unpaced] [--require-builder]
@@ -11,6 +12,7 @@
 using System;
 using System.IO;
 using EVVONEX.Anvil;
+using EVVONEX.PELMEVEL.RTS.ProtoData;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -50,19 +52,23 @@ namespace Player
 
 			int ran = 0;
 			int builderFrame = -1;
+			DateTime builderSimStart = default(DateTime);
 			Engine.RunUntil(delegate
 			{
 				if (builderFrame < 0 && Anvil.BuilderMode)
 				{
 					builderFrame = ran;
-					Console.WriteLine("Player: builder mode at frame " + ran);
+					builderSimStart = Anvil.BuilderSim.Now;
+					Console.WriteLine("Player: signed in, player " + Anvil.Session.BFID + ", proto data version " + Anvil.Session.ProtodataAppVersion
+						+ " (globals '" + RTSData.ProtoGlobals.Name + "', homeworld '" + ProtoMap.HomeworldMap.Name + "')");
+					Console.WriteLine("Player: builder mode at frame " + ran + ", builder sim at " + builderSimStart.ToString("HH:mm:ss.fff"));
 				}
 				return ran++ >= frames;
 			}, frames + 1, Engine.DefaultDeltaTime, paced);
 
 			bool builder = Anvil.BuilderMode;
 			Console.WriteLine("Player: ran " + frames + " frames; builder mode " + (builder ? "yes, since frame " + builderFrame : "no")
-				+ (Anvil.BuilderSim != null ? "; builder sim time " + Anvil.BuilderSim.Now.ToString("u") : ""));
+				+ (builder ? "; builder sim advanced " + (Anvil.BuilderSim.Now - builderSimStart).TotalSeconds.ToString("0.0") + " s to " + Anvil.BuilderSim.Now.ToString("HH:mm:ss.fff") : ""));
 			PlayerPrefs.Save();
 			return requireBuilder && !builder ? 1 : 0;
 		}
@@ -95,12 +101,37 @@ namespace Player
 			loadingBar.ProgressBar = NewChild<Slider>(loading, "ProgressBar");
 			uiManager.mLoadingScreen = loadingScreen;
 
+			// The quest toaster the scene holds (UIManager.Start hides it).
+			uiManager.QuestToasterInstance = NewChild<QuestToaster>(uGui, "QuestToaster");
+
+			// The tooltips the scene holds, hidden until something shows them.
+			uiManager.Tooltip = NewChild<Tooltip>(ui, "Tooltip");
+			uiManager.Tooltip.gameObject.SetActive(false);
+			uiManager.StatTooltip = NewChild<StatTooltip>(ui, "StatTooltip");
+			uiManager.StatTooltip.gameObject.SetActive(false);
+
+			// The prefabs the boot loads from Resources before it builds the UX: the audio controllers.
+			var prefabs = new GameObject("Prefabs");
+			prefabs.SetActive(false);
+			RegisterPrefab<AudioController>(prefabs, "Sound/AudioController");
+			RegisterPrefab<AudioController>(prefabs, "Sound/AudioController_common");
+
 			var anvil = new GameObject("Anvil");
 			anvil.SetActive(false);
 			anvil.AddComponent<Anvil>();
 
 			ui.SetActive(true);
 			anvil.SetActive(true);
+		}
+
+		/// <summary>
+		/// A prefab standing in a Resources folder: an object under the inactive "Prefabs" root (so its
+		/// components stay asleep), found by Resources.Load and woken in its instances.
+		/// </summary>
+		static void RegisterPrefab<T>(GameObject prefabs, string path) where T : Component
+		{
+			T component = NewChild<T>(prefabs, path.Substring(path.LastIndexOf('/') + 1));
+			Resources.Register(path, component.gameObject);
 		}
 
 		static T NewChild<T>(GameObject parent, string name) where T : Component

@@ -30,12 +30,16 @@ public class BFNativeAppUtility {
     }));
   }
 
+  /// <summary>
+  /// The managed heap in use. The mono_gc_* entry points belong to the Mono runtime's native
+  /// library, which this runtime does not have; the GC reports the same figure.
+  /// </summary>
   public static int GetMonoHeapUsedSize() {
-    return ((int)mono_gc_get_used_size());
+    return ((int)GC.GetTotalMemory(false));
   }
 
   public static int GetMonoHeapReservedSize() {
-    return ((int)mono_gc_get_heap_size());
+    return ((int)GC.GetTotalMemory(false));
   }
 
   public static long GetUsedOSMemory() {

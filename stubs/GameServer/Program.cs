@@ -90,7 +90,7 @@ namespace GameServer
 		static void Serve(HttpListenerContext context)
 		{
 			string path = context.Request.Url.AbsolutePath.TrimEnd('/');
-			Dictionary<string, object> reply;
+			object reply;
 			int status = 200;
 			try
 			{
@@ -103,15 +103,23 @@ namespace GameServer
 				reply = new Dictionary<string, object> { { "error", e.GetType().Name + ": " + e.Message } };
 				Console.WriteLine("GameServer: " + path + " failed: " + e);
 			}
-			object error;
+			object error = null;
+			var dictionary = reply as Dictionary<string, object>;
 			Console.WriteLine("GameServer: " + context.Request.HttpMethod + " " + path + " -> " + status
-				+ (reply.TryGetValue("error", out error) ? " error " + error : ""));
+				+ (dictionary != null && dictionary.TryGetValue("error", out error) ? " error " + error : ""));
 			byte[] body = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(reply));
-			context.Response.StatusCode = status;
-			context.Response.ContentType = "application/json";
-			context.Response.ContentLength64 = body.Length;
-			context.Response.OutputStream.Write(body, 0, body.Length);
-			context.Response.Close();
+			try
+			{
+				context.Response.StatusCode = status;
+				context.Response.ContentType = "application/json";
+				context.Response.ContentLength64 = body.Length;
+				context.Response.OutputStream.Write(body, 0, body.Length);
+				context.Response.Close();
+			}
+			catch (Exception e) when (e is ObjectDisposedException || e is HttpListenerException || e is IOException)
+			{
+				// The listener answered this request itself (e.g. 411 for a body without length), or the client left.
+			}
 		}
 
 		/// <summary>The request's fields: query string, then a url-encoded, multipart or JSON body.</summary>
@@ -199,8 +207,8 @@ namespace GameServer
 			return fields.TryGetValue(name, out value) && value.Length > 0 ? value : null;
 		}
 
-		/// <summary>The reply to one request: the keys the client reads, built from what it sent.</summary>
-		static Dictionary<string, object> Answer(string path, Dictionary<string, string> fields)
+		/// <summary>The reply to one request: the keys the client reads (or the bare value it reads), built from what it sent.</summary>
+		static object Answer(string path, Dictionary<string, string> fields)
 		{
 			if (path.StartsWith("/client_config/", StringComparison.Ordinal))
 			{
@@ -242,6 +250,14 @@ namespace GameServer
 					return new Dictionary<string, object>();
 				case "/game/attacks/get":
 					return new Dictionary<string, object> { { "attacks", new object[0] } };
+				case "/game/feed/follow/followers":
+				case "/game/feed/follow/followed":
+				case "/game/feed/suggestions":
+					// FollowerManagerUX reads the body as a list of players; here there are none to list.
+					return new object[0];
+				case "/game/inbox/unread_size":
+					// MailManagerUX reads the body as the number of unread messages; nobody sends mail here.
+					return 0L;
 				default:
 					return new Dictionary<string, object>();
 			}
@@ -287,7 +303,6 @@ namespace GameServer
 			return new Dictionary<string, object>
 			{
 				{ "access_token", account.AccessToken },
-				{ "config", new Dictionary<string, object> { { "queue_size", 20 }, { "send_interval_secs", 5.0 } } },
 				{ "now_ticks", DateTime.UtcNow.Ticks.ToString() },
 				{ "session_token", session },
 				{ "bfid", account.Bfid },

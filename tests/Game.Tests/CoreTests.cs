@@ -1,4 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
 using EVVONEX.Core;
+using EVVONEX.Core.Collections;
+using EVVONEX.Core.Math;
+using EVVONEX.PELMEVEL.ProtoData;
+using EVVONEX.PELMEVEL.RTS;
+using EVVONEX.PELMEVEL.RTS.ProtoData;
 using Xunit;
 
 namespace Game.Tests
@@ -18,6 +27,103 @@ namespace Game.Tests
             flags.Clear(40);
             Assert.False(flags[40]);
             Assert.True(flags[3]);
+        }
+
+        [Fact]
+        public void TargetingPriorityFiltersUnitTagsAndSurvivesTheProtoStream()
+        {
+            var priority = new ProtoAbilityTargetingPriority();
+            priority.RelationTypes.Set(RelationType.Enemy, true);
+            priority.Tags[1] = true;
+            priority.Tags[3] = true;
+            priority.ExcludedTags[31] = true;                        // the top bit of the vector
+            FixedPointNumber none = ProtoAbility.cInitialTargetPriority;
+            bool impossible;
+
+            var unit = new BitVector32();
+            unit.SetBits(1, 5);                                      // tags 1..5
+            Assert.True(priority.PassesFilter(RelationType.Enemy, unit, none, FixedPointNumber.One, out impossible, false));
+            unit[31] = true;
+            Assert.False(priority.PassesFilter(RelationType.Enemy, unit, none, FixedPointNumber.One, out impossible, false));
+            Assert.True(impossible);
+            unit = new BitVector32();
+            unit[1] = true;                                          // only one of the two required tags
+            Assert.False(priority.PassesFilter(RelationType.Enemy, unit, none, FixedPointNumber.One, out impossible, false));
+            Assert.False(priority.PassesFilter(RelationType.Ally, unit, none, FixedPointNumber.One, out impossible, false));
+            Assert.True(impossible);
+
+            // As ProtoAbility.Load reads it: the same bits, the same verdicts.
+            var stream = new MemoryStream();
+            new BinaryWriter(stream).Write(priority);
+            stream.Position = 0;
+            var read = new BinaryReader(stream).Read<ProtoAbilityTargetingPriority>();
+            Assert.Equal(priority.Tags, read.Tags);
+            Assert.Equal(priority.ExcludedTags, read.ExcludedTags);
+            Assert.Equal(priority.RelationTypes, read.RelationTypes);
+
+            // An entry with no tags is a fallback: it passes only while no priority was found.
+            var fallback = new ProtoAbilityTargetingPriority { RelationTypes = read.RelationTypes };
+            Assert.True(fallback.PassesFilter(RelationType.Enemy, unit, none, FixedPointNumber.One, out impossible, false));
+            Assert.False(fallback.PassesFilter(RelationType.Enemy, unit, FixedPointNumber.One, FixedPointNumber.One, out impossible, false));
+        }
+
+        [Fact]
+        public void AbilityFlagsParsedFromNamesSetTheBitsTheSimReads()
+        {
+            var ability = new ProtoAbility();
+            Assert.Equal(ProtoAbility.AbilityTrigger.Invalid, ability.Trigger);   // no trigger set
+
+            Assert.False(Parse.TryParseFlags<ProtoAbility.AbilityTrigger>("OnDeath, onspawn,, Bogus", ref ability.Triggers));
+            Assert.Equal(2, ability.Triggers.Cardinality);
+            Assert.Equal(ProtoAbility.AbilityTrigger.OnSpawn, ability.Trigger);  // the lowest set trigger
+            Assert.False(ability.IsPersistant);
+            Assert.Equal("OnSpawn,OnDeath", Parse.ToString<ProtoAbility.AbilityTrigger>(ability.Triggers));
+
+            // Effect codes sit past the 33 effect types, above bit 31: only a 64-bit vector holds them.
+            Assert.True(Parse.TryParseFlags<ProtoAbilityEffect.EffectType>("Damage", ref ability.UsedEffectTypes));
+            Assert.False(ability.CantUseInDeploymentObstructions);
+            Assert.True(Parse.TryParseFlags<EffectCodes>("CantUseInDeploymentObstructions", ref ability.UsedEffectTypes));
+            Assert.True(ability.CantUseInDeploymentObstructions);
+            Assert.Equal(new List<int> { 1, 33 }, new List<int>(ability.UsedEffectTypes.SetBitIndices));
+            var narrow = new BitVector32();
+            Assert.False(Parse.TryParseFlags<EffectCodes>("CantUseInDeploymentObstructions", ref narrow));
+            Assert.True(narrow.IsAllClear);
+
+            var stream = new MemoryStream();
+            new BinaryWriter(stream).Write(ability.UsedEffectTypes);
+            stream.Position = 0;
+            Assert.Equal(ability.UsedEffectTypes, new BinaryReader(stream).Read<BitVector64>());
+        }
+
+        [Fact]
+        public void TimerManagerReusesFreedSlotsAndFiresDueTimersInSlotOrder()
+        {
+            // Only the sim's game time (zero here) is read by the timer manager.
+            var sim = (RTSSimulation)RuntimeHelpers.GetUninitializedObject(typeof(RTSBattleSim));
+            var timers = new RTSTimerManager(sim);
+            var fired = new List<string>();
+            Action<string> fire = name => fired.Add(name);
+
+            var a = timers.ScheduleCallback(TimeSpan.Zero, fire, "a");
+            var b = timers.ScheduleCallback(TimeSpan.FromSeconds(5), fire, "b");
+            var c = timers.ScheduleCallback(TimeSpan.Zero, fire, "c");
+            b.Cancel();
+            Assert.False(b.IsRunning);
+            var d = timers.ScheduleCallback(TimeSpan.Zero, fire, "d");   // takes b's freed slot
+            var e = timers.ScheduleCallback(TimeSpan.FromSeconds(5), fire, "e");
+            Assert.True(timers.Contains(a) && timers.Contains(c) && timers.Contains(d) && timers.Contains(e));
+            Assert.False(timers.Contains(b));
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, new[] { a.Id, b.Id, c.Id, d.Id, e.Id });
+
+            timers.Update();
+            Assert.Equal(new[] { "a", "d", "c" }, fired);
+            Assert.False(a.IsRunning || c.IsRunning || d.IsRunning);
+            Assert.True(e.IsRunning);
+
+            var f = timers.ScheduleCallback(TimeSpan.Zero, fire, "f");   // lowest free slot again
+            timers.Update();
+            Assert.Equal(new[] { "a", "d", "c", "f" }, fired);
+            Assert.True(timers.Contains(e));
         }
     }
 }

@@ -314,6 +314,16 @@ namespace ProtoDataGen
 			f.Add("player_ranks", "rank_1", b => WritePlayerRank(b, 1, 0, "player_ranks/rank_2"));
 			f.Add("player_ranks", "rank_2", b => WritePlayerRank(b, 2, 100, null));
 
+			// Grid zone apps (ProtoGridZoneApp.Load: unit filter (mask, unit list), pathing filter (mask, areas),
+			// app type, and for AreaOfEffect apps their data), and per map a zone over the whole grid.
+			AddGridZoneApp(f, "land_grid_app", GridZoneAppType.Buildable, TerrainType.Land);
+			AddGridZoneApp(f, "water_grid_app", GridZoneAppType.Buildable, TerrainType.Water);
+			AddGridZoneApp(f, "water_docks_grid_app", GridZoneAppType.Buildable, TerrainType.Water);
+			AddGridZoneApp(f, "deployable_grid_app", GridZoneAppType.Landing, TerrainType.Land);
+			AddGridZoneApp(f, "unbuildable_grid_app", GridZoneAppType.Disabled, TerrainType.Land);
+			AddMapZone(f, "homeworld", 40, 40, "land_grid_app");
+			AddMapZone(f, "campaign_1_1", 30, 30, "land_grid_app", "deployable_grid_app");
+
 			// The homeworld and one campaign with one map.
 			f.Add("map_ux", "homeworld", b => WriteMapUx(b, "Olympus", "Your city.", "-1;-1;-1"));
 			f.Add("map_ux", "campaign_1_1", b => WriteMapUx(b, "The Shore", "A small camp on the shore.", "10;0;10"));
@@ -332,6 +342,29 @@ namespace ProtoDataGen
 			f.Add("campaign", "campaign_1", b => { b.Ref("campaign_ux/campaign_1"); b.Ref(null); b.Str("zeus"); b.Bool(true); b.Str(""); });
 
 			f.Add("quests", "welcome", WriteEmptyQuest);
+		}
+
+		static void AddGridZoneApp(ProtoFile f, string name, GridZoneAppType type, TerrainType pathable)
+		{
+			f.Add("grid_zone_apps", name, b =>
+			{
+				b.Byte((byte)GridZoneUnitFilterMask.Off); b.Ref(null);
+				b.Byte((byte)GridZonePathableAreaFilterMask.Allow); b.Bits((int)pathable);
+				b.Byte((byte)type);
+			});
+		}
+
+		/// <summary>A zone of the given apps over the whole map: ProtoGridZoneArea.Load (a box) and ProtoGridZone.Load (area, apps).</summary>
+		static void AddMapZone(ProtoFile f, string map, int width, int height, params string[] apps)
+		{
+			f.Add("grid_zone_areas", map, b => { b.Byte((byte)GridZoneAreaType.Box); b.Vec(0, 0); b.Vec(width, height); });
+			f.Add("grid_zones", map, b =>
+			{
+				b.Ref("grid_zone_areas/" + map);
+				b.Int(apps.Length);
+				foreach (string app in apps)
+					b.Ref("grid_zone_apps/" + app);
+			});
 		}
 
 		static void AddResource(ProtoFile f, string name, RTSResource resource)
@@ -703,7 +736,7 @@ namespace ProtoDataGen
 		{
 			b.Ref("map_ux/" + ux);
 			b.Vec(width, height);
-			b.Refs(); // grid zones
+			b.Refs("grid_zones/" + ux); // grid zones
 			b.Bool(true); // visible
 			b.Int(100); b.Int(0); b.Int(50); b.Int(0); // resource rewards, secondary rewards
 			b.Int(10); b.Int(5); // player xp rewards
@@ -779,8 +812,8 @@ namespace ProtoDataGen
 			b.Int(0); b.Int(99); b.Ref("player_ranks/rank_1"); b.Ref("player_ranks/rank_2");
 			b.Int(100); b.Int(int.MaxValue); b.Ref("player_ranks/rank_2"); b.Ref(null);
 			b.Refs("player_ranks/rank_1"); // town centre ranks
-			// the cards of each ProtoCard.Tags value (RTSData keeps nine slots); a slot without cards is absent
-			for (int tag = 0; tag < 9; tag++)
+			// the cards of each ProtoCard.Tags value (one slot per tag); a slot without cards is absent
+			for (int tag = 0; tag < (int)ProtoCard.Tags.cMaxCount; tag++)
 			{
 				string[] cards = tag == (int)ProtoCard.Tags.building ? new[] { "cards/town_center", "cards/wall", "cards/temple_zeus", "cards/gold_mine" }
 					: tag == (int)ProtoCard.Tags.unit || tag == (int)ProtoCard.Tags.spell ? new[] { "cards/hoplite" }

@@ -25,28 +25,28 @@ namespace EVVONEX.Core.Time
 
 		/// <summary>
 		/// A fixed-point number of seconds as a TimeSpan. The whole seconds and the fraction are
-		/// converted apart, so large values do not overflow; the fraction truncates toward zero
-		/// to a tick. Example: 1.5 (raw 6144) gives 00:00:01.5.
+		/// converted apart, so large values do not overflow; the fraction rounds to the nearest
+		/// tick, so ToFixedPointNumber gives the same number back. Example: 1.5 (raw 6144) gives 00:00:01.5.
 		/// </summary>
 		public static TimeSpan ToTimeSpan(this FixedPointNumber seconds)
 		{
 			long raw = seconds.Raw;
 			long wholeSeconds = raw / FixedPointNumber.OneRawValue;
 			long fraction = raw % FixedPointNumber.OneRawValue;
-			long ticks = wholeSeconds * TimeSpan.TicksPerSecond + fraction * TimeSpan.TicksPerSecond / FixedPointNumber.OneRawValue;
+			long ticks = wholeSeconds * TimeSpan.TicksPerSecond + (fraction * TimeSpan.TicksPerSecond + System.Math.Sign(fraction) * FixedPointNumber.OneRawValue / 2) / FixedPointNumber.OneRawValue;
 			return new TimeSpan(ticks);
 		}
 
 		/// <summary>
-		/// A TimeSpan as a fixed-point number of seconds; the part below 1/4096 s truncates toward
-		/// zero. Example: 00:00:02.25 gives 2.25.
+		/// A TimeSpan as a fixed-point number of seconds, rounded to the nearest 1/4096 s as
+		/// (FixedPointNumber)timeSpan.TotalSeconds is. Example: 00:00:02.25 gives 2.25.
 		/// </summary>
 		public static FixedPointNumber ToFixedPointNumber(this TimeSpan timeSpan)
 		{
 			long ticks = timeSpan.Ticks;
 			long wholeSeconds = ticks / TimeSpan.TicksPerSecond;
 			long remainder = ticks % TimeSpan.TicksPerSecond;
-			long raw = wholeSeconds * FixedPointNumber.OneRawValue + remainder * FixedPointNumber.OneRawValue / TimeSpan.TicksPerSecond;
+			long raw = wholeSeconds * FixedPointNumber.OneRawValue + (remainder * FixedPointNumber.OneRawValue + System.Math.Sign(remainder) * TimeSpan.TicksPerSecond / 2) / TimeSpan.TicksPerSecond;
 			return FixedPointNumber.CreateRaw(raw);
 		}
 

@@ -13,6 +13,7 @@ namespace EVVONEX.PELMEVEL.RTS
 	/// Base for every command the simulation queues. Commands sort by game time when both have one,
 	/// otherwise by local real time, so mixed pairs fall back to real time.
 	/// </summary>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
 	public abstract class RTSSimCommand : IComparable<RTSSimCommand>, IRegisteredSerializable
 	{
 				
@@ -122,6 +123,7 @@ namespace EVVONEX.PELMEVEL.RTS
 	/// When serialized, it doesn't store the whole command necessarily, but just the arguments required to reconstruct it.
 	/// It can also provide costs that dictate how much resources/items are required to enact it
 	/// </summary>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
 	public abstract class UserCommand : RTSSimCommand
 	{
 		public abstract bool			RequirementsMet	(RTSSimulation sim, List<string> errors = null);
