@@ -77,7 +77,7 @@ namespace Player
 		/// The scene's root objects. Each is built inactive and activated once its fields are set, so
 		/// Awake sees what the scene would have assigned.
 		/// </summary>
-		static void CreateScene()
+		public static void CreateScene()
 		{
 			var ui = new GameObject("UIManager");
 			ui.SetActive(false);

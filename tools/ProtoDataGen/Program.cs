@@ -245,7 +245,7 @@ namespace ProtoDataGen
 	/// campaign map, buildings (town centre, wall, temple, gold mine), a unit, their cards, the god
 	/// "zeus", player ranks and a quest. Each Write* method mirrors the Load of its class.
 	/// </summary>
-	public static class Content
+	public static partial class Content
 	{
 		/// <summary>Unit tag names (ProtoUnitTag's named tags); a tag's bit is its index here.</summary>
 		static readonly string[] sUnitTags =
@@ -254,6 +254,11 @@ namespace ProtoDataGen
 			"Defense", "AbilityBuffer", "Resource", "Mortal", "SandboxSpawner", "Siege", "Barracks", "Temple", "Flying",
 			"Myth", "Hero", "Headquarters", "GateHouse", "Decoration",
 		};
+
+		static partial void DefineBuilderJobs(ProtoFile f);
+		static partial void DefineCardJobs(ProtoFile f);
+		static partial void DefineBattleJobs(ProtoFile f);
+		static partial void DefineServerJobs(ProtoFile f);
 
 		static int Tag(string name)
 		{
@@ -342,6 +347,12 @@ namespace ProtoDataGen
 			f.Add("campaign", "campaign_1", b => { b.Ref("campaign_ux/campaign_1"); b.Ref(null); b.Str("zeus"); b.Bool(true); b.Str(""); });
 
 			f.Add("quests", "welcome", WriteEmptyQuest);
+
+			// What the jobs add, each in its own file beside this one (appended after the protos above).
+			DefineBuilderJobs(f);
+			DefineCardJobs(f);
+			DefineBattleJobs(f);
+			DefineServerJobs(f);
 		}
 
 		static void AddGridZoneApp(ProtoFile f, string name, GridZoneAppType type, TerrainType pathable)
