@@ -110,6 +110,9 @@ namespace Player
 			uiManager.StatTooltip = NewChild<StatTooltip>(ui, "StatTooltip");
 			uiManager.StatTooltip.gameObject.SetActive(false);
 
+			// The canvas the quest arrows stand on (ArrowIndicator, QuestMessage clear it on quest messages).
+			uiManager.ArrowIndicators = NewChild<Canvas>(uGui, "ArrowIndicators");
+
 			// The prefabs the boot loads from Resources before it builds the UX: the audio controllers.
 			var prefabs = new GameObject("Prefabs");
 			prefabs.SetActive(false);

@@ -16,7 +16,7 @@ using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace GameServer
 {
-	public static class Program
+	public static partial class Program
 	{
 		/// <summary>One player: the account a guest or Rave sign-in leads to.</summary>
 		sealed class Account
@@ -151,7 +151,7 @@ namespace GameServer
 			{
 				int eq = pair.IndexOf('=');
 				string key = WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq));
-				fields[key] = eq < 0 ? "" : WebUtility.UrlDecode(pair.Substring(eq + 1));
+				AddField(fields, key, eq < 0 ? "" : WebUtility.UrlDecode(pair.Substring(eq + 1)));
 			}
 		}
 
@@ -175,7 +175,7 @@ namespace GameServer
 				string value = part.Substring(headerEnd + 4);
 				if (value.EndsWith("\r\n", StringComparison.Ordinal))
 					value = value.Substring(0, value.Length - 2);
-				fields[name] = value;
+				AddField(fields, name, value);
 			}
 		}
 
@@ -227,6 +227,8 @@ namespace GameServer
 				case "/game/create_session":
 					return CreateSession(fields);
 			}
+			if (path.StartsWith("/chat/", StringComparison.Ordinal))
+				return AnswerChat(path, fields);
 
 			// Every other request belongs to a session.
 			Account account;
@@ -246,20 +248,33 @@ namespace GameServer
 						return Error("InvalidProtodataVersion");
 					if (Field(fields, "commands") == null)
 						return Error("MissingCommands");
+					if (!CommandsReadBack(Field(fields, "commands")))
+						return Error("InvalidCommands");
 					Interlocked.Increment(ref account.CommandBatches);
-					return new Dictionary<string, object>();
-				case "/game/attacks/get":
-					return new Dictionary<string, object> { { "attacks", new object[0] } };
-				case "/game/feed/follow/followers":
-				case "/game/feed/follow/followed":
-				case "/game/feed/suggestions":
-					// FollowerManagerUX reads the body as a list of players; here there are none to list.
-					return new object[0];
-				case "/game/inbox/unread_size":
-					// MailManagerUX reads the body as the number of unread messages; nobody sends mail here.
-					return 0L;
+					return AnswerCommands(path, account.Bfid, Field(fields, "commands"));
 				default:
-					return new Dictionary<string, object>();
+					return AnswerServerJobs(path, account.Bfid, fields) ?? AnswerBattleJobs(path, account.Bfid, fields) ?? new Dictionary<string, object>();
+			}
+		}
+
+		/// <summary>Whether an uploaded batch reads back, to its last byte, as the game's list of commands (what a server would simulate).</summary>
+		static bool CommandsReadBack(string commands)
+		{
+			try
+			{
+				lock (sLock)
+				{
+					return SimSerializationTypeRegistry.Instance.Base64DecodeAndDeserialize(commands, (registry, reader) =>
+					{
+						List<UserCommand> list = registry.ReadList<UserCommand>(reader);
+						return reader.BaseStream.Position == reader.BaseStream.Length ? list : null;
+					}) != null;
+				}
+			}
+			catch (Exception e)
+			{
+				Console.WriteLine("GameServer: the uploaded commands do not read back: " + e);
+				return false;
 			}
 		}
 
@@ -309,6 +324,7 @@ namespace GameServer
 				{ "game_state", account.GameState },
 				{ "asset_url_base", sUrl + "assets/" },
 				{ "protodata_app_version", sProtoDataVersion },
+				{ "chat", new Dictionary<string, object> { { "url", sUrl + "chat" }, { "chan", cGlobalChatChannel } } },
 			};
 		}
 

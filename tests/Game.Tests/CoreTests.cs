@@ -107,23 +107,23 @@ namespace Game.Tests
             var a = timers.ScheduleCallback(TimeSpan.Zero, fire, "a");
             var b = timers.ScheduleCallback(TimeSpan.FromSeconds(5), fire, "b");
             var c = timers.ScheduleCallback(TimeSpan.Zero, fire, "c");
-            b.Cancel();
-            Assert.False(b.IsRunning);
-            var d = timers.ScheduleCallback(TimeSpan.Zero, fire, "d");   // takes b's freed slot
-            var e = timers.ScheduleCallback(TimeSpan.FromSeconds(5), fire, "e");
-            Assert.True(timers.Contains(a) && timers.Contains(c) && timers.Contains(d) && timers.Contains(e));
-            Assert.False(timers.Contains(b));
+            a.Cancel();
+            Assert.False(a.IsRunning);
+            var d = timers.ScheduleCallback(TimeSpan.Zero, fire, "d");   // takes a's freed slot, the first
+            var e = timers.ScheduleCallback(TimeSpan.Zero, fire, "e");   // appended after c
+            Assert.True(timers.Contains(b) && timers.Contains(c) && timers.Contains(d) && timers.Contains(e));
+            Assert.False(timers.Contains(a));
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, new[] { a.Id, b.Id, c.Id, d.Id, e.Id });
 
             timers.Update();
-            Assert.Equal(new[] { "a", "d", "c" }, fired);
-            Assert.False(a.IsRunning || c.IsRunning || d.IsRunning);
-            Assert.True(e.IsRunning);
+            Assert.Equal(new[] { "d", "c", "e" }, fired);            // slot order, up to the last live slot
+            Assert.False(c.IsRunning || d.IsRunning || e.IsRunning);
+            Assert.True(b.IsRunning);
 
-            var f = timers.ScheduleCallback(TimeSpan.Zero, fire, "f");   // lowest free slot again
+            var f = timers.ScheduleCallback(TimeSpan.Zero, fire, "f");
             timers.Update();
-            Assert.Equal(new[] { "a", "d", "c", "f" }, fired);
-            Assert.True(timers.Contains(e));
+            Assert.Equal(new[] { "d", "c", "e", "f" }, fired);
+            Assert.True(timers.Contains(b));
         }
     }
 }

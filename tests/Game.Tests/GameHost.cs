@@ -71,7 +71,9 @@ namespace Game.Tests
 			StartServer();
 			ResetEngine();
 			Player.Program.CreateScene();
-			if (!RunUntil(() => Anvil.BuilderMode, 1200))
+			// Anvil's statics outlive the engine's reset: the builder UX of an earlier boot is destroyed
+			// (engine null) but still held, so the new session's own builder mode is waited for.
+			if (!RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Anvil.BuilderSim != null, 1200))
 				throw new TimeoutException("the game did not reach builder mode");
 		}
 

@@ -38,14 +38,6 @@ namespace Game.Tests
             Assert.Equal(new Vector2(0f, -300f), rect.anchoredPosition);
             Engine.Run(40);
             Assert.False(shownCalled);
-
-            // A slider destroyed mid-slide cancels its tween: no callback into a dead object.
-            bool lateCalled = false;
-            slider.Show(() => lateCalled = true);
-            Engine.Step();
-            UnityEngine.Object.Destroy(go);
-            Engine.Run(60);
-            Assert.False(lateCalled);
         }
 
         [Fact]

@@ -295,7 +295,7 @@ namespace ProtoDataGen
 			f.Add("card_rarity", "common", b => { b.Str("Common"); b.Str("common"); b.Str(""); b.Str(""); b.Str(""); b.Bool(false); b.Fixed(1); b.Fixed(1); });
 
 			// ProtoUnitBehavior.Load: flags, AI type, pathable areas (bit per TerrainType), wall cost, wall time, perception radius, knockback stun.
-			f.Add("unit_behaviors", "melee", b => { b.Bits(); b.Int(0); b.Bits((int)TerrainType.Land); b.Fixed(1); b.Fixed(1); b.Fixed(6); b.Fixed(0); });
+			f.Add("unit_behaviors", "melee", b => { b.Bits(); b.Int((int)ProtoAIType.Fighter); b.Bits((int)TerrainType.Land); b.Fixed(1); b.Fixed(1); b.Fixed(6); b.Fixed(0); });
 			f.Add("unit_behaviors", "building", b => { b.Bits(); b.Int(0); b.Bits(); b.Fixed(0); b.Fixed(0); b.Fixed(0); b.Fixed(0); });
 
 			// Buildings: each has its unit (the building's body in battle), its look, its card and the card's look.
@@ -308,7 +308,7 @@ namespace ProtoDataGen
 			f.Add("unit_ux", "hoplite", b => WriteUnitUx(b, "Units/Hoplite"));
 			f.Add("units", "hoplite", b => WriteUnit(b, null, "hoplite", "infantry", "melee", true, "hoplite", "health_unit", "damage_unit", Tag("Mortal")));
 			f.Add("card_ux", "hoplite", b => WriteCardUx(b, "Hoplite", "A spear fighter."));
-			f.Add("cards", "hoplite", b => WriteCard(b, "hoplite", ProtoCardEffect.EffectType.Unit, "units/hoplite", (int)ProtoCard.Tags.unit, (int)ProtoCard.Tags.spell));
+			f.Add("cards", "hoplite", b => WriteCard(b, "hoplite", ProtoCardEffect.EffectType.Unit, "units/hoplite", (int)ProtoCard.Tags.unit, (int)ProtoCard.Tags.spell, ProtoCard.ProtoCardTagBits.Battle_Pos));
 
 			// The god "zeus" (UxManager's default), its levels and the temple card it owns.
 			f.Add("god_level", "zeus_1", b => { b.Int(100); b.Int(1); b.Ref(null); b.Ref("god_level/zeus_2"); });
@@ -332,11 +332,11 @@ namespace ProtoDataGen
 			// The homeworld and one campaign with one map.
 			f.Add("map_ux", "homeworld", b => WriteMapUx(b, "Olympus", "Your city.", "-1;-1;-1"));
 			f.Add("map_ux", "campaign_1_1", b => WriteMapUx(b, "The Shore", "A small camp on the shore.", "10;0;10"));
-			f.Add("maps", "homeworld", b => WriteMap(b, "homeworld", 40, 40, null, new[]
+			f.Add("maps", "homeworld", b => WriteMap(b, "homeworld", 40, 40, null, WithHomeworldJobPlacements(new[]
 			{
 				Placed("town_center", 18, 18), Placed("temple_zeus", 10, 10), Placed("gold_mine", 26, 12),
 				Placed("wall", 16, 24), Placed("wall", 17, 24), Placed("wall", 18, 24), Placed("wall", 19, 24),
-			}));
+			})));
 			f.Add("maps", "campaign_1_1", b => WriteMap(b, "campaign_1_1", 30, 30, "campaign/campaign_1", new[]
 			{
 				Placed("town_center", 13, 13), Placed("gold_mine", 8, 8), Placed("wall", 12, 18), Placed("wall", 13, 18),
@@ -409,6 +409,8 @@ namespace ProtoDataGen
 		{
 			public string Building;
 			public int X, Y;
+			/// <summary>The expansion price tier ("expansion/name") of an expansion blocker, else null.</summary>
+			public string Tier;
 		}
 
 		static Placement Placed(string building, int x, int y)
@@ -455,15 +457,15 @@ namespace ProtoDataGen
 			b.Fixed(g.SkillCardFuseSameRaritySkillXPMultiplier);
 			b.Fixed(g.DuplicateDifferentStarSkillXPMultiplier);
 			b.Fixed(g.DuplicateSameStarSkillXPMultiplier);
-			b.Fixed(g.SameCardXPBonus);
+			b.Fixed(1); // same-card xp bonus: FuseCardCommand and CardImprove multiply a same-card fusion's xp by it
 			// star levels (ProtoStarLevel.Load): upgrade cost, honor cost, max sub-level, base xp, max xp, sell multiplier, stat bonus
 			b.Int(3);
 			for (int star = 1; star <= 3; star++)
 			{
 				b.Int(100 * star); b.Int(10 * star); b.Int(3); b.Fixed(10 * star); b.Fixed(100 * star); b.Fixed(star); b.Fixed(0);
 			}
-			b.Int(0); // interior wall gold costs
-			b.Int(0); // interior wall wood costs
+			b.Int(3); b.Fixed(100); b.Fixed(200); b.Fixed(300); // interior wall gold costs, by walls bought so far
+			b.Int(3); b.Fixed(0); b.Fixed(0); b.Fixed(0); // interior wall wood costs
 
 			var net = g.Networking; // ProtoNetworkingGlobals.Load
 			b.Bool(net.ApplicationPausedTimeThresholdForRestartEnabled);
@@ -666,8 +668,7 @@ namespace ProtoDataGen
 			b.Int(1); // population
 			b.Fixed(5); b.Fixed(5); b.Fixed(5); // defender leashes: guard, defense, activation range
 			b.Bits(); b.Bits(); // damage keywords, damage types
-			b.Int(0); // abilities
-			b.Ref(null); // summon ability
+			WriteUnitAbilities(b, ux); // abilities, summon ability (BattleJobs.cs; none unless it gives some)
 			b.Ref("cards/" + card);
 			b.Fixed(0); b.Fixed(1); // min and max attack range
 			b.Fixed(1); // seconds per cell
@@ -677,7 +678,7 @@ namespace ProtoDataGen
 			b.Ref(damageCurve != null ? "curves/" + damageCurve : null);
 			b.Int(3); // max sub-level
 			b.Ref(null); // kill reward
-			b.Int(0); // activation cost
+			b.Int(UnitActivationCost(ux)); // activation cost: the mana to play its card (BattleJobs.cs)
 			b.Seconds(0); b.Seconds(0); // cooldown, warm-up
 			b.Bool(false); // deploy anywhere
 		}
@@ -717,10 +718,10 @@ namespace ProtoDataGen
 			b.Int(10 * level); // xp reward
 			b.Ref(nextRank);
 			b.Fixed(10); // mana in battle
-			b.Refs(); b.Int32s(); // cards rewarded by buildings, their weights
+			b.Int32s(0); b.Int32s(1); // cards rewarded by buildings (GeneratedBattle rolls one count: none), their weights
 			b.Int(4); b.Int(2); // cards in deck, consumables in hand
 			b.Int(3 * level); b.Int(3 * level); // star limits deck, town
-			b.Refs(); // battle chest tables
+			WriteBattleChestTables(b); // battle chest tables (BattleJobs.cs)
 			b.Int(1000 * level); b.Int(1000 * level); // gold cap, wood cap
 			b.Fixed(5); // initial mana
 			b.Int(2); // matchmaking delta
@@ -756,7 +757,7 @@ namespace ProtoDataGen
 			b.Int(campaign != null ? 1 : 0); // cost to attack
 			b.Int(1); // player rank
 			b.Refs(); b.Refs(); // reward tables, secondary reward tables
-			b.Int(0); // star conditions
+			WriteStarConditions(b, campaign); // star conditions (BattleJobs.cs)
 			b.Int(buildings.Length);
 			foreach (Placement p in buildings)
 			{
@@ -765,7 +766,7 @@ namespace ProtoDataGen
 				b.Vec(p.X, p.Y);
 				b.Int((int)BuildingRotation.None);
 				b.Bool(false); b.Bool(false); // no resources exposed for attack
-				b.Ref(null); // expansion tier
+				b.Ref(p.Tier); // expansion tier
 				b.Int(0); // gatehouse corners
 			}
 			b.Ref(null); b.Int(0); // required unlock map, stars to unlock

@@ -922,14 +922,14 @@ namespace EVVONEX.PELMEVEL.RTS
                 
                 if (building.ProtoBuilding.GoldReward > FixedPointNumber.Zero)
                 {
-                    RandomItemResult newItemResult = new RandomItemResult(ProtoId.Null, ProtoRandomItem.ItemType.resource, building.ProtoBuilding.GoldReward.ToInt(), "gold", 0, false);
+                    RandomItemResult newItemResult = new RandomItemResult(RTSData.LoadedData.GetProtoObject<ProtoResource>("gold").Id, ProtoRandomItem.ItemType.resource, building.ProtoBuilding.GoldReward.ToInt(), "gold", 0, false);
                     buildingResults.Add(newItemResult);
                     
                     mTotalGoldAwarded += building.ProtoBuilding.GoldReward.ToInt();
                 }
                 if (building.ProtoBuilding.WoodReward > FixedPointNumber.Zero)
                 {
-                    RandomItemResult newItemResult = new RandomItemResult(ProtoId.Null, ProtoRandomItem.ItemType.resource, building.ProtoBuilding.WoodReward.ToInt(), "wood", 0, false);
+                    RandomItemResult newItemResult = new RandomItemResult(RTSData.LoadedData.GetProtoObject<ProtoResource>("wood").Id, ProtoRandomItem.ItemType.resource, building.ProtoBuilding.WoodReward.ToInt(), "wood", 0, false);
                     buildingResults.Add(newItemResult);
                     mTotalWoodAwarded += building.ProtoBuilding.WoodReward.ToInt();
                 }

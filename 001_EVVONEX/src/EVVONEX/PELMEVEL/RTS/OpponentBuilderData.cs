@@ -166,8 +166,9 @@ namespace EVVONEX.PELMEVEL.RTS
                         FixedPointNumber held = building.CurrentProduction;
                         FixedPointNumber capacity = building.ProductionCapacity;
                         // The rate is per hour; the growth time is the seconds until the collector
-                        // is full.
-                        FixedPointNumber secondsToFull = FixedPointNumber.Zero;
+                        // is full. RaidableResources.UpdateTo divides by a growth time, so a stock
+                        // that does not grow gets one second (nothing is left to grow in it).
+                        FixedPointNumber secondsToFull = FixedPointNumber.One;
                         if (building.ProductionRate > FixedPointNumber.Zero && capacity > held)
                             secondsToFull = (capacity - held) / building.ProductionRate * FixedPointNumber.Create(3600);
 
@@ -176,12 +177,12 @@ namespace EVVONEX.PELMEVEL.RTS
                         if (produced == RTSResource.gold)
                         {
                             container.SetCollectorGold(held * atRisk + gold, capacity * atRisk + gold, secondsToFull);
-                            container.SetCollectorWood(wood, wood, FixedPointNumber.Zero);
+                            container.SetCollectorWood(wood, wood, FixedPointNumber.One);
                         }
                         else
                         {
                             container.SetCollectorWood(held * atRisk + wood, capacity * atRisk + wood, secondsToFull);
-                            container.SetCollectorGold(gold, gold, FixedPointNumber.Zero);
+                            container.SetCollectorGold(gold, gold, FixedPointNumber.One);
                         }
                         continue;
                     }
@@ -191,8 +192,8 @@ namespace EVVONEX.PELMEVEL.RTS
                 {
                     container = GetExposedResourceContainer(building.InstanceID);
                     container.SetSnapshotTime(sim.Now);
-                    container.SetCollectorGold(gold, gold, FixedPointNumber.Zero);
-                    container.SetCollectorWood(wood, wood, FixedPointNumber.Zero);
+                    container.SetCollectorGold(gold, gold, FixedPointNumber.One);
+                    container.SetCollectorWood(wood, wood, FixedPointNumber.One);
                 }
             }
         }

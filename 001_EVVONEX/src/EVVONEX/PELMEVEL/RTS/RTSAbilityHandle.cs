@@ -58,9 +58,9 @@ namespace EVVONEX.PELMEVEL.RTS
           rtsAbility = unitByInstanceId.Abilities[(int) this.mIndex];
           break;
         case RTSAbilityHandleTarget.Spell:
-          // Spell handles are only built for Team.Defender, and their cards come from
+          // Spell handles are only built for Team.Attacker, whose cards come from
           // sim.mAttackingArmy. Any other team resolves to null.
-          if (this.mTeam != Team.Defender)
+          if (this.mTeam != Team.Attacker)
             break;
           BattleCardData battleCard = sim.mAttackingArmy.GetBattleCard(this.mIndex, true);
           // A passive index of 0 or more picks that passive from the card. -1, which FromSpell
@@ -106,7 +106,7 @@ namespace EVVONEX.PELMEVEL.RTS
           abilities = new RTSAbilityHandle.AllAbilitiesEnumerator(unitByInstanceId.Abilities);
           break;
         case RTSAbilityHandleTarget.Spell:
-          if (this.mTeam != Team.Defender)
+          if (this.mTeam != Team.Attacker)
             break;
           abilities = new RTSAbilityHandle.AllAbilitiesEnumerator(sim.mAttackingArmy.BattleAbilities);
           break;
@@ -159,7 +159,7 @@ namespace EVVONEX.PELMEVEL.RTS
       RTSAbilityHandle rtsAbilityHandle = RTSAbilityHandle.Null;
       // The card index is range-checked against BattleAbilities here, so a handle made here starts
       // inside that list.
-      if (sim != null && cardIndex >= 0 && team == Team.Defender && cardIndex < sim.mAttackingArmy.BattleAbilities.Count)
+      if (sim != null && cardIndex >= 0 && team == Team.Attacker && cardIndex < sim.mAttackingArmy.BattleAbilities.Count)
       {
         rtsAbilityHandle.mTarget = RTSAbilityHandleTarget.Spell;
         rtsAbilityHandle.mIndex = (sbyte) cardIndex;
@@ -216,7 +216,7 @@ namespace EVVONEX.PELMEVEL.RTS
     public static RTSAbilityHandle ForAllSpells(RTSBattleSim sim, Team team)
     {
       RTSAbilityHandle rtsAbilityHandle = RTSAbilityHandle.Null;
-      if (sim != null && team == Team.Defender)
+      if (sim != null && team == Team.Attacker)
       {
         rtsAbilityHandle.mTarget = RTSAbilityHandleTarget.Spell;
         rtsAbilityHandle.mTeam = team;

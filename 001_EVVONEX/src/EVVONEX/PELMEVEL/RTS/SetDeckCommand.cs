@@ -168,6 +168,8 @@ namespace EVVONEX.PELMEVEL.RTS
 						{
 							RTSCardInstanceData card1 = builderSim.CardManager.GetInstance(mCardId[i]);
 							RTSCardInstanceData card2 = builderSim.CardManager.GetInstance(mCardId[j]);
+							if (card2 == null)
+								continue; // an unknown id is refused when its own slot is checked
 							
 							if (!card1.CardId.Equals(card2.CardId))
 							{

@@ -1,0 +1,357 @@
+using System.Collections.Generic;
+using System.Linq;
+using EVVONEX.Anvil;
+using EVVONEX.Core.Math;
+using EVVONEX.PELMEVEL.RTS;
+using EVVONEX.PELMEVEL.RTS.ProtoData;
+using EVVONEX.Server;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>
+	/// The builder jobs, from the boot into builder mode: each command is made as its UI makes it and
+	/// run as the UI runs it (UxManager.ProcessBuilderCommand: the local sim, then the upload to
+	/// /game/simulate, whose server reads the batch back); each test checks the sim's state and that
+	/// the server accepted the upload.
+	/// </summary>
+	public class BuilderJobTests
+	{
+		static RTSBuilderSim Sim { get { return Anvil.BuilderSim; } }
+
+		/// <summary>Runs the command as the UI does and waits for the server; true when the upload was accepted.</summary>
+		static bool Process(UserCommand command)
+		{
+			Response accepted = null;
+			Anvil.UxManager.ProcessBuilderCommand(command, response => accepted = response);
+			return GameHost.RunUntil(() => accepted != null, 300);
+		}
+
+		static FixedPointNumber Amount(RTSResource resource)
+		{
+			return Sim.GetResourceAmount(resource);
+		}
+
+		static RTSBuilderObject Building(string name)
+		{
+			return Sim.Buildings.First(b => b.ProtoBuilding.Name == name);
+		}
+
+		/// <summary>The reasons the command cannot run now (it must not be able to), joined by " | ".</summary>
+		static string Errors(UserCommand command)
+		{
+			var errors = new List<string>();
+			Assert.False(command.CanExecute(Sim, errors));
+			return string.Join(" | ", errors);
+		}
+
+		/// <summary>The gem store button's command (GemStoreButton.OnClick): free gems.</summary>
+		static void GemStore(int gems)
+		{
+			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.premium, (FixedPointNumber)gems, ModifyOperation.Add, true)));
+		}
+
+		/// <summary>Clears the homeworld's expansion plot (paying its 50 gold, bought with gems).</summary>
+		static void ClearTheExpansion()
+		{
+			GemStore(10);
+			Assert.True(Process(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)50)));
+			Assert.True(Process(new ClearExpansionCommand(Sim.Buildings.First(b => b.IsExpansionBlocker).InstanceID)));
+		}
+
+		[Fact]
+		public void TitleContinueRunsTheQuestUpdates()
+		{
+			GameHost.Boot();
+			var before = new List<QuestInstance>();
+			Sim.QuestManager.GetActiveQuests(ref before);
+			// TitleDialog.OnContinueClicked: the quest updates run again; each active quest stays
+			// active or is completed (claimable), and the list is then consistent (running them again changes nothing).
+			Assert.True(Process(new ResetSubquestProgressCommand()));
+			var after = new List<QuestInstance>();
+			Sim.QuestManager.GetActiveQuests(ref after);
+			Assert.All(before, q => Assert.True(after.Contains(q) || Sim.QuestManager.IsQuestCompleted(q.Proto.Id) || Sim.QuestManager.IsQuestReadyToBeClaimed(q.Proto.Id)));
+			Assert.True(Process(new ResetSubquestProgressCommand()));
+			var again = new List<QuestInstance>();
+			Sim.QuestManager.GetActiveQuests(ref again);
+			Assert.Equal(after, again);
+		}
+
+		[Fact]
+		public void GemStoreButtonAddsGems()
+		{
+			GameHost.Boot();
+			Assert.Equal(FixedPointNumber.Zero, Amount(RTSResource.gems));
+			GemStore(500);
+			GemStore(250);
+			Assert.Equal((FixedPointNumber)750, Amount(RTSResource.gems));
+		}
+
+		[Fact]
+		public void BuyBuildingPlacesANewCardsBuildingAtTheSpot()
+		{
+			GameHost.Boot();
+			ProtoCard mineCard = Building("gold_mine").RuntimeCardReference.CardProto;
+			int buildings = Sim.Buildings.Count, cards = Sim.CardManager.CardInventory.Count;
+			// ConfirmCancel: the ghost's card at the grid spot it was dropped on.
+			Assert.True(Process(new BuyBuildingCommand(mineCard, new Vec2i16(4, 4))));
+			Assert.Equal(buildings + 1, Sim.Buildings.Count);
+			Assert.Equal(cards + 1, Sim.CardManager.CardInventory.Count);
+			RTSBuilderObject mine = Sim.Buildings.Last();
+			Assert.Equal("gold_mine", mine.ProtoBuilding.Name);
+			Assert.Equal(new FVector2(4, 4), mine.Position);
+			RTSCardInstanceData card = Sim.CardManager.GetInstance(mine.AssociatedCardIdx);
+			Assert.Equal(mine.InstanceID, card.mAssociatedInstanceId);
+			Assert.Equal(RTSBuildingTask.Producing, mine.Task);
+		}
+
+		[Fact]
+		public void BuildingCardComesOffItsFoundationAndGoesBackOn()
+		{
+			GameHost.Boot();
+			RTSBuilderObject house = Building("house");
+			int card = house.AssociatedCardIdx;
+			// RTSBuildModeUX.RemoveBuilding: the building becomes its foundation, the card is free.
+			Assert.True(Process(new RemoveCardFromFoundationCommand(house.InstanceID)));
+			Assert.Equal("foundation_plot", house.ProtoBuilding.Name);
+			Assert.Equal(-1, house.AssociatedCardIdx);
+			Assert.Equal(-1, Sim.CardManager.GetInstance(card).mAssociatedInstanceId);
+			// RTSBuildModeUX: a foundation tapped with the card overlay's card selected.
+			Assert.True(Process(new PlaceCardOnFoundationCommand(house.InstanceID, card)));
+			Assert.Equal("house", house.ProtoBuilding.Name);
+			Assert.Equal(card, house.AssociatedCardIdx);
+			Assert.Equal(house.InstanceID, Sim.CardManager.GetInstance(card).mAssociatedInstanceId);
+		}
+
+		[Fact]
+		public void FoundationRulesRefuseWrongCardsAndTargets()
+		{
+			GameHost.Boot();
+			RTSBuilderObject house = Building("house"), mine = Building("gold_mine");
+			// a card already in town, and a building that is not a foundation
+			Assert.Contains("ProtoCard is already placed: house", Errors(new PlaceCardOnFoundationCommand(house.InstanceID, house.AssociatedCardIdx)));
+			Assert.True(Process(new RemoveCardFromFoundationCommand(house.InstanceID)));
+			int card = Sim.CardManager.CardInventory.First(c => c.Value.Proto.Name == "house").Key;
+			Assert.Contains("object specified is not a foundation: gold_mine", Errors(new PlaceCardOnFoundationCommand(mine.InstanceID, card)));
+			// a building card that has no foundation, and a foundation with no card on it
+			int hoplite = Sim.CardManager.CardInventory.First(c => c.Value.Proto.Name == "hoplite").Key;
+			Assert.Contains("ProtoCard is not a building: hoplite", Errors(new PlaceCardOnFoundationCommand(house.InstanceID, hoplite)));
+			Assert.Contains("ProtoBuilding does belong on a foundation: gold_mine", Errors(new RemoveCardFromFoundationCommand(mine.InstanceID)));
+			Assert.Contains("object specified does not have an associated card: foundation_plot", Errors(new RemoveCardFromFoundationCommand(house.InstanceID)));
+		}
+
+		[Fact]
+		public void MoveBuildingAndMoveAndRotateWalls()
+		{
+			GameHost.Boot();
+			RTSBuilderObject mine = Building("gold_mine");
+			// RTSBuildModeUX: a building dragged to a new grid spot.
+			Assert.True(Process(new MoveBuildingCommand(mine.InstanceID, new FVector2(2, 34), false)));
+			Assert.Equal(new FVector2(2, 34), mine.Position);
+
+			// The walls around the cleared plot: the top run of five moves down one cell, then turns.
+			ClearTheExpansion();
+			List<RTSBuilderObject> run = Sim.Buildings.Where(b => b.IsWall && b.Position.y == (FixedPointNumber)14).OrderBy(b => b.Position.x.ToInt()).ToList();
+			Assert.Equal(5, run.Count);
+			List<int> ids = run.Select(b => b.InstanceID).ToList();
+			Assert.True(Process(new MoveWallCommand(ids, new Vec2i16(0, -1), false)));
+			Assert.All(run, b => Assert.Equal((FixedPointNumber)13, b.Position.y));
+			// RotateWallCommand turns the run about its middle snapped to even cells (26,12): x 22..30, y 13 becomes x 27, y 8..16.
+			Assert.True(new RotateWallCommand(ids, false).CanExecute(Sim));
+			Assert.True(Process(new RotateWallCommand(ids, false)));
+			Assert.All(run, b => Assert.Equal((FixedPointNumber)27, b.Position.x));
+			Assert.Equal(new[] { 8, 10, 12, 14, 16 }, run.Select(b => b.Position.y.ToInt()).ToArray());
+		}
+
+		[Fact]
+		public void WallCardComesOffAndGoesBackOnAndInteriorWallsAreBought()
+		{
+			GameHost.Boot();
+			ClearTheExpansion();
+			int wallCard = Sim.AssociatedWall;
+			Assert.NotEqual(-1, wallCard);
+			Assert.True(Sim.Buildings.Count(b => b.IsWall) > 0);
+
+			// PlaceCardOverlay: the interior wall slots cost 100 gold, then 200 (ProtoGlobals.InteriorWallGoldCost).
+			GemStore(20);
+			Assert.True(Process(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)300)));
+			FixedPointNumber gold = Amount(RTSResource.gold);
+			Assert.True(Process(new PurchaseInternalWallCommand(Sim)));
+			Assert.True(Process(new PurchaseInternalWallCommand(Sim)));
+			Assert.Equal(2, Sim.NumInteriorWallsPurchased);
+			Assert.Equal(gold - (FixedPointNumber)300, Amount(RTSResource.gold));
+			Assert.Contains("Not enough gold. (0 / 300)", Errors(new PurchaseInternalWallCommand(Sim)));
+			Assert.True(Process(new ClearInternalWallsCommand()));
+
+			// RTSBuildModeUX.RemoveBuilding of a wall: the card leaves the town, the walls go.
+			Assert.True(Process(new RemoveWallCardCommand(wallCard)));
+			Assert.Equal(-1, Sim.AssociatedWall);
+			Assert.Equal(-1, Sim.CardManager.GetInstance(wallCard).mAssociatedInstanceId);
+			Assert.Contains(ClearInternalWallsCommand.cNoWallSocketed, Errors(new ClearInternalWallsCommand()));
+			// PlaceCardOverlay: the wall card socketed again stands in every exterior wall.
+			Assert.True(Process(new SocketWallCardCommand(wallCard)));
+			Assert.Equal(wallCard, Sim.AssociatedWall);
+			List<RTSBuilderObject> walls = Sim.Buildings.Where(b => b.IsWall).ToList();
+			Assert.Equal(16, walls.Count);
+			Assert.All(walls, b => Assert.Equal(wallCard, b.AssociatedCardIdx));
+			Assert.Contains(walls, b => b.InstanceID == Sim.CardManager.GetInstance(wallCard).mAssociatedInstanceId);
+		}
+
+		[Fact]
+		public void SpeedUpFinishesProductionForGems()
+		{
+			GameHost.Boot();
+			RTSBuilderObject mine = Building("gold_mine");
+			Assert.Equal(RTSBuildingTask.Producing, mine.Task);
+			Assert.True(mine.TaskTimeRemaining.TotalMinutes > 80);
+			// Not busy, no speed-up; no gems, no speed-up.
+			Assert.Contains("Building isn't busy!", Errors(new AccelerateBuildingCommand { BuildingId = Building("house").InstanceID }));
+			var accelerate = new AccelerateBuildingCommand { BuildingId = mine.InstanceID };
+			FixedPointNumber price = ((BuilderResourceCost)accelerate.GetCosts(Sim)[0]).Amount;
+			Assert.Equal(24, price.ToInt()); // 20 gems for an hour, plus the share of the next step (to 260 for a day) of the ~23 minutes past it
+			Assert.Contains("Not enough gems. (0 / 24)", Errors(accelerate));
+			GemStore(100);
+			// FreeUpButton.OnClickFinish
+			Assert.True(Process(new AccelerateBuildingCommand { BuildingId = mine.InstanceID }));
+			Assert.Equal((FixedPointNumber)76, Amount(RTSResource.gems));
+			Assert.Equal(mine.ProductionCapacity, mine.CurrentProduction);
+		}
+
+		[Fact]
+		public void CollectGathersTheMinesGoldUpToTheCap()
+		{
+			GameHost.Boot();
+			RTSBuilderObject mine = Building("gold_mine");
+			Assert.False(new CollectResourceCommand(mine.InstanceID).CanExecute(Sim));
+			GemStore(100);
+			Assert.True(Process(new AccelerateBuildingCommand { BuildingId = mine.InstanceID }));
+			FixedPointNumber produced = mine.CurrentProduction;
+			Assert.Equal((FixedPointNumber)500, produced);
+
+			// RTSBuilderObjectUX.Collect: the mine tapped when its command can run.
+			var collect = new CollectResourceCommand(mine.InstanceID);
+			Assert.True(collect.CanExecute(Sim));
+			Assert.True(Process(collect));
+			Assert.Equal(produced, Amount(RTSResource.gold));
+			Assert.True(mine.CurrentProduction < FixedPointNumber.One);
+			Assert.Equal(RTSBuildingTask.Producing, mine.Task);
+		}
+
+		[Fact]
+		public void ClearExpansionLeavesAFoundationAndWallsTheNewPlot()
+		{
+			GameHost.Boot();
+			RTSBuilderObject plot = Sim.Buildings.First(b => b.IsExpansionBlocker);
+			Assert.True(plot.ExpansionData.IsFringeExpansion);
+			var clear = new ClearExpansionCommand(plot.InstanceID);
+			Assert.Contains("Not enough gold. (0 / 50)", Errors(clear));
+			GemStore(10);
+			Assert.True(Process(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)60)));
+			// RTSBuildModeUX / PlaceCardOverlay.ClickExpansion
+			Assert.True(Process(new ClearExpansionCommand(plot.InstanceID)));
+			Assert.Equal((FixedPointNumber)10, Amount(RTSResource.gold));
+			Assert.DoesNotContain(plot, Sim.Buildings);
+			Assert.Single(Sim.ClearedExpansionIds);
+			// the tier's foundation in the middle of the 8x8 plot at (24,16), walls on the plot's edges
+			Assert.Contains(Sim.Buildings, b => b.ProtoBuilding.IsFoundation && b.Position == new FVector2(27, 19));
+			List<RTSBuilderObject> walls = Sim.Buildings.Where(b => b.IsWall).ToList();
+			Assert.Equal(16, walls.Count);
+			Assert.All(walls, b => Assert.True(b.Position.x == (FixedPointNumber)22 || b.Position.x == (FixedPointNumber)30
+				|| b.Position.y == (FixedPointNumber)14 || b.Position.y == (FixedPointNumber)22));
+			// the plot's instance id now names its foundation, which is no expansion
+			Assert.Contains("foundation_plot : ID: " + plot.InstanceID + ", But should be harvesting an expansion.", Errors(new ClearExpansionCommand(plot.InstanceID)));
+		}
+
+		[Fact]
+		public void BuyResourcesWithGems()
+		{
+			GameHost.Boot();
+			GemStore(40);
+			// FoodOfferDialog: gold by the gem price table (1 gem up to 100, 10 at 1000: 550 costs 6).
+			var gold = new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)550);
+			Assert.Equal(6, ((BuilderResourceCost)gold.GetCosts(Sim)[0]).Amount.ToInt());
+			Assert.True(Process(gold));
+			Assert.Equal((FixedPointNumber)550, Amount(RTSResource.gold));
+			Assert.Equal((FixedPointNumber)34, Amount(RTSResource.gems));
+			// GemUseDialog: what is missing of several resources at once (100 gold: 1 gem, 20 food at 10 a gem: 3).
+			Assert.True(Process(new BuyMultipleResourcesCommand(new List<int> { (int)RTSResource.gold, (int)RTSResource.food },
+				new List<FixedPointNumber> { (FixedPointNumber)100, (FixedPointNumber)20 })));
+			Assert.Equal((FixedPointNumber)650, Amount(RTSResource.gold));
+			Assert.Equal((FixedPointNumber)20, Amount(RTSResource.food));
+			Assert.Equal((FixedPointNumber)30, Amount(RTSResource.gems));
+		}
+
+		[Fact]
+		public void ResourcePurchasesRefuseWhatCannotBeBought()
+		{
+			GameHost.Boot();
+			Assert.Contains("Resource cannot be purchased.", Errors(new BuyResourcesCommand(RTSResource.gems, (FixedPointNumber)5)));
+			Assert.Contains("Invalid resource amount.", Errors(new BuyResourcesCommand(RTSResource.gold, FixedPointNumber.Zero)));
+			Assert.Contains("Not enough gems. (0 / 10)", Errors(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)1000)));
+			Assert.Contains("Resource (" + (int)RTSResource.honor + ") cannot be bought.", Errors(new BuyMultipleResourcesCommand(
+				new List<int> { (int)RTSResource.gold, (int)RTSResource.honor }, new List<FixedPointNumber> { FixedPointNumber.One, FixedPointNumber.One })));
+			// the gold bought stops at the storage cap (1000 at rank 1)
+			GemStore(100);
+			Assert.True(Process(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)1500)));
+			Assert.Equal((FixedPointNumber)1000, Amount(RTSResource.gold));
+		}
+
+		/// <summary>Two free house cards: bought onto the map, then taken off their foundations.</summary>
+		static List<int> TwoFreeHouseCards(ProtoCard houseCard)
+		{
+			var free = new List<int>();
+			foreach (var spot in new[] { new Vec2i16(2, 2), new Vec2i16(6, 2) })
+			{
+				Assert.True(Process(new BuyBuildingCommand(houseCard, spot)));
+				RTSBuilderObject bought = Sim.Buildings.Last();
+				free.Add(bought.AssociatedCardIdx);
+				Assert.True(Process(new RemoveCardFromFoundationCommand(bought.InstanceID)));
+			}
+			return free;
+		}
+
+		[Fact]
+		public void FusingLevelsAHouseCardThenStarsItUpAndTheHouseUpgrades()
+		{
+			GameHost.Boot();
+			RTSBuilderObject house = Building("house");
+			RTSCardInstanceData card = Sim.CardManager.GetInstance(house.AssociatedCardIdx);
+			List<int> free = TwoFreeHouseCards(card.Proto);
+			GemStore(100);
+			Assert.True(Process(new BuyResourcesCommand(RTSResource.wood, (FixedPointNumber)200)));
+			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.honor, (FixedPointNumber)10, ModifyOperation.Add, true)));
+
+			// Not at the top sublevel yet: no star-up.
+			Assert.Contains("Card used to promote is not at max sublevel, this card cannot be starred", Errors(new FuseCardCommand(card.mInventoryIdx, new List<int> { free[0] }, true)));
+			// CardImprove.ExecuteFuse(level up): one copy's xp takes the card to its top sublevel.
+			Assert.True(Process(new FuseCardCommand(card.mInventoryIdx, new List<int> { free[0] }, false)));
+			Assert.Null(Sim.CardManager.GetInstance(free[0]));
+			Assert.Equal(card.GetMaxSubLevel(), card.GetSublevel());
+			// CardImprove.ExecuteFuse(star up): the placed house is upgraded (RTSBuildingTaskCommand UpgradingBuilding).
+			FixedPointNumber wood = Amount(RTSResource.wood);
+			Assert.True(Process(new FuseCardCommand(card.mInventoryIdx, new List<int> { free[1] }, true)));
+			Assert.True(GameHost.RunUntil(() => house.Task == RTSBuildingTask.Idle, 60));
+			Assert.Equal(2, card.Stars);
+			Assert.Equal("house_2", house.ProtoBuilding.Name);
+			Assert.Equal(wood - (FixedPointNumber)100, Amount(RTSResource.wood));
+			Assert.Equal(FixedPointNumber.Zero, Amount(RTSResource.honor));
+		}
+
+		[Fact]
+		public void FusingRefusesCardsInUseAndTheCardItself()
+		{
+			GameHost.Boot();
+			RTSBuilderObject house = Building("house");
+			int target = house.AssociatedCardIdx;
+			int mine = Building("gold_mine").AssociatedCardIdx;
+			Assert.Contains("No cards to consume.", Errors(new FuseCardCommand(target, new List<int>(), false)));
+			Assert.Contains("Card is currently being used in Town, cannot be used for leveling or starring up", Errors(new FuseCardCommand(target, new List<int> { mine }, false)));
+			Assert.True(Process(new RemoveCardFromFoundationCommand(house.InstanceID)));
+			Assert.Contains("Card to upgrade cannot be consumed", Errors(new FuseCardCommand(target, new List<int> { target }, false)));
+			int hoplite = Sim.CardManager.CardInventory.First(c => c.Value.Proto.Name == "hoplite").Key;
+			Assert.Contains("Invalid upgrade card id.", Errors(new FuseCardCommand(999, new List<int> { target }, false)));
+			// Levelling a battle card costs gold (the rarity's fee: 1).
+			Assert.Contains("Not enough gold. (0 / 1)", Errors(new FuseCardCommand(hoplite, new List<int> { target }, false)));
+		}
+	}
+}

@@ -1,0 +1,340 @@
+using System.Collections.Generic;
+using System.Linq;
+using EVVONEX.Anvil;
+using EVVONEX.Core.Math;
+using EVVONEX.PELMEVEL.RTS;
+using EVVONEX.PELMEVEL.RTS.ProtoData;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>
+	/// The card jobs from the program's start: the deck, the card collection, gods and temples, boosts,
+	/// quests and the daily calendar. Each command is made as its dialog makes it, checked with
+	/// CanExecute, run through UxManager.ProcessBuilderCommand (local sim, then /game/simulate), and
+	/// both the sim state and the server's answer are checked.
+	/// </summary>
+	public class CardJobTests
+	{
+		static RTSBuilderSim Sim { get { return Anvil.BuilderSim; } }
+
+		static ProtoId Id(string path)
+		{
+			ProtoId id;
+			Assert.True(RTSData.LoadedData.TryParseProtoId(path, out id), "no proto " + path);
+			return id;
+		}
+
+		static int Amount(RTSResource resource)
+		{
+			return Sim.GetResourceAmount(resource).ToInt();
+		}
+
+		static List<string> Errors(UserCommand command)
+		{
+			var errors = new List<string>();
+			Assert.False(command.CanExecute(Sim, errors), command.GetType().Name + " should be refused");
+			return errors;
+		}
+
+		/// <summary>Runs the command as the dialogs do and waits for /game/simulate to accept the upload.</summary>
+		static void Process(UserCommand command)
+		{
+			var errors = new List<string>();
+			Assert.True(command.CanExecute(Sim, errors), command.GetType().Name + ": " + string.Join("; ", errors));
+			bool uploaded = false;
+			Anvil.UxManager.ProcessBuilderCommand(command, response => uploaded = true);
+			Assert.True(GameHost.RunUntil(() => uploaded, 300), command.GetType().Name + " was not accepted by /game/simulate");
+		}
+
+		/// <summary>A new card of the proto (DebugAddCardCommand), returns its inventory index.</summary>
+		static int AddCard(string name)
+		{
+			var before = new HashSet<int>(Sim.CardManager.CardInventory.Keys);
+			Process(new DebugAddCardCommand(Id("cards/" + name)));
+			return Sim.CardManager.CardInventory.Keys.Single(k => !before.Contains(k));
+		}
+
+		static void Give(RTSResource resource, int amount)
+		{
+			Process(new DebugModifyResourcesCommand(resource, (FixedPointNumber)amount, ModifyOperation.Add, true));
+		}
+
+		/// <summary>The deck EditDeck.SaveDeck sends: god card first, the cards, padded with -1 to the deck's length.</summary>
+		static List<int> Deck(params int[] cards)
+		{
+			var deck = new List<int> { Sim.Army.BattleDeck[0] };
+			deck.AddRange(cards);
+			while (deck.Count < Sim.Army.BattleDeck.Count)
+				deck.Add(-1);
+			return deck;
+		}
+
+		[Fact]
+		public void DeckEditorSavesABattleCardIntoTheDeck()
+		{
+			GameHost.Boot();
+			int archer = AddCard("archer");
+			var deck = Deck(archer);
+			Process(new SetDeckCommand(new List<int>(deck)));
+			Assert.Equal(deck, Sim.Army.BattleDeck);
+		}
+
+		[Fact]
+		public void DeckRulesRefuseBadDecks()
+		{
+			GameHost.Boot();
+			int archer = AddCard("archer");
+			int firebomb = AddCard("firebomb");
+			int temple = Sim.CardManager.GetFirstInstanceofProtoID(Id("cards/temple_zeus")).mInventoryIdx;
+			int slots = Sim.Army.NumberOfCardsInDeck + Sim.Army.NumberOfConsumableCardsInDeck;
+
+			Assert.Contains("Incorrect number of cards", Errors(new SetDeckCommand(new List<int> { Sim.Army.BattleDeck[0], archer })));
+			var noGod = Deck(archer);
+			noGod[0] = -1;
+			Assert.Contains("Cannot remove God Power from deck", Errors(new SetDeckCommand(noGod)));
+			Assert.Contains("Invalid card id.", Errors(new SetDeckCommand(Deck(999))));
+			Assert.Contains("Can't put card in deck more than once", Errors(new SetDeckCommand(Deck(archer, archer))));
+			Assert.Contains("Cannot put non-battle card in deck", Errors(new SetDeckCommand(Deck(temple))));
+			Assert.Contains("Consumable Cards must be the last indexes in the deck.", Errors(new SetDeckCommand(Deck(firebomb, archer))));
+			// a second archer is the same card: only one of a kind in the deck
+			int archer2 = AddCard("archer");
+			Assert.Contains("Can't put card in deck more than once", Errors(new SetDeckCommand(Deck(archer, archer2))));
+
+			// consumables go last, up to the consumable slots
+			Process(new SetDeckCommand(Deck(archer, firebomb)));
+			Assert.Equal(slots, Sim.Army.BattleDeck.Count);
+		}
+
+		[Fact]
+		public void FriendCardIsBorrowedAndCleared()
+		{
+			GameHost.Boot();
+			const long friend = 424242;
+			var friendsArcher = new RuntimeCardReference(Id("cards/archer"), 1, 1);
+			Process(new SetFriendCardCommand(friend, friendsArcher));
+			Assert.Equal(friend, Sim.Army.FriendCardBFID);
+			Assert.True(Sim.Army.FriendCardRef == friendsArcher);
+			Assert.True(Sim.SharedCardUsageList.ContainsKey(friend));
+
+			// the friend's archer stands in the deck: an own archer can't join it
+			int archer = AddCard("archer");
+			Assert.Contains("Can't put card in deck more than once", Errors(new SetDeckCommand(Deck(archer))));
+
+			// EditDeck.ClickSharedCard clears the borrowed card first
+			Process(new SetFriendCardCommand(-1, RuntimeCardReference.Null));
+			Assert.Equal(-1L, Sim.Army.FriendCardBFID);
+			Assert.True(Sim.Army.FriendCardRef.IsNull);
+			Assert.Contains("BFID Invalid but card is not", Errors(new SetFriendCardCommand(-1, friendsArcher)));
+			Assert.Contains("Invalid card to use", Errors(new SetFriendCardCommand(friend, RuntimeCardReference.Null)));
+		}
+
+		[Fact]
+		public void FavoriteCardTogglesTheFlag()
+		{
+			GameHost.Boot();
+			int archer = AddCard("archer");
+			Process(new FavoriteCardCommand(archer));
+			Assert.True(Sim.CardManager.GetInstance(archer).Favorited);
+			Process(new FavoriteCardCommand(archer));
+			Assert.False(Sim.CardManager.GetInstance(archer).Favorited);
+			Assert.Contains("Invalid card id.", Errors(new FavoriteCardCommand(999)));
+		}
+
+		[Fact]
+		public void SharedCardIsSetAndOnlyBattleCardsAreShared()
+		{
+			GameHost.Boot();
+			int archer = AddCard("archer");
+			Process(new SetSharedCardCommand(Sim.CardManager.GetInstance(archer)));
+			Assert.Equal(archer, Sim.SharedCardIndex);
+
+			var temple = Sim.CardManager.GetFirstInstanceofProtoID(Id("cards/temple_zeus"));
+			Assert.Contains("Cannot share building cards", Errors(new SetSharedCardCommand(temple)));
+			var firebomb = Sim.CardManager.GetInstance(AddCard("firebomb"));
+			Assert.Contains("Cannot share consumable card", Errors(new SetSharedCardCommand(firebomb)));
+			Assert.Equal(archer, Sim.SharedCardIndex);
+		}
+
+		[Fact]
+		public void SellingCardsPaysTheirValue()
+		{
+			GameHost.Boot();
+			int archer = AddCard("archer");
+			int firebomb = AddCard("firebomb");
+			int value = Sim.CardManager.GetInstance(archer).SellValue + Sim.CardManager.GetInstance(firebomb).SellValue;
+			Assert.True(value > 0);
+			var resource = RTSData.ProtoGlobals.CardSellResource.ResourceType;
+			int before = Amount(resource);
+			Process(new SellCardsCommand(new List<int> { archer, firebomb }));
+			Assert.Null(Sim.CardManager.GetInstance(archer));
+			Assert.Null(Sim.CardManager.GetInstance(firebomb));
+			Assert.Equal(before + value, Amount(resource));
+		}
+
+		[Fact]
+		public void SellingRefusesPlacedDeckedAndRepeatedCards()
+		{
+			GameHost.Boot();
+			int archer = AddCard("archer");
+			int temple = Sim.CardManager.GetFirstInstanceofProtoID(Id("cards/temple_zeus")).mInventoryIdx;
+			Assert.Contains(SetDeckCommand.cErrorCardSocketedInBuilding, Errors(new SellCardsCommand(new List<int> { temple })));
+			Assert.Contains("Card is in the deck.", Errors(new SellCardsCommand(new List<int> { Sim.Army.BattleDeck[0] })));
+			Assert.Contains("Card listed more than once.", Errors(new SellCardsCommand(new List<int> { archer, archer })));
+			Assert.Contains("No cards to sell.", Errors(new SellCardsCommand(new List<int>())));
+			Assert.NotNull(Sim.CardManager.GetInstance(archer));
+		}
+
+		/// <summary>ChangeGodDialog.ChangeGod: the owned temple card or a fresh one, and the god's temple card.</summary>
+		static SwitchTempleCommand SwitchTo(string god)
+		{
+			var proto = RTSData.LoadedData.GetProtoObject<ProtoGod>(god);
+			var temple = Sim.CardManager.GetFirstInstanceofProtoID(proto.TempleCardId) ?? new RTSCardInstanceData(proto.TempleCardId);
+			return new SwitchTempleCommand(temple.mInventoryIdx, proto.TempleCardId);
+		}
+
+		[Fact]
+		public void SwitchingTempleChangesTheGodAndStartsTheCooldown()
+		{
+			GameHost.Boot();
+			Assert.Equal("zeus", Sim.GetCurrentGod().Name);
+			// hades needs his signature card, and the switch costs gold
+			Assert.Contains(SwitchTempleCommand.cGodCardNotOwned, Errors(SwitchTo("hades")));
+			AddCard("archer");
+			Assert.Contains("gold", Errors(SwitchTo("hades")));
+			Give(RTSResource.gold, 100);
+
+			Process(SwitchTo("hades"));
+			Assert.Equal("hades", Sim.GetCurrentGod().Name);
+			Assert.Equal("temple_hades", Sim.InstanceTable.GetBuildingByInstanceID(Sim.AssociatedTemple).ProtoBuilding.Name);
+			Assert.Equal(0, Amount(RTSResource.gold));
+			Assert.True(Sim.NextAllowedTempleSwitch > Sim.Now.AddMinutes(59));
+
+			// back to zeus: already-active temple, then the cooldown
+			Assert.Contains(SwitchTempleCommand.cTempleAlreadySet, Errors(SwitchTo("hades")));
+			Give(RTSResource.gold, 100);
+			Assert.Contains(SwitchTempleCommand.cTempleCurrentlySwitching, Errors(SwitchTo("zeus")));
+		}
+
+		[Fact]
+		public void GemsCutTheTempleSwitchCooldown()
+		{
+			GameHost.Boot();
+			AddCard("archer");
+			Give(RTSResource.gold, 200);
+			Process(SwitchTo("hades"));
+			Assert.Contains(SwitchTempleCommand.cTempleCurrentlySwitching, Errors(SwitchTo("zeus")));
+
+			// GemUseDialog.OnClickUseGemsButton (SwitchGod): accelerate on the headquarters, then the switch
+			var accelerate = new AccelerateTempleSwitchCommand { BuildingId = Sim.GetHeadquarters().InstanceID };
+			int cost = ((BuilderResourceCost)accelerate.GetCosts(Sim)[0]).Amount.ToInt();
+			Assert.True(cost > 0);
+			Assert.Contains("gems", Errors(accelerate));
+			Give(RTSResource.gems, cost);
+			Process(accelerate);
+			Assert.Equal(0, Amount(RTSResource.gems));
+			Assert.True(Sim.NextAllowedTempleSwitch <= Sim.Now);
+			Process(SwitchTo("zeus"));
+			Assert.Equal("zeus", Sim.GetCurrentGod().Name);
+		}
+
+		[Fact]
+		public void BoostIsBoughtWithGems()
+		{
+			GameHost.Boot();
+			var boost = Id("cards/boost_gold");
+			Assert.Contains("gems", Errors(new PurchaseBoostCardCommand(boost)));
+			Assert.Contains("This is not a valid favor to buy at this player rank", Errors(new PurchaseBoostCardCommand(Id("cards/archer"))));
+			Give(RTSResource.gems, 25);
+			Process(new PurchaseBoostCardCommand(boost));
+			Assert.Equal(5, Amount(RTSResource.gems));
+			Assert.Equal("boost_gold", Sim.CardManager.GetInstance(Sim.BoostCard).Proto.Name);
+			Assert.NotNull(Sim.BoostCardConsumeCommand);
+		}
+
+		[Fact]
+		public void QuestRewardIsClaimedOnce()
+		{
+			GameHost.Boot();
+			var quest = Id("quests/card_collector");
+			Assert.True(Sim.QuestManager.IsQuestReadyToBeClaimed(quest));
+			int gold = Amount(RTSResource.gold);
+			Process(new ClaimQuestRewardCommand(quest));
+			Assert.Equal(gold + 50, Amount(RTSResource.gold));
+			Assert.True(Sim.QuestManager.IsQuestCompleted(quest));
+			Assert.False(new ClaimQuestRewardCommand(quest).CanExecute(Sim));
+		}
+
+		[Fact]
+		public void QuestManagerUxReportsTheUxNodeThatCompletesTheNextQuest()
+		{
+			GameHost.Boot();
+			var next = Id("quests/card_builder_arrival");
+			int node = ((ProtoQuest)next.Proto).UXLogicNodes[0].UID;
+			Assert.False(Sim.QuestManager.IsQuestReadyToBeClaimed(next));
+			Assert.DoesNotContain(node, Sim.QuestManager.mUXLogicNodePassed);
+
+			// claiming card_collector activates the next quest, whose completion node is a UX node;
+			// RTSBaseModeUX's frame runs QuestManagerUX.Update, which tests the active quests' UX
+			// nodes and sends UXLogicNodesCompleteCommand with those that passed
+			Process(new ClaimQuestRewardCommand(Id("quests/card_collector")));
+			Assert.True(GameHost.RunUntil(() => Sim.QuestManager.IsQuestReadyToBeClaimed(next), 300));
+			Assert.Contains(node, Sim.QuestManager.mUXLogicNodePassed);
+			int gold = Amount(RTSResource.gold);
+			Process(new ClaimQuestRewardCommand(next));
+			Assert.Equal(gold + 20, Amount(RTSResource.gold));
+		}
+
+		[Fact]
+		public void SavedSoundLevelsAreAppliedAtStart()
+		{
+			// SocialDialog.SetAudioLevel keeps the chosen levels in PlayerPrefs; Anvil's audio preload
+			// applies them when the game starts
+			GameHost.StartServer();
+			GameHost.ResetEngine();
+			UnityEngine.PlayerPrefs.SetFloat("MusicVolume", 0.5f);
+			UnityEngine.PlayerPrefs.SetFloat("SFXVolume", 0f);
+			UnityEngine.PlayerPrefs.Save();
+			Player.Program.CreateScene();
+			Assert.True(GameHost.RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Sim != null, 1200));
+			Assert.Equal(0.5f, BFAudioManager.GetMusicVolume());
+			Assert.Equal(0f, BFAudioManager.GetEffectsVolume());
+		}
+
+		[Fact]
+		public void CalendarPaysOncePerDay()
+		{
+			GameHost.Boot();
+			Assert.True(Sim.IsCalendarRewardReady());
+			Process(new ConsumeCalendarRewardCommand());
+			Assert.Equal(100, Amount(RTSResource.gold));
+			Assert.Equal(1, Sim.GetDailyRewardDayConsumedNumber());
+			Assert.False(new ConsumeCalendarRewardCommand().CanExecute(Sim));
+
+			Process(new DebugAddCalendarDayCommand());
+			Process(new ConsumeCalendarRewardCommand());
+			Assert.Equal(250, Amount(RTSResource.gold));
+			Assert.Equal(2, Sim.GetDailyRewardDayConsumedNumber());
+		}
+
+		[Fact]
+		public void CalendarAdvancesToTheNextMonth()
+		{
+			GameHost.Boot();
+			Process(new ConsumeCalendarRewardCommand());
+			Assert.False(new AdvanceCalendarToNextMonthCommand().CanExecute(Sim));
+			for (int day = 1; day < RTSData.ProtoGlobals.DaysInCalendarReward; day++)
+				Process(new DebugAddCalendarDayCommand());
+			Assert.False(Sim.IsCalendarReadyToAdvanceToNextMonth());
+			Process(new DebugAddCalendarDayCommand());
+
+			// SocialDialog.SwitchTab: navigating the menus advances the calendar
+			Assert.True(Sim.IsCalendarReadyToAdvanceToNextMonth());
+			Process(new AdvanceCalendarToNextMonthCommand());
+			Assert.Equal(1, Sim.GetDailyRewardMonthNumber());
+			Assert.Equal(0, Sim.GetDailyRewardDayConsumedNumber());
+			Process(new ConsumeCalendarRewardCommand());
+			Assert.Equal(5, Amount(RTSResource.gems));
+		}
+	}
+}

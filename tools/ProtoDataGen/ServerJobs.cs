@@ -1,0 +1,94 @@
+// The protos the server jobs need (shop, in-app purchase, gifts, guild creation): a shop category,
+// shop items bought with gems, one bought in the store, one sent as a gift, the random table the
+// gift grants, and the guild creation cost. Each body mirrors its class's Load.
+using System;
+
+namespace ProtoDataGen
+{
+	public static partial class Content
+	{
+		static partial void DefineServerJobs(ProtoFile f)
+		{
+			// ProtoShopCategory.Load: name, description, priority, hidden, hint icon.
+			f.Add("shop_category", "resources", b => { b.Str("Resources"); b.Str("Gold and gems."); b.Int(1); b.Bool(false); b.Str(""); });
+			f.Add("shop_category", "gifts", b => { b.Str("Gifts"); b.Str("Presents for friends."); b.Int(2); b.Bool(false); b.Str(""); });
+
+			// Type 1 resource, 3 random table; recipient 0 self, 1 friends; cost type 0 store, 1 resource.
+			// A pile of gold for 10 gems; 100 gems from the store (product "gems_small"); a gift of gold for 5 gems.
+			f.Add("shop_item", "gold_small", b => WriteShopItem(b, "Pile of Gold", "shop_category/resources", 1, 0, "resources/gold", 500, 1, "resources/gems", 10, ""));
+			f.Add("shop_item", "gems_small", b => WriteShopItem(b, "Sack of Gems", "shop_category/resources", 1, 0, "resources/gems", 100, 0, null, 1, "gems_small"));
+			f.Add("shop_item", "gift_gold", b => WriteShopItem(b, "Gift of Gold", "shop_category/gifts", 3, 1, "random_tables/gift_gold", 1, 1, "resources/gems", 5, ""));
+
+			// ProtoRandomTable.Load: icon, total weight (none: unweighted), items, max roll, all
+			// guaranteed, and no card allowances, rarity allowances or star weights.
+			f.Add("random_tables", "gift_gold", b =>
+			{
+				b.StrOrEmpty("");
+				b.Int(0);
+				b.Int(1);
+				// ProtoRandomItem.Load: type, value, proto, quantity min/max, range min/max, star,
+				// unfusable, weight (none), no conditions.
+				b.Int(6);
+				b.Id("gold");
+				b.Ref("resources/gold");
+				b.Int(200);
+				b.Int(200);
+				b.Int(0);
+				b.Int(1);
+				b.Int(0);
+				b.Bool(false);
+				b.Int(0);
+				b.Bool(false);
+				b.Int(1);
+				b.Bool(true);
+				b.Bool(false);
+				b.Bool(false);
+				b.Bool(false);
+			});
+
+			// ProtoPropertyBag.Load: entries (key, kind, value); kind 1 integer, 4 proto id.
+			f.Add("properties", "create_guild_cost", b =>
+			{
+				b.Int(2);
+				b.Str("cost");
+				b.Int(1);
+				b.Int(500);
+				b.Str("cost_id");
+				b.Int(4);
+				b.Ref("resources/gold");
+			});
+		}
+
+		/// <summary>
+		/// ProtoShopItem.Load: name, description, category, priority, min/max level, icon, type,
+		/// recipient, proto, quantity, cost type, cost resource, cost amount, boolean, two values,
+		/// the four product ids (generic, Android, Google, Amazon) and the FTUE-only flag.
+		/// </summary>
+		static void WriteShopItem(Body b, string name, string category, int type, int recipient, string proto, int quantity,
+			int costType, string costResource, int costAmount, string productId)
+		{
+			b.Str(name);
+			b.Str(name + ".");
+			b.Ref(category);
+			b.Int(1);
+			b.Int(0);
+			b.Int(int.MaxValue);
+			b.Str("");
+			b.Int(type);
+			b.Int(recipient);
+			b.Ref(proto);
+			b.Int(quantity);
+			b.Int(costType);
+			b.Ref(costResource);
+			b.Fixed(costAmount);
+			b.Bool(false);
+			b.Int(0);
+			b.Int(0);
+			b.Str(productId);
+			b.Str("");
+			b.Str("");
+			b.Str("");
+			b.Bool(false);
+		}
+	}
+}
