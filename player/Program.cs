@@ -1,6 +1,6 @@
 // The host's part that Unity plays for the game: point the engine stand-in at the game's Resources
 // folder and a PlayerPrefs file, create the scene's root objects with the game's own components
-// (Anvil; UIManager with ToasterManager and FlyOffManager, its uGUI node, the quest toaster, the tooltips and the
+// (Anvil; UIManager with ToasterManager and FlyOffManager, its uGUI node, the quest toaster, the tooltips, the spinner and the
 // LoadingScreen the scene assigns) and the audio controller prefabs the boot loads from Resources,
 // then run the engine's frames. The game does the rest: it reads its config, signs in,
 // logs in to the server at config's appUrl (start the server stand-in first) and enters builder mode.
@@ -109,6 +109,13 @@ namespace Player
 			uiManager.Tooltip.gameObject.SetActive(false);
 			uiManager.StatTooltip = NewChild<StatTooltip>(ui, "StatTooltip");
 			uiManager.StatTooltip.gameObject.SetActive(false);
+
+			// The spinner the scene holds (UIManager.ShowSpinner/HideSpinner), hidden until something shows it.
+			uiManager.Spinner = NewChild<SpinnerDialog>(uGui, "Spinner");
+			uiManager.Spinner.Title = NewChild<TMPro.TextMeshProUGUI>(uiManager.Spinner.gameObject, "Title");
+			uiManager.Spinner.SpinnerIcon = NewChild<Image>(uiManager.Spinner.gameObject, "SpinnerIcon");
+			uiManager.Spinner.SpinnerIcon.gameObject.AddComponent<RectTransform>();
+			uiManager.Spinner.gameObject.SetActive(false);
 
 			// The canvas the quest arrows stand on (ArrowIndicator, QuestMessage clear it on quest messages).
 			uiManager.ArrowIndicators = NewChild<Canvas>(uGui, "ArrowIndicators");

@@ -6,7 +6,8 @@
 // own summary and battle through the game's own calls) and its replay is kept under the replay key
 // the clients compute (SimulationReplay.CalculateReplayKey); an attack that beat its defender is
 // posted to the defender's feed, where the defender's followers may avenge it once (/game/avenge
-// answers with the attacker's town, as StoreAvengeData reads it).
+// answers with the attacker's town, as StoreAvengeData reads it; the feed entry, kept by FeedJobs.cs,
+// turns AR_Avenged).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,7 +39,6 @@ namespace GameServer
 		const long cNeutralRating = 100;
 
 		static readonly List<AttackEntry> sAttacks = new List<AttackEntry>();
-		static long sNextFeedId;
 
 		static RTSBuilderSim StateOf(long bfid)
 		{
@@ -124,8 +124,14 @@ namespace GameServer
 			};
 			if (battle.IsAvenge)
 				data["disallowAvenge"] = 1L;
-			else if (summary.AttackerWins)
-				entry.FeedId = "f" + (++sNextFeedId);
+			else if (summary.AttackerWins && ProtoFeedType.AR_UnAvenged.Proto is ProtoFeedType)
+			{
+				// The lost defence on the defender's timeline (what AttackRecordManager.ProcessDefense posts).
+				entry.FeedId = PostFeed(defender, (ProtoFeedType)ProtoFeedType.AR_UnAvenged.Proto, new Dictionary<string, object>
+				{
+					{ "msg", "" }, { "defender_name", NameOf(defender) }, { "attacker_name", NameOf(me) }, { "attacker_id", me },
+				});
+			}
 			sAttacks.Add(entry);
 		}
 
@@ -175,6 +181,13 @@ namespace GameServer
 						if (lost == null || lost.AvengeTaken || me == lost.Defender || me == lost.Attacker)
 							return Error("AlreadyAvenged");
 						lost.AvengeTaken = true;
+						var avenged = ProtoFeedType.AR_Avenged.Proto as ProtoFeedType;
+						FeedEntry posted = sFeed.FirstOrDefault(e => e.Id == lost.FeedId);
+						if (avenged != null && posted != null)
+						{
+							posted.Category = avenged.Category;
+							posted.SubCategory = avenged.SubCategory;
+						}
 						return new Dictionary<string, object>
 						{
 							{ "trophies", TrophiesOf(StateOf(me)) }, { "rating", cNeutralRating },

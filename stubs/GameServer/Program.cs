@@ -252,6 +252,11 @@ namespace GameServer
 						return Error("InvalidCommands");
 					Interlocked.Increment(ref account.CommandBatches);
 					return AnswerCommands(path, account.Bfid, Field(fields, "commands"));
+				case "/game/guild/war_load":
+					// GuildWarManagerUX's poll: this server schedules no wars, so a guild member's answer is
+					// no war (JSON null: the client drops its war data).
+					lock (sLock)
+						return GuildOf(account.Bfid) == null ? Error("NotInGuild") : null;
 				default:
 					return AnswerServerJobs(path, account.Bfid, fields) ?? AnswerBattleJobs(path, account.Bfid, fields) ?? new Dictionary<string, object>();
 			}

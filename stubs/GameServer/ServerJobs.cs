@@ -384,16 +384,15 @@ namespace GameServer
 							{ "bfid", b }, { "trophies", 0L }, { "user", new Dictionary<string, object> { { "name", NameOf(b) } } },
 						}).ToList();
 
-					// Feeds: nothing is posted to them here.
+					// Feeds: the entries and responses the clients uploaded (FeedJobs.cs).
 					case "/game/feed":
 					case "/game/feed/connections":
 					case "/game/feed/guild":
-						return new Dictionary<string, object> { { "key", Field(fields, "key") ?? "" }, { "feed", new List<object>() } };
 					case "/game/feed/timeline/user/get":
 					case "/game/feed/timeline/guild/get":
 					case "/game/feed/feedback/user/get":
 					case "/game/feed/feedback/guild/get":
-						return new List<object>();
+						return AnswerFeedJobs(path, me, fields);
 
 					// Guilds.
 					case "/game/guild/load":
@@ -524,7 +523,8 @@ namespace GameServer
 
 		/// <summary>
 		/// The reply to uploaded commands: server-first commands get what the client reads from
-		/// their reply (guild_create), or a sub_error when the store refuses them.
+		/// their reply (guild_create), or a sub_error when the store refuses them; feed commands are
+		/// kept in the feed store (FeedJobs.cs).
 		/// </summary>
 		static object AnswerCommands(string path, long me, string commands)
 		{
@@ -535,6 +535,8 @@ namespace GameServer
 			{
 				foreach (EndBattleCommand ended in list.OfType<EndBattleCommand>())
 					KeepBattle(me, ended);
+				foreach (UserCommand command in list)
+					KeepFeed(me, command, reply);
 				if (path != "/game/simulate/server")
 					return reply;
 				foreach (UserCommand command in list)

@@ -5,6 +5,7 @@ using EVVONEX.Anvil;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
+using EVVONEX.Server;
 using EVVONEX.UX.RTS;
 using UnityEngine;
 using Xunit;
@@ -13,7 +14,9 @@ namespace Game.Tests
 {
 	/// <summary>
 	/// The battle jobs from the program's start: a campaign battle started from the world map's
-	/// command, played with the deck's card, ended by the battle's own end command, and its results.
+	/// command, played with the deck's card, ended by the battle's own end command, and its results;
+	/// a battle against another player's town found by the server (PvP), the defender's log of it,
+	/// its replay from the server, and its avenge by a follower of the defender.
 	/// </summary>
 	public class BattleJobTests
 	{
@@ -48,7 +51,7 @@ namespace Game.Tests
 		}
 
 		/// <summary>A player signed in earlier: its bfid and its PlayerPrefs (the cached access token).</summary>
-		sealed class Player
+		sealed class Account
 		{
 			public long Bfid;
 			public string PlayerPrefsPath;
@@ -58,16 +61,16 @@ namespace Game.Tests
 		/// Boots a new player. The social managers are singletons that outlive the engine's reset, so
 		/// they are killed first, as Anvil.ResetToLogin does when the game restarts.
 		/// </summary>
-		static Player BootPlayer()
+		static Account BootPlayer()
 		{
 			KillManagers();
 			GameHost.Boot();
 			PlayerPrefs.Save();
-			return new Player { Bfid = Anvil.Session.BFID, PlayerPrefsPath = Engine.PlayerPrefsPath };
+			return new Account { Bfid = Anvil.Session.BFID, PlayerPrefsPath = Engine.PlayerPrefsPath };
 		}
 
 		/// <summary>Boots again as a player signed in before.</summary>
-		static void BootAs(Player player)
+		static void BootAs(Account player)
 		{
 			KillManagers();
 			GameHost.ResetEngine();
@@ -98,9 +101,9 @@ namespace Game.Tests
 		/// <summary>
 		/// A new player (the defender, its town on the server), then a new player who finds it as its
 		/// opponent and attacks it: the attack command the battle overlay sends for the found opponent
-		/// (StartPvpBattleCommand), the deck's cards played until the battle's end command settles it.
+		/// (StartPvpBattleCommand), and the battle fought.
 		/// </summary>
-		static RTSBattleSim AttackAnotherPlayer(out Player defender, out Player attacker)
+		static RTSBattleSim AttackAnotherPlayer(out Account defender, out Account attacker)
 		{
 			defender = BootPlayer();
 			attacker = BootPlayer();
@@ -109,6 +112,16 @@ namespace Game.Tests
 			Assert.Equal(defender.Bfid, builder.PopulatedPVPNode.OpponentBFID);
 			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(RTSResource.gold, 500));
 			Anvil.UxManager.StartBattleCommand(new StartPvpBattleCommand(defender.Bfid));
+			return Fight(builder);
+		}
+
+		/// <summary>
+		/// The builder's generated battle, played with two plays of the deck's first card until the
+		/// battle's end command settles it; then what the results dialog does: it hands out the XP
+		/// (its command's answer comes after the end command's upload) and returns to the builder.
+		/// </summary>
+		static RTSBattleSim Fight(RTSBuilderSim builder)
+		{
 			Assert.NotNull(builder.GeneratedBattle);
 			RTSBattleModeUX battle = EnterBattle(builder.GeneratedBattle);
 			RTSBattleSim sim = Anvil.BattleSim;
@@ -118,18 +131,247 @@ namespace Game.Tests
 				battle.InvokeSelectedCard();
 			}
 			Assert.True(Engine.RunUntil(() => builder.GeneratedBattle == null, 60 * 600));
+			bool uploaded = false;
+			Anvil.UxManager.ProcessBuilderCommand(new ConsumePlayerXPCommand(), res => uploaded = true);
+			Assert.True(GameHost.RunUntil(() => uploaded, 600), "the battle was not uploaded");
+			Anvil.UxManager.ReturnToBuilderAfterBattle();
+			Assert.True(GameHost.RunUntil(() => Anvil.BattleSim == null && Anvil.ActiveUX is RTSBuildModeUX, 300));
 			return sim;
 		}
 
 		[Fact]
 		public void PvpBattleAgainstAnotherPlayersTown()
 		{
-			Player defender, attacker;
+			Account defender, attacker;
 			RTSBattleSim sim = AttackAnotherPlayer(out defender, out attacker);
 			Assert.True(sim.GeneratedBattle.IsPvp);
 			Assert.Equal(defender.Bfid, sim.GeneratedBattle.OpponentData.User.BFID);
 			Assert.True(sim.Summary.AttackerWins);
+			Assert.Equal(sim.GeneratedBattle.OpponentData.Map.StarConditions.Count, sim.Summary.Stars);
+			// A won opponent is done with: the next search finds a new one.
 			Assert.Null(Anvil.BuilderSim.PopulatedPVPNode);
+			Assert.Contains(defender.Bfid, Anvil.BuilderSim.RecentPVPOpponents);
+		}
+
+		/// <summary>
+		/// What builder mode does on setting up its overlay (BuilderOverlay.Setup): the pending attack
+		/// records from the server, then their processing (OnAttackRecordsSuccess's command).
+		/// </summary>
+		static void GetPendingAttackRecords()
+		{
+			bool done = false;
+			Anvil.Session.GetPendingAttackRecords(() =>
+			{
+				Anvil.UxManager.ProcessBuilderCommand(new ProcessPendingAttackRecordsCommand());
+				done = true;
+			}, error => Assert.Fail(error.ToString()));
+			Assert.True(GameHost.RunUntil(() => done, 600), "no attack records");
+		}
+
+		[Fact]
+		public void DefenderFindsTheAttackInItsDefenceLog()
+		{
+			Account defender, attacker;
+			RTSBattleSim attack = AttackAnotherPlayer(out defender, out attacker);
+			BootAs(defender);
+			RTSBuilderSim builder = Anvil.BuilderSim;
+			GetPendingAttackRecords();
+
+			AttackRecord record = builder.AttackRecordManager.AttackRecords.Values.Single(r => r.AttackerInfo.BFID == attacker.Bfid);
+			Assert.True(record.IsDefenseRecord(defender.Bfid));
+			Assert.True(record.Processed);
+			Assert.Equal(attack.Summary.Stars, record.NumStars);
+			Assert.Equal(attack.Summary.StartTime, record.StartTime);
+			Assert.Equal(new[] { record }, builder.AttackRecordManager.DefenseRecordsReadyToView());
+
+			// The log tab marks it viewed (SocialDialog); then nothing waits to be viewed.
+			Anvil.UxManager.ProcessBuilderCommand(new MarkAttackRecordViewedCommand(record.RecordId));
+			Assert.True(record.Viewed);
+			Assert.Null(builder.AttackRecordManager.DefenseRecordsReadyToView());
+		}
+
+		[Fact]
+		public void ReplayOfAnAttackPlaysToTheSameResult()
+		{
+			Account defender, attacker;
+			BattleSummary fought = AttackAnotherPlayer(out defender, out attacker).Summary;
+			BootAs(defender);
+			GetPendingAttackRecords();
+			AttackRecord record = Anvil.BuilderSim.AttackRecordManager.AttackRecords.Values.Single(r => r.AttackerInfo.BFID == attacker.Bfid);
+
+			// The battle log's replay button (BattleLogItem.OnClickReplay): the replay from the server, played as its success callback does.
+			string key = null;
+			SimulationReplay replay = null;
+			Assert.True(Anvil.Session.GetReplay(record, (k, r) => { key = k; replay = r; }, error => Assert.Fail(error)));
+			Assert.True(GameHost.RunUntil(() => replay != null, 600), "no replay");
+			Assert.Equal(record.ToReplayKey(), key);
+			Anvil.UxManager.StartBattleReplay((BattleSimReplay)replay, key, false);
+			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 300));
+			RTSBattleSim sim = Anvil.BattleSim;
+			Assert.True(sim.IsReplay);
+			sim.HandleUxListenerIsReady();
+
+			// The overlay's play button.
+			Anvil.ReplayIsPaused = false;
+			Assert.True(Engine.RunUntil(() => sim.SimEndReached, 60 * 600));
+			Assert.Equal(fought.AttackerWins, sim.Summary.AttackerWins);
+			Assert.Equal(fought.Stars, sim.Summary.Stars);
+			Assert.Equal(fought.DamagePercent, sim.Summary.DamagePercent);
+			Assert.Equal(fought.Duration, sim.Summary.Duration);
+		}
+
+		/// <summary>Waits for a session call's Response callback.</summary>
+		static Response Wait(System.Action<System.Action<Response>> call)
+		{
+			Response answer = null;
+			call(res => answer = res);
+			Assert.True(GameHost.RunUntil(() => answer != null, 600), "no answer");
+			return answer;
+		}
+
+		[Fact]
+		public void AvengeAFollowedPlayersLostDefence()
+		{
+			Account defender, attacker;
+			AttackAnotherPlayer(out defender, out attacker);
+
+			// A third player follows the beaten defender; its connections feed shows the lost defence.
+			BootPlayer();
+			RTSBuilderSim builder = Anvil.BuilderSim;
+			Assert.False(Wait(done => Anvil.Session.FollowUser(defender.Bfid, done)).IsError);
+			Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
+			FeedMessage lost = FeedManagerUX.Instance.mFriendFeedMessages.Single(m => m.FeedType.Id == ProtoFeedType.AR_UnAvenged);
+			Assert.Equal(defender.Bfid, lost.OwnerId);
+
+			// FeedElementViewDialog.ClickAvenge: the attacker's town from /game/avenge, then the avenge command.
+			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(RTSResource.gold, 500));
+			var avenge = new StartAvengeBattleCommand();
+			Assert.True(CostHelper.EvaluateAll(avenge.GetCosts(builder), builder));
+			Response answer = Wait(done => Anvil.Session.AcquireAvenge(lost, done));
+			Assert.False(answer.IsError);
+			Assert.True(builder.StoreAvengeData((Dictionary<string, object>)answer.Data));
+			Anvil.UxManager.ProcessBuilderCommand(avenge);
+			Assert.True(builder.GeneratedBattle.IsAvenge);
+			Assert.Equal(attacker.Bfid, builder.GeneratedBattle.OpponentData.User.BFID);
+			Assert.Equal(defender.Bfid, builder.GeneratedBattle.OriginalDefender);
+
+			RTSBattleSim sim = Fight(builder);
+			Assert.True(sim.Summary.AttackerWins);
+			Assert.Null(builder.AvengeNodeData);
+		}
+
+		[Fact]
+		public void PvpAttackNeedsItsCostAndTheFoundOpponentAndRefreshesCost()
+		{
+			BootPlayer();
+			Account other = BootPlayer();
+			RTSBuilderSim builder = Anvil.BuilderSim;
+			var errors = new List<string>();
+
+			// The first search is free; the opponent found is another player's town.
+			Assert.Null(new FindPVPOpponentCommand().GetCosts(builder));
+			Assert.True(FindOpponent());
+			RTSPvpNodeData node = builder.PopulatedPVPNode;
+			Assert.NotEqual(other.Bfid, node.OpponentBFID);
+			Assert.True(node.BuilderData.Buildings.Count > 0);
+
+			// Another search before the refresh time costs the rank's wood and gold: refused without them.
+			Assert.NotNull(new FindPVPOpponentCommand().GetCosts(builder));
+			Assert.Equal(FixedPointNumber.Zero, builder.GetResourceAmount(RTSResource.wood));
+			Assert.False(new FindPVPOpponentCommand().CanExecute(builder, errors));
+
+			// The attack costs the rank's attack resource: refused without it, nothing generated.
+			ProtoPlayerRank rank = RTSData.LoadedData.GetPlayerRankForXp(builder.PlayerXp);
+			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(rank.AttackResource, -builder.GetResourceAmount(rank.AttackResource)));
+			errors.Clear();
+			Assert.False(new StartPvpBattleCommand(node.OpponentBFID).CanExecute(builder, errors));
+			Assert.Contains(rank.AttackResource.ToString(), errors);
+			Anvil.UxManager.StartBattleCommand(new StartPvpBattleCommand(node.OpponentBFID));
+			Assert.Null(builder.GeneratedBattle);
+
+			// With it, only the opponent found can be attacked; that attack takes the cost.
+			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(rank.AttackResource, 2 * rank.AttackCost));
+			Anvil.UxManager.ProcessBuilderCommand(new StartPvpBattleCommand(other.Bfid));
+			Assert.Null(builder.GeneratedBattle);
+			FixedPointNumber held = builder.GetResourceAmount(rank.AttackResource);
+			Anvil.UxManager.StartBattleCommand(new StartPvpBattleCommand(node.OpponentBFID));
+			Assert.True(builder.GeneratedBattle.IsPvp);
+			Assert.Equal(node.OpponentBFID, builder.GeneratedBattle.OpponentData.User.BFID);
+			Assert.Equal(held - rank.AttackCost, builder.GetResourceAmount(rank.AttackResource));
+		}
+
+		[Fact]
+		public void DefenceRecordsAreTakenAndViewedOnce()
+		{
+			Account defender, attacker;
+			AttackAnotherPlayer(out defender, out attacker);
+			BootAs(defender);
+			RTSBuilderSim builder = Anvil.BuilderSim;
+			GetPendingAttackRecords();
+			AttackRecord record = builder.AttackRecordManager.AttackRecords.Values.Single(r => r.AttackerInfo.BFID == attacker.Bfid);
+			FixedPointNumber trophies = builder.GetResourceAmount(RTSResource.trophies);
+			FixedPointNumber gold = builder.GetResourceAmount(RTSResource.gold);
+
+			// The server lists the attack again: it is neither added nor processed twice.
+			GetPendingAttackRecords();
+			Assert.Single(builder.AttackRecordManager.AttackRecords.Values, r => r.AttackerInfo.BFID == attacker.Bfid);
+			Assert.Same(record, builder.AttackRecordManager.AttackRecords[record.RecordId]);
+			Assert.Equal(trophies, builder.GetResourceAmount(RTSResource.trophies));
+			Assert.Equal(gold, builder.GetResourceAmount(RTSResource.gold));
+
+			// A record is marked viewed once; an unknown one is not marked.
+			Assert.True(builder.AttackRecordManager.MarkViewed(record.RecordId));
+			Assert.False(builder.AttackRecordManager.MarkViewed(record.RecordId));
+			Assert.False(builder.AttackRecordManager.MarkViewed(record.RecordId + 1));
+		}
+
+		[Fact]
+		public void ReplaysAreFoundOnlyUnderTheirKey()
+		{
+			Account defender, attacker;
+			BattleSummary fought = AttackAnotherPlayer(out defender, out attacker).Summary;
+			BootAs(defender);
+			string key = SimulationReplay.CalculateReplayKey(fought.StartTime, attacker.Bfid, defender.Bfid);
+			string other = SimulationReplay.CalculateReplayKey(fought.StartTime, defender.Bfid, attacker.Bfid);
+
+			// The log's replay check (do_replays_exist): the attack's key only.
+			Dictionary<string, bool> exist = null;
+			Assert.True(Anvil.Session.CheckForReplays(new List<string> { key, other }, status => exist = status.ContainsKey(other) ? status : null));
+			Assert.True(GameHost.RunUntil(() => exist != null, 600));
+			Assert.True(exist[key]);
+			Assert.False(exist[other]);
+
+			// No key, or a key the server has no replay for: an error, no replay.
+			string error = null;
+			Assert.False(Anvil.Session.GetReplay(string.Empty, (k, r) => Assert.Fail("a replay without a key"), e => error = e));
+			Assert.NotNull(error);
+			error = null;
+			Assert.True(Anvil.Session.GetReplay(other, (k, r) => Assert.Fail("a replay for " + other), e => error = e));
+			Assert.True(GameHost.RunUntil(() => error != null, 600));
+		}
+
+		[Fact]
+		public void ALostDefenceIsAvengedOnceByAnotherPlayer()
+		{
+			Account defender, attacker;
+			AttackAnotherPlayer(out defender, out attacker);
+			BootPlayer();
+			Wait(done => Anvil.Session.FollowUser(defender.Bfid, done));
+			Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
+			FeedMessage lost = FeedManagerUX.Instance.mFriendFeedMessages.Single(m => m.FeedType.Id == ProtoFeedType.AR_UnAvenged);
+
+			// The attacker cannot avenge its own attack; the first other player can, the next cannot.
+			BootAs(attacker);
+			Assert.True(Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
+			BootPlayer();
+			Assert.False(Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
+			BootPlayer();
+			Assert.True(Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
+
+			// The feed shows it avenged.
+			Wait(done => Anvil.Session.FollowUser(defender.Bfid, done));
+			Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
+			Assert.Equal(ProtoFeedType.AR_Avenged, FeedManagerUX.Instance.mFriendFeedMessages.Single(m => m.Id == lost.Id).FeedType.Id);
 		}
 
 		[Fact]

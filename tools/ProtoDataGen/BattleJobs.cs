@@ -32,6 +32,11 @@ namespace ProtoDataGen
 				sUnitAbilities[name] = new KeyValuePair<string[], string>(new[] { "abilities/" + name + "_attack" }, "abilities/" + name + "_summon");
 			}
 
+			// The feed entries of a defence the attacker won (AttackRecordManager.ProcessDefense), and of
+			// one avenged since (FeedElementViewDialog.ClickAvenge).
+			f.Add("feedtypes", "AR_UnAvenged", b => WriteFeedType(b, "attack", "unavenged", "{defender_name} was defeated by {attacker_name}."));
+			f.Add("feedtypes", "AR_Avenged", b => WriteFeedType(b, "attack", "avenged", "{defender_name} was avenged."));
+
 			// The PvP loot of a star (WriteBattleChestTables): gold.
 			AddGoldTable(f, "pvp_star_1", "gold", 25);
 			AddGoldTable(f, "pvp_star_2", "gold", 50);
@@ -44,6 +49,18 @@ namespace ProtoDataGen
 		static void WriteBattleChestTables(Body b)
 		{
 			b.Refs("random_tables/pvp_star_1", "random_tables/pvp_star_2");
+		}
+
+		/// <summary>ProtoFeedType.Load: a server feed entry (not local) shown to everyone, with no quests.</summary>
+		static void WriteFeedType(Body b, string category, string subCategory, string text)
+		{
+			b.Str(category); b.Str(subCategory);
+			b.Int(100); b.Int(1); // start score, decay rate
+			b.Int(0); b.Int(0); b.Int(0); // visibility, priority, type id
+			b.Str(text);
+			b.Ref(null); // quest to activate upon click
+			b.Bool(false); // local
+			b.Ref(null); // show on quest
 		}
 
 		static bool HasUnitUx(ProtoFile f, string name)

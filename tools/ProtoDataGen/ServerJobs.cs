@@ -1,6 +1,7 @@
 // The protos the server jobs need (shop, in-app purchase, gifts, guild creation): a shop category,
 // shop items bought with gems, one bought in the store, one sent as a gift, the random table the
-// gift grants, and the guild creation cost. Each body mirrors its class's Load.
+// gift grants, and the guild creation cost; the feed types the feed jobs share and show, with the
+// quests of the feed items. Each body mirrors its class's Load.
 using System;
 
 namespace ProtoDataGen
@@ -57,6 +58,97 @@ namespace ProtoDataGen
 				b.Int(4);
 				b.Ref("resources/gold");
 			});
+
+			DefineFeedTypes(f);
+		}
+
+		/// <summary>
+		/// The feed types (ProtoFeedType, "feedtypes"): the ones FeedManagerUX shares by name, each
+		/// category's default (empty subcategory) where the category has one, a local feed item
+		/// shown while its quest is active, and a server feed type tied to a later quest.
+		/// </summary>
+		static void DefineFeedTypes(ProtoFile f)
+		{
+			// The quest a local feed item is shown on: active from the start, never completed by
+			// itself (a False completion node), completed by clicking the item
+			// (InitiateGameFeedQuestCommand); and the quest after it.
+			f.Add("quests", "feed_follow_friends", b => WriteFeedQuest(b, null, 9201));
+			f.Add("quests", "feed_join_guild", b => WriteFeedQuest(b, "quests/feed_follow_friends", 9202));
+
+			int typeId = 1;
+			Action<string, string, string, string, bool, string> add = (name, category, subCategory, text, isLocal, quest) =>
+			{
+				int id = typeId++;
+				f.Add("feedtypes", name, b =>
+				{
+					// ProtoFeedType.Load: category, subcategory, start score, decay rate, visibility,
+					// priority, type id, item text, quest to activate on click, local, shown on quest.
+					b.Str(category);
+					b.Str(subCategory);
+					b.Int(100);
+					b.Int(1);
+					b.Int(0);
+					b.Int(id);
+					b.Int(id);
+					b.Str(text);
+					b.Ref(null);
+					b.Bool(isLocal);
+					b.Ref(quest);
+				});
+			};
+			add("BuildingUpgrade", "upgrade", "", "{0} upgraded a building.", false, null);
+			add("TownCenterUpgrade", "upgrade", "town_center", "{0} upgraded the town center.", false, null);
+			add("TempleUpgrade", "upgrade", "temple", "{0} upgraded a temple.", false, null);
+			add("UnitUpgrade", "unit", "", "{0} upgraded a unit.", false, null);
+			add("UnitUpgradeMax", "unit", "max", "{0} mastered a unit.", false, null);
+			add("RankUp", "progress", "rank", "{0} reached a new rank.", false, null);
+			add("LeaderboardRank", "progress", "leaderboard", "{0} climbed the leaderboard.", false, null);
+			add("ReplayData", "battle", "replay", "{0} shared a battle.", false, null);
+			add("FeedQuest", "quest", "", "{0} finished a quest.", false, null);
+			add("FollowFriends", "tip", "follow", "Follow your friends to see their news here.", true, "quests/feed_follow_friends");
+			add("JoinGuildTip", "tip", "guild", "Join a guild to share news with it.", false, "quests/feed_join_guild");
+		}
+
+		/// <summary>
+		/// ProtoQuest.Load of a quest outside the quest viewer, after the required quest if any, whose
+		/// completion node (False, with its UID) never completes, marked complete once completed.
+		/// </summary>
+		static void WriteFeedQuest(Body b, string requiredQuest, int uid)
+		{
+			if (requiredQuest != null)
+				b.Refs(requiredQuest);
+			else
+				b.Refs();
+			b.Int(0); // counters
+			b.Bool(true); b.Int((int)EVVONEX.PELMEVEL.RTS.ProtoData.ProtoQuestLogicNode.LogicType.False); b.Int(uid); // completion requirement node, its UID
+			b.Bool(false); b.Bool(false); // activation, failure requirement nodes
+			b.Bool(true); // mark complete
+			for (int i = 0; i < 4; i++) b.Bool(false); // in battle, optional, pandora offer, complete FTUE
+			for (int i = 0; i < 5; i++) b.Bool(false); // dialog, arrow, highlight, show-me, camera move definitions
+			for (int i = 0; i < 8; i++) b.Int(0); // button and building enable/disable lists
+			for (int i = 0; i < 28; i++) b.Bool(false); // movement, deselection, camera, fog, world node, home, game feed switches
+			for (int i = 0; i < 4; i++) b.Int(0); // show/hide UI lists
+			b.Int(0); // actions on activation
+			b.Bool(false); b.Bool(false); // display in quest viewer (no details follow), manager activated
+			b.Ref(null); b.Ref(null); // rewards on activation, on completion
+			b.Bool(false); b.Bool(false); // show me, end battle on activation
+			b.Ref(null); // parent quest
+			b.Bool(false); // AI battle
+			b.Ref(null); // ambient spawn
+			b.Int(0); // UX logic nodes
+			b.Bool(false); b.Bool(false); // PvE battle, feed suggestion
+			b.Bool(false); // social
+			b.Int(1); // limit: once
+			b.Fixed(0); // action delay
+			b.Id(null); b.Id(null); b.Id(null); // anim trigger, trigger target, anim bool
+			b.Bool(false); b.Bool(false); // enable, disable citizens
+			b.Id(null); // instakill target
+			b.Bool(false); // deployment
+			for (int i = 0; i < 5; i++) b.Bool(false); // clear deck, auto fill deck, show versus, temple visible, hide deploy zone
+			b.Int(0); // set deck
+			b.Bool(false); // JIT FTUE
+			b.Str(""); b.Str(""); // tip of the day, FTUE battle
+			b.Bool(false); b.Bool(false); // enable, disable long tap
 		}
 
 		/// <summary>

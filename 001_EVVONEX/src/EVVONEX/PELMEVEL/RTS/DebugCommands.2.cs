@@ -369,13 +369,15 @@ namespace EVVONEX.PELMEVEL.RTS
             BattleSummary summary;
             List<int> attackerLoot;
             EndBattleCommand.CalculateInstaWinData(builderSim.GeneratedBattle, out summary, out attackerLoot, map: Map);
+            summary.StartTime = builderSim.Now;
+            GeneratedBattle generated = builderSim.GeneratedBattle;
 
             builderSim.EndBattle(attackerLoot, summary);
 
             var bce = new BattleCompletedEvent()
             {
                 BattleSummary = summary,
-                GeneratedBattle = builderSim.GeneratedBattle,
+                GeneratedBattle = generated,
                 Victorious = true,
                 MapId = Map.Id
             };

@@ -87,6 +87,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 return;
             }
 
+            builderSim.AddGameFeedResponse(mFeedId, mFeedTimeStamp, mType);
             if (mType == "like")
             {
                 builderSim.SimStats.StoreGamefeedLike();

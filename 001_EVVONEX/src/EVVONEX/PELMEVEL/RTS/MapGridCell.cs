@@ -299,10 +299,10 @@ namespace EVVONEX.PELMEVEL.RTS
                 }
             }
 
-            // With no list to scan this returns true, unlike GetObjects, which returns nothing in
-            // the same case.
+            // With no list to scan there are no objects, as GetObjects returns nothing in the same
+            // case.
             if (objects == null)
-                return true;
+                return false;
 
             foreach (var obj in objects)
             {

@@ -277,7 +277,7 @@ namespace EVVONEX.PELMEVEL.RTS
         return false;
       }
 
-      if (builderSim.QuestManager.IsQuestCompleted(proto.Id))
+      if (builderSim.QuestManager.IsQuestCompleted(proto.Id) || builderSim.QuestManager.GetInstance(proto.Id) == null)
       {
         errors.ConditionallyAdd(cErrorQuestComplete);
         return false;

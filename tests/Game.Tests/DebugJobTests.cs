@@ -1,0 +1,321 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using EVVONEX.Anvil;
+using EVVONEX.Core.Math;
+using EVVONEX.PELMEVEL.RTS;
+using EVVONEX.PELMEVEL.RTS.ProtoData;
+using EVVONEX.Server;
+using EVVONEX.Session;
+using EVVONEX.UX.RTS;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>
+	/// The debug and cheat jobs (editor and sandbox overlay, insta-win, self battle, sync check, the
+	/// PlayerPrefs debug flags), the guild war poll and the Rave account, from the boot into builder
+	/// mode, through the calls their buttons make, against the server stand-in.
+	/// </summary>
+	public class DebugJobTests
+	{
+		static RTSBuilderSim Sim { get { return Anvil.BuilderSim; } }
+
+		/// <summary>Runs the command as the UI does and waits for the server; true when the upload was accepted.</summary>
+		static bool Process(UserCommand command)
+		{
+			Response accepted = null;
+			Anvil.UxManager.ProcessBuilderCommand(command, response => accepted = response);
+			return GameHost.RunUntil(() => accepted != null, 300);
+		}
+
+		static RTSBuilderObject Building(string name)
+		{
+			return Sim.Buildings.First(b => b.ProtoBuilding.Name == name);
+		}
+
+		static ProtoMap CampaignMap()
+		{
+			return RTSData.LoadedData.GetProtoInstances<ProtoMap>().Cast<ProtoMap>().First(m => m.Name == "campaign_1_1");
+		}
+
+		/// <summary>
+		/// What UxManager.StartBattle's load screen runs once the battle is generated, then what
+		/// EnterBattleMode's callback runs once the terrain prefab is set up (not here): the sim's UX
+		/// listener is ready (as BattleJobTests enters a battle).
+		/// </summary>
+		static RTSBattleSim EnterBattle(GeneratedBattle generated, bool sandbox)
+		{
+			Anvil.BeginBattleSim(generated, Anvil.Session.Now, false, sandbox);
+			typeof(UxManager).GetMethod("EnterBattleMode", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Anvil.UxManager, new object[] { false, sandbox });
+			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 300));
+			Anvil.BattleSim.HandleUxListenerIsReady();
+			return Anvil.BattleSim;
+		}
+
+		static void KillManagers()
+		{
+			MailManagerUX.Instance.Kill();
+			ChatManagerUX.Instance.Kill();
+			FollowerManagerUX.Instance.Kill();
+			GuildManagerUX.Instance.Kill();
+			FeedManagerUX.Instance.Kill();
+			GuildWarManagerUX.Instance.Kill();
+		}
+
+		[Fact]
+		public void EditorTrashcanAndNukeDeleteBuildings()
+		{
+			GameHost.Boot();
+			RTSBuilderObject house = Building("house");
+			int count = Sim.Buildings.Count;
+
+			// RTSBuildModeUX.ObjectClicked with the trashcan selected (SandboxOverlay's remove button).
+			Assert.True(Process(new DebugDeleteBuildingCommand(house.InstanceID)));
+			Assert.Equal(count - 1, Sim.Buildings.Count);
+			Assert.DoesNotContain(house, Sim.Buildings);
+			Assert.Null(Sim.InstanceTable.GetBuildingByInstanceID(house.InstanceID));
+
+			// A building that is gone is refused.
+			var errors = new List<string>();
+			Assert.False(new DebugDeleteBuildingCommand(house.InstanceID).CanExecute(Sim, errors));
+			Assert.Contains("Failed getting building by id.", errors);
+
+			// The sandbox's Nuke button (RTSBuilderUXHelpers.NukeBuilderWorld): every building goes.
+			Assert.True(Process(new DebugDeleteBuildingCommand(DebugDeleteBuildingCommand.AllBuildings)));
+			Assert.Empty(Sim.Buildings);
+		}
+
+		[Fact]
+		public void EditorPlacesABuildingAtTheFreeCellNearestTheTap()
+		{
+			GameHost.Boot();
+			var ux = (RTSBuildModeUX)Anvil.ActiveUX;
+			RTSBuilderObject house = Building("house");
+			ProtoBuilding proto = house.ProtoBuilding;
+			int cards = Sim.CardManager.CardInventory.Count;
+
+			// RTSBuildModeUX.GroundClicked with a building selected in the editor: a tap on a house
+			// is moved to a free cell near it, and a house is placed there with a card of its own level.
+			Vec2i16 tap = house.Position.ToVec2i16();
+			Vec2i16 spot = tap;
+			Assert.True(ux.FindNearPosition(proto, ref spot));
+			Assert.NotEqual(tap, spot);
+			Assert.True(Process(new DebugPlaceBuildingCommand(proto.Id, spot.ToFVector2(), -1, true)));
+			RTSBuilderObject placed = Sim.Buildings.Last();
+			Assert.Equal(proto.Name, placed.ProtoBuilding.Name);
+			Assert.Equal(spot.ToFVector2(), placed.Position);
+			Assert.Equal(cards + 1, Sim.CardManager.CardInventory.Count);
+			Assert.Equal(placed.InstanceID, Sim.CardManager.GetInstance(placed.AssociatedCardIdx).mAssociatedInstanceId);
+		}
+
+		[Fact]
+		public void SandboxBattleButtonStartsABattleAgainstTheOwnBaseAtOnce()
+		{
+			GameHost.Boot();
+			int buildings = Sim.Buildings.Count(b => !b.IsExpansionBlocker);
+
+			// SandboxOverlay.ClickBattleButton.
+			Assert.True(Process(new DebugAttackSelfCommand { SandboxMode = true }));
+			GeneratedBattle generated = Sim.GeneratedBattle;
+			Assert.NotNull(generated);
+
+			RTSBattleSim battle = EnterBattle(generated, true);
+			Assert.True(battle.SandboxMode);
+			// A sandbox battle starts without a card being played; its defenders are the player's buildings.
+			Assert.True(battle.GameHasStarted);
+			Assert.Equal(buildings, battle.InstanceTable.mIDTable.Values.OfType<RTSBattleObject>().Count(o => o.Team == Team.Defender && o.IsBuilding));
+		}
+
+		[Fact]
+		public void TestSelfBattleGeneratesOneBattleAtATime()
+		{
+			GameHost.Boot();
+			// Anvil.TestSelfBattle: the battle waits for the first card, like a real one.
+			Anvil.TestSelfBattle();
+			GeneratedBattle generated = Sim.GeneratedBattle;
+			Assert.NotNull(generated);
+			Anvil.TestSelfBattle();
+			Assert.Same(generated, Sim.GeneratedBattle);
+			RTSBattleSim battle = EnterBattle(generated, false);
+			Assert.False(battle.SandboxMode);
+			Assert.False(battle.GameHasStarted);
+		}
+
+		[Fact]
+		public void InstaWinWinsTheCampaignMapForItsCost()
+		{
+			GameHost.Boot();
+			ProtoMap map = CampaignMap();
+
+			// EnemyDetailDialog.OnInstaWinClicked: the command costs the map's attack cost.
+			var errors = new List<string>();
+			Assert.False(new DebugInstantWinLocalBattle(-1, map).CanExecute(Sim, errors));
+			Assert.Contains(map.ResourceToAttack.ToString(), errors);
+
+			Assert.True(Process(new DebugModifyResourcesCommand(map.ResourceToAttack, (FixedPointNumber)map.CostToAttack)));
+			FixedPointNumber gold = Sim.GetResourceAmount(RTSResource.gold);
+			Assert.True(Process(new DebugInstantWinLocalBattle(-1, map)));
+			Assert.Equal(FixedPointNumber.Zero, Sim.GetResourceAmount(map.ResourceToAttack));
+			Assert.True(Sim.MapProgress.ContainsKey(map.Id));
+			Assert.True(Sim.GetResourceAmount(RTSResource.gold) > gold);
+			Assert.Null(Sim.GeneratedBattle);
+		}
+
+		[Fact]
+		public void AggressiveSyncCheckUploadsTheSimStateAfterEveryCommand()
+		{
+			GameHost.Boot();
+			GameHost.RunUntil(() => RequestManager.RequestCount == 0, 300);
+			int processed = Sim.DebugCommandsProcessed;
+			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
+			Assert.Equal(processed + 1, Sim.DebugCommandsProcessed);
+
+			// UxManager.ProcessBuilderCommand with the pref set: each command is followed by a sync
+			// check of the sim's resources, seed and objects, run here and uploaded; the server reads
+			// the batch back and accepts it, so the client stays in sync.
+			PlayerPrefs.SetInt("AggressiveSyncCheck", 1);
+			processed = Sim.DebugCommandsProcessed;
+			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
+			Assert.Equal(processed + 2, Sim.DebugCommandsProcessed);
+			Assert.True(GameHost.RunUntil(() => RequestManager.RequestCount == 0, 300));
+			Assert.False(RequestManager.OutOfSync);
+			Assert.False(UIManager.Instance.IsDialogOnStack<MessageBox>());
+		}
+
+		/// <summary>A new guild of the player's (NewGuildDialog's server-first command), as GuildManagerUX keeps it.</summary>
+		static Guild CreateGuild(string name)
+		{
+			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)500)));
+			Response created = null;
+			Anvil.UxManager.ProcessBuilderCommand(new CreateGuildCommand(name), res => created = res);
+			Assert.True(GameHost.RunUntil(() => created != null, 600));
+			GuildManagerUX.Instance.NewlyCreatedGuild((Dictionary<string, object>)((Dictionary<string, object>)created.Data)["guild_create"]);
+			return GuildManagerUX.Instance.CurrentGuild;
+		}
+
+		[Fact]
+		public void GuildWarPollIsAnsweredByTheServerAndCallsBackOnce()
+		{
+			KillManagers();
+			GameHost.Boot();
+			int calls = 0;
+			var poll = GuildWarManagerUX.Instance;
+
+			// The guild's own poll (GuildManagerUX.SetupGuild): a guild without war info asks nothing.
+			Guild guild = CreateGuild("Myrmidons " + Guid.NewGuid().ToString("N").Substring(0, 6));
+			poll.InitiatePoll(false, () => calls++);
+			GameHost.RunUntil(() => false, 30);
+			Assert.Equal(0, calls);
+
+			// BuilderOverlay.OnGuildWarClick polls with the spinner and itself as the callback, for a
+			// guild whose war info names a war (nothing in the guild's data sets it: see the report).
+			// The server keeps no war for it: the client drops its war data, hides the spinner and
+			// calls back once.
+			guild.WarInfo = new Guild.GuildWarInfo { GWID = 1 };
+			poll.InitiatePoll(true, () => calls++);
+			Assert.True(UIManager.Instance.Spinner.gameObject.activeSelf);
+			Assert.True(GameHost.RunUntil(() => calls > 0, 600));
+			GameHost.RunUntil(() => false, 30);
+			Assert.Equal(1, calls);
+			Assert.False(UIManager.Instance.Spinner.gameObject.activeSelf);
+			Assert.Null(poll.ServerData);
+			Assert.Null(poll.CurrentGuildWar);
+			Assert.False(UIManager.Instance.IsDialogOnStack<MessageBox>());
+		}
+
+		/// <summary>A war_load answer as GuildWarManagerUX reads it, times in seconds (current time in ms).</summary>
+		static Dictionary<string, object> WarData(DateTime start, DateTime end, DateTime cooldown, DateTime current, long otherGuild)
+		{
+			Func<DateTime, long> seconds = t => (long)(t - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+			return new Dictionary<string, object>
+			{
+				{ "gwid", 7L }, { "proto_name", "gw" }, { "state", "" },
+				{ "start_time", seconds(start) }, { "end_time", seconds(end) }, { "cooldown_time", seconds(cooldown) },
+				{ "current_time", seconds(current) * 1000 },
+				{ "gid", new List<object> { 1L, otherGuild } }, { "chest", new List<object> { 2L, 3L } }, { "power", new List<object> { 10L, 20L } },
+				{ "players", new List<object> { new List<object> { "1001" }, new List<object> { "1002", "1003" } } },
+			};
+		}
+
+		[Fact]
+		public void GuildWarDataIsTakenWhenCompleteAndNewerAndGivesTheWarsState()
+		{
+			KillManagers();
+			GameHost.Boot();
+			var poll = GuildWarManagerUX.Instance;
+			DateTime now = Sim.Now;
+
+			// A complete answer: the war is in its active period; an unmatched war is matching.
+			Assert.True(poll.ProcessGuildWarData(WarData(now.AddHours(-1), now.AddHours(1), now.AddHours(2), now, 2)));
+			Assert.Equal(7L, poll.ServerData.GWID);
+			Assert.Equal(new[] { 1002L, 1003L }, poll.ServerData.Teams[1]);
+			Assert.Equal(GuildWarObject.GWStates.Active, poll.ServerData.GetCurrentState(now));
+			Assert.Equal(GuildWarObject.GWStates.Transition, poll.ServerData.GetCurrentState(now.AddHours(1.5)));
+			Assert.True(poll.ProcessGuildWarData(WarData(now.AddHours(1), now.AddHours(2), now.AddHours(3), now, -1)));
+			Assert.Equal(GuildWarObject.GWStates.Matching, poll.ServerData.GetCurrentState(now));
+
+			// An answer missing a key, or older than the last guild war command, is not taken.
+			GuildWarServerData kept = poll.ServerData;
+			var partial = WarData(now, now, now, now, 2);
+			partial.Remove("power");
+			Assert.False(poll.ProcessGuildWarData(partial));
+			poll.LastGuildWarCommandTime = now;
+			Assert.False(poll.ProcessGuildWarData(WarData(now, now, now, now.AddMinutes(-1), 2)));
+			Assert.Same(kept, poll.ServerData);
+		}
+
+		[Fact]
+		public void OfflineFlagsLeftInPlayerPrefsDoNotKeepTheGameOffline()
+		{
+			// __offline_mode__ / __use_local_storage__ from an earlier run: the start plays online
+			// (Anvil.OnPlayOnline), so commands still go to the server, not to local storage.
+			GameHost.StartServer();
+			GameHost.ResetEngine();
+			PlayerPrefs.SetInt("__offline_mode__", 1);
+			PlayerPrefs.SetInt("__use_local_storage__", 1);
+			Player.Program.CreateScene();
+			Assert.True(GameHost.RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Anvil.BuilderSim != null, 1200));
+			Assert.False(RTSSession.RunOffline);
+			Assert.False(RTSSession.UseLocalStorage);
+			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
+			Assert.Equal(string.Empty, RTSSession.GetSavedPlayerDataInPlayerPrefs());
+		}
+
+		[Fact]
+		public void RaveButtonOffersTheGuestTheSignInAndTheRaveIdKeepsTheAccount()
+		{
+			GameHost.Boot();
+			long bfid = Anvil.Session.BFID;
+			string raveId = RaveSocial.GetCurrentRaveId();
+			Assert.Equal(raveId, RTSSession.GetCachedRaveID());
+
+			// AccountDialog.ShowRaveClicked: a guest is shown the sign-in, not the profile.
+			var logged = new List<string>();
+			Application.LogCallback log = (message, trace, type) => logged.Add(message);
+			Application.logMessageReceived += log;
+			try
+			{
+				Anvil.ShowRave();
+				GameHost.RunUntil(() => false, 5);
+			}
+			finally
+			{
+				Application.logMessageReceived -= log;
+			}
+			Assert.Contains(logged, m => m.Contains("sign-in"));
+			Assert.DoesNotContain(logged, m => m.Contains("profile"));
+
+			// A new install signed in with the same Rave id reaches the same player.
+			PlayerPrefs.Save();
+			KillManagers();
+			GameHost.ResetEngine();
+			PlayerPrefs.SetString("RaveSocial.guestRaveId", raveId);
+			Player.Program.CreateScene();
+			Assert.True(GameHost.RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Anvil.BuilderSim != null && Anvil.Session.BFID > 0, 1200));
+			Assert.Equal(bfid, Anvil.Session.BFID);
+		}
+	}
+}
