@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using EVVONEX.Anvil;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
@@ -20,73 +19,9 @@ namespace Game.Tests
 	/// </summary>
 	public class BattleJobTests
 	{
-		static ProtoMap CampaignMap()
-		{
-			return RTSData.LoadedData.GetProtoInstances<ProtoMap>().Cast<ProtoMap>().First(m => m.Name == "campaign_1_1");
-		}
-
-		/// <summary>Food for the attack, as the gem-store button grants its resources (a debug command).</summary>
-		static void GiveFood(int amount)
-		{
-			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(RTSResource.food, amount));
-		}
-
-		/// <summary>
-		/// What the versus dialog's LoadedCallback runs (UxManager.StartBattle): the battle sim and the
-		/// battle mode; then what EnterBattleMode's callback runs once the terrain prefab is set up
-		/// (the prefab is not here): the sim's UX listener is ready.
-		/// </summary>
-		static RTSBattleModeUX EnterBattle(GeneratedBattle generated)
-		{
-			Anvil.BeginBattleSim(generated, Anvil.Session.Now, false, false);
-			typeof(UxManager).GetMethod("EnterBattleMode", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Anvil.UxManager, new object[] { false, false });
-			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 300));
-			Anvil.BattleSim.HandleUxListenerIsReady();
-			return (RTSBattleModeUX)Anvil.ActiveUX;
-		}
-
 		static int AttackerUnits(RTSBattleSim sim)
 		{
 			return sim.InstanceTable.mIDTable.Values.OfType<RTSBattleObject>().Count(u => u.Team == Team.Attacker && !u.IsDead);
-		}
-
-		/// <summary>A player signed in earlier: its bfid and its PlayerPrefs (the cached access token).</summary>
-		sealed class Account
-		{
-			public long Bfid;
-			public string PlayerPrefsPath;
-		}
-
-		/// <summary>
-		/// Boots a new player. The social managers are singletons that outlive the engine's reset, so
-		/// they are killed first, as Anvil.ResetToLogin does when the game restarts.
-		/// </summary>
-		static Account BootPlayer()
-		{
-			KillManagers();
-			GameHost.Boot();
-			PlayerPrefs.Save();
-			return new Account { Bfid = Anvil.Session.BFID, PlayerPrefsPath = Engine.PlayerPrefsPath };
-		}
-
-		/// <summary>Boots again as a player signed in before.</summary>
-		static void BootAs(Account player)
-		{
-			KillManagers();
-			GameHost.ResetEngine();
-			Engine.PlayerPrefsPath = player.PlayerPrefsPath;
-			Player.Program.CreateScene();
-			Assert.True(GameHost.RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Anvil.BuilderSim != null, 1200), "the game did not reach builder mode");
-			Assert.Equal(player.Bfid, Anvil.Session.BFID);
-		}
-
-		static void KillManagers()
-		{
-			MailManagerUX.Instance.Kill();
-			ChatManagerUX.Instance.Kill();
-			FollowerManagerUX.Instance.Kill();
-			GuildManagerUX.Instance.Kill();
-			FeedManagerUX.Instance.Kill();
 		}
 
 		/// <summary>CampaignMenu.OnFindMatchClick: RTSSession.GetPVPOpponent, waiting for the server-first command's answer.</summary>
@@ -103,14 +38,14 @@ namespace Game.Tests
 		/// opponent and attacks it: the attack command the battle overlay sends for the found opponent
 		/// (StartPvpBattleCommand), and the battle fought.
 		/// </summary>
-		static RTSBattleSim AttackAnotherPlayer(out Account defender, out Account attacker)
+		static RTSBattleSim AttackAnotherPlayer(out GameHost.Account defender, out GameHost.Account attacker)
 		{
-			defender = BootPlayer();
-			attacker = BootPlayer();
+			defender = GameHost.BootPlayer();
+			attacker = GameHost.BootPlayer();
 			RTSBuilderSim builder = Anvil.BuilderSim;
 			Assert.True(FindOpponent());
 			Assert.Equal(defender.Bfid, builder.PopulatedPVPNode.OpponentBFID);
-			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(RTSResource.gold, 500));
+			GameHost.Give(RTSResource.gold, 500);
 			Anvil.UxManager.StartBattleCommand(new StartPvpBattleCommand(defender.Bfid));
 			return Fight(builder);
 		}
@@ -123,7 +58,7 @@ namespace Game.Tests
 		static RTSBattleSim Fight(RTSBuilderSim builder)
 		{
 			Assert.NotNull(builder.GeneratedBattle);
-			RTSBattleModeUX battle = EnterBattle(builder.GeneratedBattle);
+			RTSBattleModeUX battle = GameHost.EnterBattle(builder.GeneratedBattle);
 			RTSBattleSim sim = Anvil.BattleSim;
 			for (int i = 0; i < 2; i++)
 			{
@@ -131,9 +66,7 @@ namespace Game.Tests
 				battle.InvokeSelectedCard();
 			}
 			Assert.True(Engine.RunUntil(() => builder.GeneratedBattle == null, 60 * 600));
-			bool uploaded = false;
-			Anvil.UxManager.ProcessBuilderCommand(new ConsumePlayerXPCommand(), res => uploaded = true);
-			Assert.True(GameHost.RunUntil(() => uploaded, 600), "the battle was not uploaded");
+			Assert.True(GameHost.Run(new ConsumePlayerXPCommand()), "the battle was not uploaded");
 			Anvil.UxManager.ReturnToBuilderAfterBattle();
 			Assert.True(GameHost.RunUntil(() => Anvil.BattleSim == null && Anvil.ActiveUX is RTSBuildModeUX, 300));
 			return sim;
@@ -142,7 +75,7 @@ namespace Game.Tests
 		[Fact]
 		public void PvpBattleAgainstAnotherPlayersTown()
 		{
-			Account defender, attacker;
+			GameHost.Account defender, attacker;
 			RTSBattleSim sim = AttackAnotherPlayer(out defender, out attacker);
 			Assert.True(sim.GeneratedBattle.IsPvp);
 			Assert.Equal(defender.Bfid, sim.GeneratedBattle.OpponentData.User.BFID);
@@ -171,9 +104,9 @@ namespace Game.Tests
 		[Fact]
 		public void DefenderFindsTheAttackInItsDefenceLog()
 		{
-			Account defender, attacker;
+			GameHost.Account defender, attacker;
 			RTSBattleSim attack = AttackAnotherPlayer(out defender, out attacker);
-			BootAs(defender);
+			GameHost.BootAs(defender);
 			RTSBuilderSim builder = Anvil.BuilderSim;
 			GetPendingAttackRecords();
 
@@ -193,9 +126,9 @@ namespace Game.Tests
 		[Fact]
 		public void ReplayOfAnAttackPlaysToTheSameResult()
 		{
-			Account defender, attacker;
+			GameHost.Account defender, attacker;
 			BattleSummary fought = AttackAnotherPlayer(out defender, out attacker).Summary;
-			BootAs(defender);
+			GameHost.BootAs(defender);
 			GetPendingAttackRecords();
 			AttackRecord record = Anvil.BuilderSim.AttackRecordManager.AttackRecords.Values.Single(r => r.AttackerInfo.BFID == attacker.Bfid);
 
@@ -220,34 +153,25 @@ namespace Game.Tests
 			Assert.Equal(fought.Duration, sim.Summary.Duration);
 		}
 
-		/// <summary>Waits for a session call's Response callback.</summary>
-		static Response Wait(System.Action<System.Action<Response>> call)
-		{
-			Response answer = null;
-			call(res => answer = res);
-			Assert.True(GameHost.RunUntil(() => answer != null, 600), "no answer");
-			return answer;
-		}
-
 		[Fact]
 		public void AvengeAFollowedPlayersLostDefence()
 		{
-			Account defender, attacker;
+			GameHost.Account defender, attacker;
 			AttackAnotherPlayer(out defender, out attacker);
 
 			// A third player follows the beaten defender; its connections feed shows the lost defence.
-			BootPlayer();
+			GameHost.Boot();
 			RTSBuilderSim builder = Anvil.BuilderSim;
-			Assert.False(Wait(done => Anvil.Session.FollowUser(defender.Bfid, done)).IsError);
-			Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
+			Assert.False(GameHost.Wait(done => Anvil.Session.FollowUser(defender.Bfid, done)).IsError);
+			GameHost.Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
 			FeedMessage lost = FeedManagerUX.Instance.mFriendFeedMessages.Single(m => m.FeedType.Id == ProtoFeedType.AR_UnAvenged);
 			Assert.Equal(defender.Bfid, lost.OwnerId);
 
 			// FeedElementViewDialog.ClickAvenge: the attacker's town from /game/avenge, then the avenge command.
-			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(RTSResource.gold, 500));
+			GameHost.Give(RTSResource.gold, 500);
 			var avenge = new StartAvengeBattleCommand();
 			Assert.True(CostHelper.EvaluateAll(avenge.GetCosts(builder), builder));
-			Response answer = Wait(done => Anvil.Session.AcquireAvenge(lost, done));
+			Response answer = GameHost.Wait(done => Anvil.Session.AcquireAvenge(lost, done));
 			Assert.False(answer.IsError);
 			Assert.True(builder.StoreAvengeData((Dictionary<string, object>)answer.Data));
 			Anvil.UxManager.ProcessBuilderCommand(avenge);
@@ -263,8 +187,8 @@ namespace Game.Tests
 		[Fact]
 		public void PvpAttackNeedsItsCostAndTheFoundOpponentAndRefreshesCost()
 		{
-			BootPlayer();
-			Account other = BootPlayer();
+			GameHost.Boot();
+			GameHost.Account other = GameHost.BootPlayer();
 			RTSBuilderSim builder = Anvil.BuilderSim;
 			var errors = new List<string>();
 
@@ -282,7 +206,7 @@ namespace Game.Tests
 
 			// The attack costs the rank's attack resource: refused without it, nothing generated.
 			ProtoPlayerRank rank = RTSData.LoadedData.GetPlayerRankForXp(builder.PlayerXp);
-			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(rank.AttackResource, -builder.GetResourceAmount(rank.AttackResource)));
+			GameHost.Give(rank.AttackResource, -builder.GetResourceAmount(rank.AttackResource));
 			errors.Clear();
 			Assert.False(new StartPvpBattleCommand(node.OpponentBFID).CanExecute(builder, errors));
 			Assert.Contains(rank.AttackResource.ToString(), errors);
@@ -290,7 +214,7 @@ namespace Game.Tests
 			Assert.Null(builder.GeneratedBattle);
 
 			// With it, only the opponent found can be attacked; that attack takes the cost.
-			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(rank.AttackResource, 2 * rank.AttackCost));
+			GameHost.Give(rank.AttackResource, 2 * rank.AttackCost);
 			Anvil.UxManager.ProcessBuilderCommand(new StartPvpBattleCommand(other.Bfid));
 			Assert.Null(builder.GeneratedBattle);
 			FixedPointNumber held = builder.GetResourceAmount(rank.AttackResource);
@@ -303,9 +227,9 @@ namespace Game.Tests
 		[Fact]
 		public void DefenceRecordsAreTakenAndViewedOnce()
 		{
-			Account defender, attacker;
+			GameHost.Account defender, attacker;
 			AttackAnotherPlayer(out defender, out attacker);
-			BootAs(defender);
+			GameHost.BootAs(defender);
 			RTSBuilderSim builder = Anvil.BuilderSim;
 			GetPendingAttackRecords();
 			AttackRecord record = builder.AttackRecordManager.AttackRecords.Values.Single(r => r.AttackerInfo.BFID == attacker.Bfid);
@@ -328,9 +252,9 @@ namespace Game.Tests
 		[Fact]
 		public void ReplaysAreFoundOnlyUnderTheirKey()
 		{
-			Account defender, attacker;
+			GameHost.Account defender, attacker;
 			BattleSummary fought = AttackAnotherPlayer(out defender, out attacker).Summary;
-			BootAs(defender);
+			GameHost.BootAs(defender);
 			string key = SimulationReplay.CalculateReplayKey(fought.StartTime, attacker.Bfid, defender.Bfid);
 			string other = SimulationReplay.CalculateReplayKey(fought.StartTime, defender.Bfid, attacker.Bfid);
 
@@ -353,24 +277,24 @@ namespace Game.Tests
 		[Fact]
 		public void ALostDefenceIsAvengedOnceByAnotherPlayer()
 		{
-			Account defender, attacker;
+			GameHost.Account defender, attacker;
 			AttackAnotherPlayer(out defender, out attacker);
-			BootPlayer();
-			Wait(done => Anvil.Session.FollowUser(defender.Bfid, done));
-			Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
+			GameHost.Boot();
+			GameHost.Wait(done => Anvil.Session.FollowUser(defender.Bfid, done));
+			GameHost.Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
 			FeedMessage lost = FeedManagerUX.Instance.mFriendFeedMessages.Single(m => m.FeedType.Id == ProtoFeedType.AR_UnAvenged);
 
 			// The attacker cannot avenge its own attack; the first other player can, the next cannot.
-			BootAs(attacker);
-			Assert.True(Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
-			BootPlayer();
-			Assert.False(Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
-			BootPlayer();
-			Assert.True(Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
+			GameHost.BootAs(attacker);
+			Assert.True(GameHost.Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
+			GameHost.Boot();
+			Assert.False(GameHost.Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
+			GameHost.Boot();
+			Assert.True(GameHost.Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
 
 			// The feed shows it avenged.
-			Wait(done => Anvil.Session.FollowUser(defender.Bfid, done));
-			Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
+			GameHost.Wait(done => Anvil.Session.FollowUser(defender.Bfid, done));
+			GameHost.Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
 			Assert.Equal(ProtoFeedType.AR_Avenged, FeedManagerUX.Instance.mFriendFeedMessages.Single(m => m.Id == lost.Id).FeedType.Id);
 		}
 
@@ -379,8 +303,8 @@ namespace Game.Tests
 		{
 			GameHost.Boot();
 			RTSBuilderSim builder = Anvil.BuilderSim;
-			ProtoMap map = CampaignMap();
-			GiveFood(5);
+			ProtoMap map = GameHost.CampaignMap();
+			GameHost.Give(RTSResource.food, 5);
 			FixedPointNumber food = builder.GetResourceAmount(RTSResource.food);
 			FixedPointNumber gold = builder.GetResourceAmount(RTSResource.gold);
 
@@ -391,7 +315,7 @@ namespace Game.Tests
 			Assert.True(generated.IsPvE);
 			Assert.Equal(food - map.CostToAttack, builder.GetResourceAmount(RTSResource.food));
 
-			RTSBattleModeUX battle = EnterBattle(generated);
+			RTSBattleModeUX battle = GameHost.EnterBattle(generated);
 			RTSBattleSim sim = Anvil.BattleSim;
 			Assert.NotNull(Anvil.BattleReplay);
 			Assert.False(sim.GameHasStarted);
@@ -424,7 +348,7 @@ namespace Game.Tests
 		{
 			GameHost.Boot();
 			RTSBuilderSim builder = Anvil.BuilderSim;
-			ProtoMap map = CampaignMap();
+			ProtoMap map = GameHost.CampaignMap();
 			var errors = new List<string>();
 
 			// A new player has no food: the attack is refused for it and nothing is generated.
@@ -435,7 +359,7 @@ namespace Game.Tests
 			Assert.Null(builder.GeneratedBattle);
 
 			// With food the battle is generated; a second one waits until the first is finished.
-			GiveFood(5);
+			GameHost.Give(RTSResource.food, 5);
 			Anvil.UxManager.StartBattleCommand(new StartPveBattleCommand(map));
 			GeneratedBattle first = builder.GeneratedBattle;
 			Assert.NotNull(first);
@@ -449,9 +373,9 @@ namespace Game.Tests
 		public void CardPlaysCostManaAndAreRefusedWithoutIt()
 		{
 			GameHost.Boot();
-			GiveFood(5);
-			Anvil.UxManager.StartBattleCommand(new StartPveBattleCommand(CampaignMap()));
-			RTSBattleModeUX battle = EnterBattle(Anvil.BuilderSim.GeneratedBattle);
+			GameHost.Give(RTSResource.food, 5);
+			Anvil.UxManager.StartBattleCommand(new StartPveBattleCommand(GameHost.CampaignMap()));
+			RTSBattleModeUX battle = GameHost.EnterBattle(Anvil.BuilderSim.GeneratedBattle);
 			RTSBattleSim sim = Anvil.BattleSim;
 			BattleCardData card = sim.mAttackingArmy.BattleAbilities[0];
 			int cost = card.Ability.mProtoAbility.ActivationCost;

@@ -4,7 +4,6 @@ using EVVONEX.Anvil;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using EVVONEX.Server;
 using Xunit;
 
 namespace Game.Tests
@@ -19,44 +18,23 @@ namespace Game.Tests
 	{
 		static RTSBuilderSim Sim { get { return Anvil.BuilderSim; } }
 
-		/// <summary>Runs the command as the UI does and waits for the server; true when the upload was accepted.</summary>
-		static bool Process(UserCommand command)
-		{
-			Response accepted = null;
-			Anvil.UxManager.ProcessBuilderCommand(command, response => accepted = response);
-			return GameHost.RunUntil(() => accepted != null, 300);
-		}
-
 		static FixedPointNumber Amount(RTSResource resource)
 		{
 			return Sim.GetResourceAmount(resource);
 		}
 
-		static RTSBuilderObject Building(string name)
-		{
-			return Sim.Buildings.First(b => b.ProtoBuilding.Name == name);
-		}
-
 		/// <summary>The reasons the command cannot run now (it must not be able to), joined by " | ".</summary>
 		static string Errors(UserCommand command)
 		{
-			var errors = new List<string>();
-			Assert.False(command.CanExecute(Sim, errors));
-			return string.Join(" | ", errors);
-		}
-
-		/// <summary>The gem store button's command (GemStoreButton.OnClick): free gems.</summary>
-		static void GemStore(int gems)
-		{
-			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.premium, (FixedPointNumber)gems, ModifyOperation.Add, true)));
+			return string.Join(" | ", GameHost.Errors(command));
 		}
 
 		/// <summary>Clears the homeworld's expansion plot (paying its 50 gold, bought with gems).</summary>
 		static void ClearTheExpansion()
 		{
-			GemStore(10);
-			Assert.True(Process(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)50)));
-			Assert.True(Process(new ClearExpansionCommand(Sim.Buildings.First(b => b.IsExpansionBlocker).InstanceID)));
+			GameHost.Give(RTSResource.premium, 10);
+			Assert.True(GameHost.Run(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)50)));
+			Assert.True(GameHost.Run(new ClearExpansionCommand(Sim.Buildings.First(b => b.IsExpansionBlocker).InstanceID)));
 		}
 
 		[Fact]
@@ -67,11 +45,11 @@ namespace Game.Tests
 			Sim.QuestManager.GetActiveQuests(ref before);
 			// TitleDialog.OnContinueClicked: the quest updates run again; each active quest stays
 			// active or is completed (claimable), and the list is then consistent (running them again changes nothing).
-			Assert.True(Process(new ResetSubquestProgressCommand()));
+			Assert.True(GameHost.Run(new ResetSubquestProgressCommand()));
 			var after = new List<QuestInstance>();
 			Sim.QuestManager.GetActiveQuests(ref after);
 			Assert.All(before, q => Assert.True(after.Contains(q) || Sim.QuestManager.IsQuestCompleted(q.Proto.Id) || Sim.QuestManager.IsQuestReadyToBeClaimed(q.Proto.Id)));
-			Assert.True(Process(new ResetSubquestProgressCommand()));
+			Assert.True(GameHost.Run(new ResetSubquestProgressCommand()));
 			var again = new List<QuestInstance>();
 			Sim.QuestManager.GetActiveQuests(ref again);
 			Assert.Equal(after, again);
@@ -82,8 +60,9 @@ namespace Game.Tests
 		{
 			GameHost.Boot();
 			Assert.Equal(FixedPointNumber.Zero, Amount(RTSResource.gems));
-			GemStore(500);
-			GemStore(250);
+			// GemStoreButton.OnClick's command, twice.
+			Assert.True(GameHost.Run(new DebugModifyResourcesCommand(RTSResource.premium, (FixedPointNumber)500, ModifyOperation.Add, true)));
+			Assert.True(GameHost.Run(new DebugModifyResourcesCommand(RTSResource.premium, (FixedPointNumber)250, ModifyOperation.Add, true)));
 			Assert.Equal((FixedPointNumber)750, Amount(RTSResource.gems));
 		}
 
@@ -91,10 +70,10 @@ namespace Game.Tests
 		public void BuyBuildingPlacesANewCardsBuildingAtTheSpot()
 		{
 			GameHost.Boot();
-			ProtoCard mineCard = Building("gold_mine").RuntimeCardReference.CardProto;
+			ProtoCard mineCard = GameHost.Building("gold_mine").RuntimeCardReference.CardProto;
 			int buildings = Sim.Buildings.Count, cards = Sim.CardManager.CardInventory.Count;
 			// ConfirmCancel: the ghost's card at the grid spot it was dropped on.
-			Assert.True(Process(new BuyBuildingCommand(mineCard, new Vec2i16(4, 4))));
+			Assert.True(GameHost.Run(new BuyBuildingCommand(mineCard, new Vec2i16(4, 4))));
 			Assert.Equal(buildings + 1, Sim.Buildings.Count);
 			Assert.Equal(cards + 1, Sim.CardManager.CardInventory.Count);
 			RTSBuilderObject mine = Sim.Buildings.Last();
@@ -109,15 +88,15 @@ namespace Game.Tests
 		public void BuildingCardComesOffItsFoundationAndGoesBackOn()
 		{
 			GameHost.Boot();
-			RTSBuilderObject house = Building("house");
+			RTSBuilderObject house = GameHost.Building("house");
 			int card = house.AssociatedCardIdx;
 			// RTSBuildModeUX.RemoveBuilding: the building becomes its foundation, the card is free.
-			Assert.True(Process(new RemoveCardFromFoundationCommand(house.InstanceID)));
+			Assert.True(GameHost.Run(new RemoveCardFromFoundationCommand(house.InstanceID)));
 			Assert.Equal("foundation_plot", house.ProtoBuilding.Name);
 			Assert.Equal(-1, house.AssociatedCardIdx);
 			Assert.Equal(-1, Sim.CardManager.GetInstance(card).mAssociatedInstanceId);
 			// RTSBuildModeUX: a foundation tapped with the card overlay's card selected.
-			Assert.True(Process(new PlaceCardOnFoundationCommand(house.InstanceID, card)));
+			Assert.True(GameHost.Run(new PlaceCardOnFoundationCommand(house.InstanceID, card)));
 			Assert.Equal("house", house.ProtoBuilding.Name);
 			Assert.Equal(card, house.AssociatedCardIdx);
 			Assert.Equal(house.InstanceID, Sim.CardManager.GetInstance(card).mAssociatedInstanceId);
@@ -127,10 +106,10 @@ namespace Game.Tests
 		public void FoundationRulesRefuseWrongCardsAndTargets()
 		{
 			GameHost.Boot();
-			RTSBuilderObject house = Building("house"), mine = Building("gold_mine");
+			RTSBuilderObject house = GameHost.Building("house"), mine = GameHost.Building("gold_mine");
 			// a card already in town, and a building that is not a foundation
 			Assert.Contains("ProtoCard is already placed: house", Errors(new PlaceCardOnFoundationCommand(house.InstanceID, house.AssociatedCardIdx)));
-			Assert.True(Process(new RemoveCardFromFoundationCommand(house.InstanceID)));
+			Assert.True(GameHost.Run(new RemoveCardFromFoundationCommand(house.InstanceID)));
 			int card = Sim.CardManager.CardInventory.First(c => c.Value.Proto.Name == "house").Key;
 			Assert.Contains("object specified is not a foundation: gold_mine", Errors(new PlaceCardOnFoundationCommand(mine.InstanceID, card)));
 			// a building card that has no foundation, and a foundation with no card on it
@@ -144,9 +123,9 @@ namespace Game.Tests
 		public void MoveBuildingAndMoveAndRotateWalls()
 		{
 			GameHost.Boot();
-			RTSBuilderObject mine = Building("gold_mine");
+			RTSBuilderObject mine = GameHost.Building("gold_mine");
 			// RTSBuildModeUX: a building dragged to a new grid spot.
-			Assert.True(Process(new MoveBuildingCommand(mine.InstanceID, new FVector2(2, 34), false)));
+			Assert.True(GameHost.Run(new MoveBuildingCommand(mine.InstanceID, new FVector2(2, 34), false)));
 			Assert.Equal(new FVector2(2, 34), mine.Position);
 
 			// The walls around the cleared plot: the top run of five moves down one cell, then turns.
@@ -154,11 +133,11 @@ namespace Game.Tests
 			List<RTSBuilderObject> run = Sim.Buildings.Where(b => b.IsWall && b.Position.y == (FixedPointNumber)14).OrderBy(b => b.Position.x.ToInt()).ToList();
 			Assert.Equal(5, run.Count);
 			List<int> ids = run.Select(b => b.InstanceID).ToList();
-			Assert.True(Process(new MoveWallCommand(ids, new Vec2i16(0, -1), false)));
+			Assert.True(GameHost.Run(new MoveWallCommand(ids, new Vec2i16(0, -1), false)));
 			Assert.All(run, b => Assert.Equal((FixedPointNumber)13, b.Position.y));
 			// RotateWallCommand turns the run about its middle snapped to even cells (26,12): x 22..30, y 13 becomes x 27, y 8..16.
 			Assert.True(new RotateWallCommand(ids, false).CanExecute(Sim));
-			Assert.True(Process(new RotateWallCommand(ids, false)));
+			Assert.True(GameHost.Run(new RotateWallCommand(ids, false)));
 			Assert.All(run, b => Assert.Equal((FixedPointNumber)27, b.Position.x));
 			Assert.Equal(new[] { 8, 10, 12, 14, 16 }, run.Select(b => b.Position.y.ToInt()).ToArray());
 		}
@@ -173,23 +152,23 @@ namespace Game.Tests
 			Assert.True(Sim.Buildings.Count(b => b.IsWall) > 0);
 
 			// PlaceCardOverlay: the interior wall slots cost 100 gold, then 200 (ProtoGlobals.InteriorWallGoldCost).
-			GemStore(20);
-			Assert.True(Process(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)300)));
+			GameHost.Give(RTSResource.premium, 20);
+			Assert.True(GameHost.Run(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)300)));
 			FixedPointNumber gold = Amount(RTSResource.gold);
-			Assert.True(Process(new PurchaseInternalWallCommand(Sim)));
-			Assert.True(Process(new PurchaseInternalWallCommand(Sim)));
+			Assert.True(GameHost.Run(new PurchaseInternalWallCommand(Sim)));
+			Assert.True(GameHost.Run(new PurchaseInternalWallCommand(Sim)));
 			Assert.Equal(2, Sim.NumInteriorWallsPurchased);
 			Assert.Equal(gold - (FixedPointNumber)300, Amount(RTSResource.gold));
 			Assert.Contains("Not enough gold. (0 / 300)", Errors(new PurchaseInternalWallCommand(Sim)));
-			Assert.True(Process(new ClearInternalWallsCommand()));
+			Assert.True(GameHost.Run(new ClearInternalWallsCommand()));
 
 			// RTSBuildModeUX.RemoveBuilding of a wall: the card leaves the town, the walls go.
-			Assert.True(Process(new RemoveWallCardCommand(wallCard)));
+			Assert.True(GameHost.Run(new RemoveWallCardCommand(wallCard)));
 			Assert.Equal(-1, Sim.AssociatedWall);
 			Assert.Equal(-1, Sim.CardManager.GetInstance(wallCard).mAssociatedInstanceId);
 			Assert.Contains(ClearInternalWallsCommand.cNoWallSocketed, Errors(new ClearInternalWallsCommand()));
 			// PlaceCardOverlay: the wall card socketed again stands in every exterior wall.
-			Assert.True(Process(new SocketWallCardCommand(wallCard)));
+			Assert.True(GameHost.Run(new SocketWallCardCommand(wallCard)));
 			Assert.Equal(wallCard, Sim.AssociatedWall);
 			List<RTSBuilderObject> walls = Sim.Buildings.Where(b => b.IsWall).ToList();
 			Assert.Equal(16, walls.Count);
@@ -201,18 +180,18 @@ namespace Game.Tests
 		public void SpeedUpFinishesProductionForGems()
 		{
 			GameHost.Boot();
-			RTSBuilderObject mine = Building("gold_mine");
+			RTSBuilderObject mine = GameHost.Building("gold_mine");
 			Assert.Equal(RTSBuildingTask.Producing, mine.Task);
 			Assert.True(mine.TaskTimeRemaining.TotalMinutes > 80);
 			// Not busy, no speed-up; no gems, no speed-up.
-			Assert.Contains("Building isn't busy!", Errors(new AccelerateBuildingCommand { BuildingId = Building("house").InstanceID }));
+			Assert.Contains("Building isn't busy!", Errors(new AccelerateBuildingCommand { BuildingId = GameHost.Building("house").InstanceID }));
 			var accelerate = new AccelerateBuildingCommand { BuildingId = mine.InstanceID };
 			FixedPointNumber price = ((BuilderResourceCost)accelerate.GetCosts(Sim)[0]).Amount;
 			Assert.Equal(24, price.ToInt()); // 20 gems for an hour, plus the share of the next step (to 260 for a day) of the ~23 minutes past it
 			Assert.Contains("Not enough gems. (0 / 24)", Errors(accelerate));
-			GemStore(100);
+			GameHost.Give(RTSResource.premium, 100);
 			// FreeUpButton.OnClickFinish
-			Assert.True(Process(new AccelerateBuildingCommand { BuildingId = mine.InstanceID }));
+			Assert.True(GameHost.Run(new AccelerateBuildingCommand { BuildingId = mine.InstanceID }));
 			Assert.Equal((FixedPointNumber)76, Amount(RTSResource.gems));
 			Assert.Equal(mine.ProductionCapacity, mine.CurrentProduction);
 		}
@@ -221,17 +200,17 @@ namespace Game.Tests
 		public void CollectGathersTheMinesGoldUpToTheCap()
 		{
 			GameHost.Boot();
-			RTSBuilderObject mine = Building("gold_mine");
+			RTSBuilderObject mine = GameHost.Building("gold_mine");
 			Assert.False(new CollectResourceCommand(mine.InstanceID).CanExecute(Sim));
-			GemStore(100);
-			Assert.True(Process(new AccelerateBuildingCommand { BuildingId = mine.InstanceID }));
+			GameHost.Give(RTSResource.premium, 100);
+			Assert.True(GameHost.Run(new AccelerateBuildingCommand { BuildingId = mine.InstanceID }));
 			FixedPointNumber produced = mine.CurrentProduction;
 			Assert.Equal((FixedPointNumber)500, produced);
 
 			// RTSBuilderObjectUX.Collect: the mine tapped when its command can run.
 			var collect = new CollectResourceCommand(mine.InstanceID);
 			Assert.True(collect.CanExecute(Sim));
-			Assert.True(Process(collect));
+			Assert.True(GameHost.Run(collect));
 			Assert.Equal(produced, Amount(RTSResource.gold));
 			Assert.True(mine.CurrentProduction < FixedPointNumber.One);
 			Assert.Equal(RTSBuildingTask.Producing, mine.Task);
@@ -245,10 +224,10 @@ namespace Game.Tests
 			Assert.True(plot.ExpansionData.IsFringeExpansion);
 			var clear = new ClearExpansionCommand(plot.InstanceID);
 			Assert.Contains("Not enough gold. (0 / 50)", Errors(clear));
-			GemStore(10);
-			Assert.True(Process(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)60)));
+			GameHost.Give(RTSResource.premium, 10);
+			Assert.True(GameHost.Run(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)60)));
 			// RTSBuildModeUX / PlaceCardOverlay.ClickExpansion
-			Assert.True(Process(new ClearExpansionCommand(plot.InstanceID)));
+			Assert.True(GameHost.Run(new ClearExpansionCommand(plot.InstanceID)));
 			Assert.Equal((FixedPointNumber)10, Amount(RTSResource.gold));
 			Assert.DoesNotContain(plot, Sim.Buildings);
 			Assert.Single(Sim.ClearedExpansionIds);
@@ -266,15 +245,15 @@ namespace Game.Tests
 		public void BuyResourcesWithGems()
 		{
 			GameHost.Boot();
-			GemStore(40);
+			GameHost.Give(RTSResource.premium, 40);
 			// FoodOfferDialog: gold by the gem price table (1 gem up to 100, 10 at 1000: 550 costs 6).
 			var gold = new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)550);
 			Assert.Equal(6, ((BuilderResourceCost)gold.GetCosts(Sim)[0]).Amount.ToInt());
-			Assert.True(Process(gold));
+			Assert.True(GameHost.Run(gold));
 			Assert.Equal((FixedPointNumber)550, Amount(RTSResource.gold));
 			Assert.Equal((FixedPointNumber)34, Amount(RTSResource.gems));
 			// GemUseDialog: what is missing of several resources at once (100 gold: 1 gem, 20 food at 10 a gem: 3).
-			Assert.True(Process(new BuyMultipleResourcesCommand(new List<int> { (int)RTSResource.gold, (int)RTSResource.food },
+			Assert.True(GameHost.Run(new BuyMultipleResourcesCommand(new List<int> { (int)RTSResource.gold, (int)RTSResource.food },
 				new List<FixedPointNumber> { (FixedPointNumber)100, (FixedPointNumber)20 })));
 			Assert.Equal((FixedPointNumber)650, Amount(RTSResource.gold));
 			Assert.Equal((FixedPointNumber)20, Amount(RTSResource.food));
@@ -291,8 +270,8 @@ namespace Game.Tests
 			Assert.Contains("Resource (" + (int)RTSResource.honor + ") cannot be bought.", Errors(new BuyMultipleResourcesCommand(
 				new List<int> { (int)RTSResource.gold, (int)RTSResource.honor }, new List<FixedPointNumber> { FixedPointNumber.One, FixedPointNumber.One })));
 			// the gold bought stops at the storage cap (1000 at rank 1)
-			GemStore(100);
-			Assert.True(Process(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)1500)));
+			GameHost.Give(RTSResource.premium, 100);
+			Assert.True(GameHost.Run(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)1500)));
 			Assert.Equal((FixedPointNumber)1000, Amount(RTSResource.gold));
 		}
 
@@ -302,10 +281,10 @@ namespace Game.Tests
 			var free = new List<int>();
 			foreach (var spot in new[] { new Vec2i16(2, 2), new Vec2i16(6, 2) })
 			{
-				Assert.True(Process(new BuyBuildingCommand(houseCard, spot)));
+				Assert.True(GameHost.Run(new BuyBuildingCommand(houseCard, spot)));
 				RTSBuilderObject bought = Sim.Buildings.Last();
 				free.Add(bought.AssociatedCardIdx);
-				Assert.True(Process(new RemoveCardFromFoundationCommand(bought.InstanceID)));
+				Assert.True(GameHost.Run(new RemoveCardFromFoundationCommand(bought.InstanceID)));
 			}
 			return free;
 		}
@@ -314,22 +293,22 @@ namespace Game.Tests
 		public void FusingLevelsAHouseCardThenStarsItUpAndTheHouseUpgrades()
 		{
 			GameHost.Boot();
-			RTSBuilderObject house = Building("house");
+			RTSBuilderObject house = GameHost.Building("house");
 			RTSCardInstanceData card = Sim.CardManager.GetInstance(house.AssociatedCardIdx);
 			List<int> free = TwoFreeHouseCards(card.Proto);
-			GemStore(100);
-			Assert.True(Process(new BuyResourcesCommand(RTSResource.wood, (FixedPointNumber)200)));
-			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.honor, (FixedPointNumber)10, ModifyOperation.Add, true)));
+			GameHost.Give(RTSResource.premium, 100);
+			Assert.True(GameHost.Run(new BuyResourcesCommand(RTSResource.wood, (FixedPointNumber)200)));
+			GameHost.Give(RTSResource.honor, 10);
 
 			// Not at the top sublevel yet: no star-up.
 			Assert.Contains("Card used to promote is not at max sublevel, this card cannot be starred", Errors(new FuseCardCommand(card.mInventoryIdx, new List<int> { free[0] }, true)));
 			// CardImprove.ExecuteFuse(level up): one copy's xp takes the card to its top sublevel.
-			Assert.True(Process(new FuseCardCommand(card.mInventoryIdx, new List<int> { free[0] }, false)));
+			Assert.True(GameHost.Run(new FuseCardCommand(card.mInventoryIdx, new List<int> { free[0] }, false)));
 			Assert.Null(Sim.CardManager.GetInstance(free[0]));
 			Assert.Equal(card.GetMaxSubLevel(), card.GetSublevel());
 			// CardImprove.ExecuteFuse(star up): the placed house is upgraded (RTSBuildingTaskCommand UpgradingBuilding).
 			FixedPointNumber wood = Amount(RTSResource.wood);
-			Assert.True(Process(new FuseCardCommand(card.mInventoryIdx, new List<int> { free[1] }, true)));
+			Assert.True(GameHost.Run(new FuseCardCommand(card.mInventoryIdx, new List<int> { free[1] }, true)));
 			Assert.True(GameHost.RunUntil(() => house.Task == RTSBuildingTask.Idle, 60));
 			Assert.Equal(2, card.Stars);
 			Assert.Equal("house_2", house.ProtoBuilding.Name);
@@ -341,12 +320,12 @@ namespace Game.Tests
 		public void FusingRefusesCardsInUseAndTheCardItself()
 		{
 			GameHost.Boot();
-			RTSBuilderObject house = Building("house");
+			RTSBuilderObject house = GameHost.Building("house");
 			int target = house.AssociatedCardIdx;
-			int mine = Building("gold_mine").AssociatedCardIdx;
+			int mine = GameHost.Building("gold_mine").AssociatedCardIdx;
 			Assert.Contains("No cards to consume.", Errors(new FuseCardCommand(target, new List<int>(), false)));
 			Assert.Contains("Card is currently being used in Town, cannot be used for leveling or starring up", Errors(new FuseCardCommand(target, new List<int> { mine }, false)));
-			Assert.True(Process(new RemoveCardFromFoundationCommand(house.InstanceID)));
+			Assert.True(GameHost.Run(new RemoveCardFromFoundationCommand(house.InstanceID)));
 			Assert.Contains("Card to upgrade cannot be consumed", Errors(new FuseCardCommand(target, new List<int> { target }, false)));
 			int hoplite = Sim.CardManager.CardInventory.First(c => c.Value.Proto.Name == "hoplite").Key;
 			Assert.Contains("Invalid upgrade card id.", Errors(new FuseCardCommand(999, new List<int> { target }, false)));

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using EVVONEX.Anvil;
-using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using Xunit;
@@ -30,21 +29,12 @@ namespace Game.Tests
 			return Sim.GetResourceAmount(resource).ToInt();
 		}
 
-		static List<string> Errors(UserCommand command)
-		{
-			var errors = new List<string>();
-			Assert.False(command.CanExecute(Sim, errors), command.GetType().Name + " should be refused");
-			return errors;
-		}
-
-		/// <summary>Runs the command as the dialogs do and waits for /game/simulate to accept the upload.</summary>
+		/// <summary>Checks the command as the dialogs do, runs it and waits for /game/simulate to accept the upload.</summary>
 		static void Process(UserCommand command)
 		{
 			var errors = new List<string>();
 			Assert.True(command.CanExecute(Sim, errors), command.GetType().Name + ": " + string.Join("; ", errors));
-			bool uploaded = false;
-			Anvil.UxManager.ProcessBuilderCommand(command, response => uploaded = true);
-			Assert.True(GameHost.RunUntil(() => uploaded, 300), command.GetType().Name + " was not accepted by /game/simulate");
+			Assert.True(GameHost.Run(command), command.GetType().Name + " was not accepted by /game/simulate");
 		}
 
 		/// <summary>A new card of the proto (DebugAddCardCommand), returns its inventory index.</summary>
@@ -53,11 +43,6 @@ namespace Game.Tests
 			var before = new HashSet<int>(Sim.CardManager.CardInventory.Keys);
 			Process(new DebugAddCardCommand(Id("cards/" + name)));
 			return Sim.CardManager.CardInventory.Keys.Single(k => !before.Contains(k));
-		}
-
-		static void Give(RTSResource resource, int amount)
-		{
-			Process(new DebugModifyResourcesCommand(resource, (FixedPointNumber)amount, ModifyOperation.Add, true));
 		}
 
 		/// <summary>The deck EditDeck.SaveDeck sends: god card first, the cards, padded with -1 to the deck's length.</summary>
@@ -89,17 +74,17 @@ namespace Game.Tests
 			int temple = Sim.CardManager.GetFirstInstanceofProtoID(Id("cards/temple_zeus")).mInventoryIdx;
 			int slots = Sim.Army.NumberOfCardsInDeck + Sim.Army.NumberOfConsumableCardsInDeck;
 
-			Assert.Contains("Incorrect number of cards", Errors(new SetDeckCommand(new List<int> { Sim.Army.BattleDeck[0], archer })));
+			Assert.Contains("Incorrect number of cards", GameHost.Errors(new SetDeckCommand(new List<int> { Sim.Army.BattleDeck[0], archer })));
 			var noGod = Deck(archer);
 			noGod[0] = -1;
-			Assert.Contains("Cannot remove God Power from deck", Errors(new SetDeckCommand(noGod)));
-			Assert.Contains("Invalid card id.", Errors(new SetDeckCommand(Deck(999))));
-			Assert.Contains("Can't put card in deck more than once", Errors(new SetDeckCommand(Deck(archer, archer))));
-			Assert.Contains("Cannot put non-battle card in deck", Errors(new SetDeckCommand(Deck(temple))));
-			Assert.Contains("Consumable Cards must be the last indexes in the deck.", Errors(new SetDeckCommand(Deck(firebomb, archer))));
+			Assert.Contains("Cannot remove God Power from deck", GameHost.Errors(new SetDeckCommand(noGod)));
+			Assert.Contains("Invalid card id.", GameHost.Errors(new SetDeckCommand(Deck(999))));
+			Assert.Contains("Can't put card in deck more than once", GameHost.Errors(new SetDeckCommand(Deck(archer, archer))));
+			Assert.Contains("Cannot put non-battle card in deck", GameHost.Errors(new SetDeckCommand(Deck(temple))));
+			Assert.Contains("Consumable Cards must be the last indexes in the deck.", GameHost.Errors(new SetDeckCommand(Deck(firebomb, archer))));
 			// a second archer is the same card: only one of a kind in the deck
 			int archer2 = AddCard("archer");
-			Assert.Contains("Can't put card in deck more than once", Errors(new SetDeckCommand(Deck(archer, archer2))));
+			Assert.Contains("Can't put card in deck more than once", GameHost.Errors(new SetDeckCommand(Deck(archer, archer2))));
 
 			// consumables go last, up to the consumable slots
 			Process(new SetDeckCommand(Deck(archer, firebomb)));
@@ -119,14 +104,14 @@ namespace Game.Tests
 
 			// the friend's archer stands in the deck: an own archer can't join it
 			int archer = AddCard("archer");
-			Assert.Contains("Can't put card in deck more than once", Errors(new SetDeckCommand(Deck(archer))));
+			Assert.Contains("Can't put card in deck more than once", GameHost.Errors(new SetDeckCommand(Deck(archer))));
 
 			// EditDeck.ClickSharedCard clears the borrowed card first
 			Process(new SetFriendCardCommand(-1, RuntimeCardReference.Null));
 			Assert.Equal(-1L, Sim.Army.FriendCardBFID);
 			Assert.True(Sim.Army.FriendCardRef.IsNull);
-			Assert.Contains("BFID Invalid but card is not", Errors(new SetFriendCardCommand(-1, friendsArcher)));
-			Assert.Contains("Invalid card to use", Errors(new SetFriendCardCommand(friend, RuntimeCardReference.Null)));
+			Assert.Contains("BFID Invalid but card is not", GameHost.Errors(new SetFriendCardCommand(-1, friendsArcher)));
+			Assert.Contains("Invalid card to use", GameHost.Errors(new SetFriendCardCommand(friend, RuntimeCardReference.Null)));
 		}
 
 		[Fact]
@@ -138,7 +123,7 @@ namespace Game.Tests
 			Assert.True(Sim.CardManager.GetInstance(archer).Favorited);
 			Process(new FavoriteCardCommand(archer));
 			Assert.False(Sim.CardManager.GetInstance(archer).Favorited);
-			Assert.Contains("Invalid card id.", Errors(new FavoriteCardCommand(999)));
+			Assert.Contains("Invalid card id.", GameHost.Errors(new FavoriteCardCommand(999)));
 		}
 
 		[Fact]
@@ -150,9 +135,9 @@ namespace Game.Tests
 			Assert.Equal(archer, Sim.SharedCardIndex);
 
 			var temple = Sim.CardManager.GetFirstInstanceofProtoID(Id("cards/temple_zeus"));
-			Assert.Contains("Cannot share building cards", Errors(new SetSharedCardCommand(temple)));
+			Assert.Contains("Cannot share building cards", GameHost.Errors(new SetSharedCardCommand(temple)));
 			var firebomb = Sim.CardManager.GetInstance(AddCard("firebomb"));
-			Assert.Contains("Cannot share consumable card", Errors(new SetSharedCardCommand(firebomb)));
+			Assert.Contains("Cannot share consumable card", GameHost.Errors(new SetSharedCardCommand(firebomb)));
 			Assert.Equal(archer, Sim.SharedCardIndex);
 		}
 
@@ -178,10 +163,10 @@ namespace Game.Tests
 			GameHost.Boot();
 			int archer = AddCard("archer");
 			int temple = Sim.CardManager.GetFirstInstanceofProtoID(Id("cards/temple_zeus")).mInventoryIdx;
-			Assert.Contains(SetDeckCommand.cErrorCardSocketedInBuilding, Errors(new SellCardsCommand(new List<int> { temple })));
-			Assert.Contains("Card is in the deck.", Errors(new SellCardsCommand(new List<int> { Sim.Army.BattleDeck[0] })));
-			Assert.Contains("Card listed more than once.", Errors(new SellCardsCommand(new List<int> { archer, archer })));
-			Assert.Contains("No cards to sell.", Errors(new SellCardsCommand(new List<int>())));
+			Assert.Contains(SetDeckCommand.cErrorCardSocketedInBuilding, GameHost.Errors(new SellCardsCommand(new List<int> { temple })));
+			Assert.Contains("Card is in the deck.", GameHost.Errors(new SellCardsCommand(new List<int> { Sim.Army.BattleDeck[0] })));
+			Assert.Contains("Card listed more than once.", GameHost.Errors(new SellCardsCommand(new List<int> { archer, archer })));
+			Assert.Contains("No cards to sell.", GameHost.Errors(new SellCardsCommand(new List<int>())));
 			Assert.NotNull(Sim.CardManager.GetInstance(archer));
 		}
 
@@ -199,10 +184,10 @@ namespace Game.Tests
 			GameHost.Boot();
 			Assert.Equal("zeus", Sim.GetCurrentGod().Name);
 			// hades needs his signature card, and the switch costs gold
-			Assert.Contains(SwitchTempleCommand.cGodCardNotOwned, Errors(SwitchTo("hades")));
+			Assert.Contains(SwitchTempleCommand.cGodCardNotOwned, GameHost.Errors(SwitchTo("hades")));
 			AddCard("archer");
-			Assert.Contains("gold", Errors(SwitchTo("hades")));
-			Give(RTSResource.gold, 100);
+			Assert.Contains("gold", GameHost.Errors(SwitchTo("hades")));
+			GameHost.Give(RTSResource.gold, 100);
 
 			Process(SwitchTo("hades"));
 			Assert.Equal("hades", Sim.GetCurrentGod().Name);
@@ -211,9 +196,9 @@ namespace Game.Tests
 			Assert.True(Sim.NextAllowedTempleSwitch > Sim.Now.AddMinutes(59));
 
 			// back to zeus: already-active temple, then the cooldown
-			Assert.Contains(SwitchTempleCommand.cTempleAlreadySet, Errors(SwitchTo("hades")));
-			Give(RTSResource.gold, 100);
-			Assert.Contains(SwitchTempleCommand.cTempleCurrentlySwitching, Errors(SwitchTo("zeus")));
+			Assert.Contains(SwitchTempleCommand.cTempleAlreadySet, GameHost.Errors(SwitchTo("hades")));
+			GameHost.Give(RTSResource.gold, 100);
+			Assert.Contains(SwitchTempleCommand.cTempleCurrentlySwitching, GameHost.Errors(SwitchTo("zeus")));
 		}
 
 		[Fact]
@@ -221,16 +206,16 @@ namespace Game.Tests
 		{
 			GameHost.Boot();
 			AddCard("archer");
-			Give(RTSResource.gold, 200);
+			GameHost.Give(RTSResource.gold, 200);
 			Process(SwitchTo("hades"));
-			Assert.Contains(SwitchTempleCommand.cTempleCurrentlySwitching, Errors(SwitchTo("zeus")));
+			Assert.Contains(SwitchTempleCommand.cTempleCurrentlySwitching, GameHost.Errors(SwitchTo("zeus")));
 
 			// GemUseDialog.OnClickUseGemsButton (SwitchGod): accelerate on the headquarters, then the switch
 			var accelerate = new AccelerateTempleSwitchCommand { BuildingId = Sim.GetHeadquarters().InstanceID };
 			int cost = ((BuilderResourceCost)accelerate.GetCosts(Sim)[0]).Amount.ToInt();
 			Assert.True(cost > 0);
-			Assert.Contains("gems", Errors(accelerate));
-			Give(RTSResource.gems, cost);
+			Assert.Contains("gems", GameHost.Errors(accelerate));
+			GameHost.Give(RTSResource.gems, cost);
 			Process(accelerate);
 			Assert.Equal(0, Amount(RTSResource.gems));
 			Assert.True(Sim.NextAllowedTempleSwitch <= Sim.Now);
@@ -243,9 +228,9 @@ namespace Game.Tests
 		{
 			GameHost.Boot();
 			var boost = Id("cards/boost_gold");
-			Assert.Contains("gems", Errors(new PurchaseBoostCardCommand(boost)));
-			Assert.Contains("This is not a valid favor to buy at this player rank", Errors(new PurchaseBoostCardCommand(Id("cards/archer"))));
-			Give(RTSResource.gems, 25);
+			Assert.Contains("gems", GameHost.Errors(new PurchaseBoostCardCommand(boost)));
+			Assert.Contains("This is not a valid favor to buy at this player rank", GameHost.Errors(new PurchaseBoostCardCommand(Id("cards/archer"))));
+			GameHost.Give(RTSResource.gems, 25);
 			Process(new PurchaseBoostCardCommand(boost));
 			Assert.Equal(5, Amount(RTSResource.gems));
 			Assert.Equal("boost_gold", Sim.CardManager.GetInstance(Sim.BoostCard).Proto.Name);
@@ -253,34 +238,27 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void QuestRewardIsClaimedOnce()
+		public void QuestRewardIsClaimedOnceAndTheUxNodeCompletesTheNextQuest()
 		{
 			GameHost.Boot();
 			var quest = Id("quests/card_collector");
+			var next = Id("quests/card_builder_arrival");
+			int node = ((ProtoQuest)next.Proto).UXLogicNodes[0].UID;
 			Assert.True(Sim.QuestManager.IsQuestReadyToBeClaimed(quest));
+			Assert.False(Sim.QuestManager.IsQuestReadyToBeClaimed(next));
+			Assert.DoesNotContain(node, Sim.QuestManager.mUXLogicNodePassed);
 			int gold = Amount(RTSResource.gold);
 			Process(new ClaimQuestRewardCommand(quest));
 			Assert.Equal(gold + 50, Amount(RTSResource.gold));
 			Assert.True(Sim.QuestManager.IsQuestCompleted(quest));
 			Assert.False(new ClaimQuestRewardCommand(quest).CanExecute(Sim));
-		}
-
-		[Fact]
-		public void QuestManagerUxReportsTheUxNodeThatCompletesTheNextQuest()
-		{
-			GameHost.Boot();
-			var next = Id("quests/card_builder_arrival");
-			int node = ((ProtoQuest)next.Proto).UXLogicNodes[0].UID;
-			Assert.False(Sim.QuestManager.IsQuestReadyToBeClaimed(next));
-			Assert.DoesNotContain(node, Sim.QuestManager.mUXLogicNodePassed);
 
 			// claiming card_collector activates the next quest, whose completion node is a UX node;
 			// RTSBaseModeUX's frame runs QuestManagerUX.Update, which tests the active quests' UX
 			// nodes and sends UXLogicNodesCompleteCommand with those that passed
-			Process(new ClaimQuestRewardCommand(Id("quests/card_collector")));
 			Assert.True(GameHost.RunUntil(() => Sim.QuestManager.IsQuestReadyToBeClaimed(next), 300));
 			Assert.Contains(node, Sim.QuestManager.mUXLogicNodePassed);
-			int gold = Amount(RTSResource.gold);
+			gold = Amount(RTSResource.gold);
 			Process(new ClaimQuestRewardCommand(next));
 			Assert.Equal(gold + 20, Amount(RTSResource.gold));
 		}
@@ -290,13 +268,12 @@ namespace Game.Tests
 		{
 			// SocialDialog.SetAudioLevel keeps the chosen levels in PlayerPrefs; Anvil's audio preload
 			// applies them when the game starts
-			GameHost.StartServer();
-			GameHost.ResetEngine();
-			UnityEngine.PlayerPrefs.SetFloat("MusicVolume", 0.5f);
-			UnityEngine.PlayerPrefs.SetFloat("SFXVolume", 0f);
-			UnityEngine.PlayerPrefs.Save();
-			Player.Program.CreateScene();
-			Assert.True(GameHost.RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Sim != null, 1200));
+			GameHost.Boot(() =>
+			{
+				UnityEngine.PlayerPrefs.SetFloat("MusicVolume", 0.5f);
+				UnityEngine.PlayerPrefs.SetFloat("SFXVolume", 0f);
+				UnityEngine.PlayerPrefs.Save();
+			});
 			Assert.Equal(0.5f, BFAudioManager.GetMusicVolume());
 			Assert.Equal(0f, BFAudioManager.GetEffectsVolume());
 		}

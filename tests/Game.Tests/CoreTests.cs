@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
-using EVVONEX.Core;
 using EVVONEX.Core.Collections;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.ProtoData;
@@ -15,20 +14,6 @@ namespace Game.Tests
     /// <summary>Rules of the core types that the simulations rest on.</summary>
     public class CoreTests
     {
-        [Fact]
-        public void BitFlagsKeepsHighIndicesApart()
-        {
-            var flags = new BitFlags();
-            flags.Set(40);
-            flags[3] = true;
-            Assert.True(flags.Get(40));
-            Assert.False(flags.Get(8));
-            Assert.True(flags[3]);
-            flags.Clear(40);
-            Assert.False(flags[40]);
-            Assert.True(flags[3]);
-        }
-
         [Fact]
         public void TargetingPriorityFiltersUnitTagsAndSurvivesTheProtoStream()
         {

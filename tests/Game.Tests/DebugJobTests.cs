@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using EVVONEX.Anvil;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
@@ -23,57 +22,15 @@ namespace Game.Tests
 	{
 		static RTSBuilderSim Sim { get { return Anvil.BuilderSim; } }
 
-		/// <summary>Runs the command as the UI does and waits for the server; true when the upload was accepted.</summary>
-		static bool Process(UserCommand command)
-		{
-			Response accepted = null;
-			Anvil.UxManager.ProcessBuilderCommand(command, response => accepted = response);
-			return GameHost.RunUntil(() => accepted != null, 300);
-		}
-
-		static RTSBuilderObject Building(string name)
-		{
-			return Sim.Buildings.First(b => b.ProtoBuilding.Name == name);
-		}
-
-		static ProtoMap CampaignMap()
-		{
-			return RTSData.LoadedData.GetProtoInstances<ProtoMap>().Cast<ProtoMap>().First(m => m.Name == "campaign_1_1");
-		}
-
-		/// <summary>
-		/// What UxManager.StartBattle's load screen runs once the battle is generated, then what
-		/// EnterBattleMode's callback runs once the terrain prefab is set up (not here): the sim's UX
-		/// listener is ready (as BattleJobTests enters a battle).
-		/// </summary>
-		static RTSBattleSim EnterBattle(GeneratedBattle generated, bool sandbox)
-		{
-			Anvil.BeginBattleSim(generated, Anvil.Session.Now, false, sandbox);
-			typeof(UxManager).GetMethod("EnterBattleMode", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Anvil.UxManager, new object[] { false, sandbox });
-			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 300));
-			Anvil.BattleSim.HandleUxListenerIsReady();
-			return Anvil.BattleSim;
-		}
-
-		static void KillManagers()
-		{
-			MailManagerUX.Instance.Kill();
-			ChatManagerUX.Instance.Kill();
-			FollowerManagerUX.Instance.Kill();
-			GuildManagerUX.Instance.Kill();
-			FeedManagerUX.Instance.Kill();
-			GuildWarManagerUX.Instance.Kill();
-		}
-
 		[Fact]
 		public void EditorTrashcanAndNukeDeleteBuildings()
 		{
 			GameHost.Boot();
-			RTSBuilderObject house = Building("house");
+			RTSBuilderObject house = GameHost.Building("house");
 			int count = Sim.Buildings.Count;
 
 			// RTSBuildModeUX.ObjectClicked with the trashcan selected (SandboxOverlay's remove button).
-			Assert.True(Process(new DebugDeleteBuildingCommand(house.InstanceID)));
+			Assert.True(GameHost.Run(new DebugDeleteBuildingCommand(house.InstanceID)));
 			Assert.Equal(count - 1, Sim.Buildings.Count);
 			Assert.DoesNotContain(house, Sim.Buildings);
 			Assert.Null(Sim.InstanceTable.GetBuildingByInstanceID(house.InstanceID));
@@ -84,7 +41,7 @@ namespace Game.Tests
 			Assert.Contains("Failed getting building by id.", errors);
 
 			// The sandbox's Nuke button (RTSBuilderUXHelpers.NukeBuilderWorld): every building goes.
-			Assert.True(Process(new DebugDeleteBuildingCommand(DebugDeleteBuildingCommand.AllBuildings)));
+			Assert.True(GameHost.Run(new DebugDeleteBuildingCommand(DebugDeleteBuildingCommand.AllBuildings)));
 			Assert.Empty(Sim.Buildings);
 		}
 
@@ -93,7 +50,7 @@ namespace Game.Tests
 		{
 			GameHost.Boot();
 			var ux = (RTSBuildModeUX)Anvil.ActiveUX;
-			RTSBuilderObject house = Building("house");
+			RTSBuilderObject house = GameHost.Building("house");
 			ProtoBuilding proto = house.ProtoBuilding;
 			int cards = Sim.CardManager.CardInventory.Count;
 
@@ -103,7 +60,7 @@ namespace Game.Tests
 			Vec2i16 spot = tap;
 			Assert.True(ux.FindNearPosition(proto, ref spot));
 			Assert.NotEqual(tap, spot);
-			Assert.True(Process(new DebugPlaceBuildingCommand(proto.Id, spot.ToFVector2(), -1, true)));
+			Assert.True(GameHost.Run(new DebugPlaceBuildingCommand(proto.Id, spot.ToFVector2(), -1, true)));
 			RTSBuilderObject placed = Sim.Buildings.Last();
 			Assert.Equal(proto.Name, placed.ProtoBuilding.Name);
 			Assert.Equal(spot.ToFVector2(), placed.Position);
@@ -118,11 +75,12 @@ namespace Game.Tests
 			int buildings = Sim.Buildings.Count(b => !b.IsExpansionBlocker);
 
 			// SandboxOverlay.ClickBattleButton.
-			Assert.True(Process(new DebugAttackSelfCommand { SandboxMode = true }));
+			Assert.True(GameHost.Run(new DebugAttackSelfCommand { SandboxMode = true }));
 			GeneratedBattle generated = Sim.GeneratedBattle;
 			Assert.NotNull(generated);
 
-			RTSBattleSim battle = EnterBattle(generated, true);
+			GameHost.EnterBattle(generated, true);
+			RTSBattleSim battle = Anvil.BattleSim;
 			Assert.True(battle.SandboxMode);
 			// A sandbox battle starts without a card being played; its defenders are the player's buildings.
 			Assert.True(battle.GameHasStarted);
@@ -139,7 +97,8 @@ namespace Game.Tests
 			Assert.NotNull(generated);
 			Anvil.TestSelfBattle();
 			Assert.Same(generated, Sim.GeneratedBattle);
-			RTSBattleSim battle = EnterBattle(generated, false);
+			GameHost.EnterBattle(generated);
+			RTSBattleSim battle = Anvil.BattleSim;
 			Assert.False(battle.SandboxMode);
 			Assert.False(battle.GameHasStarted);
 		}
@@ -148,16 +107,16 @@ namespace Game.Tests
 		public void InstaWinWinsTheCampaignMapForItsCost()
 		{
 			GameHost.Boot();
-			ProtoMap map = CampaignMap();
+			ProtoMap map = GameHost.CampaignMap();
 
 			// EnemyDetailDialog.OnInstaWinClicked: the command costs the map's attack cost.
 			var errors = new List<string>();
 			Assert.False(new DebugInstantWinLocalBattle(-1, map).CanExecute(Sim, errors));
 			Assert.Contains(map.ResourceToAttack.ToString(), errors);
 
-			Assert.True(Process(new DebugModifyResourcesCommand(map.ResourceToAttack, (FixedPointNumber)map.CostToAttack)));
+			GameHost.Give(map.ResourceToAttack, (FixedPointNumber)map.CostToAttack);
 			FixedPointNumber gold = Sim.GetResourceAmount(RTSResource.gold);
-			Assert.True(Process(new DebugInstantWinLocalBattle(-1, map)));
+			Assert.True(GameHost.Run(new DebugInstantWinLocalBattle(-1, map)));
 			Assert.Equal(FixedPointNumber.Zero, Sim.GetResourceAmount(map.ResourceToAttack));
 			Assert.True(Sim.MapProgress.ContainsKey(map.Id));
 			Assert.True(Sim.GetResourceAmount(RTSResource.gold) > gold);
@@ -170,7 +129,7 @@ namespace Game.Tests
 			GameHost.Boot();
 			GameHost.RunUntil(() => RequestManager.RequestCount == 0, 300);
 			int processed = Sim.DebugCommandsProcessed;
-			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
+			Assert.True(GameHost.Run(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
 			Assert.Equal(processed + 1, Sim.DebugCommandsProcessed);
 
 			// UxManager.ProcessBuilderCommand with the pref set: each command is followed by a sync
@@ -178,7 +137,7 @@ namespace Game.Tests
 			// the batch back and accepts it, so the client stays in sync.
 			PlayerPrefs.SetInt("AggressiveSyncCheck", 1);
 			processed = Sim.DebugCommandsProcessed;
-			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
+			Assert.True(GameHost.Run(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
 			Assert.Equal(processed + 2, Sim.DebugCommandsProcessed);
 			Assert.True(GameHost.RunUntil(() => RequestManager.RequestCount == 0, 300));
 			Assert.False(RequestManager.OutOfSync);
@@ -188,10 +147,10 @@ namespace Game.Tests
 		/// <summary>A new guild of the player's (NewGuildDialog's server-first command), as GuildManagerUX keeps it.</summary>
 		static Guild CreateGuild(string name)
 		{
-			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)500)));
-			Response created = null;
-			Anvil.UxManager.ProcessBuilderCommand(new CreateGuildCommand(name), res => created = res);
-			Assert.True(GameHost.RunUntil(() => created != null, 600));
+			GameHost.Give(RTSResource.gold, 500);
+			bool ok;
+			Response created = GameHost.Run(new CreateGuildCommand(name), out ok);
+			Assert.True(ok);
 			GuildManagerUX.Instance.NewlyCreatedGuild((Dictionary<string, object>)((Dictionary<string, object>)created.Data)["guild_create"]);
 			return GuildManagerUX.Instance.CurrentGuild;
 		}
@@ -199,7 +158,6 @@ namespace Game.Tests
 		[Fact]
 		public void GuildWarPollIsAnsweredByTheServerAndCallsBackOnce()
 		{
-			KillManagers();
 			GameHost.Boot();
 			int calls = 0;
 			var poll = GuildWarManagerUX.Instance;
@@ -243,7 +201,6 @@ namespace Game.Tests
 		[Fact]
 		public void GuildWarDataIsTakenWhenCompleteAndNewerAndGivesTheWarsState()
 		{
-			KillManagers();
 			GameHost.Boot();
 			var poll = GuildWarManagerUX.Instance;
 			DateTime now = Sim.Now;
@@ -272,15 +229,14 @@ namespace Game.Tests
 		{
 			// __offline_mode__ / __use_local_storage__ from an earlier run: the start plays online
 			// (Anvil.OnPlayOnline), so commands still go to the server, not to local storage.
-			GameHost.StartServer();
-			GameHost.ResetEngine();
-			PlayerPrefs.SetInt("__offline_mode__", 1);
-			PlayerPrefs.SetInt("__use_local_storage__", 1);
-			Player.Program.CreateScene();
-			Assert.True(GameHost.RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Anvil.BuilderSim != null, 1200));
+			GameHost.Boot(() =>
+			{
+				PlayerPrefs.SetInt("__offline_mode__", 1);
+				PlayerPrefs.SetInt("__use_local_storage__", 1);
+			});
 			Assert.False(RTSSession.RunOffline);
 			Assert.False(RTSSession.UseLocalStorage);
-			Assert.True(Process(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
+			Assert.True(GameHost.Run(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
 			Assert.Equal(string.Empty, RTSSession.GetSavedPlayerDataInPlayerPrefs());
 		}
 
@@ -310,11 +266,7 @@ namespace Game.Tests
 
 			// A new install signed in with the same Rave id reaches the same player.
 			PlayerPrefs.Save();
-			KillManagers();
-			GameHost.ResetEngine();
-			PlayerPrefs.SetString("RaveSocial.guestRaveId", raveId);
-			Player.Program.CreateScene();
-			Assert.True(GameHost.RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Anvil.BuilderSim != null && Anvil.Session.BFID > 0, 1200));
+			GameHost.Boot(() => PlayerPrefs.SetString("RaveSocial.guestRaveId", raveId));
 			Assert.Equal(bfid, Anvil.Session.BFID);
 		}
 	}

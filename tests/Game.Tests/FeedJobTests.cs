@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text.RegularExpressions;
 using EVVONEX.Anvil;
-using EVVONEX.Core.Math;
 using EVVONEX.Core.Time;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Server;
-using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -22,90 +18,7 @@ namespace Game.Tests
 	/// </summary>
 	public class FeedJobTests
 	{
-		/// <summary>Another player: a client signed in earlier, reached through the server's protocol.</summary>
-		sealed class OtherPlayer
-		{
-			public long Bfid;
-			public string Session;
-			public string PlayerPrefsPath;
-		}
-
-		static readonly HttpClient sHttp = new HttpClient();
-
 		static RTSBuilderSim Sim { get { return Anvil.BuilderSim; } }
-
-		/// <summary>
-		/// Boots a new player. The social managers are singletons that outlive the engine's reset, so
-		/// they are killed first, as Anvil.ResetToLogin does when the game restarts.
-		/// </summary>
-		static void Boot()
-		{
-			KillManagers();
-			GameHost.Boot();
-		}
-
-		static void KillManagers()
-		{
-			MailManagerUX.Instance.Kill();
-			ChatManagerUX.Instance.Kill();
-			FollowerManagerUX.Instance.Kill();
-			GuildManagerUX.Instance.Kill();
-			FeedManagerUX.Instance.Kill();
-		}
-
-		/// <summary>Boots a new player named name (AccountDialog: RTSSession.SetPlayerName).</summary>
-		static OtherPlayer BootNamed(string name)
-		{
-			Boot();
-			string error = null;
-			bool done = false;
-			Anvil.Session.SetPlayerName(name, () => done = true, e => { error = e; done = true; });
-			Assert.True(GameHost.RunUntil(() => done, 600));
-			Assert.Null(error);
-			PlayerPrefs.Save();
-			return new OtherPlayer { Bfid = Anvil.Session.BFID, Session = Anvil.Session.SessionID, PlayerPrefsPath = Engine.PlayerPrefsPath };
-		}
-
-		/// <summary>Boots again as a player signed in before (its cached access token in its PlayerPrefs).</summary>
-		static void BootAs(OtherPlayer player)
-		{
-			KillManagers();
-			GameHost.ResetEngine();
-			Engine.PlayerPrefsPath = player.PlayerPrefsPath;
-			Player.Program.CreateScene();
-			Assert.True(GameHost.RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Anvil.BuilderSim != null, 1200), "the game did not reach builder mode");
-			Assert.Equal(player.Bfid, Anvil.Session.BFID);
-		}
-
-		/// <summary>A request of another player's client (form fields, its session), answered as JSON.</summary>
-		static object Post(OtherPlayer player, string path, params string[] fields)
-		{
-			string config = System.IO.File.ReadAllText(System.IO.Path.Combine(GameHost.ResourcesPath, "config.json"));
-			string url = Regex.Match(config, "\"appUrl\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value;
-			var form = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("session_token", player.Session) };
-			for (int i = 0; i < fields.Length; i += 2)
-				form.Add(new KeyValuePair<string, string>(fields[i], fields[i + 1]));
-			string body = sHttp.PostAsync(url + path, new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
-			return MiniJSON.Json.Deserialize(body);
-		}
-
-		/// <summary>Waits for a session call's Response callback.</summary>
-		static Response Wait(Action<Action<Response>> call)
-		{
-			Response answer = null;
-			call(res => answer = res);
-			Assert.True(GameHost.RunUntil(() => answer != null, 600), "no answer");
-			return answer;
-		}
-
-		/// <summary>Runs a builder command as the UI does and waits for the server's answer.</summary>
-		static bool Process(UserCommand command)
-		{
-			bool ok = false, done = false;
-			Anvil.UxManager.ProcessBuilderCommand(command, res => { ok = true; done = true; }, res => done = true);
-			Assert.True(GameHost.RunUntil(() => done, 600), "no answer to " + command.GetType().Name);
-			return ok;
-		}
 
 		/// <summary>
 		/// Waits until the server answered the shares and responses sent so far: each registers its key
@@ -135,23 +48,16 @@ namespace Game.Tests
 
 		static List<Dictionary<string, object>> Feedback(FeedMessage message, string type)
 		{
-			Response res = Wait(cb => Anvil.Session.GetFeedbackForMessage(message.Id, message.OwnerId, type, false, GameFeedElement.MAX_ENTRY_FEEDBACK, cb));
+			Response res = GameHost.Wait(cb => Anvil.Session.GetFeedbackForMessage(message.Id, message.OwnerId, type, false, GameFeedElement.MAX_ENTRY_FEEDBACK, cb));
 			Assert.False(res.IsError);
 			return ((List<object>)res.Data).Cast<Dictionary<string, object>>().ToList();
-		}
-
-		static List<string> Errors(UserCommand command)
-		{
-			var errors = new List<string>();
-			Assert.False(command.CanExecute(Sim, errors));
-			return errors;
 		}
 
 		[Fact]
 		public void SharedEntryIsSeenAndLikedByAFollowerAndThePosterSeesTheLike()
 		{
 			// ShareDialog (rank up): the poster shares; its own timeline holds the entry.
-			OtherPlayer poster = BootNamed("Sappho");
+			GameHost.Account poster = GameHost.BootPlayer("Sappho");
 			FeedManagerUX.ShareRankUp(3, "Rank three|at last");
 			WaitForFeedUploads();
 			FeedMessage posted = Assert.Single(Timeline(poster.Bfid));
@@ -163,8 +69,8 @@ namespace Game.Tests
 
 			// A follower opens the social dialog (FeedManagerUX.InitialGetGameFeedEntries): the entry is
 			// in its connections feed, not yet liked.
-			Boot();
-			Assert.False(Wait(cb => Anvil.Session.FollowUser(poster.Bfid, cb)).IsError);
+			GameHost.Boot();
+			Assert.False(GameHost.Wait(cb => Anvil.Session.FollowUser(poster.Bfid, cb)).IsError);
 			FeedManagerUX.Instance.InitialGetGameFeedEntries();
 			Assert.True(GameHost.RunUntil(() => FeedManagerUX.Instance.mFriendFeedMessages.Count == 1, 600));
 			FeedMessage seen = FeedManagerUX.Instance.mFriendFeedMessages[0];
@@ -176,14 +82,14 @@ namespace Game.Tests
 			// GameFeedElement.ClickLike: liked once; the like is kept in the sim, so a second is refused.
 			Respond(seen, FeedManager.FeedTypeLike, string.Empty);
 			Assert.True(Sim.HaveRespondedToGameFeed(seen.Id, FeedManager.FeedTypeLike));
-			Assert.Contains("Already liked.", Errors(new GameFeedResponseCommand(seen.Id, seen.OwnerId, seen.Timestamp, "like", "", "user", seen.FeedType.Category, "again")));
+			Assert.Contains("Already liked.", GameHost.Errors(new GameFeedResponseCommand(seen.Id, seen.OwnerId, seen.Timestamp, "like", "", "user", seen.FeedType.Category, "again")));
 			FeedMessage liked = Assert.Single(Timeline(poster.Bfid));
 			Assert.Equal(1, liked.NumLikes);
 			Assert.True(liked.PlayerLiked);
 
 			// The poster signs in again: the entry has one like, from the follower.
 			long follower = Anvil.Session.BFID;
-			BootAs(poster);
+			GameHost.BootAs(poster);
 			FeedMessage mine = Assert.Single(Timeline(poster.Bfid));
 			Assert.Equal(1, mine.NumLikes);
 			Assert.False(mine.PlayerLiked);
@@ -193,7 +99,7 @@ namespace Game.Tests
 		[Fact]
 		public void OwnAndOldEntriesCannotBeLikedButOwnEntriesCanBeCommented()
 		{
-			OtherPlayer poster = BootNamed("Alkman");
+			GameHost.Account poster = GameHost.BootPlayer("Alkman");
 			FeedManagerUX.ShareLeaderboardRank(12, "Twelfth");
 			WaitForFeedUploads();
 			FeedMessage posted = Assert.Single(Timeline(poster.Bfid));
@@ -201,9 +107,9 @@ namespace Game.Tests
 
 			// GameFeedElement.IsValidForFeedback and the command's own checks: no like of one's own
 			// entry, none of an entry older than the feed lifetime.
-			Assert.Contains("Cannot like your own post.", Errors(new GameFeedResponseCommand(posted.Id, poster.Bfid, posted.Timestamp, "like", "", "user", posted.FeedType.Category, "own")));
+			Assert.Contains("Cannot like your own post.", GameHost.Errors(new GameFeedResponseCommand(posted.Id, poster.Bfid, posted.Timestamp, "like", "", "user", posted.FeedType.Category, "own")));
 			long old = Sim.Now.ToMillisecondsSinceUnixEpoch() - FeedManager.FEED_LIFETIME - 1000;
-			Assert.Contains("Game Feed too old to publish a response.", Errors(new GameFeedResponseCommand("p0", 12345, old, "comment", "Late", "user", "progress", "old")));
+			Assert.Contains("Game Feed too old to publish a response.", GameHost.Errors(new GameFeedResponseCommand("p0", 12345, old, "comment", "Late", "user", "progress", "old")));
 
 			// A comment on one's own entry goes through, and is listed as feedback of its type only.
 			Respond(posted, FeedManager.FeedTypeComment, "Thank you all");
@@ -219,20 +125,19 @@ namespace Game.Tests
 		public void GuildMatesSeeEntriesInTheGuildFeedAndFollowersInTheirConnections()
 		{
 			// A guild leader shares.
-			OtherPlayer leader = BootNamed("Leonidas");
-			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)600, ModifyOperation.Add, true), null, null);
-			Response created = null;
-			Anvil.UxManager.ProcessBuilderCommand(new CreateGuildCommand("Thermopylae"), res => created = res, res => created = res);
-			Assert.True(GameHost.RunUntil(() => created != null, 600));
+			GameHost.Account leader = GameHost.BootPlayer("Leonidas");
+			GameHost.Give(RTSResource.gold, 600);
+			bool ok;
+			Response created = GameHost.Run(new CreateGuildCommand("Thermopylae"), out ok);
+			Assert.True(ok);
 			long gid = (long)((Dictionary<string, object>)((Dictionary<string, object>)created.Data)["guild_create"])["gid"];
 			FeedManagerUX.ShareRankUp(2, "For Sparta");
 			WaitForFeedUploads();
 
 			// A new player joins the guild, follows nobody: the entry is in its guild and main feeds
 			// (each list filled from its own request, the guild's key kept), not in its connections.
-			Boot();
-			var member = new OtherPlayer { Bfid = Anvil.Session.BFID, Session = Anvil.Session.SessionID };
-			Assert.Equal(gid, (long)((Dictionary<string, object>)Post(member, "/game/guild/join", "gid", gid.ToString()))["gid"]);
+			GameHost.Account member = GameHost.BootPlayer();
+			Assert.Equal(gid, (long)((Dictionary<string, object>)GameHost.Post(member, "/game/guild/join", "gid", gid.ToString()))["gid"]);
 			FeedManagerUX feeds = FeedManagerUX.Instance;
 			feeds.InitialGetGameFeedEntries();
 			Assert.True(GameHost.RunUntil(() => feeds.mGuildFeedMessages.Count == 1 && feeds.mBigFeedMessages.Count == 1, 600));
@@ -245,7 +150,7 @@ namespace Game.Tests
 			Assert.Equal(guildEntry.Id, Assert.Single(Timeline(gid, true)).Id);
 
 			// Once following the leader, the next poll has the entry in the connections feed too.
-			Assert.False(Wait(cb => Anvil.Session.FollowUser(leader.Bfid, cb)).IsError);
+			Assert.False(GameHost.Wait(cb => Anvil.Session.FollowUser(leader.Bfid, cb)).IsError);
 			feeds.InitialGetGameFeedEntries();
 			Assert.True(GameHost.RunUntil(() => feeds.mFriendFeedMessages.Count == 1, 600));
 			Assert.Equal(guildEntry.Id, feeds.mFriendFeedMessages[0].Id);
@@ -255,7 +160,7 @@ namespace Game.Tests
 		[Fact]
 		public void BuildingAndUnitUpgradesAreSharedByTheirKind()
 		{
-			Boot();
+			GameHost.Boot();
 			long me = Anvil.Session.BFID;
 
 			// ShareDialog for a building: the town center is shared only from three stars up, a temple
@@ -291,7 +196,7 @@ namespace Game.Tests
 		[Fact]
 		public void FeedItemQuestIsCompletedByClickingItsItemOnlyWhileActive()
 		{
-			Boot();
+			GameHost.Boot();
 			ProtoFeedType follow = RTSData.LoadedData.GetProtoObject<ProtoFeedType>("FollowFriends");
 			ProtoFeedType joinGuild = RTSData.LoadedData.GetProtoObject<ProtoFeedType>("JoinGuildTip");
 			ProtoFeedType rankUp = (ProtoFeedType)ProtoFeedType.RankUp.Proto;
@@ -300,15 +205,15 @@ namespace Game.Tests
 			// SocialDialog shows the local item while its quest is active; the later quest is not.
 			Assert.True(Sim.QuestManager.IsQuestActive(follow.ShowOnQuest));
 			Assert.False(Sim.QuestManager.IsQuestActive(joinGuild.ShowOnQuest));
-			Assert.Contains("Cannot activate quest on feed type with no quest", Errors(new InitiateGameFeedQuestCommand(rankUp)));
-			Assert.Contains("Cannot activate quest on feed type with no quest", Errors(new InitiateGameFeedQuestCommand(joinGuild)));
+			Assert.Contains("Cannot activate quest on feed type with no quest", GameHost.Errors(new InitiateGameFeedQuestCommand(rankUp)));
+			Assert.Contains("Cannot activate quest on feed type with no quest", GameHost.Errors(new InitiateGameFeedQuestCommand(joinGuild)));
 
 			// GameFeedElement.ClickGameFeedElement: the item's quest is completed, which activates the next.
-			Assert.True(Process(new InitiateGameFeedQuestCommand(follow)));
+			Assert.True(GameHost.Run(new InitiateGameFeedQuestCommand(follow)));
 			Assert.True(Sim.QuestManager.IsQuestCompleted(follow.ShowOnQuest));
 			Assert.True(Sim.QuestManager.IsQuestActive(joinGuild.ShowOnQuest));
-			Assert.Contains("Cannot activate quest on feed type with no quest", Errors(new InitiateGameFeedQuestCommand(follow)));
-			Assert.True(Process(new InitiateGameFeedQuestCommand(joinGuild)));
+			Assert.Contains("Cannot activate quest on feed type with no quest", GameHost.Errors(new InitiateGameFeedQuestCommand(follow)));
+			Assert.True(GameHost.Run(new InitiateGameFeedQuestCommand(joinGuild)));
 			Assert.True(Sim.QuestManager.IsQuestCompleted(joinGuild.ShowOnQuest));
 		}
 

@@ -1,13 +1,22 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using EVVONEX.Anvil;
+using EVVONEX.Core.Math;
+using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
+using EVVONEX.Server;
+using EVVONEX.UX.RTS;
 using UnityEngine;
+using Xunit;
 
 namespace Game.Tests
 {
@@ -68,13 +77,159 @@ namespace Game.Tests
 		/// <summary>Boots the game as the player does, as a new player, into builder mode.</summary>
 		public static void Boot()
 		{
+			Boot(null);
+		}
+
+		/// <summary>
+		/// Boots the game into builder mode, with beforeStart run on the fresh engine before the scene is
+		/// made (PlayerPrefs an earlier run left, or another player's PlayerPrefsPath).
+		/// </summary>
+		public static void Boot(Action beforeStart)
+		{
 			StartServer();
+			KillManagers();
 			ResetEngine();
+			if (beforeStart != null)
+				beforeStart();
 			Player.Program.CreateScene();
 			// Anvil's statics outlive the engine's reset: the builder UX of an earlier boot is destroyed
 			// (engine null) but still held, so the new session's own builder mode is waited for.
-			if (!RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Anvil.BuilderSim != null, 1200))
+			if (!RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Anvil.BuilderSim != null && Anvil.Session.BFID > 0, 1200))
 				throw new TimeoutException("the game did not reach builder mode");
+		}
+
+		/// <summary>
+		/// The social managers are singletons that outlive the engine's reset: they are killed, as
+		/// Anvil.ResetToLogin does when the game restarts.
+		/// </summary>
+		static void KillManagers()
+		{
+			MailManagerUX.Instance.Kill();
+			FeedManagerUX.Instance.Kill();
+			ChatManagerUX.Instance.Kill();
+			FollowerManagerUX.Instance.Kill();
+			GuildManagerUX.Instance.Kill();
+			GuildWarManagerUX.Instance.Kill();
+		}
+
+		/// <summary>A player signed in earlier: its bfid, session and PlayerPrefs (the cached access token).</summary>
+		public sealed class Account
+		{
+			public long Bfid;
+			public string Session;
+			public string PlayerPrefsPath;
+		}
+
+		/// <summary>Boots a new player, named name if given (AccountDialog), and keeps its sign-in for later.</summary>
+		public static Account BootPlayer(string name = null)
+		{
+			Boot();
+			if (name != null)
+				Assert.Null(SetPlayerName(name));
+			PlayerPrefs.Save();
+			return new Account { Bfid = Anvil.Session.BFID, Session = Anvil.Session.SessionID, PlayerPrefsPath = Engine.PlayerPrefsPath };
+		}
+
+		/// <summary>Boots again as a player signed in before (its cached access token in its PlayerPrefs).</summary>
+		public static void BootAs(Account player)
+		{
+			Boot(() => Engine.PlayerPrefsPath = player.PlayerPrefsPath);
+			Assert.Equal(player.Bfid, Anvil.Session.BFID);
+		}
+
+		/// <summary>AccountDialog.OnAcceptClicked: RTSSession.SetPlayerName; the server's error, or null.</summary>
+		public static string SetPlayerName(string name)
+		{
+			string error = null;
+			bool done = false;
+			Anvil.Session.SetPlayerName(name, () => done = true, e => { error = e; done = true; });
+			Assert.True(RunUntil(() => done, 600), "no answer to the name " + name);
+			return error;
+		}
+
+		/// <summary>
+		/// Runs a builder command as the UI does (UxManager.ProcessBuilderCommand: the local sim, then the
+		/// upload to /game/simulate, or the server first) and waits for the server's answer; true when accepted.
+		/// </summary>
+		public static bool Run(UserCommand command)
+		{
+			bool accepted;
+			Run(command, out accepted);
+			return accepted;
+		}
+
+		/// <summary>Run, with the server's answer.</summary>
+		public static Response Run(UserCommand command, out bool accepted)
+		{
+			Response answer = null;
+			bool ok = false, done = false;
+			Anvil.UxManager.ProcessBuilderCommand(command, res => { answer = res; ok = true; done = true; }, res => { answer = res; done = true; });
+			Assert.True(RunUntil(() => done, 600), "no answer to " + command.GetType().Name);
+			accepted = ok;
+			return answer;
+		}
+
+		/// <summary>Resources as the gem store button gives them (GemStoreButton.OnClick's debug command), accepted by the server.</summary>
+		public static void Give(RTSResource resource, FixedPointNumber amount)
+		{
+			Assert.True(Run(new DebugModifyResourcesCommand(resource, amount, ModifyOperation.Add, true)), "no " + resource + " given");
+		}
+
+		/// <summary>The reasons the builder sim refuses the command (it must refuse it).</summary>
+		public static List<string> Errors(UserCommand command)
+		{
+			var errors = new List<string>();
+			Assert.False(command.CanExecute(Anvil.BuilderSim, errors), command.GetType().Name + " should be refused");
+			return errors;
+		}
+
+		/// <summary>Waits for a session call's Response callback.</summary>
+		public static Response Wait(Action<Action<Response>> call)
+		{
+			Response answer = null;
+			call(res => answer = res);
+			Assert.True(RunUntil(() => answer != null, 600), "no answer");
+			return answer;
+		}
+
+		static readonly HttpClient sHttp = new HttpClient();
+
+		/// <summary>A request of another player's client (form fields, its session), answered as JSON.</summary>
+		public static object Post(Account player, string path, params string[] fields)
+		{
+			string config = File.ReadAllText(Path.Combine(ResourcesPath, "config.json"));
+			string url = Regex.Match(config, "\"appUrl\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value;
+			var form = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("session_token", player.Session) };
+			for (int i = 0; i < fields.Length; i += 2)
+				form.Add(new KeyValuePair<string, string>(fields[i], fields[i + 1]));
+			string body = sHttp.PostAsync(url + path, new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
+			return MiniJSON.Json.Deserialize(body);
+		}
+
+		/// <summary>The builder's first building of the proto named name.</summary>
+		public static RTSBuilderObject Building(string name)
+		{
+			return Anvil.BuilderSim.Buildings.First(b => b.ProtoBuilding.Name == name);
+		}
+
+		/// <summary>The first campaign map.</summary>
+		public static ProtoMap CampaignMap()
+		{
+			return RTSData.LoadedData.GetProtoInstances<ProtoMap>().Cast<ProtoMap>().First(m => m.Name == "campaign_1_1");
+		}
+
+		/// <summary>
+		/// What the versus dialog's LoadedCallback runs (UxManager.StartBattle): the battle sim and the
+		/// battle mode; then what EnterBattleMode's callback runs once the terrain prefab is set up
+		/// (the prefab is not here): the sim's UX listener is ready.
+		/// </summary>
+		public static RTSBattleModeUX EnterBattle(GeneratedBattle generated, bool sandbox = false)
+		{
+			Anvil.BeginBattleSim(generated, Anvil.Session.Now, false, sandbox);
+			typeof(UxManager).GetMethod("EnterBattleMode", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Anvil.UxManager, new object[] { false, sandbox });
+			Assert.True(RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 300));
+			Anvil.BattleSim.HandleUxListenerIsReady();
+			return (RTSBattleModeUX)Anvil.ActiveUX;
 		}
 
 		/// <summary>Runs frames paced to real time (so the server's replies arrive) until the condition holds.</summary>

@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text.RegularExpressions;
 using EVVONEX.Anvil;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Server;
-using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -30,122 +27,16 @@ namespace Game.Tests
 			return Anvil.BuilderSim.GetResourceAmount(resource);
 		}
 
-		/// <summary>Runs a builder command as the dialogs do and waits for the server's answer.</summary>
-		static Response Process(UserCommand command, out bool succeeded)
-		{
-			Response answer = null;
-			bool ok = false, done = false;
-			Anvil.UxManager.ProcessBuilderCommand(command, res => { answer = res; ok = true; done = true; }, res => { answer = res; done = true; });
-			Assert.True(GameHost.RunUntil(() => done, 600), "no answer to " + command.GetType().Name);
-			succeeded = ok;
-			return answer;
-		}
-
-		/// <summary>Gems from the "gem store" button (GemStoreButton.OnClick's command).</summary>
-		static void AddGems(int gems)
-		{
-			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(RTSResource.premium, (FixedPointNumber)gems, ModifyOperation.Add, true), null, null);
-		}
-
-		/// <summary>Another player: a client signed in earlier, reached through the server's protocol.</summary>
-		sealed class OtherPlayer
-		{
-			public long Bfid;
-			public string Session;
-			public string PlayerPrefsPath;
-		}
-
-		static readonly HttpClient sHttp = new HttpClient();
-
-		/// <summary>
-		/// Boots a new player. The social managers are singletons that outlive the engine's reset, so
-		/// they are killed first, as Anvil.ResetToLogin does when the game restarts.
-		/// </summary>
-		static void Boot()
-		{
-			KillManagers();
-			GameHost.Boot();
-		}
-
-		static void KillManagers()
-		{
-			MailManagerUX.Instance.Kill();
-			ChatManagerUX.Instance.Kill();
-			FollowerManagerUX.Instance.Kill();
-			GuildManagerUX.Instance.Kill();
-			FeedManagerUX.Instance.Kill();
-		}
-
-		/// <summary>Boots a new player, names it, and keeps its session for later requests.</summary>
-		static OtherPlayer BootNamed(string name)
-		{
-			Boot();
-			if (name != null)
-				SetName(name, true);
-			PlayerPrefs.Save();
-			return new OtherPlayer { Bfid = Anvil.Session.BFID, Session = Anvil.Session.SessionID, PlayerPrefsPath = Engine.PlayerPrefsPath };
-		}
-
-		/// <summary>Boots again as a player signed in before (its cached access token in its PlayerPrefs).</summary>
-		static void BootAs(OtherPlayer player)
-		{
-			KillManagers();
-			GameHost.ResetEngine();
-			Engine.PlayerPrefsPath = player.PlayerPrefsPath;
-			Player.Program.CreateScene();
-			Assert.True(GameHost.RunUntil(() => Anvil.BuilderMode && Anvil.ActiveUX != null && Anvil.BuilderSim != null, 1200), "the game did not reach builder mode");
-			Assert.Equal(player.Bfid, Anvil.Session.BFID);
-		}
-
-		/// <summary>AccountDialog.OnAcceptClicked: RTSSession.SetPlayerName, waiting for the answer.</summary>
-		static string SetName(string name, bool mustSucceed = false)
-		{
-			string error = null;
-			bool done = false;
-			Anvil.Session.SetPlayerName(name, () => done = true, e => { error = e; done = true; });
-			Assert.True(GameHost.RunUntil(() => done, 600));
-			if (mustSucceed)
-				Assert.Null(error);
-			return error;
-		}
-
-		/// <summary>A request of another player's client (form fields, its session), answered as JSON.</summary>
-		static object Post(OtherPlayer player, string path, params string[] fields)
-		{
-			string config = System.IO.File.ReadAllText(System.IO.Path.Combine(GameHost.ResourcesPath, "config.json"));
-			string url = Regex.Match(config, "\"appUrl\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value;
-			var form = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("session_token", player.Session) };
-			for (int i = 0; i < fields.Length; i += 2)
-				form.Add(new KeyValuePair<string, string>(fields[i], fields[i + 1]));
-			string body = sHttp.PostAsync(url + path, new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
-			return MiniJSON.Json.Deserialize(body);
-		}
-
 		static List<Dictionary<string, object>> Items(object reply)
 		{
 			return ((List<object>)reply).Cast<Dictionary<string, object>>().ToList();
 		}
 
-		/// <summary>Waits for a session call's Response callback.</summary>
-		static Response Wait(Action<Action<Response>> call)
-		{
-			Response answer = null;
-			call(res => answer = res);
-			Assert.True(GameHost.RunUntil(() => answer != null, 600), "no answer");
-			return answer;
-		}
-
-		/// <summary>Gold the same way (the debug resource command).</summary>
-		static void AddGold(int gold)
-		{
-			Anvil.UxManager.ProcessBuilderCommand(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)gold, ModifyOperation.Add, true), null, null);
-		}
-
 		[Fact]
 		public void ShopPurchaseWithGemsIsAnsweredByTheServerAndGrantsGold()
 		{
-			Boot();
-			AddGems(50);
+			GameHost.Boot();
+			GameHost.Give(RTSResource.premium, 50);
 			FixedPointNumber gems = Amount(RTSResource.gems), gold = Amount(RTSResource.gold);
 			Assert.True(gems >= (FixedPointNumber)10, "gems " + gems);
 
@@ -154,7 +45,7 @@ namespace Game.Tests
 			Assert.True(command.IsServerFirst);
 			Assert.True(command.CanExecute(Anvil.BuilderSim, new List<string>()));
 			bool ok;
-			Process(command, out ok);
+			GameHost.Run(command, out ok);
 			Assert.True(ok);
 			Assert.Equal(gems - (FixedPointNumber)10, Amount(RTSResource.gems));
 			Assert.True(Amount(RTSResource.gold) > gold, "gold " + gold + " -> " + Amount(RTSResource.gold));
@@ -162,7 +53,7 @@ namespace Game.Tests
 		[Fact]
 		public void StorePurchaseGrantsOnlyWhatTheStorePaidAndTheServerVerified()
 		{
-			Boot();
+			GameHost.Boot();
 			ProtoShopItem item = ShopItem("gems_small");
 			Assert.True(item.IsInAppPurchase);
 			Assert.True(GameHost.RunUntil(() => Anvil.CanStartInAppPurchase(item.InAppPurchaseProductID), 300), "the store service did not start");
@@ -194,7 +85,7 @@ namespace Game.Tests
 			Assert.False(again.CanExecute(Anvil.BuilderSim, reasons));
 			Assert.Contains("IAP already claimed.", reasons);
 			bool ok;
-			Response refused = Process(again, out ok);
+			Response refused = GameHost.Run(again, out ok);
 			Assert.False(ok);
 			Assert.Equal("IAPNotVerified", refused.JSONObject["sub_error"]);
 
@@ -206,7 +97,7 @@ namespace Game.Tests
 			var forged = new PurchaseShopItemCommand(item.Id, "forged");
 			Assert.False(forged.CanExecute(Anvil.BuilderSim, reasons));
 			Assert.Contains("IAP not verified.", reasons);
-			Process(forged, out ok);
+			GameHost.Run(forged, out ok);
 			Assert.False(ok);
 			Assert.Equal(gems + (FixedPointNumber)100, Amount(RTSResource.gems));
 		}
@@ -214,16 +105,16 @@ namespace Game.Tests
 		[Fact]
 		public void GuildIsCreatedServerFirstThenFoundJoinedRankedKickedInvitedAndLeft()
 		{
-			OtherPlayer other = BootNamed("Ajax");
-			Boot();
-			AddGold(600);
+			GameHost.Account other = GameHost.BootPlayer("Ajax");
+			GameHost.Boot();
+			GameHost.Give(RTSResource.gold, 600);
 			FixedPointNumber gold = Amount(RTSResource.gold);
 
 			// NewGuildDialog.OnClickCreateGuild: checked, sent server-first, guild_create read from the answer.
 			var create = new CreateGuildCommand("Spartans");
 			Assert.True(create.CanExecute(Anvil.BuilderSim, new List<string>()));
 			bool ok;
-			Response created = Process(create, out ok);
+			Response created = GameHost.Run(create, out ok);
 			Assert.True(ok);
 			GuildManagerUX.Instance.NewlyCreatedGuild((Dictionary<string, object>)((Dictionary<string, object>)created.Data)["guild_create"]);
 			Guild guild = GuildManagerUX.Instance.CurrentGuild;
@@ -240,27 +131,27 @@ namespace Game.Tests
 			Assert.True(GameHost.RunUntil(() => GuildManagerUX.Instance.CurrentGuild.Motto == "Come back with your shield", 600));
 
 			// The other player finds it by name and joins; the leader's next poll sees two members.
-			var found = Items(Post(other, "/game/guild/find", "guild", "spart"));
+			var found = Items(GameHost.Post(other, "/game/guild/find", "guild", "spart"));
 			Assert.Equal(guild.GID, (long)Assert.Single(found)["gid"]);
-			Post(other, "/game/guild/join", "gid", guild.GID.ToString());
+			GameHost.Post(other, "/game/guild/join", "gid", guild.GID.ToString());
 			GuildManagerUX.Instance.InitiatePoll();
 			Assert.True(GameHost.RunUntil(() => GuildManagerUX.Instance.CurrentGuild.TotalMembers == 2, 600));
 
 			// OtherPlayerActionMenu: promote, kick (a notice in the kicked player's inbox), invite.
 			GuildManagerUX.Instance.Promote(other.Bfid);
 			Assert.True(GameHost.RunUntil(() => GuildManagerUX.Instance.GetGuildMemberRank(other.Bfid) == Guild.MemberType.Officer, 600));
-			var members = (Dictionary<string, object>)((Dictionary<string, object>)Post(other, "/game/guild/load"))["members"];
+			var members = (Dictionary<string, object>)((Dictionary<string, object>)GameHost.Post(other, "/game/guild/load"))["members"];
 			Assert.Equal((long)Guild.MemberType.Officer, ((Dictionary<string, object>)members[other.Bfid.ToString()])["rank"]);
 			GuildManagerUX.Instance.KickFromGuild(other.Bfid);
 			Assert.True(GameHost.RunUntil(() => !GuildManagerUX.Instance.IsUserInGuild(other.Bfid), 600));
-			Assert.Contains(Items(Post(other, "/game/inbox/get")), m => (string)m["type"] == "guild_kick");
-			Assert.True(((Dictionary<string, object>)Post(other, "/game/guild/load")).ContainsKey("error"));
-			Response invited = Wait(cb => Anvil.Session.InviteToGuild(other.Bfid.ToString(), "Ajax", cb));
+			Assert.Contains(Items(GameHost.Post(other, "/game/inbox/get")), m => (string)m["type"] == "guild_kick");
+			Assert.True(((Dictionary<string, object>)GameHost.Post(other, "/game/guild/load")).ContainsKey("error"));
+			Response invited = GameHost.Wait(cb => Anvil.Session.InviteToGuild(other.Bfid.ToString(), "Ajax", cb));
 			Assert.False(invited.IsError);
-			var invite = Items(Post(other, "/game/inbox/get")).Single(m => (string)m["type"] == "guild_invite");
+			var invite = Items(GameHost.Post(other, "/game/inbox/get")).Single(m => (string)m["type"] == "guild_invite");
 			Assert.Equal(guild.GID, (long)((Dictionary<string, object>)invite["payload"])["gid"]);
-			Assert.True((bool)Post(other, "/game/guild/invited", "gid", guild.GID.ToString(), "bfid", other.Bfid.ToString()));
-			Post(other, "/game/guild/invite/accept", "gid", guild.GID.ToString());
+			Assert.True((bool)GameHost.Post(other, "/game/guild/invited", "gid", guild.GID.ToString(), "bfid", other.Bfid.ToString()));
+			GameHost.Post(other, "/game/guild/invite/accept", "gid", guild.GID.ToString());
 
 			// Leaving: the player is guildless again, and may create a guild again.
 			bool left = false;
@@ -268,7 +159,7 @@ namespace Game.Tests
 			Assert.True(GameHost.RunUntil(() => left, 600));
 			Assert.Null(GuildManagerUX.Instance.CurrentGuild);
 			Assert.Equal(-1, Anvil.BuilderSim.Player.GuildID);
-			Assert.Single(Items(Post(other, "/game/guild/find", "guild", "Spartans")));
+			Assert.Single(Items(GameHost.Post(other, "/game/guild/find", "guild", "Spartans")));
 			reasons.Clear();
 			Assert.False(new CreateGuildCommand("Athenians").CanExecute(Anvil.BuilderSim, reasons));
 			Assert.DoesNotContain(CreateGuildCommand.cCurrentlyInGuild, reasons);
@@ -278,17 +169,17 @@ namespace Game.Tests
 		[Fact]
 		public void GuildCreationIsRefusedForATakenName()
 		{
-			Boot();
-			AddGold(600);
+			GameHost.Boot();
+			GameHost.Give(RTSResource.gold, 600);
 			bool ok;
-			Process(new CreateGuildCommand("Thebans"), out ok);
+			GameHost.Run(new CreateGuildCommand("Thebans"), out ok);
 			Assert.True(ok);
 
 			// Another player asks for the same name: the server answers with a sub_error, nothing is made or paid.
-			Boot();
-			AddGold(600);
+			GameHost.Boot();
+			GameHost.Give(RTSResource.gold, 600);
 			FixedPointNumber gold = Amount(RTSResource.gold);
-			Response refused = Process(new CreateGuildCommand("thebans"), out ok);
+			Response refused = GameHost.Run(new CreateGuildCommand("thebans"), out ok);
 			Assert.False(ok);
 			Assert.Equal("GuildCreateFailed", refused.JSONObject["sub_error"]);
 			Assert.Equal(gold, Amount(RTSResource.gold));
@@ -298,9 +189,8 @@ namespace Game.Tests
 		[Fact]
 		public void ChatLinesAreSentToTheChannelAndPolledBack()
 		{
-			OtherPlayer other = BootNamed("Nestor");
-			Boot();
-			SetName("Odysseus", true);
+			GameHost.Account other = GameHost.BootPlayer("Nestor");
+			GameHost.BootPlayer("Odysseus");
 
 			// BuilderOverlay.Show starts the chat; Chat.SendChatMessage sends a line.
 			ChatManagerUX chat = ChatManagerUX.Instance;
@@ -314,7 +204,7 @@ namespace Game.Tests
 			Assert.Equal("Odysseus", mine.userName);
 
 			// Another player's line on the channel arrives with the next poll, after the last one seen.
-			Post(other, "/game/chat", "bfid", other.Bfid.ToString(), "json", "{\"text\":\"Hello, Pylos\",\"type\":\"chat\",\"chan\":" + chat._chatChannel + ",\"lang\":\"english\"}");
+			GameHost.Post(other, "/game/chat", "bfid", other.Bfid.ToString(), "json", "{\"text\":\"Hello, Pylos\",\"type\":\"chat\",\"chan\":" + chat._chatChannel + ",\"lang\":\"english\"}");
 			Assert.True(GameHost.RunUntil(() => chat._messageList.Any(m => m.message == "Hello, Pylos"), 900));
 			ChatMessage theirs = chat._messageList.Single(m => m.message == "Hello, Pylos");
 			Assert.Equal("Nestor", theirs.userName);
@@ -325,21 +215,20 @@ namespace Game.Tests
 		[Fact]
 		public void MailIsSentReadAndDeletedThroughTheServer()
 		{
-			OtherPlayer other = BootNamed("Penelope");
-			Boot();
-			SetName("Telemachus", true);
+			GameHost.Account other = GameHost.BootPlayer("Penelope");
+			GameHost.BootPlayer("Telemachus");
 
 			// SocialDialog reply: MailManagerUX.SendMailMessage; the other player reads it.
 			MailManagerUX mail = MailManagerUX.Instance;
 			mail.SendMailMessage(other.Bfid, "Home soon");
-			Assert.True(GameHost.RunUntil(() => Items(Post(other, "/game/inbox/get")).Count == 1, 300));
-			var received = Items(Post(other, "/game/inbox/get"))[0];
+			Assert.True(GameHost.RunUntil(() => Items(GameHost.Post(other, "/game/inbox/get")).Count == 1, 300));
+			var received = Items(GameHost.Post(other, "/game/inbox/get"))[0];
 			Assert.Equal("Home soon", ((Dictionary<string, object>)received["payload"])["msg"]);
 			Assert.Equal(Anvil.Session.BFID, ((Dictionary<string, object>)received["from"])["bfid"]);
-			Assert.Equal(1L, Post(other, "/game/inbox/unread_size"));
+			Assert.Equal(1L, GameHost.Post(other, "/game/inbox/unread_size"));
 
 			// Mail to this player arrives with the manager's poll, unread, from the sender's name.
-			Post(other, "/game/inbox/send", "to", Anvil.Session.BFID.ToString(), "type", "personal", "payload", "{\"msg\":\"Be careful\"}");
+			GameHost.Post(other, "/game/inbox/send", "to", Anvil.Session.BFID.ToString(), "type", "personal", "payload", "{\"msg\":\"Be careful\"}");
 			mail.InitialGetMail();
 			Assert.True(GameHost.RunUntil(() => mail._messageList.Count == 1, 600));
 			MailMessage message = mail._messageList[0];
@@ -352,23 +241,22 @@ namespace Game.Tests
 			// SocialDialog.OnMailClickOpen marks it read; OnMailDeleteClicked deletes it, on the server too.
 			mail.MarkMailRead(new[] { message.id });
 			Assert.Equal(0, mail.UnreadInInbox.Value);
-			Assert.Equal(0L, Wait(cb => Anvil.Session.CheckMailUnread(cb)).Data);
+			Assert.Equal(0L, GameHost.Wait(cb => Anvil.Session.CheckMailUnread(cb)).Data);
 			mail.MarkMailForDelete(message.id);
 			Assert.Empty(mail._messageList);
-			Assert.Empty((List<object>)Wait(cb => Anvil.Session.GetMail(cb)).Data);
+			Assert.Empty((List<object>)GameHost.Wait(cb => Anvil.Session.GetMail(cb)).Data);
 
 			// Mail to nobody is refused.
-			Response refused = Wait(cb => Anvil.Session.SendMail(987654321, "Hello?", cb));
+			Response refused = GameHost.Wait(cb => Anvil.Session.SendMail(987654321, "Hello?", cb));
 			Assert.True(refused.IsError);
 		}
 
 		[Fact]
 		public void GiftGoesToFriendsAsMailAndIsClaimedOnce()
 		{
-			OtherPlayer friend = BootNamed("Helen");
-			Boot();
-			SetName("Paris", true);
-			AddGems(20);
+			GameHost.Account friend = GameHost.BootPlayer("Helen");
+			GameHost.BootPlayer("Paris");
+			GameHost.Give(RTSResource.premium, 20);
 			ProtoShopItem item = ShopItem("gift_gold");
 
 			// PurchaseConfirmationDialog: a gift for friends needs a friend.
@@ -377,8 +265,8 @@ namespace Game.Tests
 			Assert.Contains("Follow players who are following you to create friends to send this gift to.", reasons);
 
 			// Friends: each follows the other (OtherPlayerActionMenu.Follow; the friend's own client).
-			Assert.False(Wait(cb => Anvil.Session.FollowUser(friend.Bfid, cb)).IsError);
-			Post(friend, "/game/feed/follow/follow", "who", Anvil.Session.BFID.ToString());
+			Assert.False(GameHost.Wait(cb => Anvil.Session.FollowUser(friend.Bfid, cb)).IsError);
+			GameHost.Post(friend, "/game/feed/follow/follow", "who", Anvil.Session.BFID.ToString());
 			FollowerManagerUX.Instance.lastPoll = DateTime.MinValue; // the manager's next poll is due
 			Assert.True(GameHost.RunUntil(() => FollowerManagerUX.Instance.GetNumberOfFriends() == 1, 600));
 
@@ -386,52 +274,51 @@ namespace Game.Tests
 			var gift = new PurchaseShopGiftCommand(item.Id, "For you", "Purchase_gift");
 			Assert.True(gift.CanExecute(Anvil.BuilderSim, reasons));
 			bool ok;
-			Process(gift, out ok);
+			GameHost.Run(gift, out ok);
 			Assert.True(ok);
 			Assert.Equal(gems - (FixedPointNumber)5, Amount(RTSResource.gems));
 
 			// The friend signs in again and claims it from the mail tab (SocialDialog.OnMailAcceptGift).
-			BootAs(friend);
+			GameHost.BootAs(friend);
 			MailManagerUX.Instance.InitialGetMail();
 			Assert.True(GameHost.RunUntil(() => MailManagerUX.Instance._messageList.Count == 1, 600));
 			MailMessage message = MailManagerUX.Instance._messageList[0];
 			Assert.Equal("Paris", message.userName);
 			Assert.Equal("gift_gold", message.giftPayload["table"]);
 			FixedPointNumber gold = Amount(RTSResource.gold);
-			Response claimed = Wait(cb => Anvil.Session.ClaimGift(message.id, cb));
+			Response claimed = GameHost.Wait(cb => Anvil.Session.ClaimGift(message.id, cb));
 			Assert.False(claimed.IsError);
 			Anvil.BuilderSim.ClaimGift(message.giftPayload);
 			Assert.Equal(gold + (FixedPointNumber)200, Amount(RTSResource.gold));
-			Assert.True(Wait(cb => Anvil.Session.ClaimGift(message.id, cb)).IsError);
+			Assert.True(GameHost.Wait(cb => Anvil.Session.ClaimGift(message.id, cb)).IsError);
 		}
 
 		[Fact]
 		public void PlayersAreFoundFollowedAndTheirTownsVisited()
 		{
-			OtherPlayer other = BootNamed("Hektor");
-			Boot();
-			SetName("Priam", true);
+			GameHost.Account other = GameHost.BootPlayer("Hektor");
+			GameHost.BootPlayer("Priam");
 
 			// SocialDialog.OnSearchUsersClick: by name (any case), by id; an unknown name finds nobody.
-			var byName = (List<object>)Wait(cb => Anvil.Session.GetUserInfoByUserName("hektor", cb)).Data;
+			var byName = (List<object>)GameHost.Wait(cb => Anvil.Session.GetUserInfoByUserName("hektor", cb)).Data;
 			Follower found = FollowerManagerUX.Instance.ParseFollowerFromServer(Assert.Single(byName));
 			Assert.Equal(other.Bfid, found.BFID);
 			Assert.Equal("Hektor", found.Name);
-			Assert.Single((List<object>)Wait(cb => Anvil.Session.GetUserInfoByBFID(other.Bfid, cb)).Data);
-			Assert.Empty((List<object>)Wait(cb => Anvil.Session.GetUserInfoByUserName("Nobody", cb)).Data);
+			Assert.Single((List<object>)GameHost.Wait(cb => Anvil.Session.GetUserInfoByBFID(other.Bfid, cb)).Data);
+			Assert.Empty((List<object>)GameHost.Wait(cb => Anvil.Session.GetUserInfoByUserName("Nobody", cb)).Data);
 
 			// OtherPlayerActionMenu.Follow / Unfollow, as the server keeps them.
-			Assert.False(Wait(cb => Anvil.Session.FollowUser(other.Bfid, cb)).IsError);
-			var followers = Items(Post(other, "/game/feed/follow/followers"));
+			Assert.False(GameHost.Wait(cb => Anvil.Session.FollowUser(other.Bfid, cb)).IsError);
+			var followers = Items(GameHost.Post(other, "/game/feed/follow/followers"));
 			Assert.Equal(Anvil.Session.BFID, (long)Assert.Single(followers)["bfid"]);
-			var following = (List<object>)Wait(cb => Anvil.Session.GetFollowing(true, cb)).Data;
+			var following = (List<object>)GameHost.Wait(cb => Anvil.Session.GetFollowing(true, cb)).Data;
 			Assert.Equal(other.Bfid, FollowerManagerUX.Instance.ParseFollowerFromServer(Assert.Single(following)).BFID);
-			Assert.False(Wait(cb => Anvil.Session.UnfollowUser(other.Bfid, cb)).IsError);
-			Assert.Empty(Items(Post(other, "/game/feed/follow/followers")));
-			Assert.True(Wait(cb => Anvil.Session.FollowUser(Anvil.Session.BFID, cb)).IsError);
+			Assert.False(GameHost.Wait(cb => Anvil.Session.UnfollowUser(other.Bfid, cb)).IsError);
+			Assert.Empty(Items(GameHost.Post(other, "/game/feed/follow/followers")));
+			Assert.True(GameHost.Wait(cb => Anvil.Session.FollowUser(Anvil.Session.BFID, cb)).IsError);
 
 			// OtherPlayerActionMenu.OnClickVisit: the town comes as OpponentBuilderData.
-			var towns = (List<object>)Wait(cb => Anvil.Session.GetTownUserInfoByBFID(other.Bfid, cb)).Data;
+			var towns = (List<object>)GameHost.Wait(cb => Anvil.Session.GetTownUserInfoByBFID(other.Bfid, cb)).Data;
 			var town = (Dictionary<string, object>)Assert.Single(towns);
 			OpponentBuilderData data = OpponentBuilderData.Base64DecodeAndDeserialize((string)town["data"], Anvil.BuilderSim);
 			Assert.NotNull(data);
@@ -440,14 +327,14 @@ namespace Game.Tests
 		[Fact]
 		public void PlayerNameIsKeptUniqueShownOnTheLeaderboardAndFeedbackIsSent()
 		{
-			OtherPlayer other = BootNamed("Achilles");
-			Boot();
+			GameHost.Account other = GameHost.BootPlayer("Achilles");
+			GameHost.Boot();
 
 			// AccountDialog.OnAcceptClicked: a name another player holds is taken; an empty one unacceptable.
-			Assert.Equal("taken", SetName("ACHILLES"));
+			Assert.Equal("taken", GameHost.SetPlayerName("ACHILLES"));
 			Assert.NotEqual("ACHILLES", Anvil.BuilderSim.Player.RawName);
-			Assert.Equal("unacceptable", SetName("   "));
-			SetName("Patroclus", true);
+			Assert.Equal("unacceptable", GameHost.SetPlayerName("   "));
+			Assert.Null(GameHost.SetPlayerName("Patroclus"));
 			Assert.Equal("Patroclus", Anvil.BuilderSim.Player.RawName);
 
 			// LeaderboardDialog: both named players are listed with their names.
@@ -459,8 +346,8 @@ namespace Game.Tests
 			Assert.Contains("Patroclus", names);
 
 			// FeedbackDialog.OnClickSend.
-			Assert.False(Wait(cb => Anvil.Session.SendFeedback("More horses, please.", cb)).IsError);
-			Assert.True(Wait(cb => Anvil.Session.SendFeedback(string.Empty, cb)).IsError);
+			Assert.False(GameHost.Wait(cb => Anvil.Session.SendFeedback("More horses, please.", cb)).IsError);
+			Assert.True(GameHost.Wait(cb => Anvil.Session.SendFeedback(string.Empty, cb)).IsError);
 		}
 	}
 }

@@ -96,35 +96,8 @@ namespace ProtoDataGen
 		/// <summary>ProtoPlaceable.Load then ProtoBuilding.Load, with a foundation name, an upgrade and a card of one's choosing.</summary>
 		static void WriteJobBuilding(Body b, string name, string family, int width, int height, string foundation, string upgradeTo, string card, int stars)
 		{
-			b.Vec(width, height); b.Vec(width, height); // footprint, action footprint
-			b.Ref("units/" + name); b.Ref("building_ux/" + name); b.Ref(null); // unit, ux, ux at max level
-			b.Int(1); // gutter
-			b.Int(stars);
-			b.Str(family);
-			b.Int(0); // pathing width modifier
-			b.Bool(true); // movable
-			b.Int((int)ProtoBuilding.ProductionType.none);
-			b.Ref(null); // produced resource
-			b.Int(2); b.Byte((byte)RTSResource.gold); b.Int(0); b.Byte((byte)RTSResource.wood); b.Int(0); // resource storage
-			b.Ref(upgradeTo);
-			b.Ref("curves/xp_house"); // xp curve: one same-star copy fused in levels the card to its top sublevel
-			b.Ref(null); // socketed card
-			b.Int(1); // required rank
-			b.Int(10); // xp value
-			b.Id(foundation); // foundation name
-			b.Ref(null); b.Ref(null); // build limit, building reward
-			b.Fixed(0); // mana value
-			b.Bits((int)TerrainType.Land); // placeable areas
-			b.Refs("grid_zone_apps/land_grid_app"); // placeable grid apps
-			b.Bits(); // trainable unit tags
-			b.Ref(card);
-			b.Ref(null); b.Ref(null); // production and capacity curves
-			b.Int(1); // weight for reward in battle
-			b.Fixed(10); b.Fixed(10); // gold reward, wood reward
-			b.Ref(null); // interior wall
-			b.Int(0); // corner width
-			b.Bool(false); // destroy on defender spawn
-			b.Fixed(1); b.Fixed(1); // raid weights gold, wood
+			// xp curve: one same-star copy fused in levels the card to its top sublevel
+			WriteBuilding(b, name, family, width, height, null, stars, upgradeTo, "curves/xp_house", foundation, new[] { "grid_zone_apps/land_grid_app" }, card);
 		}
 	}
 }

@@ -313,7 +313,7 @@ namespace ProtoDataGen
 			// The god "zeus" (UxManager's default), its levels and the temple card it owns.
 			f.Add("god_level", "zeus_1", b => { b.Int(100); b.Int(1); b.Ref(null); b.Ref("god_level/zeus_2"); });
 			f.Add("god_level", "zeus_2", b => { b.Int(200); b.Int(2); b.Ref(null); b.Ref(null); });
-			f.Add("god", "zeus", WriteZeus);
+			f.Add("god", "zeus", b => WriteGod(b, "Zeus", "#3060C0", "King of the gods.", "hoplite"));
 
 			// Player ranks: rank_1 (0 to 99 xp) and rank_2.
 			f.Add("player_ranks", "rank_1", b => WritePlayerRank(b, 1, 0, "player_ranks/rank_2"));
@@ -588,6 +588,12 @@ namespace ProtoDataGen
 		/// <summary>ProtoCard.Load: a card whose one effect is the building or unit it places.</summary>
 		static void WriteCard(Body b, string name, ProtoCardEffect.EffectType effect, string effectProto, params int[] tags)
 		{
+			WriteCard(b, name, effect, effectProto, "", false, tags);
+		}
+
+		/// <summary>ProtoCard.Load: a card with one effect, its god (or ""), consumable or not, and its tags.</summary>
+		static void WriteCard(Body b, string name, ProtoCardEffect.EffectType effect, string effectProto, string god, bool disposable, params int[] tags)
+		{
 			b.Ref("card_ux/" + name);
 			b.Int(3); b.Int(1); // max stars, min stars
 			b.Bool(true); // can sell
@@ -595,11 +601,11 @@ namespace ProtoDataGen
 			b.Bits(tags);
 			b.Int(1); b.Int((int)effect); b.Ref(effectProto); // effects: type and proto
 			b.Int(0); // scenarios found in
-			b.Str(""); // god exclusive to
+			b.Str(god); // god exclusive to
 			b.Bool(false); // pinned god card
 			b.Int(1); // unlocked at player level
 			b.Int(10); // base durability
-			b.Bool(false); b.Bool(false); // disposable, invoke on click
+			b.Bool(disposable); b.Bool(false); // disposable, invoke on click
 			b.Ref(null); b.Ref(null); // category, use limit
 			b.Int(0); // deploy limit
 			b.Int(0); // skills
@@ -613,10 +619,20 @@ namespace ProtoDataGen
 		/// <summary>ProtoPlaceable.Load then ProtoBuilding.Load.</summary>
 		static void WriteBuilding(Body b, string name, string family, int width, int height, string producing)
 		{
+			WriteBuilding(b, name, family, width, height, producing, 1, null, "curves/xp_building", null, new string[0], "cards/" + name);
+		}
+
+		/// <summary>
+		/// ProtoPlaceable.Load then ProtoBuilding.Load, with the stars, upgrade, xp curve, foundation name,
+		/// placeable grid apps and card given.
+		/// </summary>
+		static void WriteBuilding(Body b, string name, string family, int width, int height, string producing, int stars,
+			string upgradeTo, string xpCurve, string foundation, string[] gridApps, string card)
+		{
 			b.Vec(width, height); b.Vec(width, height); // footprint, action footprint
 			b.Ref("units/" + name); b.Ref("building_ux/" + name); b.Ref(null); // unit, ux, ux at max level
 			b.Int(1); // gutter
-			b.Int(1); // stars
+			b.Int(stars);
 			b.Str(family);
 			b.Int(0); // pathing width modifier
 			b.Bool(true); // movable
@@ -624,18 +640,17 @@ namespace ProtoDataGen
 			b.Ref(producing != null ? "resources/" + producing : null);
 			// resource storage: every building lists gold and wood (IsGoldResourceStorage reads both keys)
 			b.Int(2); b.Byte((byte)RTSResource.gold); b.Int(0); b.Byte((byte)RTSResource.wood); b.Int(0);
-			b.Ref(null); // upgrade to
-			b.Ref("curves/xp_building");
+			b.Ref(upgradeTo); b.Ref(xpCurve); // upgrade to, xp curve
 			b.Ref(null); // socketed card
 			b.Int(1); // required rank
 			b.Int(10); // xp value
-			b.Id(null); // foundation name
+			b.Id(foundation); // foundation name
 			b.Ref(null); b.Ref(null); // build limit, building reward
 			b.Fixed(0); // mana value
 			b.Bits((int)TerrainType.Land); // placeable areas
-			b.Int(0); // placeable grid apps
+			b.Refs(gridApps); // placeable grid apps
 			b.Bits(); // trainable unit tags
-			b.Ref("cards/" + name);
+			b.Ref(card);
 			b.Ref(producing != null ? "curves/production_" + producing : null);
 			b.Ref(producing != null ? "curves/capacity_" + producing : null);
 			b.Int(1); // weight for reward in battle
@@ -683,25 +698,29 @@ namespace ProtoDataGen
 			b.Bool(false); // deploy anywhere
 		}
 
-		/// <summary>ProtoGod.Load.</summary>
-		static void WriteZeus(Body b)
+		/// <summary>
+		/// ProtoGod.Load for god (its name as shown; its ids are in lower case), with its signature card.
+		/// Every god has Zeus's terrain and ambient sound, so the builder keeps its look.
+		/// </summary>
+		static void WriteGod(Body b, string god, string color, string description, string signatureCard, params string[] voices)
 		{
-			b.Str("Gods/Zeus/Small"); b.Str("Gods/Zeus/Large"); b.Str("#3060C0"); b.Str("Gods/Zeus/Odyssey");
-			b.Str("Zeus"); b.Str("King of the gods."); b.Str("");
-			b.Ref("cards/temple_zeus"); // temple card
+			string id = god.ToLowerInvariant();
+			b.Str("Gods/" + god + "/Small"); b.Str("Gods/" + god + "/Large"); b.Str(color); b.Str("Gods/" + god + "/Odyssey");
+			b.Str(god); b.Str(description); b.Str("");
+			b.Ref("cards/temple_" + id); // temple card
 			b.Ref(null); // granted on unlock
-			b.Ref("cards/hoplite"); // signature battle card
+			b.Ref("cards/" + signatureCard); // signature battle card
 			b.Ref(null); // god tower
-			b.Refs("cards/hoplite"); // exclusive cards
+			b.Refs("cards/" + signatureCard); // exclusive cards
 			b.Refs(); b.Refs(); // defense, offense abilities
-			b.Str("Music/Zeus");
-			b.Ref("god_level/zeus_1");
+			b.Str("Music/" + god);
+			b.Ref("god_level/" + id + "_1");
 			b.Ref(null); // required quest
-			b.Strs("Choose Zeus."); b.Str(""); b.Str(""); b.Strs(); // flavour, sprite, backer sprite, voice
+			b.Strs("Choose " + god + "."); b.Str(""); b.Str(""); b.Strs(voices); // flavour, sprite, backer sprite, voice
 			b.Fixed(0); // offense resources stolen bonus
 			b.Int(0); // defense resource rate bonuses
 			b.Str("Terrain/Zeus/Terrain"); b.Str("Terrain/Zeus/TerrainCam"); b.Str("Terrain/Zeus/TerrainBattleCam");
-			b.Str("Sound/Zeus/Ambient"); b.Str("Gods/Zeus/Versus");
+			b.Str("Sound/Zeus/Ambient"); b.Str("Gods/" + god + "/Versus");
 		}
 
 		/// <summary>ProtoPlayerRank.Load.</summary>
@@ -783,22 +802,42 @@ namespace ProtoDataGen
 		{
 			b.Int(0); b.Int(0); // required quests, counters
 			b.Bool(false); b.Bool(false); b.Bool(false); // completion, activation, failure requirement nodes
-			for (int i = 0; i < 5; i++) b.Bool(false); // mark complete, in battle, optional, pandora offer, complete FTUE
+			WriteQuestFlags(b, false);
+			b.Bool(false); b.Bool(false); // display in quest viewer (no details follow), manager activated
+			b.Ref(null); b.Ref(null); // rewards on activation, on completion
+			WriteQuestTail(b, 0, LimitType.Unlimited);
+		}
+
+		/// <summary>ProtoQuest.Load from mark complete to the actions on activation: the flags false, the lists empty.</summary>
+		static void WriteQuestFlags(Body b, bool markComplete)
+		{
+			b.Bool(markComplete);
+			for (int i = 0; i < 4; i++) b.Bool(false); // in battle, optional, pandora offer, complete FTUE
 			for (int i = 0; i < 5; i++) b.Bool(false); // dialog, arrow, highlight, show-me, camera move definitions
 			for (int i = 0; i < 8; i++) b.Int(0); // button and building enable/disable lists
 			for (int i = 0; i < 28; i++) b.Bool(false); // movement, deselection, camera, fog, world node, home, game feed switches
 			for (int i = 0; i < 4; i++) b.Int(0); // show/hide UI lists
 			b.Int(0); // actions on activation
-			b.Bool(false); b.Bool(false); // display in quest viewer (no details follow), manager activated
-			b.Ref(null); b.Ref(null); // rewards on activation, on completion
+		}
+
+		/// <summary>
+		/// ProtoQuest.Load from show me to the end; with uxNode a UX node "time elapsed since activation
+		/// &gt; 0" (ProtoQuestLogicNode.Load: type, seconds, UID).
+		/// </summary>
+		static void WriteQuestTail(Body b, int uxNode, LimitType limit)
+		{
 			b.Bool(false); b.Bool(false); // show me, end battle on activation
 			b.Ref(null); // parent quest
 			b.Bool(false); // AI battle
 			b.Ref(null); // ambient spawn
-			b.Int(0); // UX logic nodes
+			b.Int(uxNode != 0 ? 1 : 0); // UX logic nodes
+			if (uxNode != 0)
+			{
+				b.Int((int)ProtoQuestLogicNode.LogicType.TimeElapsed); b.Fixed(0); b.Int(uxNode);
+			}
 			b.Bool(false); b.Bool(false); // PvE battle, feed suggestion
 			b.Bool(false); // social
-			b.Int(0); // limit
+			b.Int((int)limit);
 			b.Fixed(0); // action delay
 			b.Id(null); b.Id(null); b.Id(null); // anim trigger, trigger target, anim bool
 			b.Bool(false); b.Bool(false); // enable, disable citizens

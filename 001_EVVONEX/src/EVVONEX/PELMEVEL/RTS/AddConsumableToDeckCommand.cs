@@ -11,10 +11,8 @@ namespace EVVONEX.PELMEVEL.RTS
     /// slot of the deck.
     /// The changed deck must pass the checks of SetDeckCommand.
     /// </summary>
-    public sealed class AddConsumableToDeckCommand : UserCommand
+    public sealed class AddConsumableToDeckCommand : DeckChangeCommand
     {
-        private const ushort cVersion = 1;
-
         public int CardIdx = -1;
 
         public AddConsumableToDeckCommand()
@@ -26,97 +24,30 @@ namespace EVVONEX.PELMEVEL.RTS
             CardIdx = cardIdx;
         }
 
-        /// <summary>
-        /// The deck as it is after this command, or null (with the reason in errors) when the
-        /// command cannot change it.
-        /// </summary>
-        private List<int> GetNewDeck(RTSBuilderSim builderSim, List<string> errors)
+        protected override bool ChangeDeck(RTSBuilderSim builderSim, List<int> deck, int firstConsumableSlot, int slotCount, List<string> errors)
         {
-            RTSArmy army = builderSim.Army;
-            List<int> deck = new List<int>(army.BattleDeck);
-            int firstConsumableSlot = army.NumberOfCardsInDeck;
-            int slotCount = army.NumberOfCardsInDeck + army.NumberOfConsumableCardsInDeck;
-            while (deck.Count < slotCount)
+            if (!TakeCard(builderSim, deck, CardIdx, true, errors))
             {
-                deck.Add(-1);
-            }
-            RTSCardInstanceData card = builderSim.CardManager.GetInstance(CardIdx);
-            if (card == null)
-            {
-                errors.ConditionallyAdd("Invalid card id.", true);
-                return null;
-            }
-            if (card.Proto.IsDisposable != true)
-            {
-                errors.ConditionallyAdd("Only consumable cards go in the consumable slots.", true);
-                return null;
-            }
-            // A card already in the deck moves: its old slot is emptied.
-            int oldSlot = deck.IndexOf(CardIdx);
-            if (oldSlot >= 0)
-            {
-                deck[oldSlot] = -1;
+                return false;
             }
             int slot = deck.IndexOf(-1, firstConsumableSlot);
             if (slot < 0 || slot >= slotCount)
             {
                 errors.ConditionallyAdd("No empty consumable slot.", true);
-                return null;
+                return false;
             }
             deck[slot] = CardIdx;
-            return deck;
+            return true;
         }
 
-        public override bool RequirementsMet(RTSSimulation sim, List<string> errors = null)
+        protected override void SaveFields(BinaryWriter writer)
         {
-            RTSBuilderSim builderSim = sim as RTSBuilderSim;
-            if (builderSim == null)
-            {
-                errors.ConditionallyAdd("Incorrect simulation type.", true);
-                return false;
-            }
-
-            List<int> deck = GetNewDeck(builderSim, errors);
-            if (deck == null)
-            {
-                return false;
-            }
-            return new SetDeckCommand(deck).RequirementsMet(sim, errors);
-        }
-
-        protected override void Execute(RTSSimulation sim)
-        {
-            RTSBuilderSim builderSim = sim as RTSBuilderSim;
-            if (builderSim == null)
-            {
-                BFDebug.Assert("builderSim == null");
-                return;
-            }
-
-            List<int> deck = GetNewDeck(builderSim, null);
-            if (deck == null)
-            {
-                return;
-            }
-            builderSim.Army.BattleDeck = deck;
-            builderSim.Army.AssignBattleAbilities(builderSim.CardManager);
-        }
-
-        public override void Save(SerializationTypeRegistry registry, BinaryWriter writer)
-        {
-            base.Save(registry, writer);
-            writer.Write(cVersion);
             writer.Write7BitEncodedInt32(CardIdx);
         }
 
-        public override void Load(SerializationTypeRegistry registry, BinaryReader reader)
+        protected override void LoadFields(BinaryReader reader)
         {
-            base.Load(registry, reader);
-            ushort version = reader.ReadVersion(cVersion);
-            if (version >= 1)
-            {
-                CardIdx = reader.Read7BitEncodedInt32();
-            }
+            CardIdx = reader.Read7BitEncodedInt32();
         }
     }
 }

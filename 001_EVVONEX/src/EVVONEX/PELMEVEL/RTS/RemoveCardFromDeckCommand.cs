@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 
-using EVVONEX.Core;
 using EVVONEX.Core.Serialization;
 
 namespace EVVONEX.PELMEVEL.RTS
@@ -10,10 +9,8 @@ namespace EVVONEX.PELMEVEL.RTS
     /// Empties slot Slot of the deck (a battle or a consumable slot).
     /// The changed deck must pass the checks of SetDeckCommand.
     /// </summary>
-    public sealed class RemoveCardFromDeckCommand : UserCommand
+    public sealed class RemoveCardFromDeckCommand : DeckChangeCommand
     {
-        private const ushort cVersion = 1;
-
         public int Slot = -1;
 
         public RemoveCardFromDeckCommand()
@@ -25,79 +22,24 @@ namespace EVVONEX.PELMEVEL.RTS
             Slot = slot;
         }
 
-        /// <summary>
-        /// The deck as it is after this command, or null (with the reason in errors) when the
-        /// command cannot change it.
-        /// </summary>
-        private List<int> GetNewDeck(RTSBuilderSim builderSim, List<string> errors)
+        protected override bool ChangeDeck(RTSBuilderSim builderSim, List<int> deck, int firstConsumableSlot, int slotCount, List<string> errors)
         {
-            RTSArmy army = builderSim.Army;
-            List<int> deck = new List<int>(army.BattleDeck);
-            int firstConsumableSlot = army.NumberOfCardsInDeck;
-            int slotCount = army.NumberOfCardsInDeck + army.NumberOfConsumableCardsInDeck;
-            while (deck.Count < slotCount)
+            if (!CheckSlot(Slot, 0, slotCount, errors))
             {
-                deck.Add(-1);
-            }
-            if (Slot < 0 || Slot >= slotCount)
-            {
-                errors.ConditionallyAdd("Invalid deck slot.", true);
-                return null;
+                return false;
             }
             deck[Slot] = -1;
-            return deck;
+            return true;
         }
 
-        public override bool RequirementsMet(RTSSimulation sim, List<string> errors = null)
+        protected override void SaveFields(BinaryWriter writer)
         {
-            RTSBuilderSim builderSim = sim as RTSBuilderSim;
-            if (builderSim == null)
-            {
-                errors.ConditionallyAdd("Incorrect simulation type.", true);
-                return false;
-            }
-
-            List<int> deck = GetNewDeck(builderSim, errors);
-            if (deck == null)
-            {
-                return false;
-            }
-            return new SetDeckCommand(deck).RequirementsMet(sim, errors);
-        }
-
-        protected override void Execute(RTSSimulation sim)
-        {
-            RTSBuilderSim builderSim = sim as RTSBuilderSim;
-            if (builderSim == null)
-            {
-                BFDebug.Assert("builderSim == null");
-                return;
-            }
-
-            List<int> deck = GetNewDeck(builderSim, null);
-            if (deck == null)
-            {
-                return;
-            }
-            builderSim.Army.BattleDeck = deck;
-            builderSim.Army.AssignBattleAbilities(builderSim.CardManager);
-        }
-
-        public override void Save(SerializationTypeRegistry registry, BinaryWriter writer)
-        {
-            base.Save(registry, writer);
-            writer.Write(cVersion);
             writer.Write7BitEncodedInt32(Slot);
         }
 
-        public override void Load(SerializationTypeRegistry registry, BinaryReader reader)
+        protected override void LoadFields(BinaryReader reader)
         {
-            base.Load(registry, reader);
-            ushort version = reader.ReadVersion(cVersion);
-            if (version >= 1)
-            {
-                Slot = reader.Read7BitEncodedInt32();
-            }
+            Slot = reader.Read7BitEncodedInt32();
         }
     }
 }
