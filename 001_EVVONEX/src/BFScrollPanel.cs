@@ -59,11 +59,6 @@ public class BFScrollPanel : MonoBehaviour
     private readonly List<GameObject> mHeaders = new List<GameObject>();
     private bool mListening;
 
-    protected virtual void Awake()
-    {
-        FindParts();
-    }
-
     protected virtual void Start()
     {
         FindParts();
@@ -251,15 +246,7 @@ public class BFScrollPanel : MonoBehaviour
             Category category = _categories[i];
             // A category whose run of entries is empty (the next one starts at the same index, or
             // it starts at the end of the data) gets no header.
-            int end = count;
-            for (int j = 0; j < _categories.Count; j++)
-            {
-                if (_categories[j].Index > category.Index && _categories[j].Index < end)
-                {
-                    end = _categories[j].Index;
-                }
-            }
-            bool show = category.Index >= 0 && category.Index < end && !HasLaterCategoryAt(i, category.Index);
+            bool show = category.Index >= 0 && category.Index < count && !HasLaterCategoryAt(i, category.Index);
             mHeaders[i].SetActive(show);
 
             if (show)

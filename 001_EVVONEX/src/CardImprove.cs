@@ -5,7 +5,6 @@ using EVVONEX.Core.Localization;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using static EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;

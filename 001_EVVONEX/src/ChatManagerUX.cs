@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using EVVONEX.Anvil;
-using EVVONEX.Core.Localization;
 using EVVONEX.Server;
 
 /// <summary>
@@ -43,10 +42,6 @@ public class ChatManagerUX
     private bool _initial = true;
     private bool _requestPending = false;
 
-    public ChatManagerUX()
-    {
-    }
-
     public static ChatManagerUX Instance
     {
         get
@@ -66,13 +61,6 @@ public class ChatManagerUX
         {
             _instance = null;
         }
-    }
-
-    public void Reset()
-    {
-        _messageList.Clear();
-        _chatIndex = 0;
-        _initial = true;
     }
 
     private static bool SessionReady

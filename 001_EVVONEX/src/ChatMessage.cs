@@ -23,8 +23,6 @@ public class ChatMessage : IEquatable<ChatMessage>
     /// </summary>
     public long timestamp = -1;
 
-    public ChatMessage() {}
-
     public ChatMessage(int idx_, int channel_, long bfid_, string userName_, string message_, string language_, long timestamp_)
     {
         idx = idx_;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 /// <summary>
 /// Points in the UI flow where first-time-user guidance may start. The UI calls Trigger when the
@@ -13,8 +12,6 @@ public class FTUEManager
     }
 
     private static FTUEManager sInstance;
-
-    private readonly HashSet<RequestType> mReached = new HashSet<RequestType>();
 
     /// <summary>
     /// Raised each time a point is reached.
@@ -33,18 +30,8 @@ public class FTUEManager
         }
     }
 
-    /// <summary>
-    /// True once the point has been reached in this run.
-    /// </summary>
-    public bool HasTriggered(RequestType request)
-    {
-        return mReached.Contains(request);
-    }
-
     public void Trigger(RequestType request)
     {
-        mReached.Add(request);
-
         Action<RequestType> handler = Triggered;
         if (handler != null)
         {

@@ -307,7 +307,7 @@ public static class SerializationExtensions {
     /// least one byte. A corrupt count of 1,000,000 with 40 bytes left reserves only 40 slots.
     /// Non-seekable streams start at 0 and grow as needed.
     /// </summary>
-    private static int InitialCapacity(BinaryReader reader, int count) {
+    internal static int InitialCapacity(BinaryReader reader, int count) {
         Stream s = reader.BaseStream;
         if (s == null || !s.CanSeek) {
             return 0;

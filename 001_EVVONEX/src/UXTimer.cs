@@ -28,14 +28,6 @@ public sealed class UXTimer
     }
 
     /// <summary>
-    /// True until the callback has run or the timer was stopped.
-    /// </summary>
-    public bool IsRunning
-    {
-        get { return mManager != null; }
-    }
-
-    /// <summary>
     /// Set for DoNextFrame timers: they run on the first Update after the one they were made in,
     /// whatever the frame time.
     /// </summary>

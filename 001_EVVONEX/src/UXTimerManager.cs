@@ -16,18 +16,6 @@ public sealed class UXTimerManager
     private List<UXTimer> mTimers = new List<UXTimer>();
     private List<UXTimer> mAdded = new List<UXTimer>();
 
-    public UXTimerManager()
-    {
-    }
-
-    /// <summary>
-    /// Seconds of frame time summed by Update so far.
-    /// </summary>
-    public float CurrentTime
-    {
-        get { return mTime; }
-    }
-
     /// <summary>
     /// Runs the callback once delay seconds of frame time have passed. A delay of 0 or less runs it
     /// on the next Update.

@@ -42,7 +42,7 @@ namespace GameServer
 
 		static RTSBuilderSim StateOf(long bfid)
 		{
-			Account account = sByToken.Values.FirstOrDefault(a => a.Bfid == bfid);
+			Account account = AccountOf(bfid);
 			return account == null || account.GameState == null ? null : RTSBuilderSim.Deserialize(account.GameState);
 		}
 

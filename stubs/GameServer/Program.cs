@@ -248,10 +248,11 @@ namespace GameServer
 						return Error("InvalidProtodataVersion");
 					if (Field(fields, "commands") == null)
 						return Error("MissingCommands");
-					if (!CommandsReadBack(Field(fields, "commands")))
+					List<UserCommand> commands = ReadCommands(Field(fields, "commands"));
+					if (commands == null)
 						return Error("InvalidCommands");
 					Interlocked.Increment(ref account.CommandBatches);
-					return AnswerCommands(path, account.Bfid, Field(fields, "commands"));
+					return AnswerCommands(path, account.Bfid, commands);
 				case "/game/guild/war_load":
 					// GuildWarManagerUX's poll: this server schedules no wars, so a guild member's answer is
 					// no war (JSON null: the client drops its war data).
@@ -262,8 +263,8 @@ namespace GameServer
 			}
 		}
 
-		/// <summary>Whether an uploaded batch reads back, to its last byte, as the game's list of commands (what a server would simulate).</summary>
-		static bool CommandsReadBack(string commands)
+		/// <summary>An uploaded batch read back as the game's list of commands (what a server would simulate); null unless it reads to its last byte.</summary>
+		static List<UserCommand> ReadCommands(string commands)
 		{
 			try
 			{
@@ -273,13 +274,13 @@ namespace GameServer
 					{
 						List<UserCommand> list = registry.ReadList<UserCommand>(reader);
 						return reader.BaseStream.Position == reader.BaseStream.Length ? list : null;
-					}) != null;
+					});
 				}
 			}
 			catch (Exception e)
 			{
 				Console.WriteLine("GameServer: the uploaded commands do not read back: " + e);
-				return false;
+				return null;
 			}
 		}
 

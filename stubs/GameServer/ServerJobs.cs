@@ -95,12 +95,12 @@ namespace GameServer
 
 		static bool KnownPlayer(long bfid)
 		{
-			foreach (Account account in sByToken.Values)
-			{
-				if (account.Bfid == bfid)
-					return true;
-			}
-			return false;
+			return AccountOf(bfid) != null;
+		}
+
+		static Account AccountOf(long bfid)
+		{
+			return sByToken.Values.FirstOrDefault(a => a.Bfid == bfid);
 		}
 
 		static string NameOf(long bfid)
@@ -431,7 +431,7 @@ namespace GameServer
 				}
 
 				// The rest act on the caller's own guild.
-				if (!path.StartsWith("/game/guild/", StringComparison.Ordinal) || path == "/game/guild/war_load")
+				if (!path.StartsWith("/game/guild/", StringComparison.Ordinal))
 					return null;
 				if (myGuild == null)
 					return Error("NotInGuild");
@@ -526,11 +526,9 @@ namespace GameServer
 		/// their reply (guild_create), or a sub_error when the store refuses them; feed commands are
 		/// kept in the feed store (FeedJobs.cs).
 		/// </summary>
-		static object AnswerCommands(string path, long me, string commands)
+		static object AnswerCommands(string path, long me, List<UserCommand> list)
 		{
 			var reply = new Dictionary<string, object>();
-			List<UserCommand> list = SimSerializationTypeRegistry.Instance.Base64DecodeAndDeserialize(commands,
-				(registry, reader) => registry.ReadList<UserCommand>(reader));
 			lock (sLock)
 			{
 				foreach (EndBattleCommand ended in list.OfType<EndBattleCommand>())
@@ -606,11 +604,8 @@ namespace GameServer
 		/// <summary>/game/player/town: the player's town as OpponentBuilderData, from the state this server keeps.</summary>
 		static string TownData(long bfid)
 		{
-			Account account = sByToken.Values.First(a => a.Bfid == bfid);
-			if (account.GameState == null)
-				return null;
-			RTSBuilderSim sim = RTSBuilderSim.Deserialize(account.GameState);
-			return OpponentBuilderData.CreateFromSim(sim).SerializeAndBase64Encode();
+			RTSBuilderSim sim = StateOf(bfid);
+			return sim == null ? null : OpponentBuilderData.CreateFromSim(sim).SerializeAndBase64Encode();
 		}
 	}
 }

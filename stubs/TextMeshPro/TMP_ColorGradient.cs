@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro (namespace TMPro): TMP_ColorGradient, a preset of four corner colours
+// Stand-in for TextMeshPro (namespace TMPro): TMP_ColorGradient, a preset of corner colours
 // a text can be tinted with. It holds its colours; nothing is drawn.
 using UnityEngine;
 
@@ -10,8 +10,6 @@ namespace TMPro
     public class TMP_ColorGradient : ScriptableObject
     {
         public Color topLeft = Color.white;
-        public Color topRight = Color.white;
-        public Color bottomLeft = Color.white;
         public Color bottomRight = Color.white;
     }
 }

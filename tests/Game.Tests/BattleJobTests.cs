@@ -102,7 +102,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void DefenderFindsTheAttackInItsDefenceLog()
+		public void DefenderFindsTheAttackInItsDefenceLogOnceAndViewsItOnce()
 		{
 			GameHost.Account defender, attacker;
 			RTSBattleSim attack = AttackAnotherPlayer(out defender, out attacker);
@@ -116,26 +116,55 @@ namespace Game.Tests
 			Assert.Equal(attack.Summary.Stars, record.NumStars);
 			Assert.Equal(attack.Summary.StartTime, record.StartTime);
 			Assert.Equal(new[] { record }, builder.AttackRecordManager.DefenseRecordsReadyToView());
+			FixedPointNumber trophies = builder.GetResourceAmount(RTSResource.trophies);
+			FixedPointNumber gold = builder.GetResourceAmount(RTSResource.gold);
 
-			// The log tab marks it viewed (SocialDialog); then nothing waits to be viewed.
+			// The server lists the attack again: it is neither added nor processed twice.
+			GetPendingAttackRecords();
+			Assert.Single(builder.AttackRecordManager.AttackRecords.Values, r => r.AttackerInfo.BFID == attacker.Bfid);
+			Assert.Same(record, builder.AttackRecordManager.AttackRecords[record.RecordId]);
+			Assert.Equal(trophies, builder.GetResourceAmount(RTSResource.trophies));
+			Assert.Equal(gold, builder.GetResourceAmount(RTSResource.gold));
+
+			// The log tab marks it viewed (SocialDialog); then nothing waits to be viewed. A record is
+			// marked viewed once (the command's MarkViewed); an unknown one is not marked.
 			Anvil.UxManager.ProcessBuilderCommand(new MarkAttackRecordViewedCommand(record.RecordId));
 			Assert.True(record.Viewed);
 			Assert.Null(builder.AttackRecordManager.DefenseRecordsReadyToView());
+			Assert.False(builder.AttackRecordManager.MarkViewed(record.RecordId));
+			Assert.False(builder.AttackRecordManager.MarkViewed(record.RecordId + 1));
 		}
 
 		[Fact]
-		public void ReplayOfAnAttackPlaysToTheSameResult()
+		public void ReplayOfAnAttackIsFoundOnlyUnderItsKeyAndPlaysToTheSameResult()
 		{
 			GameHost.Account defender, attacker;
 			BattleSummary fought = AttackAnotherPlayer(out defender, out attacker).Summary;
 			GameHost.BootAs(defender);
 			GetPendingAttackRecords();
 			AttackRecord record = Anvil.BuilderSim.AttackRecordManager.AttackRecords.Values.Single(r => r.AttackerInfo.BFID == attacker.Bfid);
+			string attackKey = SimulationReplay.CalculateReplayKey(fought.StartTime, attacker.Bfid, defender.Bfid);
+			string other = SimulationReplay.CalculateReplayKey(fought.StartTime, defender.Bfid, attacker.Bfid);
+
+			// The log's replay check (do_replays_exist): the attack's key only.
+			Dictionary<string, bool> exist = null;
+			Assert.True(Anvil.Session.CheckForReplays(new List<string> { attackKey, other }, status => exist = status.ContainsKey(other) ? status : null));
+			Assert.True(GameHost.RunUntil(() => exist != null, 600));
+			Assert.True(exist[attackKey]);
+			Assert.False(exist[other]);
+
+			// No key, or a key the server has no replay for: an error, no replay.
+			string error = null;
+			Assert.False(Anvil.Session.GetReplay(string.Empty, (k, r) => Assert.Fail("a replay without a key"), e => error = e));
+			Assert.NotNull(error);
+			error = null;
+			Assert.True(Anvil.Session.GetReplay(other, (k, r) => Assert.Fail("a replay for " + other), e => error = e));
+			Assert.True(GameHost.RunUntil(() => error != null, 600));
 
 			// The battle log's replay button (BattleLogItem.OnClickReplay): the replay from the server, played as its success callback does.
 			string key = null;
 			SimulationReplay replay = null;
-			Assert.True(Anvil.Session.GetReplay(record, (k, r) => { key = k; replay = r; }, error => Assert.Fail(error)));
+			Assert.True(Anvil.Session.GetReplay(record, (k, r) => { key = k; replay = r; }, e => Assert.Fail(e)));
 			Assert.True(GameHost.RunUntil(() => replay != null, 600), "no replay");
 			Assert.Equal(record.ToReplayKey(), key);
 			Anvil.UxManager.StartBattleReplay((BattleSimReplay)replay, key, false);
@@ -153,21 +182,35 @@ namespace Game.Tests
 			Assert.Equal(fought.Duration, sim.Summary.Duration);
 		}
 
+		/// <summary>
+		/// The connections feed a player's social dialog shows after following the player (OtherPlayerActionMenu.Follow),
+		/// as FeedManagerUX keeps it.
+		/// </summary>
+		static List<FeedMessage> FollowAndReadFeed(long bfid)
+		{
+			Assert.False(GameHost.Wait(done => Anvil.Session.FollowUser(bfid, done)).IsError);
+			GameHost.Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
+			return FeedManagerUX.Instance.mFriendFeedMessages;
+		}
+
 		[Fact]
-		public void AvengeAFollowedPlayersLostDefence()
+		public void AvengeAFollowedPlayersLostDefenceOnceByAnotherPlayer()
 		{
 			GameHost.Account defender, attacker;
 			AttackAnotherPlayer(out defender, out attacker);
 
 			// A third player follows the beaten defender; its connections feed shows the lost defence.
-			GameHost.Boot();
-			RTSBuilderSim builder = Anvil.BuilderSim;
-			Assert.False(GameHost.Wait(done => Anvil.Session.FollowUser(defender.Bfid, done)).IsError);
-			GameHost.Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
-			FeedMessage lost = FeedManagerUX.Instance.mFriendFeedMessages.Single(m => m.FeedType.Id == ProtoFeedType.AR_UnAvenged);
+			GameHost.Account avenger = GameHost.BootPlayer();
+			FeedMessage lost = FollowAndReadFeed(defender.Bfid).Single(m => m.FeedType.Id == ProtoFeedType.AR_UnAvenged);
 			Assert.Equal(defender.Bfid, lost.OwnerId);
 
+			// The attacker cannot avenge its own attack.
+			GameHost.BootAs(attacker);
+			Assert.True(GameHost.Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
+
 			// FeedElementViewDialog.ClickAvenge: the attacker's town from /game/avenge, then the avenge command.
+			GameHost.BootAs(avenger);
+			RTSBuilderSim builder = Anvil.BuilderSim;
 			GameHost.Give(RTSResource.gold, 500);
 			var avenge = new StartAvengeBattleCommand();
 			Assert.True(CostHelper.EvaluateAll(avenge.GetCosts(builder), builder));
@@ -182,6 +225,11 @@ namespace Game.Tests
 			RTSBattleSim sim = Fight(builder);
 			Assert.True(sim.Summary.AttackerWins);
 			Assert.Null(builder.AvengeNodeData);
+
+			// The next player cannot avenge it again; its feed shows it avenged.
+			GameHost.Boot();
+			Assert.True(GameHost.Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
+			Assert.Equal(ProtoFeedType.AR_Avenged, FollowAndReadFeed(defender.Bfid).Single(m => m.Id == lost.Id).FeedType.Id);
 		}
 
 		[Fact]
@@ -222,80 +270,6 @@ namespace Game.Tests
 			Assert.True(builder.GeneratedBattle.IsPvp);
 			Assert.Equal(node.OpponentBFID, builder.GeneratedBattle.OpponentData.User.BFID);
 			Assert.Equal(held - rank.AttackCost, builder.GetResourceAmount(rank.AttackResource));
-		}
-
-		[Fact]
-		public void DefenceRecordsAreTakenAndViewedOnce()
-		{
-			GameHost.Account defender, attacker;
-			AttackAnotherPlayer(out defender, out attacker);
-			GameHost.BootAs(defender);
-			RTSBuilderSim builder = Anvil.BuilderSim;
-			GetPendingAttackRecords();
-			AttackRecord record = builder.AttackRecordManager.AttackRecords.Values.Single(r => r.AttackerInfo.BFID == attacker.Bfid);
-			FixedPointNumber trophies = builder.GetResourceAmount(RTSResource.trophies);
-			FixedPointNumber gold = builder.GetResourceAmount(RTSResource.gold);
-
-			// The server lists the attack again: it is neither added nor processed twice.
-			GetPendingAttackRecords();
-			Assert.Single(builder.AttackRecordManager.AttackRecords.Values, r => r.AttackerInfo.BFID == attacker.Bfid);
-			Assert.Same(record, builder.AttackRecordManager.AttackRecords[record.RecordId]);
-			Assert.Equal(trophies, builder.GetResourceAmount(RTSResource.trophies));
-			Assert.Equal(gold, builder.GetResourceAmount(RTSResource.gold));
-
-			// A record is marked viewed once; an unknown one is not marked.
-			Assert.True(builder.AttackRecordManager.MarkViewed(record.RecordId));
-			Assert.False(builder.AttackRecordManager.MarkViewed(record.RecordId));
-			Assert.False(builder.AttackRecordManager.MarkViewed(record.RecordId + 1));
-		}
-
-		[Fact]
-		public void ReplaysAreFoundOnlyUnderTheirKey()
-		{
-			GameHost.Account defender, attacker;
-			BattleSummary fought = AttackAnotherPlayer(out defender, out attacker).Summary;
-			GameHost.BootAs(defender);
-			string key = SimulationReplay.CalculateReplayKey(fought.StartTime, attacker.Bfid, defender.Bfid);
-			string other = SimulationReplay.CalculateReplayKey(fought.StartTime, defender.Bfid, attacker.Bfid);
-
-			// The log's replay check (do_replays_exist): the attack's key only.
-			Dictionary<string, bool> exist = null;
-			Assert.True(Anvil.Session.CheckForReplays(new List<string> { key, other }, status => exist = status.ContainsKey(other) ? status : null));
-			Assert.True(GameHost.RunUntil(() => exist != null, 600));
-			Assert.True(exist[key]);
-			Assert.False(exist[other]);
-
-			// No key, or a key the server has no replay for: an error, no replay.
-			string error = null;
-			Assert.False(Anvil.Session.GetReplay(string.Empty, (k, r) => Assert.Fail("a replay without a key"), e => error = e));
-			Assert.NotNull(error);
-			error = null;
-			Assert.True(Anvil.Session.GetReplay(other, (k, r) => Assert.Fail("a replay for " + other), e => error = e));
-			Assert.True(GameHost.RunUntil(() => error != null, 600));
-		}
-
-		[Fact]
-		public void ALostDefenceIsAvengedOnceByAnotherPlayer()
-		{
-			GameHost.Account defender, attacker;
-			AttackAnotherPlayer(out defender, out attacker);
-			GameHost.Boot();
-			GameHost.Wait(done => Anvil.Session.FollowUser(defender.Bfid, done));
-			GameHost.Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
-			FeedMessage lost = FeedManagerUX.Instance.mFriendFeedMessages.Single(m => m.FeedType.Id == ProtoFeedType.AR_UnAvenged);
-
-			// The attacker cannot avenge its own attack; the first other player can, the next cannot.
-			GameHost.BootAs(attacker);
-			Assert.True(GameHost.Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
-			GameHost.Boot();
-			Assert.False(GameHost.Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
-			GameHost.Boot();
-			Assert.True(GameHost.Wait(done => Anvil.Session.AcquireAvenge(lost, done)).IsError);
-
-			// The feed shows it avenged.
-			GameHost.Wait(done => Anvil.Session.FollowUser(defender.Bfid, done));
-			GameHost.Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
-			Assert.Equal(ProtoFeedType.AR_Avenged, FeedManagerUX.Instance.mFriendFeedMessages.Single(m => m.Id == lost.Id).FeedType.Id);
 		}
 
 		[Fact]

@@ -177,12 +177,13 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void SpeedUpFinishesProductionForGems()
+		public void SpeedUpFinishesProductionForGemsAndCollectGathersIt()
 		{
 			GameHost.Boot();
 			RTSBuilderObject mine = GameHost.Building("gold_mine");
 			Assert.Equal(RTSBuildingTask.Producing, mine.Task);
 			Assert.True(mine.TaskTimeRemaining.TotalMinutes > 80);
+			Assert.False(new CollectResourceCommand(mine.InstanceID).CanExecute(Sim));
 			// Not busy, no speed-up; no gems, no speed-up.
 			Assert.Contains("Building isn't busy!", Errors(new AccelerateBuildingCommand { BuildingId = GameHost.Building("house").InstanceID }));
 			var accelerate = new AccelerateBuildingCommand { BuildingId = mine.InstanceID };
@@ -193,18 +194,8 @@ namespace Game.Tests
 			// FreeUpButton.OnClickFinish
 			Assert.True(GameHost.Run(new AccelerateBuildingCommand { BuildingId = mine.InstanceID }));
 			Assert.Equal((FixedPointNumber)76, Amount(RTSResource.gems));
-			Assert.Equal(mine.ProductionCapacity, mine.CurrentProduction);
-		}
-
-		[Fact]
-		public void CollectGathersTheMinesGoldUpToTheCap()
-		{
-			GameHost.Boot();
-			RTSBuilderObject mine = GameHost.Building("gold_mine");
-			Assert.False(new CollectResourceCommand(mine.InstanceID).CanExecute(Sim));
-			GameHost.Give(RTSResource.premium, 100);
-			Assert.True(GameHost.Run(new AccelerateBuildingCommand { BuildingId = mine.InstanceID }));
 			FixedPointNumber produced = mine.CurrentProduction;
+			Assert.Equal(mine.ProductionCapacity, produced);
 			Assert.Equal((FixedPointNumber)500, produced);
 
 			// RTSBuilderObjectUX.Collect: the mine tapped when its command can run.

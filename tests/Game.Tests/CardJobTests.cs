@@ -179,7 +179,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void SwitchingTempleChangesTheGodAndStartsTheCooldown()
+		public void SwitchingTempleChangesTheGodAndGemsCutTheCooldown()
 		{
 			GameHost.Boot();
 			Assert.Equal("zeus", Sim.GetCurrentGod().Name);
@@ -198,16 +198,6 @@ namespace Game.Tests
 			// back to zeus: already-active temple, then the cooldown
 			Assert.Contains(SwitchTempleCommand.cTempleAlreadySet, GameHost.Errors(SwitchTo("hades")));
 			GameHost.Give(RTSResource.gold, 100);
-			Assert.Contains(SwitchTempleCommand.cTempleCurrentlySwitching, GameHost.Errors(SwitchTo("zeus")));
-		}
-
-		[Fact]
-		public void GemsCutTheTempleSwitchCooldown()
-		{
-			GameHost.Boot();
-			AddCard("archer");
-			GameHost.Give(RTSResource.gold, 200);
-			Process(SwitchTo("hades"));
 			Assert.Contains(SwitchTempleCommand.cTempleCurrentlySwitching, GameHost.Errors(SwitchTo("zeus")));
 
 			// GemUseDialog.OnClickUseGemsButton (SwitchGod): accelerate on the headquarters, then the switch

@@ -144,17 +144,6 @@ namespace Game.Tests
 			Assert.False(UIManager.Instance.IsDialogOnStack<MessageBox>());
 		}
 
-		/// <summary>A new guild of the player's (NewGuildDialog's server-first command), as GuildManagerUX keeps it.</summary>
-		static Guild CreateGuild(string name)
-		{
-			GameHost.Give(RTSResource.gold, 500);
-			bool ok;
-			Response created = GameHost.Run(new CreateGuildCommand(name), out ok);
-			Assert.True(ok);
-			GuildManagerUX.Instance.NewlyCreatedGuild((Dictionary<string, object>)((Dictionary<string, object>)created.Data)["guild_create"]);
-			return GuildManagerUX.Instance.CurrentGuild;
-		}
-
 		[Fact]
 		public void GuildWarPollIsAnsweredByTheServerAndCallsBackOnce()
 		{
@@ -163,7 +152,8 @@ namespace Game.Tests
 			var poll = GuildWarManagerUX.Instance;
 
 			// The guild's own poll (GuildManagerUX.SetupGuild): a guild without war info asks nothing.
-			Guild guild = CreateGuild("Myrmidons " + Guid.NewGuid().ToString("N").Substring(0, 6));
+			GuildManagerUX.Instance.NewlyCreatedGuild(GameHost.CreateGuild("Myrmidons " + Guid.NewGuid().ToString("N").Substring(0, 6)));
+			Guild guild = GuildManagerUX.Instance.CurrentGuild;
 			poll.InitiatePoll(false, () => calls++);
 			GameHost.RunUntil(() => false, 30);
 			Assert.Equal(0, calls);

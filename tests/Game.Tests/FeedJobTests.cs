@@ -126,11 +126,7 @@ namespace Game.Tests
 		{
 			// A guild leader shares.
 			GameHost.Account leader = GameHost.BootPlayer("Leonidas");
-			GameHost.Give(RTSResource.gold, 600);
-			bool ok;
-			Response created = GameHost.Run(new CreateGuildCommand("Thermopylae"), out ok);
-			Assert.True(ok);
-			long gid = (long)((Dictionary<string, object>)((Dictionary<string, object>)created.Data)["guild_create"])["gid"];
+			long gid = (long)GameHost.CreateGuild("Thermopylae")["gid"];
 			FeedManagerUX.ShareRankUp(2, "For Sparta");
 			WaitForFeedUploads();
 

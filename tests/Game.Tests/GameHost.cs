@@ -175,6 +175,19 @@ namespace Game.Tests
 			Assert.True(Run(new DebugModifyResourcesCommand(resource, amount, ModifyOperation.Add, true)), "no " + resource + " given");
 		}
 
+		/// <summary>
+		/// NewGuildDialog.OnClickCreateGuild with the 500 gold it costs given first: the server-first
+		/// CreateGuildCommand, accepted; the answer's guild_create (as GuildManagerUX.NewlyCreatedGuild reads it).
+		/// </summary>
+		public static Dictionary<string, object> CreateGuild(string name)
+		{
+			Give(RTSResource.gold, 500);
+			bool accepted;
+			Response created = Run(new CreateGuildCommand(name), out accepted);
+			Assert.True(accepted, "the guild " + name + " was not created");
+			return (Dictionary<string, object>)((Dictionary<string, object>)created.Data)["guild_create"];
+		}
+
 		/// <summary>The reasons the builder sim refuses the command (it must refuse it).</summary>
 		public static List<string> Errors(UserCommand command)
 		{

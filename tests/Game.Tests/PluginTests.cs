@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using EVVONEX.Server;
 using UnityEngine;
@@ -43,14 +42,11 @@ namespace Game.Tests
         [Fact]
         public void SavedResponseErrorsComeBackFromThePrefsAsTheyWereSaved()
         {
-            Engine.Reset();
-            string prefsFile = Path.Combine(Path.GetTempPath(), "tcore-prefs-" + Guid.NewGuid().ToString("N") + ".txt");
-            string previousPrefs = Engine.PlayerPrefsPath;
+            GameHost.ResetEngine();                                  // fresh PlayerPrefs
             FieldInfo cache = typeof(RequestManager).GetField("sSavedResponseErrors", BindingFlags.NonPublic | BindingFlags.Static);
             object previousCache = cache.GetValue(null);
             try
             {
-                Engine.PlayerPrefsPath = prefsFile;
                 var saved = new List<RequestManager.SavedResponseError>
                 {
                     new RequestManager.SavedResponseError("http://h/game/simulate", Response.ErrorType.TimedOut, "timed out \"twice\""),
@@ -84,8 +80,6 @@ namespace Game.Tests
             finally
             {
                 cache.SetValue(null, previousCache);
-                Engine.PlayerPrefsPath = previousPrefs;
-                File.Delete(prefsFile);
             }
         }
     }

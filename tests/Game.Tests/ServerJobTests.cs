@@ -170,15 +170,13 @@ namespace Game.Tests
 		public void GuildCreationIsRefusedForATakenName()
 		{
 			GameHost.Boot();
-			GameHost.Give(RTSResource.gold, 600);
-			bool ok;
-			GameHost.Run(new CreateGuildCommand("Thebans"), out ok);
-			Assert.True(ok);
+			GameHost.CreateGuild("Thebans");
 
 			// Another player asks for the same name: the server answers with a sub_error, nothing is made or paid.
 			GameHost.Boot();
 			GameHost.Give(RTSResource.gold, 600);
 			FixedPointNumber gold = Amount(RTSResource.gold);
+			bool ok;
 			Response refused = GameHost.Run(new CreateGuildCommand("thebans"), out ok);
 			Assert.False(ok);
 			Assert.Equal("GuildCreateFailed", refused.JSONObject["sub_error"]);

@@ -86,11 +86,8 @@ namespace ProtoDataGen
 		/// <summary>A building, its unit, look and card; withCard says whether the building names its card (a placed one gets a card then).</summary>
 		static void AddJobBuilding(ProtoFile f, string name, string friendlyName, string family, int width, int height, string foundation, string upgradeTo, bool withCard, params int[] tags)
 		{
-			f.Add("building_ux", name, b => WriteBuildingUx(b, "Buildings/" + name));
-			f.Add("buildings", name, b => WriteJobBuilding(b, name, family, width, height, foundation, upgradeTo, withCard ? "cards/" + name : null, 1));
-			f.Add("units", name, b => WriteUnit(b, name, name, family, "building", false, name, "health_building", null, tags));
-			f.Add("card_ux", name, b => WriteCardUx(b, friendlyName, friendlyName + "."));
-			f.Add("cards", name, b => WriteCard(b, name, ProtoCardEffect.EffectType.Building, "buildings/" + name, (int)ProtoCard.Tags.building));
+			AddBuildingProtos(f, name, friendlyName, family, "health_building",
+				b => WriteJobBuilding(b, name, family, width, height, foundation, upgradeTo, withCard ? "cards/" + name : null, 1), tags);
 		}
 
 		/// <summary>ProtoPlaceable.Load then ProtoBuilding.Load, with a foundation name, an upgrade and a card of one's choosing.</summary>

@@ -100,10 +100,7 @@ namespace ProtoDataGen
 		/// </summary>
 		static void WriteViewerQuest(Body b, string title, string reward, int uxNode, string requiredQuest)
 		{
-			if (requiredQuest != null)
-				b.Refs(requiredQuest);
-			else
-				b.Refs();
+			b.Refs(requiredQuest != null ? new[] { requiredQuest } : new string[0]); // required quests
 			b.Int(0); // counters
 			b.Bool(uxNode != 0); // completion requirement node
 			if (uxNode != 0)

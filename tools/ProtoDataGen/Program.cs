@@ -397,8 +397,14 @@ namespace ProtoDataGen
 		static void AddBuilding(ProtoFile f, string name, string friendlyName, string family, int width, int height, string healthCurve, int tag, int tag2 = -1, string producing = null)
 		{
 			int[] tags = tag2 < 0 ? new[] { Tag("Building"), tag } : new[] { Tag("Building"), tag, tag2 };
+			AddBuildingProtos(f, name, friendlyName, family, healthCurve, b => WriteBuilding(b, name, family, width, height, producing), tags);
+		}
+
+		/// <summary>A building's protos: its look, the building (written by building), its unit, its card and the card's look.</summary>
+		static void AddBuildingProtos(ProtoFile f, string name, string friendlyName, string family, string healthCurve, Action<Body> building, int[] tags)
+		{
 			f.Add("building_ux", name, b => WriteBuildingUx(b, "Buildings/" + name));
-			f.Add("buildings", name, b => WriteBuilding(b, name, family, width, height, producing));
+			f.Add("buildings", name, building);
 			f.Add("units", name, b => WriteUnit(b, name, name, family, "building", false, name, healthCurve, null, tags));
 			f.Add("card_ux", name, b => WriteCardUx(b, friendlyName, friendlyName + "."));
 			f.Add("cards", name, b => WriteCard(b, name, ProtoCardEffect.EffectType.Building, "buildings/" + name, (int)ProtoCard.Tags.building));

@@ -115,10 +115,7 @@ namespace ProtoDataGen
 		/// </summary>
 		static void WriteFeedQuest(Body b, string requiredQuest, int uid)
 		{
-			if (requiredQuest != null)
-				b.Refs(requiredQuest);
-			else
-				b.Refs();
+			b.Refs(requiredQuest != null ? new[] { requiredQuest } : new string[0]); // required quests
 			b.Int(0); // counters
 			b.Bool(true); b.Int((int)EVVONEX.PELMEVEL.RTS.ProtoData.ProtoQuestLogicNode.LogicType.False); b.Int(uid); // completion requirement node, its UID
 			b.Bool(false); b.Bool(false); // activation, failure requirement nodes

@@ -1,5 +1,5 @@
 // Stand-in for Unity's AOT.MonoPInvokeCallbackAttribute: marks a static method that native code
-// calls back through a delegate. It only carries the delegate type; nothing reads it here.
+// calls back through a delegate. It takes the delegate type and keeps nothing: nothing reads it here.
 using System;
 
 namespace AOT
@@ -12,10 +12,6 @@ namespace AOT
     {
         public MonoPInvokeCallbackAttribute(Type type)
         {
-            Type = type;
         }
-
-        /// <summary>The delegate type the method is handed to native code as.</summary>
-        public Type Type { get; private set; }
     }
 }

@@ -47,16 +47,6 @@ public static class BillingJavaClasses
         }
     }
 
-    /// <summary>The purchases paid and not yet consumed, as the store's inventory holds them.</summary>
-    public static int OutstandingPurchaseCount
-    {
-        get
-        {
-            lock (sLock)
-                return sInventory.Count;
-        }
-    }
-
     internal static void Register()
     {
         var center = new AndroidJavaDelegatePeer("com.bigfishgames.bfglib.NSNotificationCenter");

@@ -404,16 +404,6 @@ namespace UnityEngine
 			get { return m_ClassName; }
 		}
 
-		public IntPtr GetRawObject()
-		{
-			return IntPtr.Zero;
-		}
-
-		public IntPtr GetRawClass()
-		{
-			return IntPtr.Zero;
-		}
-
 		public void Call(string methodName, params object[] args)
 		{
 			m_Peer.Call(methodName, args ?? new object[0]);
@@ -493,12 +483,6 @@ namespace UnityEngine
 		{
 			this.javaInterface = javaInterface;
 			m_InterfaceName = javaInterface != null ? javaInterface.javaClassName : null;
-		}
-
-		/// <summary>The Java interface's name.</summary>
-		public string javaInterfaceName
-		{
-			get { return m_InterfaceName; }
 		}
 
 		/// <summary>

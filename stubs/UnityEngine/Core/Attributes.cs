@@ -180,12 +180,6 @@ namespace UnityEngine
 	{
 	}
 
-	/// <summary>The script runs in the editor too (marks only).</summary>
-	[AttributeUsage(AttributeTargets.Class)]
-	public sealed class ExecuteAlways : Attribute
-	{
-	}
-
 	/// <summary>Where the component appears in the editor's menu (marks only).</summary>
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class AddComponentMenu : Attribute
@@ -208,12 +202,6 @@ namespace UnityEngine
 	/// <summary>The image effect runs before transparent geometry (marks only).</summary>
 	[AttributeUsage(AttributeTargets.Method)]
 	public sealed class ImageEffectOpaque : Attribute
-	{
-	}
-
-	/// <summary>Makes the object the one picked in the scene view (marks only).</summary>
-	[AttributeUsage(AttributeTargets.Class, Inherited = true)]
-	public class SelectionBaseAttribute : Attribute
 	{
 	}
 }

@@ -60,12 +60,8 @@ namespace UnityEngine
 			public MethodInfo Start;
 			public MethodInfo Update;
 			public MethodInfo LateUpdate;
-			public MethodInfo FixedUpdate;
 			public MethodInfo OnDisable;
 			public MethodInfo OnDestroy;
-			public MethodInfo OnApplicationPause;
-			public MethodInfo OnApplicationFocus;
-			public MethodInfo OnApplicationQuit;
 		}
 
 		// ---- host settings ----
@@ -95,12 +91,6 @@ namespace UnityEngine
 
 		/// <summary>True once Application.Quit was called; a host's Run stops there.</summary>
 		public static bool QuitRequested { get; internal set; }
-
-		/// <summary>True while the engine is inside a frame.</summary>
-		public static bool InFrame
-		{
-			get { return s_InFrame; }
-		}
 
 		/// <summary>True on the thread that runs the frames.</summary>
 		public static bool IsMainThread
@@ -199,39 +189,6 @@ namespace UnityEngine
 			return condition();
 		}
 
-		/// <summary>Sends OnApplicationPause(paused) to every active script, as the OS would on backgrounding.</summary>
-		public static void SendApplicationPause(bool paused)
-		{
-			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
-			{
-				if (mb.isActiveAndEnabled)
-					Send(mb, Table(mb).OnApplicationPause, paused);
-			}
-			if (paused)
-				PlayerPrefs.Save();
-		}
-
-		public static void SendApplicationFocus(bool focus)
-		{
-			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
-			{
-				if (mb.isActiveAndEnabled)
-					Send(mb, Table(mb).OnApplicationFocus, focus);
-			}
-		}
-
-		/// <summary>Quits as Unity does: OnApplicationQuit to every script, then every object destroyed, PlayerPrefs saved.</summary>
-		public static void Shutdown()
-		{
-			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
-			{
-				if (mb.isActiveAndEnabled)
-					Send(mb, Table(mb).OnApplicationQuit, null);
-			}
-			DestroyAll();
-			PlayerPrefs.Save();
-		}
-
 		/// <summary>Destroys every object and clears the engine's state and clock (for tests).</summary>
 		public static void Reset()
 		{
@@ -283,13 +240,17 @@ namespace UnityEngine
 			}
 		}
 
+		/// <summary>Empties the list and returns what it held, so the entries may queue new ones while handled.</summary>
+		static T[] TakeAll<T>(List<T> list)
+		{
+			T[] items = list.ToArray();
+			list.Clear();
+			return items;
+		}
+
 		static void CompleteOperations()
 		{
-			if (s_PendingOperations.Count == 0)
-				return;
-			AsyncOperation[] ops = s_PendingOperations.ToArray();
-			s_PendingOperations.Clear();
-			foreach (AsyncOperation op in ops)
+			foreach (AsyncOperation op in TakeAll(s_PendingOperations))
 				op.Complete();
 		}
 
@@ -301,11 +262,7 @@ namespace UnityEngine
 
 		static void RunStarts()
 		{
-			if (s_StartQueue.Count == 0)
-				return;
-			MonoBehaviour[] queue = s_StartQueue.ToArray();
-			s_StartQueue.Clear();
-			foreach (MonoBehaviour mb in queue)
+			foreach (MonoBehaviour mb in TakeAll(s_StartQueue))
 			{
 				mb.m_StartQueued = false;
 				if (!mb.m_Destroyed && !mb.m_Started && mb.isActiveAndEnabled)
@@ -402,11 +359,7 @@ namespace UnityEngine
 
 		static void RunDestroys(bool all)
 		{
-			if (s_PendingDestroys.Count == 0)
-				return;
-			PendingDestroy[] pending = s_PendingDestroys.ToArray();
-			s_PendingDestroys.Clear();
-			foreach (PendingDestroy p in pending)
+			foreach (PendingDestroy p in TakeAll(s_PendingDestroys))
 			{
 				if (all || p.Due <= Time.time)
 					DestroyNow(p.Target);
@@ -749,12 +702,8 @@ namespace UnityEngine
 				table.Start = FindMessage(type, "Start", null);
 				table.Update = FindMessage(type, "Update", null);
 				table.LateUpdate = FindMessage(type, "LateUpdate", null);
-				table.FixedUpdate = FindMessage(type, "FixedUpdate", null);
 				table.OnDisable = FindMessage(type, "OnDisable", null);
 				table.OnDestroy = FindMessage(type, "OnDestroy", null);
-				table.OnApplicationPause = FindMessage(type, "OnApplicationPause", typeof(bool));
-				table.OnApplicationFocus = FindMessage(type, "OnApplicationFocus", typeof(bool));
-				table.OnApplicationQuit = FindMessage(type, "OnApplicationQuit", null);
 				s_Messages[type] = table;
 			}
 			return table;

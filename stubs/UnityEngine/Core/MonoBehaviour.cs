@@ -15,8 +15,6 @@ namespace UnityEngine
 		internal bool m_StartQueued;
 		internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
 
-		public bool useGUILayout { get; set; }
-
 		public static void print(object message)
 		{
 			Debug.Log(message);
@@ -148,11 +146,6 @@ namespace UnityEngine
 	{
 	}
 
-	/// <summary>Resumes a coroutine on the next frame (there is no separate physics step here).</summary>
-	public sealed class WaitForFixedUpdate : YieldInstruction
-	{
-	}
-
 	/// <summary>A yield instruction that keeps the coroutine waiting while keepWaiting is true.</summary>
 	public abstract class CustomYieldInstruction : IEnumerator
 	{
@@ -248,8 +241,6 @@ namespace UnityEngine
 		}
 
 		public int priority { get; set; }
-
-		public bool allowSceneActivation { get; set; }
 
 		public event Action<AsyncOperation> completed
 		{

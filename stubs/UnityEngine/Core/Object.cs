@@ -45,11 +45,6 @@ namespace UnityEngine
 
 		public HideFlags hideFlags { get; set; }
 
-		public int GetInstanceID()
-		{
-			return m_InstanceId;
-		}
-
 		/// <summary>True while the object has not been destroyed.</summary>
 		internal bool IsAlive
 		{

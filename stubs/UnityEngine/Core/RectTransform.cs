@@ -32,10 +32,6 @@ namespace UnityEngine
 		{
 		}
 
-		public delegate void ReapplyDrivenProperties(RectTransform driven);
-
-		public static event ReapplyDrivenProperties reapplyDrivenProperties;
-
 		/// <summary>The parent's rect, or an empty one at the origin when the parent is not a RectTransform.</summary>
 		Rect ParentRect
 		{
@@ -199,12 +195,6 @@ namespace UnityEngine
 			Matrix4x4 m = localToWorldMatrix;
 			for (int i = 0; i < 4; i++)
 				fourCornersArray[i] = m.MultiplyPoint3x4(fourCornersArray[i]);
-		}
-
-		public void ForceUpdateRectTransforms()
-		{
-			if (reapplyDrivenProperties != null)
-				reapplyDrivenProperties(this);
 		}
 	}
 }

@@ -37,16 +37,6 @@ namespace UnityEngine
 			get { return s_Time; }
 		}
 
-		public static float unscaledTime
-		{
-			get { return s_UnscaledTime; }
-		}
-
-		public static float timeSinceLevelLoad
-		{
-			get { return s_Time; }
-		}
-
 		/// <summary>Real (wall-clock) seconds since the engine started.</summary>
 		public static float realtimeSinceStartup
 		{
@@ -63,8 +53,6 @@ namespace UnityEngine
 			get { return s_TimeScale; }
 			set { s_TimeScale = value < 0f ? 0f : value; }
 		}
-
-		public static float fixedDeltaTime { get; set; } = 0.02f;
 
 		public static float fixedTime
 		{

@@ -19,14 +19,6 @@ namespace UnityEngine.Events
                 mListeners.Add(d);
         }
 
-        protected void RemoveDelegate(Delegate d)
-        {
-            if (d == null)
-                return;
-            // Remove every registration of this delegate, as Unity does.
-            mListeners.RemoveAll(x => x.Equals(d));
-        }
-
         /// <summary>Snapshot of the listeners, so a listener may add/remove listeners while invoked.</summary>
         protected Delegate[] GetDelegates()
         {

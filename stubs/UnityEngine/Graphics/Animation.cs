@@ -104,8 +104,6 @@ namespace UnityEngine
 
         public AnimationClip clip { get; set; }
 
-        public bool playAutomatically { get; set; } = true;
-
         public WrapMode wrapMode { get; set; } = WrapMode.Default;
 
         public AnimationState this[string name]
@@ -119,11 +117,6 @@ namespace UnityEngine
                 }
                 return null;
             }
-        }
-
-        public int GetClipCount()
-        {
-            return mStates.Count;
         }
 
         public bool isPlaying
@@ -143,19 +136,6 @@ namespace UnityEngine
         {
             var s = this[name];
             return s != null && s.IsPlaying;
-        }
-
-        public void AddClip(AnimationClip clip, string newName)
-        {
-            RemoveClip(newName);
-            mStates.Add(new AnimationState(this, clip, newName));
-            if (this.clip == null)
-                this.clip = clip;
-        }
-
-        public void RemoveClip(string clipName)
-        {
-            mStates.RemoveAll(s => s.name == clipName);
         }
 
         public AnimationClip GetClip(string name)

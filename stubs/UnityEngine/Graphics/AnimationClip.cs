@@ -23,10 +23,6 @@ namespace UnityEngine
     {
         public string functionName { get; set; } = "";
         public float time { get; set; }
-        public string stringParameter { get; set; } = "";
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
-        public Object objectReferenceParameter { get; set; }
     }
 
     /// <summary>A clip: its length, wrap mode and events (no curves are kept).</summary>
@@ -35,8 +31,6 @@ namespace UnityEngine
         private readonly List<AnimationEvent> mEvents = new List<AnimationEvent>();
 
         public float length { get; set; } = 1f;
-
-        public float frameRate { get; set; } = 60f;
 
         public WrapMode wrapMode { get; set; } = WrapMode.Default;
 
@@ -52,12 +46,6 @@ namespace UnityEngine
                     mEvents.AddRange(value);
                 mEvents.Sort((a, b) => a.time.CompareTo(b.time));
             }
-        }
-
-        public void AddEvent(AnimationEvent evt)
-        {
-            mEvents.Add(evt);
-            mEvents.Sort((a, b) => a.time.CompareTo(b.time));
         }
     }
 }

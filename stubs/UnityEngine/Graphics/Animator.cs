@@ -26,20 +26,6 @@ namespace UnityEngine
 
         public float speed { get; set; } = 1f;
 
-        public bool applyRootMotion { get; set; }
-
-        public AnimatorCullingMode cullingMode { get; set; }
-
-        public RuntimeAnimatorController runtimeAnimatorController
-        {
-            get { return mController; }
-            set
-            {
-                mController = value;
-                mLayers.Clear();
-            }
-        }
-
         /// <summary>Bound to a controller on an active, enabled object.</summary>
         public bool isInitialized => mController != null && isActiveAndEnabled;
 
@@ -300,12 +286,5 @@ namespace UnityEngine
                 Debug.LogException(e);
             }
         }
-    }
-
-    public enum AnimatorCullingMode
-    {
-        AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2,
     }
 }

@@ -47,26 +47,11 @@ namespace UnityEngine
         internal float mSpeed;
         internal bool mLoop;
 
-        public int fullPathHash => mFullPathHash;
-        public int shortNameHash => mShortNameHash;
         public int nameHash => mFullPathHash;
-        public int tagHash => mTagHash;
         public float normalizedTime => mNormalizedTime;
         public float length => mLength;
         public float speed => mSpeed;
-        public float speedMultiplier => 1f;
         public bool loop => mLoop;
-
-        public bool IsName(string name)
-        {
-            int h = Animator.StringToHash(name);
-            return h == mFullPathHash || h == mShortNameHash;
-        }
-
-        public bool IsTag(string tag)
-        {
-            return Animator.StringToHash(tag) == mTagHash;
-        }
     }
 
     public struct AnimatorClipInfo
@@ -101,36 +86,6 @@ namespace UnityEngine
         public readonly List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
         public readonly List<AnimatorState> states = new List<AnimatorState>();
         public int layerCount = 1;
-
-        public AnimationClip[] animationClips
-        {
-            get
-            {
-                var clips = new List<AnimationClip>();
-                foreach (var s in states)
-                {
-                    if (s.motion != null && !clips.Contains(s.motion))
-                        clips.Add(s.motion);
-                }
-                return clips.ToArray();
-            }
-        }
-
-        public AnimatorControllerParameter AddParameter(string name, AnimatorControllerParameterType type)
-        {
-            var p = new AnimatorControllerParameter { name = name, type = type };
-            parameters.Add(p);
-            return p;
-        }
-
-        public AnimatorState AddState(string name, int layer = 0, AnimationClip motion = null)
-        {
-            var s = new AnimatorState { name = name, layer = layer, motion = motion };
-            states.Add(s);
-            if (layer >= layerCount)
-                layerCount = layer + 1;
-            return s;
-        }
     }
 
     /// <summary>Script on an animator state: told when the state is entered, updated and left.</summary>
@@ -139,7 +94,5 @@ namespace UnityEngine
         public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
         public virtual void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
         public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateMove(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateIK(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
     }
 }

@@ -8,8 +8,6 @@ namespace UnityEngine
         public int samples { get; set; }
 
         public int channels { get; set; } = 1;
-
-        public int frequency { get; set; } = 44100;
     }
 
     public sealed class AudioListener : Behaviour

@@ -16,31 +16,6 @@ namespace UnityEngine
         public float planeDistance { get; set; } = 100f;
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public bool pixelPerfect { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-
-        /// <summary>The top-most enabled canvas above (or at) this one.</summary>
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas root = this;
-                for (Transform t = transform.parent; t != null; t = t.parent)
-                {
-                    var c = t.GetComponent<Canvas>();
-                    if (c != null && c.enabled)
-                        root = c;
-                }
-                return root;
-            }
-        }
-
-        public bool isRootCanvas => rootCanvas == this;
-
-        public static void ForceUpdateCanvases()
-        {
-        }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -62,8 +37,6 @@ namespace UnityEngine
     {
         private float mAlpha = 1f;
         private Color mColor = Color.white;
-
-        public bool cull { get; set; }
 
         public void SetAlpha(float alpha)
         {

@@ -49,11 +49,6 @@ namespace UnityEngine
 
         public static string[] names { get; } = { "Fastest", "Fast", "Simple", "Good", "Beautiful", "Fantastic" };
 
-        public static int GetQualityLevel()
-        {
-            return sLevel;
-        }
-
         public static void SetQualityLevel(int index)
         {
             SetQualityLevel(index, true);

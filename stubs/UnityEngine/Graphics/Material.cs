@@ -55,18 +55,6 @@ namespace UnityEngine
             set { SetTexture(sMainTexId, value); }
         }
 
-        public Vector2 mainTextureOffset
-        {
-            get { return GetTextureOffset(sMainTexId); }
-            set { SetTextureOffset(sMainTexId, value); }
-        }
-
-        public Vector2 mainTextureScale
-        {
-            get { return GetTextureScale(sMainTexId); }
-            set { SetTextureScale(sMainTexId, value); }
-        }
-
         public string[] shaderKeywords
         {
             get { return mKeywords.ToArray(); }

@@ -26,23 +26,6 @@ namespace UnityEngine
         SkinnedMeshRenderer = 14,
     }
 
-    public enum ParticleSystemCurveMode
-    {
-        Constant = 0,
-        Curve = 1,
-        TwoCurves = 2,
-        TwoConstants = 3,
-    }
-
-    public enum ParticleSystemGradientMode
-    {
-        Color = 0,
-        Gradient = 1,
-        TwoColors = 2,
-        TwoGradients = 3,
-        RandomColor = 4,
-    }
-
     public sealed class ParticleSystemRenderer : Renderer
     {
     }
@@ -51,47 +34,12 @@ namespace UnityEngine
     {
         public struct MinMaxCurve
         {
-            private ParticleSystemCurveMode mMode;
-            private float mMin;
-            private float mMax;
-
             public MinMaxCurve(float constant)
             {
-                mMode = ParticleSystemCurveMode.Constant;
-                mMin = constant;
-                mMax = constant;
+                this.constant = constant;
             }
 
-            public MinMaxCurve(float min, float max)
-            {
-                mMode = ParticleSystemCurveMode.TwoConstants;
-                mMin = min;
-                mMax = max;
-            }
-
-            public ParticleSystemCurveMode mode
-            {
-                get { return mMode; }
-                set { mMode = value; }
-            }
-
-            public float constant
-            {
-                get { return mMax; }
-                set { mMax = value; mMin = value; }
-            }
-
-            public float constantMin
-            {
-                get { return mMin; }
-                set { mMin = value; }
-            }
-
-            public float constantMax
-            {
-                get { return mMax; }
-                set { mMax = value; }
-            }
+            public float constant { get; set; }
 
             public static implicit operator MinMaxCurve(float constant)
             {
@@ -101,47 +49,12 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            private ParticleSystemGradientMode mMode;
-            private Color mMin;
-            private Color mMax;
-
             public MinMaxGradient(Color color)
             {
-                mMode = ParticleSystemGradientMode.Color;
-                mMin = color;
-                mMax = color;
+                this.color = color;
             }
 
-            public MinMaxGradient(Color min, Color max)
-            {
-                mMode = ParticleSystemGradientMode.TwoColors;
-                mMin = min;
-                mMax = max;
-            }
-
-            public ParticleSystemGradientMode mode
-            {
-                get { return mMode; }
-                set { mMode = value; }
-            }
-
-            public Color color
-            {
-                get { return mMax; }
-                set { mMax = value; mMin = value; }
-            }
-
-            public Color colorMin
-            {
-                get { return mMin; }
-                set { mMin = value; }
-            }
-
-            public Color colorMax
-            {
-                get { return mMax; }
-                set { mMax = value; }
-            }
+            public Color color { get; set; }
 
             public static implicit operator MinMaxGradient(Color color)
             {
@@ -171,18 +84,6 @@ namespace UnityEngine
                 set { mSystem.mLoop = value; }
             }
 
-            public bool playOnAwake
-            {
-                get { return mSystem.mPlayOnAwake; }
-                set { mSystem.mPlayOnAwake = value; }
-            }
-
-            public MinMaxCurve startLifetime
-            {
-                get { return mSystem.mStartLifetime; }
-                set { mSystem.mStartLifetime = value; }
-            }
-
             public MinMaxCurve startSpeed
             {
                 get { return mSystem.mStartSpeed; }
@@ -195,28 +96,10 @@ namespace UnityEngine
                 set { mSystem.mStartSize = value; }
             }
 
-            public MinMaxCurve startDelay
-            {
-                get { return mSystem.mStartDelay; }
-                set { mSystem.mStartDelay = value; }
-            }
-
             public MinMaxGradient startColor
             {
                 get { return mSystem.mStartColor; }
                 set { mSystem.mStartColor = value; }
-            }
-
-            public float simulationSpeed
-            {
-                get { return mSystem.mSimulationSpeed; }
-                set { mSystem.mSimulationSpeed = value; }
-            }
-
-            public int maxParticles
-            {
-                get { return mSystem.mMaxParticles; }
-                set { mSystem.mMaxParticles = value; }
             }
         }
 
@@ -233,12 +116,6 @@ namespace UnityEngine
             {
                 get { return mSystem.mEmissionEnabled; }
                 set { mSystem.mEmissionEnabled = value; }
-            }
-
-            public MinMaxCurve rateOverTime
-            {
-                get { return mSystem.mRateOverTime; }
-                set { mSystem.mRateOverTime = value; }
             }
         }
 
@@ -274,12 +151,6 @@ namespace UnityEngine
                 get { return mSystem.mShapeSkinnedMeshRenderer; }
                 set { mSystem.mShapeSkinnedMeshRenderer = value; }
             }
-
-            public MeshRenderer meshRenderer
-            {
-                get { return mSystem.mShapeMeshRenderer; }
-                set { mSystem.mShapeMeshRenderer = value; }
-            }
         }
 
         private float mDuration = 5f;
@@ -291,14 +162,11 @@ namespace UnityEngine
         private MinMaxCurve mStartDelay = 0f;
         private MinMaxGradient mStartColor = Color.white;
         private float mSimulationSpeed = 1f;
-        private int mMaxParticles = 1000;
         private bool mEmissionEnabled = true;
-        private MinMaxCurve mRateOverTime = 10f;
         private bool mShapeEnabled = true;
         private ParticleSystemShapeType mShapeType = ParticleSystemShapeType.Cone;
         private float mShapeRadius = 1f;
         private SkinnedMeshRenderer mShapeSkinnedMeshRenderer;
-        private MeshRenderer mShapeMeshRenderer;
 
         private enum PlayState
         {
@@ -368,8 +236,6 @@ namespace UnityEngine
                 return mState == PlayState.Playing && IsAlive(false);
             }
         }
-
-        public bool isStopped => !isPlaying && !isPaused;
 
         public bool isPaused
         {
@@ -463,7 +329,7 @@ namespace UnityEngine
                     return true;
                 if (ps.Emitting)
                     return true;
-                float life = ps.mStartLifetime.constantMax / Math.Max(1e-6f, ps.mSimulationSpeed);
+                float life = ps.mStartLifetime.constant / Math.Max(1e-6f, ps.mSimulationSpeed);
                 if (ps.mEmissionEnabled && Time.time - ps.LastEmitTime < life)
                     return true;
             }

@@ -21,8 +21,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
 
-        public bool isTrigger { get; set; }
-
         /// <summary>The world-space box around the collider.</summary>
         public virtual Bounds bounds
         {
@@ -224,8 +222,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 1 << 2;
 
         private static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask)
         {

@@ -65,16 +65,5 @@ namespace UnityEngine
             worldPoint = ray.GetPoint(enter);
             return true;
         }
-
-        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
-        {
-            localPoint = Vector2.zero;
-            Vector3 world;
-            if (!ScreenPointToWorldPointInRectangle(rect, screenPoint, cam, out world))
-                return false;
-            Vector3 local = rect.InverseTransformPoint(world);
-            localPoint = new Vector2(local.x, local.y);
-            return true;
-        }
     }
 }

@@ -19,11 +19,6 @@ namespace UnityEngine
 
         public int sortingOrder { get; set; }
 
-        public string sortingLayerName { get; set; } = "Default";
-
-        /// <summary>Visible when enabled on an active object (nothing is culled: no camera draws here).</summary>
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
-
         /// <summary>World bounds: the renderer's position with the scale of its transform (no mesh is drawn).</summary>
         public Bounds bounds
         {
@@ -128,8 +123,6 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
 
         public Mesh sharedMesh { get; set; }
-
-        public Transform rootBone { get; set; }
     }
 
     public class SpriteRenderer : Renderer
@@ -137,10 +130,6 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
 
         public Color color { get; set; } = Color.white;
-
-        public bool flipX { get; set; }
-
-        public bool flipY { get; set; }
     }
 
     public class LineRenderer : Renderer
@@ -159,8 +148,6 @@ namespace UnityEngine
             }
         }
 
-        public bool useWorldSpace { get; set; } = true;
-
         public float startWidth { get; set; } = 1f;
 
         public float endWidth { get; set; } = 1f;
@@ -172,11 +159,6 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position)
         {
             mPositions[index] = position;
-        }
-
-        public Vector3 GetPosition(int index)
-        {
-            return mPositions[index];
         }
 
         public void SetPositions(Vector3[] positions)

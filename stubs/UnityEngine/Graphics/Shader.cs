@@ -54,12 +54,6 @@ namespace UnityEngine
             return id;
         }
 
-        /// <summary>The name a property id was made from (stand-in helper).</summary>
-        internal static string IDToProperty(int id)
-        {
-            return id >= 0 && id < sPropertyNames.Count ? sPropertyNames[id] : null;
-        }
-
         public static void SetGlobalTexture(string name, Texture value) { sGlobalTextures[PropertyToID(name)] = value; }
         public static void SetGlobalTexture(int nameID, Texture value) { sGlobalTextures[nameID] = value; }
 

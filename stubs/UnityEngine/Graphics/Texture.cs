@@ -10,18 +10,7 @@ namespace UnityEngine
 
         public virtual int height { get; set; }
 
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-
-        public int anisoLevel { get; set; } = 1;
-    }
-
-    public enum FilterMode
-    {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2,
     }
 
     public enum TextureWrapMode
@@ -141,10 +130,6 @@ namespace UnityEngine
         public RenderTextureFormat format { get; set; }
 
         public RenderTextureReadWrite readWrite { get; private set; }
-
-        public int antiAliasing { get; set; } = 1;
-
-        public bool useMipMap { get; set; }
 
         internal bool IsTemporary { get; private set; }
 

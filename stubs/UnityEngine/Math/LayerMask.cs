@@ -37,14 +37,6 @@ namespace UnityEngine
 			return m;
 		}
 
-		/// <summary>Names a user layer (8..31), as the project's tag manager would.</summary>
-		public static void SetLayerName(int layer, string layerName)
-		{
-			if (layer < 0 || layer > 31)
-				throw new ArgumentOutOfRangeException("layer");
-			s_Names[layer] = layerName;
-		}
-
 		/// <summary>The layer's index, or -1 for a name no layer has.</summary>
 		public static int NameToLayer(string layerName)
 		{
@@ -54,25 +46,6 @@ namespace UnityEngine
 					return i;
 			}
 			return -1;
-		}
-
-		public static string LayerToName(int layer)
-		{
-			if (layer < 0 || layer > 31)
-				return "";
-			return s_Names[layer] ?? "";
-		}
-
-		public static int GetMask(params string[] layerNames)
-		{
-			int mask = 0;
-			foreach (string n in layerNames)
-			{
-				int layer = NameToLayer(n);
-				if (layer != -1)
-					mask |= 1 << layer;
-			}
-			return mask;
 		}
 	}
 }

@@ -30,24 +30,6 @@ namespace UnityEngine
 			return st;
 		}
 
-		public static State state
-		{
-			get { return s_State; }
-			set { s_State = value; }
-		}
-
-		public static void InitState(int seed)
-		{
-			s_State = Seeded(seed);
-		}
-
-		[Obsolete("Use InitState")]
-		public static int seed
-		{
-			get { return (int)s_State.s0; }
-			set { InitState(value); }
-		}
-
 		static uint NextUInt()
 		{
 			uint t = s_State.s0;
@@ -84,58 +66,6 @@ namespace UnityEngine
 			}
 			uint range = (uint)(max - min);
 			return min + (int)(NextUInt() % range);
-		}
-
-		public static Vector2 insideUnitCircle
-		{
-			get
-			{
-				float angle = value * Mathf.PI * 2f;
-				float r = Mathf.Sqrt(value);
-				return new Vector2(Mathf.Cos(angle) * r, Mathf.Sin(angle) * r);
-			}
-		}
-
-		public static Vector3 onUnitSphere
-		{
-			get
-			{
-				float z = Range(-1f, 1f);
-				float angle = value * Mathf.PI * 2f;
-				float r = Mathf.Sqrt(1f - z * z);
-				return new Vector3(Mathf.Cos(angle) * r, Mathf.Sin(angle) * r, z);
-			}
-		}
-
-		public static Vector3 insideUnitSphere
-		{
-			get { return onUnitSphere * Mathf.Pow(value, 1f / 3f); }
-		}
-
-		public static Quaternion rotation
-		{
-			get
-			{
-				Quaternion q = new Quaternion(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-				return q.normalized;
-			}
-		}
-
-		public static Quaternion rotationUniform
-		{
-			get { return rotation; }
-		}
-
-		public static Color ColorHSV()
-		{
-			return ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-		}
-
-		public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax)
-		{
-			Color c = Color.HSVToRGB(Mathf.Lerp(hueMin, hueMax, value), Mathf.Lerp(saturationMin, saturationMax, value), Mathf.Lerp(valueMin, valueMax, value), true);
-			c.a = Mathf.Lerp(alphaMin, alphaMax, value);
-			return c;
 		}
 	}
 }

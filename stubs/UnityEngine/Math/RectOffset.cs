@@ -25,28 +25,6 @@ namespace UnityEngine
 		public int top { get; set; }
 		public int bottom { get; set; }
 
-		public int horizontal
-		{
-			get { return left + right; }
-		}
-
-		public int vertical
-		{
-			get { return top + bottom; }
-		}
-
-		/// <summary>The rect grown by the insets.</summary>
-		public Rect Add(Rect rect)
-		{
-			return new Rect(rect.x - left, rect.y - top, rect.width + left + right, rect.height + top + bottom);
-		}
-
-		/// <summary>The rect shrunk by the insets.</summary>
-		public Rect Remove(Rect rect)
-		{
-			return new Rect(rect.x + left, rect.y + top, rect.width - left - right, rect.height - top - bottom);
-		}
-
 		public override string ToString()
 		{
 			return "RectOffset (l:" + left + " r:" + right + " t:" + top + " b:" + bottom + ")";

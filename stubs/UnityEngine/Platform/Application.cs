@@ -27,23 +27,6 @@ namespace UnityEngine
 		ReachableViaLocalAreaNetwork = 2,
 	}
 
-	/// <summary>The language of the device.</summary>
-	public enum SystemLanguage
-	{
-		English = 10,
-		French = 14,
-		German = 15,
-		Italian = 21,
-		Japanese = 22,
-		Korean = 23,
-		Portuguese = 28,
-		Russian = 30,
-		Spanish = 34,
-		ChineseSimplified = 40,
-		ChineseTraditional = 41,
-		Unknown = 42,
-	}
-
 	/// <summary>Facts about the running player, and quitting it.</summary>
 	public static class Application
 	{
@@ -65,21 +48,6 @@ namespace UnityEngine
 			{
 				lock (s_LogLock)
 					s_LogHandlers -= value;
-			}
-		}
-
-		/// <summary>Raised for each log message on whatever thread logged it.</summary>
-		public static event LogCallback logMessageReceivedThreaded
-		{
-			add
-			{
-				lock (s_LogLock)
-					s_LogHandlersThreaded += value;
-			}
-			remove
-			{
-				lock (s_LogLock)
-					s_LogHandlersThreaded -= value;
 			}
 		}
 
@@ -133,15 +101,6 @@ namespace UnityEngine
 			get { return true; }
 		}
 
-		public static bool isMobilePlatform
-		{
-			get { return platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer; }
-		}
-
-		public static bool isFocused { get; internal set; } = true;
-
-		public static bool runInBackground { get; set; }
-
 		/// <summary>Network reachability; the host can set NotReachable to play offline.</summary>
 		public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
 
@@ -152,15 +111,6 @@ namespace UnityEngine
 		public static string identifier { get; set; } = "com.example.game";
 
 		public static string productName { get; set; } = "Game";
-
-		public static string companyName { get; set; } = "";
-
-		public static string unityVersion
-		{
-			get { return "2017.4.0f1"; }
-		}
-
-		public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
 
 		/// <summary>Writable per-user folder; Engine.PersistentDataPath, else a folder under the temp directory.</summary>
 		public static string persistentDataPath
@@ -173,16 +123,6 @@ namespace UnityEngine
 					path = Path.Combine(Path.GetTempPath(), "unity-standin", "persistent");
 					Engine.PersistentDataPath = path;
 				}
-				Directory.CreateDirectory(path);
-				return path;
-			}
-		}
-
-		public static string temporaryCachePath
-		{
-			get
-			{
-				string path = Path.Combine(persistentDataPath, "cache");
 				Directory.CreateDirectory(path);
 				return path;
 			}

@@ -21,11 +21,6 @@ namespace UnityEngine
 	{
 		static readonly object s_Lock = new object();
 
-		public static bool isDebugBuild
-		{
-			get { return true; }
-		}
-
 		/// <summary>When false, nothing is written to the console (handlers still get the messages).</summary>
 		public static bool consoleOutput { get; set; } = true;
 
@@ -175,12 +170,6 @@ namespace UnityEngine
 				Write(LogType.Assert, Text(message), CurrentStack());
 		}
 
-		public static void AssertFormat(bool condition, string format, params object[] args)
-		{
-			if (!condition)
-				Write(LogType.Assert, string.Format(format, args), CurrentStack());
-		}
-
 		public static void DrawLine(Vector3 start, Vector3 end)
 		{
 		}
@@ -194,22 +183,6 @@ namespace UnityEngine
 		}
 
 		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest)
-		{
-		}
-
-		public static void DrawRay(Vector3 start, Vector3 dir)
-		{
-		}
-
-		public static void DrawRay(Vector3 start, Vector3 dir, Color color)
-		{
-		}
-
-		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration)
-		{
-		}
-
-		public static void Break()
 		{
 		}
 	}

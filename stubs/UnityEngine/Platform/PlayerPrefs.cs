@@ -202,15 +202,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static void DeleteAll()
-		{
-			lock (s_Lock)
-			{
-				Values.Clear();
-				s_Dirty = true;
-			}
-		}
-
 		/// <summary>Writes the values to the file.</summary>
 		public static void Save()
 		{

@@ -51,13 +51,6 @@ namespace UnityEngine
 
 		public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
 
-		public static int sleepTimeout { get; set; }
-
-		public static Rect safeArea
-		{
-			get { return new Rect(0f, 0f, s_Width, s_Height); }
-		}
-
 		public static Resolution currentResolution
 		{
 			get

@@ -28,8 +28,6 @@ namespace UnityEngine
 	/// <summary>Facts about the device the player runs on.</summary>
 	public static class SystemInfo
 	{
-		public const string unsupportedIdentifier = "n/a";
-
 		public static string operatingSystem
 		{
 			get { return RuntimeInformation.OSDescription; }
@@ -64,34 +62,9 @@ namespace UnityEngine
 			get { return DeviceType.Desktop; }
 		}
 
-		/// <summary>A stable id for this machine (from /etc/machine-id where there is one).</summary>
-		public static string deviceUniqueIdentifier
-		{
-			get
-			{
-				try
-				{
-					if (File.Exists("/etc/machine-id"))
-						return File.ReadAllText("/etc/machine-id").Trim();
-				}
-				catch (IOException)
-				{
-				}
-				catch (UnauthorizedAccessException)
-				{
-				}
-				return unsupportedIdentifier;
-			}
-		}
-
 		public static string processorType
 		{
 			get { return RuntimeInformation.ProcessArchitecture.ToString(); }
-		}
-
-		public static int processorCount
-		{
-			get { return Environment.ProcessorCount; }
 		}
 
 		/// <summary>Not told by the OS through this API: 0.</summary>
@@ -139,13 +112,6 @@ namespace UnityEngine
 		public static int graphicsShaderLevel { get { return 0; } }
 		public static int maxTextureSize { get { return 0; } }
 		public static bool supportsImageEffects { get { return false; } }
-		public static bool supportsRenderTextures { get { return false; } }
-		public static bool supportsShadows { get { return false; } }
-		public static bool supportsInstancing { get { return false; } }
-		public static bool supportsComputeShaders { get { return false; } }
-		public static bool supportsGyroscope { get { return false; } }
-		public static bool supportsAccelerometer { get { return false; } }
-		public static bool supportsVibration { get { return false; } }
 	}
 }
 

@@ -78,11 +78,6 @@ namespace UnityEngine
 			get { return m_Done ? 1f : 0f; }
 		}
 
-		public float uploadProgress
-		{
-			get { return m_Done ? 1f : 0f; }
-		}
-
 		public int bytesDownloaded
 		{
 			get { return (int)Interlocked.Read(ref m_BytesDownloaded); }
@@ -441,17 +436,6 @@ namespace UnityEngine
 			return null;
 		}
 
-		public static AssetBundle LoadFromMemory(byte[] binary)
-		{
-			Debug.LogError("Unable to read header from archive in memory.");
-			return null;
-		}
-
-		public bool isStreamedSceneAssetBundle
-		{
-			get { return false; }
-		}
-
 		public bool Contains(string name)
 		{
 			foreach (Object o in m_Assets)
@@ -540,28 +524,6 @@ namespace UnityEngine
 			}
 			return list.ToArray();
 		}
-
-		public AssetBundleRequest LoadAllAssetsAsync()
-		{
-			AssetBundleRequest r = new AssetBundleRequest();
-			r.m_AllAssets = LoadAllAssets();
-			Engine.CompleteNextFrame(r);
-			return r;
-		}
-
-		public void Unload(bool unloadAllLoadedObjects)
-		{
-			if (unloadAllLoadedObjects)
-			{
-				foreach (Object o in m_Assets)
-				{
-					if (!ReferenceEquals(o, null))
-						Object.DestroyImmediate(o);
-				}
-			}
-			m_Assets.Clear();
-			Object.DestroyImmediate(this);
-		}
 	}
 
 	/// <summary>An asynchronous load from an AssetBundle.</summary>
@@ -572,11 +534,6 @@ namespace UnityEngine
 		public Object asset
 		{
 			get { return m_AllAssets.Length > 0 ? m_AllAssets[0] : null; }
-		}
-
-		public Object[] allAssets
-		{
-			get { return m_AllAssets; }
 		}
 	}
 }

@@ -27,8 +27,6 @@ namespace UnityEngine.UI
             set { mMaterial = value; }
         }
 
-        public virtual Material materialForRendering => material;
-
         public virtual Texture mainTexture => null;
 
         public RectTransform rectTransform => transform as RectTransform;
@@ -48,11 +46,6 @@ namespace UnityEngine.UI
                 return cr;
             }
         }
-
-        public virtual void SetAllDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
 
         /// <summary>Builds the graphic's mesh into the helper; nothing is drawn here, so the mesh stays empty.</summary>
         protected virtual void OnPopulateMesh(VertexHelper vh)
@@ -99,6 +92,5 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 }

@@ -8,18 +8,11 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         [Serializable]
-        public class SubmitEvent : UnityEvent<string>
-        {
-        }
-
-        [Serializable]
         public class OnChangeEvent : UnityEvent<string>
         {
         }
 
         private string mText = "";
-
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 

@@ -5,8 +5,6 @@ namespace UnityEngine.UI
 {
     public class Mask : UIBehaviour
     {
-        public bool showMaskGraphic { get; set; } = true;
-
         public RectTransform rectTransform => transform as RectTransform;
     }
 

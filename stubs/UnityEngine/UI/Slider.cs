@@ -20,8 +20,6 @@ namespace UnityEngine.UI
 
         public RectTransform fillRect { get; set; }
 
-        public RectTransform handleRect { get; set; }
-
         public bool wholeNumbers { get; set; }
 
         public float minValue

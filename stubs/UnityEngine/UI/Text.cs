@@ -20,15 +20,7 @@ namespace UnityEngine.UI
 
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
 
-        public bool supportRichText { get; set; } = true;
-
-        public bool resizeTextForBestFit { get; set; }
-
         public float lineSpacing { get; set; } = 1f;
-
-        public HorizontalWrapMode horizontalOverflow { get; set; }
-
-        public VerticalWrapMode verticalOverflow { get; set; }
 
         private string[] Lines => mText.Split('\n');
 
@@ -44,18 +36,6 @@ namespace UnityEngine.UI
         }
 
         public float preferredHeight => Lines.Length * fontSize * lineSpacing;
-    }
-
-    public enum HorizontalWrapMode
-    {
-        Wrap = 0,
-        Overflow = 1,
-    }
-
-    public enum VerticalWrapMode
-    {
-        Truncate = 0,
-        Overflow = 1,
     }
 }
 

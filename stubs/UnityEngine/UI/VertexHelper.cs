@@ -10,10 +10,6 @@ namespace UnityEngine.UI
         private readonly List<Vector3> mPositions = new List<Vector3>();
         private readonly List<int> mIndices = new List<int>();
 
-        public int currentVertCount => mPositions.Count;
-
-        public int currentIndexCount => mIndices.Count;
-
         public void Clear()
         {
             mPositions.Clear();

@@ -871,7 +871,7 @@ namespace EVVONEX.Core {
 			return TryParseEnumOpt(str, ref value, ignoreCase);
 		}
 
-		public static bool TryParseEnumOpt<TEnum>(string str, ref TEnum value, bool ignoreCase=true) where TEnum : struct, IComparable, IFormattable, IConvertible {
+		public static bool TryParseEnumOpt<TEnum>(this string str, ref TEnum value, bool ignoreCase=true) where TEnum : struct, IComparable, IFormattable, IConvertible {
 			if (string.IsNullOrEmpty(str)) {
 				return false;
 			}

@@ -86,12 +86,6 @@ namespace EVVONEX.Unity
 		{
 		}
 
-		public List<BundleEntry> bundles { get { return _bundles; } }
-
-		public List<PackageEntry> packages { get { return _packages; } }
-
-		public List<DownloadGroup> groups { get { return _groups; } }
-
 		/// <summary>
 		/// Reads a manifest, replacing what this one held. Throws FormatException when the text is
 		/// not a manifest object.

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace EVVONEX.Unity
 {
@@ -31,32 +30,8 @@ namespace EVVONEX.Unity
 
 		public bool isDone { get { return status != AssetRequestStatus.Active; } }
 
-		/// <summary>Requests that finished Succeeded.</summary>
-		public int numSucceeded { get; private set; }
-
-		/// <summary>Requests that finished Failed or Canceled.</summary>
-		public int numFailed { get; private set; }
-
-		/// <summary>The errors of the requests that did not succeed.</summary>
-		public List<string> errors
-		{
-			get
-			{
-				var result = new List<string>();
-				for (int i = 0; i < requests.Length; ++i)
-				{
-					var req = requests[i];
-					if (req != null && req.status != AssetRequestStatus.Succeeded && !string.IsNullOrEmpty(req.error))
-					{
-						result.Add(req.error);
-					}
-				}
-				return result;
-			}
-		}
-
 		/// <summary>
-		/// Counts the finished requests and finishes the wait when they are all done (or, with
+		/// Counts the unfinished and failed requests and finishes the wait when they are all done (or, with
 		/// cancelOnFailure, when one has failed). Null entries count as succeeded.
 		/// </summary>
 		public void Update()
@@ -66,7 +41,6 @@ namespace EVVONEX.Unity
 				return;
 			}
 
-			int succeeded = 0;
 			int failed = 0;
 			int pending = 0;
 			for (int i = 0; i < requests.Length; ++i)
@@ -74,9 +48,9 @@ namespace EVVONEX.Unity
 				var req = requests[i];
 				if (req == null || req.status == AssetRequestStatus.Succeeded)
 				{
-					succeeded++;
+					continue;
 				}
-				else if (req.status == AssetRequestStatus.Failed || req.status == AssetRequestStatus.Canceled)
+				if (req.status == AssetRequestStatus.Failed || req.status == AssetRequestStatus.Canceled)
 				{
 					failed++;
 				}
@@ -85,8 +59,6 @@ namespace EVVONEX.Unity
 					pending++;
 				}
 			}
-			numSucceeded = succeeded;
-			numFailed = failed;
 
 			if (failed > 0 && cancelOnFailure && pending > 0)
 			{

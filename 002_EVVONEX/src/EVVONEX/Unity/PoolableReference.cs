@@ -9,15 +9,6 @@ namespace EVVONEX.Unity
 	{
 		private T mReference;
 
-		public PoolableReference()
-		{
-		}
-
-		public PoolableReference(T reference)
-		{
-			Set(reference);
-		}
-
 		/// <summary>
 		/// The object, or null when none is set or it has been destroyed (then the reference is
 		/// dropped as well).

@@ -47,11 +47,6 @@ namespace EVVONEX.Core.Collections
 			}
 		}
 
-		public void Set(int index, bool value)
-		{
-			this[index] = value;
-		}
-
 		/// <summary>
 		/// The enum's integer value is the bit index.
 		/// </summary>
@@ -71,11 +66,6 @@ namespace EVVONEX.Core.Collections
 			}
 		}
 
-		public bool Test(int index)
-		{
-			return this[index];
-		}
-
 		public bool Test<TEnum>(TEnum index) where TEnum : struct, IConvertible
 		{
 			return this[index.ToInt32(null)];
@@ -84,11 +74,6 @@ namespace EVVONEX.Core.Collections
 		public bool IsSet(int index)
 		{
 			return this[index];
-		}
-
-		public bool IsSet<TEnum>(TEnum index) where TEnum : struct, IConvertible
-		{
-			return this[index.ToInt32(null)];
 		}
 
 		public void Clear()
@@ -130,11 +115,6 @@ namespace EVVONEX.Core.Collections
 		public int NextSetBitIndex(int index)
 		{
 			return NextBitIndex(mData, index, true);
-		}
-
-		public int NextClearBitIndex(int index)
-		{
-			return NextBitIndex(mData, index, false);
 		}
 
 		/// <summary>
@@ -194,14 +174,6 @@ namespace EVVONEX.Core.Collections
 		public static BitVector32 operator |(BitVector32 lhs, BitVector32 rhs)
 		{
 			return new BitVector32(lhs.mData | rhs.mData);
-		}
-
-		/// <summary>
-		/// The bits set in both, as And.
-		/// </summary>
-		public static BitVector32 operator &(BitVector32 lhs, BitVector32 rhs)
-		{
-			return new BitVector32(lhs.mData & rhs.mData);
 		}
 
 		#endregion

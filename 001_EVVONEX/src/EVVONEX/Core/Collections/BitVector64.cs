@@ -47,50 +47,6 @@ namespace EVVONEX.Core.Collections
 			}
 		}
 
-		public void Set(int index, bool value)
-		{
-			this[index] = value;
-		}
-
-		/// <summary>
-		/// The enum's integer value is the bit index.
-		/// </summary>
-		public void Set<TEnum>(TEnum index, bool value) where TEnum : struct, IConvertible
-		{
-			this[index.ToInt32(null)] = value;
-		}
-
-		/// <summary>
-		/// Sets count bits from startIndex on. Example: SetBits(0, 5) sets bits 0 to 4.
-		/// </summary>
-		public void SetBits(int startIndex, int count)
-		{
-			for (int i = 0; i < count; ++i)
-			{
-				this[startIndex + i] = true;
-			}
-		}
-
-		public bool Test(int index)
-		{
-			return this[index];
-		}
-
-		public bool Test<TEnum>(TEnum index) where TEnum : struct, IConvertible
-		{
-			return this[index.ToInt32(null)];
-		}
-
-		public bool IsSet(int index)
-		{
-			return this[index];
-		}
-
-		public bool IsSet<TEnum>(TEnum index) where TEnum : struct, IConvertible
-		{
-			return this[index.ToInt32(null)];
-		}
-
 		public void Clear()
 		{
 			mData = 0;
@@ -114,24 +70,14 @@ namespace EVVONEX.Core.Collections
 			get { return mData == 0; }
 		}
 
-		public bool IsNotZero
-		{
-			get { return mData != 0; }
-		}
-
 		public bool IsAllSet
 		{
 			get { return mData == ulong.MaxValue; }
 		}
 
 		/// <summary>
-		/// The first index after index whose bit equals state, or -1. Pass -1 to search from bit 0.
+		/// The first index after index whose bit is set, or -1. Pass -1 to search from bit 0.
 		/// </summary>
-		public int NextBitIndex(int index, bool state = true)
-		{
-			return NextBitIndex(mData, index, state);
-		}
-
 		public int NextSetBitIndex(int index)
 		{
 			return NextBitIndex(mData, index, true);
@@ -181,16 +127,6 @@ namespace EVVONEX.Core.Collections
 		public override int GetHashCode()
 		{
 			return ((int)mData) ^ (int)(mData >> 32);
-		}
-
-		public static bool operator ==(BitVector64 lhs, BitVector64 rhs)
-		{
-			return lhs.mData == rhs.mData;
-		}
-
-		public static bool operator !=(BitVector64 lhs, BitVector64 rhs)
-		{
-			return lhs.mData != rhs.mData;
 		}
 
 		#endregion

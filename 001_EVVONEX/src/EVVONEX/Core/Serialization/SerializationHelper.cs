@@ -113,7 +113,7 @@ namespace EVVONEX.Core.Serialization
 			throw new NotSupportedException(string.Format("SerializationHelper<{0}>: no reader/writer is registered for this type", type.FullName));
 		}
 
-		private static T ReadRegistered(SerializationTypeRegistry registry, BinaryReader reader)
+		internal static T ReadRegistered(SerializationTypeRegistry registry, BinaryReader reader)
 		{
 			object obj = registry.ReadObject(reader);
 			if (obj == null)
@@ -127,7 +127,7 @@ namespace EVVONEX.Core.Serialization
 			return (T)obj;
 		}
 
-		private static void WriteRegistered(SerializationTypeRegistry registry, BinaryWriter writer, T value)
+		internal static void WriteRegistered(SerializationTypeRegistry registry, BinaryWriter writer, T value)
 		{
 			registry.WriteObject(writer, (IRegisteredSerializable)(object)value);
 		}

@@ -121,21 +121,7 @@ namespace EVVONEX.Core.Serialization
 		/// </summary>
 		public void RegisterHelpers<T>() where T : IRegisteredSerializable
 		{
-			SerializationHelper<T>.Register(
-				(reg, reader) =>
-				{
-					object obj = reg.ReadObject(reader);
-					if (obj == null)
-					{
-						return default(T);
-					}
-					if (!(obj is T))
-					{
-						throw new InvalidDataException(string.Format("Expected a {0} in the stream, found a {1}", typeof(T).FullName, obj.GetType().FullName));
-					}
-					return (T)obj;
-				},
-				(reg, writer, value) => reg.WriteObject(writer, value));
+			SerializationHelper<T>.Register(SerializationHelper<T>.ReadRegistered, SerializationHelper<T>.WriteRegistered);
 		}
 
 		private void AddType(Type type)
@@ -220,16 +206,7 @@ namespace EVVONEX.Core.Serialization
 
 		public void WriteList<T>(BinaryWriter writer, IList<T> list)
 		{
-			if (list == null)
-			{
-				writer.Write(-1);
-				return;
-			}
-			writer.Write(list.Count);
-			for (int i = 0; i < list.Count; ++i)
-			{
-				SerializationHelper<T>.Write(this, writer, list[i]);
-			}
+			WriteCollection(writer, list);
 		}
 
 		/// <summary>
@@ -239,38 +216,12 @@ namespace EVVONEX.Core.Serialization
 		/// </summary>
 		public List<T> ReadList<T>(BinaryReader reader, bool clearList = true, List<T> targetList = null)
 		{
-			int count = reader.ReadInt32();
-			if (targetList != null && clearList)
-			{
-				targetList.Clear();
-			}
-			if (count < 0)
-			{
-				return targetList;
-			}
-			if (targetList == null)
-			{
-				targetList = new List<T>(InitialCapacity(reader, count));
-			}
-			for (int i = 0; i < count; ++i)
-			{
-				targetList.Add(SerializationHelper<T>.Read(this, reader));
-			}
-			return targetList;
+			return ReadCollection<List<T>, T>(reader, clearList, targetList, capacity => new List<T>(capacity));
 		}
 
 		public void WriteLinkedList<T>(BinaryWriter writer, LinkedList<T> list)
 		{
-			if (list == null)
-			{
-				writer.Write(-1);
-				return;
-			}
-			writer.Write(list.Count);
-			for (LinkedListNode<T> node = list.First; node != null; node = node.Next)
-			{
-				SerializationHelper<T>.Write(this, writer, node.Value);
-			}
+			WriteCollection(writer, list);
 		}
 
 		/// <summary>
@@ -278,6 +229,34 @@ namespace EVVONEX.Core.Serialization
 		/// </summary>
 		public LinkedList<T> ReadLinkedList<T>(BinaryReader reader, bool clearList = true, LinkedList<T> targetList = null)
 		{
+			return ReadCollection<LinkedList<T>, T>(reader, clearList, targetList, capacity => new LinkedList<T>());
+		}
+
+		/// <summary>
+		/// The list layout shared by WriteList and WriteLinkedList: count (-1 for null), then each
+		/// element in enumeration order.
+		/// </summary>
+		private void WriteCollection<T>(BinaryWriter writer, ICollection<T> collection)
+		{
+			if (collection == null)
+			{
+				writer.Write(-1);
+				return;
+			}
+			writer.Write(collection.Count);
+			foreach (T item in collection)
+			{
+				SerializationHelper<T>.Write(this, writer, item);
+			}
+		}
+
+		/// <summary>
+		/// Reads what WriteCollection wrote, adding at the end (ICollection.Add) of targetList or of
+		/// the collection create makes for the count read.
+		/// </summary>
+		private TCollection ReadCollection<TCollection, T>(BinaryReader reader, bool clearList, TCollection targetList, Func<int, TCollection> create)
+			where TCollection : class, ICollection<T>
+		{
 			int count = reader.ReadInt32();
 			if (targetList != null && clearList)
 			{
@@ -289,11 +268,11 @@ namespace EVVONEX.Core.Serialization
 			}
 			if (targetList == null)
 			{
-				targetList = new LinkedList<T>();
+				targetList = create(SerializationExtensions.InitialCapacity(reader, count));
 			}
 			for (int i = 0; i < count; ++i)
 			{
-				targetList.AddLast(SerializationHelper<T>.Read(this, reader));
+				targetList.Add(SerializationHelper<T>.Read(this, reader));
 			}
 			return targetList;
 		}
@@ -336,7 +315,7 @@ namespace EVVONEX.Core.Serialization
 			}
 			if (targetDictionary == null)
 			{
-				targetDictionary = new Dictionary<TKey, TValue>(InitialCapacity(reader, count));
+				targetDictionary = new Dictionary<TKey, TValue>(SerializationExtensions.InitialCapacity(reader, count));
 			}
 			for (int i = 0; i < count; ++i)
 			{
@@ -404,20 +383,5 @@ namespace EVVONEX.Core.Serialization
 		}
 
 		#endregion
-
-		/// <summary>
-		/// Every element takes at least one byte, so a seekable stream bounds the preallocation by
-		/// the bytes left; a corrupt count cannot reserve more than that.
-		/// </summary>
-		private static int InitialCapacity(BinaryReader reader, int count)
-		{
-			Stream s = reader.BaseStream;
-			if (s == null || !s.CanSeek)
-			{
-				return 0;
-			}
-			long remaining = s.Length - s.Position;
-			return (int)System.Math.Min((long)count, System.Math.Max(0L, remaining));
-		}
 	}
 }

@@ -4,7 +4,6 @@ using EVVONEX.Core;
 using EVVONEX.Core.Math;
 using EVVONEX.Core.Serialization;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using static EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
 
 namespace EVVONEX.PELMEVEL.RTS
 {

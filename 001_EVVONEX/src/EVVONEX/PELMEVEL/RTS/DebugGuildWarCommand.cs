@@ -4,7 +4,6 @@ using System.IO;
 using EVVONEX.Core;
 using EVVONEX.Core.Serialization;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using static EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
 using EVVONEX.Core.Math;
 
 namespace EVVONEX.PELMEVEL.RTS

@@ -9,8 +9,9 @@ namespace EVVONEX.PELMEVEL.RTS
     /// Puts a battle card (CardIdx, a card inventory index) into battle slot Slot of the deck,
     /// replacing the card there. Slot 0 holds the god power.
     /// The changed deck must pass the checks of SetDeckCommand.
+    /// SwapConsumableIntoDeckCommand is the same command for the consumable slots.
     /// </summary>
-    public sealed class PutCardInDeckCommand : DeckChangeCommand
+    public class PutCardInDeckCommand : DeckChangeCommand
     {
         public int CardIdx = -1;
         public int Slot = -1;
@@ -30,13 +31,13 @@ namespace EVVONEX.PELMEVEL.RTS
             return PutCard(builderSim, deck, CardIdx, false, Slot, 0, firstConsumableSlot, errors);
         }
 
-        protected override void SaveFields(BinaryWriter writer)
+        protected sealed override void SaveFields(BinaryWriter writer)
         {
             writer.Write7BitEncodedInt32(CardIdx);
             writer.Write7BitEncodedInt32(Slot);
         }
 
-        protected override void LoadFields(BinaryReader reader)
+        protected sealed override void LoadFields(BinaryReader reader)
         {
             CardIdx = reader.Read7BitEncodedInt32();
             Slot = reader.Read7BitEncodedInt32();

@@ -16,7 +16,6 @@ namespace EVVONEX.PELMEVEL.RTS
         private const ushort cVersion = 1;
 
         private List<int> mCardIds = new List<int>();
-        public List<int> CardIds { get { return mCardIds; } }
 
         public SellCardsCommand()
         {

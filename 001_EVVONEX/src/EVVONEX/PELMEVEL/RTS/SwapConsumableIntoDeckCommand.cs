@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
-
-using EVVONEX.Core.Serialization;
 
 namespace EVVONEX.PELMEVEL.RTS
 {
@@ -10,36 +7,19 @@ namespace EVVONEX.PELMEVEL.RTS
     /// deck, replacing the consumable there.
     /// The changed deck must pass the checks of SetDeckCommand.
     /// </summary>
-    public sealed class SwapConsumableIntoDeckCommand : DeckChangeCommand
+    public sealed class SwapConsumableIntoDeckCommand : PutCardInDeckCommand
     {
-        public int CardIdx = -1;
-        public int Slot = -1;
-
         public SwapConsumableIntoDeckCommand()
         {
         }
 
-        public SwapConsumableIntoDeckCommand(int cardIdx, int slot)
+        public SwapConsumableIntoDeckCommand(int cardIdx, int slot) : base(cardIdx, slot)
         {
-            CardIdx = cardIdx;
-            Slot = slot;
         }
 
         protected override bool ChangeDeck(RTSBuilderSim builderSim, List<int> deck, int firstConsumableSlot, int slotCount, List<string> errors)
         {
             return PutCard(builderSim, deck, CardIdx, true, Slot, firstConsumableSlot, slotCount, errors);
-        }
-
-        protected override void SaveFields(BinaryWriter writer)
-        {
-            writer.Write7BitEncodedInt32(CardIdx);
-            writer.Write7BitEncodedInt32(Slot);
-        }
-
-        protected override void LoadFields(BinaryReader reader)
-        {
-            CardIdx = reader.Read7BitEncodedInt32();
-            Slot = reader.Read7BitEncodedInt32();
         }
     }
 }

@@ -74,7 +74,7 @@ namespace EVVONEX.PELMEVEL.RTS
             return RelationType.Enemy;
         }
 
-        public static RelationType GetRelationship(Team teamToRelate, Team testTeam)
+        public static RelationType GetRelationship(this Team teamToRelate, Team testTeam)
         {
             return GetRelationship(teamToRelate, null, testTeam, null);
         }

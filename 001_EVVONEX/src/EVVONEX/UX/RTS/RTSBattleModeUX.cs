@@ -6,7 +6,6 @@ using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using static EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
 using EVVONEX.UX.RTS;
 using UnityEngine;
 

@@ -7,7 +7,6 @@ using EVVONEX.Core.Math;
 using EVVONEX.Core.Time;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
-using static EVVONEX.PELMEVEL.RTS.ProtoData.RTSData;
 using EVVONEX.Util;
 using EVVONEX.UX.RTS;
 using EVVONEX.Core.Collections;

@@ -21,8 +21,6 @@ namespace EVVONEX.UX.RTS
             mProto = proto;
         }
 
-        public ProtoUxComponent Proto { get { return mProto; } }
-
         /// <summary>
         /// The prefabs loaded so far; a key is missing until its prefab has loaded, and stays
         /// missing when it failed to load.

@@ -261,7 +261,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
     /// </summary>
     public bool CanAttackWalls(Team unitTeam)
     {
-      return unitTeam == Team.Attacker ? CanAttackWallsFlag : false;
+      return unitTeam == Team.Enemy ? CanAttackWallsFlag : false;
     }
 
     /// <summary>
@@ -387,7 +387,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
     /// </summary>
     public FixedPointNumber GetTargetPriorityAdjustment(Team myTeam, BitVector32 unitTags, Team unitTeam, FixedPointNumber health, out RelationType relation, out bool impossibleTarget, bool targetCharmed)
     {
-      relation = TeamExtensions.GetRelationship(myTeam, unitTeam);
+      relation = myTeam.GetRelationship(unitTeam);
       impossibleTarget = false;
 
       var retVal = cInitialTargetPriority;

@@ -36,7 +36,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
                 // A token that does not parse keeps cMaxResources and is still added, so the list
                 // always has one entry per token.
                 RTSResource rtsResource = RTSResource.cMaxResources;
-                HelperExtensions.TryParseEnumOpt<RTSResource>(tokens[i], ref rtsResource, true);
+                tokens[i].TryParseEnumOpt<RTSResource>(ref rtsResource, true);
                 ResourcesToAffect.Add((RTSResource)rtsResource);
             }
             Amount = reader.Read<FixedPointNumber>();

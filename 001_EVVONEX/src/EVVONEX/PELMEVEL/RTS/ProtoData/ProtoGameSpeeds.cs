@@ -52,11 +52,6 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
             mSpeeds.Add(new GameSpeed("1x", 1.0f));
         }
 
-        public IList<GameSpeed> Speeds
-        {
-            get { return mSpeeds; }
-        }
-
         /// <summary>
         /// The default speed, or null when there are no speeds.
         /// </summary>
