@@ -1,6 +1,6 @@
 // The host's part that Unity plays for the game: point the engine stand-in at the game's Resources
 // folder and a PlayerPrefs file, create the scene's root objects with the game's own components
-// (Anvil; UIManager with ToasterManager and FlyOffManager, its uGUI node, the quest toaster, the tooltips, the spinner and the
+// (Anvil; UIManager with ToasterManager, FlyOffManager and the hack sprites, its uGUI node, the quest toaster, the tooltips, the spinner and the
 // LoadingScreen the scene assigns) and the audio controller prefabs the boot loads from Resources,
 // then run the engine's frames. The game does the rest: it reads its config, signs in,
 // logs in to the server at config's appUrl (start the server stand-in first) and enters builder mode.
@@ -84,6 +84,8 @@ namespace Player
 			var uiManager = ui.AddComponent<UIManager>();
 			ui.AddComponent<ToasterManager>();
 			ui.AddComponent<FlyOffManager>();
+			// The sprites UIManager.GetHackSpriteByName looks up; the art is not here, so its lists are empty.
+			ui.AddComponent<HackSpriteContainer>();
 
 			var uGui = new GameObject("uGUI");
 			uGui.transform.SetParent(ui.transform, false);
@@ -94,7 +96,8 @@ namespace Player
 			loading.transform.SetParent(ui.transform, false);
 			var loadingScreen = loading.AddComponent<LoadingScreen>();
 			loadingScreen.ScreenCanvas = loading.AddComponent<Canvas>();
-			loadingScreen.ScreenImage = NewChild<Image>(loading, "ScreenImage");
+			// The screen's image stands on the LoadingScreen object itself (UIManager.Push/PopLoadScreen read it there).
+			loadingScreen.ScreenImage = loading.AddComponent<Image>();
 			loadingScreen.LoadingText = NewChild<Text>(loading, "LoadingText");
 			var loadingBar = loading.AddComponent<LoadingBar>();
 			loadingBar.ProgressText = NewChild<Text>(loading, "ProgressText");

@@ -79,14 +79,10 @@ public class FeedMessage : IRegisteredSerializable, IEquatable<FeedMessage>
     public string Id { get { return mId; } }
     public long OwnerId { get { return mOwnerId; } }
     public string OwnerName { get { return mOwnerName; } set { mOwnerName = value; } }
-    public string EntryType { get { return mEntryType; } }
     public long Timestamp { get { return mTimestamp; } }
     public ProtoFeedType FeedType { get { return mFeedType; } set { mFeedType = value; } }
     public int NumLikes { get { return mNumLikes; } set { mNumLikes = value; } }
-    public int NumComments { get { return mNumComments; } set { mNumComments = value; } }
     public bool PlayerLiked { get { return mPlayerLiked; } set { mPlayerLiked = value; } }
-    public bool PlayerCommented { get { return mPlayerCommented; } set { mPlayerCommented = value; } }
-    public bool IsGuildMessage { get { return mIsGuildMessage; } }
 
     /// <summary>
     /// The entry's payload as sent by the server; never null (an entry without one has an empty

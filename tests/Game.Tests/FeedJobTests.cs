@@ -114,8 +114,6 @@ namespace Game.Tests
 			// A comment on one's own entry goes through, and is listed as feedback of its type only.
 			Respond(posted, FeedManager.FeedTypeComment, "Thank you all");
 			FeedMessage commented = Assert.Single(Timeline(poster.Bfid));
-			Assert.Equal(1, commented.NumComments);
-			Assert.True(commented.PlayerCommented);
 			Assert.Equal(0, commented.NumLikes);
 			Assert.Equal("Thank you all", Assert.Single(Feedback(posted, FeedManager.FeedTypeComment))["msg"]);
 			Assert.Empty(Feedback(posted, FeedManager.FeedTypeLike));

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using Debug = UnityEngine.Debug;
 
 namespace EVVONEX.Unity
@@ -11,8 +12,13 @@ namespace EVVONEX.Unity
 	/// Start, moves status to Succeeded or Failed in Update (setting asset, or error), and frees its
 	/// resources in Cleanup.
 	/// </summary>
-	public abstract class AssetRequest<T> : AssetRequestBase<T>, IAssetRequest<T> where T : class
+	public abstract class AssetRequest<T> : IAssetRequest<T> where T : class
 	{
+		/// <summary>
+		/// Time into the request's lifetime when Start ran; loadMilliseconds is measured from here.
+		/// </summary>
+		protected long _startLoadMilliseconds;
+		private Stopwatch _timer = Stopwatch.StartNew();
 		private bool _loggedCompletion;
 
 		protected AssetRequest(string assetName, Action<IAssetRequest<T>> callback)
@@ -24,7 +30,32 @@ namespace EVVONEX.Unity
 
 		public T asset { get; protected set; }
 		public string assetName { get; private set; }
+		public string error { get; protected set; }
+		public AssetRequestStatus status { get; protected set; }
+		public Action<IAssetRequest<T>> callback { get; set; }
+		public int refCount { get; protected set; }
 		public int numBytesLoaded { get; protected set; }
+		public long loadMilliseconds { get; protected set; }
+		public long lifetimeMilliseconds { get { return _timer.ElapsedMilliseconds; } }
+		public bool isRemoteRequest { get; protected set; }
+
+		public void Retain()
+		{
+			refCount++;
+		}
+
+		/// <summary>
+		/// At zero references a cleanup pass is requested; AssetManager cleans the request up once
+		/// it has finished.
+		/// </summary>
+		public void Release()
+		{
+			refCount--;
+			if (refCount <= 0)
+			{
+				AssetManager.RunCleanupPass();
+			}
+		}
 
 		/// <summary>
 		/// Marks the load Active; a derived class begins its load first and then calls this.

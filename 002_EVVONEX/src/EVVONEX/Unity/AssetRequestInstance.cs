@@ -8,8 +8,14 @@ namespace EVVONEX.Unity
 	// A light-weight instance of an asset request.
 	// This request is used to track requests with the same content,
 	// and pass the result to all callers when the content load has completed.
-	public class AssetRequestInstance<T> : AssetRequestBase<T>, IAssetRequest<T>, IAssetRequestInstance, IAssetRequest where T : class
+	public class AssetRequestInstance<T> : IAssetRequest<T>, IAssetRequestInstance, IAssetRequest where T : class
 	{
+		/// <summary>
+		/// Time into the stopwatch when Start() first ran; loadMilliseconds is measured from here.
+		/// </summary>
+		private long _startLoadMilliseconds;
+		private Stopwatch _timer = Stopwatch.StartNew();
+
 		public AssetRequestInstance(IAssetRequest<T> parent, Action<IAssetRequest<T>> callback)
 		{
 			this.parent = parent;
@@ -22,9 +28,34 @@ namespace EVVONEX.Unity
 		}
 
 		public IAssetRequest<T> parent { get; protected set; }
+		public string error { get; protected set; }
 		public T asset { get { return parent.asset; } }
 		public string assetName { get { return parent.assetName; } }
+		public AssetRequestStatus status { get; protected set; }
+		public Action<IAssetRequest<T>> callback { get; set; }
+		public int refCount { get; protected set; }
 		public int numBytesLoaded { get { return parent.numBytesLoaded; } }
+		public long loadMilliseconds { get; protected set; }
+		public long lifetimeMilliseconds { get { return _timer.ElapsedMilliseconds; } }
+		public bool isRemoteRequest { get; protected set; }
+
+		public void Retain()
+		{
+			refCount++;
+		}
+
+		/// <summary>
+		/// When the count reaches zero or below, a cleanup pass is requested rather than cleaning
+		/// up directly here.
+		/// </summary>
+		public void Release()
+		{
+			refCount--;
+			if (refCount <= 0)
+			{
+				AssetManager.RunCleanupPass();
+			}
+		}
 
 		public void Start()
 		{
