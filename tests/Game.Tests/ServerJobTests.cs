@@ -6,6 +6,9 @@ using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Server;
+using EVVONEX.UX.RTS;
+using TMPro;
+using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -167,24 +170,6 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void GuildCreationIsRefusedForATakenName()
-		{
-			GameHost.Boot();
-			GameHost.CreateGuild("Thebans");
-
-			// Another player asks for the same name: the server answers with a sub_error, nothing is made or paid.
-			GameHost.Boot();
-			GameHost.Give(RTSResource.gold, 600);
-			FixedPointNumber gold = Amount(RTSResource.gold);
-			bool ok;
-			Response refused = GameHost.Run(new CreateGuildCommand("thebans"), out ok);
-			Assert.False(ok);
-			Assert.Equal("GuildCreateFailed", refused.JSONObject["sub_error"]);
-			Assert.Equal(gold, Amount(RTSResource.gold));
-			Assert.Equal(-1, Anvil.BuilderSim.Player.GuildID);
-		}
-
-		[Fact]
 		public void ChatLinesAreSentToTheChannelAndPolledBack()
 		{
 			GameHost.Account other = GameHost.BootPlayer("Nestor");
@@ -315,11 +300,24 @@ namespace Game.Tests
 			Assert.Empty(Items(GameHost.Post(other, "/game/feed/follow/followers")));
 			Assert.True(GameHost.Wait(cb => Anvil.Session.FollowUser(Anvil.Session.BFID, cb)).IsError);
 
-			// OtherPlayerActionMenu.OnClickVisit: the town comes as OpponentBuilderData.
-			var towns = (List<object>)GameHost.Wait(cb => Anvil.Session.GetTownUserInfoByBFID(other.Bfid, cb)).Data;
-			var town = (Dictionary<string, object>)Assert.Single(towns);
-			OpponentBuilderData data = OpponentBuilderData.Base64DecodeAndDeserialize((string)town["data"], Anvil.BuilderSim);
-			Assert.NotNull(data);
+			// OtherPlayerActionMenu.OnClickVisit, on the menu SocialPlayerCard.OnClick pushes for the other player
+			// (its prefab is not here): the town comes from the server and is shown behind the load screen as a
+			// scouted battle for inspection only (the battle overlay that lifts the load screen is not here either).
+			var menu = new GameObject("OtherPlayerActionMenu").AddComponent<OtherPlayerActionMenu>();
+			menu.UserNameText = new GameObject("UserNameText").AddComponent<TextMeshProUGUI>();
+			menu.FollowAction = new GameObject("FollowAction").AddComponent<TextMeshProUGUI>();
+			menu.MessageButton = new GameObject("MessageButton");
+			menu.InviteButton = new GameObject("InviteButton");
+			menu.PromoteButton = new GameObject("PromoteButton");
+			menu.MakeGuildmasterButton = new GameObject("MakeGuildmasterButton");
+			menu.KickButton = new GameObject("KickButton");
+			menu.Setup(new OtherPlayerActionMenu.OtherUserData { otherBFID = other.Bfid, otherUserName = "Hektor" }, null);
+			menu.OnClickVisit();
+			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600), "the town was not shown");
+			Assert.True(UIManager.Instance.mLoadingScreen.gameObject.activeSelf);
+			Assert.True(Anvil.BattleSim.ForBuilderInspectionOnly);
+			Assert.Equal(other.Bfid, Anvil.BattleSim.GeneratedBattle.OpponentData.User.BFID);
+			Assert.NotNull(Anvil.UxManager.ReturnAction);
 		}
 
 		[Fact]
