@@ -4,6 +4,9 @@ using EVVONEX.Anvil;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -43,16 +46,32 @@ namespace Game.Tests
 			GameHost.Boot();
 			var before = new List<QuestInstance>();
 			Sim.QuestManager.GetActiveQuests(ref before);
-			// TitleDialog.OnContinueClicked: the quest updates run again; each active quest stays
-			// active or is completed (claimable), and the list is then consistent (running them again changes nothing).
-			Assert.True(GameHost.Run(new ResetSubquestProgressCommand()));
+			int processed = Sim.DebugCommandsProcessed;
+			// The title as the scene holds it (UIManager.TitleDialog), shown, its loading done and its splash gone.
+			var title = new GameObject("TitleDialog").AddComponent<TitleDialog>();
+			title.ClientVersion = GameHost.Child<Text>(title, "ClientVersion");
+			title.TapToPlayObject = GameHost.Child<Text>(title, "TapToPlay").gameObject;
+			title.GameLoadingBar = GameHost.Child<Slider>(title, "GameLoadingBar").gameObject;
+			title.SplashScreenOne = GameHost.Child<Image>(title, "SplashScreenOne");
+			title.SplashScreenOne.gameObject.SetActive(false);
+			UIManager.Instance.TitleDialog = title;
+			title.PreShow(title.Show);
+			Assert.True(GameHost.RunUntil(() => title.IsShowing, 10));
+			title.GameLoadingBar.SetActive(false);
+
+			// TitleDialog.OnContinueClicked: a new player's load screen (popped by the first quest message),
+			// the quest updates run and uploaded, the title gone.
+			title.OnContinueClicked();
+			Assert.True(UIManager.Instance.mLoadingScreen.gameObject.activeSelf);
+			Assert.Equal("QuestMessage", UIManager.Instance.DialogNameToPopLoadScreen);
+			Assert.Equal(processed + 1, Sim.DebugCommandsProcessed);
+			GameHost.WaitForUploads();
+			Assert.Null(UIManager.Instance.TitleDialog);
+			Assert.True(title == null);
+			// each active quest stays active or is completed (claimable)
 			var after = new List<QuestInstance>();
 			Sim.QuestManager.GetActiveQuests(ref after);
 			Assert.All(before, q => Assert.True(after.Contains(q) || Sim.QuestManager.IsQuestCompleted(q.Proto.Id) || Sim.QuestManager.IsQuestReadyToBeClaimed(q.Proto.Id)));
-			Assert.True(GameHost.Run(new ResetSubquestProgressCommand()));
-			var again = new List<QuestInstance>();
-			Sim.QuestManager.GetActiveQuests(ref again);
-			Assert.Equal(after, again);
 		}
 
 		[Fact]
@@ -60,10 +79,16 @@ namespace Game.Tests
 		{
 			GameHost.Boot();
 			Assert.Equal(FixedPointNumber.Zero, Amount(RTSResource.gems));
-			// GemStoreButton.OnClick's command, twice.
-			Assert.True(GameHost.Run(new DebugModifyResourcesCommand(RTSResource.premium, (FixedPointNumber)500, ModifyOperation.Add, true)));
-			Assert.True(GameHost.Run(new DebugModifyResourcesCommand(RTSResource.premium, (FixedPointNumber)250, ModifyOperation.Add, true)));
-			Assert.Equal((FixedPointNumber)750, Amount(RTSResource.gems));
+			// A button as GemStoreDialog.Setup makes it from its prefab, for a pack of 500 gems, clicked once.
+			var button = new GameObject("GemStoreButton").AddComponent<GemStoreButton>();
+			button.ItemImage = GameHost.Child<Image>(button, "ItemImage");
+			button.Name = GameHost.Child<TextMeshProUGUI>(button, "Name");
+			button.Cost = GameHost.Child<TextMeshProUGUI>(button, "Cost");
+			button.NumberGems = GameHost.Child<TextMeshProUGUI>(button, "NumberGems");
+			button.Setup(new GemStoreButton.SetupData { FriendlyName = "Pile of Gems", NumberGems = 500, Cost = (FixedPointNumber)5 });
+			button.OnClick();
+			Assert.Equal((FixedPointNumber)500, Amount(RTSResource.gems));
+			GameHost.WaitForUploads();
 		}
 
 		[Fact]

@@ -3,6 +3,9 @@ using System.Linq;
 using EVVONEX.Anvil;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -238,7 +241,23 @@ namespace Game.Tests
 			Assert.False(Sim.QuestManager.IsQuestReadyToBeClaimed(next));
 			Assert.DoesNotContain(node, Sim.QuestManager.mUXLogicNodePassed);
 			int gold = Amount(RTSResource.gold);
-			Process(new ClaimQuestRewardCommand(quest));
+			// The quest viewer's item (QuestsDialog.SetupQuests) for the claimable quest, as its prefab holds it, clicked.
+			var claimable = new List<QuestInstance>();
+			Sim.QuestManager.GetClaimableQuestsForViewer(ref claimable);
+			var item = new GameObject("QuestItem").AddComponent<QuestItem>();
+			item.gameObject.AddComponent<RectTransform>();
+			item.Name = GameHost.Child<TextMeshProUGUI>(item, "Name");
+			item.Description = GameHost.Child<TextMeshProUGUI>(item, "Description");
+			item.Image = GameHost.Child<Image>(item, "Image");
+			item.Button = GameHost.Child<BFButton>(item, "Button");
+			item.ButtonLabel = GameHost.Child<TextMeshProUGUI>(item.Button, "ButtonLabel");
+			int rebuilt = 0;
+			item.Setup(claimable.Single(q => q.Proto.Id == quest), () => rebuilt++);
+			Assert.Equal("Card Collector", item.Name.text);
+			Assert.Equal("Claim", item.ButtonLabel.text);
+			item.OnClicked();
+			Assert.Equal(1, rebuilt);
+			GameHost.WaitForUploads();
 			Assert.Equal(gold + 50, Amount(RTSResource.gold));
 			Assert.True(Sim.QuestManager.IsQuestCompleted(quest));
 			Assert.False(new ClaimQuestRewardCommand(quest).CanExecute(Sim));

@@ -188,6 +188,25 @@ namespace Game.Tests
 			return (Dictionary<string, object>)((Dictionary<string, object>)created.Data)["guild_create"];
 		}
 
+		/// <summary>
+		/// Waits until the requests a handler sent are answered, and checks the server accepted them: an
+		/// upload error shows UxManager's "Error Processing Command" box, a server's OutOfSync restarts.
+		/// </summary>
+		public static void WaitForUploads()
+		{
+			Assert.True(RunUntil(() => RequestManager.RequestCount == 0, 600), "the requests were not answered");
+			Assert.False(RequestManager.OutOfSync);
+			Assert.False(UIManager.Instance.IsDialogOnStack<MessageBox>());
+		}
+
+		/// <summary>A child object of a dialog's or an item's, with its component, as its prefab holds it.</summary>
+		public static T Child<T>(Component parent, string name) where T : Component
+		{
+			var child = new GameObject(name);
+			child.transform.SetParent(parent.transform, false);
+			return child.AddComponent<T>();
+		}
+
 		/// <summary>The reasons the builder sim refuses the command (it must refuse it).</summary>
 		public static List<string> Errors(UserCommand command)
 		{
