@@ -1,12 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using EVVONEX.Anvil;
 using EVVONEX.Core.Math;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Server;
 using EVVONEX.UX.RTS;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -15,7 +18,7 @@ namespace Game.Tests
 	/// The battle jobs from the program's start: a campaign battle started from the world map's
 	/// command, played with the deck's card, ended by the battle's own end command, and its results;
 	/// a battle against another player's town found by the server (PvP), the defender's log of it,
-	/// its replay from the server, and its avenge by a follower of the defender.
+	/// its replay from the server and watching it again, and its avenge by a follower of the defender.
 	/// </summary>
 	public class BattleJobTests
 	{
@@ -161,16 +164,22 @@ namespace Game.Tests
 			Assert.True(Anvil.Session.GetReplay(other, (k, r) => Assert.Fail("a replay for " + other), e => error = e));
 			Assert.True(GameHost.RunUntil(() => error != null, 600));
 
-			// The battle log's replay button (BattleLogItem.OnClickReplay): the replay from the server, played as its success callback does.
-			string key = null;
-			SimulationReplay replay = null;
-			Assert.True(Anvil.Session.GetReplay(record, (k, r) => { key = k; replay = r; }, e => Assert.Fail(e)));
-			Assert.True(GameHost.RunUntil(() => replay != null, 600), "no replay");
-			Assert.Equal(record.ToReplayKey(), key);
-			Anvil.UxManager.StartBattleReplay((BattleSimReplay)replay, key, false);
-			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 300));
+			// The battle log's replay button (BattleLogItem.OnClickReplay) on the attack's log entry: the replay from the server, played behind the load screen.
+			var item = new GameObject("BattleLogItem").AddComponent<BattleLogItem>();
+			item.RectTransform = item.gameObject.AddComponent<RectTransform>();
+			item.ButtonsPanel = new GameObject("ButtonsPanel").AddComponent<RectTransform>();
+			item.BGImage = item.gameObject.AddComponent<Image>();
+			item.Message = item.gameObject.AddComponent<TextMeshProUGUI>();
+			item.Duration = new GameObject("Duration").AddComponent<TextMeshProUGUI>();
+			item.Setup(record, null, null, false);
+			item.OnClickReplay();
+			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600), "no replay");
 			RTSBattleSim sim = Anvil.BattleSim;
 			Assert.True(sim.IsReplay);
+			Assert.Equal(record.ToReplayKey(), sim.FilmReplayKey);
+			// The battle's completed event, as the battle mode gets it.
+			BattleCompletedEvent completed = null;
+			sim.OnSimEvent += e => completed = e as BattleCompletedEvent ?? completed;
 			sim.HandleUxListenerIsReady();
 
 			// The overlay's play button.
@@ -180,6 +189,23 @@ namespace Game.Tests
 			Assert.Equal(fought.Stars, sim.Summary.Stars);
 			Assert.Equal(fought.DamagePercent, sim.Summary.DamagePercent);
 			Assert.Equal(fought.Duration, sim.Summary.Duration);
+
+			// At its end the battle mode pushes ReplayFinishedDialog with the battle's completed event
+			// (after the battle overlay's victory message; the overlay's prefab is not here); its watch
+			// again button plays the replay again.
+			var finished = new GameObject("ReplayFinishedDialog").AddComponent<ReplayFinishedDialog>();
+			finished.Title = finished.gameObject.AddComponent<TextMeshProUGUI>();
+			finished.ShareButton = new GameObject("ShareButton").AddComponent<BFButton>();
+			finished.Setup(completed, null);
+			finished.OnClickWatchAgain();
+			Assert.True(GameHost.RunUntil(() => Anvil.BattleSim != sim && Anvil.ActiveUX is RTSBattleModeUX, 600), "no replay again");
+			RTSBattleSim again = Anvil.BattleSim;
+			Assert.True(again.IsReplay);
+			again.HandleUxListenerIsReady();
+			Anvil.ReplayIsPaused = false;
+			Assert.True(Engine.RunUntil(() => again.SimEndReached, 60 * 600));
+			Assert.Equal(fought.Stars, again.Summary.Stars);
+			Assert.Equal(fought.Duration, again.Summary.Duration);
 		}
 
 		/// <summary>
@@ -282,16 +308,23 @@ namespace Game.Tests
 			FixedPointNumber food = builder.GetResourceAmount(RTSResource.food);
 			FixedPointNumber gold = builder.GetResourceAmount(RTSResource.gold);
 
-			// WorldMapDialog.PVEBattle: the start command through UxManager.StartBattleCommand.
-			Anvil.UxManager.StartBattleCommand(new StartPveBattleCommand(map));
+			// WorldMapDialog.PVEBattle (the map's pip clicked): the map's battle, scouted behind the load
+			// screen; then what EnterBattleMode's callback runs once the terrain prefab is set up (not here).
+			typeof(WorldMapDialog).GetMethod("PVEBattle", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new GameObject("WorldMapDialog").AddComponent<WorldMapDialog>(), new object[] { map, true });
+			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600));
+			var battle = (RTSBattleModeUX)Anvil.ActiveUX;
+			RTSBattleSim sim = Anvil.BattleSim;
+			sim.HandleUxListenerIsReady();
+			Assert.Same(map, sim.Map);
+			Assert.NotNull(Anvil.BattleReplay);
+			Assert.Null(builder.GeneratedBattle);
+
+			// The battle overlay's battle button (BattleOverlay.StartBattle): the scouted battle's start command through UxManager.StartBattleCommand.
+			Anvil.UxManager.StartBattleCommand(Anvil.UxManager.StartBattleCmd);
 			GeneratedBattle generated = builder.GeneratedBattle;
 			Assert.NotNull(generated);
 			Assert.True(generated.IsPvE);
 			Assert.Equal(food - map.CostToAttack, builder.GetResourceAmount(RTSResource.food));
-
-			RTSBattleModeUX battle = GameHost.EnterBattle(generated);
-			RTSBattleSim sim = Anvil.BattleSim;
-			Assert.NotNull(Anvil.BattleReplay);
 			Assert.False(sim.GameHasStarted);
 
 			// The deck's card, selected and played as the battle overlay does: its squad lands and the battle starts.

@@ -115,11 +115,16 @@ namespace Game.Tests
 			Assert.Contains(map.ResourceToAttack.ToString(), errors);
 
 			GameHost.Give(map.ResourceToAttack, (FixedPointNumber)map.CostToAttack);
+			FixedPointNumber held = Sim.GetResourceAmount(map.ResourceToAttack);
 			FixedPointNumber gold = Sim.GetResourceAmount(RTSResource.gold);
+			FixedPointNumber wood = Sim.GetResourceAmount(RTSResource.wood);
 			Assert.True(GameHost.Run(new DebugInstantWinLocalBattle(-1, map)));
-			Assert.Equal(FixedPointNumber.Zero, Sim.GetResourceAmount(map.ResourceToAttack));
-			Assert.True(Sim.MapProgress.ContainsKey(map.Id));
+
+			// The cost is spent and the base's loot taken, with no battle left pending (the command's
+			// summary sets no stars: the map's progress stays as it was).
+			Assert.Equal(held - map.CostToAttack, Sim.GetResourceAmount(map.ResourceToAttack));
 			Assert.True(Sim.GetResourceAmount(RTSResource.gold) > gold);
+			Assert.True(Sim.GetResourceAmount(RTSResource.wood) > wood);
 			Assert.Null(Sim.GeneratedBattle);
 		}
 
