@@ -151,7 +151,8 @@ namespace Game.Tests
 			Assert.NotEqual(-1, wallCard);
 			Assert.True(Sim.Buildings.Count(b => b.IsWall) > 0);
 
-			// PlaceCardOverlay: the interior wall slots cost 100 gold, then 200 (ProtoGlobals.InteriorWallGoldCost).
+			// PlaceCardOverlay: the interior wall slots cost 100 gold, then 200 (ProtoGlobals.InteriorWallGoldCost),
+			// up to the rank's cap of 2; the third is refused.
 			GameHost.Give(RTSResource.premium, 20);
 			Assert.True(GameHost.Run(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)300)));
 			FixedPointNumber gold = Amount(RTSResource.gold);
@@ -159,7 +160,7 @@ namespace Game.Tests
 			Assert.True(GameHost.Run(new PurchaseInternalWallCommand(Sim)));
 			Assert.Equal(2, Sim.NumInteriorWallsPurchased);
 			Assert.Equal(gold - (FixedPointNumber)300, Amount(RTSResource.gold));
-			Assert.Contains("Not enough gold. (0 / 300)", Errors(new PurchaseInternalWallCommand(Sim)));
+			Assert.Contains(PurchaseInternalWallCommand.cRankCapReached, Errors(new PurchaseInternalWallCommand(Sim)));
 			Assert.True(GameHost.Run(new ClearInternalWallsCommand()));
 
 			// RTSBuildModeUX.RemoveBuilding of a wall: the card leaves the town, the walls go.

@@ -50,13 +50,14 @@ namespace Game.Tests
 		{
 			GameHost.Boot();
 			var ux = (RTSBuildModeUX)Anvil.ActiveUX;
-			RTSBuilderObject house = GameHost.Building("house");
-			ProtoBuilding proto = house.ProtoBuilding;
+			RTSBuilderObject mine = GameHost.Building("gold_mine");
+			ProtoBuilding proto = mine.ProtoBuilding;
 			int cards = Sim.CardManager.CardInventory.Count;
 
-			// RTSBuildModeUX.GroundClicked with a building selected in the editor: a tap on a house
-			// is moved to a free cell near it, and a house is placed there with a card of its own level.
-			Vec2i16 tap = house.Position.ToVec2i16();
+			// RTSBuildModeUX.GroundClicked with a building selected in the editor: a tap on a gold mine
+			// (a base building, on the land zone) is moved to a free cell near it, and a gold mine is
+			// placed there with a card of its own level.
+			Vec2i16 tap = mine.Position.ToVec2i16();
 			Vec2i16 spot = tap;
 			Assert.True(ux.FindNearPosition(proto, ref spot));
 			Assert.NotEqual(tap, spot);

@@ -33,14 +33,37 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void ShopPurchaseWithGemsIsAnsweredByTheServerAndGrantsGold()
+		public void ShopDialogHasATabPerShownCategoryAndAPurchaseWithGemsGrantsGold()
 		{
 			GameHost.Boot();
 			GameHost.Give(RTSResource.premium, 50);
 			FixedPointNumber gems = Amount(RTSResource.gems), gold = Amount(RTSResource.gold);
 			Assert.True(gems >= (FixedPointNumber)10, "gems " + gems);
 
-			// PurchaseConfirmationDialog.OnClickPurchase: a self item, checked, then sent server-first.
+			// BuilderOverlay.OnGoldClick: the shop on the resources tab, set up, pre-shown and shown as
+			// UIManager does it. The prefab is not here: its tab prefab, tab panel, item list and hint
+			// text are made as it has them.
+			T Part<T>(UnityEngine.GameObject parent) where T : UnityEngine.Component
+			{
+				var go = new UnityEngine.GameObject(typeof(T).Name);
+				go.transform.SetParent(parent != null ? parent.transform : null, false);
+				return go.AddComponent<T>();
+			}
+			var shop = Part<ShopDialog>(null);
+			shop.TabPrefab = Part<BFTabButton>(null).gameObject;
+			shop.TabPrefab.GetComponent<BFTabButton>().Text = Part<TMPro.TextMeshProUGUI>(shop.TabPrefab);
+			shop.TabPanel = Part<UnityEngine.RectTransform>(shop.gameObject);
+			shop.ShopItemScrollPanel = Part<BFScrollPanel>(shop.gameObject);
+			shop.CategoryHintText = Part<TMPro.TextMeshProUGUI>(shop.gameObject);
+			var resources = (ProtoShopCategory)ProtoShopCategory.ResourcesCategory.Proto;
+			shop.Setup(new ShopDialog.SetupState { Category = resources }, () => shop.PreShow(shop.Show));
+			Assert.True(GameHost.RunUntil(() => shop.IsShowing, 60));
+			// A tab per category not hidden, by priority: none for the boosts (BoostsDialog sells them).
+			Assert.Equal(new[] { "Resources", "Gifts" }, shop.TabPanel.GetComponentsInChildren<BFTabButton>().Select(t => t.Text.text));
+			Assert.Equal(resources.FriendlyDesc, shop.CategoryHintText.text);
+
+			// PurchaseConfirmationDialog.OnClickPurchase (a resources row's ShopItem.OnClick opens it):
+			// a self item, checked, then sent server-first.
 			var command = new PurchaseShopItemCommand(ShopItem("gold_small").Id, string.Empty);
 			Assert.True(command.IsServerFirst);
 			Assert.True(command.CanExecute(Anvil.BuilderSim, new List<string>()));

@@ -36,8 +36,10 @@ namespace ProtoDataGen
 
 			// A gold boost, sold for 20 gems in the "boosts" category (offered while the FTUE runs,
 			// ProtoShopItem.GetShopItems), its card (the boost tag only) and ProtoEconomicBoost.Load:
-			// duration, resources, amount, card.
-			f.Add("shop_category", "boosts", b => { b.Str("Boosts"); b.Str("Favors of the gods."); b.Int(3); b.Bool(false); b.Str(""); });
+			// duration, resources, amount, card. The category is hidden: ShopDialog makes no tab for it
+			// (PurchaseShopItemCommand grants no boost); BoostsDialog and PurchaseBoostCardCommand
+			// list its items (ProtoShopCategory.BoostCategory).
+			f.Add("shop_category", "boosts", b => { b.Str("Boosts"); b.Str("Favors of the gods."); b.Int(3); b.Bool(true); b.Str(""); });
 			f.Add("economic_boost", "boost_gold", b => { b.Fixed(3600); b.Str("gold"); b.Fixed(2); b.Ref("cards/boost_gold"); });
 			f.Add("card_ux", "boost_gold", b => WriteCardUx(b, "Golden Favor", "More gold for an hour."));
 			f.Add("cards", "boost_gold", b => WriteCard(b, "boost_gold", ProtoCardEffect.EffectType.Boost, "economic_boost/boost_gold", "", false, (int)ProtoCard.Tags.boost));

@@ -470,7 +470,9 @@ namespace ProtoDataGen
 			{
 				b.Int(100 * star); b.Int(10 * star); b.Int(3); b.Fixed(10 * star); b.Fixed(100 * star); b.Fixed(star); b.Fixed(0);
 			}
-			b.Int(3); b.Fixed(100); b.Fixed(200); b.Fixed(300); // interior wall gold costs, by walls bought so far
+			// interior wall gold costs, by walls bought so far: one past the rank cap (2), as the
+			// refused wall is priced too (PurchaseInternalWallCommand.GetCosts, PlaceCardOverlay.UpdateWallCountText)
+			b.Int(3); b.Fixed(100); b.Fixed(200); b.Fixed(300);
 			b.Int(3); b.Fixed(0); b.Fixed(0); b.Fixed(0); // interior wall wood costs
 
 			var net = g.Networking; // ProtoNetworkingGlobals.Load
@@ -622,10 +624,10 @@ namespace ProtoDataGen
 			b.Int(0); b.Ref(null); // promote cost, promote resource
 		}
 
-		/// <summary>ProtoPlaceable.Load then ProtoBuilding.Load.</summary>
+		/// <summary>ProtoPlaceable.Load then ProtoBuilding.Load: placed on the land zone.</summary>
 		static void WriteBuilding(Body b, string name, string family, int width, int height, string producing)
 		{
-			WriteBuilding(b, name, family, width, height, producing, 1, null, "curves/xp_building", null, new string[0], "cards/" + name);
+			WriteBuilding(b, name, family, width, height, producing, 1, null, "curves/xp_building", null, new[] { "grid_zone_apps/land_grid_app" }, "cards/" + name);
 		}
 
 		/// <summary>
@@ -752,7 +754,7 @@ namespace ProtoDataGen
 			b.Int(2); // matchmaking delta
 			b.Int(5); b.Int(5); // connection slots, purchasable
 			b.Int(4 * level); // expansion limit
-			b.Int(10); // interior wall cap
+			b.Int(2); // interior wall cap: the interior wall costs list one more
 			b.Int(180); // battle time
 			b.Int(10); b.Int(10); // gold and wood cost to refresh the opponent
 		}
