@@ -46,18 +46,13 @@ namespace Game.Tests
 			// BuilderOverlay.OnGoldClick: the shop on the resources tab, set up, pre-shown and shown as
 			// UIManager does it. The prefab is not here: its tab prefab, tab panel, item list and hint
 			// text are made as it has them.
-			T Part<T>(UnityEngine.GameObject parent) where T : UnityEngine.Component
-			{
-				var go = new UnityEngine.GameObject(typeof(T).Name);
-				go.transform.SetParent(parent != null ? parent.transform : null, false);
-				return go.AddComponent<T>();
-			}
-			var shop = Part<ShopDialog>(null);
-			shop.TabPrefab = Part<BFTabButton>(null).gameObject;
-			shop.TabPrefab.GetComponent<BFTabButton>().Text = Part<TMPro.TextMeshProUGUI>(shop.TabPrefab);
-			shop.TabPanel = Part<UnityEngine.RectTransform>(shop.gameObject);
-			shop.ShopItemScrollPanel = Part<BFScrollPanel>(shop.gameObject);
-			shop.CategoryHintText = Part<TMPro.TextMeshProUGUI>(shop.gameObject);
+			var shop = new GameObject("ShopDialog").AddComponent<ShopDialog>();
+			var tab = new GameObject("TabPrefab").AddComponent<BFTabButton>();
+			tab.Text = GameHost.Child<TextMeshProUGUI>(tab, "Text");
+			shop.TabPrefab = tab.gameObject;
+			shop.TabPanel = GameHost.Child<RectTransform>(shop, "TabPanel");
+			shop.ShopItemScrollPanel = GameHost.Child<BFScrollPanel>(shop, "ShopItemScrollPanel");
+			shop.CategoryHintText = GameHost.Child<TextMeshProUGUI>(shop, "CategoryHintText");
 			var resources = (ProtoShopCategory)ProtoShopCategory.ResourcesCategory.Proto;
 			shop.Setup(new ShopDialog.SetupState { Category = resources }, () => shop.PreShow(shop.Show));
 			Assert.True(GameHost.RunUntil(() => shop.IsShowing, 60));
