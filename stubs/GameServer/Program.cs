@@ -25,7 +25,6 @@ namespace GameServer
 			public string AccessToken;
 			public string RaveId;
 			public string GameState;
-			public int CommandBatches;
 		}
 
 		static string sResourcesFolder;
@@ -60,8 +59,8 @@ namespace GameServer
 		public static HttpListener Start(int port, string resourcesFolder = null)
 		{
 			sResourcesFolder = resourcesFolder ?? sResourcesFolder ?? Path.Combine("001_EVVONEX", "src", "Assets", "Resources");
-			var config = ReadJson(Path.Combine(sResourcesFolder, "config.json"));
-			sProtoDataVersion = config.TryGetProperty("protoDataAppVersion", out var v) ? v.GetString() : "local";
+			var config = MiniJSON.Json.Deserialize(File.ReadAllText(Path.Combine(sResourcesFolder, "config.json")));
+			sProtoDataVersion = MiniJSON.Json.GetValue(config, "protoDataAppVersion", "local");
 			sUrl = "http://127.0.0.1:" + port + "/";
 			var listener = new HttpListener();
 			listener.Prefixes.Add(sUrl);
@@ -79,12 +78,6 @@ namespace GameServer
 			thread.IsBackground = true;
 			thread.Start();
 			return listener;
-		}
-
-		static JsonElement ReadJson(string path)
-		{
-			using (var doc = JsonDocument.Parse(File.ReadAllText(path)))
-				return doc.RootElement.Clone();
 		}
 
 		static void Serve(HttpListenerContext context)
@@ -122,26 +115,15 @@ namespace GameServer
 			}
 		}
 
-		/// <summary>The request's fields: query string, then a url-encoded, multipart or JSON body.</summary>
+		/// <summary>The request's fields: query string, then the url-encoded body (the client's forms have no files).</summary>
 		static Dictionary<string, string> ReadFields(HttpListenerRequest request)
 		{
 			var fields = new Dictionary<string, string>();
 			ReadUrlEncoded(request.Url.Query.TrimStart('?'), fields);
 			if (!request.HasEntityBody)
 				return fields;
-			byte[] body;
-			using (var memory = new MemoryStream())
-			{
-				request.InputStream.CopyTo(memory);
-				body = memory.ToArray();
-			}
-			string type = request.ContentType ?? "";
-			if (type.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase))
-				ReadMultipart(body, type, fields);
-			else if (type.StartsWith("application/json", StringComparison.OrdinalIgnoreCase))
-				ReadJsonFields(body, fields);
-			else
-				ReadUrlEncoded(Encoding.UTF8.GetString(body), fields);
+			using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+				ReadUrlEncoded(reader.ReadToEnd(), fields);
 			return fields;
 		}
 
@@ -152,47 +134,6 @@ namespace GameServer
 				int eq = pair.IndexOf('=');
 				string key = WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq));
 				AddField(fields, key, eq < 0 ? "" : WebUtility.UrlDecode(pair.Substring(eq + 1)));
-			}
-		}
-
-		static void ReadMultipart(byte[] body, string contentType, Dictionary<string, string> fields)
-		{
-			int b = contentType.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
-			if (b < 0)
-				return;
-			string boundary = "--" + contentType.Substring(b + 9).Trim().Trim('"');
-			string text = Encoding.UTF8.GetString(body);
-			foreach (string part in text.Split(boundary))
-			{
-				int headerEnd = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-				if (headerEnd < 0)
-					continue;
-				string headers = part.Substring(0, headerEnd);
-				int n = headers.IndexOf("name=\"", StringComparison.OrdinalIgnoreCase);
-				if (n < 0)
-					continue;
-				string name = headers.Substring(n + 6, headers.IndexOf('"', n + 6) - n - 6);
-				string value = part.Substring(headerEnd + 4);
-				if (value.EndsWith("\r\n", StringComparison.Ordinal))
-					value = value.Substring(0, value.Length - 2);
-				AddField(fields, name, value);
-			}
-		}
-
-		static void ReadJsonFields(byte[] body, Dictionary<string, string> fields)
-		{
-			try
-			{
-				using (var doc = JsonDocument.Parse(body))
-				{
-					if (doc.RootElement.ValueKind != JsonValueKind.Object)
-						return;
-					foreach (var property in doc.RootElement.EnumerateObject())
-						fields[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.GetRawText();
-				}
-			}
-			catch (JsonException)
-			{
 			}
 		}
 
@@ -251,7 +192,6 @@ namespace GameServer
 					List<UserCommand> commands = ReadCommands(Field(fields, "commands"));
 					if (commands == null)
 						return Error("InvalidCommands");
-					Interlocked.Increment(ref account.CommandBatches);
 					return AnswerCommands(path, account.Bfid, commands);
 				case "/game/guild/war_load":
 					// GuildWarManagerUX's poll: this server schedules no wars, so a guild member's answer is

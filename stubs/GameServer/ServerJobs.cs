@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text.Json;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
@@ -199,38 +198,10 @@ namespace GameServer
 			};
 		}
 
+		/// <summary>A JSON object the client sent, read as the client reads JSON (MiniJSON); empty when it is none.</summary>
 		static Dictionary<string, object> ParseObject(string json)
 		{
-			try
-			{
-				using (var doc = JsonDocument.Parse(json ?? "{}"))
-					return ToObject(doc.RootElement) as Dictionary<string, object> ?? new Dictionary<string, object>();
-			}
-			catch (JsonException)
-			{
-				return new Dictionary<string, object>();
-			}
-		}
-
-		static object ToObject(JsonElement e)
-		{
-			switch (e.ValueKind)
-			{
-				case JsonValueKind.Object:
-					return e.EnumerateObject().ToDictionary(p => p.Name, p => ToObject(p.Value));
-				case JsonValueKind.Array:
-					return e.EnumerateArray().Select(ToObject).ToList();
-				case JsonValueKind.String:
-					return e.GetString();
-				case JsonValueKind.Number:
-					return e.TryGetInt64(out long l) ? (object)l : e.GetDouble();
-				case JsonValueKind.True:
-					return true;
-				case JsonValueKind.False:
-					return false;
-				default:
-					return null;
-			}
+			return MiniJSON.Json.Deserialize(json ?? "{}") as Dictionary<string, object> ?? new Dictionary<string, object>();
 		}
 
 		/// <summary>The chat server (no session): /langs, /current, /poll of the lines sent to /game/chat.</summary>
@@ -381,7 +352,7 @@ namespace GameServer
 							: Fields(fields, "bfid").Select(b => long.TryParse(b, out long v) ? v : -1).Where(sNames.ContainsKey);
 						return listed.Select(b => (object)new Dictionary<string, object>
 						{
-							{ "bfid", b }, { "trophies", 0L }, { "user", new Dictionary<string, object> { { "name", NameOf(b) } } },
+							{ "bfid", b }, { "trophies", TrophiesOf(StateOf(b)) }, { "user", new Dictionary<string, object> { { "name", NameOf(b) } } },
 						}).ToList();
 
 					// Feeds: the entries and responses the clients uploaded (FeedJobs.cs).
