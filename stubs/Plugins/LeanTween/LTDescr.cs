@@ -318,7 +318,7 @@ public class LTDescr
                 break;
             case Kind.ValueColor:
                 {
-                    Color color = LerpColor(fromColor, toColor, eased);
+                    Color color = Color.LerpUnclamped(fromColor, toColor, eased);
                     if (onUpdateColor != null)
                         onUpdateColor(color);
                     break;
@@ -403,18 +403,13 @@ public class LTDescr
                 {
                     Graphic graphic = gameObject.GetComponent<Graphic>();
                     if (graphic != null)
-                        graphic.color = LerpColor(fromColor, toColor, eased);
+                        graphic.color = Color.LerpUnclamped(fromColor, toColor, eased);
                     break;
                 }
         }
 
         if (onUpdateFloat != null)
             onUpdateFloat(eased);
-    }
-
-    static Color LerpColor(Color a, Color b, float t)
-    {
-        return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
 
     /// <summary>Runs the completion callbacks and, if asked, destroys the object.</summary>
