@@ -12,19 +12,16 @@ namespace ProtoDataGen
 {
 	public static partial class Content
 	{
-		/// <summary>Per unit (by its ux name): the abilities it fights with and its summon ability, read by WriteUnit.</summary>
 		const int cSummonManaCost = 2;
 
+		/// <summary>Per unit (by its ux name): the abilities it fights with and its summon ability, read by WriteUnit.</summary>
 		static readonly Dictionary<string, KeyValuePair<string[], string>> sUnitAbilities = new Dictionary<string, KeyValuePair<string[], string>>();
 
 		static partial void DefineBattleJobs(ProtoFile f)
 		{
 			// The battle units of the file: a melee attack and a summon of a squad of three.
-			foreach (string unit in new[] { "hoplite", "archer" })
+			foreach (string name in new[] { "hoplite", "archer" })
 			{
-				if (unit == "archer" && !HasUnitUx(f, unit))
-					continue;
-				string name = unit;
 				f.Add("ability_ux", name + "_attack", b => WriteAbilityUx(b, "Strike", "A spear thrust."));
 				f.Add("ability_ux", name + "_summon", b => WriteAbilityUx(b, "Deploy", "Sends a squad to battle."));
 				f.Add("abilities", name + "_attack", b => WriteAttackAbility(b, name + "_attack", name, 10));
@@ -51,30 +48,19 @@ namespace ProtoDataGen
 			b.Refs("random_tables/pvp_star_1", "random_tables/pvp_star_2");
 		}
 
-		/// <summary>ProtoFeedType.Load: a server feed entry (not local) shown to everyone, with no quests.</summary>
-		static void WriteFeedType(Body b, string category, string subCategory, string text)
+		/// <summary>
+		/// ProtoFeedType.Load: shown to everyone, with its priority and type id (both id), local or a
+		/// server entry, and the quest it is shown on if any.
+		/// </summary>
+		static void WriteFeedType(Body b, string category, string subCategory, string text, int id = 0, bool isLocal = false, string quest = null)
 		{
 			b.Str(category); b.Str(subCategory);
 			b.Int(100); b.Int(1); // start score, decay rate
-			b.Int(0); b.Int(0); b.Int(0); // visibility, priority, type id
+			b.Int(0); b.Int(id); b.Int(id); // visibility, priority, type id
 			b.Str(text);
 			b.Ref(null); // quest to activate upon click
-			b.Bool(false); // local
-			b.Ref(null); // show on quest
-		}
-
-		static bool HasUnitUx(ProtoFile f, string name)
-		{
-			try
-			{
-				int type, index;
-				f.Find("unit_ux/" + name, out type, out index);
-				return true;
-			}
-			catch (System.ArgumentException)
-			{
-				return false;
-			}
+			b.Bool(isLocal);
+			b.Ref(quest); // show on quest
 		}
 
 		/// <summary>ProtoUnit.Load's AbilityIds list and SummonAbility reference for the unit of this ux name.</summary>
@@ -98,7 +84,7 @@ namespace ProtoDataGen
 		/// star for half the base destroyed and one for all of it (the attacker wins with a star,
 		/// RTSBattleSim.OnGameOver); the homeworld too, as the base other players attack (PvP).
 		/// </summary>
-		static void WriteStarConditions(Body b, string campaign)
+		static void WriteStarConditions(Body b)
 		{
 			int[] percents = new[] { 50, 100 };
 			b.Int(percents.Length);

@@ -43,17 +43,9 @@ namespace ProtoDataGen
 			f.Add("economic_boost", "boost_gold", b => { b.Fixed(3600); b.Str("gold"); b.Fixed(2); b.Ref("cards/boost_gold"); });
 			f.Add("card_ux", "boost_gold", b => WriteCardUx(b, "Golden Favor", "More gold for an hour."));
 			f.Add("cards", "boost_gold", b => WriteCard(b, "boost_gold", ProtoCardEffect.EffectType.Boost, "economic_boost/boost_gold", "", false, (int)ProtoCard.Tags.boost));
-			f.Add("shop_item", "boost_gold", b =>
-			{
-				b.Str("Golden Favor"); b.Str("More gold for an hour."); b.Ref("shop_category/boosts");
-				b.Int(1); b.Int(0); b.Int(int.MaxValue); b.Str(""); // priority, min and max level, icon
-				b.Int((int)ProtoShopItem.ProtoShopItemType.boost); b.Int((int)ProtoShopItem.ProtoShopRecipient.self);
-				b.Ref("cards/boost_gold"); b.Int(1);
-				b.Int((int)ProtoShopItem.ProtoShopItemCostType.resource); b.Ref("resources/gems"); b.Fixed(20);
-				b.Bool(false); b.Int(0); b.Int(0);
-				b.Str(""); b.Str(""); b.Str(""); b.Str(""); // no store product
-				b.Bool(true); // FTUE only
-			});
+			f.Add("shop_item", "boost_gold", b => WriteShopItem(b, "Golden Favor", "shop_category/boosts", (int)ProtoShopItem.ProtoShopItemType.boost,
+				(int)ProtoShopItem.ProtoShopRecipient.self, "cards/boost_gold", 1, (int)ProtoShopItem.ProtoShopItemCostType.resource, "resources/gems", 20, "",
+				"More gold for an hour.", true));
 
 			// A quest shown in the quest viewer with nothing to do: it is ready to claim once active,
 			// and pays 50 gold.

@@ -784,7 +784,7 @@ namespace ProtoDataGen
 			b.Int(campaign != null ? 1 : 0); // cost to attack
 			b.Int(1); // player rank
 			b.Refs(); b.Refs(); // reward tables, secondary reward tables
-			WriteStarConditions(b, campaign); // star conditions (BattleJobs.cs)
+			WriteStarConditions(b); // star conditions (BattleJobs.cs)
 			b.Int(buildings.Length);
 			foreach (Placement p in buildings)
 			{

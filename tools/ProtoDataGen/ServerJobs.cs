@@ -20,32 +20,8 @@ namespace ProtoDataGen
 			f.Add("shop_item", "gems_small", b => WriteShopItem(b, "Sack of Gems", "shop_category/resources", 1, 0, "resources/gems", 100, 0, null, 1, "gems_small"));
 			f.Add("shop_item", "gift_gold", b => WriteShopItem(b, "Gift of Gold", "shop_category/gifts", 3, 1, "random_tables/gift_gold", 1, 1, "resources/gems", 5, ""));
 
-			// ProtoRandomTable.Load: icon, total weight (none: unweighted), items, max roll, all
-			// guaranteed, and no card allowances, rarity allowances or star weights.
-			f.Add("random_tables", "gift_gold", b =>
-			{
-				b.StrOrEmpty("");
-				b.Int(0);
-				b.Int(1);
-				// ProtoRandomItem.Load: type, value, proto, quantity min/max, range min/max, star,
-				// unfusable, weight (none), no conditions.
-				b.Int(6);
-				b.Id("gold");
-				b.Ref("resources/gold");
-				b.Int(200);
-				b.Int(200);
-				b.Int(0);
-				b.Int(1);
-				b.Int(0);
-				b.Bool(false);
-				b.Int(0);
-				b.Bool(false);
-				b.Int(1);
-				b.Bool(true);
-				b.Bool(false);
-				b.Bool(false);
-				b.Bool(false);
-			});
+			// The gift's table: 200 gold.
+			AddGoldTable(f, "gift_gold", "gold", 200);
 
 			// ProtoPropertyBag.Load: entries (key, kind, value); kind 1 integer, 4 proto id.
 			f.Add("properties", "create_guild_cost", b =>
@@ -75,26 +51,12 @@ namespace ProtoDataGen
 			f.Add("quests", "feed_follow_friends", b => WriteFeedQuest(b, null, 9201));
 			f.Add("quests", "feed_join_guild", b => WriteFeedQuest(b, "quests/feed_follow_friends", 9202));
 
+			// Each with its own priority and type id.
 			int typeId = 1;
 			Action<string, string, string, string, bool, string> add = (name, category, subCategory, text, isLocal, quest) =>
 			{
 				int id = typeId++;
-				f.Add("feedtypes", name, b =>
-				{
-					// ProtoFeedType.Load: category, subcategory, start score, decay rate, visibility,
-					// priority, type id, item text, quest to activate on click, local, shown on quest.
-					b.Str(category);
-					b.Str(subCategory);
-					b.Int(100);
-					b.Int(1);
-					b.Int(0);
-					b.Int(id);
-					b.Int(id);
-					b.Str(text);
-					b.Ref(null);
-					b.Bool(isLocal);
-					b.Ref(quest);
-				});
+				f.Add("feedtypes", name, b => WriteFeedType(b, category, subCategory, text, id, isLocal, quest));
 			};
 			add("BuildingUpgrade", "upgrade", "", "{0} upgraded a building.", false, null);
 			add("TownCenterUpgrade", "upgrade", "town_center", "{0} upgraded the town center.", false, null);
@@ -126,15 +88,15 @@ namespace ProtoDataGen
 		}
 
 		/// <summary>
-		/// ProtoShopItem.Load: name, description, category, priority, min/max level, icon, type,
-		/// recipient, proto, quantity, cost type, cost resource, cost amount, boolean, two values,
+		/// ProtoShopItem.Load: name, description (else the name), category, priority, min/max level, icon,
+		/// type, recipient, proto, quantity, cost type, cost resource, cost amount, boolean, two values,
 		/// the four product ids (generic, Android, Google, Amazon) and the FTUE-only flag.
 		/// </summary>
 		static void WriteShopItem(Body b, string name, string category, int type, int recipient, string proto, int quantity,
-			int costType, string costResource, int costAmount, string productId)
+			int costType, string costResource, int costAmount, string productId, string description = null, bool ftueOnly = false)
 		{
 			b.Str(name);
-			b.Str(name + ".");
+			b.Str(description ?? name + ".");
 			b.Ref(category);
 			b.Int(1);
 			b.Int(0);
@@ -154,7 +116,7 @@ namespace ProtoDataGen
 			b.Str("");
 			b.Str("");
 			b.Str("");
-			b.Bool(false);
+			b.Bool(ftueOnly);
 		}
 	}
 }
