@@ -266,7 +266,7 @@ namespace EVVONEX.Core.Collections
 				int words = WordCount(mLength);
 				for (int i = 0; i < words; ++i)
 				{
-					count += PopCount(mWords[i]);
+					count += BitVector64.PopCount(mWords[i]);
 				}
 				return count;
 			}
@@ -515,13 +515,6 @@ namespace EVVONEX.Core.Collections
 			mLength = length;
 			// Drops the bits past a shorter end; storage freed by a shrink stays until TrimExcess.
 			ClearTail();
-		}
-
-		private static int PopCount(ulong value)
-		{
-			value = value - ((value >> 1) & 0x5555555555555555UL);
-			value = (value & 0x3333333333333333UL) + ((value >> 2) & 0x3333333333333333UL);
-			return (int)((((value + (value >> 4)) & 0x0F0F0F0F0F0F0F0FUL) * 0x0101010101010101UL) >> 56);
 		}
 
 		private static int TrailingZeros(ulong value)

@@ -91,7 +91,7 @@ namespace EVVONEX.Core.Collections
 
 		public int Cardinality
 		{
-			get { return PopCount(mData); }
+			get { return BitVector64.PopCount(mData); }
 		}
 
 		public bool IsAllClear
@@ -109,12 +109,12 @@ namespace EVVONEX.Core.Collections
 		/// </summary>
 		public int NextBitIndex(int index, bool state = true)
 		{
-			return NextBitIndex(mData, index, state);
+			return BitVector64.NextBitIndex(mData, cLength, index, state);
 		}
 
 		public int NextSetBitIndex(int index)
 		{
-			return NextBitIndex(mData, index, true);
+			return BitVector64.NextBitIndex(mData, cLength, index, true);
 		}
 
 		/// <summary>
@@ -204,34 +204,6 @@ namespace EVVONEX.Core.Collections
 			return 1u << index;
 		}
 
-		private static int PopCount(uint value)
-		{
-			value = value - ((value >> 1) & 0x55555555u);
-			value = (value & 0x33333333u) + ((value >> 2) & 0x33333333u);
-			return (int)((((value + (value >> 4)) & 0x0F0F0F0Fu) * 0x01010101u) >> 24);
-		}
-
-		private static int NextBitIndex(uint data, int index, bool state)
-		{
-			if (!state)
-			{
-				data = ~data;
-			}
-			if (index >= cLength - 1)
-			{
-				return -1;
-			}
-			int start = index < 0 ? 0 : index + 1;
-			for (int i = start; i < cLength; ++i)
-			{
-				if ((data & (1u << i)) != 0)
-				{
-					return i;
-				}
-			}
-			return -1;
-		}
-
 		/// <summary>
 		/// Walks the indices whose bit equals the chosen state, lowest first, over a copy of the bits
 		/// taken when it was made. Usable directly in foreach.
@@ -265,7 +237,7 @@ namespace EVVONEX.Core.Collections
 				{
 					return false;
 				}
-				int next = NextBitIndex(mData, mCurrent, mState);
+				int next = BitVector64.NextBitIndex(mData, cLength, mCurrent, mState);
 				mCurrent = next < 0 ? cLength : next;
 				return next >= 0;
 			}

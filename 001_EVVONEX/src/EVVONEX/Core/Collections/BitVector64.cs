@@ -12,16 +12,11 @@ namespace EVVONEX.Core.Collections
 	/// called on, and a copy keeps its own bits.
 	/// </summary>
 	[Serializable]
-	public struct BitVector64 : IStreamSerializable, IEquatable<BitVector64>, IComparable<BitVector64>
+	public struct BitVector64 : IStreamSerializable, IEquatable<BitVector64>
 	{
 		public const int cLength = 64;
 
 		private ulong mData;
-
-		private BitVector64(ulong data)
-		{
-			mData = data;
-		}
 
 		public int Length
 		{
@@ -52,14 +47,6 @@ namespace EVVONEX.Core.Collections
 			mData = 0;
 		}
 
-		/// <summary>
-		/// The bits set in both; this vector is left unchanged.
-		/// </summary>
-		public BitVector64 And(BitVector64 other)
-		{
-			return new BitVector64(mData & other.mData);
-		}
-
 		public int Cardinality
 		{
 			get { return PopCount(mData); }
@@ -80,12 +67,12 @@ namespace EVVONEX.Core.Collections
 		/// </summary>
 		public int NextSetBitIndex(int index)
 		{
-			return NextBitIndex(mData, index, true);
+			return NextBitIndex(mData, cLength, index, true);
 		}
 
 		public int NextClearBitIndex(int index)
 		{
-			return NextBitIndex(mData, index, false);
+			return NextBitIndex(mData, cLength, index, false);
 		}
 
 		/// <summary>
@@ -104,15 +91,7 @@ namespace EVVONEX.Core.Collections
 			get { return new StateFilterEnumerator(this, false); }
 		}
 
-		#region Equality and ordering
-
-		/// <summary>
-		/// Orders by the bits read as an unsigned number.
-		/// </summary>
-		public int CompareTo(BitVector64 other)
-		{
-			return mData.CompareTo(other.mData);
-		}
+		#region Equality
 
 		public bool Equals(BitVector64 other)
 		{
@@ -157,25 +136,32 @@ namespace EVVONEX.Core.Collections
 			return 1UL << index;
 		}
 
-		private static int PopCount(ulong value)
+		/// <summary>
+		/// The number of set bits; BitVector32 and BitSet count with it too.
+		/// </summary>
+		internal static int PopCount(ulong value)
 		{
 			value = value - ((value >> 1) & 0x5555555555555555UL);
 			value = (value & 0x3333333333333333UL) + ((value >> 2) & 0x3333333333333333UL);
 			return (int)((((value + (value >> 4)) & 0x0F0F0F0F0F0F0F0FUL) * 0x0101010101010101UL) >> 56);
 		}
 
-		private static int NextBitIndex(ulong data, int index, bool state)
+		/// <summary>
+		/// The first index after index, below length, whose bit in data equals state, or -1; the
+		/// search of BitVector32 too.
+		/// </summary>
+		internal static int NextBitIndex(ulong data, int length, int index, bool state)
 		{
 			if (!state)
 			{
 				data = ~data;
 			}
-			if (index >= cLength - 1)
+			if (index >= length - 1)
 			{
 				return -1;
 			}
 			int start = index < 0 ? 0 : index + 1;
-			for (int i = start; i < cLength; ++i)
+			for (int i = start; i < length; ++i)
 			{
 				if ((data & (1UL << i)) != 0)
 				{
@@ -218,7 +204,7 @@ namespace EVVONEX.Core.Collections
 				{
 					return false;
 				}
-				int next = NextBitIndex(mData, mCurrent, mState);
+				int next = NextBitIndex(mData, cLength, mCurrent, mState);
 				mCurrent = next < 0 ? cLength : next;
 				return next >= 0;
 			}
