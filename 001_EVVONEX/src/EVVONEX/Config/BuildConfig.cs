@@ -63,14 +63,6 @@ namespace EVVONEX.Config
 		}
 
 		/// <summary>
-		/// True when a value of that name was loaded (even a null one).
-		/// </summary>
-		public bool HasValue(string name)
-		{
-			return name != null && mValues.ContainsKey(name);
-		}
-
-		/// <summary>
 		/// The named value converted to T, or defaultValue when it is missing, null or cannot be
 		/// converted. Strings convert to numbers and bools ("true"/"false") in the invariant culture,
 		/// so XML values (all text) read the same as JSON ones.

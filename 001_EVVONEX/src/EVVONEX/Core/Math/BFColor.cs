@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 
 namespace EVVONEX.Core.Math
@@ -8,7 +7,7 @@ namespace EVVONEX.Core.Math
 	/// colours without floating point. UnityExtensions converts it to and from the engine's Color.
 	/// Serialized as r, g, b, a, each in FixedPointNumber's own format.
 	/// </summary>
-	public struct BFColor : IStreamSerializable, IEquatable<BFColor>
+	public struct BFColor : IStreamSerializable
 	{
 		public FixedPointNumber r;
 		public FixedPointNumber g;
@@ -29,26 +28,6 @@ namespace EVVONEX.Core.Math
 		public static BFColor white
 		{
 			get { return new BFColor(FixedPointNumber.One, FixedPointNumber.One, FixedPointNumber.One, FixedPointNumber.One); }
-		}
-
-		public bool Equals(BFColor other)
-		{
-			return r == other.r && g == other.g && b == other.b && a == other.a;
-		}
-
-		public override bool Equals(object obj)
-		{
-			return obj is BFColor && Equals((BFColor)obj);
-		}
-
-		public override int GetHashCode()
-		{
-			return r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-		}
-
-		public override string ToString()
-		{
-			return string.Format("BFColor({0}, {1}, {2}, {3})", r, g, b, a);
 		}
 
 		#region IStreamSerializable
