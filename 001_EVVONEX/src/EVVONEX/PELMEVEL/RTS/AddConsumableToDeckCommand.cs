@@ -19,11 +19,6 @@ namespace EVVONEX.PELMEVEL.RTS
         {
         }
 
-        public AddConsumableToDeckCommand(int cardIdx)
-        {
-            CardIdx = cardIdx;
-        }
-
         protected override bool ChangeDeck(RTSBuilderSim builderSim, List<int> deck, int firstConsumableSlot, int slotCount, List<string> errors)
         {
             if (!TakeCard(builderSim, deck, CardIdx, true, errors))

@@ -20,12 +20,6 @@ namespace EVVONEX.PELMEVEL.RTS
         {
         }
 
-        public PutCardInDeckCommand(int cardIdx, int slot)
-        {
-            CardIdx = cardIdx;
-            Slot = slot;
-        }
-
         protected override bool ChangeDeck(RTSBuilderSim builderSim, List<int> deck, int firstConsumableSlot, int slotCount, List<string> errors)
         {
             return PutCard(builderSim, deck, CardIdx, false, Slot, 0, firstConsumableSlot, errors);

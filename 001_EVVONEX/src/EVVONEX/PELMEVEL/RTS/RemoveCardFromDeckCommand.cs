@@ -17,11 +17,6 @@ namespace EVVONEX.PELMEVEL.RTS
         {
         }
 
-        public RemoveCardFromDeckCommand(int slot)
-        {
-            Slot = slot;
-        }
-
         protected override bool ChangeDeck(RTSBuilderSim builderSim, List<int> deck, int firstConsumableSlot, int slotCount, List<string> errors)
         {
             if (!CheckSlot(Slot, 0, slotCount, errors))

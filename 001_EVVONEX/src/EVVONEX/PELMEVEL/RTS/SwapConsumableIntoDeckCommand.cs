@@ -13,10 +13,6 @@ namespace EVVONEX.PELMEVEL.RTS
         {
         }
 
-        public SwapConsumableIntoDeckCommand(int cardIdx, int slot) : base(cardIdx, slot)
-        {
-        }
-
         protected override bool ChangeDeck(RTSBuilderSim builderSim, List<int> deck, int firstConsumableSlot, int slotCount, List<string> errors)
         {
             return PutCard(builderSim, deck, CardIdx, true, Slot, firstConsumableSlot, slotCount, errors);
