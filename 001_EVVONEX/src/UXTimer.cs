@@ -9,13 +9,11 @@ public sealed class UXTimer
     private UXTimerManager mManager;
     private Action<UXTimer> mCallback;
     private float mInvokeTime;
-    private bool mNextFrame;
 
-    internal UXTimer(UXTimerManager manager, float invokeTime, bool nextFrame, Action<UXTimer> callback)
+    internal UXTimer(UXTimerManager manager, float invokeTime, Action<UXTimer> callback)
     {
         mManager = manager;
         mInvokeTime = invokeTime;
-        mNextFrame = nextFrame;
         mCallback = callback;
     }
 
@@ -25,15 +23,6 @@ public sealed class UXTimer
     public float InvokeTime
     {
         get { return mInvokeTime; }
-    }
-
-    /// <summary>
-    /// Set for DoNextFrame timers: they run on the first Update after the one they were made in,
-    /// whatever the frame time.
-    /// </summary>
-    internal bool NextFrame
-    {
-        get { return mNextFrame; }
     }
 
     /// <summary>

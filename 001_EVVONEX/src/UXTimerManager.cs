@@ -12,7 +12,6 @@ using UnityEngine;
 public sealed class UXTimerManager
 {
     private float mTime;
-    private bool mUpdating;
     private List<UXTimer> mTimers = new List<UXTimer>();
     private List<UXTimer> mAdded = new List<UXTimer>();
 
@@ -22,19 +21,17 @@ public sealed class UXTimerManager
     /// </summary>
     public UXTimer DelayedCall(float delay, Action<UXTimer> callback)
     {
-        UXTimer timer = new UXTimer(this, mTime + Mathf.Max(0f, delay), false, callback);
-        Add(timer);
+        UXTimer timer = new UXTimer(this, mTime + Mathf.Max(0f, delay), callback);
+        mAdded.Add(timer);
         return timer;
     }
 
     /// <summary>
-    /// Runs the callback on the next Update.
+    /// Runs the callback on the next Update: a delay of 0, as the clock never goes back.
     /// </summary>
     public UXTimer DoNextFrame(Action<UXTimer> callback)
     {
-        UXTimer timer = new UXTimer(this, mTime, true, callback);
-        Add(timer);
-        return timer;
+        return DelayedCall(0f, callback);
     }
 
     /// <summary>
@@ -65,7 +62,6 @@ public sealed class UXTimerManager
             mAdded.Clear();
         }
 
-        mUpdating = true;
         try
         {
             // A callback may stop other timers (which nulls their slot) or make new ones (which go
@@ -73,12 +69,7 @@ public sealed class UXTimerManager
             for (int i = 0; i < mTimers.Count; i++)
             {
                 UXTimer timer = mTimers[i];
-                if (timer == null)
-                {
-                    continue;
-                }
-
-                if (!timer.NextFrame && timer.InvokeTime > mTime)
+                if (timer == null || timer.InvokeTime > mTime)
                 {
                     continue;
                 }
@@ -89,14 +80,8 @@ public sealed class UXTimerManager
         }
         finally
         {
-            mUpdating = false;
             mTimers.RemoveAll(t => t == null);
         }
-    }
-
-    private void Add(UXTimer timer)
-    {
-        mAdded.Add(timer);
     }
 
     /// <summary>
@@ -109,20 +94,12 @@ public sealed class UXTimerManager
             return;
         }
 
+        // The slot is only cleared, so the indices stay valid while Update walks the list; the
+        // next Update drops it.
         int index = mTimers.IndexOf(timer);
-        if (index < 0)
-        {
-            return;
-        }
-
-        // While Update walks the list the slot is only cleared, so the indices stay valid.
-        if (mUpdating)
+        if (index >= 0)
         {
             mTimers[index] = null;
-        }
-        else
-        {
-            mTimers.RemoveAt(index);
         }
     }
 }

@@ -12,12 +12,7 @@ namespace EVVONEX.Core {
     /// </summary>
     public static IEnumerable<TEnum> GetEnumValues<TEnum>()
       where TEnum : struct, IComparable, IFormattable, IConvertible {
-      var values = Enum.GetValues(typeof(TEnum));
-      var result = new TEnum[values.Length];
-      for (int i = 0; i < values.Length; ++i) {
-        result[i] = (TEnum)values.GetValue(i);
-      }
-      return result;
+      return (TEnum[])Enum.GetValues(typeof(TEnum));
     }
   }
 }
