@@ -10,8 +10,8 @@ public static class UIHelperExtensions
 {
     /// <summary>
     /// Returns the child of parent called name, or null. Only direct children are looked at unless
-    /// recursive is set; then the whole hierarchy below parent is searched depth-first (the first
-    /// match in the earliest subtree wins). Inactive children are found too.
+    /// recursive is set; then the whole hierarchy below parent is searched (MFX_Prefab.FindDeepChild:
+    /// direct children first, then depth-first). Inactive children are found too.
     /// </summary>
     public static GameObject Find(this Transform parent, string name, bool recursive = false)
     {
@@ -20,25 +20,8 @@ public static class UIHelperExtensions
             return null;
         }
 
-        for (int i = 0; i < parent.childCount; i++)
-        {
-            Transform child = parent.GetChild(i);
-            if (child.name == name)
-            {
-                return child.gameObject;
-            }
-
-            if (recursive)
-            {
-                GameObject found = Find(child, name, true);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-        }
-
-        return null;
+        Transform found = recursive ? parent.FindDeepChild(name) : parent.Find(name);
+        return found != null ? found.gameObject : null;
     }
 
     /// <summary>
