@@ -155,7 +155,7 @@ public class BFButton : Button
             {
                 if (Anvil.ActiveUX != null && Anvil.ActiveUX.QuestManager != null)
                 {
-                    Anvil.ActiveUX.QuestManager.FireEvent(new EventDescription("uiClick", dialogName, this.name, string.Empty));
+                    Anvil.ActiveUX.QuestManager.FireEvent(new EventDescription("uiClick", dialogName, this.name));
                     // Clicking anything without an arrow while a reset quest is pending restarts
                     // that questline and clears every arrow.
                     if (ArrowIndicator.QuestToResetOnNonarrowedClick != null && !ArrowIndicator.DoesObjectHaveArrow(this.gameObject))

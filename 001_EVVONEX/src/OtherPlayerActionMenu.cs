@@ -381,8 +381,6 @@ public class OtherPlayerActionMenu : DialogBase
         if (socialDialog != null)
         {
             socialDialog.SwitchTab(SocialDialog.Tab.Profile, true);
-            // The profile is always built with following set to true, whatever the real follow
-            // state.
             socialDialog.SetupProfile(UserInfo.CreateFrom(setupData.otherBFID, setupData.otherUserName, setupData.level, setupData.trophies, setupData.patron, setupData.mutual));
         }
         else

@@ -133,7 +133,7 @@ public class TitleDialog : DialogBase
             // last so listeners see the game screen.
             UIManager.Instance.HideAndUnloadTitleDialog();
 
-            Anvil.ActiveUX.QuestManager.FireEvent(new EventDescription("titleDismiss", string.Empty, string.Empty, string.Empty));
+            Anvil.ActiveUX.QuestManager.FireEvent(new EventDescription("titleDismiss"));
         }
     }
 

@@ -3962,7 +3962,6 @@ namespace EVVONEX.Stats
                 rarities += card.CardReference.CardProto.Rarity.Name;
                 promotions += card.CardReference.CardProto.PromotionLevel.ToString();
                 stars += card.CardReference.Stars.ToString();
-                // The sell value is truncated to an integer.
                 aether += card.SellValue;
                 types += card.CardReference.CardProto.GetCardType();
             }

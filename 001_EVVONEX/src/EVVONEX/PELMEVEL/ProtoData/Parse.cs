@@ -107,7 +107,7 @@ namespace EVVONEX.PELMEVEL.ProtoData
         }
 
         /// <summary>
-        /// Same rules as the BitVector32 overload, but with a 64-bit vector, so enum values up to
+        /// Same rules as the BitVector32 overload, but with a 64-bit vector, so enum values below
         /// the vector's length are accepted.
         /// </summary>
         public static bool TryParseFlags<TEnum>(IEnumerable<string> collection, ref BitVector64 flags,string valueSeperator=",", bool logFailures=false)

@@ -117,7 +117,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
             builderSim.QuestManager.OnEventFired(new EventDescription(
                                                        "socketWall",
-                                                       newWallCard.Proto.Name, string.Empty, string.Empty));            
+                                                       newWallCard.Proto.Name));            
 
             // Let the builder know their current wall card is now attached to the sim instance object.
             RTSBuilderEvents.SimEventWallChange(builderSim, newWallCard.mAssociatedInstanceId);

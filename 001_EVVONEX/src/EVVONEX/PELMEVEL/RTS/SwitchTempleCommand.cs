@@ -408,7 +408,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 // This event has to be sent after the temple has actually changed.
                 builderSim.QuestManager.OnEventFired(new EventDescription(
                                                            Static.cEventToken_TempleChange,
-                                                           building.ProtoBuilding.Name, string.Empty, string.Empty));
+                                                           building.ProtoBuilding.Name));
 
                 // -1 is passed as the last argument of the temple-changed event.
                 RTSBuilderEvents.SimEventTempleChanged(builderSim, building.InstanceID, -1);

@@ -64,13 +64,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
     /// </summary>
     public ProtoDataReferenceAttribute(Type referencedProtoType)
     {
-      ReferencedProtoType = referencedProtoType;
     }
-
-    /// <summary>
-    /// The proto type referred to, or null when the subclass's name says it.
-    /// </summary>
-    public Type ReferencedProtoType { get; private set; }
   }
 
   [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false)]
