@@ -167,10 +167,10 @@ namespace Game.Tests
 			// The battle log's replay button (BattleLogItem.OnClickReplay) on the attack's log entry: the replay from the server, played behind the load screen.
 			var item = new GameObject("BattleLogItem").AddComponent<BattleLogItem>();
 			item.RectTransform = item.gameObject.AddComponent<RectTransform>();
-			item.ButtonsPanel = new GameObject("ButtonsPanel").AddComponent<RectTransform>();
+			item.ButtonsPanel = GameHost.Child<RectTransform>(item, "ButtonsPanel");
 			item.BGImage = item.gameObject.AddComponent<Image>();
 			item.Message = item.gameObject.AddComponent<TextMeshProUGUI>();
-			item.Duration = new GameObject("Duration").AddComponent<TextMeshProUGUI>();
+			item.Duration = GameHost.Child<TextMeshProUGUI>(item, "Duration");
 			item.Setup(record, null, null, false);
 			item.OnClickReplay();
 			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600), "no replay");
@@ -195,7 +195,7 @@ namespace Game.Tests
 			// again button plays the replay again.
 			var finished = new GameObject("ReplayFinishedDialog").AddComponent<ReplayFinishedDialog>();
 			finished.Title = finished.gameObject.AddComponent<TextMeshProUGUI>();
-			finished.ShareButton = new GameObject("ShareButton").AddComponent<BFButton>();
+			finished.ShareButton = GameHost.Child<BFButton>(finished, "ShareButton");
 			finished.Setup(completed, null);
 			finished.OnClickWatchAgain();
 			Assert.True(GameHost.RunUntil(() => Anvil.BattleSim != sim && Anvil.ActiveUX is RTSBattleModeUX, 600), "no replay again");
@@ -264,7 +264,6 @@ namespace Game.Tests
 			GameHost.Boot();
 			GameHost.Account other = GameHost.BootPlayer();
 			RTSBuilderSim builder = Anvil.BuilderSim;
-			var errors = new List<string>();
 
 			// The first search is free; the opponent found is another player's town.
 			Assert.Null(new FindPVPOpponentCommand().GetCosts(builder));
@@ -276,14 +275,12 @@ namespace Game.Tests
 			// Another search before the refresh time costs the rank's wood and gold: refused without them.
 			Assert.NotNull(new FindPVPOpponentCommand().GetCosts(builder));
 			Assert.Equal(FixedPointNumber.Zero, builder.GetResourceAmount(RTSResource.wood));
-			Assert.False(new FindPVPOpponentCommand().CanExecute(builder, errors));
+			GameHost.Errors(new FindPVPOpponentCommand());
 
 			// The attack costs the rank's attack resource: refused without it, nothing generated.
 			ProtoPlayerRank rank = RTSData.LoadedData.GetPlayerRankForXp(builder.PlayerXp);
 			GameHost.Give(rank.AttackResource, -builder.GetResourceAmount(rank.AttackResource));
-			errors.Clear();
-			Assert.False(new StartPvpBattleCommand(node.OpponentBFID).CanExecute(builder, errors));
-			Assert.Contains(rank.AttackResource.ToString(), errors);
+			Assert.Contains(rank.AttackResource.ToString(), GameHost.Errors(new StartPvpBattleCommand(node.OpponentBFID)));
 			Anvil.UxManager.StartBattleCommand(new StartPvpBattleCommand(node.OpponentBFID));
 			Assert.Null(builder.GeneratedBattle);
 
@@ -356,12 +353,10 @@ namespace Game.Tests
 			GameHost.Boot();
 			RTSBuilderSim builder = Anvil.BuilderSim;
 			ProtoMap map = GameHost.CampaignMap();
-			var errors = new List<string>();
 
 			// A new player has no food: the attack is refused for it and nothing is generated.
 			Assert.Equal(FixedPointNumber.Zero, builder.GetResourceAmount(RTSResource.food));
-			Assert.False(new StartPveBattleCommand(map).CanExecute(builder, errors));
-			Assert.Contains(RTSResource.food.ToString(), errors);
+			Assert.Contains(RTSResource.food.ToString(), GameHost.Errors(new StartPveBattleCommand(map)));
 			Anvil.UxManager.StartBattleCommand(new StartPveBattleCommand(map));
 			Assert.Null(builder.GeneratedBattle);
 
@@ -370,9 +365,7 @@ namespace Game.Tests
 			Anvil.UxManager.StartBattleCommand(new StartPveBattleCommand(map));
 			GeneratedBattle first = builder.GeneratedBattle;
 			Assert.NotNull(first);
-			errors.Clear();
-			Assert.False(new StartPveBattleCommand(map).CanExecute(builder, errors));
-			Assert.Contains("Cannot enter battle before finishing battle", errors);
+			Assert.Contains("Cannot enter battle before finishing battle", GameHost.Errors(new StartPveBattleCommand(map)));
 			Assert.Same(first, builder.GeneratedBattle);
 		}
 

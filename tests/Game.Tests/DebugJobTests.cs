@@ -36,9 +36,7 @@ namespace Game.Tests
 			Assert.Null(Sim.InstanceTable.GetBuildingByInstanceID(house.InstanceID));
 
 			// A building that is gone is refused.
-			var errors = new List<string>();
-			Assert.False(new DebugDeleteBuildingCommand(house.InstanceID).CanExecute(Sim, errors));
-			Assert.Contains("Failed getting building by id.", errors);
+			Assert.Contains("Failed getting building by id.", GameHost.Errors(new DebugDeleteBuildingCommand(house.InstanceID)));
 
 			// The sandbox's Nuke button (RTSBuilderUXHelpers.NukeBuilderWorld): every building goes.
 			Assert.True(GameHost.Run(new DebugDeleteBuildingCommand(DebugDeleteBuildingCommand.AllBuildings)));
@@ -111,9 +109,7 @@ namespace Game.Tests
 			ProtoMap map = GameHost.CampaignMap();
 
 			// EnemyDetailDialog.OnInstaWinClicked: the command costs the map's attack cost.
-			var errors = new List<string>();
-			Assert.False(new DebugInstantWinLocalBattle(-1, map).CanExecute(Sim, errors));
-			Assert.Contains(map.ResourceToAttack.ToString(), errors);
+			Assert.Contains(map.ResourceToAttack.ToString(), GameHost.Errors(new DebugInstantWinLocalBattle(-1, map)));
 
 			GameHost.Give(map.ResourceToAttack, (FixedPointNumber)map.CostToAttack);
 			FixedPointNumber held = Sim.GetResourceAmount(map.ResourceToAttack);
@@ -145,9 +141,7 @@ namespace Game.Tests
 			processed = Sim.DebugCommandsProcessed;
 			Assert.True(GameHost.Run(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
 			Assert.Equal(processed + 2, Sim.DebugCommandsProcessed);
-			Assert.True(GameHost.RunUntil(() => RequestManager.RequestCount == 0, 300));
-			Assert.False(RequestManager.OutOfSync);
-			Assert.False(UIManager.Instance.IsDialogOnStack<MessageBox>());
+			GameHost.WaitForUploads();
 		}
 
 		[Fact]

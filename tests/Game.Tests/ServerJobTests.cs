@@ -65,9 +65,7 @@ namespace Game.Tests
 			var command = new PurchaseShopItemCommand(ShopItem("gold_small").Id, string.Empty);
 			Assert.True(command.IsServerFirst);
 			Assert.True(command.CanExecute(Anvil.BuilderSim, new List<string>()));
-			bool ok;
-			GameHost.Run(command, out ok);
-			Assert.True(ok);
+			Assert.True(GameHost.Run(command));
 			Assert.Equal(gems - (FixedPointNumber)10, Amount(RTSResource.gems));
 			Assert.True(Amount(RTSResource.gold) > gold, "gold " + gold + " -> " + Amount(RTSResource.gold));
 		}
@@ -102,9 +100,7 @@ namespace Game.Tests
 
 			// The same transaction again: refused by the command's checks and by the server.
 			var again = new PurchaseShopItemCommand(item.Id, transaction);
-			var reasons = new List<string>();
-			Assert.False(again.CanExecute(Anvil.BuilderSim, reasons));
-			Assert.Contains("IAP already claimed.", reasons);
+			Assert.Contains("IAP already claimed.", GameHost.Errors(again));
 			bool ok;
 			Response refused = GameHost.Run(again, out ok);
 			Assert.False(ok);
@@ -116,10 +112,8 @@ namespace Game.Tests
 			Assert.True(GameHost.RunUntil(() => verified != null, 600));
 			Assert.False(verified.Value);
 			var forged = new PurchaseShopItemCommand(item.Id, "forged");
-			Assert.False(forged.CanExecute(Anvil.BuilderSim, reasons));
-			Assert.Contains("IAP not verified.", reasons);
-			GameHost.Run(forged, out ok);
-			Assert.False(ok);
+			Assert.Contains("IAP not verified.", GameHost.Errors(forged));
+			Assert.False(GameHost.Run(forged));
 			Assert.Equal(gems + (FixedPointNumber)100, Amount(RTSResource.gems));
 		}
 
@@ -143,9 +137,7 @@ namespace Game.Tests
 			Assert.Equal(guild.GID, Anvil.BuilderSim.Player.GuildID);
 			Assert.Equal(Guild.MemberType.Leader, GuildManagerUX.Instance.GetGuildMemberRank(Anvil.Session.BFID));
 			Assert.Equal(gold - (FixedPointNumber)500, Amount(RTSResource.gold));
-			var reasons = new List<string>();
-			Assert.False(new CreateGuildCommand("Athenians").CanExecute(Anvil.BuilderSim, reasons));
-			Assert.Contains(CreateGuildCommand.cCurrentlyInGuild, reasons);
+			Assert.Contains(CreateGuildCommand.cCurrentlyInGuild, GameHost.Errors(new CreateGuildCommand("Athenians")));
 
 			// EditGuildDialog: the options come back as the whole guild.
 			GuildManagerUX.Instance.SetGuildOptions(string.Empty, "Come back with your shield", string.Empty, string.Empty, string.Empty);
@@ -181,8 +173,7 @@ namespace Game.Tests
 			Assert.Null(GuildManagerUX.Instance.CurrentGuild);
 			Assert.Equal(-1, Anvil.BuilderSim.Player.GuildID);
 			Assert.Single(Items(GameHost.Post(other, "/game/guild/find", "guild", "Spartans")));
-			reasons.Clear();
-			Assert.False(new CreateGuildCommand("Athenians").CanExecute(Anvil.BuilderSim, reasons));
+			List<string> reasons = GameHost.Errors(new CreateGuildCommand("Athenians"));
 			Assert.DoesNotContain(CreateGuildCommand.cCurrentlyInGuild, reasons);
 			Assert.Contains("gold", reasons);
 		}
@@ -261,9 +252,7 @@ namespace Game.Tests
 			ProtoShopItem item = ShopItem("gift_gold");
 
 			// PurchaseConfirmationDialog: a gift for friends needs a friend.
-			var reasons = new List<string>();
-			Assert.False(new PurchaseShopGiftCommand(item.Id, "For you", "Purchase_gift").CanExecute(Anvil.BuilderSim, reasons));
-			Assert.Contains("Follow players who are following you to create friends to send this gift to.", reasons);
+			Assert.Contains("Follow players who are following you to create friends to send this gift to.", GameHost.Errors(new PurchaseShopGiftCommand(item.Id, "For you", "Purchase_gift")));
 
 			// Friends: each follows the other (OtherPlayerActionMenu.Follow; the friend's own client).
 			Assert.False(GameHost.Wait(cb => Anvil.Session.FollowUser(friend.Bfid, cb)).IsError);
@@ -273,10 +262,8 @@ namespace Game.Tests
 
 			FixedPointNumber gems = Amount(RTSResource.gems);
 			var gift = new PurchaseShopGiftCommand(item.Id, "For you", "Purchase_gift");
-			Assert.True(gift.CanExecute(Anvil.BuilderSim, reasons));
-			bool ok;
-			GameHost.Run(gift, out ok);
-			Assert.True(ok);
+			Assert.True(gift.CanExecute(Anvil.BuilderSim, new List<string>()));
+			Assert.True(GameHost.Run(gift));
 			Assert.Equal(gems - (FixedPointNumber)5, Amount(RTSResource.gems));
 
 			// The friend signs in again and claims it from the mail tab (SocialDialog.OnMailAcceptGift).
@@ -322,13 +309,13 @@ namespace Game.Tests
 			// (its prefab is not here): the town comes from the server and is shown behind the load screen as a
 			// scouted battle for inspection only (the battle overlay that lifts the load screen is not here either).
 			var menu = new GameObject("OtherPlayerActionMenu").AddComponent<OtherPlayerActionMenu>();
-			menu.UserNameText = new GameObject("UserNameText").AddComponent<TextMeshProUGUI>();
-			menu.FollowAction = new GameObject("FollowAction").AddComponent<TextMeshProUGUI>();
-			menu.MessageButton = new GameObject("MessageButton");
-			menu.InviteButton = new GameObject("InviteButton");
-			menu.PromoteButton = new GameObject("PromoteButton");
-			menu.MakeGuildmasterButton = new GameObject("MakeGuildmasterButton");
-			menu.KickButton = new GameObject("KickButton");
+			menu.UserNameText = GameHost.Child<TextMeshProUGUI>(menu, "UserNameText");
+			menu.FollowAction = GameHost.Child<TextMeshProUGUI>(menu, "FollowAction");
+			menu.MessageButton = GameHost.Child<BFButton>(menu, "MessageButton").gameObject;
+			menu.InviteButton = GameHost.Child<BFButton>(menu, "InviteButton").gameObject;
+			menu.PromoteButton = GameHost.Child<BFButton>(menu, "PromoteButton").gameObject;
+			menu.MakeGuildmasterButton = GameHost.Child<BFButton>(menu, "MakeGuildmasterButton").gameObject;
+			menu.KickButton = GameHost.Child<BFButton>(menu, "KickButton").gameObject;
 			menu.Setup(new OtherPlayerActionMenu.OtherUserData { otherBFID = other.Bfid, otherUserName = "Hektor" }, null);
 			menu.OnClickVisit();
 			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600), "the town was not shown");
