@@ -75,20 +75,6 @@ namespace Game.Tests
 			return sim;
 		}
 
-		[Fact]
-		public void PvpBattleAgainstAnotherPlayersTown()
-		{
-			GameHost.Account defender, attacker;
-			RTSBattleSim sim = AttackAnotherPlayer(out defender, out attacker);
-			Assert.True(sim.GeneratedBattle.IsPvp);
-			Assert.Equal(defender.Bfid, sim.GeneratedBattle.OpponentData.User.BFID);
-			Assert.True(sim.Summary.AttackerWins);
-			Assert.Equal(sim.GeneratedBattle.OpponentData.Map.StarConditions.Count, sim.Summary.Stars);
-			// A won opponent is done with: the next search finds a new one.
-			Assert.Null(Anvil.BuilderSim.PopulatedPVPNode);
-			Assert.Contains(defender.Bfid, Anvil.BuilderSim.RecentPVPOpponents);
-		}
-
 		/// <summary>
 		/// What builder mode does on setting up its overlay (BuilderOverlay.Setup): the pending attack
 		/// records from the server, then their processing (OnAttackRecordsSuccess's command).
@@ -105,10 +91,19 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void DefenderFindsTheAttackInItsDefenceLogOnceAndViewsItOnce()
+		public void PvpBattleAgainstAnotherPlayersTownIsInTheDefencesLogOnceAndViewedOnce()
 		{
 			GameHost.Account defender, attacker;
 			RTSBattleSim attack = AttackAnotherPlayer(out defender, out attacker);
+			Assert.True(attack.GeneratedBattle.IsPvp);
+			Assert.Equal(defender.Bfid, attack.GeneratedBattle.OpponentData.User.BFID);
+			Assert.True(attack.Summary.AttackerWins);
+			Assert.Equal(attack.GeneratedBattle.OpponentData.Map.StarConditions.Count, attack.Summary.Stars);
+			// A won opponent is done with: the next search finds a new one.
+			Assert.Null(Anvil.BuilderSim.PopulatedPVPNode);
+			Assert.Contains(defender.Bfid, Anvil.BuilderSim.RecentPVPOpponents);
+
+			// The defender signs in again and finds the attack in its log.
 			GameHost.BootAs(defender);
 			RTSBuilderSim builder = Anvil.BuilderSim;
 			GetPendingAttackRecords();
@@ -324,13 +319,31 @@ namespace Game.Tests
 			Assert.Equal(food - map.CostToAttack, builder.GetResourceAmount(RTSResource.food));
 			Assert.False(sim.GameHasStarted);
 
-			// The deck's card, selected and played as the battle overlay does: its squad lands and the battle starts.
+			// The deck's card, selected and played as the battle overlay does: its squad lands, the battle
+			// starts and the card's cost is taken from the battle's mana.
+			BattleCardData card = sim.mAttackingArmy.BattleAbilities[0];
+			int cost = card.Ability.mProtoAbility.ActivationCost;
+			Assert.True(cost > 0);
 			FixedPointNumber mana = sim.mAttackingArmy.CurrentPowerPoints;
 			battle.SetSelectedCard(0, false);
 			battle.InvokeSelectedCard();
 			Assert.True(GameHost.RunUntil(() => AttackerUnits(sim) > 0, 60));
 			Assert.True(sim.GameHasStarted);
 			Assert.True(sim.mAttackingArmy.CurrentPowerPoints < mana);
+			Assert.Equal(mana - cost, sim.mAttackingArmy.CurrentPowerPoints);
+
+			// Without the mana for it the card is refused and no squad lands.
+			sim.mAttackingArmy.CurrentPowerPoints = FixedPointNumber.Zero;
+			int units = AttackerUnits(sim);
+			var args = RTSEffectArgs.Empty;
+			args.Trigger = ProtoAbility.AbilityTrigger.Activate;
+			args.SetSourceAbility(card.Ability);
+			args.TargetId = -1;
+			args.TargetPosition = new Vec2i16(2, 2);
+			Assert.False(card.Ability.CanPayAbilityCost(sim.mAttackingArmy.CurrentPowerPoints));
+			sim.SimCommandCastAbility(args);
+			GameHost.RunUntil(() => false, 30);
+			Assert.Equal(units, AttackerUnits(sim));
 
 			// The squad razes the base; the battle's end command settles it in the builder.
 			Assert.True(Engine.RunUntil(() => builder.GeneratedBattle == null, 60 * 600));
@@ -367,39 +380,6 @@ namespace Game.Tests
 			Assert.NotNull(first);
 			Assert.Contains("Cannot enter battle before finishing battle", GameHost.Errors(new StartPveBattleCommand(map)));
 			Assert.Same(first, builder.GeneratedBattle);
-		}
-
-		[Fact]
-		public void CardPlaysCostManaAndAreRefusedWithoutIt()
-		{
-			GameHost.Boot();
-			GameHost.Give(RTSResource.food, 5);
-			Anvil.UxManager.StartBattleCommand(new StartPveBattleCommand(GameHost.CampaignMap()));
-			RTSBattleModeUX battle = GameHost.EnterBattle(Anvil.BuilderSim.GeneratedBattle);
-			RTSBattleSim sim = Anvil.BattleSim;
-			BattleCardData card = sim.mAttackingArmy.BattleAbilities[0];
-			int cost = card.Ability.mProtoAbility.ActivationCost;
-			Assert.True(cost > 0);
-
-			// Each play takes the card's cost from the battle's mana, down to what is left.
-			FixedPointNumber mana = sim.mAttackingArmy.CurrentPowerPoints;
-			battle.SetSelectedCard(0, false);
-			battle.InvokeSelectedCard();
-			GameHost.RunUntil(() => AttackerUnits(sim) > 0, 60);
-			Assert.Equal(mana - cost, sim.mAttackingArmy.CurrentPowerPoints);
-
-			// Without the mana for it the card is refused and no squad lands.
-			sim.mAttackingArmy.CurrentPowerPoints = FixedPointNumber.Zero;
-			int units = AttackerUnits(sim);
-			var args = RTSEffectArgs.Empty;
-			args.Trigger = ProtoAbility.AbilityTrigger.Activate;
-			args.SetSourceAbility(card.Ability);
-			args.TargetId = -1;
-			args.TargetPosition = new Vec2i16(2, 2);
-			Assert.False(card.Ability.CanPayAbilityCost(sim.mAttackingArmy.CurrentPowerPoints));
-			sim.SimCommandCastAbility(args);
-			GameHost.RunUntil(() => false, 30);
-			Assert.Equal(units, AttackerUnits(sim));
 		}
 	}
 }

@@ -110,38 +110,29 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void BuildingCardComesOffItsFoundationAndGoesBackOn()
+		public void BuildingCardComesOffItsFoundationAndGoesBackOnAndWrongCardsAndTargetsAreRefused()
 		{
 			GameHost.Boot();
-			RTSBuilderObject house = GameHost.Building("house");
+			RTSBuilderObject house = GameHost.Building("house"), mine = GameHost.Building("gold_mine");
 			int card = house.AssociatedCardIdx;
+			// a card already in town
+			Assert.Contains("ProtoCard is already placed: house", Errors(new PlaceCardOnFoundationCommand(house.InstanceID, card)));
 			// RTSBuildModeUX.RemoveBuilding: the building becomes its foundation, the card is free.
 			Assert.True(GameHost.Run(new RemoveCardFromFoundationCommand(house.InstanceID)));
 			Assert.Equal("foundation_plot", house.ProtoBuilding.Name);
 			Assert.Equal(-1, house.AssociatedCardIdx);
 			Assert.Equal(-1, Sim.CardManager.GetInstance(card).mAssociatedInstanceId);
+			// a building that is not a foundation, a building card that has no foundation, and a foundation with no card on it
+			Assert.Contains("object specified is not a foundation: gold_mine", Errors(new PlaceCardOnFoundationCommand(mine.InstanceID, card)));
+			int hoplite = Sim.CardManager.CardInventory.First(c => c.Value.Proto.Name == "hoplite").Key;
+			Assert.Contains("ProtoCard is not a building: hoplite", Errors(new PlaceCardOnFoundationCommand(house.InstanceID, hoplite)));
+			Assert.Contains("ProtoBuilding does belong on a foundation: gold_mine", Errors(new RemoveCardFromFoundationCommand(mine.InstanceID)));
+			Assert.Contains("object specified does not have an associated card: foundation_plot", Errors(new RemoveCardFromFoundationCommand(house.InstanceID)));
 			// RTSBuildModeUX: a foundation tapped with the card overlay's card selected.
 			Assert.True(GameHost.Run(new PlaceCardOnFoundationCommand(house.InstanceID, card)));
 			Assert.Equal("house", house.ProtoBuilding.Name);
 			Assert.Equal(card, house.AssociatedCardIdx);
 			Assert.Equal(house.InstanceID, Sim.CardManager.GetInstance(card).mAssociatedInstanceId);
-		}
-
-		[Fact]
-		public void FoundationRulesRefuseWrongCardsAndTargets()
-		{
-			GameHost.Boot();
-			RTSBuilderObject house = GameHost.Building("house"), mine = GameHost.Building("gold_mine");
-			// a card already in town, and a building that is not a foundation
-			Assert.Contains("ProtoCard is already placed: house", Errors(new PlaceCardOnFoundationCommand(house.InstanceID, house.AssociatedCardIdx)));
-			Assert.True(GameHost.Run(new RemoveCardFromFoundationCommand(house.InstanceID)));
-			int card = Sim.CardManager.CardInventory.First(c => c.Value.Proto.Name == "house").Key;
-			Assert.Contains("object specified is not a foundation: gold_mine", Errors(new PlaceCardOnFoundationCommand(mine.InstanceID, card)));
-			// a building card that has no foundation, and a foundation with no card on it
-			int hoplite = Sim.CardManager.CardInventory.First(c => c.Value.Proto.Name == "hoplite").Key;
-			Assert.Contains("ProtoCard is not a building: hoplite", Errors(new PlaceCardOnFoundationCommand(house.InstanceID, hoplite)));
-			Assert.Contains("ProtoBuilding does belong on a foundation: gold_mine", Errors(new RemoveCardFromFoundationCommand(mine.InstanceID)));
-			Assert.Contains("object specified does not have an associated card: foundation_plot", Errors(new RemoveCardFromFoundationCommand(house.InstanceID)));
 		}
 
 		[Fact]
@@ -259,9 +250,15 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void BuyResourcesWithGems()
+		public void BuyResourcesWithGemsUpToTheCapButNotWhatCannotBeBought()
 		{
 			GameHost.Boot();
+			Assert.Contains("Resource cannot be purchased.", Errors(new BuyResourcesCommand(RTSResource.gems, (FixedPointNumber)5)));
+			Assert.Contains("Invalid resource amount.", Errors(new BuyResourcesCommand(RTSResource.gold, FixedPointNumber.Zero)));
+			Assert.Contains("Not enough gems. (0 / 10)", Errors(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)1000)));
+			Assert.Contains("Resource (" + (int)RTSResource.honor + ") cannot be bought.", Errors(new BuyMultipleResourcesCommand(
+				new List<int> { (int)RTSResource.gold, (int)RTSResource.honor }, new List<FixedPointNumber> { FixedPointNumber.One, FixedPointNumber.One })));
+
 			GameHost.Give(RTSResource.premium, 40);
 			// FoodOfferDialog: gold by the gem price table (1 gem up to 100, 10 at 1000: 550 costs 6).
 			var gold = new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)550);
@@ -275,17 +272,6 @@ namespace Game.Tests
 			Assert.Equal((FixedPointNumber)650, Amount(RTSResource.gold));
 			Assert.Equal((FixedPointNumber)20, Amount(RTSResource.food));
 			Assert.Equal((FixedPointNumber)30, Amount(RTSResource.gems));
-		}
-
-		[Fact]
-		public void ResourcePurchasesRefuseWhatCannotBeBought()
-		{
-			GameHost.Boot();
-			Assert.Contains("Resource cannot be purchased.", Errors(new BuyResourcesCommand(RTSResource.gems, (FixedPointNumber)5)));
-			Assert.Contains("Invalid resource amount.", Errors(new BuyResourcesCommand(RTSResource.gold, FixedPointNumber.Zero)));
-			Assert.Contains("Not enough gems. (0 / 10)", Errors(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)1000)));
-			Assert.Contains("Resource (" + (int)RTSResource.honor + ") cannot be bought.", Errors(new BuyMultipleResourcesCommand(
-				new List<int> { (int)RTSResource.gold, (int)RTSResource.honor }, new List<FixedPointNumber> { FixedPointNumber.One, FixedPointNumber.One })));
 			// the gold bought stops at the storage cap (1000 at rank 1)
 			GameHost.Give(RTSResource.premium, 100);
 			Assert.True(GameHost.Run(new BuyResourcesCommand(RTSResource.gold, (FixedPointNumber)1500)));

@@ -59,17 +59,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void DeckEditorSavesABattleCardIntoTheDeck()
-		{
-			GameHost.Boot();
-			int archer = AddCard("archer");
-			var deck = Deck(archer);
-			Process(new SetDeckCommand(new List<int>(deck)));
-			Assert.Equal(deck, Sim.Army.BattleDeck);
-		}
-
-		[Fact]
-		public void DeckRulesRefuseBadDecks()
+		public void DeckEditorSavesBattleCardsIntoTheDeckAndRefusesBadDecks()
 		{
 			GameHost.Boot();
 			int archer = AddCard("archer");
@@ -89,8 +79,10 @@ namespace Game.Tests
 			int archer2 = AddCard("archer");
 			Assert.Contains("Can't put card in deck more than once", GameHost.Errors(new SetDeckCommand(Deck(archer, archer2))));
 
-			// consumables go last, up to the consumable slots
-			Process(new SetDeckCommand(Deck(archer, firebomb)));
+			// EditDeck.SaveDeck: consumables go last, up to the consumable slots
+			var deck = Deck(archer, firebomb);
+			Process(new SetDeckCommand(new List<int>(deck)));
+			Assert.Equal(deck, Sim.Army.BattleDeck);
 			Assert.Equal(slots, Sim.Army.BattleDeck.Count);
 		}
 
@@ -145,11 +137,18 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void SellingCardsPaysTheirValue()
+		public void SellingCardsPaysTheirValueAndRefusesPlacedDeckedAndRepeatedCards()
 		{
 			GameHost.Boot();
 			int archer = AddCard("archer");
 			int firebomb = AddCard("firebomb");
+			int temple = Sim.CardManager.GetFirstInstanceofProtoID(Id("cards/temple_zeus")).mInventoryIdx;
+			Assert.Contains(SetDeckCommand.cErrorCardSocketedInBuilding, GameHost.Errors(new SellCardsCommand(new List<int> { temple })));
+			Assert.Contains("Card is in the deck.", GameHost.Errors(new SellCardsCommand(new List<int> { Sim.Army.BattleDeck[0] })));
+			Assert.Contains("Card listed more than once.", GameHost.Errors(new SellCardsCommand(new List<int> { archer, archer })));
+			Assert.Contains("No cards to sell.", GameHost.Errors(new SellCardsCommand(new List<int>())));
+			Assert.NotNull(Sim.CardManager.GetInstance(archer));
+
 			int value = Sim.CardManager.GetInstance(archer).SellValue + Sim.CardManager.GetInstance(firebomb).SellValue;
 			Assert.True(value > 0);
 			var resource = RTSData.ProtoGlobals.CardSellResource.ResourceType;
@@ -158,19 +157,6 @@ namespace Game.Tests
 			Assert.Null(Sim.CardManager.GetInstance(archer));
 			Assert.Null(Sim.CardManager.GetInstance(firebomb));
 			Assert.Equal(before + value, Amount(resource));
-		}
-
-		[Fact]
-		public void SellingRefusesPlacedDeckedAndRepeatedCards()
-		{
-			GameHost.Boot();
-			int archer = AddCard("archer");
-			int temple = Sim.CardManager.GetFirstInstanceofProtoID(Id("cards/temple_zeus")).mInventoryIdx;
-			Assert.Contains(SetDeckCommand.cErrorCardSocketedInBuilding, GameHost.Errors(new SellCardsCommand(new List<int> { temple })));
-			Assert.Contains("Card is in the deck.", GameHost.Errors(new SellCardsCommand(new List<int> { Sim.Army.BattleDeck[0] })));
-			Assert.Contains("Card listed more than once.", GameHost.Errors(new SellCardsCommand(new List<int> { archer, archer })));
-			Assert.Contains("No cards to sell.", GameHost.Errors(new SellCardsCommand(new List<int>())));
-			Assert.NotNull(Sim.CardManager.GetInstance(archer));
 		}
 
 		/// <summary>ChangeGodDialog.ChangeGod: the owned temple card or a fresh one, and the god's temple card.</summary>
@@ -288,7 +274,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void CalendarPaysOncePerDay()
+		public void CalendarPaysOncePerDayAndAdvancesToTheNextMonth()
 		{
 			GameHost.Boot();
 			Assert.True(Sim.IsCalendarRewardReady());
@@ -296,20 +282,14 @@ namespace Game.Tests
 			Assert.Equal(100, Amount(RTSResource.gold));
 			Assert.Equal(1, Sim.GetDailyRewardDayConsumedNumber());
 			Assert.False(new ConsumeCalendarRewardCommand().CanExecute(Sim));
+			Assert.False(new AdvanceCalendarToNextMonthCommand().CanExecute(Sim));
 
 			Process(new DebugAddCalendarDayCommand());
 			Process(new ConsumeCalendarRewardCommand());
 			Assert.Equal(250, Amount(RTSResource.gold));
 			Assert.Equal(2, Sim.GetDailyRewardDayConsumedNumber());
-		}
 
-		[Fact]
-		public void CalendarAdvancesToTheNextMonth()
-		{
-			GameHost.Boot();
-			Process(new ConsumeCalendarRewardCommand());
-			Assert.False(new AdvanceCalendarToNextMonthCommand().CanExecute(Sim));
-			for (int day = 1; day < RTSData.ProtoGlobals.DaysInCalendarReward; day++)
+			for (int day = 2; day < RTSData.ProtoGlobals.DaysInCalendarReward; day++)
 				Process(new DebugAddCalendarDayCommand());
 			Assert.False(Sim.IsCalendarReadyToAdvanceToNextMonth());
 			Process(new DebugAddCalendarDayCommand());

@@ -67,39 +67,31 @@ namespace Game.Tests
 			Assert.Equal(placed.InstanceID, Sim.CardManager.GetInstance(placed.AssociatedCardIdx).mAssociatedInstanceId);
 		}
 
-		[Fact]
-		public void SandboxBattleButtonStartsABattleAgainstTheOwnBaseAtOnce()
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void SelfBattleIsGeneratedOneAtATimeAgainstTheOwnBase(bool sandbox)
 		{
 			GameHost.Boot();
 			int buildings = Sim.Buildings.Count(b => !b.IsExpansionBlocker);
 
-			// SandboxOverlay.ClickBattleButton.
-			Assert.True(GameHost.Run(new DebugAttackSelfCommand { SandboxMode = true }));
-			GeneratedBattle generated = Sim.GeneratedBattle;
-			Assert.NotNull(generated);
-
-			GameHost.EnterBattle(generated, true);
-			RTSBattleSim battle = Anvil.BattleSim;
-			Assert.True(battle.SandboxMode);
-			// A sandbox battle starts without a card being played; its defenders are the player's buildings.
-			Assert.True(battle.GameHasStarted);
-			Assert.Equal(buildings, battle.InstanceTable.mIDTable.Values.OfType<RTSBattleObject>().Count(o => o.Team == Team.Defender && o.IsBuilding));
-		}
-
-		[Fact]
-		public void TestSelfBattleGeneratesOneBattleAtATime()
-		{
-			GameHost.Boot();
-			// Anvil.TestSelfBattle: the battle waits for the first card, like a real one.
-			Anvil.TestSelfBattle();
+			// SandboxOverlay.ClickBattleButton, or Anvil.TestSelfBattle; one battle at a time.
+			if (sandbox)
+				Assert.True(GameHost.Run(new DebugAttackSelfCommand { SandboxMode = true }));
+			else
+				Anvil.TestSelfBattle();
 			GeneratedBattle generated = Sim.GeneratedBattle;
 			Assert.NotNull(generated);
 			Anvil.TestSelfBattle();
 			Assert.Same(generated, Sim.GeneratedBattle);
-			GameHost.EnterBattle(generated);
+
+			GameHost.EnterBattle(generated, sandbox);
 			RTSBattleSim battle = Anvil.BattleSim;
-			Assert.False(battle.SandboxMode);
-			Assert.False(battle.GameHasStarted);
+			Assert.Equal(sandbox, battle.SandboxMode);
+			// A sandbox battle starts without a card being played; a test battle waits for the first
+			// card, like a real one. The defenders are the player's buildings.
+			Assert.Equal(sandbox, battle.GameHasStarted);
+			Assert.Equal(buildings, battle.InstanceTable.mIDTable.Values.OfType<RTSBattleObject>().Count(o => o.Team == Team.Defender && o.IsBuilding));
 		}
 
 		[Fact]
