@@ -36,9 +36,7 @@ namespace Game.Tests
 			Assert.Null(Sim.InstanceTable.GetBuildingByInstanceID(house.InstanceID));
 
 			// A building that is gone is refused.
-			var errors = new List<string>();
-			Assert.False(new DebugDeleteBuildingCommand(house.InstanceID).CanExecute(Sim, errors));
-			Assert.Contains("Failed getting building by id.", errors);
+			Assert.Contains("Failed getting building by id.", GameHost.Errors(new DebugDeleteBuildingCommand(house.InstanceID)));
 
 			// The sandbox's Nuke button (RTSBuilderUXHelpers.NukeBuilderWorld): every building goes.
 			Assert.True(GameHost.Run(new DebugDeleteBuildingCommand(DebugDeleteBuildingCommand.AllBuildings)));
@@ -69,39 +67,31 @@ namespace Game.Tests
 			Assert.Equal(placed.InstanceID, Sim.CardManager.GetInstance(placed.AssociatedCardIdx).mAssociatedInstanceId);
 		}
 
-		[Fact]
-		public void SandboxBattleButtonStartsABattleAgainstTheOwnBaseAtOnce()
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void SelfBattleIsGeneratedOneAtATimeAgainstTheOwnBase(bool sandbox)
 		{
 			GameHost.Boot();
 			int buildings = Sim.Buildings.Count(b => !b.IsExpansionBlocker);
 
-			// SandboxOverlay.ClickBattleButton.
-			Assert.True(GameHost.Run(new DebugAttackSelfCommand { SandboxMode = true }));
-			GeneratedBattle generated = Sim.GeneratedBattle;
-			Assert.NotNull(generated);
-
-			GameHost.EnterBattle(generated, true);
-			RTSBattleSim battle = Anvil.BattleSim;
-			Assert.True(battle.SandboxMode);
-			// A sandbox battle starts without a card being played; its defenders are the player's buildings.
-			Assert.True(battle.GameHasStarted);
-			Assert.Equal(buildings, battle.InstanceTable.mIDTable.Values.OfType<RTSBattleObject>().Count(o => o.Team == Team.Defender && o.IsBuilding));
-		}
-
-		[Fact]
-		public void TestSelfBattleGeneratesOneBattleAtATime()
-		{
-			GameHost.Boot();
-			// Anvil.TestSelfBattle: the battle waits for the first card, like a real one.
-			Anvil.TestSelfBattle();
+			// SandboxOverlay.ClickBattleButton, or Anvil.TestSelfBattle; one battle at a time.
+			if (sandbox)
+				Assert.True(GameHost.Run(new DebugAttackSelfCommand { SandboxMode = true }));
+			else
+				Anvil.TestSelfBattle();
 			GeneratedBattle generated = Sim.GeneratedBattle;
 			Assert.NotNull(generated);
 			Anvil.TestSelfBattle();
 			Assert.Same(generated, Sim.GeneratedBattle);
-			GameHost.EnterBattle(generated);
+
+			GameHost.EnterBattle(generated, sandbox);
 			RTSBattleSim battle = Anvil.BattleSim;
-			Assert.False(battle.SandboxMode);
-			Assert.False(battle.GameHasStarted);
+			Assert.Equal(sandbox, battle.SandboxMode);
+			// A sandbox battle starts without a card being played; a test battle waits for the first
+			// card, like a real one. The defenders are the player's buildings.
+			Assert.Equal(sandbox, battle.GameHasStarted);
+			Assert.Equal(buildings, battle.InstanceTable.mIDTable.Values.OfType<RTSBattleObject>().Count(o => o.Team == Team.Defender && o.IsBuilding));
 		}
 
 		[Fact]
@@ -111,9 +101,7 @@ namespace Game.Tests
 			ProtoMap map = GameHost.CampaignMap();
 
 			// EnemyDetailDialog.OnInstaWinClicked: the command costs the map's attack cost.
-			var errors = new List<string>();
-			Assert.False(new DebugInstantWinLocalBattle(-1, map).CanExecute(Sim, errors));
-			Assert.Contains(map.ResourceToAttack.ToString(), errors);
+			Assert.Contains(map.ResourceToAttack.ToString(), GameHost.Errors(new DebugInstantWinLocalBattle(-1, map)));
 
 			GameHost.Give(map.ResourceToAttack, (FixedPointNumber)map.CostToAttack);
 			FixedPointNumber held = Sim.GetResourceAmount(map.ResourceToAttack);
@@ -145,9 +133,7 @@ namespace Game.Tests
 			processed = Sim.DebugCommandsProcessed;
 			Assert.True(GameHost.Run(new DebugModifyResourcesCommand(RTSResource.gold, (FixedPointNumber)10)));
 			Assert.Equal(processed + 2, Sim.DebugCommandsProcessed);
-			Assert.True(GameHost.RunUntil(() => RequestManager.RequestCount == 0, 300));
-			Assert.False(RequestManager.OutOfSync);
-			Assert.False(UIManager.Instance.IsDialogOnStack<MessageBox>());
+			GameHost.WaitForUploads();
 		}
 
 		[Fact]
