@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: the attributes scripts put on their classes and fields. They
-// only mark; RequireComponent and DisallowMultipleComponent are honoured by AddComponent.
+// only mark; RequireComponent is honoured by AddComponent.
 using System;
 
 namespace UnityEngine
@@ -66,43 +66,6 @@ namespace UnityEngine
 		}
 	}
 
-	/// <summary>A multi-line text field in the inspector.</summary>
-	[AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-	public sealed class MultilineAttribute : PropertyAttribute
-	{
-		public readonly int lines;
-
-		public MultilineAttribute()
-		{
-			lines = 3;
-		}
-
-		public MultilineAttribute(int lines)
-		{
-			this.lines = lines;
-		}
-	}
-
-	/// <summary>A scrollable text area in the inspector.</summary>
-	[AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-	public class TextAreaAttribute : PropertyAttribute
-	{
-		public readonly int minLines;
-		public readonly int maxLines;
-
-		public TextAreaAttribute()
-		{
-			minLines = 3;
-			maxLines = 3;
-		}
-
-		public TextAreaAttribute(int minLines, int maxLines)
-		{
-			this.minLines = minLines;
-			this.maxLines = maxLines;
-		}
-	}
-
 	/// <summary>A context-menu entry on the field that calls the named method.</summary>
 	[AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = true)]
 	public class ContextMenuItemAttribute : PropertyAttribute
@@ -114,18 +77,6 @@ namespace UnityEngine
 		{
 			this.name = name;
 			this.function = function;
-		}
-	}
-
-	/// <summary>A context-menu entry on the component that calls the method.</summary>
-	[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-	public sealed class ContextMenu : Attribute
-	{
-		public readonly string menuItem;
-
-		public ContextMenu(string itemName)
-		{
-			menuItem = itemName;
 		}
 	}
 
@@ -146,32 +97,11 @@ namespace UnityEngine
 	public sealed class RequireComponent : Attribute
 	{
 		public Type m_Type0;
-		public Type m_Type1;
-		public Type m_Type2;
 
 		public RequireComponent(Type requiredComponent)
 		{
 			m_Type0 = requiredComponent;
 		}
-
-		public RequireComponent(Type requiredComponent, Type requiredComponent2)
-		{
-			m_Type0 = requiredComponent;
-			m_Type1 = requiredComponent2;
-		}
-
-		public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-		{
-			m_Type0 = requiredComponent;
-			m_Type1 = requiredComponent2;
-			m_Type2 = requiredComponent3;
-		}
-	}
-
-	/// <summary>At most one component of the type on a GameObject.</summary>
-	[AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = false)]
-	public sealed class DisallowMultipleComponent : Attribute
-	{
 	}
 
 	/// <summary>The script runs in the editor too (marks only; there is no editor).</summary>
@@ -185,17 +115,10 @@ namespace UnityEngine
 	public sealed class AddComponentMenu : Attribute
 	{
 		public readonly string componentMenu;
-		public readonly int componentOrder;
 
 		public AddComponentMenu(string menuName)
 		{
 			componentMenu = menuName;
-		}
-
-		public AddComponentMenu(string menuName, int order)
-		{
-			componentMenu = menuName;
-			componentOrder = order;
 		}
 	}
 

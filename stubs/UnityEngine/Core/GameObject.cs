@@ -6,27 +6,15 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-	/// <summary>Options for SendMessage / BroadcastMessage.</summary>
-	public enum SendMessageOptions
-	{
-		RequireReceiver = 0,
-		DontRequireReceiver = 1,
-	}
-
 	/// <summary>An object in the scene: a Transform and the components added to it.</summary>
 	public sealed class GameObject : Object
 	{
 		internal readonly List<Component> m_Components = new List<Component>();
 		internal Transform m_Transform;
 		internal bool m_ActiveSelf = true;
-		internal bool m_DontDestroyOnLoad;
 		internal bool m_BeingDestroyed;
 		string m_Tag = "Untagged";
 		int m_Layer;
-
-		public GameObject() : this("GameObject")
-		{
-		}
 
 		public GameObject(string name) : this(name, Type.EmptyTypes)
 		{
@@ -91,13 +79,6 @@ namespace UnityEngine
 			}
 		}
 
-		[Obsolete("Use activeSelf / activeInHierarchy / SetActive")]
-		public bool active
-		{
-			get { return activeInHierarchy; }
-			set { SetActive(value); }
-		}
-
 		public void SetActive(bool value)
 		{
 			if (m_Destroyed || m_ActiveSelf == value)
@@ -113,11 +94,6 @@ namespace UnityEngine
 		{
 			get { return m_Tag; }
 			set { m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
-		}
-
-		public bool CompareTag(string tag)
-		{
-			return m_Tag == tag;
 		}
 
 		public int layer
@@ -162,16 +138,7 @@ namespace UnityEngine
 				return null;
 			}
 			foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-			{
 				EnsureComponent(req.m_Type0);
-				EnsureComponent(req.m_Type1);
-				EnsureComponent(req.m_Type2);
-			}
-			if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(componentType) != null)
-			{
-				Debug.LogError("Can't add component '" + componentType.Name + "' to " + name + " because such a component is already added to the game object!");
-				return null;
-			}
 			Component c = (Component)Activator.CreateInstance(componentType, true);
 			AttachComponent(c);
 			return c;
@@ -220,12 +187,7 @@ namespace UnityEngine
 
 		public T GetComponent<T>()
 		{
-			foreach (Component c in m_Components)
-			{
-				if (c is T && !c.m_Destroyed)
-					return (T)(object)c;
-			}
-			return default(T);
+			return (T)(object)GetComponent(typeof(T));
 		}
 
 		public Component GetComponent(Type type)
@@ -248,19 +210,6 @@ namespace UnityEngine
 			return null;
 		}
 
-		public bool TryGetComponent<T>(out T component)
-		{
-			component = GetComponent<T>();
-			return component != null;
-		}
-
-		public T[] GetComponents<T>()
-		{
-			List<T> list = new List<T>();
-			GetComponents(list);
-			return list.ToArray();
-		}
-
 		public void GetComponents<T>(List<T> results)
 		{
 			results.Clear();
@@ -271,17 +220,6 @@ namespace UnityEngine
 			}
 		}
 
-		public Component[] GetComponents(Type type)
-		{
-			List<Component> list = new List<Component>();
-			foreach (Component c in m_Components)
-			{
-				if (type.IsInstanceOfType(c) && !c.m_Destroyed)
-					list.Add(c);
-			}
-			return list.ToArray();
-		}
-
 		public T GetComponentInChildren<T>()
 		{
 			return GetComponentInChildren<T>(false);
@@ -290,11 +228,6 @@ namespace UnityEngine
 		public T GetComponentInChildren<T>(bool includeInactive)
 		{
 			return (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-		}
-
-		public Component GetComponentInChildren(Type type)
-		{
-			return GetComponentInChildren(type, false);
 		}
 
 		public Component GetComponentInChildren(Type type, bool includeInactive)
@@ -316,11 +249,6 @@ namespace UnityEngine
 			return list.ToArray();
 		}
 
-		public void GetComponentsInChildren<T>(List<T> results)
-		{
-			GetComponentsInChildren(false, results);
-		}
-
 		public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
 		{
 			results.Clear();
@@ -328,18 +256,6 @@ namespace UnityEngine
 			CollectInChildren(m_Transform, typeof(T), includeInactive, found, false);
 			foreach (Component c in found)
 				results.Add((T)(object)c);
-		}
-
-		public Component[] GetComponentsInChildren(Type type)
-		{
-			return GetComponentsInChildren(type, false);
-		}
-
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-		{
-			List<Component> found = new List<Component>();
-			CollectInChildren(m_Transform, type, includeInactive, found, false);
-			return found.ToArray();
 		}
 
 		static bool CollectInChildren(Transform t, Type type, bool includeInactive, List<Component> found, bool firstOnly)
@@ -374,11 +290,6 @@ namespace UnityEngine
 			return (T)(object)GetComponentInParent(typeof(T), includeInactive);
 		}
 
-		public Component GetComponentInParent(Type type)
-		{
-			return GetComponentInParent(type, false);
-		}
-
 		public Component GetComponentInParent(Type type, bool includeInactive)
 		{
 			for (Transform t = m_Transform; t != null; t = t.m_Parent)
@@ -395,47 +306,10 @@ namespace UnityEngine
 			return null;
 		}
 
-		public T[] GetComponentsInParent<T>()
-		{
-			return GetComponentsInParent<T>(false);
-		}
-
-		public T[] GetComponentsInParent<T>(bool includeInactive)
-		{
-			List<T> list = new List<T>();
-			for (Transform t = m_Transform; t != null; t = t.m_Parent)
-			{
-				GameObject go = t.m_GameObject;
-				if (!includeInactive && !go.activeInHierarchy)
-					continue;
-				foreach (Component c in go.m_Components)
-				{
-					if (c is T && !c.m_Destroyed)
-						list.Add((T)(object)c);
-				}
-			}
-			return list.ToArray();
-		}
-
 		// ---- messages ----
 
-		public void SendMessage(string methodName)
-		{
-			SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-		}
-
+		/// <summary>Calls the named method on every MonoBehaviour of this object; an error is logged when none has it.</summary>
 		public void SendMessage(string methodName, object value)
-		{
-			SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-		}
-
-		public void SendMessage(string methodName, SendMessageOptions options)
-		{
-			SendMessage(methodName, null, options);
-		}
-
-		/// <summary>Calls the named method on every MonoBehaviour of this object.</summary>
-		public void SendMessage(string methodName, object value, SendMessageOptions options)
 		{
 			if (!activeInHierarchy)
 				return;
@@ -446,48 +320,8 @@ namespace UnityEngine
 				if (mb != null && !mb.m_Destroyed)
 					received |= Engine.InvokeByName(mb, methodName, value);
 			}
-			if (!received && options == SendMessageOptions.RequireReceiver)
+			if (!received)
 				Debug.LogError("SendMessage " + methodName + " has no receiver!");
-		}
-
-		public void BroadcastMessage(string methodName)
-		{
-			BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
-		}
-
-		public void BroadcastMessage(string methodName, object parameter)
-		{
-			BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver);
-		}
-
-		public void BroadcastMessage(string methodName, SendMessageOptions options)
-		{
-			BroadcastMessage(methodName, null, options);
-		}
-
-		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-		{
-			bool received = false;
-			foreach (MonoBehaviour mb in GetComponentsInChildren<MonoBehaviour>())
-				received |= Engine.InvokeByName(mb, methodName, parameter);
-			if (!received && options == SendMessageOptions.RequireReceiver)
-				Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
-		}
-
-		public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-		{
-			bool received = false;
-			for (Transform t = m_Transform; t != null; t = t.m_Parent)
-			{
-				foreach (Component c in t.m_GameObject.m_Components.ToArray())
-				{
-					MonoBehaviour mb = c as MonoBehaviour;
-					if (mb != null && !mb.m_Destroyed && t.m_GameObject.activeInHierarchy)
-						received |= Engine.InvokeByName(mb, methodName, value);
-				}
-			}
-			if (!received && options == SendMessageOptions.RequireReceiver)
-				Debug.LogError("SendMessageUpwards " + methodName + " has no receiver!");
 		}
 
 		// ---- find ----
@@ -497,46 +331,28 @@ namespace UnityEngine
 		{
 			if (string.IsNullOrEmpty(name))
 				return null;
-			if (name.IndexOf('/') >= 0)
-			{
-				bool rooted = name[0] == '/';
-				string path = rooted ? name.Substring(1) : name;
-				int slash = path.IndexOf('/');
-				string first = slash < 0 ? path : path.Substring(0, slash);
-				string rest = slash < 0 ? null : path.Substring(slash + 1);
-				foreach (GameObject go in Engine.LiveGameObjects())
-				{
-					if (rooted && go.m_Transform.m_Parent != null)
-						continue;
-					if (go.name != first)
-						continue;
-					Transform t = rest == null ? go.m_Transform : go.m_Transform.Find(rest);
-					if (t != null && t.m_GameObject.activeInHierarchy)
-						return t.m_GameObject;
-				}
-				return null;
-			}
+			bool rooted = name[0] == '/';
+			string path = rooted ? name.Substring(1) : name;
+			int slash = path.IndexOf('/');
+			string first = slash < 0 ? path : path.Substring(0, slash);
+			string rest = slash < 0 ? null : path.Substring(slash + 1);
 			foreach (GameObject go in Engine.LiveGameObjects())
 			{
-				if (go.name == name && go.activeInHierarchy)
-					return go;
+				if (rooted && go.m_Transform.m_Parent != null)
+					continue;
+				if (go.name != first)
+					continue;
+				Transform t = rest == null ? go.m_Transform : go.m_Transform.Find(rest);
+				if (t != null && t.m_GameObject.activeInHierarchy)
+					return t.m_GameObject;
 			}
 			return null;
-		}
-
-		internal override void OnDestroyInternal()
-		{
-			base.OnDestroyInternal();
 		}
 	}
 
 	/// <summary>Thrown when a destroyed engine object is used.</summary>
 	public class MissingReferenceException : Exception
 	{
-		public MissingReferenceException()
-		{
-		}
-
 		public MissingReferenceException(string message) : base(message)
 		{
 		}
@@ -545,23 +361,7 @@ namespace UnityEngine
 	/// <summary>The engine's own exception type.</summary>
 	public class UnityException : Exception
 	{
-		public UnityException()
-		{
-		}
-
 		public UnityException(string message) : base(message)
-		{
-		}
-
-		public UnityException(string message, Exception inner) : base(message, inner)
-		{
-		}
-	}
-
-	/// <summary>Thrown when a component that a script needs is missing.</summary>
-	public class MissingComponentException : Exception
-	{
-		public MissingComponentException(string message) : base(message)
 		{
 		}
 	}

@@ -100,52 +100,17 @@ namespace UnityEngine
 
 		public static Object Instantiate(Object original)
 		{
-			return ObjectCloner.Clone(original, null, false, null, null);
-		}
-
-		public static Object Instantiate(Object original, Transform parent)
-		{
-			return ObjectCloner.Clone(original, parent, false, null, null);
-		}
-
-		public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-		{
-			return ObjectCloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-		}
-
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-		{
-			return ObjectCloner.Clone(original, null, true, position, rotation);
-		}
-
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-		{
-			return ObjectCloner.Clone(original, parent, true, position, rotation);
+			return ObjectCloner.Clone(original, null, null);
 		}
 
 		public static T Instantiate<T>(T original) where T : Object
 		{
-			return (T)ObjectCloner.Clone(original, null, false, null, null);
-		}
-
-		public static T Instantiate<T>(T original, Transform parent) where T : Object
-		{
-			return (T)ObjectCloner.Clone(original, parent, false, null, null);
-		}
-
-		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-		{
-			return (T)ObjectCloner.Clone(original, parent, worldPositionStays, null, null);
+			return (T)ObjectCloner.Clone(original, null, null);
 		}
 
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
 		{
-			return (T)ObjectCloner.Clone(original, null, true, position, rotation);
-		}
-
-		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-		{
-			return (T)ObjectCloner.Clone(original, parent, true, position, rotation);
+			return (T)ObjectCloner.Clone(original, position, rotation);
 		}
 
 		// ---- Destroy ----
@@ -158,14 +123,8 @@ namespace UnityEngine
 
 		public static void Destroy(Object obj, float t)
 		{
-			if (ReferenceEquals(obj, null))
-				return;
-			if (obj is Transform)
-			{
-				Debug.LogError("Destroying the transform component is not allowed; destroy the GameObject instead (" + obj.name + ").");
-				return;
-			}
-			Engine.ScheduleDestroy(obj, t);
+			if (CanDestroy(obj))
+				Engine.ScheduleDestroy(obj, t);
 		}
 
 		public static void DestroyImmediate(Object obj)
@@ -175,14 +134,21 @@ namespace UnityEngine
 
 		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
 		{
+			if (CanDestroy(obj))
+				Engine.DestroyNow(obj);
+		}
+
+		/// <summary>False for null and for a Transform (logged: its GameObject is what gets destroyed).</summary>
+		static bool CanDestroy(Object obj)
+		{
 			if (ReferenceEquals(obj, null))
-				return;
+				return false;
 			if (obj is Transform)
 			{
 				Debug.LogError("Destroying the transform component is not allowed; destroy the GameObject instead (" + obj.name + ").");
-				return;
+				return false;
 			}
-			Engine.DestroyNow(obj);
+			return true;
 		}
 
 		/// <summary>Called when the object is destroyed; the engine's own types tear down here.</summary>
@@ -191,18 +157,14 @@ namespace UnityEngine
 			m_Destroyed = true;
 		}
 
-		/// <summary>There are no scene loads, so this only checks the object is a root and marks it.</summary>
+		/// <summary>There are no scene loads, so this only checks the object is a root.</summary>
 		public static void DontDestroyOnLoad(Object target)
 		{
 			GameObject go = target as GameObject;
 			if (go == null && target is Component)
 				go = ((Component)target).gameObject;
-			if (go != null)
-			{
-				if (go.transform.parent != null)
-					Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
-				go.m_DontDestroyOnLoad = true;
-			}
+			if (go != null && go.transform.parent != null)
+				Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
 		}
 
 		// ---- Find ----
@@ -224,14 +186,6 @@ namespace UnityEngine
 			List<T> result = new List<T>();
 			foreach (Object o in Engine.EnumerateLiveObjects(typeof(T)))
 				result.Add((T)o);
-			return result.ToArray();
-		}
-
-		public static Object[] FindObjectsOfType(Type type)
-		{
-			List<Object> result = new List<Object>();
-			foreach (Object o in Engine.EnumerateLiveObjects(type))
-				result.Add(o);
 			return result.ToArray();
 		}
 	}

@@ -18,7 +18,7 @@ namespace UnityEngine
 		static readonly Assembly s_EngineAssembly = typeof(Object).Assembly;
 		static readonly Dictionary<Type, FieldInfo[]> s_FieldCache = new Dictionary<Type, FieldInfo[]>();
 
-		internal static Object Clone(Object original, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation)
+		internal static Object Clone(Object original, Vector3? position, Quaternion? rotation)
 		{
 			if (ReferenceEquals(original, null) || original.m_Destroyed)
 				throw new ArgumentException("The Object you want to instantiate is null.");
@@ -41,34 +41,10 @@ namespace UnityEngine
 					((Behaviour)p.Value).m_Enabled = b.m_Enabled;
 			}
 
-			Transform t = clone.m_Transform;
-			if (parent != null)
+			if (position.HasValue)
 			{
-				if (position.HasValue)
-				{
-					t.SetParent(parent, false);
-					t.position = position.Value;
-					t.rotation = rotation.Value;
-				}
-				else
-				{
-					if (worldSpace)
-					{
-						Transform src = go.m_Transform;
-						t.SetParent(parent, false);
-						t.position = src.position;
-						t.rotation = src.rotation;
-					}
-					else
-					{
-						t.SetParent(parent, false);
-					}
-				}
-			}
-			else if (position.HasValue)
-			{
-				t.position = position.Value;
-				t.rotation = rotation.Value;
+				clone.m_Transform.position = position.Value;
+				clone.m_Transform.rotation = rotation.Value;
 			}
 
 			clone.m_ActiveSelf = go.m_ActiveSelf;
@@ -118,20 +94,25 @@ namespace UnityEngine
 
 		static Object CloneAsset(Object original)
 		{
-			Object copy;
-			try
-			{
-				copy = (Object)Activator.CreateInstance(original.GetType(), true);
-			}
-			catch (MissingMethodException)
-			{
-				copy = (Object)FormatterServices.GetUninitializedObject(original.GetType());
-			}
+			Object copy = (Object)CreateBlank(original.GetType());
 			Dictionary<Object, Object> map = new Dictionary<Object, Object>(ReferenceComparer.Instance);
 			map[original] = copy;
 			CopyFields(original, copy, map);
 			copy.name = original.name + "(Clone)";
 			return copy;
+		}
+
+		/// <summary>A new object of the type from its parameterless constructor, or with no constructor run when it has none.</summary>
+		static object CreateBlank(Type type)
+		{
+			try
+			{
+				return Activator.CreateInstance(type, true);
+			}
+			catch (MissingMethodException)
+			{
+				return FormatterServices.GetUninitializedObject(type);
+			}
 		}
 
 		static FieldInfo[] Fields(Type type)
@@ -147,23 +128,12 @@ namespace UnityEngine
 				bool engine = t.Assembly == s_EngineAssembly;
 				foreach (FieldInfo f in t.GetFields(kFields))
 				{
-					if (f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false))
-						continue;
-					if (typeof(Delegate).IsAssignableFrom(f.FieldType))
+					if (!IsCopied(f, engine))
 						continue;
 					if (t == typeof(Transform) || t == typeof(RectTransform))
 					{
 						// Hierarchy links are rebuilt by the cloner; only the local values are copied.
 						if (f.Name == "m_Parent" || f.Name == "m_Children")
-							continue;
-					}
-					if (!engine)
-					{
-						if (f.IsInitOnly)
-							continue;
-						if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false))
-							continue;
-						if (!IsSerializableType(f.FieldType))
 							continue;
 					}
 					list.Add(f);
@@ -172,6 +142,18 @@ namespace UnityEngine
 			fields = list.ToArray();
 			s_FieldCache[type] = fields;
 			return fields;
+		}
+
+		/// <summary>Every field of the engine's own types; a script's serialized fields (public or [SerializeField], not readonly, of a serializable type).</summary>
+		static bool IsCopied(FieldInfo f, bool engine)
+		{
+			if (f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false))
+				return false;
+			if (typeof(Delegate).IsAssignableFrom(f.FieldType))
+				return false;
+			if (engine)
+				return true;
+			return !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && IsSerializableType(f.FieldType);
 		}
 
 		static bool IsSerializableType(Type t)
@@ -205,19 +187,18 @@ namespace UnityEngine
 				object value = f.GetValue(src);
 				bool engine = f.DeclaringType.Assembly == s_EngineAssembly;
 				object copied;
-				if (TryCopyValue(value, f.FieldType, map, 0, engine, out copied))
+				if (TryCopyValue(value, map, 0, engine, out copied))
 					f.SetValue(dst, copied);
 			}
 		}
 
 		/// <summary>The value as a clone should hold it; false when the new object's own value should stay.</summary>
-		static bool TryCopyValue(object value, Type declared, Dictionary<Object, Object> map, int depth, bool engineField, out object result)
+		static bool TryCopyValue(object value, Dictionary<Object, Object> map, int depth, bool engineField, out object result)
 		{
 			result = null;
 			if (value == null)
 				return true;
-			Object uo = value as Object;
-			if (uo != null || value is Object)
+			if (value is Object)
 			{
 				Object mapped;
 				result = map.TryGetValue((Object)value, out mapped) ? mapped : value;
@@ -240,7 +221,7 @@ namespace UnityEngine
 				for (int i = 0; i < array.Length; i++)
 				{
 					object item;
-					if (TryCopyValue(array.GetValue(i), t.GetElementType(), map, depth + 1, engineField, out item))
+					if (TryCopyValue(array.GetValue(i), map, depth + 1, engineField, out item))
 						copy.SetValue(item, i);
 					else if (engineField)
 						copy.SetValue(array.GetValue(i), i);
@@ -252,11 +233,10 @@ namespace UnityEngine
 			{
 				IList list = (IList)value;
 				IList copy = (IList)Activator.CreateInstance(t, list.Count);
-				Type element = t.GetGenericArguments()[0];
 				foreach (object o in list)
 				{
 					object item;
-					if (TryCopyValue(o, element, map, depth + 1, engineField, out item))
+					if (TryCopyValue(o, map, depth + 1, engineField, out item))
 						copy.Add(item);
 					else
 						copy.Add(engineField ? o : null);
@@ -278,15 +258,7 @@ namespace UnityEngine
 			}
 			if (t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && (t.Namespace == null || !t.Namespace.StartsWith("System", StringComparison.Ordinal)))
 			{
-				object copy;
-				try
-				{
-					copy = Activator.CreateInstance(t, true);
-				}
-				catch (MissingMethodException)
-				{
-					copy = FormatterServices.GetUninitializedObject(t);
-				}
+				object copy = CreateBlank(t);
 				CopyNested(value, copy, map, depth + 1);
 				result = copy;
 				return true;
@@ -312,14 +284,10 @@ namespace UnityEngine
 			{
 				foreach (FieldInfo f in t.GetFields(kFields))
 				{
-					if (f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false))
-						continue;
-					if (typeof(Delegate).IsAssignableFrom(f.FieldType))
-						continue;
-					if (!engine && (f.IsInitOnly || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) || !IsSerializableType(f.FieldType)))
+					if (!IsCopied(f, engine))
 						continue;
 					object copied;
-					if (TryCopyValue(f.GetValue(src), f.FieldType, map, depth, engine, out copied))
+					if (TryCopyValue(f.GetValue(src), map, depth, engine, out copied))
 						f.SetValue(dst, copied);
 				}
 			}
