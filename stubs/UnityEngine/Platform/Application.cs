@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Application (platform, paths, version, quit, URLs, log event)
+// Stand-in for the Unity engine: Application (platform, paths, quit, URLs, log event)
 // and the enums it reports. OpenURL only logs: nothing is opened.
 using System;
 using System.IO;
@@ -34,7 +34,6 @@ namespace UnityEngine
 
 		static readonly object s_LogLock = new object();
 		static LogCallback s_LogHandlers;
-		static LogCallback s_LogHandlersThreaded;
 
 		/// <summary>Raised on the main thread for each log message.</summary>
 		public static event LogCallback logMessageReceived
@@ -59,17 +58,11 @@ namespace UnityEngine
 			if (s_InLogHandler)
 				return;
 			LogCallback main;
-			LogCallback threaded;
 			lock (s_LogLock)
-			{
 				main = s_LogHandlers;
-				threaded = s_LogHandlersThreaded;
-			}
 			s_InLogHandler = true;
 			try
 			{
-				if (threaded != null)
-					threaded(condition, stackTrace, type);
 				if (main != null)
 				{
 					if (Engine.IsMainThread)
@@ -96,21 +89,12 @@ namespace UnityEngine
 			get { return false; }
 		}
 
-		public static bool isPlaying
-		{
-			get { return true; }
-		}
-
 		/// <summary>Network reachability; the host can set NotReachable to play offline.</summary>
 		public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
 
 		public static int targetFrameRate { get; set; } = -1;
 
-		public static string version { get; set; } = "1.0";
-
 		public static string identifier { get; set; } = "com.example.game";
-
-		public static string productName { get; set; } = "Game";
 
 		/// <summary>Writable per-user folder; Engine.PersistentDataPath, else a folder under the temp directory.</summary>
 		public static string persistentDataPath
@@ -143,11 +127,6 @@ namespace UnityEngine
 		{
 			Debug.Log("Application.Quit requested");
 			Engine.QuitRequested = true;
-		}
-
-		public static void Quit(int exitCode)
-		{
-			Quit();
 		}
 
 		/// <summary>Nothing is opened here; the URL is logged.</summary>

@@ -16,7 +16,7 @@ namespace UnityEngine
 		Exception = 4,
 	}
 
-	/// <summary>Logging and debug drawing (drawing does nothing here).</summary>
+	/// <summary>Logging.</summary>
 	public static class Debug
 	{
 		static readonly object s_Lock = new object();
@@ -77,27 +77,12 @@ namespace UnityEngine
 			Write(LogType.Log, Text(message), "");
 		}
 
-		public static void Log(object message, Object context)
-		{
-			Write(LogType.Log, Text(message), "");
-		}
-
 		public static void LogFormat(string format, params object[] args)
 		{
 			Write(LogType.Log, string.Format(format, args), "");
 		}
 
-		public static void LogFormat(Object context, string format, params object[] args)
-		{
-			Write(LogType.Log, string.Format(format, args), "");
-		}
-
 		public static void LogWarning(object message)
-		{
-			Write(LogType.Warning, Text(message), "");
-		}
-
-		public static void LogWarning(object message, Object context)
 		{
 			Write(LogType.Warning, Text(message), "");
 		}
@@ -144,46 +129,6 @@ namespace UnityEngine
 			Write(LogType.Exception, exception.GetType().FullName + ": " + exception.Message, exception.StackTrace ?? "");
 			if (exception.InnerException != null)
 				Write(LogType.Exception, "Inner " + exception.InnerException.GetType().FullName + ": " + exception.InnerException.Message, exception.InnerException.StackTrace ?? "");
-		}
-
-		public static void Assert(bool condition)
-		{
-			if (!condition)
-				Write(LogType.Assert, "Assertion failed", CurrentStack());
-		}
-
-		public static void Assert(bool condition, object message)
-		{
-			if (!condition)
-				Write(LogType.Assert, Text(message), CurrentStack());
-		}
-
-		public static void Assert(bool condition, string message)
-		{
-			if (!condition)
-				Write(LogType.Assert, message, CurrentStack());
-		}
-
-		public static void Assert(bool condition, object message, Object context)
-		{
-			if (!condition)
-				Write(LogType.Assert, Text(message), CurrentStack());
-		}
-
-		public static void DrawLine(Vector3 start, Vector3 end)
-		{
-		}
-
-		public static void DrawLine(Vector3 start, Vector3 end, Color color)
-		{
-		}
-
-		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration)
-		{
-		}
-
-		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest)
-		{
 		}
 	}
 }

@@ -149,40 +149,19 @@ namespace UnityEngine
 		public static void SetString(string key, string value) { Set(key, value ?? ""); }
 
 		public static int GetInt(string key) { return GetInt(key, 0); }
-
-		public static int GetInt(string key, int defaultValue)
-		{
-			lock (s_Lock)
-			{
-				object v;
-				if (key != null && Values.TryGetValue(key, out v) && v is int)
-					return (int)v;
-				return defaultValue;
-			}
-		}
-
-		public static float GetFloat(string key) { return GetFloat(key, 0f); }
-
-		public static float GetFloat(string key, float defaultValue)
-		{
-			lock (s_Lock)
-			{
-				object v;
-				if (key != null && Values.TryGetValue(key, out v) && v is float)
-					return (float)v;
-				return defaultValue;
-			}
-		}
-
+		public static int GetInt(string key, int defaultValue) { return Get(key, defaultValue); }
+		public static float GetFloat(string key, float defaultValue) { return Get(key, defaultValue); }
 		public static string GetString(string key) { return GetString(key, ""); }
+		public static string GetString(string key, string defaultValue) { return Get(key, defaultValue); }
 
-		public static string GetString(string key, string defaultValue)
+		/// <summary>The value kept under the key if it is of that type, else the default.</summary>
+		static T Get<T>(string key, T defaultValue)
 		{
 			lock (s_Lock)
 			{
 				object v;
-				if (key != null && Values.TryGetValue(key, out v) && v is string)
-					return (string)v;
+				if (key != null && Values.TryGetValue(key, out v) && v is T)
+					return (T)v;
 				return defaultValue;
 			}
 		}

@@ -17,18 +17,6 @@ namespace UnityEngine
 		}
 	}
 
-	/// <summary>The screen's orientation.</summary>
-	public enum ScreenOrientation
-	{
-		Unknown = 0,
-		Portrait = 1,
-		PortraitUpsideDown = 2,
-		LandscapeLeft = 3,
-		LandscapeRight = 4,
-		AutoRotation = 5,
-		Landscape = 3,
-	}
-
 	/// <summary>The size of the (virtual) screen.</summary>
 	public static class Screen
 	{
@@ -49,8 +37,6 @@ namespace UnityEngine
 
 		public static bool fullScreen { get; set; } = true;
 
-		public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-
 		public static Resolution currentResolution
 		{
 			get
@@ -66,11 +52,6 @@ namespace UnityEngine
 		public static Resolution[] resolutions
 		{
 			get { return new Resolution[] { currentResolution }; }
-		}
-
-		public static void SetResolution(int width, int height, bool fullscreen)
-		{
-			SetResolution(width, height, fullscreen, 0);
 		}
 
 		public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate)

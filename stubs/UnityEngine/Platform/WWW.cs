@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine: WWW and WWWForm, doing real HTTP (GET without data, POST with
 // it, the given headers) on a background task, and file:// reads. A coroutine yielding a WWW
-// resumes when it is done. Also AssetBundle/AssetBundleRequest, which hold the assets a host
-// gives them: the engine's bundle format is not read here.
+// resumes when it is done. Also AssetBundle/AssetBundleRequest: the engine's bundle format is
+// not read here, so no bundle is loaded (WWW.assetBundle gives null).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,15 +38,7 @@ namespace UnityEngine
 			return client;
 		}
 
-		public WWW(string url) : this(url, (byte[])null, null)
-		{
-		}
-
-		public WWW(string url, WWWForm form) : this(url, form != null ? form.data : null, form != null ? form.headers : null)
-		{
-		}
-
-		public WWW(string url, byte[] postData) : this(url, postData, null)
+		public WWW(string url) : this(url, null, null)
 		{
 		}
 
@@ -56,11 +48,6 @@ namespace UnityEngine
 			m_Url = url;
 			Dictionary<string, string> copy = headers != null ? new Dictionary<string, string>(headers) : new Dictionary<string, string>();
 			Task.Run(() => Run(url, postData, copy));
-		}
-
-		public string url
-		{
-			get { return m_Url; }
 		}
 
 		public bool isDone
@@ -117,10 +104,7 @@ namespace UnityEngine
 					return "";
 				}
 				if (m_Text == null)
-				{
-					int start = m_Bytes.Length >= 3 && m_Bytes[0] == 0xEF && m_Bytes[1] == 0xBB && m_Bytes[2] == 0xBF ? 3 : 0;
-					m_Text = Encoding.UTF8.GetString(m_Bytes, start, m_Bytes.Length - start);
-				}
+					m_Text = TextAsset.DecodeUtf8(m_Bytes);
 				return m_Text;
 			}
 		}
@@ -148,16 +132,6 @@ namespace UnityEngine
 			AudioClip clip = new AudioClip();
 			clip.name = Path.GetFileNameWithoutExtension(m_Url ?? "");
 			return clip;
-		}
-
-		public AudioClip GetAudioClip(bool threeD)
-		{
-			return GetAudioClip();
-		}
-
-		public AudioClip GetAudioClip(bool threeD, bool stream)
-		{
-			return GetAudioClip();
 		}
 
 		/// <summary>The engine's bundle format is not read: logs the error Unity gives for data that is no bundle, and gives null.</summary>
@@ -262,18 +236,13 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Percent-encodes a string for a URL (spaces as '+').</summary>
+		/// <summary>Percent-encodes a string's UTF-8 bytes for a URL (spaces as '+').</summary>
 		public static string EscapeURL(string s)
-		{
-			return EscapeURL(s, Encoding.UTF8);
-		}
-
-		public static string EscapeURL(string s, Encoding e)
 		{
 			if (s == null)
 				return null;
 			StringBuilder sb = new StringBuilder();
-			foreach (byte b in e.GetBytes(s))
+			foreach (byte b in Encoding.UTF8.GetBytes(s))
 			{
 				char c = (char)b;
 				if ((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '-' || c == '_' || c == '.' || c == '*')
@@ -286,186 +255,40 @@ namespace UnityEngine
 			return sb.ToString();
 		}
 
-		public static string UnEscapeURL(string s)
-		{
-			return UnEscapeURL(s, Encoding.UTF8);
-		}
-
-		public static string UnEscapeURL(string s, Encoding e)
-		{
-			if (s == null)
-				return null;
-			List<byte> bytes = new List<byte>();
-			for (int i = 0; i < s.Length; i++)
-			{
-				char c = s[i];
-				if (c == '+')
-				{
-					bytes.Add((byte)' ');
-				}
-				else if (c == '%' && i + 2 < s.Length)
-				{
-					bytes.Add(Convert.ToByte(s.Substring(i + 1, 2), 16));
-					i += 2;
-				}
-				else
-				{
-					bytes.AddRange(e.GetBytes(c.ToString()));
-				}
-			}
-			return e.GetString(bytes.ToArray());
-		}
 	}
 
-	/// <summary>Form fields for a POST: url-encoded, or multipart when binary data is added.</summary>
+	/// <summary>Form fields for a POST, url-encoded.</summary>
 	public class WWWForm
 	{
 		readonly List<string> m_Names = new List<string>();
-		readonly List<byte[]> m_Values = new List<byte[]>();
-		readonly List<string> m_FileNames = new List<string>();
-		readonly List<string> m_Types = new List<string>();
-		readonly string m_Boundary = "----unityformboundary" + Guid.NewGuid().ToString("N").Substring(0, 16);
-		bool m_ContainsFiles;
+		readonly List<string> m_Values = new List<string>();
 
 		public void AddField(string fieldName, string value)
 		{
-			AddField(fieldName, value, Encoding.UTF8);
-		}
-
-		public void AddField(string fieldName, string value, Encoding e)
-		{
 			m_Names.Add(fieldName);
-			m_Values.Add(e.GetBytes(value ?? ""));
-			m_FileNames.Add(null);
-			m_Types.Add("text/plain; charset=\"" + e.WebName + "\"");
-		}
-
-		public void AddField(string fieldName, int i)
-		{
-			AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
-		}
-
-		public void AddBinaryData(string fieldName, byte[] contents)
-		{
-			AddBinaryData(fieldName, contents, null, null);
-		}
-
-		public void AddBinaryData(string fieldName, byte[] contents, string fileName)
-		{
-			AddBinaryData(fieldName, contents, fileName, null);
-		}
-
-		public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType)
-		{
-			m_ContainsFiles = true;
-			m_Names.Add(fieldName);
-			m_Values.Add(contents ?? new byte[0]);
-			m_FileNames.Add(fileName ?? fieldName + ".dat");
-			m_Types.Add(mimeType ?? "application/octet-stream");
-		}
-
-		public Dictionary<string, string> headers
-		{
-			get
-			{
-				Dictionary<string, string> h = new Dictionary<string, string>();
-				h["Content-Type"] = m_ContainsFiles ? "multipart/form-data; boundary=\"" + m_Boundary + "\"" : "application/x-www-form-urlencoded";
-				return h;
-			}
+			m_Values.Add(value ?? "");
 		}
 
 		public byte[] data
 		{
 			get
 			{
-				if (!m_ContainsFiles)
+				StringBuilder sb = new StringBuilder();
+				for (int i = 0; i < m_Names.Count; i++)
 				{
-					StringBuilder sb = new StringBuilder();
-					for (int i = 0; i < m_Names.Count; i++)
-					{
-						if (i > 0)
-							sb.Append('&');
-						sb.Append(WWW.EscapeURL(m_Names[i])).Append('=').Append(WWW.EscapeURL(Encoding.UTF8.GetString(m_Values[i])));
-					}
-					return Encoding.UTF8.GetBytes(sb.ToString());
+					if (i > 0)
+						sb.Append('&');
+					sb.Append(WWW.EscapeURL(m_Names[i])).Append('=').Append(WWW.EscapeURL(m_Values[i]));
 				}
-				using (MemoryStream ms = new MemoryStream())
-				{
-					Action<string> write = s =>
-					{
-						byte[] b = Encoding.UTF8.GetBytes(s);
-						ms.Write(b, 0, b.Length);
-					};
-					for (int i = 0; i < m_Names.Count; i++)
-					{
-						write("--" + m_Boundary + "\r\n");
-						write("Content-Type: " + m_Types[i] + "\r\n");
-						write("Content-disposition: form-data; name=\"" + m_Names[i] + "\"");
-						if (m_FileNames[i] != null)
-							write("; filename=\"" + m_FileNames[i] + "\"");
-						write("\r\n\r\n");
-						ms.Write(m_Values[i], 0, m_Values[i].Length);
-						write("\r\n");
-					}
-					write("--" + m_Boundary + "--\r\n");
-					return ms.ToArray();
-				}
+				return Encoding.UTF8.GetBytes(sb.ToString());
 			}
 		}
 	}
 
-	/// <summary>A bundle of assets. The engine's bundle files are not read; a bundle holds the assets given to it.</summary>
+	/// <summary>A bundle of assets. The engine's bundle files are not read, so a bundle holds no assets.</summary>
 	public class AssetBundle : Object
 	{
 		readonly List<Object> m_Assets = new List<Object>();
-
-		/// <summary>A bundle holding the given assets (for the host and tests).</summary>
-		public static AssetBundle Create(string name, params Object[] assets)
-		{
-			AssetBundle b = new AssetBundle();
-			b.name = name;
-			if (assets != null)
-				b.m_Assets.AddRange(assets);
-			return b;
-		}
-
-		/// <summary>The bundle format is not read here: gives null, logging why.</summary>
-		public static AssetBundle LoadFromFile(string path)
-		{
-			Debug.LogError("Unable to read header from archive file: " + path);
-			return null;
-		}
-
-		public bool Contains(string name)
-		{
-			foreach (Object o in m_Assets)
-			{
-				if (o != null && string.Equals(o.name, name, StringComparison.OrdinalIgnoreCase))
-					return true;
-			}
-			return false;
-		}
-
-		public string[] GetAllAssetNames()
-		{
-			List<string> names = new List<string>();
-			foreach (Object o in m_Assets)
-			{
-				if (o != null)
-					names.Add(o.name);
-			}
-			return names.ToArray();
-		}
-
-		public Object LoadAsset(string name)
-		{
-			return LoadAsset(name, typeof(Object));
-		}
-
-		public T LoadAsset<T>(string name) where T : Object
-		{
-			return (T)LoadAsset(name, typeof(T));
-		}
 
 		public Object LoadAsset(string name, Type type)
 		{
@@ -476,11 +299,6 @@ namespace UnityEngine
 					return o;
 			}
 			return null;
-		}
-
-		public AssetBundleRequest LoadAssetAsync(string name)
-		{
-			return LoadAssetAsync(name, typeof(Object));
 		}
 
 		public AssetBundleRequest LoadAssetAsync<T>(string name)
@@ -497,11 +315,6 @@ namespace UnityEngine
 			return r;
 		}
 
-		public Object[] LoadAllAssets()
-		{
-			return LoadAllAssets(typeof(Object));
-		}
-
 		public T[] LoadAllAssets<T>() where T : Object
 		{
 			List<T> list = new List<T>();
@@ -510,17 +323,6 @@ namespace UnityEngine
 				T t = o as T;
 				if (t != null)
 					list.Add(t);
-			}
-			return list.ToArray();
-		}
-
-		public Object[] LoadAllAssets(Type type)
-		{
-			List<Object> list = new List<Object>();
-			foreach (Object o in m_Assets)
-			{
-				if (o != null && type.IsInstanceOfType(o))
-					list.Add(o);
 			}
 			return list.ToArray();
 		}
