@@ -50,7 +50,6 @@ namespace UnityEngine
 		{
 			public Object Target;
 			public float Due;
-			public int Frame;
 		}
 
 		sealed class MessageTable
@@ -151,19 +150,7 @@ namespace UnityEngine
 		/// <summary>Runs frames (stopping early on Application.Quit); paced: sleep so game time keeps up with real time.</summary>
 		public static void Run(int frames, float deltaTime, bool paced)
 		{
-			Stopwatch clock = Stopwatch.StartNew();
-			double gameSeconds = 0;
-			for (int i = 0; i < frames && !QuitRequested; i++)
-			{
-				Step(deltaTime);
-				gameSeconds += deltaTime;
-				if (paced)
-				{
-					double ahead = gameSeconds - clock.Elapsed.TotalSeconds;
-					if (ahead > 0.0005)
-						Thread.Sleep(TimeSpan.FromSeconds(ahead));
-				}
-			}
+			RunUntil(() => false, frames, deltaTime, paced);
 		}
 
 		/// <summary>Runs frames until the condition holds (checked before each frame); false if maxFrames ran out first.</summary>
@@ -415,24 +402,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Live GameObjects and components of the type, active or not.</summary>
-		internal static IEnumerable<Object> EnumerateAllObjects(Type type)
-		{
-			bool wantGameObject = type.IsAssignableFrom(typeof(GameObject));
-			foreach (GameObject go in s_GameObjects.ToArray())
-			{
-				if (go.m_Destroyed)
-					continue;
-				if (wantGameObject)
-					yield return go;
-				foreach (Component c in go.m_Components.ToArray())
-				{
-					if (!c.m_Destroyed && type.IsInstanceOfType(c))
-						yield return c;
-				}
-			}
-		}
-
 		// ---- activation ----
 
 		/// <summary>The component was added to an active object, or its object became active.</summary>
@@ -545,7 +514,6 @@ namespace UnityEngine
 			PendingDestroy p;
 			p.Target = obj;
 			p.Due = Time.time + Mathf.Max(0f, delay);
-			p.Frame = Time.frameCount;
 			s_PendingDestroys.Add(p);
 		}
 
@@ -648,7 +616,7 @@ namespace UnityEngine
 			if (mb != null)
 			{
 				mb.StopAllCoroutines();
-				CancelInvoke(mb, null);
+				CancelInvoke(mb);
 				s_Behaviours.Remove(mb);
 				s_StartQueue.Remove(mb);
 			}
@@ -667,25 +635,16 @@ namespace UnityEngine
 			s_Invokes.Add(e);
 		}
 
-		internal static void CancelInvoke(MonoBehaviour owner, string method)
+		/// <summary>Cancels every Invoke of the script (it is destroyed).</summary>
+		static void CancelInvoke(MonoBehaviour owner)
 		{
 			foreach (InvokeEntry e in s_Invokes)
 			{
-				if (e.Owner == owner && (method == null || e.Method == method))
+				if (e.Owner == owner)
 					e.Cancelled = true;
 			}
 			if (!s_InFrame)
 				s_Invokes.RemoveAll(x => x.Cancelled);
-		}
-
-		internal static bool IsInvoking(MonoBehaviour owner, string method)
-		{
-			foreach (InvokeEntry e in s_Invokes)
-			{
-				if (!e.Cancelled && e.Owner == owner && (method == null || e.Method == method))
-					return true;
-			}
-			return false;
 		}
 
 		// ---- messages ----
@@ -697,13 +656,13 @@ namespace UnityEngine
 			if (!s_Messages.TryGetValue(type, out table))
 			{
 				table = new MessageTable();
-				table.Awake = FindMessage(type, "Awake", null);
-				table.OnEnable = FindMessage(type, "OnEnable", null);
-				table.Start = FindMessage(type, "Start", null);
-				table.Update = FindMessage(type, "Update", null);
-				table.LateUpdate = FindMessage(type, "LateUpdate", null);
-				table.OnDisable = FindMessage(type, "OnDisable", null);
-				table.OnDestroy = FindMessage(type, "OnDestroy", null);
+				table.Awake = FindMessage(type, "Awake");
+				table.OnEnable = FindMessage(type, "OnEnable");
+				table.Start = FindMessage(type, "Start");
+				table.Update = FindMessage(type, "Update");
+				table.LateUpdate = FindMessage(type, "LateUpdate");
+				table.OnDisable = FindMessage(type, "OnDisable");
+				table.OnDestroy = FindMessage(type, "OnDestroy");
 				s_Messages[type] = table;
 			}
 			return table;
@@ -711,8 +670,8 @@ namespace UnityEngine
 
 		const BindingFlags kInstanceAll = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-		/// <summary>The most derived method of that name taking no argument (or one of argType), as Unity finds messages.</summary>
-		static MethodInfo FindMessage(Type type, string name, Type argType)
+		/// <summary>The most derived method of that name taking no argument, as Unity finds messages.</summary>
+		static MethodInfo FindMessage(Type type, string name)
 		{
 			for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
 			{
@@ -720,15 +679,14 @@ namespace UnityEngine
 				{
 					if (m.Name != name || m.IsGenericMethodDefinition)
 						continue;
-					ParameterInfo[] ps = m.GetParameters();
-					if (ps.Length == 0 || (argType != null && ps.Length == 1 && ps[0].ParameterType == argType))
+					if (m.GetParameters().Length == 0)
 						return m;
 				}
 			}
 			return null;
 		}
 
-		/// <summary>Calls a message, logging whatever it throws.</summary>
+		/// <summary>Calls a message (with the argument when it takes one), logging whatever it throws.</summary>
 		static object Send(MonoBehaviour mb, MethodInfo m, object arg)
 		{
 			if (m == null)
@@ -755,15 +713,7 @@ namespace UnityEngine
 			MethodInfo m = FindByName(mb.GetType(), methodName, value);
 			if (m == null)
 				return false;
-			try
-			{
-				object[] args = m.GetParameters().Length == 0 ? null : new object[] { value };
-				m.Invoke(mb, args);
-			}
-			catch (TargetInvocationException e)
-			{
-				Debug.LogException(e.InnerException ?? e, mb);
-			}
+			Send(mb, m, value);
 			return true;
 		}
 

@@ -15,11 +15,6 @@ namespace UnityEngine
 		internal bool m_StartQueued;
 		internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
 
-		public static void print(object message)
-		{
-			Debug.Log(message);
-		}
-
 		// ---- coroutines ----
 
 		/// <summary>Runs the routine up to its first yield now, then on the engine's frames.</summary>
@@ -32,7 +27,7 @@ namespace UnityEngine
 				Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
 				return null;
 			}
-			Coroutine c = new Coroutine(this, routine, null);
+			Coroutine c = new Coroutine(this, routine);
 			m_Coroutines.Add(c);
 			Engine.RegisterCoroutine(c);
 			c.Resume();
@@ -65,15 +60,6 @@ namespace UnityEngine
 				routine.Stop();
 		}
 
-		public void StopCoroutine(IEnumerator routine)
-		{
-			foreach (Coroutine c in m_Coroutines.ToArray())
-			{
-				if (ReferenceEquals(c.m_Root, routine))
-					c.Stop();
-			}
-		}
-
 		public void StopCoroutine(string methodName)
 		{
 			foreach (Coroutine c in m_Coroutines.ToArray())
@@ -102,26 +88,6 @@ namespace UnityEngine
 			if (repeatRate <= 0.00001f && repeatRate != 0f)
 				throw new UnityException("Invoke repeat rate has to be larger than 0.00001F)");
 			Engine.AddInvoke(this, methodName, time, repeatRate);
-		}
-
-		public void CancelInvoke()
-		{
-			Engine.CancelInvoke(this, null);
-		}
-
-		public void CancelInvoke(string methodName)
-		{
-			Engine.CancelInvoke(this, methodName);
-		}
-
-		public bool IsInvoking()
-		{
-			return Engine.IsInvoking(this, null);
-		}
-
-		public bool IsInvoking(string methodName)
-		{
-			return Engine.IsInvoking(this, methodName);
 		}
 	}
 
@@ -166,113 +132,20 @@ namespace UnityEngine
 		}
 	}
 
-	/// <summary>Suspends a coroutine for the given seconds of real time.</summary>
-	public class WaitForSecondsRealtime : CustomYieldInstruction
-	{
-		float m_WaitUntil = -1f;
-
-		public WaitForSecondsRealtime(float time)
-		{
-			waitTime = time;
-		}
-
-		public float waitTime { get; set; }
-
-		public override bool keepWaiting
-		{
-			get
-			{
-				if (m_WaitUntil < 0f)
-					m_WaitUntil = Time.realtimeSinceStartup + waitTime;
-				bool wait = Time.realtimeSinceStartup < m_WaitUntil;
-				if (!wait)
-					m_WaitUntil = -1f;
-				return wait;
-			}
-		}
-	}
-
-	/// <summary>Suspends a coroutine until the predicate is true.</summary>
-	public sealed class WaitUntil : CustomYieldInstruction
-	{
-		readonly Func<bool> m_Predicate;
-
-		public WaitUntil(Func<bool> predicate)
-		{
-			m_Predicate = predicate;
-		}
-
-		public override bool keepWaiting
-		{
-			get { return !m_Predicate(); }
-		}
-	}
-
-	/// <summary>Suspends a coroutine while the predicate is true.</summary>
-	public sealed class WaitWhile : CustomYieldInstruction
-	{
-		readonly Func<bool> m_Predicate;
-
-		public WaitWhile(Func<bool> predicate)
-		{
-			m_Predicate = predicate;
-		}
-
-		public override bool keepWaiting
-		{
-			get { return m_Predicate(); }
-		}
-	}
-
 	/// <summary>An asynchronous operation; a coroutine that yields it resumes when it is done.</summary>
 	public class AsyncOperation : YieldInstruction
 	{
 		bool m_IsDone;
-		Action<AsyncOperation> m_Completed;
 
 		public bool isDone
 		{
 			get { return m_IsDone; }
 		}
 
-		public float progress
-		{
-			get { return m_IsDone ? 1f : 0f; }
-		}
-
-		public int priority { get; set; }
-
-		public event Action<AsyncOperation> completed
-		{
-			add
-			{
-				if (m_IsDone)
-					value(this);
-				else
-					m_Completed += value;
-			}
-			remove { m_Completed -= value; }
-		}
-
-		/// <summary>Marks the operation done and calls the completed handlers.</summary>
+		/// <summary>Marks the operation done.</summary>
 		internal void Complete()
 		{
-			if (m_IsDone)
-				return;
 			m_IsDone = true;
-			Action<AsyncOperation> handlers = m_Completed;
-			m_Completed = null;
-			if (handlers != null)
-			{
-				try
-				{
-					handlers(this);
-				}
-				catch (Exception e)
-				{
-					Debug.LogException(e);
-				}
-			}
 		}
 	}
 
@@ -290,7 +163,6 @@ namespace UnityEngine
 		}
 
 		internal readonly MonoBehaviour m_Owner;
-		internal readonly IEnumerator m_Root;
 		internal string m_MethodName;
 		readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
 		readonly List<Coroutine> m_Waiters = new List<Coroutine>();
@@ -302,11 +174,9 @@ namespace UnityEngine
 		bool m_Done;
 		bool m_Running;
 
-		internal Coroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+		internal Coroutine(MonoBehaviour owner, IEnumerator routine)
 		{
 			m_Owner = owner;
-			m_Root = routine;
-			m_MethodName = methodName;
 			m_Stack.Push(routine);
 		}
 
@@ -359,7 +229,7 @@ namespace UnityEngine
 					catch (Exception e)
 					{
 						Debug.LogException(e, m_Owner);
-						Finish();
+						Stop();
 						return;
 					}
 					if (m_Done)
@@ -372,7 +242,7 @@ namespace UnityEngine
 					if (SetWait(top.Current))
 						return;
 				}
-				Finish();
+				Stop();
 			}
 			finally
 			{
@@ -439,7 +309,8 @@ namespace UnityEngine
 			return true;
 		}
 
-		void Finish()
+		/// <summary>Ends the coroutine (stopped, finished or failed); whatever waits on it goes on.</summary>
+		internal void Stop()
 		{
 			if (m_Done)
 				return;
@@ -453,12 +324,6 @@ namespace UnityEngine
 				if (!w.m_Done && w.m_Owner.m_GameObject != null && !w.m_Owner.m_Destroyed && w.m_Owner.m_GameObject.activeInHierarchy)
 					w.Resume();
 			}
-		}
-
-		/// <summary>Stops the coroutine; whatever waits on it goes on.</summary>
-		internal void Stop()
-		{
-			Finish();
 		}
 	}
 }

@@ -8,7 +8,6 @@ namespace UnityEngine
 	{
 		static readonly Stopwatch s_Clock = Stopwatch.StartNew();
 		static float s_Time;
-		static float s_UnscaledTime;
 		static float s_DeltaTime;
 		static float s_UnscaledDeltaTime;
 		static float s_SmoothDeltaTime;
@@ -54,11 +53,6 @@ namespace UnityEngine
 			set { s_TimeScale = value < 0f ? 0f : value; }
 		}
 
-		public static float fixedTime
-		{
-			get { return s_Time; }
-		}
-
 		public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
 		internal static void BeginFrame(float unscaledDelta)
@@ -70,14 +64,12 @@ namespace UnityEngine
 			float clamped = unscaledDelta > maximumDeltaTime ? maximumDeltaTime : unscaledDelta;
 			s_DeltaTime = clamped * s_TimeScale;
 			s_SmoothDeltaTime = s_FrameCount == 1 ? s_DeltaTime : s_SmoothDeltaTime + (s_DeltaTime - s_SmoothDeltaTime) * 0.2f;
-			s_UnscaledTime += unscaledDelta;
 			s_Time += s_DeltaTime;
 		}
 
 		internal static void ResetClock()
 		{
 			s_Time = 0f;
-			s_UnscaledTime = 0f;
 			s_DeltaTime = 0f;
 			s_UnscaledDeltaTime = 0f;
 			s_SmoothDeltaTime = 0f;
