@@ -15,25 +15,13 @@ namespace UnityEngine
 	/// <summary>A Java exception surfacing in C#.</summary>
 	public sealed class AndroidJavaException : Exception
 	{
-		readonly string m_JavaStackTrace;
-
-		public AndroidJavaException(string message) : this(message, "")
+		public AndroidJavaException(string message) : base(message)
 		{
-		}
-
-		public AndroidJavaException(string message, string javaStackTrace) : base(message)
-		{
-			m_JavaStackTrace = javaStackTrace ?? "";
-		}
-
-		public override string StackTrace
-		{
-			get { return m_JavaStackTrace + base.StackTrace; }
 		}
 	}
 
 	/// <summary>
-	/// The C# side of one Java object (or of a class's statics). Override Call/Get/Set, or use
+	/// The C# side of one Java object (or of a class's statics). Override Call/Get, or use
 	/// <see cref="AndroidJavaDelegatePeer"/> and fill its tables.
 	/// </summary>
 	public abstract class AndroidJavaPeer
@@ -48,11 +36,6 @@ namespace UnityEngine
 		}
 
 		public virtual object Get(string fieldName)
-		{
-			throw new AndroidJavaException("java.lang.NoSuchFieldError: no field with name='" + fieldName + "' in class " + JavaClassName);
-		}
-
-		public virtual void Set(string fieldName, object value)
 		{
 			throw new AndroidJavaException("java.lang.NoSuchFieldError: no field with name='" + fieldName + "' in class " + JavaClassName);
 		}
@@ -103,11 +86,6 @@ namespace UnityEngine
 				return v;
 			return base.Get(fieldName);
 		}
-
-		public override void Set(string fieldName, object value)
-		{
-			Fields[fieldName] = value;
-		}
 	}
 
 	/// <summary>The registry of the Java classes that exist here.</summary>
@@ -145,12 +123,6 @@ namespace UnityEngine
 				d.Constructor = constructor;
 				s_Classes[className] = d;
 			}
-		}
-
-		public static bool IsDefined(string className)
-		{
-			lock (s_Lock)
-				return s_Classes.ContainsKey(className);
 		}
 
 		static ClassDefinition Find(string className)
@@ -333,11 +305,6 @@ namespace UnityEngine
 				m_Value = value;
 			}
 
-			public object Value
-			{
-				get { return m_Value; }
-			}
-
 			public override string JavaClassName
 			{
 				get { return "java.lang." + m_Value.GetType().Name; }
@@ -399,11 +366,6 @@ namespace UnityEngine
 			return m_Peer;
 		}
 
-		public string javaClassName
-		{
-			get { return m_ClassName; }
-		}
-
 		public void Call(string methodName, params object[] args)
 		{
 			m_Peer.Call(methodName, args ?? new object[0]);
@@ -424,24 +386,9 @@ namespace UnityEngine
 			return AndroidJavaBridge.Convert<ReturnType>(AndroidJavaBridge.Statics(m_ClassName).Call(methodName, args ?? new object[0]));
 		}
 
-		public FieldType Get<FieldType>(string fieldName)
-		{
-			return AndroidJavaBridge.Convert<FieldType>(m_Peer.Get(fieldName));
-		}
-
-		public void Set<FieldType>(string fieldName, FieldType val)
-		{
-			m_Peer.Set(fieldName, val);
-		}
-
 		public FieldType GetStatic<FieldType>(string fieldName)
 		{
 			return AndroidJavaBridge.Convert<FieldType>(AndroidJavaBridge.Statics(m_ClassName).Get(fieldName));
-		}
-
-		public void SetStatic<FieldType>(string fieldName, FieldType val)
-		{
-			AndroidJavaBridge.Statics(m_ClassName).Set(fieldName, val);
 		}
 
 		public virtual void Dispose()
@@ -469,20 +416,11 @@ namespace UnityEngine
 	/// <summary>A C# object implementing a Java interface; Java calls reach its methods by name.</summary>
 	public class AndroidJavaProxy
 	{
-		public readonly AndroidJavaClass javaInterface;
 		readonly string m_InterfaceName;
 
 		public AndroidJavaProxy(string javaInterface)
 		{
 			m_InterfaceName = javaInterface;
-			if (AndroidJavaBridge.IsDefined(javaInterface))
-				this.javaInterface = new AndroidJavaClass(javaInterface);
-		}
-
-		public AndroidJavaProxy(AndroidJavaClass javaInterface)
-		{
-			this.javaInterface = javaInterface;
-			m_InterfaceName = javaInterface != null ? javaInterface.javaClassName : null;
 		}
 
 		/// <summary>
@@ -518,21 +456,6 @@ namespace UnityEngine
 				return result as AndroidJavaObject ?? new AndroidJavaObject(AndroidJavaBridge.ToPeer(result));
 			}
 			throw new AndroidJavaException("java.lang.NoSuchMethodError: No such proxy method: " + GetType().Name + "." + methodName + " with " + args.Length + " arguments");
-		}
-
-		public virtual bool equals(AndroidJavaObject obj)
-		{
-			return obj != null && ReferenceEquals(obj.GetPeer(), null) == false && obj.GetPeer() is ProxyPeer && ((ProxyPeer)obj.GetPeer()).Proxy == this;
-		}
-
-		public virtual int hashCode()
-		{
-			return GetHashCode();
-		}
-
-		public virtual string toString()
-		{
-			return ToString() + " <c# proxy java object>";
 		}
 
 		/// <summary>The proxy as a Java object, for Java code that keeps it as one.</summary>

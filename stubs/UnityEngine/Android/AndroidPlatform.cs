@@ -14,8 +14,6 @@ namespace UnityEngine
 	public static class AndroidPlatform
 	{
 		static readonly Stopwatch s_Uptime = Stopwatch.StartNew();
-		static AndroidJavaDelegatePeer s_Activity;
-		static AndroidJavaDelegatePeer s_LaunchIntent;
 
 		/// <summary>A local notification handed to the notification publisher.</summary>
 		public sealed class ScheduledNotification
@@ -28,9 +26,6 @@ namespace UnityEngine
 
 		/// <summary>The notifications scheduled and not cancelled, by id.</summary>
 		public static readonly Dictionary<int, ScheduledNotification> ScheduledNotifications = new Dictionary<int, ScheduledNotification>();
-
-		/// <summary>The data string of the intent the app was launched with (null: launched from the home screen).</summary>
-		public static string LaunchIntentData { get; set; }
 
 		internal static void Register()
 		{
@@ -46,21 +41,20 @@ namespace UnityEngine
 
 		static void DefineUnityPlayer()
 		{
-			s_LaunchIntent = NewIntent(null);
-			s_LaunchIntent.Methods["getDataString"] = a => LaunchIntentData;
-			s_LaunchIntent.Methods["getData"] = a => LaunchIntentData != null ? NewUri(LaunchIntentData) : null;
+			// Launched from the home screen: the launch intent carries no data.
+			AndroidJavaDelegatePeer launchIntent = NewIntent(null);
 
-			s_Activity = new AndroidJavaDelegatePeer("com.unity3d.player.UnityPlayerActivity");
-			s_Activity.Methods["runOnUiThread"] = a =>
+			AndroidJavaDelegatePeer activity = new AndroidJavaDelegatePeer("com.unity3d.player.UnityPlayerActivity");
+			activity.Methods["runOnUiThread"] = a =>
 			{
 				RunRunnable(a[0]);
 				return null;
 			};
-			s_Activity.Methods["getIntent"] = a => s_LaunchIntent;
-			s_Activity.Methods["getPackageName"] = a => Application.identifier;
-			s_Activity.Methods["getApplicationContext"] = a => s_Activity;
-			s_Activity.Methods["getClass"] = a => new AndroidJavaDelegatePeer("java.lang.Class");
-			s_Activity.Methods["getResources"] = a =>
+			activity.Methods["getIntent"] = a => launchIntent;
+			activity.Methods["getPackageName"] = a => Application.identifier;
+			activity.Methods["getApplicationContext"] = a => activity;
+			activity.Methods["getClass"] = a => new AndroidJavaDelegatePeer("java.lang.Class");
+			activity.Methods["getResources"] = a =>
 			{
 				AndroidJavaDelegatePeer res = new AndroidJavaDelegatePeer("android.content.res.Resources");
 				// No Android resources are packaged: getIdentifier answers 0, Android's "not found".
@@ -69,7 +63,7 @@ namespace UnityEngine
 			};
 
 			AndroidJavaDelegatePeer player = new AndroidJavaDelegatePeer("com.unity3d.player.UnityPlayer");
-			player.Fields["currentActivity"] = s_Activity;
+			player.Fields["currentActivity"] = activity;
 			player.Methods["UnitySendMessage"] = a =>
 			{
 				string target = Str(a[0]);
@@ -111,7 +105,7 @@ namespace UnityEngine
 			AndroidJavaBridge.DefineClass("android.os.SystemClock", clock, null);
 
 			AndroidJavaDelegatePeer system = new AndroidJavaDelegatePeer("java.lang.System");
-			system.Methods["currentTimeMillis"] = a => (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+			system.Methods["currentTimeMillis"] = a => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 			AndroidJavaBridge.DefineClass("java.lang.System", system, null);
 
 			AndroidJavaBridge.DefineClass("java.util.ArrayList", null, a =>
