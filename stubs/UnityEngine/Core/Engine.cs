@@ -453,7 +453,7 @@ namespace UnityEngine
 		internal static void OnActiveInHierarchyChanged(GameObject go, bool active)
 		{
 			List<GameObject> changed = new List<GameObject>();
-			CollectChanged(go.m_Transform, changed, true);
+			CollectSubtree(go.m_Transform, changed, true);
 			foreach (GameObject g in changed)
 			{
 				foreach (Component c in g.m_Components.ToArray())
@@ -468,13 +468,15 @@ namespace UnityEngine
 			}
 		}
 
-		static void CollectChanged(Transform t, List<GameObject> list, bool first)
+		/// <summary>The object and those below it; activeSelfOnly: none below a child that is inactive itself.</summary>
+		static void CollectSubtree(Transform t, List<GameObject> list, bool activeSelfOnly)
 		{
-			if (!first && !t.m_GameObject.m_ActiveSelf)
-				return;
 			list.Add(t.m_GameObject);
-			foreach (Transform child in t.m_Children.ToArray())
-				CollectChanged(child, list, false);
+			foreach (Transform child in t.m_Children)
+			{
+				if (!activeSelfOnly || child.m_GameObject.m_ActiveSelf)
+					CollectSubtree(child, list, activeSelfOnly);
+			}
 		}
 
 		internal static void OnBehaviourEnabledChanged(Behaviour b, bool enabled)
@@ -541,7 +543,7 @@ namespace UnityEngine
 			if (go.m_BeingDestroyed)
 				return;
 			List<GameObject> subtree = new List<GameObject>();
-			CollectAll(go.m_Transform, subtree);
+			CollectSubtree(go.m_Transform, subtree, false);
 			List<GameObject> active = new List<GameObject>();
 			foreach (GameObject g in subtree)
 			{
@@ -576,13 +578,6 @@ namespace UnityEngine
 				s_GameObjects.Remove(g);
 				s_Roots.Remove(g.m_Transform);
 			}
-		}
-
-		static void CollectAll(Transform t, List<GameObject> list)
-		{
-			list.Add(t.m_GameObject);
-			foreach (Transform child in t.m_Children)
-				CollectAll(child, list);
 		}
 
 		static void DestroyComponent(Component c)

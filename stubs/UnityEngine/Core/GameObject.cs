@@ -23,15 +23,7 @@ namespace UnityEngine
 		public GameObject(string name, params Type[] components)
 		{
 			this.name = name ?? "GameObject";
-			bool rect = false;
-			if (components != null)
-			{
-				foreach (Type t in components)
-				{
-					if (t == typeof(RectTransform))
-						rect = true;
-				}
-			}
+			bool rect = components != null && Array.IndexOf(components, typeof(RectTransform)) >= 0;
 			m_Transform = rect ? new RectTransform() : new Transform();
 			m_Transform.m_GameObject = this;
 			m_Components.Add(m_Transform);
