@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: LayerMask, a 32-bit set of layers; layer names are the engine's
-// built-in ones plus those a host adds.
+// built-in ones.
 using System;
 using System.Collections.Generic;
 

@@ -14,14 +14,6 @@ namespace UnityEngine
 		public float m02, m12, m22, m32;
 		public float m03, m13, m23, m33;
 
-		public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-		{
-			m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
-			m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
-			m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
-			m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
-		}
-
 		public float this[int row, int column]
 		{
 			get { return this[row + column * 4]; }
@@ -112,16 +104,6 @@ namespace UnityEngine
 			return r;
 		}
 
-		public static Vector4 operator *(Matrix4x4 lhs, Vector4 vector)
-		{
-			Vector4 r;
-			r.x = lhs.m00 * vector.x + lhs.m01 * vector.y + lhs.m02 * vector.z + lhs.m03 * vector.w;
-			r.y = lhs.m10 * vector.x + lhs.m11 * vector.y + lhs.m12 * vector.z + lhs.m13 * vector.w;
-			r.z = lhs.m20 * vector.x + lhs.m21 * vector.y + lhs.m22 * vector.z + lhs.m23 * vector.w;
-			r.w = lhs.m30 * vector.x + lhs.m31 * vector.y + lhs.m32 * vector.z + lhs.m33 * vector.w;
-			return r;
-		}
-
 		public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs)
 		{
 			for (int i = 0; i < 16; i++)
@@ -172,15 +154,6 @@ namespace UnityEngine
 			return r;
 		}
 
-		public static Matrix4x4 Scale(Vector3 vector)
-		{
-			Matrix4x4 m = identity;
-			m.m00 = vector.x;
-			m.m11 = vector.y;
-			m.m22 = vector.z;
-			return m;
-		}
-
 		public static Matrix4x4 Rotate(Quaternion q)
 		{
 			float x = q.x * 2f, y = q.y * 2f, z = q.z * 2f;
@@ -207,8 +180,6 @@ namespace UnityEngine
 			m.m23 = pos.z;
 			return m;
 		}
-
-		public static Matrix4x4 Inverse(Matrix4x4 m) { return m.inverse; }
 
 		/// <summary>The inverse (all zero when the matrix is singular, as in Unity).</summary>
 		public Matrix4x4 inverse
