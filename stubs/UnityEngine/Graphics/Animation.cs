@@ -2,7 +2,6 @@
 // played on the engine clock (Time.time): a state is playing until its clip's length has passed,
 // unless it loops. Nothing is posed.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -69,12 +68,6 @@ namespace UnityEngine
             }
         }
 
-        public float normalizedTime
-        {
-            get { return length > 0f ? time / length : 0f; }
-            set { time = value * length; }
-        }
-
         /// <summary>Still playing: enabled and, unless it loops, not past the clip's end.</summary>
         internal bool IsPlaying
         {
@@ -98,11 +91,9 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Animation : Behaviour, IEnumerable
+    public sealed class Animation : Behaviour
     {
         private List<AnimationState> mStates = new List<AnimationState>();
-
-        public AnimationClip clip { get; set; }
 
         public WrapMode wrapMode { get; set; } = WrapMode.Default;
 
@@ -132,21 +123,10 @@ namespace UnityEngine
             }
         }
 
-        public bool IsPlaying(string name)
-        {
-            var s = this[name];
-            return s != null && s.IsPlaying;
-        }
-
         public AnimationClip GetClip(string name)
         {
             var s = this[name];
             return s != null ? s.clip : null;
-        }
-
-        public bool Play()
-        {
-            return clip != null && Play(clip.name);
         }
 
         /// <summary>Starts the named state from 0 and stops the others on its layer.</summary>
@@ -181,30 +161,6 @@ namespace UnityEngine
                 target.time = 0f;
             target.weight = 1f;
             target.enabled = true;
-        }
-
-        public void Stop()
-        {
-            foreach (var s in mStates)
-            {
-                s.enabled = false;
-                s.time = 0f;
-            }
-        }
-
-        public void Stop(string name)
-        {
-            var s = this[name];
-            if (s != null)
-            {
-                s.enabled = false;
-                s.time = 0f;
-            }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return mStates.ToArray().GetEnumerator();
         }
     }
 }

@@ -37,8 +37,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         private readonly Dictionary<CameraEvent, List<CommandBuffer>> mCommandBuffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
-        private float mAspect = -1f;
-        private Matrix4x4? mProjection;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -78,22 +76,14 @@ namespace UnityEngine
 
         public int pixelHeight => Math.Max(1, (int)((targetTexture != null ? targetTexture.height : Screen.height) * rect.height));
 
-        public float aspect
-        {
-            get { return mAspect > 0f ? mAspect : (float)pixelWidth / pixelHeight; }
-            set { mAspect = value; }
-        }
+        public float aspect => (float)pixelWidth / pixelHeight;
 
         /// <summary>Camera space looks down -z, as in Unity.</summary>
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.TRS(transform.position, transform.rotation, new Vector3(1f, 1f, -1f)).inverse;
 
         public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
-        public Matrix4x4 projectionMatrix
-        {
-            get { return mProjection ?? ComputeProjection(); }
-            set { mProjection = value; }
-        }
+        public Matrix4x4 projectionMatrix => ComputeProjection();
 
         private Matrix4x4 ComputeProjection()
         {
@@ -212,14 +202,8 @@ namespace UnityEngine
             opaqueSortMode = other.opaqueSortMode;
             allowHDR = other.allowHDR;
             rect = other.rect;
-            mAspect = other.mAspect;
-            mProjection = other.mProjection;
             transform.position = other.transform.position;
             transform.rotation = other.transform.rotation;
-        }
-
-        public void Render()
-        {
         }
 
         public void RenderWithShader(Shader shader, string replacementTag)

@@ -36,7 +36,6 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         private float mAlpha = 1f;
-        private Color mColor = Color.white;
 
         public void SetAlpha(float alpha)
         {
@@ -46,20 +45,6 @@ namespace UnityEngine
         public float GetAlpha()
         {
             return mAlpha;
-        }
-
-        public void SetColor(Color color)
-        {
-            mColor = color;
-        }
-
-        public Color GetColor()
-        {
-            return mColor;
-        }
-
-        public void Clear()
-        {
         }
     }
 }

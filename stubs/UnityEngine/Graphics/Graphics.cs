@@ -19,11 +19,6 @@ namespace UnityEngine
             RenderTexture.active = dest;
         }
 
-        public static void Blit(Texture source, Material mat)
-        {
-            RenderTexture.active = null;
-        }
-
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer)
         {
         }
@@ -36,11 +31,6 @@ namespace UnityEngine
         {
             RenderTexture.active = colorBuffer.Owner;
         }
-
-        public static void SetRenderTarget(RenderTexture rt)
-        {
-            RenderTexture.active = rt;
-        }
     }
 
     public static class QualitySettings
@@ -50,11 +40,6 @@ namespace UnityEngine
         public static string[] names { get; } = { "Fastest", "Fast", "Simple", "Good", "Beautiful", "Fantastic" };
 
         public static void SetQualityLevel(int index)
-        {
-            SetQualityLevel(index, true);
-        }
-
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges)
         {
             if (index >= 0 && index < names.Length)
                 sLevel = index;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Light (+ LightType, LightShadows). Holds its settings; lights nothing.
+// Stand-in for the Unity engine: Light (+ LightType). Holds its settings; lights nothing.
 namespace UnityEngine
 {
     public enum LightType
@@ -9,13 +9,6 @@ namespace UnityEngine
         Area = 3,
     }
 
-    public enum LightShadows
-    {
-        None = 0,
-        Hard = 1,
-        Soft = 2,
-    }
-
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
@@ -23,6 +16,5 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public int cullingMask { get; set; } = -1;
-        public LightShadows shadows { get; set; }
     }
 }

@@ -52,23 +52,6 @@ namespace UnityEngine
 
         public int vertexCount => mVertices.Length;
 
-        /// <summary>The box around the vertices.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                if (mVertices.Length == 0)
-                    return new Bounds(Vector3.zero, Vector3.zero);
-                Vector3 min = mVertices[0], max = mVertices[0];
-                foreach (var v in mVertices)
-                {
-                    min = new Vector3(System.Math.Min(min.x, v.x), System.Math.Min(min.y, v.y), System.Math.Min(min.z, v.z));
-                    max = new Vector3(System.Math.Max(max.x, v.x), System.Math.Max(max.y, v.y), System.Math.Max(max.z, v.z));
-                }
-                return new Bounds((min + max) * 0.5f, max - min);
-            }
-        }
-
         public void Clear()
         {
             mVertices = new Vector3[0];

@@ -1,9 +1,8 @@
 // Stand-in for the Unity engine: ParticleSystem (+ MainModule, EmissionModule, ShapeModule,
 // MinMaxCurve, MinMaxGradient), ParticleSystemRenderer, ParticleSystemShapeType,
 // ParticleSystemStopBehavior. No particles are made; the system keeps its settings and its play
-// state on the engine clock (Time.time): emitting while playing (for its duration unless looping),
+// state on the engine clock (Time.time): emitting while playing (it loops, as Unity's default),
 // alive until the last particle's lifetime has passed.
-using System;
 
 namespace UnityEngine
 {
@@ -72,18 +71,6 @@ namespace UnityEngine
                 mSystem = system;
             }
 
-            public float duration
-            {
-                get { return mSystem.mDuration; }
-                set { mSystem.mDuration = value; }
-            }
-
-            public bool loop
-            {
-                get { return mSystem.mLoop; }
-                set { mSystem.mLoop = value; }
-            }
-
             public MinMaxCurve startSpeed
             {
                 get { return mSystem.mStartSpeed; }
@@ -140,12 +127,6 @@ namespace UnityEngine
                 set { mSystem.mShapeType = value; }
             }
 
-            public float radius
-            {
-                get { return mSystem.mShapeRadius; }
-                set { mSystem.mShapeRadius = value; }
-            }
-
             public SkinnedMeshRenderer skinnedMeshRenderer
             {
                 get { return mSystem.mShapeSkinnedMeshRenderer; }
@@ -153,31 +134,19 @@ namespace UnityEngine
             }
         }
 
-        private float mDuration = 5f;
-        private bool mLoop = true;
-        private bool mPlayOnAwake = true;
-        private MinMaxCurve mStartLifetime = 5f;
         private MinMaxCurve mStartSpeed = 5f;
         private MinMaxCurve mStartSize = 1f;
-        private MinMaxCurve mStartDelay = 0f;
         private MinMaxGradient mStartColor = Color.white;
-        private float mSimulationSpeed = 1f;
         private bool mEmissionEnabled = true;
         private bool mShapeEnabled = true;
         private ParticleSystemShapeType mShapeType = ParticleSystemShapeType.Cone;
-        private float mShapeRadius = 1f;
         private SkinnedMeshRenderer mShapeSkinnedMeshRenderer;
 
-        private enum PlayState
-        {
-            Stopped,
-            Playing,
-            Paused,
-        }
+        // Unity's default start lifetime: a particle lives 5 s after it is emitted.
+        private const float kStartLifetime = 5f;
 
-        private PlayState mState;
+        private bool mPlaying;
         private bool mStateKnown;
-        private float mPlayStart;
         private float mEmitEnd = float.NegativeInfinity;
 
         public MainModule main => new MainModule(this);
@@ -186,73 +155,13 @@ namespace UnityEngine
 
         public ShapeModule shape => new ShapeModule(this);
 
-        // A system that plays on awake counts as started when first looked at.
+        // A system plays on awake (Unity's default): it counts as started when first looked at.
         private void EnsureState()
         {
             if (mStateKnown)
                 return;
             mStateKnown = true;
-            if (mPlayOnAwake && gameObject.activeInHierarchy)
-            {
-                mState = PlayState.Playing;
-                mPlayStart = Time.time;
-            }
-        }
-
-        private float Now => Time.time;
-
-        private bool Emitting
-        {
-            get
-            {
-                EnsureState();
-                if (mState != PlayState.Playing)
-                    return false;
-                if (mLoop)
-                    return true;
-                return (Now - mPlayStart) * mSimulationSpeed < mStartDelay.constant + mDuration;
-            }
-        }
-
-        // When the last particle was (or is being) emitted.
-        private float LastEmitTime
-        {
-            get
-            {
-                EnsureState();
-                if (mState == PlayState.Playing)
-                    return Emitting ? Now : mPlayStart + (mStartDelay.constant + mDuration) / Math.Max(1e-6f, mSimulationSpeed);
-                if (mState == PlayState.Paused)
-                    return Now;
-                return mEmitEnd;
-            }
-        }
-
-        public bool isPlaying
-        {
-            get
-            {
-                EnsureState();
-                return mState == PlayState.Playing && IsAlive(false);
-            }
-        }
-
-        public bool isPaused
-        {
-            get
-            {
-                EnsureState();
-                return mState == PlayState.Paused;
-            }
-        }
-
-        public float time
-        {
-            get
-            {
-                EnsureState();
-                return mState == PlayState.Stopped ? 0f : (Now - mPlayStart) * mSimulationSpeed;
-            }
+            mPlaying = gameObject.activeInHierarchy;
         }
 
         private ParticleSystem[] Systems(bool withChildren)
@@ -260,28 +169,12 @@ namespace UnityEngine
             return withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         }
 
-        public void Play()
-        {
-            Play(true);
-        }
-
         public void Play(bool withChildren)
         {
             foreach (var ps in Systems(withChildren))
             {
                 ps.mStateKnown = true;
-                if (ps.mState != PlayState.Playing)
-                    ps.mPlayStart = Time.time;
-                ps.mState = PlayState.Playing;
-            }
-        }
-
-        public void Pause(bool withChildren = true)
-        {
-            foreach (var ps in Systems(withChildren))
-            {
-                ps.mStateKnown = true;
-                ps.mState = PlayState.Paused;
+                ps.mPlaying = true;
             }
         }
 
@@ -301,17 +194,11 @@ namespace UnityEngine
             foreach (var ps in Systems(withChildren))
             {
                 ps.EnsureState();
-                ps.mEmitEnd = stopBehavior == ParticleSystemStopBehavior.StopEmitting && ps.mState == PlayState.Playing
-                    ? ps.LastEmitTime
+                ps.mEmitEnd = stopBehavior == ParticleSystemStopBehavior.StopEmitting && ps.mPlaying
+                    ? Time.time
                     : float.NegativeInfinity;
-                ps.mState = PlayState.Stopped;
+                ps.mPlaying = false;
             }
-        }
-
-        public void Clear(bool withChildren = true)
-        {
-            foreach (var ps in Systems(withChildren))
-                ps.mEmitEnd = float.NegativeInfinity;
         }
 
         public new bool IsAlive()
@@ -325,12 +212,9 @@ namespace UnityEngine
             foreach (var ps in Systems(withChildren))
             {
                 ps.EnsureState();
-                if (ps.mState == PlayState.Paused)
+                if (ps.mPlaying)
                     return true;
-                if (ps.Emitting)
-                    return true;
-                float life = ps.mStartLifetime.constant / Math.Max(1e-6f, ps.mSimulationSpeed);
-                if (ps.mEmissionEnabled && Time.time - ps.LastEmitTime < life)
+                if (ps.mEmissionEnabled && Time.time - ps.mEmitEnd < kStartLifetime)
                     return true;
             }
             return false;

@@ -11,9 +11,7 @@ namespace UnityEngine
         internal Collider mCollider;
 
         public Collider collider => mCollider;
-        public Transform transform => mCollider != null ? mCollider.transform : null;
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
     }
 
@@ -32,36 +30,30 @@ namespace UnityEngine
         {
             hitInfo = new RaycastHit();
             float distance;
-            Vector3 normal;
-            if (!Intersect(ray, out distance, out normal) || distance > maxDistance)
+            if (!Intersect(ray, out distance) || distance > maxDistance)
                 return false;
             hitInfo.mCollider = this;
             hitInfo.distance = distance;
             hitInfo.point = ray.origin + ray.direction * distance;
-            hitInfo.normal = normal;
             return true;
         }
 
-        internal virtual bool Intersect(Ray ray, out float distance, out Vector3 normal)
+        internal virtual bool Intersect(Ray ray, out float distance)
         {
             distance = 0f;
-            normal = Vector3.zero;
             return false;
         }
 
         /// <summary>Ray against a local box (center, size), in the transform's space.</summary>
-        protected bool IntersectLocalBox(Ray ray, Vector3 center, Vector3 size, out float distance, out Vector3 normal)
+        protected bool IntersectLocalBox(Ray ray, Vector3 center, Vector3 size, out float distance)
         {
             distance = 0f;
-            normal = Vector3.zero;
             Matrix4x4 toLocal = transform.worldToLocalMatrix;
             Matrix4x4 toWorld = transform.localToWorldMatrix;
             Vector3 o = toLocal.MultiplyPoint3x4(ray.origin);
             Vector3 d = toLocal.MultiplyVector(ray.direction);
             Vector3 min = center - size * 0.5f, max = center + size * 0.5f;
             float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
-            int axisHit = -1;
-            float signHit = 0f;
             for (int axis = 0; axis < 3; axis++)
             {
                 float oa = axis == 0 ? o.x : axis == 1 ? o.y : o.z;
@@ -75,18 +67,12 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (mina - oa) / da, t2 = (maxa - oa) / da;
-                float s = -1f;
                 if (t1 > t2)
                 {
                     float tmp = t1; t1 = t2; t2 = tmp;
-                    s = 1f;
                 }
                 if (t1 > tMin)
-                {
                     tMin = t1;
-                    axisHit = axis;
-                    signHit = s;
-                }
                 tMax = Math.Min(tMax, t2);
                 if (tMin > tMax)
                     return false;
@@ -98,8 +84,6 @@ namespace UnityEngine
             Vector3 localHit = o + d * tMin;
             Vector3 worldHit = toWorld.MultiplyPoint3x4(localHit);
             distance = (worldHit - ray.origin).magnitude;
-            var ln = new Vector3(axisHit == 0 ? signHit : 0f, axisHit == 1 ? signHit : 0f, axisHit == 2 ? signHit : 0f);
-            normal = toWorld.MultiplyVector(ln).normalized;
             return true;
         }
 
@@ -119,11 +103,6 @@ namespace UnityEngine
             }
             return new Bounds(new Vector3((minX + maxX) * 0.5f, (minY + maxY) * 0.5f, (minZ + maxZ) * 0.5f),
                 new Vector3(maxX - minX, maxY - minY, maxZ - minZ));
-        }
-
-        internal static float Dot(Vector3 a, Vector3 b)
-        {
-            return a.x * b.x + a.y * b.y + a.z * b.z;
         }
 
         internal bool IsLive => this != null && enabled && gameObject.activeInHierarchy;
@@ -153,16 +132,15 @@ namespace UnityEngine
             }
         }
 
-        internal override bool Intersect(Ray ray, out float distance, out Vector3 normal)
+        internal override bool Intersect(Ray ray, out float distance)
         {
             distance = 0f;
-            normal = Vector3.zero;
             Vector3 c = transform.TransformPoint(center);
             float r = WorldRadius;
             Vector3 dir = ray.direction;
             Vector3 oc = ray.origin - c;
-            float b = Dot(oc, dir);
-            float cc = Dot(oc, oc) - r * r;
+            float b = Vector3.Dot(oc, dir);
+            float cc = Vector3.Dot(oc, oc) - r * r;
             if (cc <= 0f)
                 return false; // starts inside
             float disc = b * b - cc;
@@ -172,7 +150,6 @@ namespace UnityEngine
             if (t < 0f)
                 return false;
             distance = t;
-            normal = (ray.origin + dir * t - c).normalized;
             return true;
         }
     }
@@ -185,9 +162,9 @@ namespace UnityEngine
 
         public override Bounds bounds => WorldBoundsOfLocalBox(center, size);
 
-        internal override bool Intersect(Ray ray, out float distance, out Vector3 normal)
+        internal override bool Intersect(Ray ray, out float distance)
         {
-            return IntersectLocalBox(ray, center, size, out distance, out normal);
+            return IntersectLocalBox(ray, center, size, out distance);
         }
     }
 
@@ -213,9 +190,9 @@ namespace UnityEngine
 
         public override Bounds bounds => WorldBoundsOfLocalBox(center, BoxSize);
 
-        internal override bool Intersect(Ray ray, out float distance, out Vector3 normal)
+        internal override bool Intersect(Ray ray, out float distance)
         {
-            return IntersectLocalBox(ray, center, BoxSize, out distance, out normal);
+            return IntersectLocalBox(ray, center, BoxSize, out distance);
         }
     }
 
@@ -249,25 +226,9 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-        {
-            return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-        {
-            RaycastHit hit;
-            return Raycast(origin, direction, out hit, maxDistance, layerMask);
-        }
-
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {
             return Cast(ray, maxDistance, layerMask).ToArray();
-        }
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-        {
-            return Cast(new Ray(origin, direction), maxDistance, layerMask).ToArray();
         }
     }
 }

@@ -12,11 +12,6 @@ namespace UnityEngine
             return new Vector2(s.x, s.y);
         }
 
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
-        {
-            return ToScreen(cam, worldPoint);
-        }
-
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
         {
             return RectangleContainsScreenPoint(rect, screenPoint, null);

@@ -17,8 +17,6 @@ namespace UnityEngine
 
         public bool receiveShadows { get; set; } = true;
 
-        public int sortingOrder { get; set; }
-
         /// <summary>World bounds: the renderer's position with the scale of its transform (no mesh is drawn).</summary>
         public Bounds bounds
         {
@@ -121,15 +119,11 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Transform[] bones { get; set; } = new Transform[0];
-
-        public Mesh sharedMesh { get; set; }
     }
 
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
-
-        public Color color { get; set; } = Color.white;
     }
 
     public class LineRenderer : Renderer
@@ -148,34 +142,13 @@ namespace UnityEngine
             }
         }
 
-        public float startWidth { get; set; } = 1f;
-
-        public float endWidth { get; set; } = 1f;
-
-        public Color startColor { get; set; } = Color.white;
-
-        public Color endColor { get; set; } = Color.white;
-
         public void SetPosition(int index, Vector3 position)
         {
             mPositions[index] = position;
-        }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < positions.Length && i < mPositions.Count; i++)
-                mPositions[i] = positions[i];
         }
     }
 
     public class TrailRenderer : Renderer
     {
-        public float time { get; set; } = 5f;
-
-        public bool emitting { get; set; } = true;
-
-        public void Clear()
-        {
-        }
     }
 }

@@ -55,11 +55,6 @@ namespace UnityEngine
         }
 
         public static void SetGlobalTexture(string name, Texture value) { sGlobalTextures[PropertyToID(name)] = value; }
-        public static void SetGlobalTexture(int nameID, Texture value) { sGlobalTextures[nameID] = value; }
-
-
-
-
 
         public static void EnableKeyword(string keyword) { sGlobalKeywords.Add(keyword); }
         public static void DisableKeyword(string keyword) { sGlobalKeywords.Remove(keyword); }

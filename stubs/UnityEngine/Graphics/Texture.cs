@@ -9,14 +9,6 @@ namespace UnityEngine
         public virtual int width { get; set; }
 
         public virtual int height { get; set; }
-
-        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-    }
-
-    public enum TextureWrapMode
-    {
-        Repeat = 0,
-        Clamp = 1,
     }
 
     public enum TextureFormat
@@ -41,18 +33,7 @@ namespace UnityEngine
             format = TextureFormat.RGBA32;
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-            format = textureFormat;
-        }
-
         public TextureFormat format { get; private set; }
-
-        public void Apply()
-        {
-        }
     }
 
     public sealed class Cubemap : Texture
@@ -115,11 +96,6 @@ namespace UnityEngine
             this.depth = depth;
             this.format = format;
             this.readWrite = readWrite;
-        }
-
-        public RenderTexture(int width, int height, int depth)
-            : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default)
-        {
         }
 
         /// <summary>The render texture drawn into (null: the screen).</summary>
