@@ -4,11 +4,6 @@ namespace UnityEngine.EventSystems
 {
     public abstract class AbstractEventData
     {
-        protected bool m_Used;
-
-        public virtual void Use() { m_Used = true; }
-        public virtual void Reset() { m_Used = false; }
-        public virtual bool used => m_Used;
     }
 
     public class BaseEventData : AbstractEventData
@@ -40,16 +35,5 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }
-        public float distance;
-        public int depth;
-        public int sortingOrder;
-        public Vector3 worldPosition;
-
-        public bool isValid => gameObject != null;
-
-        public void Clear()
-        {
-            this = default(RaycastResult);
-        }
     }
 }

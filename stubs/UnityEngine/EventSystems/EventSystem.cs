@@ -10,16 +10,7 @@ namespace UnityEngine.EventSystems
         private GameObject mSelected;
 
         /// <summary>The most recently enabled event system.</summary>
-        public static EventSystem current
-        {
-            get { return sSystems.Count > 0 ? sSystems[sSystems.Count - 1] : null; }
-            set
-            {
-                sSystems.Remove(value);
-                if (value != null)
-                    sSystems.Add(value);
-            }
-        }
+        public static EventSystem current => sSystems.Count > 0 ? sSystems[sSystems.Count - 1] : null;
 
         public int pixelDragThreshold { get; set; } = 10;
 

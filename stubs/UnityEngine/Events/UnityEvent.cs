@@ -32,34 +32,4 @@ namespace UnityEngine.Events
             }
         }
     }
-
-    [Serializable]
-    public abstract class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) { AddDelegate(call); }
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (var d in GetDelegates())
-            {
-                try { ((UnityAction<T0, T1>)d)(arg0, arg1); }
-                catch (Exception e) { Debug.LogException(e); }
-            }
-        }
-    }
-
-    [Serializable]
-    public abstract class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2> call) { AddDelegate(call); }
-
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2)
-        {
-            foreach (var d in GetDelegates())
-            {
-                try { ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2); }
-                catch (Exception e) { Debug.LogException(e); }
-            }
-        }
-    }
 }

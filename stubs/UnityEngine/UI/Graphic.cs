@@ -27,13 +27,7 @@ namespace UnityEngine.UI
             set { mMaterial = value; }
         }
 
-        public virtual Texture mainTexture => null;
-
         public RectTransform rectTransform => transform as RectTransform;
-
-        public Canvas canvas => GetComponentInParent<Canvas>();
-
-        public int depth => -1;
 
         /// <summary>The CanvasRenderer beside this graphic (added when missing, as the graphic requires one).</summary>
         public CanvasRenderer canvasRenderer
@@ -82,11 +76,6 @@ namespace UnityEngine.UI
                 cr.SetAlpha(Mathf.Lerp(from, to, Mathf.Clamp01(elapsed / duration)));
             }
             mAlphaTween = null;
-        }
-
-        public virtual bool Raycast(Vector2 sp, Camera eventCamera)
-        {
-            return isActiveAndEnabled && raycastTarget && RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
         }
     }
 

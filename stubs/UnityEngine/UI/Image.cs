@@ -15,8 +15,6 @@ namespace UnityEngine.UI
 
         public Sprite sprite { get; set; }
 
-        public Sprite overrideSprite { get; set; }
-
         public Type type { get; set; } = Type.Simple;
 
         public float fillAmount
@@ -24,15 +22,5 @@ namespace UnityEngine.UI
             get { return mFillAmount; }
             set { mFillAmount = Mathf.Clamp01(value); }
         }
-
-        public override Texture mainTexture
-        {
-            get
-            {
-                var s = overrideSprite != null ? overrideSprite : sprite;
-                return s != null ? s.texture : null;
-            }
-        }
-
     }
 }

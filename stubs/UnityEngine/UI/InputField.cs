@@ -18,8 +18,6 @@ namespace UnityEngine.UI
 
         public Text textComponent { get; set; }
 
-        public Graphic placeholder { get; set; }
-
         public string text
         {
             get { return mText; }

@@ -5,11 +5,9 @@ namespace UnityEngine.UI
 {
     public class Mask : UIBehaviour
     {
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public class RectMask2D : UIBehaviour
     {
-        public RectTransform rectTransform => transform as RectTransform;
     }
 }

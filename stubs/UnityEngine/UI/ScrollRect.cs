@@ -22,8 +22,6 @@ namespace UnityEngine.UI
 
         public bool vertical { get; set; } = true;
 
-        public bool inertia { get; set; } = true;
-
         public Vector2 velocity { get; set; }
 
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: UnityEngine.UI.Selectable, the base of interactive UI controls.
-// Keeps the interactable flag (honouring parent CanvasGroups), the target graphic, the colour block
-// and the pointer state; pointer events come from whoever sends them (no input device here).
+// Keeps the interactable flag (honouring parent CanvasGroups), the target graphic and the colour
+// block; pointer events come from whoever sends them (no input device here).
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -8,14 +8,6 @@ namespace UnityEngine.UI
 {
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
     {
-        public enum Transition
-        {
-            None = 0,
-            ColorTint = 1,
-            SpriteSwap = 2,
-            Animation = 3,
-        }
-
         private bool mInteractable = true;
         private Graphic mTargetGraphic;
 
@@ -24,8 +16,6 @@ namespace UnityEngine.UI
             get { return mInteractable; }
             set { mInteractable = value; }
         }
-
-        public Transition transition { get; set; } = Transition.ColorTint;
 
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
 
@@ -46,10 +36,6 @@ namespace UnityEngine.UI
             get { return targetGraphic as Image; }
             set { targetGraphic = value; }
         }
-
-        protected bool isPointerInside { get; private set; }
-
-        protected bool isPointerDown { get; private set; }
 
         /// <summary>Interactable, and not switched off by an enclosing CanvasGroup.</summary>
         public virtual bool IsInteractable()
@@ -80,37 +66,24 @@ namespace UnityEngine.UI
                 return;
             if (IsInteractable() && EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(gameObject, eventData);
-            isPointerDown = true;
         }
 
         public virtual void OnPointerUp(PointerEventData eventData)
         {
-            if (eventData != null && eventData.button != PointerEventData.InputButton.Left)
-                return;
-            isPointerDown = false;
         }
 
         public virtual void OnPointerEnter(PointerEventData eventData)
         {
-            isPointerInside = true;
         }
 
         public virtual void OnPointerExit(PointerEventData eventData)
         {
-            isPointerInside = false;
         }
 
         public virtual void Select()
         {
             if (EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(gameObject);
-        }
-
-        protected override void OnDisable()
-        {
-            isPointerDown = false;
-            isPointerInside = false;
-            base.OnDisable();
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: UnityEngine.UI.Slider and Scrollbar. Values are clamped to their
-// range; a change invokes onValueChanged.
+// range (0..1, the default); a change invokes onValueChanged.
 using System;
 using UnityEngine.Events;
 
@@ -12,8 +12,6 @@ namespace UnityEngine.UI
         {
         }
 
-        private float mMin;
-        private float mMax = 1f;
         private float mValue;
 
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
@@ -22,34 +20,19 @@ namespace UnityEngine.UI
 
         public bool wholeNumbers { get; set; }
 
-        public float minValue
-        {
-            get { return mMin; }
-            set { mMin = value; Set(mValue, true); }
-        }
-
-        public float maxValue
-        {
-            get { return mMax; }
-            set { mMax = value; Set(mValue, true); }
-        }
-
         public virtual float value
         {
             get { return mValue; }
-            set { Set(value, true); }
-        }
-
-        private void Set(float input, bool notify)
-        {
-            float v = Mathf.Clamp(input, Math.Min(mMin, mMax), Math.Max(mMin, mMax));
-            if (wholeNumbers)
-                v = Mathf.Round(v);
-            if (v == mValue)
-                return;
-            mValue = v;
-            if (notify)
+            set
+            {
+                float v = Mathf.Clamp01(value);
+                if (wholeNumbers)
+                    v = Mathf.Round(v);
+                if (v == mValue)
+                    return;
+                mValue = v;
                 onValueChanged.Invoke(v);
+            }
         }
     }
 
@@ -61,15 +44,8 @@ namespace UnityEngine.UI
         }
 
         private float mValue;
-        private float mSize = 0.2f;
 
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-
-        public float size
-        {
-            get { return mSize; }
-            set { mSize = Mathf.Clamp01(value); }
-        }
 
         public float value
         {

@@ -12,13 +12,7 @@ namespace UnityEngine.UI
             set { mText = value ?? ""; }
         }
 
-        public Font font { get; set; }
-
         public int fontSize { get; set; } = 14;
-
-        public FontStyle fontStyle { get; set; } = FontStyle.Normal;
-
-        public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
 
         public float lineSpacing { get; set; } = 1f;
 
@@ -36,16 +30,5 @@ namespace UnityEngine.UI
         }
 
         public float preferredHeight => Lines.Length * fontSize * lineSpacing;
-    }
-}
-
-namespace UnityEngine
-{
-    public enum FontStyle
-    {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3,
     }
 }
