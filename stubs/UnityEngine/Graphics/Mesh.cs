@@ -4,9 +4,7 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] mVertices = new Vector3[0];
-        private Vector3[] mNormals = new Vector3[0];
         private Vector2[] mUv = new Vector2[0];
-        private Vector2[] mUv2 = new Vector2[0];
         private Color[] mColors = new Color[0];
         private int[] mTriangles = new int[0];
 
@@ -20,22 +18,10 @@ namespace UnityEngine
             set { mVertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
         }
 
-        public Vector3[] normals
-        {
-            get { return (Vector3[])mNormals.Clone(); }
-            set { mNormals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
-        }
-
         public Vector2[] uv
         {
             get { return (Vector2[])mUv.Clone(); }
             set { mUv = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        }
-
-        public Vector2[] uv2
-        {
-            get { return (Vector2[])mUv2.Clone(); }
-            set { mUv2 = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
         }
 
         public Color[] colors
@@ -55,9 +41,7 @@ namespace UnityEngine
         public void Clear()
         {
             mVertices = new Vector3[0];
-            mNormals = new Vector3[0];
             mUv = new Vector2[0];
-            mUv2 = new Vector2[0];
             mColors = new Color[0];
             mTriangles = new int[0];
         }
@@ -70,37 +54,13 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         private Mesh mMesh;
-        private bool mOwnMesh;
 
-        public Mesh sharedMesh
-        {
-            get { return mMesh; }
-            set { mMesh = value; mOwnMesh = false; }
-        }
+        public Mesh sharedMesh => mMesh;
 
-        /// <summary>This filter's own mesh: the shared mesh is copied on first read, as in Unity.</summary>
+        /// <summary>Gives the filter its own mesh (read back as sharedMesh).</summary>
         public Mesh mesh
         {
-            get
-            {
-                if (!mOwnMesh && mMesh != null)
-                {
-                    var copy = new Mesh
-                    {
-                        name = mMesh.name + " Instance",
-                        vertices = mMesh.vertices,
-                        normals = mMesh.normals,
-                        uv = mMesh.uv,
-                        uv2 = mMesh.uv2,
-                        colors = mMesh.colors,
-                        triangles = mMesh.triangles,
-                    };
-                    mMesh = copy;
-                }
-                mOwnMesh = true;
-                return mMesh;
-            }
-            set { mMesh = value; mOwnMesh = true; }
+            set { mMesh = value; }
         }
     }
 }
