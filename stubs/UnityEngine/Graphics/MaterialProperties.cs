@@ -32,8 +32,6 @@ namespace UnityEngine
 
         public List<Entry> Entries = new List<Entry>();
 
-        public bool IsEmpty => Entries.Count == 0;
-
         private int IndexOf(int id, Kind kind)
         {
             for (int i = 0; i < Entries.Count; i++)
@@ -104,12 +102,6 @@ namespace UnityEngine
             return TryGet(id, Kind.Float, out e) || TryGet(id, Kind.Int, out e) ? e.Vector.x : 0f;
         }
 
-        public int GetInt(int id)
-        {
-            Entry e;
-            return TryGet(id, Kind.Int, out e) || TryGet(id, Kind.Float, out e) ? (int)e.Vector.x : 0;
-        }
-
         public Vector4 GetVector(int id)
         {
             Entry e;
@@ -132,12 +124,6 @@ namespace UnityEngine
         {
             Entry e;
             return TryGet(id, Kind.Texture, out e) ? e.Texture : null;
-        }
-
-        public Vector2 GetTextureOffset(int id)
-        {
-            Entry e;
-            return TryGet(id, Kind.TextureOffset, out e) ? new Vector2(e.Vector.x, e.Vector.y) : Vector2.zero;
         }
 
         public Vector2 GetTextureScale(int id)

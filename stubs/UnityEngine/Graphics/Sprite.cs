@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Sprite, a rectangle of a texture.
+// Stand-in for the Unity engine: Sprite, a rectangle of a texture. No sprite assets are read here.
 namespace UnityEngine
 {
     public sealed class Sprite : Object
@@ -7,24 +7,8 @@ namespace UnityEngine
         {
         }
 
-        public Texture2D texture { get; private set; }
+        public Texture2D texture { get; }
 
-        public Rect rect { get; private set; }
-
-        public Vector2 pivot { get; private set; }
-
-        public float pixelsPerUnit { get; private set; } = 100f;
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-        {
-            return new Sprite
-            {
-                texture = texture,
-                rect = rect,
-                pivot = pivot,
-                pixelsPerUnit = pixelsPerUnit,
-                name = texture != null ? texture.name : "",
-            };
-        }
+        public Rect rect { get; }
     }
 }

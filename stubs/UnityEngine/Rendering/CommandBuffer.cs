@@ -8,8 +8,6 @@ namespace UnityEngine.Rendering
     {
         private readonly List<string> mCommands = new List<string>();
 
-        public string name { get; set; } = "";
-
         public void Clear()
         {
             mCommands.Clear();
@@ -18,11 +16,6 @@ namespace UnityEngine.Rendering
         public void SetRenderTarget(RenderTargetIdentifier rt)
         {
             mCommands.Add("SetRenderTarget " + rt);
-        }
-
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest)
-        {
-            mCommands.Add("Blit " + source + " -> " + dest);
         }
 
         public void Blit(Texture source, RenderTargetIdentifier dest)
