@@ -27,13 +27,21 @@ namespace Game.Tests
 			return sim.InstanceTable.mIDTable.Values.OfType<RTSBattleObject>().Count(u => u.Team == Team.Attacker && !u.IsDead);
 		}
 
-		/// <summary>CampaignMenu.OnFindMatchClick: RTSSession.GetPVPOpponent, waiting for the server-first command's answer.</summary>
+		/// <summary>
+		/// CampaignMenu.OnFindMatchClick of a player who has finished the FTUE, on the menu as its Setup
+		/// leaves it for a player of the PvP rank (Setup reads player_rank_requirements, not shipped
+		/// here): behind the load screen, RTSSession.GetPVPOpponent, waiting for the server-first
+		/// command's answer: an opponent found (the PvP battle started), or the "No Opponents" box.
+		/// </summary>
 		static bool FindOpponent()
 		{
-			bool? found = null;
-			Anvil.Session.GetPVPOpponent(res => found = true, res => found = false);
-			Assert.True(GameHost.RunUntil(() => found.HasValue, 600), "no answer to FindPVPOpponentCommand");
-			return found.Value;
+			Assert.True(Anvil.BuilderSim.QuestManager.IsFTUEComplete);
+			var menu = new GameObject("CampaignMenu").AddComponent<CampaignMenu>();
+			typeof(CampaignMenu).GetField("mBuildMode", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, Anvil.ActiveUX);
+			typeof(CampaignMenu).GetField("_pvpUnlocked", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, true);
+			menu.OnFindMatchClick();
+			Assert.True(GameHost.RunUntil(() => Anvil.BuilderSim.PopulatedPVPNode != null || UIManager.Instance.IsDialogOnStack<MessageBox>(), 600), "no answer to FindPVPOpponentCommand");
+			return Anvil.BuilderSim.PopulatedPVPNode != null;
 		}
 
 		/// <summary>
@@ -46,6 +54,7 @@ namespace Game.Tests
 			defender = GameHost.BootPlayer();
 			attacker = GameHost.BootPlayer();
 			RTSBuilderSim builder = Anvil.BuilderSim;
+			GameHost.CompleteFTUE();
 			Assert.True(FindOpponent());
 			Assert.Equal(defender.Bfid, builder.PopulatedPVPNode.OpponentBFID);
 			GameHost.Give(RTSResource.gold, 500);
@@ -259,6 +268,7 @@ namespace Game.Tests
 			GameHost.Boot();
 			GameHost.Account other = GameHost.BootPlayer();
 			RTSBuilderSim builder = Anvil.BuilderSim;
+			GameHost.CompleteFTUE();
 
 			// The first search is free; the opponent found is another player's town.
 			Assert.Null(new FindPVPOpponentCommand().GetCosts(builder));
@@ -267,9 +277,10 @@ namespace Game.Tests
 			Assert.NotEqual(other.Bfid, node.OpponentBFID);
 			Assert.True(node.BuilderData.Buildings.Count > 0);
 
-			// Another search before the refresh time costs the rank's wood and gold: refused without them.
+			// Another search before the refresh time costs the rank's wood and gold: refused without them
+			// (the FTUE's battle won some wood).
 			Assert.NotNull(new FindPVPOpponentCommand().GetCosts(builder));
-			Assert.Equal(FixedPointNumber.Zero, builder.GetResourceAmount(RTSResource.wood));
+			GameHost.Give(RTSResource.wood, -builder.GetResourceAmount(RTSResource.wood));
 			GameHost.Errors(new FindPVPOpponentCommand());
 
 			// The attack costs the rank's attack resource: refused without it, nothing generated.

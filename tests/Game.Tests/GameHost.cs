@@ -264,6 +264,41 @@ namespace Game.Tests
 			return (RTSBattleModeUX)Anvil.ActiveUX;
 		}
 
+		/// <summary>
+		/// Ends a booted player's FTUE: its tutorial battle's map (QuestManager.FTUEBattleMap) won as
+		/// the world map plays it (WorldMapDialog.PVEBattle: scouted, then the battle overlay's start
+		/// command, with the food it costs from the gem store button), the deck's first card played
+		/// until the battle's end command settles it; the results dialog's XP and the return to the
+		/// builder, where the FTUE quest's periodic update completes it.
+		/// </summary>
+		public static void CompleteFTUE()
+		{
+			RTSBuilderSim builder = Anvil.BuilderSim;
+			Assert.False(builder.QuestManager.IsFTUEComplete);
+			ProtoMap map = RTSData.LoadedData.GetProtoObject<ProtoMap>(builder.QuestManager.FTUEBattleMap);
+			Assert.NotNull(map);
+			Give(map.ResourceToAttack, map.CostToAttack);
+			typeof(WorldMapDialog).GetMethod("PVEBattle", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new GameObject("WorldMapDialog").AddComponent<WorldMapDialog>(), new object[] { map, true });
+			Assert.True(RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600));
+			var battle = (RTSBattleModeUX)Anvil.ActiveUX;
+			RTSBattleSim sim = Anvil.BattleSim;
+			sim.HandleUxListenerIsReady();
+			Anvil.UxManager.StartBattleCommand(Anvil.UxManager.StartBattleCmd);
+			Assert.NotNull(builder.GeneratedBattle);
+			for (int i = 0; i < 2; i++)
+			{
+				battle.SetSelectedCard(0, false);
+				battle.InvokeSelectedCard();
+			}
+			Assert.True(Engine.RunUntil(() => builder.GeneratedBattle == null, 60 * 600));
+			Assert.True(sim.Summary.AttackerWins);
+			Assert.True(Run(new ConsumePlayerXPCommand()), "the battle was not uploaded");
+			Anvil.UxManager.ReturnToBuilderAfterBattle();
+			Assert.True(RunUntil(() => Anvil.BattleSim == null && Anvil.ActiveUX is RTSBuildModeUX, 300));
+			Assert.True(RunUntil(() => builder.QuestManager.IsFTUEComplete, 300), "the FTUE did not end");
+			WaitForUploads();
+		}
+
 		/// <summary>Runs frames paced to real time (so the server's replies arrive) until the condition holds.</summary>
 		public static bool RunUntil(Func<bool> condition, int maxFrames = 600)
 		{
