@@ -112,6 +112,13 @@ namespace Game.Tests
 			GuildWarManagerUX.Instance.Kill();
 		}
 
+		/// <summary>Finishes the FTUE.</summary>
+		public static void CompleteFTUE()
+		{
+			// temporary: replaced by the FTUE helper's real path at merge
+			Anvil.BuilderSim.QuestManager.IsFTUEComplete = true;
+		}
+
 		/// <summary>A player signed in earlier: its bfid, session and PlayerPrefs (the cached access token).</summary>
 		public sealed class Account
 		{

@@ -259,6 +259,7 @@ namespace ProtoDataGen
 		static partial void DefineCardJobs(ProtoFile f);
 		static partial void DefineBattleJobs(ProtoFile f);
 		static partial void DefineServerJobs(ProtoFile f);
+		static partial void DefineMenuJobs(ProtoFile f);
 
 		static int Tag(string name)
 		{
@@ -353,6 +354,7 @@ namespace ProtoDataGen
 			DefineCardJobs(f);
 			DefineBattleJobs(f);
 			DefineServerJobs(f);
+			DefineMenuJobs(f);
 		}
 
 		static void AddGridZoneApp(ProtoFile f, string name, GridZoneAppType type, TerrainType pathable)
@@ -614,7 +616,7 @@ namespace ProtoDataGen
 			b.Int(1); // unlocked at player level
 			b.Int(10); // base durability
 			b.Bool(disposable); b.Bool(false); // disposable, invoke on click
-			b.Ref(null); b.Ref(null); // category, use limit
+			b.Ref(MenuBuildLimit("cards/" + name)); b.Ref(null); // category (MenuJobs.cs), use limit
 			b.Int(0); // deploy limit
 			b.Int(0); // skills
 			b.Ref("card_rarity/common");
@@ -624,10 +626,13 @@ namespace ProtoDataGen
 			b.Int(0); b.Ref(null); // promote cost, promote resource
 		}
 
-		/// <summary>ProtoPlaceable.Load then ProtoBuilding.Load: placed on the land zone.</summary>
+		/// <summary>
+		/// ProtoPlaceable.Load then ProtoBuilding.Load: placed on the land zone. The wall's foundation is the
+		/// plain wall, itself (SocketWallCardCommand): the build menu lists only cards with a foundation name.
+		/// </summary>
 		static void WriteBuilding(Body b, string name, string family, int width, int height, string producing)
 		{
-			WriteBuilding(b, name, family, width, height, producing, 1, null, "curves/xp_building", null, new[] { "grid_zone_apps/land_grid_app" }, "cards/" + name);
+			WriteBuilding(b, name, family, width, height, producing, 1, null, "curves/xp_building", family == "wall" ? name : null, new[] { "grid_zone_apps/land_grid_app" }, "cards/" + name);
 		}
 
 		/// <summary>
@@ -653,7 +658,7 @@ namespace ProtoDataGen
 			b.Int(1); // required rank
 			b.Int(10); // xp value
 			b.Id(foundation); // foundation name
-			b.Ref(null); b.Ref(null); // build limit, building reward
+			b.Ref(MenuBuildLimit(card)); b.Ref(null); // build limit (its card's category, MenuJobs.cs), building reward
 			b.Fixed(0); // mana value
 			b.Bits((int)TerrainType.Land); // placeable areas
 			b.Refs(gridApps); // placeable grid apps
