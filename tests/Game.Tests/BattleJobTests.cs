@@ -358,6 +358,48 @@ namespace Game.Tests
 			Anvil.UxManager.ProcessBuilderCommand(new ConsumePlayerXPCommand());
 			Assert.True(builder.PlayerXp > xp);
 			Assert.Equal(FixedPointNumber.Zero, builder.XPGained);
+
+			// Its continue (BattleResultsDialog.OnResultDialogClicked): back to the builder behind the load screen.
+			new GameObject("BattleResultsDialog").AddComponent<BattleResultsDialog>().OnResultDialogClicked();
+			Assert.Equal(LoadScreenText(), UIManager.Instance.mLoadingScreen.LoadingText.text);
+			Assert.True(GameHost.RunUntil(() => Anvil.BattleSim == null && Anvil.ActiveUX is RTSBuildModeUX, 300));
+		}
+
+		/// <summary>The text the load screen shows on leaving a battle ("ui_load_screen_text").</summary>
+		static string LoadScreenText()
+		{
+			string text = RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>("ui_load_screen_text").GetString("text");
+			Assert.NotEmpty(text);
+			return text;
+		}
+
+		[Fact]
+		public void LeavingAScoutedBattleGoesBackToTheBuilderBehindTheLoadScreen()
+		{
+			GameHost.Boot();
+			RTSBuilderSim builder = Anvil.BuilderSim;
+			ProtoMap map = GameHost.CampaignMap();
+			GameHost.Give(RTSResource.food, 5);
+			FixedPointNumber food = builder.GetResourceAmount(RTSResource.food);
+			typeof(WorldMapDialog).GetMethod("PVEBattle", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new GameObject("WorldMapDialog").AddComponent<WorldMapDialog>(), new object[] { map, true });
+			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600));
+			var battle = (RTSBattleModeUX)Anvil.ActiveUX;
+			Anvil.BattleSim.HandleUxListenerIsReady();
+			Assert.NotNull(Anvil.UxManager.StartBattleCmd);
+
+			// The battle overlay's leave button while scouting (BattleOverlay.OnExitButtonClicked): no
+			// confirmation, the load screen, then the scouting ends and the builder comes back. The overlay
+			// holds the battle mode its Setup is given (the rest of Setup fills its prefab's widgets and
+			// reads the terrain's building UX, none of it here); it stays inactive, as its Update reads them.
+			var overlayObject = new GameObject("BattleOverlay");
+			overlayObject.SetActive(false);
+			var overlay = overlayObject.AddComponent<BattleOverlay>();
+			typeof(BattleOverlay).GetField("mBattleMode", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(overlay, battle);
+			overlay.OnExitButtonClicked();
+			Assert.Equal(LoadScreenText(), UIManager.Instance.mLoadingScreen.LoadingText.text);
+			Assert.True(GameHost.RunUntil(() => Anvil.BattleSim == null && Anvil.ActiveUX is RTSBuildModeUX, 300));
+			Assert.Null(builder.GeneratedBattle);
+			Assert.Equal(food, builder.GetResourceAmount(RTSResource.food));
 		}
 
 		[Fact]

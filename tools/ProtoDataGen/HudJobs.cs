@@ -1,0 +1,97 @@
+// The protos the HUD, the battle exits and the builder's citizens look up by name
+// (tests/Game.Tests/HudJobTests.cs, BattleJobTests.cs): the load screen text shown when leaving a
+// battle, the results or a replay; the texts of the HUD's info tooltips; and the two citizens
+// builder mode spawns (RTSCitizenUX.CitizenProtoNames), with their look and behaviour. Each body
+// mirrors its class's Load.
+using EVVONEX.PELMEVEL.RTS;
+using EVVONEX.PELMEVEL.RTS.ProtoData;
+using EVVONEX.UX.RTS;
+
+namespace ProtoDataGen
+{
+	public static partial class Content
+	{
+		/// <summary>ProtoPropertyBag's entry kind of a string (EntryKind.String).</summary>
+		const int cBagString = 3;
+
+		static partial void DefineHudJobs(ProtoFile f)
+		{
+			// ProtoPropertyBag.Load: the string "text" the load screen shows when BattleOverlay.OnExitButtonClicked,
+			// BattleResultsDialog.OnResultDialogClicked/OnHomeButtonClicked and ReplayFinishedDialog.OnClickHome/
+			// OnClickContinue go back to the builder.
+			AddStringBag(f, "ui_load_screen_text", "text", "Returning to your city...");
+
+			// ProtoPropertyBag.Load: the tooltip texts of BuilderOverlay.OnXPClick ("level"), OnLaurelClick
+			// ("laurels"), OnCitizensClick ("citizens") and of the social widget (ResourceWidgetAnvil.OnClick, "social").
+			AddStringBag(f, "ui_info_popups",
+				"level", "Win battles and build to earn favor and rise in rank.",
+				"laurels", "Laurels are won in battles against other players.",
+				"citizens", "Your minions build and harvest for you.",
+				"social", "Aether is earned by liking, commenting and sharing.");
+
+			// ProtoUnitBehavior.Load: flags, AI type, pathable areas (bit per TerrainType), wall cost, wall time,
+			// perception radius, knockback stun. The citizens walk the land (RTSCitizenUX's wander paths, the road
+			// paths of RoadPatchManagerUX.DrawRoad).
+			f.Add("unit_behaviors", "civilian", b => { b.Bits(); b.Int((int)ProtoAIType.Civilian); b.Bits((int)TerrainType.Land); b.Fixed(1); b.Fixed(1); b.Fixed(0); b.Fixed(0); });
+
+			// The citizens RTSBuildModeUX spawns once its terrain is set, by name (RTSCitizenUX.CitizenProtoNames);
+			// the model each loads is its look's visual.
+			foreach (string name in RTSCitizenUX.CitizenProtoNames)
+			{
+				string unit = name;
+				f.Add("unit_ux", unit, b => WriteUnitUx(b, "Units/" + unit));
+				f.Add("units", unit, b => WriteCitizenUnit(b, unit));
+			}
+		}
+
+		/// <summary>A property bag of strings (ProtoPropertyBag.Load: entries of key, kind, value), given as key, value pairs.</summary>
+		static void AddStringBag(ProtoFile f, string name, params string[] pairs)
+		{
+			f.Add("properties", name, b =>
+			{
+				b.Int(pairs.Length / 2);
+				for (int i = 0; i < pairs.Length; i += 2)
+				{
+					b.Str(pairs[i]);
+					b.Int(cBagString);
+					b.Str(pairs[i + 1]);
+				}
+			});
+		}
+
+		/// <summary>
+		/// ProtoPlaceable.Load then ProtoUnit.Load: a citizen of the builder, no building, card, abilities or
+		/// curves; it walks as the civilian behaviour does, at its move speed (RTSCitizenUX.Update).
+		/// </summary>
+		static void WriteCitizenUnit(Body b, string ux)
+		{
+			b.Vec(1, 1); b.Vec(1, 1); // footprint, action footprint
+			b.Ref("unit_ux/" + ux); b.Ref(null); // ux, ux at max level
+			b.Int(1); // stars
+			b.StrOrEmpty("civilian");
+			b.Ref(null); // building
+			b.Ref(null); b.Ref(null); // upgrade to, xp curve
+			b.Ref("unit_behaviors/civilian");
+			b.Bool(false); // can attack
+			b.Seconds(0); // summon time
+			b.Fixed(0); // cast time
+			b.Bits(); // tags
+			b.Fixed(2); b.Fixed(2); b.Fixed(0); // move speed, in the builder, attack speed
+			b.Int(1); // population
+			b.Fixed(0); b.Fixed(0); b.Fixed(0); // defender leashes: guard, defense, activation range
+			b.Bits(); b.Bits(); // damage keywords, damage types
+			b.Int(0); b.Ref(null); // abilities, summon ability
+			b.Ref(null); // card
+			b.Fixed(0); b.Fixed(0); // min and max attack range
+			b.Fixed(1); // seconds per cell
+			b.Bool(false); // can attack walls
+			b.Ref(null); // upgraded from
+			b.Ref(null); b.Ref(null); // health curve, damage curve
+			b.Int(1); // max sub-level
+			b.Ref(null); // kill reward
+			b.Int(0); // activation cost
+			b.Seconds(0); b.Seconds(0); // cooldown, warm-up
+			b.Bool(false); // deploy anywhere
+		}
+	}
+}
