@@ -261,6 +261,7 @@ namespace ProtoDataGen
 		static partial void DefineServerJobs(ProtoFile f);
 		static partial void DefineFtueJobs(ProtoFile f);
 		static partial void DefineMenuJobs(ProtoFile f);
+		static partial void DefineHudJobs(ProtoFile f);
 
 		static int Tag(string name)
 		{
@@ -357,6 +358,7 @@ namespace ProtoDataGen
 			DefineServerJobs(f);
 			DefineFtueJobs(f);
 			DefineMenuJobs(f);
+			DefineHudJobs(f);
 		}
 
 		static void AddGridZoneApp(ProtoFile f, string name, GridZoneAppType type, TerrainType pathable)
