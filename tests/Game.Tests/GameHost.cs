@@ -175,6 +175,13 @@ namespace Game.Tests
 			Assert.True(Run(new DebugModifyResourcesCommand(resource, amount, ModifyOperation.Add, true)), "no " + resource + " given");
 		}
 
+		/// <summary>The FTUE ends (ShopDialog then opens on its card packs).</summary>
+		public static void CompleteFTUE()
+		{
+			// temporary: replaced by the FTUE helper's real path at merge
+			Anvil.BuilderSim.QuestManager.IsFTUEComplete = true;
+		}
+
 		/// <summary>
 		/// NewGuildDialog.OnClickCreateGuild with the 500 gold it costs given first: the server-first
 		/// CreateGuildCommand, accepted; the answer's guild_create (as GuildManagerUX.NewlyCreatedGuild reads it).

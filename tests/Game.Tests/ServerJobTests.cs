@@ -57,7 +57,7 @@ namespace Game.Tests
 			shop.Setup(new ShopDialog.SetupState { Category = resources }, () => shop.PreShow(shop.Show));
 			Assert.True(GameHost.RunUntil(() => shop.IsShowing, 60));
 			// A tab per category not hidden, by priority: none for the boosts (BoostsDialog sells them).
-			Assert.Equal(new[] { "Resources", "Gifts" }, shop.TabPanel.GetComponentsInChildren<BFTabButton>().Select(t => t.Text.text));
+			Assert.Equal(new[] { "Specials", "Resources", "Gifts", "Gems", "Social", "Card Packs" }, shop.TabPanel.GetComponentsInChildren<BFTabButton>().Select(t => t.Text.text));
 			Assert.Equal(resources.FriendlyDesc, shop.CategoryHintText.text);
 
 			// PurchaseConfirmationDialog.OnClickPurchase (a resources row's ShopItem.OnClick opens it):

@@ -57,10 +57,14 @@ namespace ProtoDataGen
 			AddGoldTable(f, "quest_reward_builder", "gold", 20);
 			f.Add("quests", "card_builder_arrival", b => WriteViewerQuest(b, "Home Again", "random_tables/quest_reward_builder", cBuilderArrivalNode, "quests/card_collector"));
 
-			// The daily calendar: "m{month}d{day}" tables (RTSBuilderSim.RetrieveAvailableCalendarReward).
-			AddGoldTable(f, "m1d1", "gold", 100);
-			AddGoldTable(f, "m1d2", "gold", 150);
-			AddGoldTable(f, "m2d1", "gems", 5);
+			// The daily calendar: "m{month}d{day}" tables for each of the 28 days (DaysInCalendarReward,
+			// WriteGlobals) of months 1 and 2 (RTSBuilderSim.RetrieveAvailableCalendarReward, and
+			// RetrieveCurrentCalendarRewardMonth for SocialDialog's Rewards tab): in month 1 gold, 100 on
+			// day 1 and 50 more each day; in month 2 five gems a day.
+			for (int day = 1; day <= 28; day++)
+				AddGoldTable(f, "m1d" + day, "gold", 50 + 50 * day);
+			for (int day = 1; day <= 28; day++)
+				AddGoldTable(f, "m2d" + day, "gems", 5);
 		}
 
 		/// <summary>ProtoRandomTable.Load: one guaranteed resource item (ProtoRandomItem.Load) of a fixed amount.</summary>

@@ -259,6 +259,7 @@ namespace ProtoDataGen
 		static partial void DefineCardJobs(ProtoFile f);
 		static partial void DefineBattleJobs(ProtoFile f);
 		static partial void DefineServerJobs(ProtoFile f);
+		static partial void DefineSocialJobs(ProtoFile f);
 
 		static int Tag(string name)
 		{
@@ -353,6 +354,7 @@ namespace ProtoDataGen
 			DefineCardJobs(f);
 			DefineBattleJobs(f);
 			DefineServerJobs(f);
+			DefineSocialJobs(f);
 		}
 
 		static void AddGridZoneApp(ProtoFile f, string name, GridZoneAppType type, TerrainType pathable)

@@ -1,0 +1,228 @@
+using System;
+using System.Linq;
+using EVVONEX.Anvil;
+using EVVONEX.PELMEVEL.RTS;
+using EVVONEX.PELMEVEL.RTS.ProtoData;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>
+	/// The social jobs from builder mode: the social dialog's home feed and banner, its daily rewards
+	/// tab, and the shop as the overlay, the gems widget and the friends tab open it. The dialogs'
+	/// prefabs are not here: each is built with the fields its prefab holds; the shop's stands in the
+	/// Resources path UIManager loads it from.
+	/// </summary>
+	public class SocialJobTests
+	{
+		/// <summary>An inactive root for prefabs, so what is built under it stays asleep until instantiated.</summary>
+		static Transform Prefabs()
+		{
+			var prefabs = new GameObject("Prefabs");
+			prefabs.SetActive(false);
+			return prefabs.transform;
+		}
+
+		static T Child<T>(Component parent, string name, bool active = true) where T : Component
+		{
+			T child = GameHost.Child<T>(parent, name);
+			child.gameObject.SetActive(active);
+			return child;
+		}
+
+		/// <summary>
+		/// BuilderOverlay.ClickSocial's SocialDialog (UIManager sets it up with no state, pre-shows and
+		/// shows it), with what its prefab holds for the home and rewards tabs: the tab buttons, the mail
+		/// pip, the overlay panels, the banner carousel, the feed and its row, the rewards grid (four rows
+		/// of seven under a panel) with its day cell and claim effect.
+		/// </summary>
+		static SocialDialog ShowSocialDialog()
+		{
+			Transform prefabs = Prefabs();
+			var social = new GameObject("SocialDialog", typeof(RectTransform)).AddComponent<SocialDialog>();
+			var tabs = Child<RectTransform>(social, "Tabs");
+			social.ProfileTab = Child<BFTabButton>(tabs, "ProfileTab");
+			social.FriendsTab = Child<BFTabButton>(tabs, "FriendsTab");
+			social.GuildTab = Child<BFTabButton>(tabs, "GuildTab");
+			social.MailTab = Child<BFTabButton>(tabs, "MailTab");
+			social.RewardsTab = Child<BFTabButton>(tabs, "RewardsTab");
+			social.HomeTab = Child<BFTabButton>(tabs, "HomeTab");
+			social.GuildInfoTab = Child<BFTabButton>(social, "GuildInfoTab");
+			social.MailPip = Child<NotificationPip>(social, "MailPip");
+			social.MailPip.Text = Child<TextMeshProUGUI>(social.MailPip, "Text");
+			social.DailyRewardsPip = Child<RectTransform>(social, "DailyRewardsPip").gameObject;
+			social.GuildPortalPanel = Child<RectTransform>(social, "GuildPortalPanel", false).gameObject;
+			social.LeaderboardPanel = Child<RectTransform>(social, "LeaderboardPanel", false).gameObject;
+			social.OptionsPanel = Child<RectTransform>(social, "OptionsPanel", false).gameObject;
+			social.PvPLogPanel = Child<RectTransform>(social, "PvPLogPanel", false).gameObject;
+
+			var home = Child<RectTransform>(social, "HomePanel", false);
+			social.HomeTab.TabPanel = home.gameObject;
+			social.CoverFlow = Child<CyclingImages>(home, "CoverFlow");
+			social.CoverFlow.ImagesContainer = Child<RectTransform>(Child<RectTransform>(social.CoverFlow, "Viewport"), "Images");
+			social.CoverFlow.DotsContainer = Child<RectTransform>(social.CoverFlow, "Dots");
+			Child<Image>(social.CoverFlow.DotsContainer, "Dot");
+			social.Feed = Child<BFScrollPanel>(home, "Feed");
+			var row = Child<GameFeedElement>(prefabs, "FeedItem");
+			row.BodyText = Child<TextMeshProUGUI>(row, "BodyText");
+			row.TimestampText = Child<TextMeshProUGUI>(row, "TimestampText");
+			row.BattleLength = Child<TextMeshProUGUI>(row, "BattleLength");
+			row.LikesCount = Child<TextMeshProUGUI>(row, "LikesCount");
+			row.Like = Child<Image>(row, "Like");
+			row.Image = Child<Image>(row, "Image");
+			social.Feed.ItemPrefab = row.gameObject;
+
+			var rewards = Child<RectTransform>(social, "RewardsPanel", false);
+			social.RewardsTab.TabPanel = rewards.gameObject;
+			var grid = Child<RectTransform>(rewards, "Grid");
+			social.RewardsPanels = Enumerable.Range(1, 4).Select(i => (Transform)Child<RectTransform>(grid, "Row" + i)).ToArray();
+			social.ClaimFX = Child<RectTransform>(rewards, "ClaimFX", false).gameObject;
+			var day = Child<CalendarRewardItem>(prefabs, "RewardIconSquare");
+			day.BG = Child<Image>(day, "BG");
+			day.ItemImage = Child<Image>(day, "ItemImage");
+			day.RewardCount = Child<TextMeshProUGUI>(day, "RewardCount");
+			day.DayNumber = Child<TextMeshProUGUI>(day, "DayNumber");
+			day.Claimed = Child<RectTransform>(day, "Claimed", false).gameObject;
+			day.Check = Child<RectTransform>(day, "Check", false).gameObject;
+			day.TodayFX = Child<RectTransform>(day, "TodayFX", false).gameObject;
+			day.Slam = Child<BF3DSlam>(day, "Slam");
+			social.RewardIconSquarePrefab = day.gameObject;
+
+			social.Setup(null, () => social.PreShow(social.Show));
+			Assert.True(GameHost.RunUntil(() => social.IsShowing, 60));
+			return social;
+		}
+
+		/// <summary>
+		/// The ShopDialog prefab at the path UIManager loads it from (UI/Shop/ShopDialog), with what it
+		/// holds: its tab prefab (a label and a selection arrow), tab panel, item list and hint text. And
+		/// the chat dialog the scene gives UIManager (its ToggleChat hides it as a dialog is shown).
+		/// </summary>
+		static void ShopDialogPrefab()
+		{
+			UIManager.Instance.Chat = Child<ChatDialog>(UIManager.Instance, "Chat", false);
+			Transform prefabs = Prefabs();
+			var tab = Child<BFTabButton>(prefabs, "TabPrefab");
+			tab.Text = Child<TextMeshProUGUI>(tab, "Text");
+			tab.SelectedArrow = Child<RectTransform>(tab, "SelectedArrow", false).gameObject;
+			var dialog = new GameObject("ShopDialog", typeof(RectTransform));
+			dialog.transform.SetParent(prefabs, false);
+			var shop = dialog.AddComponent<ShopDialog>();
+			shop.TabPrefab = tab.gameObject;
+			shop.TabPanel = Child<RectTransform>(shop, "TabPanel");
+			shop.ShopItemScrollPanel = Child<BFScrollPanel>(shop, "ShopItemScrollPanel");
+			shop.CategoryHintText = Child<TextMeshProUGUI>(shop, "CategoryHintText");
+			Resources.Register("UI/Shop/ShopDialog", dialog);
+		}
+
+		/// <summary>Waits for UIManager to show the pushed shop; its tabs' names, and the selected one's.</summary>
+		static string[] ShopTabs(out string selected)
+		{
+			Assert.True(GameHost.RunUntil(() => UIManager.Instance.GetTopDialog<ShopDialog>() != null && UIManager.Instance.GetTopDialog<ShopDialog>().IsShowing, 300), "the shop was not shown");
+			BFTabButton[] tabs = UIManager.Instance.GetTopDialog<ShopDialog>().TabPanel.GetComponentsInChildren<BFTabButton>();
+			selected = Assert.Single(tabs, t => t.SelectedArrow.activeSelf).Text.text;
+			return tabs.Select(t => t.Text.text).ToArray();
+		}
+
+		static readonly string[] sShopTabs = { "Specials", "Resources", "Gifts", "Gems", "Social", "Card Packs" };
+
+		[Fact]
+		public void HomeFeedShowsTheBannerTheFollowFriendsItemAndASharedEntry()
+		{
+			GameHost.BootPlayer("Corinna");
+			FeedManagerUX.ShareRankUp(3, "Rank three");
+			Assert.True(GameHost.RunUntil(() => !Anvil.Session.CommandResultCallbacks.Keys.Any(k => k.StartsWith("ShareGameFeedCommand", StringComparison.Ordinal)), 600));
+
+			// The home tab: one banner; the local item while its quest is active, then the main feed as
+			// it arrives (MainFeedUpdated), each row set up by GameFeedElement.Setup.
+			SocialDialog social = ShowSocialDialog();
+			Assert.Equal(SocialDialog.Tab.Home, social.CurrentTab);
+			Assert.True(GameHost.RunUntil(() => social.CoverFlow.gameObject.activeSelf, 300));
+			Assert.Equal(1, social.CoverFlow.ImagesContainer.childCount);
+			Assert.True(GameHost.RunUntil(() => social.Feed.GetChildren().Count == 2, 600));
+			Assert.Equal(new[] { "Follow your friends to see their news here.", "Corinna\nReached Player Rank 3" },
+				social.Feed.GetChildren().Select(r => r.GetComponent<GameFeedElement>().BodyText.text));
+		}
+
+		[Fact]
+		public void RewardsTabListsTheMonthAndTheThirdDayPays()
+		{
+			GameHost.Boot();
+			foreach (UserCommand command in new UserCommand[] { new ConsumeCalendarRewardCommand(), new DebugAddCalendarDayCommand(), new ConsumeCalendarRewardCommand(), new DebugAddCalendarDayCommand() })
+				Assert.True(GameHost.Run(command), command.GetType().Name);
+			Assert.Equal(250, Anvil.BuilderSim.GetResourceAmount(RTSResource.gold).ToInt());
+
+			// The rewards tab: a cell a day, the first two claimed, the third today.
+			SocialDialog social = ShowSocialDialog();
+			social.RewardsTab.OnPointerClick(null);
+			Assert.Equal(SocialDialog.Tab.Rewards, social.CurrentTab);
+			CalendarRewardItem[] days = social.RewardsPanels.SelectMany(r => r.GetComponentsInChildren<CalendarRewardItem>()).ToArray();
+			Assert.Equal(RTSData.ProtoGlobals.DaysInCalendarReward, days.Length);
+			Assert.Equal(Enumerable.Range(1, days.Length).Select(d => "Day " + d), days.Select(d => d.DayNumber.text));
+			Assert.Equal(new[] { true, true, false }, days.Take(3).Select(d => d.Claimed.activeSelf));
+			Assert.True(days[2].TodayFX.activeSelf);
+
+			// CalendarRewardItem.OnClick on the third day claims its 200 gold.
+			days[2].OnClick();
+			GameHost.WaitForUploads();
+			Assert.Equal(450, Anvil.BuilderSim.GetResourceAmount(RTSResource.gold).ToInt());
+			Assert.Equal(3, Anvil.BuilderSim.GetDailyRewardDayConsumedNumber());
+			Assert.True(social.ClaimFX.activeSelf);
+		}
+
+		[Fact]
+		public void OverlayOpensTheShopOnSpecialsDuringTheFtueAndOnCardPacksAfterIt()
+		{
+			GameHost.Boot();
+			ShopDialogPrefab();
+			// The overlay is not shown here: its shop button's handler reads none of its fields.
+			var overlay = Child<BuilderOverlay>(Prefabs(), "BuilderOverlay");
+			string selected;
+
+			overlay.OnPandoraClick();
+			Assert.Equal(sShopTabs, ShopTabs(out selected));
+			Assert.Equal("Specials", selected);
+
+			// Again: the shop closes; after the FTUE it opens on the card packs.
+			overlay.OnPandoraClick();
+			Assert.False(UIManager.Instance.IsDialogOnStack<ShopDialog>());
+			GameHost.CompleteFTUE();
+			overlay.OnPandoraClick();
+			Assert.Equal(sShopTabs, ShopTabs(out selected));
+			Assert.Equal("Card Packs", selected);
+		}
+
+		[Fact]
+		public void GemsWidgetOpensTheShopOnGems()
+		{
+			GameHost.Boot();
+			ShopDialogPrefab();
+			var widget = new GameObject("GemsWidget").AddComponent<ResourceWidgetAnvil>();
+			widget.ResourceType = ResourceWidgetAnvil.ResourceTypes.Gems;
+			widget.ResourceValue = Child<TextMeshProUGUI>(widget, "ResourceValue");
+
+			widget.OnClick();
+			string selected;
+			Assert.Equal(sShopTabs, ShopTabs(out selected));
+			Assert.Equal("Gems", selected);
+			Assert.Equal("Gems from the store.", UIManager.Instance.GetTopDialog<ShopDialog>().CategoryHintText.text);
+		}
+
+		[Fact]
+		public void FriendsAddSlotsOpensTheShopOnSocial()
+		{
+			GameHost.Boot();
+			ShopDialogPrefab();
+			// The friends tab's button: its handler reads none of the dialog's fields.
+			var social = Child<SocialDialog>(Prefabs(), "SocialDialog");
+
+			social.OnFriendsAddSlotsClicked();
+			string selected;
+			ShopTabs(out selected);
+			Assert.Equal("Social", selected);
+		}
+	}
+}

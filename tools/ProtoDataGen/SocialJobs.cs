@@ -1,0 +1,75 @@
+// The protos the social jobs need (the social dialog, its feeds, the shop categories it and the
+// resource widgets open): the social dialog's banner carousel, the feed types every feed entry is
+// compared with, and the shop categories looked up by name. Each body mirrors its class's Load.
+using EVVONEX.PELMEVEL.RTS.ProtoData;
+
+namespace ProtoDataGen
+{
+	public static partial class Content
+	{
+		static partial void DefineSocialJobs(ProtoFile f)
+		{
+			// ProtoDialog.Load: dialog objects, type, priority. SocialDialog.Show -> CyclingImages.SetupOfferItems
+			// shows the "Banners" objects as its carousel: one banner (its art not here: no image name).
+			f.Add("dialog", "Banners", b =>
+			{
+				b.Int(1);
+				WriteBanner(b);
+				b.Int((int)ProtoDialog.ProtoDialogType.Offer);
+				b.Int(100); // priority
+			});
+
+			// The feed types GameFeedElement.Setup compares every entry with (ProtoFeedType's named types),
+			// each in a category of its own, as IsSubcategoryOf matches on the category; AvengeRequest in
+			// the "attack" category of AR_UnAvenged and AR_Avenged (BattleJobs.cs), which
+			// GameFeedElement.SetupAvengeRequest shows as avenge requests.
+			f.Add("feedtypes", "SendGift", b => WriteFeedType(b, "gift", "", "{0} sent a gift.", 12));
+			f.Add("feedtypes", "BattleResults", b => WriteFeedType(b, "battle_result", "", "{0} fought a battle.", 13));
+			f.Add("feedtypes", "ConnectionChange", b => WriteFeedType(b, "connection", "", "{0} made a new connection.", 14));
+			f.Add("feedtypes", "GuildMembership", b => WriteFeedType(b, "guild_membership", "", "{0} joined a guild.", 15));
+			f.Add("feedtypes", "GuildInvite", b => WriteFeedType(b, "guild_invite", "", "{0} was invited to a guild.", 16));
+			f.Add("feedtypes", "AvengeRequest", b => WriteFeedType(b, "attack", "", "{0} asks to be avenged.", 17));
+
+			// ProtoShopCategory.Load: name, description, priority, hidden, hint icon. The categories
+			// ShopDialog opens by name (a tab each): specials with no category while the FTUE runs
+			// (BuilderOverlay.OnPandoraClick), card packs after it; gems from the gems widget and
+			// GemUseDialog; social from the connections widget and SocialDialog.OnFriendsAddSlotsClicked.
+			f.Add("shop_category", "specials", b => { b.Str("Specials"); b.Str("Offers of the day."); b.Int(0); b.Bool(false); b.Str(""); });
+			f.Add("shop_category", "gems", b => { b.Str("Gems"); b.Str("Gems from the store."); b.Int(4); b.Bool(false); b.Str(""); });
+			f.Add("shop_category", "social", b => { b.Str("Social"); b.Str("More connection slots."); b.Int(5); b.Bool(false); b.Str(""); });
+			f.Add("shop_category", "cardpacks", b => { b.Str("Card Packs"); b.Str("Packs of cards."); b.Int(6); b.Bool(false); b.Str(""); });
+		}
+
+		/// <summary>
+		/// ProtoDialog.ProtoDialogObject.Load of a banner with the class's defaults: transform name, anchor
+		/// and keep aspect (as text), type, position, rotation, height, width, text, font, text colour, font
+		/// size, alignment, image name (blank), image colour, image type, priority, actions, children,
+		/// button sound.
+		/// </summary>
+		static void WriteBanner(Body b)
+		{
+			b.Str("Banner");
+			b.Str(ProtoDialog.AnchorPresets.MiddleCenter.ToString()); b.Str(false.ToString());
+			b.Int((int)ProtoDialog.ProtoDialogObject.ProtoDialogObjectType.Banner);
+			b.Fixed(0); b.Fixed(0); // anchored position (FVector2)
+			b.V3(0, 0, 0); // euler angles
+			b.Fixed(0); b.Fixed(0); // height, width
+			b.Str(""); b.Str(""); // text, font
+			WriteWhite(b); // text colour
+			b.Int(20); b.Int(0); // font size, alignment
+			b.Str(""); // image name
+			WriteWhite(b); // image colour
+			b.Int(0); // image type
+			b.Int(100); // priority
+			b.Int(0); b.Int(0); // actions, children
+			b.Str(""); // button sound
+		}
+
+		/// <summary>BFColor.Load of opaque white: r, g, b, a.</summary>
+		static void WriteWhite(Body b)
+		{
+			for (int i = 0; i < 4; i++)
+				b.Fixed(1);
+		}
+	}
+}
