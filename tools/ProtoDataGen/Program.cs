@@ -262,6 +262,7 @@ namespace ProtoDataGen
 		static partial void DefineFtueJobs(ProtoFile f);
 		static partial void DefineMenuJobs(ProtoFile f);
 		static partial void DefineHudJobs(ProtoFile f);
+		static partial void DefineSocialJobs(ProtoFile f);
 
 		static int Tag(string name)
 		{
@@ -359,6 +360,7 @@ namespace ProtoDataGen
 			DefineFtueJobs(f);
 			DefineMenuJobs(f);
 			DefineHudJobs(f);
+			DefineSocialJobs(f);
 		}
 
 		static void AddGridZoneApp(ProtoFile f, string name, GridZoneAppType type, TerrainType pathable)
