@@ -120,6 +120,13 @@ namespace Player
 			uiManager.Spinner.SpinnerIcon.gameObject.AddComponent<RectTransform>();
 			uiManager.Spinner.gameObject.SetActive(false);
 
+			// The chat the scene holds (UIManager.ToggleChat hides it, or shows and sets it up, as each dialog
+			// is shown), hidden: its message list and its panel (no width until laid out, so its Setup waits).
+			uiManager.Chat = NewChild<ChatDialog>(uGui, "Chat");
+			uiManager.Chat.ChatScrollPanel = NewChild<BFScrollPanel>(uiManager.Chat.gameObject, "ChatScrollPanel");
+			uiManager.Chat.PanelRectTransform = NewChild<RectTransform>(uiManager.Chat.gameObject, "Panel");
+			uiManager.Chat.gameObject.SetActive(false);
+
 			// The canvas the quest arrows stand on (ArrowIndicator, QuestMessage clear it on quest messages).
 			uiManager.ArrowIndicators = NewChild<Canvas>(uGui, "ArrowIndicators");
 

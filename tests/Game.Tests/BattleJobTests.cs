@@ -28,18 +28,14 @@ namespace Game.Tests
 		}
 
 		/// <summary>
-		/// CampaignMenu.OnFindMatchClick of a player who has finished the FTUE, on the menu as its Setup
-		/// leaves it for a player of the PvP rank (Setup reads player_rank_requirements, not shipped
-		/// here): behind the load screen, RTSSession.GetPVPOpponent, waiting for the server-first
-		/// command's answer: an opponent found (the PvP battle started), or the "No Opponents" box.
+		/// CampaignMenu.OnFindMatchClick of a player who has finished the FTUE: behind the load screen,
+		/// RTSSession.GetPVPOpponent, waiting for the server-first command's answer: an opponent found
+		/// (the PvP battle started), or the "No Opponents" box.
 		/// </summary>
 		static bool FindOpponent()
 		{
 			Assert.True(Anvil.BuilderSim.QuestManager.IsFTUEComplete);
-			var menu = new GameObject("CampaignMenu").AddComponent<CampaignMenu>();
-			typeof(CampaignMenu).GetField("mBuildMode", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, Anvil.ActiveUX);
-			typeof(CampaignMenu).GetField("_pvpUnlocked", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, true);
-			menu.OnFindMatchClick();
+			MenuJobTests.OpenCampaignMenu().OnFindMatchClick();
 			Assert.True(GameHost.RunUntil(() => Anvil.BuilderSim.PopulatedPVPNode != null || UIManager.Instance.IsDialogOnStack<MessageBox>(), 600), "no answer to FindPVPOpponentCommand");
 			return Anvil.BuilderSim.PopulatedPVPNode != null;
 		}
@@ -311,13 +307,9 @@ namespace Game.Tests
 			FixedPointNumber food = builder.GetResourceAmount(RTSResource.food);
 			FixedPointNumber gold = builder.GetResourceAmount(RTSResource.gold);
 
-			// WorldMapDialog.PVEBattle (the map's pip clicked): the map's battle, scouted behind the load
-			// screen; then what EnterBattleMode's callback runs once the terrain prefab is set up (not here).
-			typeof(WorldMapDialog).GetMethod("PVEBattle", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new GameObject("WorldMapDialog").AddComponent<WorldMapDialog>(), new object[] { map, true });
-			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600));
-			var battle = (RTSBattleModeUX)Anvil.ActiveUX;
+			// The map's pip clicked on the world map: its battle, scouted.
+			RTSBattleModeUX battle = GameHost.ScoutWorldMapBattle(map);
 			RTSBattleSim sim = Anvil.BattleSim;
-			sim.HandleUxListenerIsReady();
 			Assert.Same(map, sim.Map);
 			Assert.NotNull(Anvil.BattleReplay);
 			Assert.Null(builder.GeneratedBattle);
@@ -392,10 +384,7 @@ namespace Game.Tests
 			ProtoMap map = GameHost.CampaignMap();
 			GameHost.Give(RTSResource.food, 5);
 			FixedPointNumber food = builder.GetResourceAmount(RTSResource.food);
-			typeof(WorldMapDialog).GetMethod("PVEBattle", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new GameObject("WorldMapDialog").AddComponent<WorldMapDialog>(), new object[] { map, true });
-			Assert.True(GameHost.RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600));
-			var battle = (RTSBattleModeUX)Anvil.ActiveUX;
-			Anvil.BattleSim.HandleUxListenerIsReady();
+			RTSBattleModeUX battle = GameHost.ScoutWorldMapBattle(map);
 			Assert.NotNull(Anvil.UxManager.StartBattleCmd);
 
 			// The battle overlay's leave button while scouting (BattleOverlay.OnExitButtonClicked): no

@@ -21,22 +21,6 @@ namespace Game.Tests
 	public class FtueJobTests
 	{
 		/// <summary>
-		/// The campaign menu as BuilderOverlay.OnBattleClick opens it; its Find Match button needs no
-		/// field of the prefab. After the FTUE, what its Setup sets for a player of the PvP rank (the
-		/// build mode, the button unlocked; Setup reads player_rank_requirements, not shipped here).
-		/// </summary>
-		static CampaignMenu Menu()
-		{
-			var menu = new GameObject("CampaignMenu").AddComponent<CampaignMenu>();
-			if (Anvil.BuilderSim.QuestManager.IsFTUEComplete)
-			{
-				typeof(CampaignMenu).GetField("mBuildMode", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, Anvil.ActiveUX);
-				typeof(CampaignMenu).GetField("_pvpUnlocked", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, true);
-			}
-			return menu;
-		}
-
-		/// <summary>
 		/// What the versus dialog UxManager.StartBattle shows runs at the end of its intro (its prefab is
 		/// not here): the LoadedCallback of the setup data its pending request holds for it, the battle
 		/// sim and the battle mode; then what EnterBattleMode's callback runs once the terrain prefab is
@@ -97,7 +81,7 @@ namespace Game.Tests
 			Assert.Empty(ResourcesRows());
 
 			// Find Match during the FTUE: the tutorial battle on that map, no opponent asked for.
-			Menu().OnFindMatchClick();
+			MenuJobTests.OpenCampaignMenu().OnFindMatchClick();
 			RTSBattleSim tutorial = Versus();
 			Assert.True(tutorial.GeneratedBattle.IsPvE);
 			Assert.Equal("campaign_1_1", tutorial.Map.Name);
@@ -108,7 +92,7 @@ namespace Game.Tests
 			GameHost.CompleteFTUE();
 
 			// After it the shop's resources tab lists its items; the tip of the day shows the tips.
-			Assert.Equal(new[] { "Pile of Gold", "Sack of Gems" }, ResourcesRows());
+			Assert.Equal(new[] { "Pile of Gold" }, ResourcesRows());
 			var tip = new GameObject("TipOfTheDay").AddComponent<TipOfTheDay>();
 			tip.Text = GameHost.Child<TextMeshProUGUI>(tip, "Text");
 			tip.Background = GameHost.Child<Image>(tip, "Background");
@@ -116,7 +100,7 @@ namespace Game.Tests
 			Assert.Equal(RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>("tips").GetStringList("tips"), new[] { tip.Text.text });
 
 			// Find Match now asks the server for an opponent and starts the PvP battle against its town.
-			Menu().OnFindMatchClick();
+			MenuJobTests.OpenCampaignMenu().OnFindMatchClick();
 			Assert.True(GameHost.RunUntil(() => builder.PopulatedPVPNode != null, 600), "no opponent");
 			Assert.Equal(other.Bfid, builder.PopulatedPVPNode.OpponentBFID);
 			RTSBattleSim pvp = Versus();

@@ -265,11 +265,23 @@ namespace Game.Tests
 		}
 
 		/// <summary>
+		/// WorldMapDialog.PVEBattle (the map's pip clicked): the map's battle, scouted behind the load
+		/// screen; then what EnterBattleMode's callback runs once the terrain prefab is set up (not here).
+		/// </summary>
+		public static RTSBattleModeUX ScoutWorldMapBattle(ProtoMap map)
+		{
+			typeof(WorldMapDialog).GetMethod("PVEBattle", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new GameObject("WorldMapDialog").AddComponent<WorldMapDialog>(), new object[] { map, true });
+			Assert.True(RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600));
+			Anvil.BattleSim.HandleUxListenerIsReady();
+			return (RTSBattleModeUX)Anvil.ActiveUX;
+		}
+
+		/// <summary>
 		/// Ends a booted player's FTUE: its tutorial battle's map (QuestManager.FTUEBattleMap) won as
 		/// the world map plays it (WorldMapDialog.PVEBattle: scouted, then the battle overlay's start
 		/// command, with the food it costs from the gem store button), the deck's first card played
-		/// until the battle's end command settles it; the results dialog's XP and the return to the
-		/// builder, where the FTUE quest's periodic update completes it.
+		/// until the battle's end command settles it; the results dialog's XP and its continue back to
+		/// the builder, where the FTUE quest's periodic update completes it.
 		/// </summary>
 		public static void CompleteFTUE()
 		{
@@ -278,11 +290,8 @@ namespace Game.Tests
 			ProtoMap map = RTSData.LoadedData.GetProtoObject<ProtoMap>(builder.QuestManager.FTUEBattleMap);
 			Assert.NotNull(map);
 			Give(map.ResourceToAttack, map.CostToAttack);
-			typeof(WorldMapDialog).GetMethod("PVEBattle", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new GameObject("WorldMapDialog").AddComponent<WorldMapDialog>(), new object[] { map, true });
-			Assert.True(RunUntil(() => Anvil.ActiveUX is RTSBattleModeUX, 600));
-			var battle = (RTSBattleModeUX)Anvil.ActiveUX;
+			RTSBattleModeUX battle = ScoutWorldMapBattle(map);
 			RTSBattleSim sim = Anvil.BattleSim;
-			sim.HandleUxListenerIsReady();
 			Anvil.UxManager.StartBattleCommand(Anvil.UxManager.StartBattleCmd);
 			Assert.NotNull(builder.GeneratedBattle);
 			for (int i = 0; i < 2; i++)
@@ -293,7 +302,7 @@ namespace Game.Tests
 			Assert.True(Engine.RunUntil(() => builder.GeneratedBattle == null, 60 * 600));
 			Assert.True(sim.Summary.AttackerWins);
 			Assert.True(Run(new ConsumePlayerXPCommand()), "the battle was not uploaded");
-			Anvil.UxManager.ReturnToBuilderAfterBattle();
+			new GameObject("BattleResultsDialog").AddComponent<BattleResultsDialog>().OnResultDialogClicked();
 			Assert.True(RunUntil(() => Anvil.BattleSim == null && Anvil.ActiveUX is RTSBuildModeUX, 300));
 			Assert.True(RunUntil(() => builder.QuestManager.IsFTUEComplete, 300), "the FTUE did not end");
 			WaitForUploads();

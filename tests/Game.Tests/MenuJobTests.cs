@@ -181,9 +181,27 @@ namespace Game.Tests
 		{
 			GameHost.Boot();
 			GameHost.CompleteFTUE();
+			CampaignMenu menu = OpenCampaignMenu();
 
-			// BuilderOverlay.OnBattleClick (UIManager.PushDialog<CampaignMenu>): the menu set up and shown.
-			// The prefab is not here: its campaign slot, the slots' parent and the PvP button are made as it has them.
+			// A slot per visible campaign; PvP open at the player's rank (player_rank_requirements).
+			CampaignButton campaign = Assert.Single(menu.CampaignParent.GetComponentsInChildren<CampaignButton>());
+			Assert.Equal("The Coast", campaign.Title.text);
+			Assert.False(menu.PvPButton.lockedStuff.activeSelf);
+			Assert.True(menu.PVPButton.interactable);
+
+			// CampaignButton.OnClick: the campaign's world map is pushed.
+			campaign.OnClick();
+			Assert.True(UIManager.Instance.IsDialogOnStack<WorldMapDialog>());
+			GameHost.WaitForUploads();
+		}
+
+		/// <summary>
+		/// BuilderOverlay.OnBattleClick (UIManager.PushDialog&lt;CampaignMenu&gt;): the menu set up and
+		/// shown. The prefab is not here: its campaign slot, the slots' parent and the PvP button are made
+		/// as it has them.
+		/// </summary>
+		internal static CampaignMenu OpenCampaignMenu()
+		{
 			var menu = new GameObject("CampaignMenu").AddComponent<CampaignMenu>();
 			CampaignButton slot = Prefab<CampaignButton>("CampaignSlot");
 			CampaignButtonParts(slot);
@@ -196,17 +214,7 @@ namespace Game.Tests
 			menu.PVPButton = UiChild<BFButton>(menu, "PVPButton");
 			menu.Setup(null, () => menu.PreShow(() => UIManager.Instance.PushDialog(menu)));
 			Assert.True(GameHost.RunUntil(() => menu.IsShowing, 60));
-
-			// A slot per visible campaign; PvP open at the player's rank (player_rank_requirements).
-			CampaignButton campaign = Assert.Single(menu.CampaignParent.GetComponentsInChildren<CampaignButton>());
-			Assert.Equal("The Coast", campaign.Title.text);
-			Assert.False(menu.PvPButton.lockedStuff.activeSelf);
-			Assert.True(menu.PVPButton.interactable);
-
-			// CampaignButton.OnClick: the campaign's world map is pushed.
-			campaign.OnClick();
-			Assert.True(UIManager.Instance.IsDialogOnStack<WorldMapDialog>());
-			GameHost.WaitForUploads();
+			return menu;
 		}
 
 		/// <summary>A campaign button's parts, as CampaignButton.Setup and SetLocked use them.</summary>

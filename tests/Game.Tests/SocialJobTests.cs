@@ -98,12 +98,10 @@ namespace Game.Tests
 
 		/// <summary>
 		/// The ShopDialog prefab at the path UIManager loads it from (UI/Shop/ShopDialog), with what it
-		/// holds: its tab prefab (a label and a selection arrow), tab panel, item list and hint text. And
-		/// the chat dialog the scene gives UIManager (its ToggleChat hides it as a dialog is shown).
+		/// holds: its tab prefab (a label and a selection arrow), tab panel, item list and hint text.
 		/// </summary>
 		static void ShopDialogPrefab()
 		{
-			UIManager.Instance.Chat = Child<ChatDialog>(UIManager.Instance, "Chat", false);
 			Transform prefabs = Prefabs();
 			var tab = Child<BFTabButton>(prefabs, "TabPrefab");
 			tab.Text = Child<TextMeshProUGUI>(tab, "Text");

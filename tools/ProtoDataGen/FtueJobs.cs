@@ -48,35 +48,10 @@ namespace ProtoDataGen
 			b.Int(1);
 			b.Bool(true); b.Int((int)ProtoQuestLogicNode.LogicType.Counter); b.Str(counter); b.Int(cFtueBattleNode); // completion requirement node
 			b.Bool(false); b.Bool(false); // activation, failure requirement nodes
-			b.Bool(true); // mark complete
-			b.Bool(false); b.Bool(false); b.Bool(false); // in battle, optional, pandora offer
-			b.Bool(true); // complete FTUE on completion
-			for (int i = 0; i < 5; i++) b.Bool(false); // dialog, arrow, highlight, show-me, camera move definitions
-			for (int i = 0; i < 8; i++) b.Int(0); // button and building enable/disable lists
-			for (int i = 0; i < 28; i++) b.Bool(false); // movement, deselection, camera, fog, world node, home, game feed switches
-			for (int i = 0; i < 4; i++) b.Int(0); // show/hide UI lists
-			b.Int(0); // actions on activation
+			WriteQuestFlags(b, true, true);
 			b.Bool(false); b.Bool(false); // display in quest viewer (no details follow), manager activated
 			b.Ref(null); b.Ref(null); // rewards on activation, on completion
-			b.Bool(false); b.Bool(false); // show me, end battle on activation
-			b.Ref(null); // parent quest
-			b.Bool(false); // AI battle
-			b.Ref(null); // ambient spawn
-			b.Int(0); // UX logic nodes
-			b.Bool(false); b.Bool(false); // PvE battle, feed suggestion
-			b.Bool(false); // social
-			b.Int((int)LimitType.Once);
-			b.Fixed(0); // action delay
-			b.Id(null); b.Id(null); b.Id(null); // anim trigger, trigger target, anim bool
-			b.Bool(false); b.Bool(false); // enable, disable citizens
-			b.Id(null); // instakill target
-			b.Bool(false); // deployment
-			for (int i = 0; i < 5; i++) b.Bool(false); // clear deck, auto fill deck, show versus, temple visible, hide deploy zone
-			b.Int(0); // set deck
-			b.Bool(false); // JIT FTUE
-			b.Str(""); // tip of the day
-			b.Str(map); // FTUE battle
-			b.Bool(false); b.Bool(false); // enable, disable long tap
+			WriteQuestTail(b, 0, LimitType.Once, map);
 		}
 	}
 }

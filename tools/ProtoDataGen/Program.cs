@@ -827,11 +827,12 @@ namespace ProtoDataGen
 			WriteQuestTail(b, 0, LimitType.Unlimited);
 		}
 
-		/// <summary>ProtoQuest.Load from mark complete to the actions on activation: the flags false, the lists empty.</summary>
-		static void WriteQuestFlags(Body b, bool markComplete)
+		/// <summary>ProtoQuest.Load from mark complete to the actions on activation: the other flags false, the lists empty.</summary>
+		static void WriteQuestFlags(Body b, bool markComplete, bool completeFtue = false)
 		{
 			b.Bool(markComplete);
-			for (int i = 0; i < 4; i++) b.Bool(false); // in battle, optional, pandora offer, complete FTUE
+			for (int i = 0; i < 3; i++) b.Bool(false); // in battle, optional, pandora offer
+			b.Bool(completeFtue);
 			for (int i = 0; i < 5; i++) b.Bool(false); // dialog, arrow, highlight, show-me, camera move definitions
 			for (int i = 0; i < 8; i++) b.Int(0); // button and building enable/disable lists
 			for (int i = 0; i < 28; i++) b.Bool(false); // movement, deselection, camera, fog, world node, home, game feed switches
@@ -843,7 +844,7 @@ namespace ProtoDataGen
 		/// ProtoQuest.Load from show me to the end; with uxNode a UX node "time elapsed since activation
 		/// &gt; 0" (ProtoQuestLogicNode.Load: type, seconds, UID).
 		/// </summary>
-		static void WriteQuestTail(Body b, int uxNode, LimitType limit)
+		static void WriteQuestTail(Body b, int uxNode, LimitType limit, string ftueBattle = "")
 		{
 			b.Bool(false); b.Bool(false); // show me, end battle on activation
 			b.Ref(null); // parent quest
@@ -865,7 +866,7 @@ namespace ProtoDataGen
 			for (int i = 0; i < 5; i++) b.Bool(false); // clear deck, auto fill deck, show versus, temple visible, hide deploy zone
 			b.Int(0); // set deck
 			b.Bool(false); // JIT FTUE
-			b.Str(""); b.Str(""); // tip of the day, FTUE battle
+			b.Str(""); b.Str(ftueBattle); // tip of the day, FTUE battle
 			b.Bool(false); b.Bool(false); // enable, disable long tap
 		}
 
