@@ -58,26 +58,11 @@ namespace Game.Tests
 			return Fight(builder);
 		}
 
-		/// <summary>
-		/// The builder's generated battle, played with two plays of the deck's first card until the
-		/// battle's end command settles it; then what the results dialog does: it hands out the XP
-		/// (its command's answer comes after the end command's upload) and returns to the builder.
-		/// </summary>
+		/// <summary>The builder's generated battle, entered and fought to the results (GameHost.Fight).</summary>
 		static RTSBattleSim Fight(RTSBuilderSim builder)
 		{
 			Assert.NotNull(builder.GeneratedBattle);
-			RTSBattleModeUX battle = GameHost.EnterBattle(builder.GeneratedBattle);
-			RTSBattleSim sim = Anvil.BattleSim;
-			for (int i = 0; i < 2; i++)
-			{
-				battle.SetSelectedCard(0, false);
-				battle.InvokeSelectedCard();
-			}
-			Assert.True(Engine.RunUntil(() => builder.GeneratedBattle == null, 60 * 600));
-			Assert.True(GameHost.Run(new ConsumePlayerXPCommand()), "the battle was not uploaded");
-			Anvil.UxManager.ReturnToBuilderAfterBattle();
-			Assert.True(GameHost.RunUntil(() => Anvil.BattleSim == null && Anvil.ActiveUX is RTSBuildModeUX, 300));
-			return sim;
+			return GameHost.Fight(GameHost.EnterBattle(builder.GeneratedBattle));
 		}
 
 		/// <summary>

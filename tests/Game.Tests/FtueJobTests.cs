@@ -37,35 +37,10 @@ namespace Game.Tests
 			return Anvil.BattleSim;
 		}
 
-		/// <summary>
-		/// BuilderOverlay.OnGoldClick: the shop on the resources tab, set up and shown as UIManager
-		/// does it, its prefab's parts made as ServerJobTests makes them, with a row prefab (ShopItem);
-		/// the names its rows show.
-		/// </summary>
+		/// <summary>The names the rows of the shop's resources tab show (BuilderOverlay.OnGoldClick).</summary>
 		static List<string> ResourcesRows()
 		{
-			var shop = new GameObject("ShopDialog").AddComponent<ShopDialog>();
-			var tab = new GameObject("TabPrefab").AddComponent<BFTabButton>();
-			tab.Text = GameHost.Child<TextMeshProUGUI>(tab, "Text");
-			shop.TabPrefab = tab.gameObject;
-			shop.TabPanel = GameHost.Child<RectTransform>(shop, "TabPanel");
-			shop.ShopItemScrollPanel = GameHost.Child<BFScrollPanel>(shop, "ShopItemScrollPanel");
-			shop.CategoryHintText = GameHost.Child<TextMeshProUGUI>(shop, "CategoryHintText");
-			var prefab = new GameObject("ShopItem");
-			prefab.SetActive(false);
-			var row = prefab.AddComponent<ShopItem>();
-			row.Name = GameHost.Child<TextMeshProUGUI>(row, "Name");
-			row.ItemImage = GameHost.Child<Image>(row, "ItemImage");
-			row.CostTextField = GameHost.Child<CostText>(row, "CostText");
-			row.CostTextField.Text = GameHost.Child<TextMeshProUGUI>(row.CostTextField, "Text");
-			row.Quantity = GameHost.Child<TextMeshProUGUI>(row, "Quantity");
-			row.FadeIn = prefab.AddComponent<BFFadeIn>();
-			row.FadeIn.CanvasGroup = prefab.AddComponent<CanvasGroup>();
-			shop.ShopItemScrollPanel.ItemPrefab = prefab;
-			var resources = (ProtoShopCategory)ProtoShopCategory.ResourcesCategory.Proto;
-			shop.Setup(new ShopDialog.SetupState { Category = resources }, () => shop.PreShow(shop.Show));
-			Assert.True(GameHost.RunUntil(() => shop.IsShowing, 60));
-			return shop.ShopItemScrollPanel.GetChildren().Select(r => r.GetComponent<ShopItem>().Name.text).ToList();
+			return ServerJobTests.OpenResourcesShop().ShopItemScrollPanel.GetChildren().Select(r => r.GetComponent<ShopItem>().Name.text).ToList();
 		}
 
 		[Fact]

@@ -277,11 +277,33 @@ namespace Game.Tests
 		}
 
 		/// <summary>
+		/// The builder's generated battle, played with two plays of the deck's first card until the
+		/// battle's end command settles it; then what the results dialog does: it hands out the XP
+		/// (its command's answer comes after the end command's upload) and its continue
+		/// (BattleResultsDialog.OnResultDialogClicked) returns to the builder.
+		/// </summary>
+		public static RTSBattleSim Fight(RTSBattleModeUX battle)
+		{
+			RTSBuilderSim builder = Anvil.BuilderSim;
+			Assert.NotNull(builder.GeneratedBattle);
+			RTSBattleSim sim = Anvil.BattleSim;
+			for (int i = 0; i < 2; i++)
+			{
+				battle.SetSelectedCard(0, false);
+				battle.InvokeSelectedCard();
+			}
+			Assert.True(Engine.RunUntil(() => builder.GeneratedBattle == null, 60 * 600));
+			Assert.True(Run(new ConsumePlayerXPCommand()), "the battle was not uploaded");
+			new GameObject("BattleResultsDialog").AddComponent<BattleResultsDialog>().OnResultDialogClicked();
+			Assert.True(RunUntil(() => Anvil.BattleSim == null && Anvil.ActiveUX is RTSBuildModeUX, 300));
+			return sim;
+		}
+
+		/// <summary>
 		/// Ends a booted player's FTUE: its tutorial battle's map (QuestManager.FTUEBattleMap) won as
 		/// the world map plays it (WorldMapDialog.PVEBattle: scouted, then the battle overlay's start
-		/// command, with the food it costs from the gem store button), the deck's first card played
-		/// until the battle's end command settles it; the results dialog's XP and its continue back to
-		/// the builder, where the FTUE quest's periodic update completes it.
+		/// command, with the food it costs from the gem store button), fought (Fight) back to the
+		/// builder, where the FTUE quest's periodic update completes it.
 		/// </summary>
 		public static void CompleteFTUE()
 		{
@@ -291,19 +313,8 @@ namespace Game.Tests
 			Assert.NotNull(map);
 			Give(map.ResourceToAttack, map.CostToAttack);
 			RTSBattleModeUX battle = ScoutWorldMapBattle(map);
-			RTSBattleSim sim = Anvil.BattleSim;
 			Anvil.UxManager.StartBattleCommand(Anvil.UxManager.StartBattleCmd);
-			Assert.NotNull(builder.GeneratedBattle);
-			for (int i = 0; i < 2; i++)
-			{
-				battle.SetSelectedCard(0, false);
-				battle.InvokeSelectedCard();
-			}
-			Assert.True(Engine.RunUntil(() => builder.GeneratedBattle == null, 60 * 600));
-			Assert.True(sim.Summary.AttackerWins);
-			Assert.True(Run(new ConsumePlayerXPCommand()), "the battle was not uploaded");
-			new GameObject("BattleResultsDialog").AddComponent<BattleResultsDialog>().OnResultDialogClicked();
-			Assert.True(RunUntil(() => Anvil.BattleSim == null && Anvil.ActiveUX is RTSBuildModeUX, 300));
+			Assert.True(Fight(battle).Summary.AttackerWins);
 			Assert.True(RunUntil(() => builder.QuestManager.IsFTUEComplete, 300), "the FTUE did not end");
 			WaitForUploads();
 		}

@@ -9,6 +9,7 @@ using EVVONEX.Server;
 using EVVONEX.UX.RTS;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -35,6 +36,36 @@ namespace Game.Tests
 			return ((List<object>)reply).Cast<Dictionary<string, object>>().ToList();
 		}
 
+		/// <summary>
+		/// BuilderOverlay.OnGoldClick: the shop on the resources tab, set up, pre-shown and shown as
+		/// UIManager does it. The prefab is not here: its tab prefab, tab panel, item list with its row
+		/// (ShopItem) and hint text are made as it has them.
+		/// </summary>
+		internal static ShopDialog OpenResourcesShop()
+		{
+			var shop = new GameObject("ShopDialog").AddComponent<ShopDialog>();
+			var tab = new GameObject("TabPrefab").AddComponent<BFTabButton>();
+			tab.Text = GameHost.Child<TextMeshProUGUI>(tab, "Text");
+			shop.TabPrefab = tab.gameObject;
+			shop.TabPanel = GameHost.Child<RectTransform>(shop, "TabPanel");
+			shop.ShopItemScrollPanel = GameHost.Child<BFScrollPanel>(shop, "ShopItemScrollPanel");
+			shop.CategoryHintText = GameHost.Child<TextMeshProUGUI>(shop, "CategoryHintText");
+			var prefab = new GameObject("ShopItem");
+			prefab.SetActive(false);
+			var row = prefab.AddComponent<ShopItem>();
+			row.Name = GameHost.Child<TextMeshProUGUI>(row, "Name");
+			row.ItemImage = GameHost.Child<Image>(row, "ItemImage");
+			row.CostTextField = GameHost.Child<CostText>(row, "CostText");
+			row.CostTextField.Text = GameHost.Child<TextMeshProUGUI>(row.CostTextField, "Text");
+			row.Quantity = GameHost.Child<TextMeshProUGUI>(row, "Quantity");
+			row.FadeIn = prefab.AddComponent<BFFadeIn>();
+			row.FadeIn.CanvasGroup = prefab.AddComponent<CanvasGroup>();
+			shop.ShopItemScrollPanel.ItemPrefab = prefab;
+			shop.Setup(new ShopDialog.SetupState { Category = (ProtoShopCategory)ProtoShopCategory.ResourcesCategory.Proto }, () => shop.PreShow(shop.Show));
+			Assert.True(GameHost.RunUntil(() => shop.IsShowing, 60));
+			return shop;
+		}
+
 		[Fact]
 		public void ShopDialogHasATabPerShownCategoryAndAPurchaseWithGemsGrantsGold()
 		{
@@ -43,19 +74,8 @@ namespace Game.Tests
 			FixedPointNumber gems = Amount(RTSResource.gems), gold = Amount(RTSResource.gold);
 			Assert.True(gems >= (FixedPointNumber)10, "gems " + gems);
 
-			// BuilderOverlay.OnGoldClick: the shop on the resources tab, set up, pre-shown and shown as
-			// UIManager does it. The prefab is not here: its tab prefab, tab panel, item list and hint
-			// text are made as it has them.
-			var shop = new GameObject("ShopDialog").AddComponent<ShopDialog>();
-			var tab = new GameObject("TabPrefab").AddComponent<BFTabButton>();
-			tab.Text = GameHost.Child<TextMeshProUGUI>(tab, "Text");
-			shop.TabPrefab = tab.gameObject;
-			shop.TabPanel = GameHost.Child<RectTransform>(shop, "TabPanel");
-			shop.ShopItemScrollPanel = GameHost.Child<BFScrollPanel>(shop, "ShopItemScrollPanel");
-			shop.CategoryHintText = GameHost.Child<TextMeshProUGUI>(shop, "CategoryHintText");
+			ShopDialog shop = OpenResourcesShop();
 			var resources = (ProtoShopCategory)ProtoShopCategory.ResourcesCategory.Proto;
-			shop.Setup(new ShopDialog.SetupState { Category = resources }, () => shop.PreShow(shop.Show));
-			Assert.True(GameHost.RunUntil(() => shop.IsShowing, 60));
 			// A tab per category not hidden, by priority: none for the boosts (BoostsDialog sells them).
 			Assert.Equal(new[] { "Specials", "Resources", "Gifts", "Gems", "Social", "Card Packs" }, shop.TabPanel.GetComponentsInChildren<BFTabButton>().Select(t => t.Text.text));
 			Assert.Equal(resources.FriendlyDesc, shop.CategoryHintText.text);

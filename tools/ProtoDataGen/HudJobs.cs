@@ -35,12 +35,13 @@ namespace ProtoDataGen
 			f.Add("unit_behaviors", "civilian", b => { b.Bits(); b.Int((int)ProtoAIType.Civilian); b.Bits((int)TerrainType.Land); b.Fixed(1); b.Fixed(1); b.Fixed(0); b.Fixed(0); });
 
 			// The citizens RTSBuildModeUX spawns once its terrain is set, by name (RTSCitizenUX.CitizenProtoNames);
-			// the model each loads is its look's visual.
+			// the model each loads is its look's visual. They walk as the civilian behaviour does, at their move
+			// speed (RTSCitizenUX.Update), and have no card, abilities, health or damage.
 			foreach (string name in RTSCitizenUX.CitizenProtoNames)
 			{
 				string unit = name;
 				f.Add("unit_ux", unit, b => WriteUnitUx(b, "Units/" + unit));
-				f.Add("units", unit, b => WriteCitizenUnit(b, unit));
+				f.Add("units", unit, b => WriteUnit(b, null, unit, "civilian", "civilian", false, null, null, null));
 			}
 		}
 
@@ -57,41 +58,6 @@ namespace ProtoDataGen
 					b.Str(pairs[i + 1]);
 				}
 			});
-		}
-
-		/// <summary>
-		/// ProtoPlaceable.Load then ProtoUnit.Load: a citizen of the builder, no building, card, abilities or
-		/// curves; it walks as the civilian behaviour does, at its move speed (RTSCitizenUX.Update).
-		/// </summary>
-		static void WriteCitizenUnit(Body b, string ux)
-		{
-			b.Vec(1, 1); b.Vec(1, 1); // footprint, action footprint
-			b.Ref("unit_ux/" + ux); b.Ref(null); // ux, ux at max level
-			b.Int(1); // stars
-			b.StrOrEmpty("civilian");
-			b.Ref(null); // building
-			b.Ref(null); b.Ref(null); // upgrade to, xp curve
-			b.Ref("unit_behaviors/civilian");
-			b.Bool(false); // can attack
-			b.Seconds(0); // summon time
-			b.Fixed(0); // cast time
-			b.Bits(); // tags
-			b.Fixed(2); b.Fixed(2); b.Fixed(0); // move speed, in the builder, attack speed
-			b.Int(1); // population
-			b.Fixed(0); b.Fixed(0); b.Fixed(0); // defender leashes: guard, defense, activation range
-			b.Bits(); b.Bits(); // damage keywords, damage types
-			b.Int(0); b.Ref(null); // abilities, summon ability
-			b.Ref(null); // card
-			b.Fixed(0); b.Fixed(0); // min and max attack range
-			b.Fixed(1); // seconds per cell
-			b.Bool(false); // can attack walls
-			b.Ref(null); // upgraded from
-			b.Ref(null); b.Ref(null); // health curve, damage curve
-			b.Int(1); // max sub-level
-			b.Ref(null); // kill reward
-			b.Int(0); // activation cost
-			b.Seconds(0); b.Seconds(0); // cooldown, warm-up
-			b.Bool(false); // deploy anywhere
 		}
 	}
 }

@@ -680,7 +680,10 @@ namespace ProtoDataGen
 			b.Fixed(1); b.Fixed(1); // raid weights gold, wood
 		}
 
-		/// <summary>ProtoPlaceable.Load then ProtoUnit.Load; building is the building the unit stands for (null for a battle unit).</summary>
+		/// <summary>
+		/// ProtoPlaceable.Load then ProtoUnit.Load; building is the building the unit stands for (null for a battle
+		/// unit or a citizen); a citizen has no card and no curves.
+		/// </summary>
 		static void WriteUnit(Body b, string building, string ux, string family, string behavior, bool canAttack, string card, string healthCurve, string damageCurve, params int[] tags)
 		{
 			b.Vec(1, 1); b.Vec(1, 1); // footprint, action footprint
@@ -703,12 +706,12 @@ namespace ProtoDataGen
 			b.Fixed(5); b.Fixed(5); b.Fixed(5); // defender leashes: guard, defense, activation range
 			b.Bits(); b.Bits(); // damage keywords, damage types
 			WriteUnitAbilities(b, ux); // abilities, summon ability (BattleJobs.cs; none unless it gives some)
-			b.Ref("cards/" + card);
+			b.Ref(card != null ? "cards/" + card : null);
 			b.Fixed(0); b.Fixed(1); // min and max attack range
 			b.Fixed(1); // seconds per cell
 			b.Bool(false); // can attack walls
 			b.Ref(null); // upgraded from
-			b.Ref("curves/" + healthCurve);
+			b.Ref(healthCurve != null ? "curves/" + healthCurve : null);
 			b.Ref(damageCurve != null ? "curves/" + damageCurve : null);
 			b.Int(3); // max sub-level
 			b.Ref(null); // kill reward

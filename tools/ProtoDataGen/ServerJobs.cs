@@ -70,6 +70,16 @@ namespace ProtoDataGen
 			add("FeedQuest", "quest", "", "{0} finished a quest.", false, null);
 			add("FollowFriends", "tip", "follow", "Follow your friends to see their news here.", true, "quests/feed_follow_friends");
 			add("JoinGuildTip", "tip", "guild", "Join a guild to share news with it.", false, "quests/feed_join_guild");
+			// The other types GameFeedElement.Setup compares every entry with (ProtoFeedType's named types),
+			// each in a category of its own, as IsSubcategoryOf matches on the category; AvengeRequest in
+			// the "attack" category of AR_UnAvenged and AR_Avenged (BattleJobs.cs), which
+			// GameFeedElement.SetupAvengeRequest shows as avenge requests.
+			add("SendGift", "gift", "", "{0} sent a gift.", false, null);
+			add("BattleResults", "battle_result", "", "{0} fought a battle.", false, null);
+			add("ConnectionChange", "connection", "", "{0} made a new connection.", false, null);
+			add("GuildMembership", "guild_membership", "", "{0} joined a guild.", false, null);
+			add("GuildInvite", "guild_invite", "", "{0} was invited to a guild.", false, null);
+			add("AvengeRequest", "attack", "", "{0} asks to be avenged.", false, null);
 		}
 
 		/// <summary>

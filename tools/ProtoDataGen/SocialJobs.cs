@@ -1,6 +1,6 @@
-// The protos the social jobs need (the social dialog, its feeds, the shop categories it and the
-// resource widgets open): the social dialog's banner carousel, the feed types every feed entry is
-// compared with, and the shop categories looked up by name. Each body mirrors its class's Load.
+// The protos the social jobs need (the social dialog, the shop categories it and the resource widgets
+// open): the social dialog's banner carousel and the shop categories looked up by name (the feed types
+// every feed entry is compared with are in ServerJobs.cs). Each body mirrors its class's Load.
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace ProtoDataGen
@@ -18,17 +18,6 @@ namespace ProtoDataGen
 				b.Int((int)ProtoDialog.ProtoDialogType.Offer);
 				b.Int(100); // priority
 			});
-
-			// The feed types GameFeedElement.Setup compares every entry with (ProtoFeedType's named types),
-			// each in a category of its own, as IsSubcategoryOf matches on the category; AvengeRequest in
-			// the "attack" category of AR_UnAvenged and AR_Avenged (BattleJobs.cs), which
-			// GameFeedElement.SetupAvengeRequest shows as avenge requests.
-			f.Add("feedtypes", "SendGift", b => WriteFeedType(b, "gift", "", "{0} sent a gift.", 12));
-			f.Add("feedtypes", "BattleResults", b => WriteFeedType(b, "battle_result", "", "{0} fought a battle.", 13));
-			f.Add("feedtypes", "ConnectionChange", b => WriteFeedType(b, "connection", "", "{0} made a new connection.", 14));
-			f.Add("feedtypes", "GuildMembership", b => WriteFeedType(b, "guild_membership", "", "{0} joined a guild.", 15));
-			f.Add("feedtypes", "GuildInvite", b => WriteFeedType(b, "guild_invite", "", "{0} was invited to a guild.", 16));
-			f.Add("feedtypes", "AvengeRequest", b => WriteFeedType(b, "attack", "", "{0} asks to be avenged.", 17));
 
 			// ProtoShopCategory.Load: name, description, priority, hidden, hint icon. The categories
 			// ShopDialog opens by name (a tab each): specials with no category while the FTUE runs
