@@ -50,6 +50,15 @@ namespace Game.Tests
 			shop.TabPanel = GameHost.Child<RectTransform>(shop, "TabPanel");
 			shop.ShopItemScrollPanel = GameHost.Child<BFScrollPanel>(shop, "ShopItemScrollPanel");
 			shop.CategoryHintText = GameHost.Child<TextMeshProUGUI>(shop, "CategoryHintText");
+			shop.ShopItemScrollPanel.ItemPrefab = ShopItemPrefab();
+			shop.Setup(new ShopDialog.SetupState { Category = (ProtoShopCategory)ProtoShopCategory.ResourcesCategory.Proto }, () => shop.PreShow(shop.Show));
+			Assert.True(GameHost.RunUntil(() => shop.IsShowing, 60));
+			return shop;
+		}
+
+		/// <summary>The shop's row prefab (ShopItem): its name, image, cost, quantity and fade-in.</summary>
+		internal static GameObject ShopItemPrefab()
+		{
 			var prefab = new GameObject("ShopItem");
 			prefab.SetActive(false);
 			var row = prefab.AddComponent<ShopItem>();
@@ -60,10 +69,7 @@ namespace Game.Tests
 			row.Quantity = GameHost.Child<TextMeshProUGUI>(row, "Quantity");
 			row.FadeIn = prefab.AddComponent<BFFadeIn>();
 			row.FadeIn.CanvasGroup = prefab.AddComponent<CanvasGroup>();
-			shop.ShopItemScrollPanel.ItemPrefab = prefab;
-			shop.Setup(new ShopDialog.SetupState { Category = (ProtoShopCategory)ProtoShopCategory.ResourcesCategory.Proto }, () => shop.PreShow(shop.Show));
-			Assert.True(GameHost.RunUntil(() => shop.IsShowing, 60));
-			return shop;
+			return prefab;
 		}
 
 		[Fact]

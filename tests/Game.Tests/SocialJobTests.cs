@@ -12,7 +12,8 @@ namespace Game.Tests
 {
 	/// <summary>
 	/// The social jobs from builder mode: the social dialog's home feed and banner, its daily rewards
-	/// tab, and the shop as the overlay, the gems widget and the friends tab open it. The dialogs'
+	/// tab, and the shop as the overlay, the gems widget and the friends tab open it, with the purchase
+	/// of a specials, a card pack and a connection slots row. The dialogs'
 	/// prefabs are not here: each is built with the fields its prefab holds; the shop's stands in the
 	/// Resources path UIManager loads it from.
 	/// </summary>
@@ -102,18 +103,77 @@ namespace Game.Tests
 		/// </summary>
 		static void ShopDialogPrefab()
 		{
-			Transform prefabs = Prefabs();
-			var tab = Child<BFTabButton>(prefabs, "TabPrefab");
+			var tab = Child<BFTabButton>(Prefabs(), "TabPrefab");
 			tab.Text = Child<TextMeshProUGUI>(tab, "Text");
 			tab.SelectedArrow = Child<RectTransform>(tab, "SelectedArrow", false).gameObject;
-			var dialog = new GameObject("ShopDialog", typeof(RectTransform));
-			dialog.transform.SetParent(prefabs, false);
-			var shop = dialog.AddComponent<ShopDialog>();
+			var shop = DialogPrefab<ShopDialog>("UI/Shop/ShopDialog");
 			shop.TabPrefab = tab.gameObject;
 			shop.TabPanel = Child<RectTransform>(shop, "TabPanel");
 			shop.ShopItemScrollPanel = Child<BFScrollPanel>(shop, "ShopItemScrollPanel");
 			shop.CategoryHintText = Child<TextMeshProUGUI>(shop, "CategoryHintText");
-			Resources.Register("UI/Shop/ShopDialog", dialog);
+			shop.ShopItemScrollPanel.ItemPrefab = ServerJobTests.ShopItemPrefab();
+		}
+
+		/// <summary>A dialog's prefab (a RectTransform root, as UIManager parents it) at the path UIManager loads it from.</summary>
+		static T DialogPrefab<T>(string path) where T : DialogBase
+		{
+			var dialog = new GameObject(typeof(T).Name, typeof(RectTransform));
+			dialog.transform.SetParent(Prefabs(), false);
+			Resources.Register(path, dialog);
+			return dialog.AddComponent<T>();
+		}
+
+		/// <summary>
+		/// The PurchaseConfirmationDialog prefab (UI/Shop/PurchaseConfirmationDialog, pushed by ShopItem.OnClick),
+		/// with what it holds: title, description, result message, the purchase button (its label, background
+		/// and cost), the result effect and stamp, the fader.
+		/// </summary>
+		static void PurchaseConfirmationDialogPrefab()
+		{
+			var dialog = DialogPrefab<PurchaseConfirmationDialog>("UI/Shop/PurchaseConfirmationDialog");
+			dialog.Title = Child<TextMeshProUGUI>(dialog, "Title");
+			dialog.Description = Child<TextMeshProUGUI>(dialog, "Description");
+			dialog.ResultMessage = Child<TextMeshProUGUI>(dialog, "ResultMessage");
+			dialog.PurchaseButton = Child<Image>(dialog, "PurchaseButton").gameObject.AddComponent<BFResourceButton>();
+			Child<TextMeshProUGUI>(dialog.PurchaseButton, "Text");
+			dialog.PurchaseButton.gameObject.AddComponent<CostText>().Text = Child<TextMeshProUGUI>(dialog.PurchaseButton, "Cost");
+			dialog.ResultFX = Child<RectTransform>(dialog, "ResultFX", false).gameObject;
+			dialog.ResultSlam = Child<BF3DSlam>(dialog, "ResultSlam");
+			dialog.Fader = dialog.gameObject.AddComponent<BFFadeIn>();
+			dialog.Fader.CanvasGroup = dialog.gameObject.AddComponent<CanvasGroup>();
+		}
+
+		/// <summary>The MessageBox prefab (UI/GeneralDialogs/MessageBox): title, message, and its two button groups.</summary>
+		static void MessageBoxPrefab()
+		{
+			var box = DialogPrefab<MessageBox>("UI/GeneralDialogs/MessageBox");
+			box.Title_TMP = Child<TextMeshProUGUI>(box, "Title");
+			box.Message_TMP = Child<TextMeshProUGUI>(box, "Message");
+			box.CheckOnly = Child<RectTransform>(box, "CheckOnly").gameObject;
+			box.CheckAndX = Child<RectTransform>(box, "CheckAndX").gameObject;
+			Child<RectTransform>(box.CheckAndX.transform, "OKButton");
+			Child<RectTransform>(box.CheckAndX.transform, "CancelButton");
+		}
+
+		/// <summary>The rows the shown shop lists on its current tab.</summary>
+		static ShopItem[] ShopRows()
+		{
+			return UIManager.Instance.GetTopDialog<ShopDialog>().ShopItemScrollPanel.GetChildren().Select(r => r.GetComponent<ShopItem>()).ToArray();
+		}
+
+		/// <summary>ShopItem.OnClick on the row: the purchase confirmation UIManager shows for it.</summary>
+		static PurchaseConfirmationDialog Confirm(ShopItem row)
+		{
+			row.OnClick();
+			Assert.True(GameHost.RunUntil(() => UIManager.Instance.GetTopDialog<PurchaseConfirmationDialog>() != null && UIManager.Instance.GetTopDialog<PurchaseConfirmationDialog>().IsShowing, 300), "no confirmation");
+			PurchaseConfirmationDialog confirm = UIManager.Instance.GetTopDialog<PurchaseConfirmationDialog>();
+			Assert.Equal(row.Name.text, confirm.Title.text);
+			return confirm;
+		}
+
+		static int Amount(RTSResource resource)
+		{
+			return Anvil.BuilderSim.GetResourceAmount(resource).ToInt();
 		}
 
 		/// <summary>Waits for UIManager to show the pushed shop; its tabs' names, and the selected one's.</summary>
@@ -172,25 +232,69 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void OverlayOpensTheShopOnSpecialsDuringTheFtueAndOnCardPacksAfterIt()
+		public void OverlaySellsTheSpecialsRowOnlyDuringTheFtue()
 		{
 			GameHost.Boot();
 			ShopDialogPrefab();
+			PurchaseConfirmationDialogPrefab();
+			GameHost.Give(RTSResource.gems, 5);
+			int gems = Amount(RTSResource.gems), wood = Amount(RTSResource.wood);
 			// The overlay is not shown here: its shop button's handler reads none of its fields.
 			var overlay = Child<BuilderOverlay>(Prefabs(), "BuilderOverlay");
 			string selected;
 
+			// During the FTUE the shop opens on the specials, with the FTUE-only row; its purchase pays and grants.
 			overlay.OnPandoraClick();
 			Assert.Equal(sShopTabs, ShopTabs(out selected));
 			Assert.Equal("Specials", selected);
+			PurchaseConfirmationDialog confirm = Confirm(Assert.Single(ShopRows()));
+			Assert.Equal("Starter Wood", confirm.Title.text);
+			confirm.OnClickPurchase();
+			GameHost.WaitForUploads();
+			Assert.Equal(gems - 5, Amount(RTSResource.gems));
+			Assert.Equal(wood + 500, Amount(RTSResource.wood));
+			Assert.Equal("Purchase Successful! Enjoy!", confirm.ResultMessage.text);
 
-			// Again: the shop closes; after the FTUE it opens on the card packs.
+			// Again: the shop closes; after the FTUE it opens on the card packs, and the specials have no row.
 			overlay.OnPandoraClick();
 			Assert.False(UIManager.Instance.IsDialogOnStack<ShopDialog>());
 			GameHost.CompleteFTUE();
 			overlay.OnPandoraClick();
 			Assert.Equal(sShopTabs, ShopTabs(out selected));
 			Assert.Equal("Card Packs", selected);
+			UIManager.Instance.GetTopDialog<ShopDialog>().TabPanel.GetComponentsInChildren<BFTabButton>().First(t => t.Text.text == "Specials").OnPointerClick(null);
+			Assert.Empty(ShopRows());
+		}
+
+		[Fact]
+		public void CardPackRowGrantsCardsAndShowsThemOrOffersGems()
+		{
+			GameHost.Boot();
+			ShopDialogPrefab();
+			PurchaseConfirmationDialogPrefab();
+			GameHost.CompleteFTUE();
+			Assert.True(GameHost.Run(new DebugModifyResourcesCommand(RTSResource.gems, 20, ModifyOperation.Set, true)));
+			Func<int> packCards = () => Anvil.BuilderSim.CardManager.CardInventory.Values.Count(c => c.Proto.Name == "hoplite" || c.Proto.Name == "archer");
+			int cards = packCards();
+
+			// After the FTUE the overlay opens the shop on the card packs: the pack's purchase rolls its table
+			// twice, and builder mode shows the cards.
+			Child<BuilderOverlay>(Prefabs(), "BuilderOverlay").OnPandoraClick();
+			string selected;
+			ShopTabs(out selected);
+			Assert.Equal("Card Packs", selected);
+			PurchaseConfirmationDialog confirm = Confirm(Assert.Single(ShopRows()));
+			Assert.Equal("Card Pack", confirm.Title.text);
+			confirm.OnClickPurchase();
+			Assert.True(GameHost.RunUntil(() => UIManager.Instance.IsDialogOnStack<ChestRewardDialog>(), 600), "no card pack shown");
+			GameHost.WaitForUploads();
+			Assert.Equal(0, Amount(RTSResource.gems));
+			Assert.Equal(cards + 2, packCards());
+
+			// With no gems left the purchase is refused, and the gem offer opens instead.
+			confirm.OnClickPurchase();
+			Assert.True(GameHost.RunUntil(() => UIManager.Instance.IsDialogOnStack<GemUseDialog>(), 60));
+			Assert.Equal(cards + 2, packCards());
 		}
 
 		[Fact]
@@ -210,17 +314,42 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void FriendsAddSlotsOpensTheShopOnSocial()
+		public void FriendsAddSlotsSellsConnectionSlotsUpToTheRanksLimit()
 		{
 			GameHost.Boot();
 			ShopDialogPrefab();
+			PurchaseConfirmationDialogPrefab();
+			MessageBoxPrefab();
+			GameHost.CompleteFTUE();
+			GameHost.Give(RTSResource.gems, 40);
+			RTSBuilderSim sim = Anvil.BuilderSim;
+			int slots = sim.ConnectionSlots, gems = Amount(RTSResource.gems);
+			ProtoPlayerRank rank = sim.PlayerRank;
+			Assert.Equal(slots, rank.ConnectionSlots);
 			// The friends tab's button: its handler reads none of the dialog's fields.
 			var social = Child<SocialDialog>(Prefabs(), "SocialDialog");
 
+			// The social row raises the slots by its quantity.
 			social.OnFriendsAddSlotsClicked();
 			string selected;
 			ShopTabs(out selected);
 			Assert.Equal("Social", selected);
+			PurchaseConfirmationDialog confirm = Confirm(Assert.Single(ShopRows()));
+			confirm.OnClickPurchase();
+			GameHost.WaitForUploads();
+			Assert.Equal(slots + 3, sim.ConnectionSlots);
+			Assert.Equal(gems - 20, Amount(RTSResource.gems));
+
+			// Another would pass the rank's limit: the box says so, and confirming adds only the slots left.
+			confirm.OnClickPurchase();
+			Assert.True(GameHost.RunUntil(() => UIManager.Instance.GetTopDialog<MessageBox>() != null && UIManager.Instance.GetTopDialog<MessageBox>().IsShowing, 300), "no box");
+			MessageBox box = UIManager.Instance.GetTopDialog<MessageBox>();
+			Assert.Equal("Are you sure?", box.Title_TMP.text);
+			Assert.Equal("You will only receive 2 connection slots as you already have 8/10", box.Message_TMP.text);
+			box.OnClick(box.CheckAndX.transform.Find("OKButton").gameObject);
+			GameHost.WaitForUploads();
+			Assert.Equal(rank.ConnectionSlots + rank.PurchasableConnectionSlots, sim.ConnectionSlots);
+			Assert.Equal(gems - 40, Amount(RTSResource.gems));
 		}
 	}
 }
