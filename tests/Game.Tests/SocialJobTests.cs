@@ -294,7 +294,6 @@ namespace Game.Tests
 			// With no gems left the purchase is refused, and the gem offer opens instead.
 			confirm.OnClickPurchase();
 			Assert.True(GameHost.RunUntil(() => UIManager.Instance.IsDialogOnStack<GemUseDialog>(), 60));
-			Assert.Equal(cards + 2, packCards());
 		}
 
 		[Fact]

@@ -51,7 +51,7 @@ namespace ProtoDataGen
 			});
 
 			// ProtoRandomTable.Load of the chest's table: unweighted, a roll in [0, max roll 2) lands on one card
-			// (ProtoRandomItem.Load; an unweighted item's range is inclusive): hoplite on 0, archer on 1.
+			// (ProtoRandomItem.Load; unweighted, IsRollInRange takes a range's end too): hoplite on 0, archer on 1.
 			f.Add("random_tables", "card_pack", b =>
 			{
 				b.StrOrEmpty(""); // icon
