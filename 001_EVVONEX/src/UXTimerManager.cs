@@ -35,13 +35,16 @@ public sealed class UXTimerManager
     }
 
     /// <summary>
-    /// Cancels every pending timer without running it.
+    /// Cancels every pending timer without running it. Slots of stopped or running timers are null.
     /// </summary>
     public void StopAll()
     {
         for (int i = 0; i < mTimers.Count; i++)
         {
-            mTimers[i].Detach();
+            if (mTimers[i] != null)
+            {
+                mTimers[i].Detach();
+            }
         }
         for (int i = 0; i < mAdded.Count; i++)
         {

@@ -110,5 +110,21 @@ namespace Game.Tests
             Assert.Equal(new[] { "d", "c", "e", "f" }, fired);
             Assert.True(timers.Contains(b));
         }
+
+        [Fact]
+        public void UxTimerStoppedBetweenFramesIsSkippedByStopAll()
+        {
+            var timers = new UXTimerManager();
+            var fired = new List<string>();
+            UXTimer summon = timers.DelayedCall(10f, t => fired.Add("summon"));
+            timers.DelayedCall(10f, t => fired.Add("other"));
+            timers.Update();                                         // both wait in the list
+
+            summon.Stop();                                           // RTSBuildModeUX stops a summon timer,
+            timers.StopAll();                                        // then RTSBaseModeUX.Cleanup stops the rest
+            timers.DelayedCall(0f, t => fired.Add("next"));
+            timers.Update();
+            Assert.Equal(new[] { "next" }, fired);
+        }
     }
 }
