@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: MonoBehaviour, the base of scripts. The engine loop (Engine.cs)
-// sends it Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy and the application
-// messages, found by name as Unity does; this file holds coroutines and Invoke.
+// sends it Awake, OnEnable, Start, Update, LateUpdate, OnDisable and OnDestroy, found by name as Unity
+// does; this file holds coroutines and Invoke.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, float> mFloats = new Dictionary<int, float>();
         private readonly Dictionary<int, int> mInts = new Dictionary<int, int>();
-        private readonly Dictionary<int, bool> mBools = new Dictionary<int, bool>();
         private readonly List<AnimatorControllerParameter> mSetParameters = new List<AnimatorControllerParameter>();
         private readonly Dictionary<int, float> mLayerWeights = new Dictionary<int, float>();
 
@@ -70,11 +69,11 @@ namespace UnityEngine
         }
 
         public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
-        public void SetBool(int id, bool value) { mBools[id] = value; Remember(id, AnimatorControllerParameterType.Bool); }
+        public void SetBool(int id, bool value) { Remember(id, AnimatorControllerParameterType.Bool); }
 
-        /// <summary>A trigger is a bool that stays set until reset (no transitions consume it here).</summary>
+        /// <summary>A trigger is only listed as a parameter: nothing reads bools or triggers back.</summary>
         public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
-        public void SetTrigger(int id) { mBools[id] = true; Remember(id, AnimatorControllerParameterType.Trigger); }
+        public void SetTrigger(int id) { Remember(id, AnimatorControllerParameterType.Trigger); }
 
         public float GetLayerWeight(int layerIndex)
         {

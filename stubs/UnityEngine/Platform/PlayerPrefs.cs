@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: PlayerPrefs, kept in a file whose path the host sets
-// (Engine.PlayerPrefsPath). Read on first use; written by Save(), on pause and on quit.
+// (Engine.PlayerPrefsPath). Read on first use; written by Save() and when the process exits.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -288,16 +288,8 @@ namespace UnityEngine
 	/// <summary>A bundle of assets. The engine's bundle files are not read, so a bundle holds no assets.</summary>
 	public class AssetBundle : Object
 	{
-		readonly List<Object> m_Assets = new List<Object>();
-
 		public Object LoadAsset(string name, Type type)
 		{
-			string shortName = Path.GetFileNameWithoutExtension(name ?? "");
-			foreach (Object o in m_Assets)
-			{
-				if (o != null && type.IsInstanceOfType(o) && (string.Equals(o.name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(o.name, shortName, StringComparison.OrdinalIgnoreCase)))
-					return o;
-			}
 			return null;
 		}
 
@@ -309,33 +301,22 @@ namespace UnityEngine
 		public AssetBundleRequest LoadAssetAsync(string name, Type type)
 		{
 			AssetBundleRequest r = new AssetBundleRequest();
-			Object o = LoadAsset(name, type);
-			r.m_AllAssets = o != null ? new[] { o } : new Object[0];
 			Engine.CompleteNextFrame(r);
 			return r;
 		}
 
 		public T[] LoadAllAssets<T>() where T : Object
 		{
-			List<T> list = new List<T>();
-			foreach (Object o in m_Assets)
-			{
-				T t = o as T;
-				if (t != null)
-					list.Add(t);
-			}
-			return list.ToArray();
+			return new T[0];
 		}
 	}
 
-	/// <summary>An asynchronous load from an AssetBundle.</summary>
+	/// <summary>An asynchronous load from an AssetBundle: a bundle holds no assets, so it finds none.</summary>
 	public class AssetBundleRequest : AsyncOperation
 	{
-		internal Object[] m_AllAssets = new Object[0];
-
 		public Object asset
 		{
-			get { return m_AllAssets.Length > 0 ? m_AllAssets[0] : null; }
+			get { return null; }
 		}
 	}
 }
