@@ -1,9 +1,10 @@
 // The host's part that Unity plays for the game: point the engine stand-in at the game's Resources
 // folder and a PlayerPrefs file, create the scene's root objects with the game's own components
-// (Anvil; UIManager with ToasterManager, FlyOffManager and the hack sprites, its uGUI node, the quest toaster, the tooltips, the spinner and the
-// LoadingScreen the scene assigns) and the audio controller prefabs the boot loads from Resources,
-// then run the engine's frames. The game does the rest: it reads its config, signs in,
-// logs in to the server at config's appUrl (start the server stand-in first) and enters builder mode.
+// (Anvil; UIManager with ToasterManager, FlyOffManager and the hack sprites, its uGUI node, the quest toaster,
+// the tooltips, the spinner, the chat, the quest arrows' canvas and the LoadingScreen the scene assigns) and the
+// audio controller prefabs the boot loads from Resources, then run the engine's frames. The game does the rest:
+// it reads its config, signs in, logs in to the server at config's appUrl (start the server stand-in first) and
+// enters builder mode.
 //
 // usage: Player [FRAMES] [--prefs FILE] [--unpaced] [--require-builder]
 //   FRAMES             frames to run (default 600, at 60 frames a second of real time unless --unpaced)

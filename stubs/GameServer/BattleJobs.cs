@@ -32,7 +32,6 @@ namespace GameServer
 			/// <summary>The defender's feed entry of a lost defence, while it can still be avenged.</summary>
 			public string FeedId;
 			public bool AvengeTaken;
-			public long Posted;
 		}
 
 		/// <summary>The ratings this server keeps: everyone at the client's neutral one (sent scaled by one hundred).</summary>
@@ -109,7 +108,6 @@ namespace GameServer
 				Avenged = battle.IsAvenge ? battle.OriginalDefender : -1,
 				ReplayKey = SimulationReplay.CalculateReplayKey(summary.StartTime, me, defender),
 				ReplayStream = replay.SerializeToBase64(),
-				Posted = NowMs(),
 				Record = new Dictionary<string, object>
 				{
 					{ "def", new Dictionary<string, object> { { "bfid", defender }, { "name", NameOf(defender) }, { "trophy_dt", (long)battle.OpponentData.GetDefenderTrophyDelta(summary.DamagePercent) } } },

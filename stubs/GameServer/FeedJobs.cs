@@ -139,43 +139,40 @@ namespace GameServer
 			return new Dictionary<string, object> { { "key", key }, { "feed", entries } };
 		}
 
-		/// <summary>The feed requests; null for a path this file does not serve.</summary>
+		/// <summary>The feed requests (AnswerServerJobs holds sLock); null for a path this file does not serve.</summary>
 		static object AnswerFeedJobs(string path, long me, Dictionary<string, string> fields)
 		{
-			lock (sLock)
+			GuildEntry guild = GuildOf(me);
+			IEnumerable<long> mates = guild != null ? guild.Members.Keys : Enumerable.Empty<long>();
+			switch (path)
 			{
-				GuildEntry guild = GuildOf(me);
-				IEnumerable<long> mates = guild != null ? guild.Members.Keys : Enumerable.Empty<long>();
-				switch (path)
-				{
-					case "/game/feed":
-						return FeedAnswer(FeedOf(mates.Concat(FollowedBy(me)).Append(me), me));
-					case "/game/feed/connections":
-						return FeedAnswer(FeedOf(FollowedBy(me), me));
-					case "/game/feed/guild":
-						return FeedAnswer(FeedOf(mates, me));
-					case "/game/feed/timeline/user/get":
-						return FeedOf(new[] { LongField(fields, "bfid") }, me);
-					case "/game/feed/timeline/guild/get":
-						GuildEntry of;
-						if (!sGuilds.TryGetValue(LongField(fields, "gid"), out of))
-							return Error("NoGuild");
-						return FeedOf(of.Members.Keys, me);
-					case "/game/feed/feedback/user/get":
-					case "/game/feed/feedback/guild/get":
-						FeedEntry entry = sFeed.FirstOrDefault(e => e.Id == Field(fields, "entry") && e.Owner == LongField(fields, "owner"));
-						if (entry == null)
-							return Error("NoEntry");
-						string type = Field(fields, "type");
-						long size = Field(fields, "size") == null ? long.MaxValue : Math.Max(0, LongField(fields, "size"));
-						return Enumerable.Reverse(entry.Responses).Where(r => type == null || r.Type == type).Take((int)Math.Min(size, int.MaxValue))
-							.Select(r => (object)new Dictionary<string, object>
-							{
-								{ "bfid", r.Bfid }, { "name", NameOf(r.Bfid) }, { "type", r.Type }, { "msg", r.Message }, { "created", r.Created },
-							}).ToList();
-					default:
-						return null;
-				}
+				case "/game/feed":
+					return FeedAnswer(FeedOf(mates.Concat(FollowedBy(me)).Append(me), me));
+				case "/game/feed/connections":
+					return FeedAnswer(FeedOf(FollowedBy(me), me));
+				case "/game/feed/guild":
+					return FeedAnswer(FeedOf(mates, me));
+				case "/game/feed/timeline/user/get":
+					return FeedOf(new[] { LongField(fields, "bfid") }, me);
+				case "/game/feed/timeline/guild/get":
+					GuildEntry of;
+					if (!sGuilds.TryGetValue(LongField(fields, "gid"), out of))
+						return Error("NoGuild");
+					return FeedOf(of.Members.Keys, me);
+				case "/game/feed/feedback/user/get":
+				case "/game/feed/feedback/guild/get":
+					FeedEntry entry = sFeed.FirstOrDefault(e => e.Id == Field(fields, "entry") && e.Owner == LongField(fields, "owner"));
+					if (entry == null)
+						return Error("NoEntry");
+					string type = Field(fields, "type");
+					long size = Field(fields, "size") == null ? long.MaxValue : Math.Max(0, LongField(fields, "size"));
+					return Enumerable.Reverse(entry.Responses).Where(r => type == null || r.Type == type).Take((int)Math.Min(size, int.MaxValue))
+						.Select(r => (object)new Dictionary<string, object>
+						{
+							{ "bfid", r.Bfid }, { "name", NameOf(r.Bfid) }, { "type", r.Type }, { "msg", r.Message }, { "created", r.Created },
+						}).ToList();
+				default:
+					return null;
 			}
 		}
 	}

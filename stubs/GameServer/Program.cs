@@ -1,8 +1,10 @@
 // Stand-in for the game's server: a plain HTTP server on 127.0.0.1 that answers the requests the client
 // sends (RTSSession.cs, RequestManager.cs) with well-formed JSON built from what it was sent. It keeps no
 // game rules of its own: a new player's state is made by the game's own builder sim from the shipped
-// proto data, uploaded commands are accepted as they come, and what it keeps (accounts, sessions, the
-// player's state) lives in memory for the run.
+// proto data, uploaded commands are read back with the game's own serializer (a batch that does not read
+// back is refused with InvalidCommands) and not simulated, and what it keeps (accounts, sessions, the
+// player's state, and the stores of the job files: chat, mail, names, follows, guilds, purchase tickets,
+// feeds, attack records and replays) lives in memory for the run.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -133,7 +135,10 @@ namespace GameServer
 			{
 				int eq = pair.IndexOf('=');
 				string key = WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq));
-				AddField(fields, key, eq < 0 ? "" : WebUtility.UrlDecode(pair.Substring(eq + 1)));
+				string value = eq < 0 ? "" : WebUtility.UrlDecode(pair.Substring(eq + 1));
+				// A repeated form field (AddFields, e.g. bfids, msgids) keeps every value, one a line.
+				string previous;
+				fields[key] = fields.TryGetValue(key, out previous) ? previous + "\n" + value : value;
 			}
 		}
 
@@ -184,7 +189,9 @@ namespace GameServer
 				case "/game/simulate":
 				case "/game/simulate/server":
 				case "/game/guild/war_simulate":
-					// The uploaded commands are accepted; they were made for the data version the session was given.
+					// The uploaded commands must be made for the data version the session was given and read back
+					// with the game's own serializer (ReadCommands), else InvalidCommands; they are not simulated,
+					// the job files keep what they need of them (AnswerCommands).
 					if (Field(fields, "protodata_app_version") != sProtoDataVersion)
 						return Error("InvalidProtodataVersion");
 					if (Field(fields, "commands") == null)

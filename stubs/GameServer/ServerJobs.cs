@@ -1,7 +1,7 @@
 // Stand-in for the game server's social side and its store checks (the requests of RTSSession's
 // Chat, Mail, Feeds, Social, Following, Guilds, IAP, player name and leaderboard regions, and the
 // chat server at create_session's "chat" url). It is a plain store: it keeps in memory what the
-// clients send (chat lines, mail, feedback, names, follows, guilds, purchase tickets) and answers
+// clients send (chat lines, mail, names, follows, guilds, purchase tickets) and answers
 // from it, in the shapes the client reads (ChatManagerUX, MailManagerUX, FollowerManagerUX,
 // GuildManagerUX, UserInfo.CreateFrom, LeaderboardDialog). Server-first commands are read with the
 // game's own serializer: a guild creation makes the guild, a gift is delivered as mail to the
@@ -60,20 +60,12 @@ namespace GameServer
 
 		static readonly Dictionary<string, List<Dictionary<string, object>>> sChat = new Dictionary<string, List<Dictionary<string, object>>>();
 		static readonly List<MailEntry> sMail = new List<MailEntry>();
-		static readonly List<Dictionary<string, object>> sFeedback = new List<Dictionary<string, object>>();
 		static readonly Dictionary<long, string> sNames = new Dictionary<long, string>();
 		static readonly Dictionary<long, HashSet<long>> sFollows = new Dictionary<long, HashSet<long>>();
 		static readonly Dictionary<long, GuildEntry> sGuilds = new Dictionary<long, GuildEntry>();
 		static readonly Dictionary<string, Ticket> sTickets = new Dictionary<string, Ticket>();
 		static long sNextMailId;
 		static long sNextGid = 100;
-
-		/// <summary>A repeated form field (AddFields, e.g. bfids, msgids) keeps every value, one a line.</summary>
-		static void AddField(Dictionary<string, string> fields, string key, string value)
-		{
-			string previous;
-			fields[key] = fields.TryGetValue(key, out previous) ? previous + "\n" + value : value;
-		}
 
 		static string[] Fields(Dictionary<string, string> fields, string name)
 		{
@@ -287,7 +279,6 @@ namespace GameServer
 					case "/game/inbox/feedback":
 						if (Field(fields, "msg") == null)
 							return Error("EmptyMessage");
-						sFeedback.Add(new Dictionary<string, object> { { "bfid", me }, { "msg", Field(fields, "msg") }, { "sent", NowMs() } });
 						return new Dictionary<string, object>();
 					case "/game/system/get":
 						return sMail.Where(x => x.To == me && x.From == 0).Select(MailJson).Cast<object>().ToList();
@@ -469,27 +460,24 @@ namespace GameServer
 			}
 		}
 
-		/// <summary>/game/generate_purchase_ticket and /game/verify_receipt.</summary>
+		/// <summary>/game/generate_purchase_ticket and /game/verify_receipt (AnswerServerJobs holds sLock).</summary>
 		static object AnswerPurchase(string path, long me, Dictionary<string, string> fields)
 		{
 			string product = Field(fields, "product_id");
-			lock (sLock)
+			if (path == "/game/generate_purchase_ticket")
 			{
-				if (path == "/game/generate_purchase_ticket")
-				{
-					if (product == null)
-						return Error("MissingProduct");
-					string ticket = Guid.NewGuid().ToString("N");
-					sTickets[ticket] = new Ticket { Bfid = me, ProductId = product };
-					return new Dictionary<string, object> { { "purchase_ticket", ticket } };
-				}
-				Ticket issued;
-				if (!sTickets.TryGetValue(Field(fields, "transaction_id") ?? "", out issued) || issued.Bfid != me || issued.ProductId != product
-					|| issued.Verified || Field(fields, "receipt") == null)
-					return Error("InvalidReceipt");
-				issued.Verified = true;
-				return new Dictionary<string, object>();
+				if (product == null)
+					return Error("MissingProduct");
+				string ticket = Guid.NewGuid().ToString("N");
+				sTickets[ticket] = new Ticket { Bfid = me, ProductId = product };
+				return new Dictionary<string, object> { { "purchase_ticket", ticket } };
 			}
+			Ticket issued;
+			if (!sTickets.TryGetValue(Field(fields, "transaction_id") ?? "", out issued) || issued.Bfid != me || issued.ProductId != product
+				|| issued.Verified || Field(fields, "receipt") == null)
+				return Error("InvalidReceipt");
+			issued.Verified = true;
+			return new Dictionary<string, object>();
 		}
 
 		/// <summary>

@@ -14,8 +14,8 @@ namespace ProtoDataGen
 	{
 		const int cSummonManaCost = 2;
 
-		/// <summary>Per unit (by its ux name): the abilities it fights with and its summon ability, read by WriteUnit.</summary>
-		static readonly Dictionary<string, KeyValuePair<string[], string>> sUnitAbilities = new Dictionary<string, KeyValuePair<string[], string>>();
+		/// <summary>The units (by ux name) that fight with their "_attack" ability and are played by their "_summon" one, read by WriteUnit.</summary>
+		static readonly HashSet<string> sUnitAbilities = new HashSet<string>();
 
 		static partial void DefineBattleJobs(ProtoFile f)
 		{
@@ -26,7 +26,7 @@ namespace ProtoDataGen
 				f.Add("ability_ux", name + "_summon", b => WriteAbilityUx(b, "Deploy", "Sends a squad to battle."));
 				f.Add("abilities", name + "_attack", b => WriteAttackAbility(b, name + "_attack", name, 10));
 				f.Add("abilities", name + "_summon", b => WriteSummonAbility(b, name + "_summon", name, 3, cSummonManaCost));
-				sUnitAbilities[name] = new KeyValuePair<string[], string>(new[] { "abilities/" + name + "_attack" }, "abilities/" + name + "_summon");
+				sUnitAbilities.Add(name);
 			}
 
 			// The feed entries of a defence the attacker won (AttackRecordManager.ProcessDefense), and of
@@ -66,11 +66,10 @@ namespace ProtoDataGen
 		/// <summary>ProtoUnit.Load's AbilityIds list and SummonAbility reference for the unit of this ux name.</summary>
 		static void WriteUnitAbilities(Body b, string ux)
 		{
-			KeyValuePair<string[], string> abilities;
-			if (sUnitAbilities.TryGetValue(ux, out abilities))
+			if (sUnitAbilities.Contains(ux))
 			{
-				b.Refs(abilities.Key);
-				b.Ref(abilities.Value);
+				b.Refs("abilities/" + ux + "_attack");
+				b.Ref("abilities/" + ux + "_summon");
 			}
 			else
 			{
@@ -97,7 +96,7 @@ namespace ProtoDataGen
 		/// <summary>ProtoUnit.Load's activation cost, the mana its card costs in battle (CachedAbilityValues): its summon's cost.</summary>
 		static int UnitActivationCost(string ux)
 		{
-			return sUnitAbilities.ContainsKey(ux) ? cSummonManaCost : 0;
+			return sUnitAbilities.Contains(ux) ? cSummonManaCost : 0;
 		}
 
 		/// <summary>ProtoAbilityUx.Load.</summary>

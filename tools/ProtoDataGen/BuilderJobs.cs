@@ -29,7 +29,7 @@ namespace ProtoDataGen
 			AddJobBuilding(f, "house", "House", "house", 2, 2, "foundation_plot", "buildings/house_2", true, Tag("Building"));
 			// The house at its second star: the same card, the next building of its upgrade chain.
 			f.Add("building_ux", "house_2", b => WriteBuildingUx(b, "Buildings/house_2"));
-			f.Add("buildings", "house_2", b => WriteJobBuilding(b, "house_2", "house", 2, 2, "foundation_plot", null, "cards/house", 2));
+			f.Add("buildings", "house_2", b => WriteBuilding(b, "house_2", "house", 2, 2, null, 2, null, "curves/xp_house", "foundation_plot", "cards/house"));
 			f.Add("units", "house_2", b => WriteUnit(b, "house_2", "house_2", "house", "building", false, "house", "health_building", null, Tag("Building")));
 
 			AddCurve(f, "xp_house", 5, 5, 100);
@@ -39,28 +39,18 @@ namespace ProtoDataGen
 
 			// The gem prices (ProtoPropertyBag.Load: entries of key, kind, value): piecewise-linear
 			// tables keyed "0", "1", ... of seconds left / resource amount, and their gem costs.
-			AddIntBag(f, "gem_time_conversion_ranges", 60, 3600, 86400);
-			AddIntBag(f, "gem_time_conversion_costs", 1, 20, 260);
-			AddIntBag(f, "gem_gold_conversion_ranges", 100, 1000, 10000);
-			AddIntBag(f, "gem_gold_conversion_costs", 1, 10, 75);
-			AddIntBag(f, "gem_keys_conversion_ranges", 1, 10);
-			AddIntBag(f, "gem_keys_conversion_costs", 5, 40);
+			AddBag(f, "gem_time_conversion_ranges", "0", 60, "1", 3600, "2", 86400);
+			AddBag(f, "gem_time_conversion_costs", "0", 1, "1", 20, "2", 260);
+			AddBag(f, "gem_gold_conversion_ranges", "0", 100, "1", 1000, "2", 10000);
+			AddBag(f, "gem_gold_conversion_costs", "0", 1, "1", 10, "2", 75);
+			AddBag(f, "gem_keys_conversion_ranges", "0", 1, "1", 10);
+			AddBag(f, "gem_keys_conversion_costs", "0", 5, "1", 40);
 			// The wood a level-up fusion reckons per consumed card (FuseCardCommand.Execute): bag
 			// "Target_<stars of the card levelled>", entry "Input_<stars of the card consumed>".
 			for (int target = 1; target <= 3; target++)
-			{
-				int stars = target;
-				f.Add("properties", "Target_" + stars, b =>
-				{
-					b.Int(3);
-					for (int input = 1; input <= 3; input++)
-					{
-						b.Str("Input_" + input); b.Int(1); b.Int(10 * stars * input);
-					}
-				});
-			}
-			f.Add("properties", "gem_conversion_rates", b => { b.Int(1); b.Str("food_per_gem"); b.Int(1); b.Int(10); });
-			f.Add("properties", "food_refill_cost", b => { b.Int(1); b.Str("cost"); b.Int(1); b.Int(5); });
+				AddBag(f, "Target_" + target, "Input_1", 10 * target, "Input_2", 20 * target, "Input_3", 30 * target);
+			AddBag(f, "gem_conversion_rates", "food_per_gem", 10);
+			AddBag(f, "food_refill_cost", "cost", 5);
 
 			// On the homeworld: an expansion next to the gold mine's plot (so it is a fringe plot),
 			// and a house on its foundation.
@@ -68,33 +58,14 @@ namespace ProtoDataGen
 			sHomeworldJobPlacements.Add(Placed("house", 4, 28));
 		}
 
-		/// <summary>A property bag of integers keyed "0", "1", ... (entry kind 1 = Integer).</summary>
-		static void AddIntBag(ProtoFile f, string name, params int[] values)
-		{
-			f.Add("properties", name, b =>
-			{
-				b.Int(values.Length);
-				for (int i = 0; i < values.Length; i++)
-				{
-					b.Str(i.ToString());
-					b.Int(1);
-					b.Int(values[i]);
-				}
-			});
-		}
-
-		/// <summary>A building, its unit, look and card; withCard says whether the building names its card (a placed one gets a card then).</summary>
+		/// <summary>
+		/// A building, its unit, look and card; withCard says whether the building names its card (a placed one gets a card then).
+		/// Its xp curve: one same-star copy fused in levels the card to its top sublevel.
+		/// </summary>
 		static void AddJobBuilding(ProtoFile f, string name, string friendlyName, string family, int width, int height, string foundation, string upgradeTo, bool withCard, params int[] tags)
 		{
 			AddBuildingProtos(f, name, friendlyName, family, "health_building",
-				b => WriteJobBuilding(b, name, family, width, height, foundation, upgradeTo, withCard ? "cards/" + name : null, 1), tags);
-		}
-
-		/// <summary>ProtoPlaceable.Load then ProtoBuilding.Load, with a foundation name, an upgrade and a card of one's choosing.</summary>
-		static void WriteJobBuilding(Body b, string name, string family, int width, int height, string foundation, string upgradeTo, string card, int stars)
-		{
-			// xp curve: one same-star copy fused in levels the card to its top sublevel
-			WriteBuilding(b, name, family, width, height, null, stars, upgradeTo, "curves/xp_house", foundation, new[] { "grid_zone_apps/land_grid_app" }, card);
+				b => WriteBuilding(b, name, family, width, height, null, 1, upgradeTo, "curves/xp_house", foundation, withCard ? "cards/" + name : null), tags);
 		}
 	}
 }

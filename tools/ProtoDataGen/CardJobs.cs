@@ -15,9 +15,9 @@ namespace ProtoDataGen
 			f.Add("unit_ux", "archer", b => WriteUnitUx(b, "Units/Archer"));
 			f.Add("units", "archer", b => WriteUnit(b, null, "archer", "infantry", "melee", true, "archer", "health_unit", "damage_unit", Tag("Mortal")));
 			f.Add("card_ux", "archer", b => WriteCardUx(b, "Archer", "A bowman."));
-			f.Add("cards", "archer", b => WriteCard(b, "archer", ProtoCardEffect.EffectType.Unit, "units/archer", "", false, (int)ProtoCard.Tags.unit, ProtoCard.ProtoCardTagBits.Battle_Pos));
+			f.Add("cards", "archer", b => WriteCard(b, "archer", ProtoCardEffect.EffectType.Unit, "units/archer", false, (int)ProtoCard.Tags.unit, ProtoCard.ProtoCardTagBits.Battle_Pos));
 			f.Add("card_ux", "firebomb", b => WriteCardUx(b, "Firebomb", "Burns once."));
-			f.Add("cards", "firebomb", b => WriteCard(b, "firebomb", ProtoCardEffect.EffectType.Unit, "units/archer", "", true, (int)ProtoCard.Tags.spell, ProtoCard.ProtoCardTagBits.Battle_Pos));
+			f.Add("cards", "firebomb", b => WriteCard(b, "firebomb", ProtoCardEffect.EffectType.Unit, "units/archer", true, (int)ProtoCard.Tags.spell, ProtoCard.ProtoCardTagBits.Battle_Pos));
 
 			// The god "hades" (RTSBuilderSim.GetCurrentGod: before the FTUE ends, a temple named "hades" is his, any other is Zeus's): his temple, his level and his signature card, the archer.
 			AddBuilding(f, "temple_hades", "Temple of Hades", "temple", 3, 3, "health_building", Tag("Temple"));
@@ -42,7 +42,7 @@ namespace ProtoDataGen
 			f.Add("shop_category", "boosts", b => { b.Str("Boosts"); b.Str("Favors of the gods."); b.Int(3); b.Bool(true); b.Str(""); });
 			f.Add("economic_boost", "boost_gold", b => { b.Fixed(3600); b.Str("gold"); b.Fixed(2); b.Ref("cards/boost_gold"); });
 			f.Add("card_ux", "boost_gold", b => WriteCardUx(b, "Golden Favor", "More gold for an hour."));
-			f.Add("cards", "boost_gold", b => WriteCard(b, "boost_gold", ProtoCardEffect.EffectType.Boost, "economic_boost/boost_gold", "", false, (int)ProtoCard.Tags.boost));
+			f.Add("cards", "boost_gold", b => WriteCard(b, "boost_gold", ProtoCardEffect.EffectType.Boost, "economic_boost/boost_gold", false, (int)ProtoCard.Tags.boost));
 			f.Add("shop_item", "boost_gold", b => WriteShopItem(b, "Golden Favor", "shop_category/boosts", (int)ProtoShopItem.ProtoShopItemType.boost,
 				(int)ProtoShopItem.ProtoShopRecipient.self, "cards/boost_gold", 1, (int)ProtoShopItem.ProtoShopItemCostType.resource, "resources/gems", 20, "",
 				"More gold for an hour.", true));

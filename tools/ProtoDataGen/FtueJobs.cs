@@ -23,13 +23,7 @@ namespace ProtoDataGen
 
 			// ProtoPropertyBag.Load: one entry "tips", kind 5 (a string list), read by TipOfTheDay.FadeIn
 			// (GetStringList("tips")) once the FTUE is complete.
-			f.Add("properties", "tips", b =>
-			{
-				b.Int(1);
-				b.Str("tips");
-				b.Int(5);
-				b.Strs("Upgrade your walls to keep raiders out of your town.");
-			});
+			AddBag(f, "tips", "tips", new[] { "Upgrade your walls to keep raiders out of your town." });
 		}
 
 		/// <summary>

@@ -11,19 +11,16 @@ namespace ProtoDataGen
 {
 	public static partial class Content
 	{
-		/// <summary>ProtoPropertyBag's entry kind of a string (EntryKind.String).</summary>
-		const int cBagString = 3;
-
 		static partial void DefineHudJobs(ProtoFile f)
 		{
 			// ProtoPropertyBag.Load: the string "text" the load screen shows when BattleOverlay.OnExitButtonClicked,
 			// BattleResultsDialog.OnResultDialogClicked/OnHomeButtonClicked and ReplayFinishedDialog.OnClickHome/
 			// OnClickContinue go back to the builder.
-			AddStringBag(f, "ui_load_screen_text", "text", "Returning to your city...");
+			AddBag(f, "ui_load_screen_text", "text", "Returning to your city...");
 
 			// ProtoPropertyBag.Load: the tooltip texts of BuilderOverlay.OnXPClick ("level"), OnLaurelClick
 			// ("laurels"), OnCitizensClick ("citizens") and of the social widget (ResourceWidgetAnvil.OnClick, "social").
-			AddStringBag(f, "ui_info_popups",
+			AddBag(f, "ui_info_popups",
 				"level", "Win battles and build to earn favor and rise in rank.",
 				"laurels", "Laurels are won in battles against other players.",
 				"citizens", "Your minions build and harvest for you.",
@@ -43,21 +40,6 @@ namespace ProtoDataGen
 				f.Add("unit_ux", unit, b => WriteUnitUx(b, "Units/" + unit));
 				f.Add("units", unit, b => WriteUnit(b, null, unit, "civilian", "civilian", false, null, null, null));
 			}
-		}
-
-		/// <summary>A property bag of strings (ProtoPropertyBag.Load: entries of key, kind, value), given as key, value pairs.</summary>
-		static void AddStringBag(ProtoFile f, string name, params string[] pairs)
-		{
-			f.Add("properties", name, b =>
-			{
-				b.Int(pairs.Length / 2);
-				for (int i = 0; i < pairs.Length; i += 2)
-				{
-					b.Str(pairs[i]);
-					b.Int(cBagString);
-					b.Str(pairs[i + 1]);
-				}
-			});
 		}
 	}
 }

@@ -42,7 +42,7 @@ namespace ProtoDataGen
 
 			// ProtoPropertyBag.Load: entries (key, kind 1 integer, value). The player rank PvP needs
 			// (CampaignMenu.Setup, LeaderboardDialog.Setup, SocialDialog's Leaderboard tab): the first.
-			f.Add("properties", "player_rank_requirements", b => { b.Int(1); b.Str("pvp_rank_req"); b.Int(1); b.Int(1); });
+			AddBag(f, "player_rank_requirements", "pvp_rank_req", 1);
 		}
 	}
 }

@@ -402,6 +402,40 @@ namespace ProtoDataGen
 			});
 		}
 
+		/// <summary>
+		/// ProtoPropertyBag.Load: entries of key, kind, value, given as key, value pairs; the kind is the
+		/// value's (EntryKind): 1 Integer for an int, 3 String for a string, 5 StringList for a string[].
+		/// A bag holding a proto id (kind 4) is written inline.
+		/// </summary>
+		static void AddBag(ProtoFile f, string name, params object[] keysAndValues)
+		{
+			if (keysAndValues.Length % 2 != 0)
+				throw new ArgumentException("bag " + name + ": a key without a value");
+			f.Add("properties", name, b =>
+			{
+				b.Int(keysAndValues.Length / 2);
+				for (int i = 0; i < keysAndValues.Length; i += 2)
+				{
+					b.Str((string)keysAndValues[i]);
+					object value = keysAndValues[i + 1];
+					if (value is int)
+					{
+						b.Int(1); b.Int((int)value);
+					}
+					else if (value is string)
+					{
+						b.Int(3); b.Str((string)value);
+					}
+					else if (value is string[])
+					{
+						b.Int(5); b.Strs((string[])value);
+					}
+					else
+						throw new ArgumentException("bag " + name + ", key " + keysAndValues[i] + ": no entry kind for " + value);
+				}
+			});
+		}
+
 		static void AddBuilding(ProtoFile f, string name, string friendlyName, string family, int width, int height, string healthCurve, int tag, int tag2 = -1, string producing = null)
 		{
 			int[] tags = tag2 < 0 ? new[] { Tag("Building"), tag } : new[] { Tag("Building"), tag, tag2 };
@@ -604,11 +638,11 @@ namespace ProtoDataGen
 		/// <summary>ProtoCard.Load: a card whose one effect is the building or unit it places.</summary>
 		static void WriteCard(Body b, string name, ProtoCardEffect.EffectType effect, string effectProto, params int[] tags)
 		{
-			WriteCard(b, name, effect, effectProto, "", false, tags);
+			WriteCard(b, name, effect, effectProto, false, tags);
 		}
 
-		/// <summary>ProtoCard.Load: a card with one effect, its god (or ""), consumable or not, and its tags.</summary>
-		static void WriteCard(Body b, string name, ProtoCardEffect.EffectType effect, string effectProto, string god, bool disposable, params int[] tags)
+		/// <summary>ProtoCard.Load: a card with one effect, consumable or not, and its tags.</summary>
+		static void WriteCard(Body b, string name, ProtoCardEffect.EffectType effect, string effectProto, bool disposable, params int[] tags)
 		{
 			b.Ref("card_ux/" + name);
 			b.Int(3); b.Int(1); // max stars, min stars
@@ -617,7 +651,7 @@ namespace ProtoDataGen
 			b.Bits(tags);
 			b.Int(1); b.Int((int)effect); b.Ref(effectProto); // effects: type and proto
 			b.Int(0); // scenarios found in
-			b.Str(god); // god exclusive to
+			b.Str(""); // god exclusive to
 			b.Bool(false); // pinned god card
 			b.Int(1); // unlocked at player level
 			b.Int(10); // base durability
@@ -638,15 +672,15 @@ namespace ProtoDataGen
 		/// </summary>
 		static void WriteBuilding(Body b, string name, string family, int width, int height, string producing)
 		{
-			WriteBuilding(b, name, family, width, height, producing, 1, null, "curves/xp_building", family == "wall" ? name : null, new[] { "grid_zone_apps/land_grid_app" }, "cards/" + name);
+			WriteBuilding(b, name, family, width, height, producing, 1, null, "curves/xp_building", family == "wall" ? name : null, "cards/" + name);
 		}
 
 		/// <summary>
-		/// ProtoPlaceable.Load then ProtoBuilding.Load, with the stars, upgrade, xp curve, foundation name,
-		/// placeable grid apps and card given.
+		/// ProtoPlaceable.Load then ProtoBuilding.Load, with the stars, upgrade, xp curve, foundation name
+		/// and card given; placed on the land zone.
 		/// </summary>
 		static void WriteBuilding(Body b, string name, string family, int width, int height, string producing, int stars,
-			string upgradeTo, string xpCurve, string foundation, string[] gridApps, string card)
+			string upgradeTo, string xpCurve, string foundation, string card)
 		{
 			b.Vec(width, height); b.Vec(width, height); // footprint, action footprint
 			b.Ref("units/" + name); b.Ref("building_ux/" + name); b.Ref(null); // unit, ux, ux at max level
@@ -667,7 +701,7 @@ namespace ProtoDataGen
 			b.Ref(MenuBuildLimit(card)); b.Ref(null); // build limit (its card's category, MenuJobs.cs), building reward
 			b.Fixed(0); // mana value
 			b.Bits((int)TerrainType.Land); // placeable areas
-			b.Refs(gridApps); // placeable grid apps
+			b.Refs("grid_zone_apps/land_grid_app"); // placeable grid apps
 			b.Bits(); // trainable unit tags
 			b.Ref(card);
 			b.Ref(producing != null ? "curves/production_" + producing : null);
