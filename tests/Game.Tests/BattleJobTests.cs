@@ -200,7 +200,8 @@ namespace Game.Tests
 		static List<FeedMessage> FollowAndReadFeed(long bfid)
 		{
 			Assert.False(GameHost.Wait(done => Anvil.Session.FollowUser(bfid, done)).IsError);
-			GameHost.Wait(done => Anvil.Session.GetConnectionsFeed(string.Empty, res => { FeedManagerUX.Instance.PopulateGameFeedEntries(res); done(res); }));
+			FeedManagerUX.Instance.InitialGetGameFeedEntries();
+			Assert.True(GameHost.RunUntil(() => FeedManagerUX.Instance.mFriendFeedMessages.Count > 0, 600), "no connections feed");
 			return FeedManagerUX.Instance.mFriendFeedMessages;
 		}
 

@@ -267,7 +267,6 @@ namespace Game.Tests
 			{
 				UnityEngine.PlayerPrefs.SetFloat("MusicVolume", 0.5f);
 				UnityEngine.PlayerPrefs.SetFloat("SFXVolume", 0f);
-				UnityEngine.PlayerPrefs.Save();
 			});
 			Assert.Equal(0.5f, BFAudioManager.GetMusicVolume());
 			Assert.Equal(0f, BFAudioManager.GetEffectsVolume());

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using EVVONEX.Anvil;
 using EVVONEX.Core.Math;
+using EVVONEX.Core.Time;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.PELMEVEL.RTS.ProtoData;
 using EVVONEX.Server;
@@ -169,7 +170,7 @@ namespace Game.Tests
 		/// <summary>A war_load answer as GuildWarManagerUX reads it, times in seconds (current time in ms).</summary>
 		static Dictionary<string, object> WarData(DateTime start, DateTime end, DateTime cooldown, DateTime current, long otherGuild)
 		{
-			Func<DateTime, long> seconds = t => (long)(t - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+			Func<DateTime, long> seconds = t => t.ToMillisecondsSinceUnixEpoch() / 1000;
 			return new Dictionary<string, object>
 			{
 				{ "gwid", 7L }, { "proto_name", "gw" }, { "state", "" },
@@ -247,7 +248,6 @@ namespace Game.Tests
 			Assert.DoesNotContain(logged, m => m.Contains("profile"));
 
 			// A new install signed in with the same Rave id reaches the same player.
-			PlayerPrefs.Save();
 			GameHost.Boot(() => PlayerPrefs.SetString("RaveSocial.guestRaveId", raveId));
 			Assert.Equal(bfid, Anvil.Session.BFID);
 		}

@@ -24,7 +24,7 @@ namespace Game.Tests
 		/// Waits until the server answered the shares and responses sent so far: each registers its key
 		/// in CommandResultCallbacks, which the session drops when the upload's reply carries it.
 		/// </summary>
-		static void WaitForFeedUploads()
+		internal static void WaitForFeedUploads()
 		{
 			Assert.True(GameHost.RunUntil(() => !Anvil.Session.CommandResultCallbacks.Keys.Any(k => k.StartsWith("ShareGameFeedCommand", StringComparison.Ordinal)
 				|| k.StartsWith("SendFeedback_", StringComparison.Ordinal)), 600), "the feed upload was not answered");

@@ -74,17 +74,12 @@ namespace Game.Tests
 			Engine.PlayerPrefsPath = Path.Combine(folder, "PlayerPrefs");
 		}
 
-		/// <summary>Boots the game as the player does, as a new player, into builder mode.</summary>
-		public static void Boot()
-		{
-			Boot(null);
-		}
-
 		/// <summary>
-		/// Boots the game into builder mode, with beforeStart run on the fresh engine before the scene is
-		/// made (PlayerPrefs an earlier run left, or another player's PlayerPrefsPath).
+		/// Boots the game as the player does into builder mode, as a new player unless beforeStart, run on the
+		/// fresh engine before the scene is made, sets PlayerPrefs an earlier run left or another player's
+		/// PlayerPrefsPath.
 		/// </summary>
-		public static void Boot(Action beforeStart)
+		public static void Boot(Action beforeStart = null)
 		{
 			StartServer();
 			KillManagers();
@@ -207,6 +202,14 @@ namespace Game.Tests
 			return child.AddComponent<T>();
 		}
 
+		/// <summary>A BFFadeIn on an object not yet awake, on the CanvasGroup it requires (as its prefab sets it).</summary>
+		public static BFFadeIn FadeIn(GameObject asleep)
+		{
+			BFFadeIn fade = asleep.AddComponent<BFFadeIn>();
+			fade.CanvasGroup = fade.GetComponent<CanvasGroup>();
+			return fade;
+		}
+
 		/// <summary>The reasons the builder sim refuses the command (it must refuse it).</summary>
 		public static List<string> Errors(UserCommand command)
 		{
@@ -229,8 +232,7 @@ namespace Game.Tests
 		/// <summary>A request of another player's client (form fields, its session), answered as JSON.</summary>
 		public static object Post(Account player, string path, params string[] fields)
 		{
-			string config = File.ReadAllText(Path.Combine(ResourcesPath, "config.json"));
-			string url = Regex.Match(config, "\"appUrl\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value;
+			string url = Anvil.CurrentConfig.appUrl;
 			var form = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("session_token", player.Session) };
 			for (int i = 0; i < fields.Length; i += 2)
 				form.Add(new KeyValuePair<string, string>(fields[i], fields[i + 1]));
@@ -247,7 +249,7 @@ namespace Game.Tests
 		/// <summary>The first campaign map.</summary>
 		public static ProtoMap CampaignMap()
 		{
-			return RTSData.LoadedData.GetProtoInstances<ProtoMap>().Cast<ProtoMap>().First(m => m.Name == "campaign_1_1");
+			return RTSData.LoadedData.GetProtoObject<ProtoMap>("campaign_1_1");
 		}
 
 		/// <summary>

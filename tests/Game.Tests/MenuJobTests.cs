@@ -228,9 +228,7 @@ namespace Game.Tests
 			button.lockedStuff = UiChild<RectTransform>(button, "Locked").gameObject;
 			RectTransform fade = GameHost.Child<RectTransform>(button, "FadeIn");
 			fade.gameObject.SetActive(false);
-			fade.gameObject.AddComponent<CanvasGroup>();
-			button.FadeIn = fade.gameObject.AddComponent<BFFadeIn>();
-			button.FadeIn.CanvasGroup = fade.GetComponent<CanvasGroup>();
+			button.FadeIn = GameHost.FadeIn(fade.gameObject);
 			fade.gameObject.SetActive(true);
 		}
 

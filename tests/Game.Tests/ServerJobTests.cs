@@ -44,21 +44,23 @@ namespace Game.Tests
 		internal static ShopDialog OpenResourcesShop()
 		{
 			var shop = new GameObject("ShopDialog").AddComponent<ShopDialog>();
-			var tab = new GameObject("TabPrefab").AddComponent<BFTabButton>();
-			tab.Text = GameHost.Child<TextMeshProUGUI>(tab, "Text");
-			shop.TabPrefab = tab.gameObject;
-			shop.TabPanel = GameHost.Child<RectTransform>(shop, "TabPanel");
-			shop.ShopItemScrollPanel = GameHost.Child<BFScrollPanel>(shop, "ShopItemScrollPanel");
-			shop.CategoryHintText = GameHost.Child<TextMeshProUGUI>(shop, "CategoryHintText");
-			shop.ShopItemScrollPanel.ItemPrefab = ShopItemPrefab();
+			ShopParts(shop, new GameObject("TabPrefab").AddComponent<BFTabButton>());
 			shop.Setup(new ShopDialog.SetupState { Category = (ProtoShopCategory)ProtoShopCategory.ResourcesCategory.Proto }, () => shop.PreShow(shop.Show));
 			Assert.True(GameHost.RunUntil(() => shop.IsShowing, 60));
 			return shop;
 		}
 
-		/// <summary>The shop's row prefab (ShopItem): its name, image, cost, quantity and fade-in.</summary>
-		internal static GameObject ShopItemPrefab()
+		/// <summary>
+		/// What the ShopDialog prefab holds: its tab prefab's label, the tab panel, the item list with its row
+		/// (ShopItem: name, image, cost, quantity, fade-in) and the hint text.
+		/// </summary>
+		internal static void ShopParts(ShopDialog shop, BFTabButton tab)
 		{
+			tab.Text = GameHost.Child<TextMeshProUGUI>(tab, "Text");
+			shop.TabPrefab = tab.gameObject;
+			shop.TabPanel = GameHost.Child<RectTransform>(shop, "TabPanel");
+			shop.ShopItemScrollPanel = GameHost.Child<BFScrollPanel>(shop, "ShopItemScrollPanel");
+			shop.CategoryHintText = GameHost.Child<TextMeshProUGUI>(shop, "CategoryHintText");
 			var prefab = new GameObject("ShopItem");
 			prefab.SetActive(false);
 			var row = prefab.AddComponent<ShopItem>();
@@ -67,9 +69,8 @@ namespace Game.Tests
 			row.CostTextField = GameHost.Child<CostText>(row, "CostText");
 			row.CostTextField.Text = GameHost.Child<TextMeshProUGUI>(row.CostTextField, "Text");
 			row.Quantity = GameHost.Child<TextMeshProUGUI>(row, "Quantity");
-			row.FadeIn = prefab.AddComponent<BFFadeIn>();
-			row.FadeIn.CanvasGroup = prefab.AddComponent<CanvasGroup>();
-			return prefab;
+			row.FadeIn = GameHost.FadeIn(prefab);
+			shop.ShopItemScrollPanel.ItemPrefab = prefab;
 		}
 
 		[Fact]
@@ -83,7 +84,7 @@ namespace Game.Tests
 			ShopDialog shop = OpenResourcesShop();
 			var resources = (ProtoShopCategory)ProtoShopCategory.ResourcesCategory.Proto;
 			// A tab per category not hidden, by priority: none for the boosts (BoostsDialog sells them).
-			Assert.Equal(new[] { "Specials", "Resources", "Gifts", "Gems", "Social", "Card Packs" }, shop.TabPanel.GetComponentsInChildren<BFTabButton>().Select(t => t.Text.text));
+			Assert.Equal(SocialJobTests.sShopTabs, shop.TabPanel.GetComponentsInChildren<BFTabButton>().Select(t => t.Text.text));
 			Assert.Equal(resources.FriendlyDesc, shop.CategoryHintText.text);
 
 			// PurchaseConfirmationDialog.OnClickPurchase (a resources row's ShopItem.OnClick opens it):

@@ -104,14 +104,8 @@ namespace Game.Tests
 		static void ShopDialogPrefab()
 		{
 			var tab = Child<BFTabButton>(Prefabs(), "TabPrefab");
-			tab.Text = Child<TextMeshProUGUI>(tab, "Text");
+			ServerJobTests.ShopParts(DialogPrefab<ShopDialog>("UI/Shop/ShopDialog"), tab);
 			tab.SelectedArrow = Child<RectTransform>(tab, "SelectedArrow", false).gameObject;
-			var shop = DialogPrefab<ShopDialog>("UI/Shop/ShopDialog");
-			shop.TabPrefab = tab.gameObject;
-			shop.TabPanel = Child<RectTransform>(shop, "TabPanel");
-			shop.ShopItemScrollPanel = Child<BFScrollPanel>(shop, "ShopItemScrollPanel");
-			shop.CategoryHintText = Child<TextMeshProUGUI>(shop, "CategoryHintText");
-			shop.ShopItemScrollPanel.ItemPrefab = ServerJobTests.ShopItemPrefab();
 		}
 
 		/// <summary>A dialog's prefab (a RectTransform root, as UIManager parents it) at the path UIManager loads it from.</summary>
@@ -139,8 +133,7 @@ namespace Game.Tests
 			dialog.PurchaseButton.gameObject.AddComponent<CostText>().Text = Child<TextMeshProUGUI>(dialog.PurchaseButton, "Cost");
 			dialog.ResultFX = Child<RectTransform>(dialog, "ResultFX", false).gameObject;
 			dialog.ResultSlam = Child<BF3DSlam>(dialog, "ResultSlam");
-			dialog.Fader = dialog.gameObject.AddComponent<BFFadeIn>();
-			dialog.Fader.CanvasGroup = dialog.gameObject.AddComponent<CanvasGroup>();
+			dialog.Fader = GameHost.FadeIn(dialog.gameObject);
 		}
 
 		/// <summary>The MessageBox prefab (UI/GeneralDialogs/MessageBox): title, message, and its two button groups.</summary>
@@ -165,10 +158,16 @@ namespace Game.Tests
 		static PurchaseConfirmationDialog Confirm(ShopItem row)
 		{
 			row.OnClick();
-			Assert.True(GameHost.RunUntil(() => UIManager.Instance.GetTopDialog<PurchaseConfirmationDialog>() != null && UIManager.Instance.GetTopDialog<PurchaseConfirmationDialog>().IsShowing, 300), "no confirmation");
-			PurchaseConfirmationDialog confirm = UIManager.Instance.GetTopDialog<PurchaseConfirmationDialog>();
+			PurchaseConfirmationDialog confirm = Shown<PurchaseConfirmationDialog>("no confirmation");
 			Assert.Equal(row.Name.text, confirm.Title.text);
 			return confirm;
+		}
+
+		/// <summary>Waits for UIManager to show the pushed dialog of type T; the dialog.</summary>
+		static T Shown<T>(string what) where T : DialogBase
+		{
+			Assert.True(GameHost.RunUntil(() => UIManager.Instance.GetTopDialog<T>() != null && UIManager.Instance.GetTopDialog<T>().IsShowing, 300), what);
+			return UIManager.Instance.GetTopDialog<T>();
 		}
 
 		static int Amount(RTSResource resource)
@@ -179,20 +178,19 @@ namespace Game.Tests
 		/// <summary>Waits for UIManager to show the pushed shop; its tabs' names, and the selected one's.</summary>
 		static string[] ShopTabs(out string selected)
 		{
-			Assert.True(GameHost.RunUntil(() => UIManager.Instance.GetTopDialog<ShopDialog>() != null && UIManager.Instance.GetTopDialog<ShopDialog>().IsShowing, 300), "the shop was not shown");
-			BFTabButton[] tabs = UIManager.Instance.GetTopDialog<ShopDialog>().TabPanel.GetComponentsInChildren<BFTabButton>();
+			BFTabButton[] tabs = Shown<ShopDialog>("the shop was not shown").TabPanel.GetComponentsInChildren<BFTabButton>();
 			selected = Assert.Single(tabs, t => t.SelectedArrow.activeSelf).Text.text;
 			return tabs.Select(t => t.Text.text).ToArray();
 		}
 
-		static readonly string[] sShopTabs = { "Specials", "Resources", "Gifts", "Gems", "Social", "Card Packs" };
+		internal static readonly string[] sShopTabs = { "Specials", "Resources", "Gifts", "Gems", "Social", "Card Packs" };
 
 		[Fact]
 		public void HomeFeedShowsTheBannerTheFollowFriendsItemAndASharedEntry()
 		{
 			GameHost.BootPlayer("Corinna");
 			FeedManagerUX.ShareRankUp(3, "Rank three");
-			Assert.True(GameHost.RunUntil(() => !Anvil.Session.CommandResultCallbacks.Keys.Any(k => k.StartsWith("ShareGameFeedCommand", StringComparison.Ordinal)), 600));
+			FeedJobTests.WaitForFeedUploads();
 
 			// The home tab: one banner; the local item while its quest is active, then the main feed as
 			// it arrives (MainFeedUpdated), each row set up by GameFeedElement.Setup.
@@ -211,7 +209,7 @@ namespace Game.Tests
 			GameHost.Boot();
 			foreach (UserCommand command in new UserCommand[] { new ConsumeCalendarRewardCommand(), new DebugAddCalendarDayCommand(), new ConsumeCalendarRewardCommand(), new DebugAddCalendarDayCommand() })
 				Assert.True(GameHost.Run(command), command.GetType().Name);
-			Assert.Equal(250, Anvil.BuilderSim.GetResourceAmount(RTSResource.gold).ToInt());
+			Assert.Equal(250, Amount(RTSResource.gold));
 
 			// The rewards tab: a cell a day, the first two claimed, the third today.
 			SocialDialog social = ShowSocialDialog();
@@ -226,7 +224,7 @@ namespace Game.Tests
 			// CalendarRewardItem.OnClick on the third day claims its 200 gold.
 			days[2].OnClick();
 			GameHost.WaitForUploads();
-			Assert.Equal(450, Anvil.BuilderSim.GetResourceAmount(RTSResource.gold).ToInt());
+			Assert.Equal(450, Amount(RTSResource.gold));
 			Assert.Equal(3, Anvil.BuilderSim.GetDailyRewardDayConsumedNumber());
 			Assert.True(social.ClaimFX.activeSelf);
 		}
@@ -341,8 +339,7 @@ namespace Game.Tests
 
 			// Another would pass the rank's limit: the box says so, and confirming adds only the slots left.
 			confirm.OnClickPurchase();
-			Assert.True(GameHost.RunUntil(() => UIManager.Instance.GetTopDialog<MessageBox>() != null && UIManager.Instance.GetTopDialog<MessageBox>().IsShowing, 300), "no box");
-			MessageBox box = UIManager.Instance.GetTopDialog<MessageBox>();
+			MessageBox box = Shown<MessageBox>("no box");
 			Assert.Equal("Are you sure?", box.Title_TMP.text);
 			Assert.Equal("You will only receive 2 connection slots as you already have 8/10", box.Message_TMP.text);
 			box.OnClick(box.CheckAndX.transform.Find("OKButton").gameObject);
