@@ -233,7 +233,7 @@ public class ArrowIndicator : MonoBehaviour
 			{
 				return true;
 			}
-			else if (arrowIndicator.mTarget.transform.parent != null && arrowIndicator.mTarget.transform.parent.gameObject == target)
+			else if (arrowIndicator.mTarget != null && arrowIndicator.mTarget.transform.parent != null && arrowIndicator.mTarget.transform.parent.gameObject == target)
 			{
 				return true;
 			}
