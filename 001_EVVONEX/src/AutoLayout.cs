@@ -128,7 +128,7 @@ public class AutoLayout : UIBehaviour
                     if (Wrap)
                     {
                         currentPosition.y = childRT.offsetMin.y - BetweenItemPadding.y;
-                        wrappedPosition = childRT.offsetMax.x + BetweenItemPadding.x;
+                        wrappedPosition = Mathf.Max(wrappedPosition, childRT.offsetMax.x + BetweenItemPadding.x);
                     }
                     // Simply move the X across
                     else
@@ -141,7 +141,7 @@ public class AutoLayout : UIBehaviour
                     if (Wrap)
                     {
                         currentPosition.x = childRT.offsetMax.x + BetweenItemPadding.x;
-                        wrappedPosition = childRT.offsetMin.y - BetweenItemPadding.y;
+                        wrappedPosition = Mathf.Min(wrappedPosition, childRT.offsetMin.y - BetweenItemPadding.y);
                     }
                     else
                     {
