@@ -210,11 +210,11 @@ public class BFButton : Button
                     mOriginalColor = image.color;
             }
 
-            if (color.HasValue)
+            if (image != null && color.HasValue)
             {
                 image.color = color.Value;
             }
-            else if (mOriginalColor.HasValue)
+            else if (image != null && mOriginalColor.HasValue)
             {
                 image.color = mOriginalColor.Value;
             }
