@@ -20,11 +20,13 @@ public class BFScrollPanelCategory : MonoBehaviour
             Amount.text = category.Max > -1 ? string.Format("{0}/{1}", category.Current, category.Max) : category.Current.ToString();
         }
 
+        // Rows are reused, so old listeners are cleared first and a click runs only the
+        // current category's callback.
+        if(Button != null)
+            Button.onClick.RemoveAllListeners();
+
         if(Button != null && category.Callback != null)
         {
-            // Rows are reused, so old listeners are cleared first and a click runs only the
-            // current category's callback.
-            Button.onClick.RemoveAllListeners();
             Button.onClick.AddListener(() =>
             {
                 category.Callback();
