@@ -108,10 +108,10 @@ public class BasicShadow : MonoBehaviour
 
             // If there's a hit, apply the surface offset, changes in level design can immediately affect all shadows
             _shadowInstance.position = hit.point - raycastDirection * SurfaceOffset;
-            // Local rotation and scale feed a world-space matrix, so they only match the object
-            // for children of an unrotated, unscaled parent.
-            _shadowInstance.rotation = transform.localRotation;
-            _shadowInstance.scale    = transform.localScale;
+            // World rotation and scale feed a world-space matrix, so they match the object
+            // under any parent.
+            _shadowInstance.rotation = transform.rotation;
+            _shadowInstance.scale    = transform.lossyScale;
         }
     }
 }
