@@ -1461,6 +1461,11 @@ public class BattleOverlay : DialogBaseWithListener, IPointerDownHandler, IPoint
 				callback = () => {
 					UIManager.Instance.PushLoadScreenWithCallback (() => {
 						Anvil.Session.GetPVPOpponent (a => {
+							if (Anvil.BuilderSim.PopulatedPVPNode == null) {
+								UIManager.Instance.PopLoadScreen (0.5f);
+								UIManager.Instance.ShowMessageBox (MessageBox.ButtonState.CheckOnly, "No Opponents", "Unable to find new Opponent, please try again later", null, null);
+								return;
+							}
 							UIManager.Instance.PopDialog<BattleOverlay> ();
 							RTSPvpNodeData pvpObject = Anvil.BuilderSim.PopulatedPVPNode;
 							var generatedBattle = GeneratedBattle.CreatePvp (Anvil.BuilderSim, pvpObject, new OpponentBuilderData (pvpObject.BuilderData), Anvil.BuilderSim.Army.Clone (), 0, true, false);
