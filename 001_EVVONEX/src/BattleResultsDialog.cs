@@ -561,9 +561,8 @@ public class BattleResultsDialog : DialogBaseWorld {
 			}
 		}
 
-		// Each child of the shared parent is a row. A child count of zero there means nothing was
-		// laid out.
-		NoRewardsText.gameObject.SetActive ((row.childCount == 0));
+		// With no collected cards, nothing was laid out in either row.
+		NoRewardsText.gameObject.SetActive ((_collectedCards.Count == 0));
 	}
 
 	protected override void Update()
