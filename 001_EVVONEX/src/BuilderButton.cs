@@ -239,6 +239,8 @@ public class BuilderButton : MonoBehaviour
 
             ButtonImage.gameObject.SetActive(false);
             FadeImage.gameObject.SetActive(true);
+            HintLabel_TMP.gameObject.SetActive(true);
+            BorderImage.gameObject.SetActive(false);
 
             if (maxLimit == -1)
             {
@@ -255,6 +257,10 @@ public class BuilderButton : MonoBehaviour
         }
         else
         {
+            ButtonImage.gameObject.SetActive(true);
+            FadeImage.gameObject.SetActive(false);
+            HintLabel_TMP.gameObject.SetActive(false);
+
             bool canBuild = true;
             FixedPointNumber wood = activeUx.mBuilderSim.GetResourceAmount(RTSResource.wood);
 
