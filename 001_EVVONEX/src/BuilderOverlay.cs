@@ -351,13 +351,13 @@ public class BuilderOverlay : DialogBaseWithListener, UnityEngine.EventSystems.I
 		// changes.
 		if (PlayerPrefs.GetInt("UsePrototypeBattle", 1) != 0)
 		{
-			if (mBuildMode.mBuilderSim.GetResourceAmount(EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.ProtoGlobals.DefenseChestResource.ResourceType) >= 
-				EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.ProtoGlobals.DefenseChestCost &&
-			    !DefenseChestButton.activeSelf)
+			bool hasChestResource = mBuildMode.mBuilderSim.GetResourceAmount(EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.ProtoGlobals.DefenseChestResource.ResourceType) >= 
+				EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.ProtoGlobals.DefenseChestCost;
+			if (hasChestResource && !DefenseChestButton.activeSelf)
 			{
 				DefenseChestButton.SetActive(true);
 			}
-			else if (DefenseChestButton.activeSelf)
+			else if (!hasChestResource && DefenseChestButton.activeSelf)
 			{
 				DefenseChestButton.SetActive(false);
 			}
@@ -457,7 +457,7 @@ public class BuilderOverlay : DialogBaseWithListener, UnityEngine.EventSystems.I
 				}
 				// whether we filed it or not, remove it from the queue
 				var protoIds = new List<EVVONEX.PELMEVEL.RTS.ProtoData.ProtoId>();
-				protoIds.Add(quest.Id);
+				protoIds.Add(quest != null ? quest.Id : feeds[0]);
 				// acknowledge so that we don't show it again
 				EVVONEX.Anvil.Anvil.UxManager.ProcessBuilderCommand(new EVVONEX.PELMEVEL.RTS.AcknowledgeSuggestGameFeedsCommand(protoIds));
 			}
