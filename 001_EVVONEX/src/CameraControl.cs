@@ -224,9 +224,9 @@ public class CameraControl : MonoBehaviour
     public void ResetZoom()
     {
         // terrain bounds need to be set differently in battle
-        var cameraBounds = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBounds").GetComponent<SphereCollider>();
-        var cameraBoundsMax = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBoundsMax").GetComponent<SphereCollider>();
-        var cameraBoundsMin = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBoundsMin").GetComponent<SphereCollider>();
+        var cameraBounds = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBounds")?.GetComponent<SphereCollider>();
+        var cameraBoundsMax = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBoundsMax")?.GetComponent<SphereCollider>();
+        var cameraBoundsMin = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBoundsMin")?.GetComponent<SphereCollider>();
         if (cameraBounds != null)
             this.cameraBounds = cameraBounds;
         if (cameraBoundsMax != null)
@@ -539,11 +539,12 @@ public class CameraControl : MonoBehaviour
             {
                 if (node.UseLookAt)
                 {
-                    // The first look-at node adopts its point as the shared target. Later nodes
-                    // tween that target to their own point so the gaze glides between them.
+                    // The first look-at node adopts a copy of its point as the shared target. Later
+                    // nodes tween that target to their own point so the gaze glides between them.
                     if (this.CameraTarget == null)
                     {
-                        this.CameraTarget = node.LookAtPoint;
+                        this.CameraTarget = Instantiate<Transform>(node.LookAtPoint);
+                        this.CameraTarget.position = node.LookAtPoint.position;
                         this.OriginalCameraTargetPosition = this.CameraTarget.position;
                     }
                     else
@@ -1003,7 +1004,8 @@ public class CameraControl : MonoBehaviour
                 {
                     if (this.CameraTarget == null)
                     {
-                        this.CameraTarget = cur.LookAtPoint;
+                        this.CameraTarget = Instantiate<Transform>(cur.LookAtPoint);
+                        this.CameraTarget.position = cur.LookAtPoint.position;
                         this.OriginalCameraTargetPosition = this.CameraTarget.position;
                     }
                     else
@@ -1035,7 +1037,8 @@ public class CameraControl : MonoBehaviour
                 {
                     if (this.CameraTarget == null)
                     {
-                        this.CameraTarget = cur.LookAtPoint;
+                        this.CameraTarget = Instantiate<Transform>(cur.LookAtPoint);
+                        this.CameraTarget.position = cur.LookAtPoint.position;
                         this.OriginalCameraTargetPosition = this.CameraTarget.position;
                     }
                     else
@@ -1194,9 +1197,9 @@ public class CameraControl : MonoBehaviour
         ZoomSpeed = 3;
 
         // terrain bounds need to be set differently in battle
-        var cameraBounds = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBounds").GetComponent<SphereCollider>();
-        var cameraBoundsMax = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBoundsMax").GetComponent<SphereCollider>();
-        var cameraBoundsMin = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBoundsMin").GetComponent<SphereCollider>();
+        var cameraBounds = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBounds")?.GetComponent<SphereCollider>();
+        var cameraBoundsMax = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBoundsMax")?.GetComponent<SphereCollider>();
+        var cameraBoundsMin = Anvil.ActiveUX.TerrainVisual.transform.Find("CameraBoundsMin")?.GetComponent<SphereCollider>();
         if (cameraBounds != null)
             this.cameraBounds = cameraBounds;
         if (cameraBoundsMax != null)
@@ -1328,6 +1331,10 @@ public class CameraControl : MonoBehaviour
                 if (this.GetComponent<Camera>() != null && this.GetComponent<Camera>().enabled)
                 {
                     UpdateTouch();
+                    if (Input.touchCount == 0)
+                    {
+                        UpdateMouse();
+                    }
                 }
             }
         }
@@ -1338,9 +1345,12 @@ public class CameraControl : MonoBehaviour
             velocity = 0;
         }
 
-        // This runs every frame, even during flights, so the dolly distance and zoom bounds follow
-        // CurrentFOV.
-        SetFOV(CurrentFOV);
+        // This runs every frame outside cutscenes, even during flights, so the dolly distance and
+        // zoom bounds follow CurrentFOV.
+        if (!CutsceneHappening)
+        {
+            SetFOV(CurrentFOV);
+        }
         UpdateCameraRotation();
       
         if (mAudioListener != null)
