@@ -687,8 +687,8 @@ public class CardCollectionDialog : DialogBaseWithListener
 
     public void OnClickOpenCardCategory(ProtoCard card)
     {
-        // During the FTUE each category opens only once until a different path clears the set.
-        // Repeated clicks on the same category return immediately.
+        // During the FTUE a category cannot be opened again while it is still being opened.
+        // Nested calls for the same category return immediately.
         if (!Anvil.BuilderSim.QuestManager.IsFTUEComplete)
         {
             if (ClickedCardCategories.Contains(card.Id))
@@ -710,6 +710,7 @@ public class CardCollectionDialog : DialogBaseWithListener
             SortIndex = UIHelpers.Sort.Default;
             PopulateCards();
             CardScrollPanel.ScrollToItem(card);
+            ClickedCardCategories.Remove(card.Id);
             return;
         }
         AllContainer.gameObject.SetActive(true);
@@ -765,6 +766,7 @@ public class CardCollectionDialog : DialogBaseWithListener
 
         if (AllContainer.childCount < 1)
             AllContainer.gameObject.SetActive(false);
+        ClickedCardCategories.Remove(card.Id);
     }
 
     public void ClickEnterSellMode()
@@ -1445,7 +1447,7 @@ public class CardCollectionDialog : DialogBaseWithListener
         // Favorite label for cards that cannot be fused.
         if (cardData.Unfusable)
         {
-            FavoriteButtonText.text = cardData.Favorited ? "Favorite" : "Unfavorite";
+            FavoriteButtonText.text = cardData.Favorited ? "Unfavorite" : "Favorite";
 
         }
         else
@@ -1655,11 +1657,11 @@ public class CardCollectionDialog : DialogBaseWithListener
             });
         }
 
-        // Skips past the reused clones plus one more child, and every child from that index on is
+        // Skips past the template and the reused clones, and every child from that index on is
         // hidden. cur only counts reused clones, not new ones. For example, with the template at
-        // child 0 and four clones, two category sorts give cur = 2, then 4, so children 4 onward
+        // child 0 and four clones, two category sorts give cur = 2, then 3, so children 3 onward
         // are hidden.
-        cur += 2;
+        cur += 1;
         for (; cur < SortItem.transform.parent.childCount; cur++)
         {
             SortItem.transform.parent.GetChild(cur).gameObject.SetActive(false);
@@ -1703,8 +1705,8 @@ public class CardCollectionDialog : DialogBaseWithListener
             });
         }
 
-        // Same hiding rule as the category sorts, but with an offset of one. For example, three
-        // reused clones give cur = 4, so children 4 onward are hidden.
+        // Same hiding rule as the category sorts. For example, three reused clones give cur = 4,
+        // so children 4 onward are hidden.
         cur++;
         for (; cur < SortItem.transform.parent.childCount; cur++)
         {
