@@ -177,7 +177,7 @@ public class ChangeGodDialog : DialogBase
         // when a non-current god is being viewed.
         if((_setupState.OpenToGodList && FullGodPanel.activeInHierarchy) || (FullGodPanel.activeInHierarchy && _currentGod != null && _currentGod != Anvil.BuilderSim.GetCurrentGod()))
             ShowGodsList();
-        else if(GodsPanel.gameObject.activeInHierarchy)
+        else if(!_setupState.OpenToGodList && GodsPanel.gameObject.activeInHierarchy)
             SelectGod(_currentGod);
         else
             base.OnExitButtonClicked();
@@ -271,15 +271,16 @@ public class ChangeGodDialog : DialogBase
             }
             else
             {
+                var chosenGod = _currentGod;
                 // The dialog returns to the list before the flavor message is pushed on top.
                 OnExitButtonClicked();
 
                 // Random.Range with int bounds excludes the upper bound, so any index in the list
                 // can be picked. An empty list would throw here.
-                var message = _currentGod.GodChooseFlavor[Random.Range(0, _currentGod.GodChooseFlavor.Count)];
-                var sprite  = _currentGod.GodChooseSprite;
-                var backer  = _currentGod.GodChooseBackerSprite;
-                var voice   = _currentGod.GodChooseVoice[Random.Range(0, _currentGod.GodChooseVoice.Count)];
+                var message = chosenGod.GodChooseFlavor[Random.Range(0, chosenGod.GodChooseFlavor.Count)];
+                var sprite  = chosenGod.GodChooseSprite;
+                var backer  = chosenGod.GodChooseBackerSprite;
+                var voice   = chosenGod.GodChooseVoice[Random.Range(0, chosenGod.GodChooseVoice.Count)];
                 UIManager.Instance.PushDialog<QuestMessage>(new QuestMessage.SetupState
                 {
                     message = message,
@@ -310,7 +311,7 @@ public class ChangeGodDialog : DialogBase
                         {
                             var cloudCanvas = builderMode.BuilderOverlay.CloudCanvas;
                             var loadingText = builderMode.BuilderOverlay.CloudLoadingText;
-                            builderMode.BuilderOverlay.ShowClouds(_currentGod.Name.ToLower(), false, 1f);
+                            builderMode.BuilderOverlay.ShowClouds(chosenGod.Name.ToLower(), false, 1f);
                             LeanTween.delayedCall(1.55f, (_3) =>
                             {
                                 builderMode.BuilderOverlay.UnparentClouds();
