@@ -69,10 +69,9 @@ public class Chat : MonoBehaviour
             int oldPopulated = ChatPopulated;
             // The cap is 40 entries. Only one oldest child is removed per pass, so a burst of new
             // messages can leave more than 40 on screen.
-            if (ChatPopulated == 40)
+            if (ChatContainer.childCount >= 40 && ChatPopulated < ChatManagerUX.Instance._messageList.Count)
             {
                 Destroy(ChatContainer.GetChild(0).gameObject);
-                ChatPopulated-- ;
             }
             // This appends every message from the populated index onward, so the manager's list is
             // assumed to only ever grow at its end.
@@ -105,10 +104,9 @@ public class Chat : MonoBehaviour
             {
                 int oldPopulated = GuildChatPopulated;
 
-                if (GuildChatPopulated == 40)
+                if (GuildChatContainer.childCount >= 40 && GuildChatPopulated < GuildManagerUX.Instance.GuildChatManagerInstance._messageList.Count)
                 {
                     Destroy(GuildChatContainer.GetChild(0).gameObject);
-                    GuildChatPopulated--;
                 }
                 while (GuildChatPopulated < GuildManagerUX.Instance.GuildChatManagerInstance._messageList.Count)
                 {
