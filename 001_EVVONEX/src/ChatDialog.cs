@@ -107,13 +107,14 @@ public class ChatDialog : MonoBehaviour
         }
         if (_uxListener == null)
         {
-            _uxListener = EVVONEX.Anvil.Anvil.ActiveUX.OnUxEvent += (RTSBaseModeUX.RTSUXEvent e) =>
+            _uxListener = (RTSBaseModeUX.RTSUXEvent e) =>
             {
                 if (e.Type == RTSBaseModeUX.RTSUXEventType.ChatUpdated)
                 {
                     Refresh();
                 }
             };
+            EVVONEX.Anvil.Anvil.ActiveUX.OnUxEvent += _uxListener;
         }
         // Before layout has run, the width is zero, and the hide position would equal the show
         // position. In that case _setup stays false so a later call retries.
