@@ -127,12 +127,12 @@ public class ChestRewardDialog : DialogBaseWorld
                     if (string.IsNullOrEmpty(reqB.error) == true)
                     {
                         cardPackBuckleNew = GameObject.Instantiate(reqB.asset);
-                        // If the pack asset failed to load, cardPackNew is still null at this
-                        // point.
-                        Transform parent = MFX_Prefab.FindDeepChild(cardPackNew.transform, "shield");
+                        // If the pack asset failed to load, cardPackNew is still null, so the
+                        // buckle goes under the cardPack holder instead.
+                        Transform parent = cardPackNew != null ? MFX_Prefab.FindDeepChild(cardPackNew.transform, "shield") : null;
                         if (parent == null)
                         {
-                            parent = cardPackNew.transform;
+                            parent = cardPackNew != null ? cardPackNew.transform : cardPack.transform;
                         }
                         SetNewAssetTransforms(cardPackBuckleNew, parent);
 
