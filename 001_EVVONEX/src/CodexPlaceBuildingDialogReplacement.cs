@@ -10,7 +10,7 @@ using EVVONEX.Anvil;
 public class CodexPlaceBuildingDialogReplacement : DialogBase
 {
     /// <summary>
-    /// Tab order matters: SetupFromData selects the tab at the parsed value minus one, and numTabs
+    /// Tab order matters: SetupFromData selects the tab at the parsed value, and numTabs
     /// sizes the sorted lists.
     /// </summary>
     protected enum CodexTabs
@@ -80,9 +80,9 @@ public class CodexPlaceBuildingDialogReplacement : DialogBase
 
         // Enum.Parse throws when data is not a CodexTabs name; the name is case sensitive.
         var codexTabEnum = (CodexTabs)Enum.Parse(typeof(CodexTabs), data);
-        // The tab index is one less than the enum value, so "Economy" selects tab 0 and "Tiny"
-        // gives -1.
-        TabController.SelectTab((int)codexTabEnum - 1);
+        // The tab index equals the enum value, so "Tiny" selects tab 0 and "Economy" selects
+        // tab 1.
+        TabController.SelectTab((int)codexTabEnum);
 
         if (callback != null)
         {
