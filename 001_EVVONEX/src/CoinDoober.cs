@@ -59,7 +59,9 @@ public class CoinDoober : MonoBehaviour
 
         Delay -= Time.deltaTime;
 
-        if (Delay <= 0) gameObject.SetActive(true);
+        if (Delay > 0) return;
+
+        gameObject.SetActive(true);
 
         // Velocity, friction and gravity are per frame rather than scaled by time, so the motion
         // speed depends on frame rate.
