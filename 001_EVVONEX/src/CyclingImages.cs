@@ -174,6 +174,15 @@ public class CyclingImages : MonoBehaviour, IEndDragHandler, IBeginDragHandler
     {
         _timeSinceLastCycle = 0;
         _dragging = false;
+        _currentSlideIndex = GetIndexFromDrag();
+        if (_currentSlideIndex == 0)
+        {
+            _slideRight = false;
+        }
+        else if (_currentSlideIndex == children - 1)
+        {
+            _slideRight = true;
+        }
         UpdateDots();
     }
 
@@ -203,9 +212,9 @@ public class CyclingImages : MonoBehaviour, IEndDragHandler, IBeginDragHandler
 
         for (int i = 0; i < children; i++)
         {
-            // A slide's normalized position is taken as i / children. For example, with 4 slides
-            // they are 0, 0.25, 0.5 and 0.75.
-            float pos = (float) i / children;
+            // A slide's normalized position is i / (children - 1). For example, with 4 slides
+            // they are 0, 1/3, 2/3 and 1.
+            float pos = (float) i / (children - 1);
             float newDist = Mathf.Abs(pos - Scroll.horizontalNormalizedPosition);
 
             if (newDist < distance)
