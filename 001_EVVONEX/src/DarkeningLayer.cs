@@ -53,15 +53,15 @@ public class DarkeningLayer : MonoBehaviour
 			else
 			{
 				HighlightedObject.GetComponent<RectTransform>().sizeDelta = mTarget.GetComponent<RectTransform>().sizeDelta;
+				// This recursion copies the target's plain localScale through the clone hierarchy;
+				// the root's localScale is then replaced by the ratio below.
+				MatchScale(HighlightedObject.transform, mTarget.transform);
 				// Dividing the target's world scale by this layer's world scale gives a local
 				// scale that makes the clone match on screen, e.g. target 2 under layer 0.5 gives
 				// local 4.
 				HighlightedObject.transform.localScale = new Vector3(mTarget.transform.lossyScale.x / this.transform.lossyScale.x, mTarget.transform.lossyScale.y / this.transform.lossyScale.y, mTarget.transform.lossyScale.z / this.transform.lossyScale.z);
 				HighlightedObject.transform.position = mTarget.transform.position;
 				HighlightedObject.transform.rotation = mTarget.transform.rotation;
-				// This recursion overwrites the clone root's localScale with the target's plain
-				// localScale after the ratio above, so the last assignment wins.
-				MatchScale(HighlightedObject.transform, mTarget.transform);
 			}
 		}
 		else
@@ -158,18 +158,20 @@ public class DarkeningLayer : MonoBehaviour
 			if (HighlightedObjectLocal.GetComponent<BFButton>())
 			{
 				BFButton HOset = target.GetComponent<BFButton>();
-				HighlightedObjectLocal.GetComponent<BFButton>().onClick = HOset.onClick;
+				// The clone gets a fresh event that runs the original's, so the original keeps its listeners.
+				HighlightedObjectLocal.GetComponent<BFButton>().onClick = new Button.ButtonClickedEvent();
 				// When the first persistent listener targets an object named like the highlighted
 				// element, its parameterless method is invoked on the clone's component of the
 				// same type, then the highlight closes.
-				if (HighlightedObjectLocal.GetComponent<BFButton>().onClick.GetPersistentEventCount() > 0 && HighlightedObjectLocal.GetComponent<BFButton>().onClick.GetPersistentTarget(0).name.Equals(target.name))
+				if (HOset.onClick.GetPersistentEventCount() > 0 && HOset.onClick.GetPersistentTarget(0).name.Equals(target.name))
 				{
-					System.Type type = HighlightedObjectLocal.GetComponent<BFButton>().onClick.GetPersistentTarget(0).GetType();
+					System.Type type = HOset.onClick.GetPersistentTarget(0).GetType();
 					// The lookup uses an empty parameter list, so a persistent method that takes
 					// an argument yields null and the click only unhighlights.
-					MethodInfo mi = type.GetMethod(HighlightedObjectLocal.GetComponent<BFButton>().onClick.GetPersistentMethodName(0), new Type[] {  });
+					MethodInfo mi = type.GetMethod(HOset.onClick.GetPersistentMethodName(0), new Type[] {  });
 					UnityEngine.Events.UnityAction action = () =>
 					{
+						HOset.onClick.Invoke();
 						if (HighlightedObjectLocal != null)
 						{
 							if (mi != null)
@@ -188,6 +190,7 @@ public class DarkeningLayer : MonoBehaviour
 				{
 					UnityEngine.Events.UnityAction action = () =>
 					{
+						HOset.onClick.Invoke();
 						DarkeningLayer.Unhighlight();
 					};
 					HighlightedObjectLocal.GetComponent<BFButton>().onClick.RemoveAllListeners();
@@ -214,12 +217,12 @@ public class DarkeningLayer : MonoBehaviour
 				// whichever match Find returns first.
 				if (target.transform.Find(ListOfButtons[i].name, true) != null)
 				{
-					ListOfButtons[i].onClick = target.transform.Find(ListOfButtons[i].name, true).GetComponent<BFButton>().onClick;
-					// Removing all listeners drops runtime listeners only; persistent ones on the
-					// shared event still fire, then Unhighlight runs.
-					ListOfButtons[i].GetComponent<BFButton>().onClick.RemoveAllListeners();
+					// A fresh event on the clone's child runs the original child's event, then Unhighlight.
+					BFButton original = target.transform.Find(ListOfButtons[i].name, true).GetComponent<BFButton>();
+					ListOfButtons[i].GetComponent<BFButton>().onClick = new Button.ButtonClickedEvent();
 					ListOfButtons[i].GetComponent<BFButton>().onClick.AddListener(() =>
 					{
+						original.onClick.Invoke();
 						DarkeningLayer.Unhighlight();
 					});
 					ListOfButtons[i].GetComponent<BFButton>().ParentDialogName = target.transform.Find(ListOfButtons[i].name, true).GetComponent<BFButton>().GetParentDialogName();
