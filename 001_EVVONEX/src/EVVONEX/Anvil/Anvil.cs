@@ -662,7 +662,7 @@ namespace EVVONEX.Anvil
 									assetRequest.asset.Save(writer);
 									writer.Flush();
 
-									AssetManager.CacheDownloadedAsset((IAssetRequest)assetRequest, byteStream.GetBuffer());
+									AssetManager.CacheDownloadedAsset((IAssetRequest)assetRequest, byteStream.ToArray());
 								}
 							}
 						}
@@ -905,10 +905,13 @@ namespace EVVONEX.Anvil
 			var sortedDownloadEntries = new List<AssetManifest.DownloadEntry>(downloadEntries);
 
 			// randomize the order of downloads :)
-			sortedDownloadEntries.Sort((a, b) =>
+			for (int i = sortedDownloadEntries.Count - 1; i > 0; --i)
 			{
-				return UnityEngine.Random.Range(-1, 1);
-			});
+				int j = UnityEngine.Random.Range(0, i + 1);
+				var tmp = sortedDownloadEntries[i];
+				sortedDownloadEntries[i] = sortedDownloadEntries[j];
+				sortedDownloadEntries[j] = tmp;
+			}
 
 			// Queue external downloads first
 			foreach( var downloadEntry in sortedDownloadEntries )
