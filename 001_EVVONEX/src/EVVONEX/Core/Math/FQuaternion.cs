@@ -55,8 +55,7 @@ namespace EVVONEX.Core.Math
     }
 
     /// <summary>
-    /// Unlike FTransform.Equals, any non-FQuaternion argument, including null, throws instead of
-    /// returning false, so this type is unsafe as a key mixed with other types in collections.
+    /// Any non-FQuaternion argument, including null, returns false.
     /// </summary>
     public override Boolean Equals(Object obj)
     {
@@ -65,7 +64,7 @@ namespace EVVONEX.Core.Math
             var q = (FQuaternion)obj;
 		    return ((this.x == q.x) && (this.y == q.y) && (this.z == q.z) && (this.w == q.w));
 	    }
-	    else throw new ArgumentException("argument is not a FQuaternion");
+	    else return false;
     }
     /// <summary>
     /// Multiply-add over components in a fixed order, so equal quaternions hash equally; int
