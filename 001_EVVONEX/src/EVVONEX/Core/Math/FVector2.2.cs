@@ -590,8 +590,8 @@ namespace EVVONEX.Core.Math {
 
     // IComparable functions
     public int CompareTo( Vec2i32 v ) {
-      if ( x != v.x ) return x - v.x;
-      if ( y != v.y ) return y - v.y;
+      if ( x != v.x ) return x.CompareTo( v.x );
+      if ( y != v.y ) return y.CompareTo( v.y );
       return 0;
     }
 
@@ -755,9 +755,9 @@ namespace EVVONEX.Core.Math {
 
     // IComparable functions
     public int CompareTo( Vec3i32 v ) {
-      if ( x != v.x ) return x - v.x;
-      if ( y != v.y ) return y - v.y;
-      if ( z != v.z ) return z - v.z;
+      if ( x != v.x ) return x.CompareTo( v.x );
+      if ( y != v.y ) return y.CompareTo( v.y );
+      if ( z != v.z ) return z.CompareTo( v.z );
       return 0;
     }
 
