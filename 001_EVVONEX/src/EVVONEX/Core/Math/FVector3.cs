@@ -232,7 +232,7 @@ namespace EVVONEX.Core.Math
         }
 
         /// <summary>
-        /// This throws for null or any non-FVector3 argument instead of returning false.
+        /// This returns false for null or any non-FVector3 argument.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -242,7 +242,7 @@ namespace EVVONEX.Core.Math
                 return x == f.x && y == f.y && z == f.z;
             }
 
-            throw new System.ArgumentException("argument is not a FVector3");
+            return false;
         }
         
         public override int GetHashCode()
