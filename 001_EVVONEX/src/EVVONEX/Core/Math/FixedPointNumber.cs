@@ -577,7 +577,7 @@ namespace EVVONEX.Core.Math
 			// The C# remainder keeps the sign of the dividend, so negative angles need the shift
 			// into range below.
 			radians.m_rawValue = radians.m_rawValue % TwoPi.Raw;
-			return radians.m_rawValue < 0 ? FixedPointNumber.CreateRaw(TwoPi.Raw + 1 + radians.m_rawValue) : radians;
+			return radians.m_rawValue < 0 ? FixedPointNumber.CreateRaw(TwoPi.Raw + radians.m_rawValue) : radians;
 		}
 		public static FixedPointNumber PowInt(FixedPointNumber v, int exp)
 		{
