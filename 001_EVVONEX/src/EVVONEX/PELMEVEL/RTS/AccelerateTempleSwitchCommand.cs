@@ -42,7 +42,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
             FixedPointNumber templeSwitchCost = FixedPointNumber.Zero;
 
-            if( building.IsBusy == true )
+            if( building != null && building.IsBusy == true )
             {
                 // Only a busy building adds task time to the price; an idle one costs nothing on
                 // this part.
