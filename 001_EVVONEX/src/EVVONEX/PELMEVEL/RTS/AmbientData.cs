@@ -158,18 +158,18 @@ namespace EVVONEX.PELMEVEL.RTS
                                 totalPayout = FixedPointNumber.Zero;
                             }
                         }
-                        builderSim.AddResource(rid, totalPayout + bonus);
+                        builderSim.AddResource(rid, totalPayout);
                         RTSBuilderEvents.SimEventResourcesCollected(builderSim, -1, this.ProtoBuilding.Id, totalPayout.ToInt(), bonus.ToInt(), builderSim.AmbientManager.HandleFromAmbientObject(this));
                         builderSim.QuestManager.OnEventFired(new EventDescription(
                             "resource",
                             "collect",
                             this.ProtoBuilding.ResourceId.Name,
-                            (totalPayout+bonus).ToString()));
+                            totalPayout.ToString()));
                         builderSim.QuestManager.OnEventFired(new EventDescription(
                             "resource",
                             "harvest",
                             this.ProtoBuilding.ResourceId.Name,
-                            (totalPayout+bonus).ToString()));
+                            totalPayout.ToString()));
                     }
                     break;
                 case ProtoBuilding.ProductionType.card:
