@@ -257,7 +257,8 @@ namespace EVVONEX.PELMEVEL.RTS
             {
                 foreach (AttackRecord record in newRecords)
                 {
-                    AttackRecords.Add(record.RecordId, record);
+                    if (!AttackRecords.ContainsKey(record.RecordId))
+                        AttackRecords.Add(record.RecordId, record);
                 }
             }
 
