@@ -57,6 +57,7 @@ namespace EVVONEX.PELMEVEL.RTS
             TimesCast                = other.TimesCast;
             StartOfBattleDurability  = other.StartOfBattleDurability;
             DurabilityLost           = other.DurabilityLost;
+            PassiveAbilities         = other.PassiveAbilities == null ? null : other.PassiveAbilities.ConvertAll(a => a.Clone());
         }
 
         public RTSAbility Ability
