@@ -335,5 +335,22 @@ namespace Game.Tests
 			// Levelling a battle card costs gold (the rarity's fee: 1).
 			Assert.Contains("Not enough gold. (0 / 1)", Errors(new FuseCardCommand(hoplite, new List<int> { target }, false)));
 		}
+
+		[Fact]
+		public void FusingWithGemsWhenTheGoldNowCoversTheFeePaysOnlyTheGold()
+		{
+			// CardImprove: the gold was short, so GemUseDialog's confirm runs DoFuse(useGems: true),
+			// but the player has gathered the gold meanwhile.
+			GameHost.Boot();
+			RTSBuilderObject house = GameHost.Building("house");
+			int card = house.AssociatedCardIdx;
+			Assert.True(GameHost.Run(new RemoveCardFromFoundationCommand(house.InstanceID)));
+			int hoplite = Sim.CardManager.CardInventory.First(c => c.Value.Proto.Name == "hoplite").Key;
+			GameHost.Give(RTSResource.gold, 5);
+			FixedPointNumber gems = Amount(RTSResource.gems);
+			Assert.True(GameHost.Run(new FuseCardCommand(hoplite, new List<int> { card }, false) { UseGems = true }));
+			Assert.Equal((FixedPointNumber)4, Amount(RTSResource.gold));
+			Assert.Equal(gems, Amount(RTSResource.gems));
+		}
 	}
 }

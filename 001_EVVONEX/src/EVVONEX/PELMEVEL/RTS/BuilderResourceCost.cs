@@ -117,9 +117,9 @@ namespace EVVONEX.PELMEVEL.RTS
             //Can afford is supposed to be an indicator whether or not the content in the shop can 
             //be upgraded. Use Evaluate to find out if you can afford this, not CanAfford!
             FixedPointNumber available = bsim.GetResourceAmount(Resource);
-            // Gem payment applies whenever UseGems is set, even if the resource alone would cover
+            // Gem payment applies when UseGems is set and the resource alone does not cover
             // the cost. This path charges gems for the shortfall and then zeroes the resource.
-            if (UseGems  && Resource != RTSResource.honor)
+            if (UseGems  && Amount > available && Resource != RTSResource.honor)
             {
                 int premiumCost = 0;
                 ProtoPropertyBag protoGameSettings =  RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>("gem_conversion_rates");
