@@ -202,7 +202,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 return;
 
             TimeSpan nextCheckTime = MaxNumberOfAttackUnitsHighWaterMarkLastUpdate + RTSData.ProtoGlobals.PathFinding.MaxNumberOfAttackUnitsHighWaterMarkLastUpdateCooldown;
-            if (!nextCheckTime.GameTimerHasFinished(nextCheckTime))
+            if (!nextCheckTime.GameTimerHasFinished(sim.CurrentGameTime))
                 return;
 
             bool anyTargetsChanged = false;
