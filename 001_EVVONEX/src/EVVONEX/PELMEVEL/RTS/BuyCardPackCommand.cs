@@ -211,12 +211,12 @@ namespace EVVONEX.PELMEVEL.RTS
             if (version >= 1)
             {
                 mChestProto = (ProtoChest)reader.Read<ProtoId>(new ProtoId()).Proto;
-                UseGems = reader.ReadBoolean();
+                UseGems = version >= 2 && reader.ReadBoolean();
             }
         }
 
 		/// <summary>
-		/// Load reads the same fields for every version from 1 up.
+		/// Version 1 holds the chest id; version 2 adds the gem flag after it.
 		/// </summary>
 		private const ushort cVersion = 2;
     }
