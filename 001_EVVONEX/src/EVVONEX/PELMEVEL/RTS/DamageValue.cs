@@ -36,10 +36,10 @@ namespace EVVONEX.PELMEVEL.RTS
         }
 
         /// <summary>
-        /// Because a fresh value starts with Modifier one, this is true even when nothing changed
-        /// the damage, so Grade is never Normal for such values.
+        /// True when the multiplier differs from one or a resistance is set, so a fresh value with
+        /// Modifier one and zero resistance is graded Normal.
         /// </summary>
-        public bool IsModified => (Modifier.IsNotZero || Resistance.IsNotZero);
+        public bool IsModified => ((Modifier - FixedPointNumber.One).IsNotZero || Resistance.IsNotZero);
         public bool IsBuffed(FixedPointNumber finalValue) => finalValue > BaseValue;
         public bool IsDeBuffed(FixedPointNumber finalValue) => finalValue < BaseValue;
         public FixedPointNumber FinalValue
