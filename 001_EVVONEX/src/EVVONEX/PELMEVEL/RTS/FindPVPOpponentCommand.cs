@@ -23,10 +23,11 @@ namespace EVVONEX.PELMEVEL.RTS
         }
         
         /// <summary>
-        /// The bfid argument is ignored, so BFID stays -1.
+        /// Stores the given bfid in BFID.
         /// </summary>
         public FindPVPOpponentCommand( long bfid = -1 )
         {
+            BFID = bfid;
         }
         
         public override bool RequirementsMet(RTSSimulation sim, List<string> errors = null)
