@@ -331,6 +331,7 @@ namespace Game.Tests
 			Assert.True(GameHost.Run(new RemoveCardFromFoundationCommand(house.InstanceID)));
 			Assert.Contains("Card to upgrade cannot be consumed", Errors(new FuseCardCommand(target, new List<int> { target }, false)));
 			int hoplite = Sim.CardManager.CardInventory.First(c => c.Value.Proto.Name == "hoplite").Key;
+			Assert.Contains("Card cannot be consumed more than once", Errors(new FuseCardCommand(hoplite, new List<int> { target, target }, false)));
 			Assert.Contains("Invalid upgrade card id.", Errors(new FuseCardCommand(999, new List<int> { target }, false)));
 			// Levelling a battle card costs gold (the rarity's fee: 1).
 			Assert.Contains("Not enough gold. (0 / 1)", Errors(new FuseCardCommand(hoplite, new List<int> { target }, false)));

@@ -163,7 +163,13 @@ namespace EVVONEX.PELMEVEL.RTS
                     return false;
                 }
 
-                // Duplicates of other ids are not rejected here; only the target itself is.
+                // Neither a repeated id nor the target itself may be consumed.
+                if ( mCardsToConsume.IndexOf( cardId ) != mCardsToConsume.LastIndexOf( cardId ) )
+                {
+                    errors.ConditionallyAdd("Card cannot be consumed more than once");
+                    return false;
+                }
+
                 if ( cardId == mCardToUpgrade )
                 {
                     errors.ConditionallyAdd("Card to upgrade cannot be consumed");
