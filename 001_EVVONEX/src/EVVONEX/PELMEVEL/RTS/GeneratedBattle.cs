@@ -739,6 +739,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
             CalculateItemRewardsFromBuildings(playerSim, rand);
             CalculateTitanRewards(playerSim, rand);
+            CalculateTokenRewards(rand, nodeData);
         }
         
         /// <param name="copyRand">We want to copy the rand to make it easy to get the loot for the UI. The UI will duplicate the code here</param>
