@@ -198,6 +198,11 @@ namespace EVVONEX.PELMEVEL.RTS
         {
           RawPathWaypoints.AddRange(src.RawPathWaypoints);
         }
+
+        foreach (Waypoint _wp in src.RawPathWaypoints)
+        {
+          UsedCells[_wp.CellIndex] = true;
+        }
       }
     }
 
