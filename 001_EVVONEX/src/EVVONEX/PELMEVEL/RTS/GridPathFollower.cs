@@ -184,7 +184,7 @@ namespace EVVONEX.PELMEVEL.RTS
       }
 
       // See which raw path waypoint position is closest to our position
-      mPosition = ClampToNearestRawPointResult(currentPosition).Position;
+      mPosition = ClampToNearestRawPointResult(mPosition).Position;
     }
 
     public GridPath.Waypoint ClampToNearestRawPointResult(FVector2 currentPosition)
