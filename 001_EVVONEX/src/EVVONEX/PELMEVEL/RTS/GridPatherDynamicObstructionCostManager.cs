@@ -33,6 +33,10 @@ namespace EVVONEX.PELMEVEL.RTS
             mUnitType = src.mUnitType;
             mUnitAbility = src.mUnitAbility;
             mUnitDps = src.mUnitDps;
+            mUnitCardCachedValues = src.mUnitCardCachedValues;
+            mUnitWallBattleCostForMovement = src.mUnitWallBattleCostForMovement;
+            mUnitWallTimeCostModifier = src.mUnitWallTimeCostModifier;
+            mUnitignoreWallBattleCostMovementMultiplier = src.mUnitignoreWallBattleCostMovementMultiplier;
         }
 
         public void InitializeForNewGame()
