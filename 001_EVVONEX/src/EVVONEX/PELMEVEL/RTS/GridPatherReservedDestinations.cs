@@ -23,8 +23,8 @@ namespace EVVONEX.PELMEVEL.RTS
     }
 
     /// <summary>
-    /// Copy constructor. The dictionary and team array are copied shallowly, so both instances
-    /// share each team's BitSet and count array.
+    /// Copy constructor. The dictionary is copied shallowly; each team's BitSet and count array
+    /// are copied, so the two instances do not share them.
     /// </summary>
     public GridPatherReservedDestinations(RTSGridPather pather, GridPatherReservedDestinations src)
       : this(pather)
@@ -34,7 +34,31 @@ namespace EVVONEX.PELMEVEL.RTS
       // Throws if the source was never initialized for a game, because mTeamData is still null
       // then.
       mTeamData = new TeamData[src.mTeamData.Length];
-      Array.Copy(src.mTeamData, mTeamData, mTeamData.Length);
+      for (int i = 0; i < mTeamData.Length; i++)
+      {
+        mTeamData[i] = CopyTeamData(src.mTeamData[i]);
+      }
+    }
+
+    private TeamData CopyTeamData(TeamData src)
+    {
+      if (!src.IsActive)
+      {
+        return src;
+      }
+
+      TeamData _copy = new TeamData();
+      _copy.ReservedDestinationCounts = (sbyte[])src.ReservedDestinationCounts.Clone();
+      _copy.ReservedDestinationCells = new BitSet(mGrid.ProtoMap.CellCountTotal, false, true);
+      for (int i = 0; i < _copy.ReservedDestinationCounts.Length; i++)
+      {
+        if (_copy.ReservedDestinationCounts[i] > 0)
+        {
+          _copy.ReservedDestinationCells[i] = true;
+        }
+      }
+
+      return _copy;
     }
 
     public bool IsActive
