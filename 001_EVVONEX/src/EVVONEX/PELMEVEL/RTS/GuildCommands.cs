@@ -76,7 +76,7 @@ namespace EVVONEX.PELMEVEL.RTS
         {
             base.Save(registry, writer);
             writer.Write(cVersion);
-            writer.Write(_guildName);
+            writer.Write(_guildName ?? string.Empty);
         }
 
         public override void Load(SerializationTypeRegistry registry, BinaryReader reader)
