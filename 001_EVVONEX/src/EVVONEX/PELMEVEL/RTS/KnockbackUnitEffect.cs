@@ -70,7 +70,7 @@ namespace EVVONEX.PELMEVEL.RTS
             foreach (var id in targetUnitIDsContainer)
             {
                 RTSBattleObject unit = instanceTable.GetUnitByInstanceID(id);
-                if (unit.IsAIReady == false)
+                if (unit == null || unit.IsAIReady == false)
                     continue;
 
                 // A unit still inside the immunity window from an earlier knockback is not hit
