@@ -325,21 +325,22 @@ namespace EVVONEX.PELMEVEL.RTS
 					terrainsSrc = DynamicTerrains;
 				}
 
+				atLeastOneNonAirTerrain = false;
 				foreach (MapGridTerrain terrain in terrainsSrc)
 				{
-					// Any Air terrain in the source set disables all the obstruction layers below,
-					// since Air is not blocked by them.
-					if (terrain.TerrainTypes.Test(TerrainType.Air))
-					{
-						atLeastOneNonAirTerrain = false;
-					}
-
 					// Only single-type terrains that overlap the requested types contribute.
 					// Combined-type terrains would duplicate cells already covered by their
 					// single-type parts.
 					if (terrain.TerrainTypes.Cardinality > 1 || terrain.TerrainTypes.And(query.IncludeTerrainTypes).IsAllClear)
 					{
 						continue;
+					}
+
+					// The obstruction layers below apply only when at least one contributing
+					// terrain is not Air, since Air is not blocked by them.
+					if (!terrain.TerrainTypes.Test(TerrainType.Air))
+					{
+						atLeastOneNonAirTerrain = true;
 					}
 
 					query.UpdateWithTerrain(terrain);
@@ -440,8 +441,8 @@ namespace EVVONEX.PELMEVEL.RTS
 
 		/// <summary>
 		/// Fringe cells count as walkable, so any static, pathing or deployment obstruction already
-		/// written under them is wiped. Every fringe index is assumed to be placed, unlike in the
-		/// refresh loop above.
+		/// written under them is wiped. Unplaced fringe indices are skipped, as in the refresh
+		/// loop above.
 		/// </summary>
 		void ClearFringeExpansionCellsFromOtherObstructions(RTSSimObject fringeExpansion)
 		{
@@ -454,6 +455,10 @@ namespace EVVONEX.PELMEVEL.RTS
 			foreach (var idx in fringeExpansion.ExpansionData.FringeCells.SetBitIndices)
 			{
 				var cellIndex = fringeExpansion.MapCellIndices[idx];
+				if (cellIndex == -1)
+				{
+					continue;
+				}
 				mStaticObstructionCells[cellIndex] = false;
 				PathingCellObstructions[cellIndex] = false;
 				if (DeploymentCellsAreNeeded)
@@ -1627,9 +1632,9 @@ namespace EVVONEX.PELMEVEL.RTS
 				bool isLowerLeftInRange = lowerLeftCorner >= mLowerLeftCorner;
 				bool isUpperRightInRange = lowerLeftCorner + footprint <= mUpperRightCorner;
 
-				// Accepts an object when either its lower-left corner or its far corner lies on
+				// Accepts an object only when both its lower-left corner and its far corner lie on
 				// the inner side of the search box.
-				if (!isLowerLeftInRange && !isUpperRightInRange)
+				if (!isLowerLeftInRange || !isUpperRightInRange)
 				{
 					return false;
 				}
@@ -2066,6 +2071,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			foreach (GridCellPosition gcp in ProtoMap.Cells(coords, footprint_.ToVec2i16()))
 			{
 				mGridCells[gcp.Index].GetObjects(filter_, foundObjects);
+				foundObjects.Remove(ignoreObject_);
 				if (foundObjects.Count > 0)
 				{
 					return foundObjects;
