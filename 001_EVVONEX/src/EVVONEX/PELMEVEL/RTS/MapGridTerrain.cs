@@ -255,10 +255,14 @@ namespace EVVONEX.PELMEVEL.RTS
                 Vec2i16 startPos;
                 map.ConvertGridIndexToGridCoords(index, out startPos);
 
-                // This limits the square so it stays inside the map. The test looks only at x, so
-                // for a cell 2 from the right edge with MaxUnitFootprint 4, maxDist stays at (2,
-                // rows left).
+                // This limits the square so it stays inside the map. The smaller of the x and y
+                // room is used, so for a cell 2 from the right edge with MaxUnitFootprint 4,
+                // maxDist becomes (2, 2) when at least 2 rows remain.
                 Vec2i16 maxDist = mapSize - startPos;
+                if (maxDist.y < maxDist.x)
+                {
+                    maxDist = new Vec2i16(maxDist.y, maxDist.y);
+                }
                 if (maxDist.x > MaxUnitFootprint)
                 {
                     maxDist = new Vec2i16(MaxUnitFootprint, MaxUnitFootprint);
@@ -283,11 +287,12 @@ namespace EVVONEX.PELMEVEL.RTS
             // fast path when units are small
             if (MaxUnitFootprint == 1)
             {
+                BuildClearanceObstructions(rootObstructions, obstructionsWorkingMemory);
                 foreach (int setIndex in modifiedCells.SetBitIndices)
                 {
-                    // In this fast path every modified cell gets clearance 1 without checking
-                    // obstructions.
-                    mCellsClearance[setIndex] = 1;
+                    // In this fast path every modified cell gets clearance 1 when free and 0 when
+                    // obstructed.
+                    mCellsClearance[setIndex] = (byte)(obstructionsWorkingMemory[setIndex] ? 0 : 1);
                 }
                 return;
             }
@@ -316,6 +321,10 @@ namespace EVVONEX.PELMEVEL.RTS
                 map.ConvertGridIndexToGridCoords(setBitIndex, out startPos);
 
                 Vec2i16 maxDist = mapSize - startPos;
+                if (maxDist.y < maxDist.x)
+                {
+                    maxDist = new Vec2i16(maxDist.y, maxDist.y);
+                }
                 if (maxDist.x > MaxUnitFootprint)
                 {
                     maxDist = new Vec2i16(MaxUnitFootprint, MaxUnitFootprint);
@@ -441,8 +450,8 @@ namespace EVVONEX.PELMEVEL.RTS
         }
 
         /// <summary>
-        /// Ors into the existing masks without clearing them, so cells that lost clearance stay
-        /// set.
+        /// Clears each existing mask and rebuilds it from the current clearance, so cells that
+        /// lost clearance are dropped.
         /// </summary>
         public void RecalculatePathableCellsByFootprint()
         {
@@ -454,6 +463,7 @@ namespace EVVONEX.PELMEVEL.RTS
             {
                 var footprint = kvp.Key;
                 var pathableCells = kvp.Value;
+                pathableCells.Clear();
                 CalculatePathableCellsForFootprint(map, pathableCells, footprint);
             }
         }
@@ -488,9 +498,9 @@ namespace EVVONEX.PELMEVEL.RTS
         {
             if (footprintSize <= 0)
             {
-                // CellsInTerrain is null for a terrain units cannot path, so this branch needs the
-                // terrain to be pathable.
-                pathableCells.Or(CellsInTerrain);
+                // CellsInTerrain is null for a terrain units cannot path, so nothing is added then.
+                if (UnitsCanNotPathHere == false)
+                    pathableCells.Or(CellsInTerrain);
                 return true;
             }
 
