@@ -58,7 +58,7 @@ namespace EVVONEX.PELMEVEL.RTS {
             // The group user count only goes up in PostInitialize, so this decrement mirrors it.
             // It is keyed by the target's instance ID.
             if( TargetUnit != null ) {
-                if( Unit.AssignedUnitGroup.TrackSharedPathsUserCount ) {
+                if( IsPostInitialized && Unit.AssignedUnitGroup.TrackSharedPathsUserCount ) {
                     Unit.AssignedUnitGroup.SharedPathsUpdateUserCount( Unit, TargetUnit.InstanceID, false );
                 }
                 TargetUnit = null;
