@@ -18,6 +18,8 @@ namespace EVVONEX.PELMEVEL.RTS
 		const int cUpdateForNewTargetPosition_NoNeed = 2;
 		const int cUpdateForNewTargetPosition_CannotPathThisFrame = 3;
 		
+		bool mForceRepath;
+		
 		
 		MoveWithTargetPathOrder()
 			: base()
@@ -34,8 +36,10 @@ namespace EVVONEX.PELMEVEL.RTS
 			Sim = unit.mSimulation;
 			
 			// Builds the first path right away; Location already equals the target's centre here,
-			// so this only paths if the tolerance test fails.
+			// so the tolerance test is skipped for this first path.
+			mForceRepath = true;
 			UpdateForNewTargetPosition();
+			mForceRepath = false;
 
 			if (Path == null)
 			{
@@ -116,7 +120,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			// Tolerance is twice the target footprint, e.g. a 2x3 footprint allows drift of 4 by 6
 			// cells before a repath.
 			Vec2i16 sub = TargetUnit.Proto.Footprint * 2;
-			if (Location.ToVec2i16().WithinTolerance(TargetUnit.CenterPoint.ToVec2i16(), sub))
+			if (!mForceRepath && Location.ToVec2i16().WithinTolerance(TargetUnit.CenterPoint.ToVec2i16(), sub))
 			{
 				return cUpdateForNewTargetPosition_NoNeed;
 			}
