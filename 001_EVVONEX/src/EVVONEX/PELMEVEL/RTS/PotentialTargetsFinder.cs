@@ -40,8 +40,7 @@ namespace EVVONEX.PELMEVEL.RTS {
         private enum Flags
         {
             /// <summary>
-            /// The enum values are passed straight as BitVector32 indexes. BitVector32's indexer
-            /// takes a bit mask, so these values act as masks, not bit positions.
+            /// The enum values are passed straight as BitVector32 indexes, which are bit positions.
             /// </summary>
             QueryAsDefender,
             CanAttackWalls,
@@ -265,7 +264,7 @@ namespace EVVONEX.PELMEVEL.RTS {
 
             Boolean canChangePerception = false;
 
-            if(Unit != null && Unit.AdjacentTargetsFirst) {
+            if(Unit != null && Unit.AdjacentTargetsFirst && Ability != null) {
                 // make sure we can at least reach the edges of adjacency
                 FixedPointNumber adjacencyRange = Ability.MaxRange + RTSData.ProtoGlobals.Battle.AdjacentPerceptionRange;
                 SimObjectQuery query = CreateQueryForTargets(adjacencyRange, ref canChangePerception);
