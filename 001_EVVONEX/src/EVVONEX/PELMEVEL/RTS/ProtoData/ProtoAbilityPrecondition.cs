@@ -189,9 +189,9 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
             if ( preConditions.MinRange > FixedPointNumber.Zero ) {
                 RTSSimObject self = query.SelfObject;
                 FixedPointNumber sqrDistance = ShapeDistance.SqrDistanceCenterToCenter(self.ActionObstruction, obj.ActionObstruction);
-                // A squared distance is compared to MinRange without squaring it, so MinRange acts
-                // as a squared distance: a value of 9 excludes objects closer than 3.
-                if ( sqrDistance < preConditions.MinRange ) return false;
+                // The squared distance is compared to MinRange squared: a value of 3 excludes
+                // objects closer than 3.
+                if ( sqrDistance < preConditions.MinRange * preConditions.MinRange ) return false;
             }
             return true;
         };
