@@ -691,7 +691,7 @@ namespace ProtoDataGen
 			b.Bool(true); // movable
 			b.Int((int)(producing != null ? ProtoBuilding.ProductionType.resource : ProtoBuilding.ProductionType.none));
 			b.Ref(producing != null ? "resources/" + producing : null);
-			// resource storage: every building lists gold and wood (IsGoldResourceStorage reads both keys)
+			// resource storage: every building lists gold and wood
 			b.Int(2); b.Byte((byte)RTSResource.gold); b.Int(0); b.Byte((byte)RTSResource.wood); b.Int(0);
 			b.Ref(upgradeTo); b.Ref(xpCurve); // upgrade to, xp curve
 			b.Ref(null); // socketed card

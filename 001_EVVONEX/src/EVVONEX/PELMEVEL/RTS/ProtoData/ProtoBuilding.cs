@@ -91,9 +91,9 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
         {
             get
             {
-                // A building that produces gold does not count as gold storage. The dictionary
-                // indexer throws if the stream gave no Gold entry.
-                return (ResourceId.Name != "gold" || !IsProducer) && ResourceStorage != null && ResourceStorage[RTSResource.Gold] > 0;
+                // A building that produces gold does not count as gold storage. A missing Gold
+                // entry in the stream counts as no gold storage.
+                return (ResourceId.Name != "gold" || !IsProducer) && ResourceStorage != null && ResourceStorage.ContainsKey(RTSResource.Gold) && ResourceStorage[RTSResource.Gold] > 0;
             }
         }
 
@@ -102,8 +102,8 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
             get
             {
                 // Same rule as gold storage: a wood producer is excluded, and a missing Wood entry
-                // in ResourceStorage throws.
-                return (ResourceId.Name != "wood" || !IsProducer) && ResourceStorage != null && ResourceStorage[RTSResource.Wood] > 0;
+                // in ResourceStorage counts as no wood storage.
+                return (ResourceId.Name != "wood" || !IsProducer) && ResourceStorage != null && ResourceStorage.ContainsKey(RTSResource.Wood) && ResourceStorage[RTSResource.Wood] > 0;
             }
         }
 
