@@ -333,6 +333,9 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 					mCells[cell.Index] = true;
 				}
 
+				// Invert so the area covers everything outside the box.
+				Cells.Not();
+
 				break;
 
 			case GridZoneAreaType.Cells:
@@ -387,8 +390,18 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 			}
 
 			// The current area must be a Cells type to accept updates in this way.
-			SwitchAreaType(GridZoneAreaType.Cells);
+			GridZoneAreaType oldType = AreaType;
+			Vec2i16 oldPos = BoxPosition;
+			Vec2i16 oldSize = BoxSize;
+			if (oldType != GridZoneAreaType.Cells) {
+				SwitchAreaType(GridZoneAreaType.Cells);
+			}
 			CellsResizeForMap(map);
+			if (oldType == GridZoneAreaType.Box) {
+				foreach (GridCellPosition cell in map.Cells(oldPos, oldSize, false)) {
+					mCells[cell.Index] = true;
+				}
+			}
 			src.PopulateCellStates(map, mCells, value);
 		}
 
@@ -451,13 +464,13 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 		}
 
 		/// <summary>
-		/// Only the cellPos corner is tested. A footprint that reaches into the box from outside
-		/// does not count.
+		/// The whole footprint is tested, so a footprint that reaches into the box from outside
+		/// counts.
 		/// </summary>
 		private bool BoxIntersectsCellRange(ProtoMap map, Vec2i16 cellPos, Vec2i16 footprint) {
 			// no negative indexing! all values must be positive to intersect,
 			// because they're in the same dimensionality.
-			bool inRange = (cellPos >= BoxPosition && cellPos < BoxExtent);
+			bool inRange = ((cellPos + footprint) > BoxPosition && cellPos < BoxExtent);
 			return inRange;
 		}
 
