@@ -742,14 +742,16 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 		{
 			if (earlyOutOnOutOfBounds)
 			{
-				// This is the far (upper-right) cell of the footprint. If it lies outside the
-				// grid, the footprint becomes (0,0), so the end point sits below and left of the
-				// start and the enumerator yields nothing. Callers then see an empty enumeration
+				// This is the far (upper-right) cell of the footprint. If it or the lower-left
+				// cell lies outside the grid, the footprint becomes (0,0) and the start moves to
+				// the last cell, so the end point sits below and left of the start and the
+				// enumerator yields nothing. Callers then see an empty enumeration
 				// and fail their "all cells" test.
 				global::EVVONEX.Core.Math.Vec2i16 end = lowerLeftCorner + (footprint - global::EVVONEX.Core.Math.Vec2i16.One);
-				if (!IsCellInGrid(end))
+				if (!IsCellInGrid(end) || !IsCellInGrid(lowerLeftCorner))
 				{
 					footprint = new global::EVVONEX.Core.Math.Vec2i16(0, 0);
+					lowerLeftCorner = mMaxCellCoords;
 				}
 			}
 
