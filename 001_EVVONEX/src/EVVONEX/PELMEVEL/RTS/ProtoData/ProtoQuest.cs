@@ -279,6 +279,9 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
             HideDeployZoneOnActivation = q.HideDeployZoneOnActivation;
 
             DialogToShowOnActivation = q.DialogToShowOnActivation;
+            HighlightItemOnActivation = q.HighlightItemOnActivation;
+            QuestShowMe = q.QuestShowMe;
+            TempleSetVisibleOnActivation = q.TempleSetVisibleOnActivation;
 
             AmbientSpawnOnActivationId = q.AmbientSpawnOnActivationId;
             
