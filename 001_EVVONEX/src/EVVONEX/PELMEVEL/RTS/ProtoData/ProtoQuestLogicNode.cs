@@ -68,12 +68,16 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 
 		/// <summary>
 		/// Deep copy. Each child is copied recursively, and the copy gets a new UID instead of q's.
-		/// ResourceType, UnitUnlockedCardId, mStringData and mLockedGod are not copied.
+		/// ResourceType, UnitUnlockedCardId, mStringData and mLockedGod are copied as well.
 		/// </summary>
 		public ProtoQuestLogicNode(ProtoQuestLogicNode q) {
 			NodeType = q.NodeType;
 			CounterToComplete = q.CounterToComplete;
 			QuestToCompleteId = q.QuestToCompleteId;
+			ResourceType = q.ResourceType;
+			UnitUnlockedCardId = q.UnitUnlockedCardId;
+			mStringData = q.mStringData;
+			mLockedGod = q.mLockedGod;
 			mPlayerLevel = q.mPlayerLevel;
 			mUnitFamily = q.mUnitFamily;
 			mUnitLevel = q.mUnitLevel;
