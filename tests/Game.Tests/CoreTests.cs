@@ -126,5 +126,15 @@ namespace Game.Tests
             timers.Update();
             Assert.Equal(new[] { "next" }, fired);
         }
+
+        [Fact]
+        public void CardStarRollFallsInTheRunningTotalOfTheWeights()
+        {
+            // RandomTableRoller.RollCardStar draws a roll below TotalWeight and asks for its star.
+            var weights = new ProtoRandomCardStarWeights { Star1Weight = 10, Star2Weight = 30, Star4Weight = 10 };
+            Assert.Equal(1, weights.GetStarForRoll(5));
+            Assert.Equal(2, weights.GetStarForRoll(35));
+            Assert.Equal(4, weights.GetStarForRoll(45));
+        }
     }
 }

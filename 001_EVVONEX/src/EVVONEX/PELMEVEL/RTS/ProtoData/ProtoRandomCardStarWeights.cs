@@ -55,12 +55,12 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 		public int GetStarForRoll(int rollResult) {
 			// if row exists in starweight table and weight > 0 and rollResult falls in that range => star level matches
 			if (Star1Weight > 0 && rollResult < Star1Weight) return 1;
-			// Each weight is compared with the same raw roll, not with running totals. With
-			// weights 10 and 30, roll 5 gives 1, roll 20 gives 2 and roll 35 falls back to 1.
-			if (Star2Weight > 0 && rollResult < Star2Weight) return 2;
-			if (Star3Weight > 0 && rollResult < Star3Weight) return 3;
-			if (Star4Weight > 0 && rollResult < Star4Weight) return 4;
-			if (Star5Weight > 0 && rollResult < Star5Weight) return 5;
+			// Each roll is compared with the running total of the weights up to that star. With
+			// weights 10 and 30, roll 5 gives 1, roll 20 gives 2 and roll 35 gives 2.
+			if (Star2Weight > 0 && rollResult < Star1Weight + Star2Weight) return 2;
+			if (Star3Weight > 0 && rollResult < Star1Weight + Star2Weight + Star3Weight) return 3;
+			if (Star4Weight > 0 && rollResult < Star1Weight + Star2Weight + Star3Weight + Star4Weight) return 4;
+			if (Star5Weight > 0 && rollResult < TotalWeight) return 5;
 
 			// if someone enters some invalid value this code would trigger
 			return 1;
