@@ -105,7 +105,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 						result = false;
 						break;
 					} else {
-						result = cond.Evaluate (roller);
+						result = (c > 0 && prevResult && cond.ConditionOperator == ProtoRandomItemConditionOperator.Or) || cond.Evaluate (roller);
 					}
 
 					c++;
