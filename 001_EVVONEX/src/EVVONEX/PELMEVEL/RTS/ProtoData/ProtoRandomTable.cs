@@ -130,6 +130,11 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 		{
             // Create a new available items list so we can remove things from it.
             List<T> availableItems = exclusive ? new List<T>(possibleResults) : possibleResults;
+            if (exclusive)
+            {
+                minRanges = new List<int>(minRanges);
+                maxRanges = new List<int>(maxRanges);
+            }
             // When exclusive and more rolls are asked for than items exist, retrying is turned off
             // so the loop below can end once items run out.
             bool retry = true;
@@ -153,8 +158,8 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
                     while (actualResultsCount == actualResults.Count)
                     {
                         // Walks backwards so RemoveAt(j) does not shift the indices still to be
-                        // visited. Ranges are indexed by position in the shrinking list, not by
-                        // the original item.
+                        // visited. The range lists shrink alongside it, so each range stays with
+                        // its original item.
                         for (int j = availableItems.Count - 1; j >= 0; j--)
                         {
                             if (roll >= minRanges[j] && roll < maxRanges[j])
@@ -163,6 +168,8 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
                                 if (exclusive)
                                 {
                                     availableItems.RemoveAt(j);
+                                    minRanges.RemoveAt(j);
+                                    maxRanges.RemoveAt(j);
                                 }
                             }
                         }
@@ -180,6 +187,8 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
                             if (exclusive)
                             {
                                 availableItems.RemoveAt(j);
+                                minRanges.RemoveAt(j);
+                                maxRanges.RemoveAt(j);
                             }
                         }
                     }
