@@ -818,10 +818,8 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 
             protoTypeIndex = mSaveFilePoolLoadOrder[saveFileTypeIndex];
 
-            // This table is indexed by the mapped registered index, while
-            // InitializeProtoPoolsFromSaveFileData indexes the same table by file position. The
-            // two agree only when file order matches registration order.
-            List<string> saveFileProtoMap = mSaveFileProtoPoolNames[protoTypeIndex];
+            // This table is indexed by file position, as in InitializeProtoPoolsFromSaveFileData.
+            List<string> saveFileProtoMap = mSaveFileProtoPoolNames[saveFileTypeIndex];
             if (protoIndex < 0 || protoIndex >= saveFileProtoMap.Count) {
                 BFDebug.Assert("protoIndex at #{0} is invalid: {1}", reader.BaseStream.Position - 4, protoIndex);
                 protoIndex = -1;
