@@ -366,6 +366,10 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
                         item.DynamicExclusion = true;
                         hasExclusions = true;
                     }
+                    else
+                    {
+                        item.DynamicExclusion = false;
+                    }
                 }
 
                 if (hasExclusions)
