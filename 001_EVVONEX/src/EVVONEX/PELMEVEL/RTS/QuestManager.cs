@@ -893,7 +893,7 @@ namespace EVVONEX.PELMEVEL.RTS {
 
       foreach (var grind in mGrindQuests) {
         if (grind.mQuest.Proto.Id == questProtoId && !grind.mComplete) {
-          return false;
+          return true;
         }
       }
 
@@ -1146,7 +1146,8 @@ namespace EVVONEX.PELMEVEL.RTS {
           // reset so it can be run again.
           switch (instance.Proto.Limit) {
             case LimitType.Daily:
-              mCompletedQuestIds.Add(instance.Proto.Id);
+              if (!mCompletedQuestIds.Contains(instance.Proto.Id))
+                mCompletedQuestIds.Add(instance.Proto.Id);
               mDailyQuestsCompleted.Add(instance.Proto.Id);
               instance.ResetCounters(mSimulation);
               break;
@@ -1601,6 +1602,9 @@ namespace EVVONEX.PELMEVEL.RTS {
       }
 
       foreach (QuestInstance instance in questsToComplete) {
+        if (!mActiveQuests.Contains(instance)) {
+          continue;
+        }
         CompleteQuest(instance);
       }
 
