@@ -77,6 +77,7 @@ namespace EVVONEX.PELMEVEL.RTS
         RTSAbility(RTSAbility src) : this()
         {
             mOwnerUnitTags = src.mOwnerUnitTags;
+            mOwnerCardCachedValues = src.mOwnerCardCachedValues;
             mCachedValues = src.mCachedValues;
 
             Sim = src.Sim;
@@ -356,12 +357,13 @@ namespace EVVONEX.PELMEVEL.RTS
             if (mCachedValues != null)
             {
                 // Handle Card Runtime modifications up here before running the CalculateCachedValues() method.
-                if (mCachedValues.HasEffectsToAddFromSkills)
+                if (mCachedValues.HasEffectsToAddFromSkills && !mAppliedAdditionalEffects)
                 {
                     foreach (var skillEffect in mCachedValues.EffectsToAddFromSkills)
                     {
                         // Grab the current effect count before calling AddAdditionalEffects
                         int startingEffectIndex = this.Effects.Count;
+                        mAppliedAdditionalEffects = false;
                     
                         AddAdditionalEffects(skillEffect.SourceAbilityEffects);
 
