@@ -55,7 +55,7 @@ namespace EVVONEX.PELMEVEL.RTS
       {
         case RTSAbilityHandleTarget.Unit:
           RTSBattleObject unitByInstanceId = sim.InstanceTable.GetUnitByInstanceID(this.mUnitId);
-          rtsAbility = unitByInstanceId.Abilities[(int) this.mIndex];
+          rtsAbility = unitByInstanceId?.Abilities[(int) this.mIndex];
           break;
         case RTSAbilityHandleTarget.Spell:
           // Spell handles are only built for Team.Attacker, whose cards come from
@@ -103,7 +103,7 @@ namespace EVVONEX.PELMEVEL.RTS
       {
         case RTSAbilityHandleTarget.Unit:
           RTSBattleObject unitByInstanceId = sim.InstanceTable.GetUnitByInstanceID(this.mUnitId);
-          abilities = new RTSAbilityHandle.AllAbilitiesEnumerator(unitByInstanceId.Abilities);
+          abilities = new RTSAbilityHandle.AllAbilitiesEnumerator(unitByInstanceId?.Abilities);
           break;
         case RTSAbilityHandleTarget.Spell:
           if (this.mTeam != Team.Attacker)
