@@ -225,11 +225,12 @@ namespace EVVONEX.PELMEVEL.RTS
             // expensive query below.
             var shouldLimitExpensivePathQueries = mSimulation.CanUnitUpdatePathfindStillThisFrame;
             bool willFinishPathingOnAnotherFrame = false;
+            bool isExemptFromPathfindLimit = false;
             // An enemy attacking the last non-defensive building is exempt from the per-frame
             // pathfind limit, so its search is never deferred to another frame.
             if (shouldLimitExpensivePathQueries && this.Team == Team.Enemy && mSimulation.BuildingAttackers.IsAttackerOnLastNonDefensiveBuilding)
             {
-                shouldLimitExpensivePathQueries = false;
+                isExemptFromPathfindLimit = true;
             }
 
             // default the unit variable to null so our GetNextTarget calls will populate it via instanceTable.GetUnitByInstanceID
@@ -291,7 +292,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
                 // Once the per-frame pathfind budget is reported exhausted it stays off for the
                 // rest of this walk; the flag is only refreshed while it is still true.
-                if (shouldLimitExpensivePathQueries)
+                if (shouldLimitExpensivePathQueries && isExemptFromPathfindLimit == false)
                 {
                     shouldLimitExpensivePathQueries = mSimulation.CanUnitUpdatePathfindStillThisFrame;
                 }
@@ -883,14 +884,10 @@ namespace EVVONEX.PELMEVEL.RTS
 
         /// <summary>
         /// Checks whether a unit waiting on a stationary obstruction should repath after walls were
-        /// removed. The stack and previous obstruction are cleared first, so every later stack
-        /// check sees an empty stack and returns false.
+        /// removed.
         /// </summary>
         public bool ShouldRepathForWallsRemovedThreshold()
         {
-            ClearPreviousObstructionData();
-            ClearAllTargetsFromStack();
-
             if (this.Target == null)
             {
                 return false;
