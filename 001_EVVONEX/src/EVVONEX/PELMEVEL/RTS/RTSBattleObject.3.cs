@@ -1038,14 +1038,13 @@ namespace EVVONEX.PELMEVEL.RTS
 				if (ability.IsAbilityReady(this, mSimulation) == false)
 					continue;
 				// The cloned args are built lazily, once per call, and shared by every ability
-				// that fires. The target is this unit's current Target, not the original damage
-				// target.
+				// that fires. The target is the unit that took the damage, as passed in.
 				if (newArgs == null)
 				{
 					newArgs = srcOnTakeDmgArgs.Clone();
 					newArgs.Trigger = ProtoAbility.AbilityTrigger.OnDealDamage;
 					newArgs.SourceId = InstanceID;
-					newArgs.SetTarget(this.Target);
+					newArgs.SetTarget(target);
 					newArgs.TargetPosition = CenterPoint.ToVec2i16();
 				}
 				
