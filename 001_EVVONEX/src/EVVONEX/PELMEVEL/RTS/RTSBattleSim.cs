@@ -257,7 +257,7 @@ namespace EVVONEX.PELMEVEL.RTS
 		{
 			get
 			{
-				// Free groups are reused. The group made here is not added to UnitGroups.
+				// Free groups are reused. The group made here is added to UnitGroups by its constructor.
 				foreach (RTSUnitGroup unitGroup in UnitGroups)
 				{
 					if (unitGroup.IsFree)
@@ -581,6 +581,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			{
 				var unit = mUnits[nextUnit];
 				unit.Update();
+				mUnitsToUpdateByIndex[nextUnit] = false;
 				// When a repath can't be done yet, the unit is queued again and the loop stops,
 				// leaving the rest for a later frame.
 				if (!unit.HandleRepathForWallsRemovedThreshold())
@@ -1328,7 +1329,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
 			// Cards that fire on click skip the castable area check. Others must target a castable
 			// cell.
-			if (!mAttackingArmy.BattleAbilities[executionArgs.SourceAbilityHandle.Index].Card.CardProto.InvokeOnClick)
+			if (!SandboxMode && !mAttackingArmy.BattleAbilities[executionArgs.SourceAbilityHandle.Index].Card.CardProto.InvokeOnClick)
 			{
 				int index = Grid.ProtoMap.ConvertGridCoordsToGridIndex(executionArgs.TargetPosition);
 				if (!CastableAreaCells[index])
@@ -1922,7 +1923,7 @@ namespace EVVONEX.PELMEVEL.RTS
 				return;
 			}
 
-			mUnitsWithAbilitiesListeningForDeathEventsByUnitListIndex.Add( unit.UnitListIndex );
+			mUnitsWithAbilitiesListeningForDeathEventsByUnitListIndex.Insert( ~binarySearchIndex, unit.UnitListIndex );
 		}
 
 		private bool UnregisterUnitAbilitiesForDeathEvents(RTSBattleObject unit)
