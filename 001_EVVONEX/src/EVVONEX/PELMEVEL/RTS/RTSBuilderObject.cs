@@ -243,11 +243,11 @@ namespace EVVONEX.PELMEVEL.RTS
                                 }
                             }
                             
-                            BuilderSim.AddResource(resource, shouldModAmount + extraAmount);
+                            BuilderSim.AddResource(resource, shouldModAmount);
 
                             RTSBuilderEvents.SimEventResourcesCollected(BuilderSim, this.InstanceID, this.ProtoBuilding.Id, shouldModAmount.ToInt(), extraAmount.ToInt());
                             
-                            BuilderSim.QuestManager.OnEventFired(new EventDescription("resource", "harvest", ProtoBuilding.ResourceId.Name, (shouldModAmount + extraAmount).ToString()));
+                            BuilderSim.QuestManager.OnEventFired(new EventDescription("resource", "harvest", ProtoBuilding.ResourceId.Name, shouldModAmount.ToString()));
                         StatsTracking.BumpEventID();
                         }
 
