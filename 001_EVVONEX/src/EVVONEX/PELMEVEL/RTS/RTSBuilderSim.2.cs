@@ -578,7 +578,7 @@ namespace EVVONEX.PELMEVEL.RTS
 					// Removing the card from its old deck slot and padding with -1 keeps the deck
 					// the same length before slot 0 is overwritten, so the card does not appear
 					// twice.
-					if( Army.BattleDeck.Remove( signatureCard.mInventoryIdx ) == true )
+					if( Army.BattleDeck[ 0 ] != signatureCard.mInventoryIdx && Army.BattleDeck.Remove( signatureCard.mInventoryIdx ) == true )
 					{
 						// need to refill the open spot in the deck. 
 						Army.BattleDeck.Add( -1 );
@@ -737,7 +737,7 @@ namespace EVVONEX.PELMEVEL.RTS
 				{
 					var currentCard = new RTSCardInstanceData( godTowerProtoId );
 					CardManager.AddCardInstance( currentCard );
-					currentCard.SetStar( 1 );
+					currentCard.SetStar( cardData.Stars );
 					cardData.mAssociatedInstanceId = -1;
 
 					protoBuilding = currentCard.GetAssociatedProto() as ProtoBuilding;
@@ -770,8 +770,8 @@ namespace EVVONEX.PELMEVEL.RTS
 			{
 				if( protoBuilding.Family.Contains( "temple" ) || protoBuilding.Family.Equals( "ftue_temple" ) )
 				{
-					UpdateGodPowersFromTemple( protoBuilding );
 					mAssociatedTemple = builderObject.InstanceID;
+					UpdateGodPowersFromTemple( protoBuilding );
 				}
 			}
 			if( useCommands )
