@@ -26,7 +26,7 @@ namespace EVVONEX.PELMEVEL.RTS
             int friends = 0;
             {
                 List<object> followed = data.GetOrDefault( "followed", null ) as List<object>;
-                foreach ( var obj in followed )
+                foreach ( var obj in followed ?? new List<object>() )
                 {
                     Dictionary<string, object> fdata = obj as Dictionary<string,object>;
                     if ( fdata == null )
