@@ -473,7 +473,7 @@ namespace EVVONEX.PELMEVEL.RTS
             // Expansion state is set last, after the starting reward and god powers, and cleared
             // ids come from the map. Unlocked battles are then computed from that state.
             newSim.HasPlacedFoundationsAndExpansions = false;
-            newSim.mClearedExpansionIds = map.ExpansionsCleared;
+            newSim.mClearedExpansionIds = new List<int>(map.ExpansionsCleared);
             newSim.UpdateUnlockedBattles();
 
             return newSim;
