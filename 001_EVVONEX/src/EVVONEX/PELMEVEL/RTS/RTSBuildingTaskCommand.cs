@@ -242,10 +242,14 @@ namespace EVVONEX.PELMEVEL.RTS
                             }
 
                             // The quest event reports the temple, not the task's building. This
-                            // lookup relies on AssociatedTemple being set.
-                            building = builderSim.InstanceTable.GetBuildingByInstanceID(builderSim.AssociatedTemple);
+                            // event is skipped when no temple is found for AssociatedTemple.
+                            RTSBuilderObject repairedTemple = builderSim.InstanceTable.GetBuildingByInstanceID(builderSim.AssociatedTemple);
 
-                            builderSim.QuestManager.OnEventFired(new EventDescription("repairComplete", building.ProtoBuilding.Name, building.ProtoBuilding.Stars.ToString(), string.Empty));
+                            if (repairedTemple != null)
+                            {
+                                building = repairedTemple;
+                                builderSim.QuestManager.OnEventFired(new EventDescription("repairComplete", building.ProtoBuilding.Name, building.ProtoBuilding.Stars.ToString(), string.Empty));
+                            }
                            
                         }
                         break;
