@@ -276,6 +276,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			}
 
 			this.Stars = star;
+			this.CardReference.Sublevel = this.GetSublevel();
 
 			if ( builder != null && mAssociatedInstanceId >= 0 )
 			{
