@@ -529,10 +529,10 @@ namespace EVVONEX.PELMEVEL.RTS
                 var cid = kvp.Value;
 
                 bool valid = true;
-                // validUpgrade starts false and nothing sets it true, so validProtoUnit and
-                // validBuilding are always false. This means the per-instance upgrade block below
-                // never adds anything.
-                bool validUpgrade = false;
+                // validUpgrade starts true and is cleared for unit cards with no upgrade target.
+                // validProtoUnit and validBuilding build on it to gate the per-instance upgrade
+                // block below.
+                bool validUpgrade = true;
                 if (cid.Proto.IsUnitCard)
                 {
                     ProtoUnit card = cid.GetAssociatedProtoUnit();
