@@ -154,6 +154,8 @@ namespace EVVONEX.PELMEVEL.RTS
             for (var i = 0; i < targetUnitIDsContainer.Count; i++)
             {
                 RTSBattleObject subUnit = instanceTable.GetUnitByInstanceID(targetUnitIDsContainer[i]);
+                if (unitsHit.Contains(subUnit.InstanceID))
+                    continue;
                 RelationType relType;
                 bool isShroudViolation;
                 var targetPrioAdjustment = args.Effect.ParentAbility.Proto.GetTargetPriorityAdjustment(args.Team, subUnit.ProtoUnit, subUnit.Team, subUnit.HitpointsFraction, out relType, out isShroudViolation, subUnit.IsCharmed);
