@@ -126,13 +126,14 @@ namespace EVVONEX.PELMEVEL.RTS
                     }
                 }
 
-                // Hits are queued one HitDelay apart, and startTime carries on across targets, so
-                // later targets get later hits. With 2 targets, 3 hits and 0.5 s delay, the second
-                // target's hits start 1.5 s in.
+                // Hits are queued one HitDelay apart, and each target's hits start at startTime, so
+                // all targets are hit together. With 2 targets, 3 hits and 0.5 s delay, both
+                // targets are hit at 0, 0.5 and 1.0 s.
+                var hitTime = startTime;
                 for (int i = 0; i < NumberOfHits; i++)
                 {
-                    sim.AddPendingAttack(startTime, targetUnit.InstanceID, args.SourceId, this, damageValue);
-                    startTime += HitDelay;
+                    sim.AddPendingAttack(hitTime, targetUnit.InstanceID, args.SourceId, this, damageValue);
+                    hitTime += HitDelay;
                 }
             }
             return true;
