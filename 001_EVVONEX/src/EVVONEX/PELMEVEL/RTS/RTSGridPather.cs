@@ -168,6 +168,8 @@ namespace EVVONEX.PELMEVEL.RTS {
                 mNodes[i] = new RTSGridPatherNode(src.mNodes[i], mNodes);
             }
 
+            mHeap = new GridPatherNodeHeap(RTSData.ProtoGlobals.PathFinding.InitialNodeHeapSize, mNodes);
+
             mClosedCells = new BitSet(src.mClosedCells);
             mClosedCellsFromProcessing = new BitSet(src.mClosedCellsFromProcessing);
             mOpenCells = new BitSet(src.mOpenCells);
@@ -436,6 +438,10 @@ namespace EVVONEX.PELMEVEL.RTS {
                 return;
             }
 
+            if (mStartNodeIndex < 0) {
+                return;
+            }
+
             mMinRangeMask.Clear();
 
             short minRange = (short)ability.MinRange.ToInt();
@@ -452,6 +458,11 @@ namespace EVVONEX.PELMEVEL.RTS {
             for (int y = lowerLeft.y; y <= upperRight.y; y++) {
                 int htmp = i;
                 for (int x = lowerLeft.x; x <= upperRight.x; x++) {
+                    if (x < 0 || y < 0 || x >= mGridSize.x || y >= mGridSize.y) {
+                        htmp++;
+                        continue;
+                    }
+
                     int dx = x - center.x;
                     int dy = y - center.y;
                     int sqrd = dx * dx + dy * dy;
@@ -669,8 +680,7 @@ namespace EVVONEX.PELMEVEL.RTS {
                         return null;
                     }
 
-                    // prevDir is set to the ordinal among the open neighbors, not to the neighbor
-                    // slot itself, so it may point at a different direction than the one counted.
+                    // prevDir is set to the neighbor slot of the randChoice-th open neighbor.
                     int randChoice = mGrid.Simulation.Rand.Int() % choices;
                     int randCounter = 0;
                     for (int i = 0; i < 8; i++) {
@@ -680,7 +690,7 @@ namespace EVVONEX.PELMEVEL.RTS {
 
                         if (mClosedCells[neighbors[i]] == false) {
                             if (randCounter == randChoice) {
-                                prevDir = randCounter;
+                                prevDir = i;
                                 break;
                             } else {
                                 randCounter++;
@@ -1394,7 +1404,7 @@ namespace EVVONEX.PELMEVEL.RTS {
                 if (battleObj == null) {
                     CanGetInAttackRangeOfTarget = true;
                 } else {
-                    CanGetInAttackRangeOfTarget = true;
+                    CanGetInAttackRangeOfTarget = RangeCheckWorkableNode(cell).Result == ShapeRangeResult.InRange;
                 }
             } else {
                 int goalNodeIndex = PostprocessNodes(mClosestClosedNodeIndex);
@@ -1422,6 +1432,16 @@ namespace EVVONEX.PELMEVEL.RTS {
             }
 
             return true;
+        }
+
+        private bool IsAncestorNode(int ancestorIndex, int nodeIndex) {
+            for (int i = mNodes[nodeIndex].ParentIndex; i != -1; i = mNodes[i].ParentIndex) {
+                if (i == ancestorIndex) {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         private int PostprocessNodes(int closestNodeIndex) {
@@ -1863,7 +1883,7 @@ namespace EVVONEX.PELMEVEL.RTS {
                     // When consuming an exact target position, the best node found earlier is
                     // given the accepted end node as its parent. This joins the two so the path
                     // built from the closest node still reaches the consumed cell.
-                    if (mConsumeTargetPosition && currentNodeIndex != mClosestClosedNodeIndex && mClosestClosedNodeIndex != mStartNodeIndex) {
+                    if (mConsumeTargetPosition && currentNodeIndex != mClosestClosedNodeIndex && mClosestClosedNodeIndex != mStartNodeIndex && !IsAncestorNode(mClosestClosedNodeIndex, currentNodeIndex)) {
                         mNodes[mClosestClosedNodeIndex].PostprocessForVisit(currentNodeIndex, FixedPointNumber.Zero, FixedPointNumber.Zero, mNodes);
                     }
 
@@ -1883,9 +1903,9 @@ namespace EVVONEX.PELMEVEL.RTS {
 
                 // Once a node sits in a run of cells with bad clearance under min range, it only
                 // expands in the direction the run started. This keeps a wide unit moving straight
-                // through instead of spreading out sideways. The case 0 branch can never run,
-                // because of the != 0 guard above.
-                if (mNodes[currentNodeIndex].InvalidClearanceDir != 0 && UsesMinRange) {
+                // through instead of spreading out sideways. The run is tracked by its cell count,
+                // so every direction, including 0, is honored.
+                if (mNodes[currentNodeIndex].InvalidClearanceCellCount != 0 && UsesMinRange) {
                     switch (mNodes[currentNodeIndex].InvalidClearanceDir) {
                         case 0:
                             TryVisitNeighbor(currentNodeIndex, neighborSW, 0);
