@@ -18,7 +18,16 @@ namespace EVVONEX.PELMEVEL.RTS
 
     public void StopAll()
     {
+      foreach ( RTSTimerBase timer in mTimers )
+      {
+        if ( timer != null )
+        {
+          timer.TimerListIndex = -1;
+        }
+      }
+
       mTimers.Clear();
+      mFreeTimerIndices = new BitSet();
     }
 
     public RTSTimer<T> ScheduleCallback<T>( TimeSpan invokeTime, Action<T> callback, T userData )
