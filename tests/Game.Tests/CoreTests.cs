@@ -136,5 +136,21 @@ namespace Game.Tests
             Assert.Equal(2, weights.GetStarForRoll(35));
             Assert.Equal(4, weights.GetStarForRoll(45));
         }
+
+        [Fact]
+        public void RaidableResourcesGrownToTheirCapGrowAgainWithoutError()
+        {
+            // OpponentBuilderData grows an opponent's collectors to the battle's time; a snapshot
+            // already grown to its cap has no growth time left and is grown again.
+            var t0 = new DateTime(2020, 1, 1);
+            var raidable = new RaidableResources();
+            raidable.SetSnapshotTime(t0);
+            raidable.SetCollectorGold((FixedPointNumber)100, (FixedPointNumber)200, (FixedPointNumber)10);
+            raidable.SetCollectorWood((FixedPointNumber)50, (FixedPointNumber)80, (FixedPointNumber)10);
+            raidable.UpdateTo(t0.AddSeconds(20));
+            raidable.UpdateTo(t0.AddSeconds(30));
+            Assert.Equal((FixedPointNumber)200, raidable.Gold);
+            Assert.Equal((FixedPointNumber)80, raidable.Wood);
+        }
     }
 }

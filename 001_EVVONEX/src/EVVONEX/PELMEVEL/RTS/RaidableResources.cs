@@ -86,7 +86,7 @@ namespace EVVONEX.PELMEVEL.RTS
             FixedPointNumber deltaSec = (FixedPointNumber)(currTime - mSnapshotTime).TotalSeconds;
             // Weight is the fraction of the remaining growth time that has passed, capped at one
             // so the stock never passes the cap.
-            FixedPointNumber weight = FixedPointNumber.Min(FixedPointNumber.One, deltaSec / mGoldGrowthTime);
+            FixedPointNumber weight = mGoldGrowthTime > FixedPointNumber.Zero ? FixedPointNumber.Min(FixedPointNumber.One, deltaSec / mGoldGrowthTime) : FixedPointNumber.Zero;
             FixedPointNumber remainDelta = (mGoldGrowthTo - mGold);
             // Growth is linear toward the cap: with gold 100, cap 200, 50 seconds left and 25
             // elapsed, weight is 0.5 and gold becomes 150 with 25 seconds left.
@@ -97,7 +97,7 @@ namespace EVVONEX.PELMEVEL.RTS
             // until it reaches zero.
             mGoldGrowthTime -= deltaTs;
 
-            weight = FixedPointNumber.Min(FixedPointNumber.One, deltaSec / mWoodGrowthTime);
+            weight = mWoodGrowthTime > FixedPointNumber.Zero ? FixedPointNumber.Min(FixedPointNumber.One, deltaSec / mWoodGrowthTime) : FixedPointNumber.Zero;
             remainDelta = (mWoodGrowthTo - mWood);
             deltaRsrc = remainDelta * weight;
             deltaTs = mWoodGrowthTime * weight;
