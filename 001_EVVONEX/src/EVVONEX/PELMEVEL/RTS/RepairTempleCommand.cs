@@ -88,9 +88,14 @@ namespace EVVONEX.PELMEVEL.RTS
                 return;
             }
             
-            // There is no null check here, so RequirementsMet does not guard against a missing
+            // A missing building is skipped here, since RequirementsMet does not guard against a missing
             // building.
             RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(mBuildingInstanceId);
+            if (building == null)
+            {
+                BFDebug.Assert("building == null");
+                return;
+            }
 
             RTSBuildingTaskCommand taskCommand = building.CreateBuildingTaskCommand(RTSBuildingTask.Repairing);
             // Repair runs as a separate queued task command, not directly inside this command.
