@@ -69,7 +69,7 @@ namespace EVVONEX.PELMEVEL.RTS
             || (cardReference.CardProto.Id.Equals(friendCardRef.CardProto.BaseCardId)
             || (cardReference.CardProto.BaseCardId.IsNotNull
             && cardReference.CardProto.BaseCardId.Equals(friendCardRef.CardProto.BaseCardId)
-            || friendCardRef.CardProto.Equals(cardReference.CardProto.BaseCardId))))
+            || friendCardRef.CardProto.Id.Equals(cardReference.CardProto.BaseCardId))))
           {
             errors.ConditionallyAdd("Can't put card in deck more than once", true);
             flag = false;
