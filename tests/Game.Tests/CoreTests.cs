@@ -152,5 +152,14 @@ namespace Game.Tests
             Assert.Equal((FixedPointNumber)200, raidable.Gold);
             Assert.Equal((FixedPointNumber)80, raidable.Wood);
         }
+
+        [Fact]
+        public void SquaredDistanceToACircleIsTheSquaredGapAndZeroInside()
+        {
+            // A 6x6 circle footprint at the origin: centre (3,3), radius 3, as range checks see a building.
+            Shape circle = Shape.FromGridPositionAndFootprint(ShapeKind.Circle, new FVector2(0, 0), new FVector2(6, 6));
+            Assert.Equal(4.0, ShapeDistance.SqrDistanceCenterToEdge(new FVector2(8, 3), circle).ToDouble(), 2);
+            Assert.Equal(FixedPointNumber.Zero, ShapeDistance.SqrDistanceCenterToEdge(new FVector2(4, 3), circle));
+        }
     }
 }

@@ -424,18 +424,17 @@ namespace EVVONEX.PELMEVEL.RTS
 
         private static FixedPointNumber SqrDistanceCenterToEdge(Shape a, Circle b)
         {
-            // Subtracts squares, so outside the circle this is d²−r², not (d−r)². Example: d=5,
-            // r=3 gives 16 where the squared gap is 4.
+            // Outside the circle this is the squared gap (d−r)². Example: d=5, r=3 gives 4.
             var radiusSqr = b.r * b.r;
             FixedPointNumber dist = FVector2.SqrDistance(a.Center, b.Center);
-            // Inside the radius the squared centre distance is returned unchanged rather than
-            // zero.
+            // Inside the radius the result is zero.
             if (dist < radiusSqr)
             {
-                return dist;
+                return FixedPointNumber.Zero;
             }
 
-            return dist - radiusSqr;
+            FixedPointNumber gap = FixedPointNumber.Sqrt(dist) - b.r;
+            return gap * gap;
         }
 
         private static FixedPointNumber SqrDistanceCenterToEdge(FVector2 center, Circle b)
@@ -444,10 +443,11 @@ namespace EVVONEX.PELMEVEL.RTS
             FixedPointNumber dist = FVector2.SqrDistance(center, b.Center);
             if (dist < radiusSqr)
             {
-                return dist;
+                return FixedPointNumber.Zero;
             }
 
-            return dist - radiusSqr;
+            FixedPointNumber gap = FixedPointNumber.Sqrt(dist) - b.r;
+            return gap * gap;
         }
 
         private static FixedPointNumber SqrDistanceEdgeToEdge(Point a, Rectangle b)

@@ -25,7 +25,7 @@ namespace EVVONEX.PELMEVEL.RTS
     {
         /// <summary>
         /// Both ranges are compared as squares against SqrDistanceCenterToEdge; a negative range
-        /// squares to a positive value. For circles that value is d²−r², not the squared gap.
+        /// squares to a positive value. For circles that value is the squared gap (d−r)².
         /// </summary>
         public static bool IsWithinRange(Shape a, Shape b, FixedPointNumber maxRange, FixedPointNumber minRange, out FixedPointNumber actualSqrDist)
         {
