@@ -556,9 +556,8 @@ namespace EVVONEX.PELMEVEL.RTS
 			if (IgnoreElementals && battleObj.IsElemental)
 				return false;
 
-			// && binds tighter than ||, so IsDistractingUnits excludes the object even when
-			// IgnoreDistractedUnits is false.
-			if (IgnoreDistractedUnits && battleObj.IsDistracted || battleObj.IsDistractingUnits)
+			// With IgnoreDistractedUnits set, both distracted and distracting units are excluded.
+			if (IgnoreDistractedUnits && (battleObj.IsDistracted || battleObj.IsDistractingUnits))
 				return false;
 
 			if (IgnoreThrowVictims && battleObj.IsThrowVictim)
