@@ -99,6 +99,9 @@ namespace EVVONEX.PELMEVEL.RTS
 				return;
 			}
 			RTSCardInstanceData boostCard = builderSim.CardManager.GetInstance(mCardId);
+			// The card that is already the active boost changes nothing; its expiry stands.
+			if (builderSim.BoostCard == mCardId)
+				return;
 			ProtoEconomicBoost protoBoost = boostCard.GetAssociatedProtoBoost();
 						
 			// -1 means no boost is active; otherwise the running boost's expiry command is removed
