@@ -77,14 +77,14 @@ namespace EVVONEX.PELMEVEL.RTS
         /// at index 3 become (0,1) at index 4. Stepping past the final cell returns NegativeOne.
         /// </summary>
         public GridCellPosition Increment(Vec2i16 gridSize) {
-            if (Coords <= Vec2i16.Zero || Coords >= gridSize) return NegativeOne;
+            if (Coords.IsNegative || Coords >= gridSize) return NegativeOne;
             int index = Index + 1;
             Vec2i16 coords = Coords;
             coords.x++;
             if (coords.x == gridSize.x) {
                 coords = new Vec2i16(0, coords.y + 1);
             }
-            if (coords == gridSize) return NegativeOne;
+            if (coords.y == gridSize.y) return NegativeOne;
             return new GridCellPosition(index, coords);
         }
 
@@ -200,7 +200,7 @@ namespace EVVONEX.PELMEVEL.RTS
 		}
 
         /// <summary>
-        /// Takes the lowest unused key, scanning up from 0, and leaves mNextID unchanged. Example:
+        /// Takes the lowest unused key, scanning up from 0, and moves mNextID past it if needed. Example:
         /// with keys {0,1,3}, this assigns 2.
         /// </summary>
         public int RegisterForBuilder(RTSSimObject obj)
@@ -212,6 +212,7 @@ namespace EVVONEX.PELMEVEL.RTS
             for (nKey = 0; mIDTable.ContainsKey(nKey); ++nKey) { }
             mIDTable[nKey] = obj;
             int result = obj.InstanceID = nKey;
+            if (nKey >= mNextID) mNextID = nKey + 1;
             return result;
         }
 
@@ -359,6 +360,9 @@ namespace EVVONEX.PELMEVEL.RTS
             ushort version = reader.ReadVersion(cVersion);
             if (version >= 1) {
                 mIDTable = registry.ReadDictionary<int, RTSSimObject>(reader);
+                foreach (int id in mIDTable.Keys) {
+                    if (id >= mNextID) mNextID = id + 1;
+                }
 
             }
         }
