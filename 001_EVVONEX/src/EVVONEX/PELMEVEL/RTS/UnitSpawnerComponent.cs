@@ -109,6 +109,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			{
 				if (Simulation.IsBattleRunning)
 				{
+					if (RuntimeCardReference.ProtoAbility != null)
 					foreach (ProtoAbilityEffect e in RuntimeCardReference.ProtoAbility.Effects)
 					{
 						if (e is ProtoAbilitySummonEffect)
