@@ -160,6 +160,8 @@ namespace EVVONEX.Server
 
 				callback_( response );
 			}
+
+			www.Dispose();
 		}
 
 		public void Abort()
