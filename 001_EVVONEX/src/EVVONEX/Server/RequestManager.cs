@@ -272,9 +272,9 @@ namespace EVVONEX.Server
 				}
 				else
 				{
-					// Only a clean response clears the wait flag. Other errors complete the
-					// request but leave the clock running.
-					if (IsWaitingToSendRequiredRequests && res.Error == Response.ErrorType.None)
+					// Any response that completes the request clears the wait flag, since the
+					// request was delivered.
+					if (IsWaitingToSendRequiredRequests)
 					{
 						IsWaitingToSendRequiredRequests = false;
 					}
