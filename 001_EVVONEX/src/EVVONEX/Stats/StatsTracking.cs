@@ -257,6 +257,7 @@ namespace EVVONEX.Stats
             ProtoCard cardProto = cid.Proto;
 
             _value = 1;
+            _name = "friend_card_used";
             _details1 = "friend_card_used";
             _details2 = bfidOwner.ToString();
             _details3 = GetCardDataString(cid.Proto.Id, cid);
@@ -277,6 +278,7 @@ namespace EVVONEX.Stats
             ProtoCard cardProto = cid.Proto;
 
             _value = 1;
+            _name = "friend_thanked";
             _details1 = "friend_thanked";
             _details2 = bfidOwner.ToString();
             _details3 = GetCardDataString(cid.Proto.Id, cid);
@@ -1892,10 +1894,13 @@ namespace EVVONEX.Stats
                         }
                     }
 
-                    string data = GetCardDataString(building.ProtoBuilding.Id, cardData); 
+                    if (cardData != null)
+                    {
+                        string data = GetCardDataString(building.ProtoBuilding.Id, cardData); 
 
-					_additionalDetails.Add( "b"+buildingIndex, data );
-                    ++buildingIndex;
+                        _additionalDetails.Add( "b"+buildingIndex, data );
+                        ++buildingIndex;
+                    }
                 }
 
 				_additionalDetails.Add( "bart", numMilitaryTowers.ToString() );
@@ -4044,6 +4049,7 @@ namespace EVVONEX.Stats
                 cardRes["xp_" + sacrifice.Key.Name] = sacrifice.Value.xp;
                 cardRes["consumable_" + sacrifice.Key.Name] = sacrifice.Value.consumable;
             }
+            cardResult["card_sacrifices"] = cardRes;
 
             _additionalDetails["card_upgrade"] = cardResult;
         }
