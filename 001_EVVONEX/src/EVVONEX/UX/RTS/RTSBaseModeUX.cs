@@ -1323,11 +1323,16 @@ namespace EVVONEX.UX.RTS
 
 		public bool IsCellOccupied(Vec2i16 cellPos)
 		{
+			return IsCellOccupied(cellPos, null);
+		}
+
+		private bool IsCellOccupied(Vec2i16 cellPos, RTSBaseObjectUX ignoreBuilding)
+		{
 			foreach (RTSBaseObjectUX baseObjUX in SimIDToUnityMap.Values)
 			{
 				// Objects being moved are skipped, so an object being dragged does not block its
 				// own destination.
-				if (baseObjUX.Moving)
+				if (baseObjUX.Moving || baseObjUX == ignoreBuilding)
 					continue;
 
                 Vec2i16 objGridPosition;
@@ -1355,7 +1360,7 @@ namespace EVVONEX.UX.RTS
 				current.x = pos.x;
 				while (current.x < max.x)
 				{
-					bool isOccupied = IsCellOccupied(current);
+					bool isOccupied = IsCellOccupied(current, ignoreBuilding);
 					if (isOccupied)
 						return true;
 					current.x++;
@@ -1409,8 +1414,8 @@ namespace EVVONEX.UX.RTS
 			else
 			{
                 // The obstruction check runs before the disabled-cell check, and both failures
-                // return Obstructed. The ignoreBuilding argument is passed in, but the obstruction
-                // scan still counts every registered object that is not moving.
+                // return Obstructed. The object itself is passed as ignoreBuilding, so the
+                // obstruction scan does not count its own cells.
                 if (posValue && IsCellRangeObstructed(pos, objectUX.Footprint, objectUX))
 				{
                     posValue = false;
