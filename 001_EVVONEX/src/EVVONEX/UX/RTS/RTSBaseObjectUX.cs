@@ -888,6 +888,13 @@ namespace EVVONEX.UX.RTS
                 }
             }
 
+            if ( mAnimPlaying && !mMeshAnim.isPlaying )
+            {
+                mAnimPlaying = false;
+                mPlayAnimUntilComplete = false;
+                mMeshCurrentAnimName = null;
+            }
+
             // A clip started with playUntilComplete can only be interrupted by passing force.
             if ( mPlayAnimUntilComplete && mAnimPlaying && !_force )
             {
@@ -909,6 +916,7 @@ namespace EVVONEX.UX.RTS
 
                 mAnimPlaying = true;
                 mPlayAnimUntilComplete = _playUntilComplete;
+                mMeshCurrentAnimName = _animName;
                 mMeshAnim.Play( _animName );
             }
         }
