@@ -37,6 +37,7 @@ namespace EVVONEX.UX.RTS
             mDragging = false;
             CanClick = true;
             mHoldingClicking = false;
+            mCurrentTouchStartPos = position;
 
             // Collects every hit along the ray, not only the nearest, so the ground plane is still
             // found when a unit stands on it.
@@ -139,8 +140,7 @@ namespace EVVONEX.UX.RTS
 
             base.OnTouchMove(position);
 
-            // Distance is measured from the start position stored only when a battle object was
-            // hit at touch down.
+            // Distance is measured from the start position stored at touch down.
             if (Vector3.Distance(position, mCurrentTouchStartPos) > mTouchDragDistance)
             {
                 CanClick = false;
