@@ -782,9 +782,9 @@ namespace EVVONEX.UX.RTS
 
 			RTSBaseObjectUX uxObj = SimIDToUnityMap[instanceId];
 			ProtoUnitUx protoUnitUx = null;
-			// A max-level card keeps its max-level visual whenever one exists, even if a different
-			// UX id is requested.
-			if (uxObj.SimObject.RuntimeCardReference.IsMaxLevel() && uxObj.ProtoUnit.UxIdForMaxLevel.IsNotNull)
+			// When no UX id is requested, a max-level card falls back to its max-level visual if
+			// one exists.
+			if (newProtoUxId.IsNull && uxObj.SimObject.RuntimeCardReference.IsMaxLevel() && uxObj.ProtoUnit.UxIdForMaxLevel.IsNotNull)
 			{
 				protoUnitUx = uxObj.ProtoUnit.UxIdForMaxLevel.Proto as ProtoUnitUx;
 			}
