@@ -3793,11 +3793,11 @@ namespace EVVONEX.UX.RTS
 
             foreach (RTSBuilderObject building in mBuilderSim.Buildings)
             {
-                // A building that already had defenders has them destroyed and its list emptied,
-                // but the list stays in the map. On the next call the else-branch is skipped, so
-                // these defenders are created again only after RemoveAllTroopUx or
-                // ClearAmbientUnits clear the map.
-                if (mDefenderTroops.ContainsKey(building.InstanceID) == true)
+                // A building whose socket is now empty has its defenders destroyed and its entry
+                // removed. A socketed building gets defenders only while it has no entry, so they
+                // are created again after RemoveAllTroopUx or ClearAmbientUnits clear the map.
+                // An existing entry is kept as it is, even if the socketed card has changed.
+                if (mDefenderTroops.ContainsKey(building.InstanceID) == true && building.ProtoBuilding.SocketedCardId.IsNotNull == false)
                 {
                     List<RTSBuilderTroopUX> listToBeUpdated = mDefenderTroops[building.InstanceID];
 
@@ -3810,8 +3810,9 @@ namespace EVVONEX.UX.RTS
                     }
 
                     listToBeUpdated.Clear();
+                    mDefenderTroops.Remove(building.InstanceID);
                 }
-                else if (building.ProtoBuilding.SocketedCardId.IsNotNull == true)
+                else if (building.ProtoBuilding.SocketedCardId.IsNotNull == true && mDefenderTroops.ContainsKey(building.InstanceID) == false)
                 {
                     // Grab the RTSBuilderObjectUX given the simO id, as part of the callback.
                     RTSBaseObjectUX buildingUX = SimIDToUnityMap[building.InstanceID];
@@ -4115,8 +4116,8 @@ namespace EVVONEX.UX.RTS
         }
 
         /// <summary>
-        /// mMythUnitDict keeps its entries although the visuals are destroyed, so UpdateTroopUX
-        /// will not recreate those myth units.
+        /// mMythUnitDict is emptied along with the destroyed visuals, so UpdateTroopUX
+        /// recreates those myth units.
         /// </summary>
         public void RemoveAllTroopUx()
         {
@@ -4149,6 +4150,7 @@ namespace EVVONEX.UX.RTS
             {
                 Destroy(mythUX.Value.Visual.gameObject);
             }
+            mMythUnitDict.Clear();
         }
 
         public void RefreshTroopUX(RTSBuilderObjectUX builderUX = null)
