@@ -1286,10 +1286,9 @@ namespace EVVONEX.UX.RTS
             else
             {
                 // When the start cell is not placeable, the code steps one unit at a time toward
-                // pr.mTargetPos and uses the first placeable cell it finds. pr.mTargetPos has not
-                // been assigned at this point.
-                var dir = (pr.mTargetPos - mGridPosition).Normalize();
-                var d = (pr.mTargetPos - mGridPosition).Magnitude();
+                // the saved target and uses the first placeable cell it finds.
+                var dir = (gridPosSaved - mGridPosition).Normalize();
+                var d = (gridPosSaved - mGridPosition).Magnitude();
 
                 var maxSteps = d.ToInt();
                 var startPos = mGridPosition;
