@@ -383,7 +383,7 @@ public class RTSCitizenUX : RTSBaseObjectUX
 				rotation = obj.transform.rotation;
 			} else {
 				ProtoBuilding protoBuilding = mAssignedHarvestable.Proto;
-				int maxCitizens = 0;
+				int maxCitizens = RTSData.ProtoGlobals.CitizenCount;
 				// The fallback ring lies 2 units outside half the footprint width. For example, a
 				// footprint of 4 with a square size of 1 gives a radius of 4.
 				float radius = (protoBuilding.Footprint.x * BaseModeUX.TerrainVisual.Grid.SquareSize.x / 2) + 2;
