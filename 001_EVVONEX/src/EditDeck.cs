@@ -342,9 +342,22 @@ public class EditDeck : MonoBehaviour
         }
         if(cmd.CanExecute(Anvil.BuilderSim, failReason))
         {
+            int deckCost = 0;
+            for(int i = 1; i < _currentDeck.Count && i <= DeckList.Count; i++)
+            {
+                if(_currentDeck[i] == -1)
+                {
+                    continue;
+                }
+                var deckCard = Anvil.BuilderSim.CardManager.GetInstance(_currentDeck[i]);
+                if(!deckCard.Proto.IsPinnedGodCard && !deckCard.Proto.IsDisposable)
+                {
+                    deckCost += deckCard.Stars;
+                }
+            }
             // The save is still allowed over the limit, but only after the player confirms,
             // because the deck could not be used in this battle.
-            if(debugMax > 0 && teamCost > debugMax)
+            if(debugMax > 0 && deckCost > debugMax)
             {
                 UIManager.Instance.ShowMessageBox(MessageBox.ButtonState.CheckAndX, "Over Max Stars", "This deck will put you over your max star limit and you won't be able to battle. Are you sure?", "Continue", "Edit Deck",
                 () => 
