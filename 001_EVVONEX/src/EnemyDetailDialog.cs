@@ -77,8 +77,8 @@ public class EnemyDetailDialog : DialogBase {
         if (Bid.BattleType == RTSBattleInstanceData.BattleTypes.PVP) {
             ProtoPropertyBag playerPropertyBag = RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>("player_rank_requirements", false);
             OpponentBuilderData data = Bid.OwnerBuilderData;
-            // With no opponent user, Map and the name stay from the battle's map, but the patron
-            // lookup further down still reads OwnerBuilderData.User.
+            // With no opponent user, Map and the name stay from the battle's map, and the patron
+            // further down is left null.
             if (data != null && data.User != null) {
                 Map = data.Map;
                 mMapName = data.User.Name;
@@ -186,7 +186,7 @@ public class EnemyDetailDialog : DialogBase {
         string patronName;
 
         if (Bid.BattleType == RTSBattleInstanceData.BattleTypes.PVP) {
-            patronName = Bid.OwnerBuilderData.User.Patron;
+            patronName = Bid.OwnerBuilderData?.User?.Patron;
         }
         else { 
             patronName = Map.GodName;
@@ -224,10 +224,9 @@ public class EnemyDetailDialog : DialogBase {
         mMapName = Map.FriendlyName;
         if (Map != null) {
             bool clearedMap = builderSim.CampaignMapHasBeenCleared(Map.Id);
-            // Both branches pick the same fields, so a cleared map still shows first-clear rewards
-            // here.
-            TotalGold += clearedMap ? Map.ResourceReward : Map.ResourceReward;
-            TotalWood += clearedMap ? Map.ResourceReward2 : Map.ResourceReward2;
+            // A cleared map pays its secondary rewards, as in Setup.
+            TotalGold += clearedMap ? Map.SecondaryResourceReward : Map.ResourceReward;
+            TotalWood += clearedMap ? Map.SecondaryResourceReward2 : Map.ResourceReward2;
 
             RewardGoldLabel.text = string.Format("+{0}", TotalGold);
             RewardWoodLabel.text = string.Format("+{0}", TotalWood);
