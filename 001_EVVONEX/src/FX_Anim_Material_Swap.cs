@@ -23,6 +23,7 @@ public class FX_Anim_Material_Swap : StateMachineBehaviour {
 	private Material[] revertArray;
 	
 	private bool swapped;
+	private bool reverted;
 	private float lifetime;
 	private Texture diffuse;
 	private Texture spec;
@@ -59,6 +60,7 @@ public class FX_Anim_Material_Swap : StateMachineBehaviour {
 		revertArray = new Material[1];
 		
 		swapped = false;
+		reverted = false;
 	}
 	
 	override public void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) {
@@ -67,11 +69,10 @@ public class FX_Anim_Material_Swap : StateMachineBehaviour {
 			swapMaterials();
 			swapped = true;
 		}
-		if (revert && stateInfo.normalizedTime >= revertTime) {
+		if (revert && !reverted && stateInfo.normalizedTime >= revertTime) {
 			revertMaterials();
-			// Clearing revert stops later repeats, but it stays cleared for later entries of this
-			// asset.
-			revert = false;
+			// The reverted flag stops later repeats and is reset on each entry.
+			reverted = true;
 		}
 	}
 	
