@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// Same body and weapon swap as the statue transition, but the swap is delayed to the first update
-/// and the window is checked against the state's normalized time.
+/// and the window is checked against the seconds since the state was entered.
 /// </summary>
 public class FX_Anim_Texture_Transition : StateMachineBehaviour
 {
@@ -56,9 +56,8 @@ public class FX_Anim_Texture_Transition : StateMachineBehaviour
 
     public override void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
     {
-        // duration is compared with normalizedTime, which counts animation loops (1 = one pass),
-        // while the blend below divides seconds of lifetime by the same value.
-        if (stateInfo.normalizedTime <= duration)
+        // duration is compared with lifetime in seconds, the same unit the blend below divides by.
+        if (lifetime <= duration)
         {
             if (!swapped)
             {
@@ -72,8 +71,8 @@ public class FX_Anim_Texture_Transition : StateMachineBehaviour
                 }
                 swapped = true;
             }
-            transition();
             lifetime += Time.deltaTime;
+            transition();
         }
     }
 
@@ -104,6 +103,9 @@ public class FX_Anim_Texture_Transition : StateMachineBehaviour
             spec = originalWeaponMat.GetTexture(cSpecGlossMapId);
             weaponMatBlock.SetTexture(cToTexId, diffuse);
             weaponMatBlock.SetTexture(cSpecGlossMapId, spec);
+            weaponMatBlock.SetFloat(cEdgeId, edge);
+            weaponMatBlock.SetFloat(cEmissionId, emission);
+            weaponMatBlock.SetFloat(cTransitionId, transAmount);
             renderer[1].SetPropertyBlock(weaponMatBlock);
         }
 
