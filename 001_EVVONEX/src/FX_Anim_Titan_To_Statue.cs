@@ -57,11 +57,9 @@ public class FX_Anim_Titan_To_Statue : StateMachineBehaviour
         {
             originalWeaponMat = renderer[1].material;
 
-            diffuse = originalWeaponMat.GetTexture(cMainTexId);
-            spec = originalWeaponMat.GetTexture(cSpecGlossMapId);
-            bump = originalMat.GetTexture(cBumpMapId);
-            weaponMatBlock.SetTexture(cMainTexId, diffuse);
-            weaponMatBlock.SetTexture(cSpecGlossMapId, spec);
+            weaponMatBlock.SetTexture(cMainTexId, originalWeaponMat.GetTexture(cMainTexId));
+            weaponMatBlock.SetTexture(cSpecGlossMapId, originalWeaponMat.GetTexture(cSpecGlossMapId));
+            weaponMatBlock.SetTexture(cBumpMapId, originalWeaponMat.GetTexture(cBumpMapId));
             renderer[1].SetPropertyBlock(weaponMatBlock);
             renderer[1].material = material;
         }
@@ -96,10 +94,9 @@ public class FX_Anim_Titan_To_Statue : StateMachineBehaviour
 
         if (weapon && renderer.Length > 1)
         {
-            matBlock.SetTexture(cMainTexId, diffuse);
-            matBlock.SetTexture(cSpecGlossMapId, spec);
-            matBlock.SetTexture(cBumpMapId, bump);
-            weaponMatBlock.SetTexture(cSpecGlossMapId, spec);
+            weaponMatBlock.SetFloat(cEdgeId, edge);
+            weaponMatBlock.SetFloat(cEmissionId, emission);
+            weaponMatBlock.SetFloat(cTransitionId, transAmount);
             renderer[1].SetPropertyBlock(weaponMatBlock);
         }
 
