@@ -116,9 +116,12 @@ public class FX_Emission_Ctrl : MonoBehaviour
                                             matBlock.SetColor(emissionId, fade);
                                             matBlock.SetColor(colorId, fade);
                                             render.SetPropertyBlock(matBlock);
+                                        }).setOnComplete(
+                                        () => {
+                                            if (render != null)
+                                                render.gameObject.SetActive(false);
                                         });
                                         render.material.DisableKeyword("_EMISSION");
-                                        render.gameObject.SetActive(false);
                                     }
                                 }
                             });
