@@ -38,6 +38,7 @@ public class FX_UV_Scroll : MonoBehaviour {
             Vector2 scale = new Vector2(1f / tilesX, 1f / tilesY);
             render.sharedMaterial.SetTextureScale(textureID, scale);
         }
+        StartCoroutine(UpdateTiling());
     }
     
     void OnEnable()
