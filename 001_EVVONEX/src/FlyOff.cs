@@ -116,6 +116,11 @@ public class FlyOff : MonoBehaviour
     /// </summary>
     public void Deactivate()
     {
+        if (mTween != -1)
+        {
+            LeanTween.cancel(mTween);
+            mTween = -1;
+        }
         MessageText.gameObject.SetActive(false);
         mFinished = true;
         mActive = false;
@@ -516,11 +521,11 @@ public class FlyOff : MonoBehaviour
                     mFly.StartingPos = position;
                     mWorldPoint = position;
                 }
+            }
 
-                if (mLengthToFly <= 0 || Time.time > mFinishBy)
-                {
-                    Deactivate();
-                }
+            if (mLengthToFly <= 0 || Time.time > mFinishBy)
+            {
+                Deactivate();
             }
         }
     }

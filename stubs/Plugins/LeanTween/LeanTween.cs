@@ -320,6 +320,12 @@ public class LeanTween : MonoBehaviour
         return false;
     }
 
+    /// <summary>True while the tween with this id runs.</summary>
+    public static bool isTweening(int uniqueId)
+    {
+        return description(uniqueId) != null;
+    }
+
     /// <summary>Stops every tween on the object, without their completion callbacks.</summary>
     public static void cancel(GameObject gameObject)
     {
@@ -337,6 +343,14 @@ public class LeanTween : MonoBehaviour
     {
         LTDescr tween = description(uniqueId);
         if (tween != null && ReferenceEquals(tween.gameObject, gameObject))
+            Remove(tween);
+    }
+
+    /// <summary>Stops the tween with this id, without its completion callback.</summary>
+    public static void cancel(int uniqueId)
+    {
+        LTDescr tween = description(uniqueId);
+        if (tween != null)
             Remove(tween);
     }
 
