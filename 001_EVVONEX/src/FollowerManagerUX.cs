@@ -39,6 +39,7 @@ public class FollowerManagerUX {
     public bool _initial = true;
     private int _lastFollowerCount;
     private int _lastFollowingCount;
+    private bool _rebuildingFollowing;
 
     public FollowerManagerUX() {
         _builderSim = Anvil.BuilderSim;
@@ -111,7 +112,12 @@ public class FollowerManagerUX {
         if (!_followingBFIDs.Contains(user.BFID))
             _followingBFIDs.Add(user.BFID);
 
-        var follower = new Follower(user);
+        var follower = new Follower(user) { FollowsUser = followsUser };
+        var source = user as Follower;
+        if (source != null) {
+            follower.Mutual = source.Mutual;
+            follower.Timestamp = source.Timestamp;
+        }
         // Removing first swaps in the newest data for an entry Following already holds, so no
         // duplicate is added.
         if (Following.Contains(follower))
@@ -125,7 +131,7 @@ public class FollowerManagerUX {
         if (SuggestedToFollow.Contains(follower))
             SuggestedToFollow.Remove(follower);
 
-        if (Anvil.ActiveUX != null && Anvil.ActiveUX.QuestManager != null && Following.Count != _lastFollowingCount) {
+        if (!_rebuildingFollowing && Anvil.ActiveUX != null && Anvil.ActiveUX.QuestManager != null && Following.Count != _lastFollowingCount) {
             // Quest gets the change in count, e.g. going from 3 to 4 followed players sends "1"
             // and "4".
             int val = Following.Count - _lastFollowingCount;
@@ -204,8 +210,9 @@ public class FollowerManagerUX {
             if (newbfids.Count > 0) {
                 PlayerInfoManagerUX.Instance.GetNeededPlayerInfo(newbfids);
             }
-            // Unlike the quest event above, ActiveUX is not checked for null here.
-            Anvil.ActiveUX.RaiseEvent(RTSBaseModeUX.RTSUXEventType.ConnectionsUpdated);
+            // As with the quest event above, ActiveUX is checked for null here.
+            if (Anvil.ActiveUX != null)
+                Anvil.ActiveUX.RaiseEvent(RTSBaseModeUX.RTSUXEventType.ConnectionsUpdated);
         }
     }
 
@@ -221,13 +228,18 @@ public class FollowerManagerUX {
             // merges.
             Following.Clear();
             _followingBFIDs.Clear();
-            for (int i = 0; i < data.Count; i++) {
-                var newFollower = ParseFollowerFromServer(data[i]);
+            _rebuildingFollowing = true;
+            try {
+                for (int i = 0; i < data.Count; i++) {
+                    var newFollower = ParseFollowerFromServer(data[i]);
 
-                // AddFollowing already records the ID; the check below then finds it present.
-                AddFollowing(newFollower, newFollower.FollowsUser);
-                if (!_followingBFIDs.Contains(newFollower.BFID))
-                    _followingBFIDs.Add(newFollower.BFID);
+                    // AddFollowing already records the ID; the check below then finds it present.
+                    AddFollowing(newFollower, newFollower.FollowsUser);
+                    if (!_followingBFIDs.Contains(newFollower.BFID))
+                        _followingBFIDs.Add(newFollower.BFID);
+                }
+            } finally {
+                _rebuildingFollowing = false;
             }
 
             if (Anvil.ActiveUX != null && Anvil.ActiveUX.QuestManager != null && Following.Count != _lastFollowingCount) {
@@ -251,7 +263,8 @@ public class FollowerManagerUX {
             Following.Sort((Follower a, Follower b) => {
                 return (b.Mutual.CompareTo(a.Mutual));
             });
-            Anvil.ActiveUX.RaiseEvent(RTSBaseModeUX.RTSUXEventType.ConnectionsUpdated);
+            if (Anvil.ActiveUX != null)
+                Anvil.ActiveUX.RaiseEvent(RTSBaseModeUX.RTSUXEventType.ConnectionsUpdated);
         }
     }
 
@@ -267,7 +280,8 @@ public class FollowerManagerUX {
             }
         }
         // Raised even when the response is an error.
-        Anvil.ActiveUX.RaiseEvent(RTSBaseModeUX.RTSUXEventType.ConnectionsUpdated);
+        if (Anvil.ActiveUX != null)
+            Anvil.ActiveUX.RaiseEvent(RTSBaseModeUX.RTSUXEventType.ConnectionsUpdated);
     }
 
     private void UpdateFollowers() {
