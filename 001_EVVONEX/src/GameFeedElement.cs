@@ -139,7 +139,11 @@ public class GameFeedElement : MonoBehaviour
                 BodyText.text = string.Format("{0}\n{1}", data.OwnerName, BodyText.text);
             }
             else {
-                BodyText.text = string.Format(BodyText.text, data.OwnerName);
+                try {
+                    BodyText.text = string.Format(BodyText.text, data.OwnerName);
+                } catch (FormatException) {
+                    BodyText.text = BodyText.text.Replace("{0}", data.OwnerName);
+                }
             }
         }
 
