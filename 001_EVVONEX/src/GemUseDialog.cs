@@ -74,6 +74,8 @@ public class GemUseDialog : DialogBaseWithListener
         // Re-enable the button row, since a previous blocked setup may have hidden it on this
         // reused dialog.
         Button.transform.parent.gameObject.SetActive(true);
+        UseGemsPanel.gameObject.SetActive(true);
+        NotEnoughGemsPanel.gameObject.SetActive(false);
         switch (Data.type)
         {
             case GemUseCases.SwitchGod:
@@ -357,13 +359,13 @@ public class GemUseDialog : DialogBaseWithListener
                     OnCloseAction = () =>
                     {
                         // cmdn and CommandToExecute are the same object here, so with
-                        // GetResourceFirst set the command can be processed twice.
+                        // GetResourceFirst set the command is processed only here.
                         if (Data.GetResourceFirst)
                         {
                             Anvil.Anvil.UxManager.ProcessBuilderCommand(cmdn);
                         }
 
-                        if (Data.CommandToExecute != null)
+                        if (Data.CommandToExecute != null && !Data.GetResourceFirst)
                         {
                             if (Data.CommandToExecute.CanExecute(Anvil.Anvil.BuilderSim, errors1))
                             {
