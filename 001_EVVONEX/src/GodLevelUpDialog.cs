@@ -129,6 +129,11 @@ public class GodLevelUpDialog : DialogBaseWorld
     {
         var card = Anvil.BuilderSim.CardManager.GetFirstInstanceofProtoID(mySetup.God.SignatureGodBattleCardId);
 
+        if (card == null)
+        {
+            return;
+        }
+
         int fromLevel = mySetup.From;
         int toLevel = mySetup.To;
 
@@ -156,13 +161,13 @@ public class GodLevelUpDialog : DialogBaseWorld
 
             totalSubLevels += maxSubLevel;
 
-            if(fromLevel < totalSubLevels && leveToCompareFrom == -1)
+            if(fromLevel <= totalSubLevels && leveToCompareFrom == -1)
             {
                 leveToCompareFrom = lvl;
                 subLevelToCompareFrom = fromLevel - (totalSubLevels - maxSubLevel);
             }
 
-            if (toLevel < totalSubLevels && levelToCompareTo == -1)
+            if (toLevel <= totalSubLevels && levelToCompareTo == -1)
             {
                 levelToCompareTo = lvl;
                 subLevelToCompareTo = toLevel - (totalSubLevels - maxSubLevel);
