@@ -64,6 +64,10 @@ public class GodPowerCard : MonoBehaviour
 
     private Vector3? _originalScale;
 
+    private Vector2? _highlightBasePosition;
+
+    private Vector3? _bumpBaseScale;
+
     private Vector3 _bumpAmount = new Vector3(0.5f, 0.5f, 0.5f);
 
     private GameObject _draggingCard;
@@ -133,7 +137,7 @@ public class GodPowerCard : MonoBehaviour
     }
 
     /// <summary>
-    /// A null data only skips the cost text; the next read of data.Card still dereferences it.
+    /// A null data skips the cost text and the icon.
     /// </summary>
     public void SetupForGodPower(BattleCardData data)
     {
@@ -144,9 +148,9 @@ public class GodPowerCard : MonoBehaviour
             Cost.text = activationCost == -1 ? string.Empty : activationCost.ToString();
         }
 
-        ProtoCard card = data.Card.CardProto;
+        ProtoCard card = data?.Card.CardProto;
 
-        if (card.UxId.Proto is ProtoCardUX)
+        if (card != null && card.UxId.Proto is ProtoCardUX)
         {
             Sprite hackSpriteByName = UIManager.GetHackSpriteByName(((ProtoCardUX)card.UxId.Proto).Icon);
             ItemImage.sprite = hackSpriteByName;
@@ -404,8 +408,8 @@ public class GodPowerCard : MonoBehaviour
     }
 
     /// <summary>
-    /// Moves the card up 30 units with an overshoot ease when on, and down 30 when off. The guard
-    /// keeps repeated calls from stacking offsets.
+    /// Moves the card 30 units above its resting place with an overshoot ease when on, and back to
+    /// the resting place when off, even when the rise has not finished.
     /// </summary>
     public void HighlightButton(bool on)
     {
@@ -415,12 +419,16 @@ public class GodPowerCard : MonoBehaviour
         }
         Glow.gameObject.SetActive(on);
         // Cancels the running tween first so that two tweens never fight over the position.
+        if (on && (!_highlightBasePosition.HasValue || !LeanTween.isTweening(_highlightTweenId)))
+        {
+            _highlightBasePosition = base.GetComponent<RectTransform>().anchoredPosition;
+        }
         LeanTween.cancel(base.gameObject, _highlightTweenId);
         RectTransform rectTransform = base.GetComponent<RectTransform>();
         Vector2 anchoredPosition = rectTransform.anchoredPosition;
         Vector2 a = new Vector2(0f, 30f);
-        Vector2 vector = anchoredPosition + a;
-        Vector2 endScale = (!on) ? (anchoredPosition - a) : vector;
+        Vector2 vector = _highlightBasePosition.Value + a;
+        Vector2 endScale = (!on) ? _highlightBasePosition.Value : vector;
         _highlightTweenId = LeanTween.value(base.gameObject, delegate (Vector2 value)
         {
             rectTransform.anchoredPosition = value;
@@ -434,8 +442,8 @@ public class GodPowerCard : MonoBehaviour
     }
 
     /// <summary>
-    /// Adds or subtracts the bump amount from the current scale; the _isBumped guard keeps the up
-    /// and down calls paired so the scale goes back to where it started.
+    /// Scales the panel up by the bump amount from its resting scale, and back down to that scale,
+    /// even when the bump up has not finished.
     /// </summary>
     public void Bump(bool up, Vector3 bumpAmount)
     {
@@ -445,8 +453,12 @@ public class GodPowerCard : MonoBehaviour
         }
         RectTransform rectTransform = CardPanel.GetComponent<RectTransform>();
         Vector3 localScale = rectTransform.localScale;
+        if (up && (!_bumpBaseScale.HasValue || !LeanTween.isTweening(_bumpTweenId)))
+        {
+            _bumpBaseScale = localScale;
+        }
         Vector3 a = bumpAmount;
-        Vector3 endScale = (!up) ? (localScale - a) : (localScale + a);
+        Vector3 endScale = (!up) ? _bumpBaseScale.Value : (_bumpBaseScale.Value + a);
         LeanTween.cancel(base.gameObject, _bumpTweenId);
         _bumpTweenId = LeanTween.value(base.gameObject, delegate (Vector3 value)
         {
