@@ -38,7 +38,7 @@ public class GuildInfoDialog : DialogBase
 
         // Shows at most the first four members; Math.Min keeps GetRange in bounds when the guild
         // has fewer, e.g. 2 members gives a range of 2.
-        _topMembers = new List<Guild.GuildMember>(_guild.GuildMembers.GetRange(0, Math.Min(4, _guild.TotalMembers)));
+        _topMembers = new List<Guild.GuildMember>(_guild.GuildMembers.GetRange(0, Math.Min(4, _guild.GuildMembers.Count)));
         UIHelpers.SetupContainer(TopGuildMemberPrefab, TopGuildMembersPanel, _topMembers, delegate (TopGuildMemberItem item, int i)
         {
             item.Name.SetText(_topMembers[i].Name);
