@@ -80,18 +80,35 @@ public class GuildWarManagerUX
             return;
 
         if(Anvil.BuilderSim == null || Anvil.BuilderSim.Player == null || Anvil.BuilderSim.Player.GuildID < 0)
+        {
+            FinishWithoutRequest();
             return;
+        }
 
         // No request is sent unless the player's guild has war info with a non-negative war id.
         var saved = GuildManagerUX.Instance.CurrentGuild;
         if(saved == null || saved.WarInfo == null || saved.WarInfo.GWID < 0)
+        {
+            FinishWithoutRequest();
             return;
+        }
 
         // The poll time is stamped before sending, so Update waits a full interval even if the
         // response is slow.
         mLastPoll = DateTime.UtcNow;
         Anvil.Session.GetGuildWarStatus(-1, GuildWarStatusResponse);
         mWaitingForResponse = true;
+    }
+
+    // No request goes out, so no response would hide the spinner. The callback stays for the next
+    // response.
+    private void FinishWithoutRequest()
+    {
+        if(mHideSpinner)
+        {
+            mHideSpinner = false;
+            UIManager.Instance.HideSpinner();
+        }
     }
 
     public void Update()

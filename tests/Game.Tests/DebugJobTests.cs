@@ -150,6 +150,11 @@ namespace Game.Tests
 			poll.InitiatePoll(false, () => calls++);
 			GameHost.RunUntil(() => false, 30);
 			Assert.Equal(0, calls);
+			// With the spinner (BuilderOverlay.OnGuildWarClick before the guild has war info): nothing is
+			// asked, the spinner goes away and the callback waits for the next answer.
+			poll.InitiatePoll(true, () => calls++);
+			Assert.False(UIManager.Instance.Spinner.gameObject.activeSelf);
+			Assert.Equal(0, calls);
 
 			// BuilderOverlay.OnGuildWarClick polls with the spinner and itself as the callback, for a
 			// guild whose war info names a war (nothing in the guild's data sets it: see the report).
