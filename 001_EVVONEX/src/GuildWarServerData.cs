@@ -43,7 +43,7 @@ public class GuildWarServerData	//Stores Server Side Data For Guild Wars
 			GWS = GetStateFromTime(now);
 
 			//Transition States
-			if( GWS != GetStateFromTime( GuildWarManagerUX.Instance.ServerData.RecentUpdateTime ) )	//Check to see if the War has changed state since update
+			if( GWS != GetStateFromTime( RecentUpdateTime ) )	//Check to see if the War has changed state since update
 			{
 				GWS = GuildWarObject.GWStates.Transition;
 			}
@@ -60,15 +60,15 @@ public class GuildWarServerData	//Stores Server Side Data For Guild Wars
 	{
 		GuildWarObject.GWStates GWS = GuildWarObject.GWStates.Complete;
 
-		if( now < GuildWarManagerUX.Instance.ServerData.StartTime)	//Before Start Time
+		if( now < StartTime)	//Before Start Time
 		{
 			GWS = GuildWarObject.GWStates.Preparations;
 		}
-		else if( now < GuildWarManagerUX.Instance.ServerData.WarEndTime)	//During War Period
+		else if( now < WarEndTime)	//During War Period
 		{
 			GWS = GuildWarObject.GWStates.Active;
 		}
-		else if( now < GuildWarManagerUX.Instance.ServerData.CooldownEndTime)	//During cooldown
+		else if( now < CooldownEndTime)	//During cooldown
 		{
 			GWS = GuildWarObject.GWStates.Cooldown;
 		}
