@@ -120,6 +120,7 @@ public class ItemViewDialog : DialogBaseWithListener
         ItemName.text = data.ProtoUX.FriendlyName;
         ItemDescription.text = data.ProtoUX.FriendlyDesc;
         mSprite = UIManager.GetHackSpriteByName(data.ProtoUX.Icon);
+        ItemImage.sprite = mSprite;
 
         for (int i = 0; i < Stars.Count; i++)
         {
