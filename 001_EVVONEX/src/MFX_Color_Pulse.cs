@@ -42,12 +42,13 @@ public class MFX_Color_Pulse : StateMachineBehaviour {
   /// </summary>
   public override void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) {
     // normalizedTime is a fraction of the clip (1 = one play), while duration is limited to
-    // 0..100; with duration 0.5 the pulse runs over the first half of the clip.
-    if (stateInfo.normalizedTime <= duration) {
-      // PingPong rises to duration/2 and falls back, and the result is divided by duration and
-      // then multiplied by 0.5, giving a peak of 0.25. Example: duration 1, time 0.5 gives 0.5 / 1
+    // 0..100; with duration 50 the pulse runs over the first half of the clip.
+    float window = duration / 100f;
+    if (stateInfo.normalizedTime <= window) {
+      // PingPong rises to window/2 and falls back, and the result is divided by window and
+      // then multiplied by 0.5, giving a peak of 0.25. Example: duration 100, time 0.5 gives 0.5 / 1
       // * 0.5 = 0.25, so the tint moves only a quarter of the way from 0.9 toward RGB.
-      float percentLoop = Mathf.PingPong(stateInfo.normalizedTime, duration * 0.50f) / duration * 0.50f;
+      float percentLoop = Mathf.PingPong(stateInfo.normalizedTime, window * 0.50f) / window * 0.50f;
 
       // Every channel starts from 0.9 rather than 1, so even a zero blend leaves the model a
       // little darker than white.
