@@ -80,6 +80,7 @@ public class MFX_Fade_Out : StateMachineBehaviour
 		// material still shows the original diffuse.
 		for( int i = 0; i < renderer.Length; i++ ) {
 			// Reading .material gives this renderer its own material instance.
+			matBlock.Clear();
 			oldMaterial = renderer[i].material;
 			diffuse[i] = oldMaterial.GetTexture(cMainTexId);
 
@@ -102,9 +103,8 @@ public class MFX_Fade_Out : StateMachineBehaviour
 			return;
 		}
 
-		// delay is compared with normalized time, so 0.5 means halfway through the clip, not half
-		// a second, despite the tooltip.
-		if( stateInfo.normalizedTime >= delay && lifetime <= duration ) {			// After delay, fade out new material
+		// delay is compared with the state's elapsed time in seconds, as the tooltip says.
+		if( stateInfo.normalizedTime * stateInfo.length >= delay && lifetime <= duration ) {			// After delay, fade out new material
 			RTSBaseObjectVisual view = animator.GetComponentInParent<RTSBaseObjectVisual>();
 			if (view != null )
 			{
@@ -124,9 +124,9 @@ public class MFX_Fade_Out : StateMachineBehaviour
 			lifetime += Time.deltaTime;
 		}
 
-		// duration is also compared with normalized time here, while the fade itself counts it in
-		// seconds; the two can finish at different moments.
-		if( stateInfo.normalizedTime >= duration && renderer[0] != null ) {		// When fade out animaiton is complete
+		// duration is also compared with the state's elapsed time here, while the fade counts it
+		// from the delay; the two can finish at different moments.
+		if( stateInfo.normalizedTime * stateInfo.length >= duration && renderer.Length > 0 && renderer[0] != null ) {		// When fade out animaiton is complete
 			// A blob shadow is removed if present; otherwise only the first renderer stops casting
 			// a shadow.
 			if( ux != null && ux.BlobShadow != null )
@@ -145,6 +145,8 @@ public class MFX_Fade_Out : StateMachineBehaviour
 		matBlock.SetColor(cColorId, color);
 
 		for( int i = 0; i < renderer.Length; i++ ) {
+			renderer[i].GetPropertyBlock(matBlock);
+			matBlock.SetColor(cColorId, color);
 			renderer[i].SetPropertyBlock(matBlock);
 		}
 	}

@@ -21,6 +21,9 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public float normalizedTime { get; }
+
+        /// <summary>The state's length in seconds.</summary>
+        public float length { get; }
     }
 
     public struct AnimatorClipInfo

@@ -110,6 +110,14 @@ namespace UnityEngine
             mPropertyBlock.CopyFrom(properties);
         }
 
+        /// <summary>Replaces the block's values with this renderer's (none set: the block is cleared).</summary>
+        public void GetPropertyBlock(MaterialPropertyBlock dest)
+        {
+            dest.Clear();
+            if (mPropertyBlock != null)
+                dest.CopyFrom(mPropertyBlock);
+        }
+
     }
 
     public class MeshRenderer : Renderer
