@@ -23,7 +23,7 @@ public class MFX_MoveRotate : StateMachineBehaviour
 		GameObject parent = animator.gameObject.transform.parent.gameObject;
 		// The check runs after the delay because the object may be destroyed meanwhile.
 		LeanTween.delayedCall(delay, (f) => {															// Start delay
-			if( animator.gameObject != null ) {															// Check if gameobject still exists
+			if( animator != null ) {															// Check if gameobject still exists
 				MFX_Prefab.MoveRotate(parent, rotate, rotateTime, moveY, moveTime);						// Move/Rotate parent gameObject (if we move/rotate the child we'll have more fun)
 			}
 		});
