@@ -879,11 +879,10 @@ public class MapGridUX : MonoBehaviour
                 }
 
                 var gridPos = wall.SimObject.Position.ToVec2i16();
-                // With walls, snap-back takes the position from mMovingBuilding, which may be null
-                // here.
+                // With walls, snap-back takes the position from the wall's own sim object.
                 if ( !verify && snapBack && ( wall.SimObject != null ) )
                 {
-                    gridPos = mMovingBuilding.SimObject.Position.ToVec2i16();
+                    gridPos = wall.SimObject.Position.ToVec2i16();
                     verify = true;
                 }
 
