@@ -630,7 +630,7 @@ public partial class PlaceCardOverlay : DialogBase
                 _buildMode.TerrainVisual.DeploymentUX.ClearDeployment();
                 SetupBuildingCategories();
                 ResourcesPanel.Hide();
-                ClearWallButton.gameObject.SetActive(true);
+                ClearWallButton.gameObject.SetActive(false);
                 _buildMode.EditWalls = false;
                 mCurrentLimit = null;
                 _buildMode.SetFoundationVisibility(true);
