@@ -177,8 +177,9 @@
             }
 
             UnitIdForUserActivatedAbility = bo.InstanceID;
+            ActivatableAbility = null;
             // Only the first ability that responds to a user-activated trigger is kept. If none
-            // match, ActivatableAbility keeps whatever value it had before.
+            // match, ActivatableAbility stays null.
             foreach (RTSAbility ability in bo.Abilities)
             {
                 if (ability.RespondsToTrigger(ProtoAbility.AbilityTrigger.OnUserActivatedAbility))
@@ -310,6 +311,10 @@
             {
                 int cost = data.Ability.ActivationCost;
                 Cost.text = cost == -1 ? string.Empty : cost.ToString();
+            }
+            else
+            {
+                return;
             }
 
 
@@ -1528,10 +1533,11 @@
                 else
                 if (timePointerDown >= 0.33f)
                 {
-                    // Without drag-and-drop, holding past 0.33 s just ends the press and resets
-                    // the timer.
+                    // Without drag-and-drop, holding past 0.33 s opens the card info, ends the
+                    // press and resets the timer.
                     timePointerDown = 0f;
                     PointerDown = false;
+                    ClickInfo();
                 }
             }
 		}
@@ -1560,7 +1566,7 @@
             DialogBase dialog = GetComponentInParent<DialogBase>();
             // Only one drag per dialog is allowed at a time, and a card outside a dialog cannot be
             // dragged.
-            if(dialog == null || dialog.IsDragging)
+            if(dialog == null || dialog.IsDragging || CardData == null)
             {
                 return;
             }
