@@ -844,7 +844,7 @@ public class QuestMessage : DialogBase
                     var uxObj = Anvil.ActiveUX.FindNamedObjectUX(protoQuest.AnimTriggerTargetOnActivation);
                     if (uxObj != null && uxObj.AnimatorIsActiveAndEnabled)
                     {
-                        if (protoQuest.AnimTriggerTargetOnActivation != null)
+                        if (protoQuest.AnimTriggerToSetOnActivation != null)
                         {
                             uxObj.SetAnimTrigger(protoQuest.AnimTriggerToSetOnActivation.StringToHash());
                         }
