@@ -76,6 +76,8 @@ public class RoadPatchManagerUX : MonoBehaviour
     public void CleanUp()
     {
         StopCoroutine("GenerateFinish");
+        mGenerateInProgress = false;
+        mPendingGenerate = false;
         if ( mAmbientLocations != null ) { mAmbientLocations.Clear(); }
         if ( mTrainingLocations != null ) { mTrainingLocations.Clear(); }
         mAmbientSpawns.Clear();
