@@ -99,8 +99,8 @@ public class SandboxOverlay : DialogBase
 			MenuButton protoButton = CreateMenuButton(TopLevelOptionsPanel, ux.IconName, pBase.Name);
 			protoButton.GetComponent<Button>().onClick.AddListener(() => {
 
-                // Items with an upgrade chain open the detail list; single-level items are just
-                // highlighted.
+                // Items with an upgrade chain open the detail list; single-level items are
+                // highlighted and selected for placement.
                 if (p.UpgradeToId.IsNotNull)
                 {
                 
@@ -123,6 +123,7 @@ public class SandboxOverlay : DialogBase
                 else
                 {
                     HighlightButton(protoButton, TopLevelOptionsPanel);
+                    mBuildModeUX.SetBuildMode(p.Name);
                 }
 			});
 			buttonCount++;
@@ -159,7 +160,8 @@ public class SandboxOverlay : DialogBase
                 }
                 else
                 {
-                    HighlightButton(protoButton, TopLevelOptionsPanel);
+                    HighlightButton(protoButton, TopLevelOptionsPanelUnits);
+                    mBuildModeUX.SetBuildMode(p.Name);
                 }
             });
             buttonCount++;
@@ -200,7 +202,8 @@ public class SandboxOverlay : DialogBase
                 }
                 else
                 {
-                    HighlightButton(protoButton, TopLevelOptionsPanel);
+                    HighlightButton(protoButton, TopLevelOptionsPanelSummons);
+                    mBuildModeUX.SetBuildMode(c.TryGetAbilityForLevel(1).Name);
                 }
             });
             buttonCount++;
@@ -322,6 +325,7 @@ public class SandboxOverlay : DialogBase
 
         MenuButton backButton = CreateMenuButton(DetailOptionsPanel, "Icon_Upgrade", "Back");
         backButton.GetComponent<Button>().onClick.AddListener(() => {
+            TopLevelScrollPanel.SetActive(true);
             DetailScrollPanel.SetActive(false);
             TopLevelOptionsPanelUnits.gameObject.SetActive(true);
             TopLevelOptionsPanelSummons.gameObject.SetActive(true);
@@ -378,6 +382,7 @@ public class SandboxOverlay : DialogBase
 
         MenuButton backButton = CreateMenuButton(DetailOptionsPanel, "Icon_Upgrade", "Back");
         backButton.GetComponent<Button>().onClick.AddListener(() => {
+            TopLevelScrollPanel.SetActive(true);
             DetailScrollPanel.SetActive(false);
             TopLevelOptionsPanelSummons.gameObject.SetActive(true);
             TopLevelOptionsPanelUnits.gameObject.SetActive(true);
@@ -389,9 +394,9 @@ public class SandboxOverlay : DialogBase
         // Add upgrades for selected building type
         var currentBuilding = cardId.Proto as ProtoCard;
         var listIterInclude = new List<ProtoId>();
-        // Starts at level 1 and stops before MaxStars, so a card with MaxStars 4 lists levels 1 to
-        // 3.
-        for (int i = 1; i < currentBuilding.MaxStars; i++)
+        // Starts at level 1 and runs through MaxStars, so a card with MaxStars 4 lists levels 1 to
+        // 4.
+        for (int i = 1; i <= currentBuilding.MaxStars; i++)
         {
              var unit = currentBuilding.TryGetUnitForLevel(i);
              var ability = currentBuilding.TryGetAbilityForLevel(i);
