@@ -145,7 +145,11 @@ public static class SerializationExtensions {
             if (num2 >= 32) {
                 BFDebug.Assert("invalid 7bit int32");
             }
-            byte b = (byte)s.ReadByte();
+            int r = s.ReadByte();
+            if (r < 0) {
+                throw new EndOfStreamException();
+            }
+            byte b = (byte)r;
             num |= (int)((b & 127) << num2);
             num2 += 7;
             if ((b & 128) == 0) {
@@ -189,7 +193,11 @@ public static class SerializationExtensions {
             if (num2 >= 64) {
                 BFDebug.Assert("invalid 7bit int64");
             }
-            byte b = (byte)s.ReadByte();
+            int r = s.ReadByte();
+            if (r < 0) {
+                throw new EndOfStreamException();
+            }
+            byte b = (byte)r;
             num |= (long)(b & 127L) << num2;
             num2 += 7;
             if ((b & 128) == 0) {
@@ -227,7 +235,11 @@ public static class SerializationExtensions {
             if (num2 >= 32) {
                 BFDebug.Assert("invalid 7bit uint32");
             }
-            byte b = (byte)s.ReadByte();
+            int r = s.ReadByte();
+            if (r < 0) {
+                throw new EndOfStreamException();
+            }
+            byte b = (byte)r;
             num |= (uint)((uint)(b & 127u) << num2);
             num2 += 7;
             if ((b & 128) == 0) {
@@ -244,7 +256,11 @@ public static class SerializationExtensions {
             if (num2 >= 64) {
                 BFDebug.Assert("invalid 7bit uint64");
             }
-            byte b = (byte)s.ReadByte();
+            int r = s.ReadByte();
+            if (r < 0) {
+                throw new EndOfStreamException();
+            }
+            byte b = (byte)r;
             num |= (ulong)((ulong)(b & 127uL) << num2);
             num2 += 7;
             if ((b & 128) == 0) {
