@@ -85,7 +85,7 @@ public class TemplateDialog : DialogBase
 
         // Runs over the list twice so each template gets two panels; with 3 eligible templates the
         // strip holds 6. With an empty list no panels are made, and the completion handler then
-        // reads child -1.
+        // skips the rotation.
         for (int i = 0; i < orderedList.Count * 2; i++)
         {
             if (orderedList[i % orderedList.Count].Name.Equals("Banners") ||
@@ -123,8 +123,11 @@ public class TemplateDialog : DialogBase
                 // Moving the last panel to the front leaves the first template at slot 1, with a
                 // neighbour on its left. The strip is then offset by one dialog width to show slot
                 // 1.
-                var lastChild = DialogPanels.GetChild(num - 1).gameObject;
-                lastChild.transform.SetAsFirstSibling();
+                if (num > 0)
+                {
+                    var lastChild = DialogPanels.GetChild(num - 1).gameObject;
+                    lastChild.transform.SetAsFirstSibling();
+                }
 
                 DialogPanels.GetComponent<RectTransform>().anchoredPosition = new Vector2(-1 * transform.GetComponent<RectTransform>().rect.width, DialogPanels.GetComponent<RectTransform>().anchoredPosition.y);
 
