@@ -104,6 +104,7 @@ public class TextRoll : MonoBehaviour
     {
         mStarted = true;
         mPreviousValue = StartRollValue;
+        mTargetValue = -1;
         UpdateValue(TargetRollValue);
     }
 
@@ -120,6 +121,7 @@ public class TextRoll : MonoBehaviour
         mStarted = true;
         mCompleteCallback = completeCallback;
         mPreviousValue = StartRollValue;
+        mTargetValue = -1;
         UpdateValue(TargetRollValue);
     }
 
