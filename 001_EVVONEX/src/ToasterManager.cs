@@ -159,12 +159,14 @@ public class ToasterManager : MonoBehaviour
 	public void Clear(Transform dialog)
 	{
 		List<ToasterMessage> list = new List<ToasterMessage>();
-		// Inactive children are counted too. Each one found lowers mNumActiveToasters, even if it
-		// was never sent.
+		// Inactive children are counted too. Only the active ones lower mNumActiveToasters.
 		dialog.GetComponentsInChildren(includeInactive: true, list);
 		for (int i = 0; i < list.Count; i++)
 		{
-			mNumActiveToasters--;
+			if (list[i].active)
+			{
+				mNumActiveToasters--;
+			}
 			list[i].DeactivateNoShifting();
 		}
 	}
@@ -184,27 +186,29 @@ public class ToasterManager : MonoBehaviour
 		ToasterList toasterList = mToasterList;
 		while (toasterList.nextMessage != null)
 		{
-			// A message whose text matches one already queued is merged. Its data replaces the old
-			// data, which also resets the timer stored in lengthOfMessage, and the new toaster is
-			// not queued.
-			if (((ToasterMessage.MessageData)toasterList.message).text.Equals(((ToasterMessage.MessageData)messageData).text))
+			// A message whose text matches one already queued and not finished is merged. Its data
+			// replaces the old data, which also resets the timer stored in lengthOfMessage, and the
+			// new toaster is not queued.
+			if (toasterList.flyIn != null && !toasterList.flyIn.finished && ((ToasterMessage.MessageData)toasterList.message).text.Equals(((ToasterMessage.MessageData)messageData).text))
 			{
 				toasterList.message = messageData;
 				if (toasterList.flyIn.active)
 				{
 					toasterList.flyIn.RefreshToaster(messageData);
 				}
+				Destroy(toaster.gameObject);
 				return;
 			}
 			toasterList = toasterList.nextMessage;
 		}
-		if (((ToasterMessage.MessageData)toasterList.message).text.Equals(((ToasterMessage.MessageData)messageData).text))
+		if (toasterList.flyIn != null && !toasterList.flyIn.finished && ((ToasterMessage.MessageData)toasterList.message).text.Equals(((ToasterMessage.MessageData)messageData).text))
 		{
 			toasterList.message = messageData;
 			if (toasterList.flyIn.active)
 			{
 				toasterList.flyIn.RefreshToaster(messageData);
 			}
+			Destroy(toaster.gameObject);
 		}
 		else
 		{
