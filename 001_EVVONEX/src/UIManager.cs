@@ -1176,16 +1176,16 @@ public partial class UIManager : MonoBehaviour
     /// </summary>
     public void GoToDialog<T>(object setupState = null, Action<T> callback = null) where T : DialogBase
     {
-        // The counter is reset before the stack is emptied, and the pops then lower it further.
-        mZOrder = 0;
+        // The counter is reset after the stack is emptied, so the pops cannot lower it further.
         PopDialog(mDialogStack.Count);
+        mZOrder = 0;
         PushDialog(setupState, callback);
     }
 
     public void GoToDialog<T>(T dialog) where T : DialogBase
     {
-        mZOrder = 0;
         PopDialog(mDialogStack.Count);
+        mZOrder = 0;
         PushDialog(dialog);
     }
 
@@ -1202,11 +1202,11 @@ public partial class UIManager : MonoBehaviour
 
         // Pops one at a time until the newest entry of this type is on top. Anything above it is
         // released along the way.
-        while (!Instance.IsDialogOnTop<T>())
+        while (mDialogStack[mDialogStack.Count - 1].dialogType != typeof(T))
         {
             PopDialog();
         }
-        return TopDialog.GetComponent<T>();
+        return mDialogStack[mDialogStack.Count - 1].dialog as T;
     }
 
     /// <summary>

@@ -347,5 +347,18 @@ namespace Game.Tests
 			Assert.Equal(rank.ConnectionSlots + rank.PurchasableConnectionSlots, sim.ConnectionSlots);
 			Assert.Equal(gems - 40, Amount(RTSResource.gems));
 		}
+
+		[Fact]
+		public void MessageFromAPlayerCardStopsAtASocialDialogStillLoading()
+		{
+			GameHost.Boot();
+			// BuilderOverlay.ClickSocial: the dialog's prefab is not in the resources, so its entry stays loading.
+			UIManager.Instance.PushDialog<SocialDialog>();
+			// SocialPlayerCard.OnClickMessage pops down to it: it stops there, with no dialog to hand back.
+			var pop = System.Threading.Tasks.Task.Run(() => UIManager.Instance.PopToDialog<SocialDialog>());
+			Assert.True(pop.Wait(5000), "PopToDialog did not return");
+			Assert.Null(pop.Result);
+			Assert.True(UIManager.Instance.IsDialogOnStack<SocialDialog>());
+		}
 	}
 }
