@@ -440,6 +440,7 @@ public class UpgradingDialog : DialogBaseWorld
             //Cancels all Leantweens
             LeanTween.cancel(card.gameObject);
             LeanTween.cancel(LevelIncreasedText.gameObject);
+            LeanTween.cancel(card.Level.gameObject);
             LeanTween.cancel(UpgradeStatContainer.gameObject);
             for (int child = 0; child < UpgradeStatContainer.childCount; child++)
             {
