@@ -833,7 +833,7 @@ public sealed class UxManager
     private void HandleBattleSimAbilityParametersModdedEvent(BattleAbilityParametersModdedEvent e)
     {
         var target = EmulatedBattleSim.InstanceTable.GetUnitByInstanceID(e.TargetId);
-        if (!target.IsBuilding) // Not checking for dead
+        if (!target.IsBuilding || target.BuilderObject == null) // Not checking for dead
         {
             return;
         }
