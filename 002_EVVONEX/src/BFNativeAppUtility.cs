@@ -24,9 +24,10 @@ public class BFNativeAppUtility {
 
     // The alert is built on the Android UI thread. The callback runs later from
     // BFPluginListener.Update when the reply message arrives.
+    // The registered callback is one-shot and ignores the reply text.
+    var callbackId = BFPluginListener.Instance.RegisterCallback((data) => { callback(); });
     activity.Call("runOnUiThread", new AndroidJavaRunnable(() => {
-      // The registered callback is one-shot and ignores the reply text.
-      activity.Call("showAlert", new object[] { title, message, buttonText, BFPluginListener.ListenerName, BFPluginListener.ListenerCallbackMethod, BFPluginListener.Instance.RegisterCallback((data) => { callback(); }) });
+      activity.Call("showAlert", new object[] { title, message, buttonText, BFPluginListener.ListenerName, BFPluginListener.ListenerCallbackMethod, callbackId });
     }));
   }
 
