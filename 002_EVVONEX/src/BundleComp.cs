@@ -56,7 +56,7 @@ public class BundleComp
 			if(status == UnpackResult.Created) {
 				status = UnpackResult.Unpacking;
 				
-				IntPtr context = bcunity_create_unpack_bundle_archive_context(HandleUnpackArchiveCallback);
+				IntPtr context = bcunity_create_unpack_bundle_archive_context(_unpackArchiveCallback);
 				// The request is registered before unpacking so callbacks can find it. It is
 				// removed before the context is freed because the pointer value may later be
 				// reused.
@@ -78,6 +78,8 @@ public class BundleComp
 		}
 
 		private static Dictionary<IntPtr, UnpackRequest> _unpackRequestsByContext = new Dictionary<IntPtr, UnpackRequest>();
+
+		private static readonly UnpackArchiveCallbackDelegate _unpackArchiveCallback = HandleUnpackArchiveCallback;
 	}
 	
 	private static Queue<UnpackRequest> _unpackRequests = new Queue<UnpackRequest>();
