@@ -92,7 +92,8 @@ public class PostProcessing : MonoBehaviour {
     {
         if (m_Camera == null)
         {
-            m_Camera = GetComponent<BFCamera>() ?? gameObject.AddComponent<BFCamera>();
+            m_Camera = GetComponent<BFCamera>();
+            if (m_Camera == null) m_Camera = gameObject.AddComponent<BFCamera>();
             m_CameraHasDepthEnabled = false;
         }
     }
@@ -279,7 +280,7 @@ public class PostProcessing : MonoBehaviour {
             m_CameraHasDepthEnabled = false;
         }
 
-        destTex.DiscardContents();
+        if (destTex != null) destTex.DiscardContents();
 
         // With no camera, shader or material, the image is passed through unchanged.
         if (!m_Camera || !fxShader || !material)
