@@ -418,12 +418,12 @@ namespace EVVONEX.PELMEVEL.RTS
                 // Collectors are only drained while storage loss plus collector loss so far is
                 // below the rank cap. The cap check happens before each building, so the last
                 // building added can push the total past the cap.
-                if (building.ProtoBuilding.ResourceStorage[RTSResource.gold] > 0 && building.ProtoBuilding.IsProducer && goldLossReq + totalGoldCollectorLoss < maxGoldLoss)
+                if (building.ProtoBuilding.ResourceStorage.ContainsKey(RTSResource.gold) && building.ProtoBuilding.ResourceStorage[RTSResource.gold] > 0 && building.ProtoBuilding.IsProducer && goldLossReq + totalGoldCollectorLoss < maxGoldLoss)
                 {
                     goldLossReq += AdjustCollectorAmountsForAttack(building, hoursElapsedSinceAttack, record.DamageMap);
                 }
 
-                if (building.ProtoBuilding.ResourceStorage[RTSResource.wood] > 0 && building.ProtoBuilding.IsProducer && woodLossReq + totalWoodCollectorLoss < maxWoodLoss)
+                if (building.ProtoBuilding.ResourceStorage.ContainsKey(RTSResource.wood) && building.ProtoBuilding.ResourceStorage[RTSResource.wood] > 0 && building.ProtoBuilding.IsProducer && woodLossReq + totalWoodCollectorLoss < maxWoodLoss)
                 {
                     woodLossReq += AdjustCollectorAmountsForAttack(building, hoursElapsedSinceAttack, record.DamageMap);
                 }
