@@ -29,8 +29,8 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
             Title = reader.ReadString();
             Description = reader.ReadString();
             Instruction = reader.ReadString();
-            // The giver name and both images below are read with ReadId rather than ReadString;
-            // the field order must match the packed data exactly.
+            // The giver name and the victory image are read with ReadId, the giver image with
+            // ReadString; the field order must match the packed data exactly.
             QuestGiverName = reader.ReadId();
             QuestGiverImage = reader.ReadString();
             VictoryText = reader.ReadString();
