@@ -363,12 +363,13 @@ public class DeploymentUXManager
 
 
 			// The land zone is added only when no area restriction flag is set; the castable-area
-			// mask then always trims the result.
+			// mask then trims the result (a sandbox battle has none).
 			if (restrictionFlags.IsAllClear)
 			{
 				battleSim.Map.DeploymentSetLandZoneCells(highlightCells);
 			}
-			highlightCells.And(battleSim.CastableAreaCells);
+			if (!battleSim.SandboxMode)
+				highlightCells.And(battleSim.CastableAreaCells);
 
 			UpdateDeploymentInternal(highlightCells, protoMap);
 		}
