@@ -159,15 +159,14 @@ namespace EVVONEX.Core.Math {
     }
 
     /// <summary>
-    /// When obj is not a Vec2i16, this throws rather than returning false, including when obj is
-    /// null.
+    /// When obj is not a Vec2i16, including when it is null, this returns false.
     /// </summary>
     public override bool Equals(object obj) {
       if ( obj is Vec2i16 ) {
         Vec2i16 other = (Vec2i16)obj;
         return ( this == other );
       }
-      throw new ArgumentException( "argument is not a Vec2i16" );
+      return false;
     }
 
     /// <summary>
@@ -399,15 +398,14 @@ namespace EVVONEX.Core.Math {
     }
 
     /// <summary>
-    /// When obj is not a Vec3i16, including when it is null, this throws instead of returning
-    /// false.
+    /// When obj is not a Vec3i16, including when it is null, this returns false.
     /// </summary>
     public override bool Equals( object obj ) {
       if ( obj is Vec3i16 ) {
         Vec3i16 other = (Vec3i16)obj;
         return ( this == other );
       }
-      throw new ArgumentException( "argument is not a Vec3i16" );
+      return false;
     }
 
     public override int GetHashCode() {
@@ -574,7 +572,7 @@ namespace EVVONEX.Core.Math {
         Vec2i32 other = (Vec2i32)obj;
         return ( this == other );
       }
-      throw new ArgumentException( "argument is not a Vec2i32" );
+      return false;
     }
 
     public override int GetHashCode() {
@@ -738,7 +736,7 @@ namespace EVVONEX.Core.Math {
         Vec3i32 other = (Vec3i32)obj;
         return ( this == other );
       }
-      throw new ArgumentException( "argument is not a Vec3i32" );
+      return false;
     }
 
     public override int GetHashCode() {

@@ -309,8 +309,7 @@ namespace EVVONEX.Core.Math
         }
 
         /// <summary>
-        /// Unlike the usual Equals contract, this throws for null or any other type instead of
-        /// returning false.
+        /// This returns false for null or any non-FVector2 argument.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -320,7 +319,7 @@ namespace EVVONEX.Core.Math
                 return x == f.x && y == f.y;
             }
             
-            throw new System.ArgumentException("argument is not a FVector2");
+            return false;
         }
         
         /// <summary>
