@@ -429,7 +429,9 @@ public class BuilderTerrain : MonoBehaviour
 		}
 
         // assign the bounds sphere to the camera control
-        ActiveCameraControl.cameraBounds = transform.Find("CameraBounds").GetComponent<SphereCollider>();
+        var cameraBounds = transform.Find("CameraBounds")?.GetComponent<SphereCollider>();
+        if (cameraBounds != null)
+            ActiveCameraControl.cameraBounds = cameraBounds;
 
         GameObject cameraPrefab = (Anvil.BuilderMode == true ? BuilderCamPrefab : BattleCamPrefab);
 
