@@ -616,6 +616,9 @@ public class BattleOverlay : DialogBaseWithListener, IPointerDownHandler, IPoint
 			UxManager.DefaultAssetCache.WaitForAssetRequests (
 				new string[] { chest.Chest3DPrefabName, chest.ChestBuckle3DPrefabName },
 				delegate {
+					if (ChestObj == null) {
+						return;
+					}
 					Transform Level_Indicator = building.Visual.transform.Find ("chest");
 					if (Level_Indicator != null) {
 						ChestObj.transform.SetParent (Level_Indicator, false);
