@@ -444,7 +444,7 @@ namespace EVVONEX.UX.RTS
 
             GameObject terrain = BuildModeUX.TerrainVisual.GroundPlane;
             mCurrentGroundHit = new RaycastHit();
-            mCurrentTouchStartPos = Vector3.zero;
+            mCurrentTouchStartPos = position;
             foreach (RaycastHit hit in hits)
             {
                 if (hit.collider == null)
@@ -490,9 +490,7 @@ namespace EVVONEX.UX.RTS
                     mCurrentGroundHit = hit;
                 }
             }
-            // Vector3.zero means no building or arrow was hit. A touch at screen position zero is
-            // treated the same way.
-            if (mCurrentTouchStartPos != Vector3.zero && BuildModeUX != null && BuildModeUX.TerrainVisual != null && mCurrentTouchObject != null)
+            if (BuildModeUX != null && BuildModeUX.TerrainVisual != null && mCurrentTouchObject != null)
                 mStartTouchGridPos = InputToGridPos(position);
             if (mCurrentTouchObject != null && BuildModeUX.mSelectedObject != null)
             {
