@@ -55,7 +55,7 @@ namespace EVVONEX.PELMEVEL.RTS
             {
                 RTSBattleObject unit = instanceTable.GetUnitByInstanceID(id);
                 // Units not ready for AI are skipped, as panic drives their behaviour.
-                if (unit.IsAIReady == false)
+                if (unit == null || unit.IsAIReady == false)
                     continue;
 
                 unit.BeginPanic(this, StunTime);
