@@ -1194,11 +1194,21 @@
         private int _highlightTweenId;
         private int _goUpTween = -1;
         private int _glowTween = -1;
+        private float? _highlightBaseWidth;
+        private Vector2? _highlightBasePosition;
         public void HighlightButton(bool on)
         {
             if(_isHighlighted == on)
             {
                 return;
+            }
+
+            // The resting width and position are taken when the card rises from rest, so an off
+            // during the rise goes back to rest rather than below it.
+            if (on && (!_highlightBaseWidth.HasValue || !LeanTween.isTweening(_highlightTweenId)))
+            {
+                _highlightBaseWidth = GetComponent<LayoutElement>().preferredWidth;
+                _highlightBasePosition = CardPanel.GetComponent<RectTransform>().anchoredPosition;
             }
 
             // Running tweens are cancelled first so a quick on/off/on does not leave two tweens
@@ -1214,19 +1224,19 @@
             float startWidth = layoutElement.preferredWidth;
             float offset = widthIncrease;
 
-            // The width change is relative to the current preferred width. The _isHighlighted
-            // guard keeps on/off calls paired, so each increase is undone by exactly one decrease.
-            float endWidth = on ? startWidth + offset : startWidth - offset;
+            // The width goes up from the resting width when on, and back to it when off.
+            float endWidth = on ? _highlightBaseWidth.Value + offset : _highlightBaseWidth.Value;
 
             float scaleUpAmount = goUpAmount;
-            float goUpDelta = on ? scaleUpAmount : -scaleUpAmount;
 
             RectTransform rectTrans = go.transform.GetComponent<RectTransform>();
             Vector2 initial = rectTrans.anchoredPosition;
             // Translate is used only to work out the target anchored position in the panel's own
             // local space. The position is restored immediately after, so the tween below moves
             // from initial to end.
-            go.transform.Translate(new Vector3(0f, goUpDelta, 0f), go.transform);
+            rectTrans.anchoredPosition = _highlightBasePosition.Value;
+            if (on)
+                go.transform.Translate(new Vector3(0f, scaleUpAmount, 0f), go.transform);
 
             Vector2 end = rectTrans.anchoredPosition;
             rectTrans.anchoredPosition = initial;
