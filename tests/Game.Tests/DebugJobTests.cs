@@ -157,7 +157,7 @@ namespace Game.Tests
 			Assert.Equal(0, calls);
 
 			// BuilderOverlay.OnGuildWarClick polls with the spinner and itself as the callback, for a
-			// guild whose war info names a war (nothing in the guild's data sets it: see the report).
+			// guild whose war info names a war (nothing in the guild's data sets it, so the test does).
 			// The server keeps no war for it: the client drops its war data, hides the spinner and
 			// calls back once.
 			guild.WarInfo = new Guild.GuildWarInfo { GWID = 1 };
