@@ -48,7 +48,7 @@ public class BFRenderMode
             mCameraPrefabObj = Object.Instantiate(cameraPrefab) as GameObject;
 
             // Copy the default camera's settings if we're not using full rendering
-            if ((int)renderMode != (int)RenderingMode.Full)
+            if (renderMode != (int)RenderingMode.Full)
             {
                 Object defaultCameraPrefab = Resources.Load("DefaultCam");
                 if (defaultCameraPrefab != null)
@@ -93,7 +93,7 @@ public class BFRenderMode
             mWorldMapCameraPrefabObj = Object.Instantiate(cameraPrefab) as GameObject;
 
             // Copy the default camera's settings if we're not using full rendering
-            if ((int)renderMode != (int)RenderingMode.Full)
+            if (renderMode != (int)RenderingMode.Full)
             {
                 Object defaultCameraPrefab = Resources.Load("DefaultCam");
                 if (defaultCameraPrefab != null)
