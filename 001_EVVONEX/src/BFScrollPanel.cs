@@ -184,7 +184,7 @@ public class BFScrollPanel : MonoBehaviour
 
     private Transform RowParent
     {
-        get { return Content != null ? (Transform)Content : transform; }
+        get { return Content != null ? Content : transform; }
     }
 
     private void BuildRows(int count)
