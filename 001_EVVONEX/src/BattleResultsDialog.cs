@@ -130,7 +130,7 @@ public class BattleResultsDialog : DialogBaseWorld {
 			// Guild-war points are the earned stars times the rally-flag multiplier. OneHalf is
 			// added before ToInt so the value rounds to nearest rather than truncating. For
 			// example, 3 stars at 1.5 gives 4.5, then 5.0, then 5.
-			GuildWarText.text = string.Format ("{0} Points towards guild node won.{1}", (((long)_battleData.BattleSummary.EarnedVictoryPoints * multiplier) + FixedPointNumber.OneHalf).ToInt () , (capturedNode? " Node conquered!" : string.Empty));
+			GuildWarText.text = string.Format ("{0} Points towards guild node won.{1}", ((_battleData.BattleSummary.EarnedVictoryPoints * multiplier) + FixedPointNumber.OneHalf).ToInt () , (capturedNode? " Node conquered!" : string.Empty));
 		}
 
 		if (callback != null)
@@ -408,7 +408,7 @@ public class BattleResultsDialog : DialogBaseWorld {
 	{
 		AttackRecordManager arm = Anvil.BuilderSim.AttackRecordManager;
 		if (arm != null && arm.AttackRecords.ContainsKey (arm.LastRecordCreated)) {
-			UIManager.Instance.PushDialog<ShareDialog> ((object)new ShareDialog.SetupData () {
+			UIManager.Instance.PushDialog<ShareDialog> (new ShareDialog.SetupData () {
 				type = ShareDialog.ShareEventType.BattleShare,
 				attackRecord = arm.AttackRecords [arm.LastRecordCreated],
 				callback = () => {
@@ -477,7 +477,7 @@ public class BattleResultsDialog : DialogBaseWorld {
 						if (!UIManager.Instance.IsDialogOnStack<ChestRewardDialog>())
 						{
 							UIManager.Instance.PushLoadScreen( string.Empty, 0 );
-							UIManager.Instance.PushDialog<ChestRewardDialog>((object)new ChestRewardDialog.SetupData() {NewRewards = _collectedCards, CurRewards = _collectedCards, Chest = chestForUX}, null);
+							UIManager.Instance.PushDialog<ChestRewardDialog>(new ChestRewardDialog.SetupData() {NewRewards = _collectedCards, CurRewards = _collectedCards, Chest = chestForUX}, null);
 						}
 						_shownCards = true;
 					} else
@@ -688,7 +688,7 @@ public class BattleResultsDialog : DialogBaseWorld {
 					foodNeeded = (battleCommand as StartScoutedBattleCommand).Cost.Amount - Anvil.BuilderSim.GetResourceAmount(RTSResource.food);
 				}
 
-                UIManager.Instance.PushDialog<GemUseDialog>((object)new GemUseDialog.SetupData() { type = GemUseDialog.GemUseCases.NeedResources, ResourceType = RTSResource.food, ResourcesNeeded = foodNeeded, GetResourceFirst = true, CommandToExecute = battleCommand, callback = () => {
+                UIManager.Instance.PushDialog<GemUseDialog>(new GemUseDialog.SetupData() { type = GemUseDialog.GemUseCases.NeedResources, ResourceType = RTSResource.food, ResourcesNeeded = foodNeeded, GetResourceFirst = true, CommandToExecute = battleCommand, callback = () => {
 
                 } }, null);
             }
@@ -701,7 +701,7 @@ public class BattleResultsDialog : DialogBaseWorld {
 					goldNeeded = (battleCommand as StartScoutedBattleCommand).Cost.Amount - Anvil.BuilderSim.GetResourceAmount(RTSResource.gold);
 				}
 
-				UIManager.Instance.PushDialog<GemUseDialog>((object)new GemUseDialog.SetupData() { type = GemUseDialog.GemUseCases.NeedResources, ResourceType = RTSResource.gold, ResourcesNeeded = goldNeeded, GetResourceFirst = true, CommandToExecute = battleCommand, callback = () => {
+				UIManager.Instance.PushDialog<GemUseDialog>(new GemUseDialog.SetupData() { type = GemUseDialog.GemUseCases.NeedResources, ResourceType = RTSResource.gold, ResourcesNeeded = goldNeeded, GetResourceFirst = true, CommandToExecute = battleCommand, callback = () => {
 
                 } }, null);
             }
