@@ -57,7 +57,7 @@ public class BoostsDialog : DialogBase
         }
         else
         {
-            CurrentBoostItem.Setup(instance.Proto as ProtoCard);
+            CurrentBoostItem.Setup(instance.Proto);
         }
     }
 
