@@ -63,7 +63,7 @@ public class CooldownWidget : MonoBehaviour
             return;
         }
 
-        var mScale = ((RTSBaseObjectVisual)mWorldObj).UXObject.BaseModeUX.TerrainVisual.ActiveCamera.GetComponent<CameraControl>().GetCurrentScale();
+        var mScale = mWorldObj.UXObject.BaseModeUX.TerrainVisual.ActiveCamera.GetComponent<CameraControl>().GetCurrentScale();
         Vector2 pos = Vector2.one;
         anim = mWorldObj.GetComponentInChildren<Animator>();
 
@@ -84,7 +84,7 @@ public class CooldownWidget : MonoBehaviour
 
         // An "Indicator" child overrides the position from the object root, even when mUsingOffset
         // is true.
-        Offset = ((RTSBaseObjectVisual)mWorldObj)?.gameObject.transform.Find("Indicator");
+        Offset = mWorldObj?.gameObject.transform.Find("Indicator");
         if (Offset != null)
         {
             pos = Anvil.ActiveUX.TerrainVisual.ActiveCamera.WorldToViewportPoint(Offset.position);
