@@ -146,7 +146,7 @@ public class DarkeningLayer : MonoBehaviour
 
 			// The clone is parented with world position kept, then size, scale, position and
 			// rotation are copied so it overlays the original exactly.
-			GameObject HighlightedObjectLocal = GameObject.Instantiate(target) as GameObject;
+			GameObject HighlightedObjectLocal = GameObject.Instantiate(target);
 			HighlightedObjectLocal.transform.SetParent(UIManager.Instance.DarkeningLayer.transform, true);
 			MatchScale(HighlightedObjectLocal.transform, target.transform);
 
@@ -258,7 +258,7 @@ public class DarkeningLayer : MonoBehaviour
 			GetComponent<CanvasGroup>().interactable = true;
 			GetComponent<CanvasGroup>().blocksRaycasts = true;
 
-			GameObject HighlightedObjectLocal = GameObject.Instantiate(target) as GameObject;
+			GameObject HighlightedObjectLocal = GameObject.Instantiate(target);
 			HighlightedObjectLocal.transform.SetParent(transform, true);
 
 			HighlightedObjectLocal.GetComponent<RectTransform>().sizeDelta = target.GetComponent<RectTransform>().sizeDelta;
