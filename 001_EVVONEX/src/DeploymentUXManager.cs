@@ -84,7 +84,7 @@ public class DeploymentUXManager
 		RTSBaseModeUX ux = EVVONEX.Anvil.Anvil.ActiveUX;
 		if (ux != null)
 		{
-			BuilderTerrain terrain = ux.TerrainVisual as BuilderTerrain;
+			BuilderTerrain terrain = ux.TerrainVisual;
 			if (terrain != null)
 			{
 				if (terrain.DeploymentSlotsGO != null)
@@ -97,7 +97,7 @@ public class DeploymentUXManager
 	private void CreateDeploymentGOInternal(BitSet highlightCells, ProtoMap protoMap, GameObject prefab)
 	{
 
-		BuilderTerrain terrain = EVVONEX.Anvil.Anvil.ActiveUX.TerrainVisual as BuilderTerrain;
+		BuilderTerrain terrain = EVVONEX.Anvil.Anvil.ActiveUX.TerrainVisual;
 
 		// Greedy cover: each pass takes the first set cell, grows a maximal rectangle right then
 		// down, clears it and spawns one scaled prefab, so the bitset is consumed and ends empty.
@@ -167,7 +167,7 @@ public class DeploymentUXManager
 				FixedPointNumber lenx = (boxEnd.x - boxStart.x) * FixedPointNumber.Two;
 				FixedPointNumber leny = (boxEnd.y - boxStart.y) * FixedPointNumber.Two;
 
-				GameObject go = GameObject.Instantiate(prefab) as GameObject;
+				GameObject go = GameObject.Instantiate(prefab);
 				if (go != null)
 				{
 					Vector3 pos = terrain.GridToWorldPosition(middle);
@@ -187,7 +187,7 @@ public class DeploymentUXManager
 
 	private void CreateDeploymentCorner(int cellIndex, float rotation, ProtoMap protoMap)
 	{
-		BuilderTerrain terrain = EVVONEX.Anvil.Anvil.ActiveUX.TerrainVisual as BuilderTerrain;
+		BuilderTerrain terrain = EVVONEX.Anvil.Anvil.ActiveUX.TerrainVisual;
 
 		Vec2i16 coord;
 		protoMap.ConvertGridIndexToGridCoords(cellIndex, out coord);
@@ -199,7 +199,7 @@ public class DeploymentUXManager
 		Vector3 pos = terrain.GridToWorldPosition(middle);
 		pos.y = 0.1f;
 
-		GameObject go = GameObject.Instantiate(terrain.DeploymentRectOutlineCornerPrefab) as GameObject;
+		GameObject go = GameObject.Instantiate(terrain.DeploymentRectOutlineCornerPrefab);
 		if (go != null)
 		{
 			pos.y = 0.1f;
@@ -215,7 +215,7 @@ public class DeploymentUXManager
 
 	private void UpdateDeploymentInternal(BitSet highlightCells, ProtoMap protoMap)
 	{
-		BuilderTerrain terrain = EVVONEX.Anvil.Anvil.ActiveUX.TerrainVisual as BuilderTerrain;
+		BuilderTerrain terrain = EVVONEX.Anvil.Anvil.ActiveUX.TerrainVisual;
 
 		// CreateDeploymentGOInternal clears the bits it consumes, so the fill gets a copy and
 		// highlightCells stays intact for the edge scan.
