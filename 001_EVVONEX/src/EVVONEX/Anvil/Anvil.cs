@@ -469,7 +469,7 @@ namespace EVVONEX.Anvil
 															   if( req.status == AssetRequestStatus.Loaded )
 															   {
 																   BFAudioManager.Initialize();
-																   BFAudioManager.RootAudioController = (GameObject)GameObject.Instantiate( req.asset );
+																   BFAudioManager.RootAudioController = GameObject.Instantiate( req.asset );
 																   BFAudioManager.RootAudioController.name = "AudioController";
 																   BFAudioManager.SetMusicVolume( PlayerPrefs.GetFloat( "MusicVolume", 1.0f ), false );
 																   BFAudioManager.SetEffectsVolume( PlayerPrefs.GetFloat( "SFXVolume", 1.0f ), false );
@@ -662,7 +662,7 @@ namespace EVVONEX.Anvil
 									assetRequest.asset.Save(writer);
 									writer.Flush();
 
-									AssetManager.CacheDownloadedAsset((IAssetRequest)assetRequest, byteStream.ToArray());
+									AssetManager.CacheDownloadedAsset(assetRequest, byteStream.ToArray());
 								}
 							}
 						}
@@ -934,7 +934,7 @@ namespace EVVONEX.Anvil
 				StatsTracking.DownloadType statsDownloadType = DeviceCompletedFirstContentDL ? StatsTracking.DownloadType.Update : StatsTracking.DownloadType.Initial;
 				StatsTracking.LogContentDownloadBegin( statsDownloadType, assetGroupName );
 
-				LoadingBar.Setup( () => (float)ContentDownloader.NumCompletedBytes / (float)numBytesToDownload, () => string.Format( BuiltInStrings.Instance.DOWNLOAD_STATUS_MESSAGE, ( ContentDownloader.NumCompletedBytes / 1000000.0f ).ToString( "N1" ), ( numBytesToDownload / 1000000.0f ).ToString( "N1" ) ) );
+				LoadingBar.Setup( () => (float)ContentDownloader.NumCompletedBytes / numBytesToDownload, () => string.Format( BuiltInStrings.Instance.DOWNLOAD_STATUS_MESSAGE, ( ContentDownloader.NumCompletedBytes / 1000000.0f ).ToString( "N1" ), ( numBytesToDownload / 1000000.0f ).ToString( "N1" ) ) );
 
 				var previousNumCompletedBytes = ContentDownloader.NumCompletedBytes;
 				while( contentRequests.Count > 0 )
@@ -991,7 +991,7 @@ namespace EVVONEX.Anvil
 					BundleComp.CancelAllUnpackRequests();
 					ContentDownloader.CancelAllDownloads();
 
-					string additionalErrorDetails = ( diskError ) ? BuiltInStrings.Instance.DISK_FULL_MESSAGE : ( string )null;
+					string additionalErrorDetails = ( diskError ) ? BuiltInStrings.Instance.DISK_FULL_MESSAGE : null;
 					ShowUnableToDownloadContentError( assetGroupName, callback, additionalErrorDetails );
 					yield break;
 				}
@@ -1016,7 +1016,7 @@ namespace EVVONEX.Anvil
 			if ( contentRequests.Count > 0 )
 			{
 				var processingMessage = "" + BuiltInStrings.Instance.PROCESSING_ASSETS;
-				LoadingBar.Setup( () => ( float ) ContentDownloader.NumCompletedBytes / ( float ) numBytesToDownload, () => processingMessage );
+				LoadingBar.Setup( () => ( float ) ContentDownloader.NumCompletedBytes / numBytesToDownload, () => processingMessage );
 
 				while( contentRequests.Count > 0 )
 				{
@@ -1051,7 +1051,7 @@ namespace EVVONEX.Anvil
 				// update the progress bar through the unpacking process
 				var numBundlesToDecompress = unpackRequests.Count;
 				var unpackingMessage = "" + BuiltInStrings.Instance.UNPACKING_ASSETS;
-				LoadingBar.Setup( () => 1f - ( ( float ) unpackRequests.Count / ( float ) numBundlesToDecompress ), () => unpackingMessage );
+				LoadingBar.Setup( () => 1f - ( ( float ) unpackRequests.Count / numBundlesToDecompress ), () => unpackingMessage );
 
 				while( unpackRequests.Count > 0 )
 				{
@@ -2040,7 +2040,7 @@ namespace EVVONEX.Anvil
 			var height = DefaultScreenResolution.height;
 			var refreshRate = DefaultScreenResolution.refreshRate;
 
-			var aspectRatio = (float)width / (float)height;
+			var aspectRatio = (float)width / height;
 			if (settings.MaxScreenHeight > 0 && height > settings.MaxScreenHeight)
 			{
 				height = settings.MaxScreenHeight;
