@@ -28,7 +28,7 @@ namespace EVVONEX.Core {
 
 			int maxCountValue = maxCount.ToInt32(null);
 			if (maxCountValue < 0 || maxCountValue >= flags.Length) {
-				BFDebug.Assert("maxCount {0}/{1} is invalid", (object)maxCount, maxCountValue);
+				BFDebug.Assert("maxCount {0}/{1} is invalid", maxCount, maxCountValue);
 				return string.Empty;
 			}
 
@@ -61,7 +61,7 @@ namespace EVVONEX.Core {
 
 			int maxCountValue = maxCount.ToInt32(null);
 			if (maxCountValue < 0 || maxCountValue >= flags.Length) {
-				BFDebug.Assert("maxCount {0}/{1} is invalid", (object)maxCount, maxCountValue);
+				BFDebug.Assert("maxCount {0}/{1} is invalid", maxCount, maxCountValue);
 				return string.Empty;
 			}
 
