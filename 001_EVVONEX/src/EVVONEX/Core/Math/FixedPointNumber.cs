@@ -586,7 +586,7 @@ namespace EVVONEX.Core.Math
 
 			// A negative exponent is raised as its absolute value, and the result is then
 			// inverted.
-			bool reverse = (long)exp < FixedPointNumber.Zero;
+			bool reverse = exp < FixedPointNumber.Zero;
 
 			if (reverse)
 				exp = System.Math.Abs(exp);
@@ -688,7 +688,7 @@ namespace EVVONEX.Core.Math
 			// The table is indexed over [-1, 1] scaled to its last index, truncated toward
 			// negative infinity by ToInt. A negative index reads the mirrored entry with the sign
 			// flipped, because arcsine is odd.
-			int index = ((x * ((int)LookupTable.ArcSine.Length - 1)).ToInt());
+			int index = ((x * (LookupTable.ArcSine.Length - 1)).ToInt());
 			return index < 0 ? CreateRaw(-LookupTable.ArcSine[-index]) : CreateRaw(LookupTable.ArcSine[index]);
 		}
 		public static FixedPointNumber Acos(FixedPointNumber x)
