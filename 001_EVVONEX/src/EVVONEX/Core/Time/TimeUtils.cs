@@ -109,7 +109,7 @@ namespace EVVONEX.Core.Time
 		/// </summary>
 		public static long AbsoluteTimeChunkFromUnixEpoch(DateTime time, int secondsInTimeChunk, int timeOffsetHours)
 		{
-			long seconds = ToMillisecondsSinceUnixEpoch(time) / 1000L + (long)timeOffsetHours * 60L * 60L;
+			long seconds = ToMillisecondsSinceUnixEpoch(time) / 1000L + timeOffsetHours * 60L * 60L;
 			long chunk = seconds / secondsInTimeChunk;
 			if (seconds < 0 && seconds % secondsInTimeChunk != 0)
 			{
