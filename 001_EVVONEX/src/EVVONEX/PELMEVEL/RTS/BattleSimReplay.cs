@@ -142,7 +142,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
                         // Percent of replay units that did not match. Example: 18 of 20 consistent
                         // gives (1 - 0.9) * 100 = 10.
-                        var eval = (float)nConsistent / (float)replay.UnitResults.Count;
+                        var eval = (float)nConsistent / replay.UnitResults.Count;
                         eval = 1f - eval;
                         eval *= 100f;
                         BFDebug.Assert("Replay resulted with different unit states: {0}% of units are nondeterministic\nRecording Start: {1}\nPlayback Start: {2}\n{3}", eval, author.RealStartTime.ToLongTimeString(), replay.RealStartTime.ToLongTimeString(), wholeLog);
