@@ -43,7 +43,7 @@ namespace EVVONEX.PELMEVEL.RTS
         {
             if (mCosts == null)
             {
-                ProtoPropertyBag bag = (ProtoPropertyBag)RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>("create_guild_cost");
+                ProtoPropertyBag bag = RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>("create_guild_cost");
                 ProtoResource res = (ProtoResource)bag.GetProtoId("cost_id").Proto;
                 int amount = bag.GetInt("cost", 999);
                 mCosts = new Cost[] {
@@ -63,7 +63,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 return;
             }
 
-            var player = builderSim as RTSBuilderSim;
+            var player = builderSim;
             if (player != null)
             {
                 player.QuestManager.OnEventFired(new EventDescription("join_guild", String.Empty, String.Empty, "1"));
