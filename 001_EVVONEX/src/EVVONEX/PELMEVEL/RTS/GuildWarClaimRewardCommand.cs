@@ -110,7 +110,7 @@ namespace EVVONEX.PELMEVEL.RTS
         {
             base.Load(registry, reader);
             ushort version = reader.ReadVersion(cVersion);
-            if (version >= (ushort) 1)
+            if (version >= 1)
             {
                 GWID = reader.Read7BitEncodedInt64();
             }

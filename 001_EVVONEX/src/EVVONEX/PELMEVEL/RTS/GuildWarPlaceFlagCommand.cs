@@ -126,7 +126,7 @@ namespace EVVONEX.PELMEVEL.RTS
             base.Load(registry, reader);
             ushort version = reader.ReadVersion(cVersion);
             // Version 0 data carries no node, so NodeId keeps its default.
-            if (version >= (ushort) 1)
+            if (version >= 1)
             {
                 NodeId = reader.Read(new ProtoId());
             }

@@ -73,7 +73,7 @@ namespace EVVONEX.PELMEVEL.RTS
             // defaults.
             ushort version = reader.ReadVersion(cVersion);
 
-            if (version >= (ushort) 1)
+            if (version >= 1)
             {
                 GID = reader.Read7BitEncodedInt64();
                 GoldChest = reader.Read7BitEncodedInt32();
@@ -81,15 +81,15 @@ namespace EVVONEX.PELMEVEL.RTS
                 ClaimedRewardsBFIDs = registry.ReadList<long>(reader);
                 TotalScore = reader.Read7BitEncodedInt32();
             }
-            if (version >= (ushort) 2)
+            if (version >= 2)
             {
                 EnergyFullTimestamps = registry.ReadDictionary<long, long>(reader);
             }
-            if (version >= (ushort) 3)
+            if (version >= 3)
             {
                 this.ProtoGuildWarId = reader.Read(new ProtoId());
             }
-            if (version >= (ushort)4)
+            if (version >= 4)
             {
                 this.LeaderBFID = reader.Read7BitEncodedInt64();
             }

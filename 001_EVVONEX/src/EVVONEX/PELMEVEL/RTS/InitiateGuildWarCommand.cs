@@ -67,7 +67,7 @@ namespace EVVONEX.PELMEVEL.RTS
             base.Load(registry, reader);
             ushort version = reader.ReadVersion(cVersion);
             // Version 1 data has no start time, so the field keeps -1.
-            if (version >= (ushort) 2)
+            if (version >= 2)
             {
                 this.DesiredStartTime = reader.Read7BitEncodedInt32();
             }
