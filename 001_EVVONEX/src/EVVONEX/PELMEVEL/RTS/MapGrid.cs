@@ -1298,8 +1298,8 @@ namespace EVVONEX.PELMEVEL.RTS
 					// The team bits are rebuilt from what remains in the cell, not simply cleared,
 					// because other units of the same team may still be there.
 					BitVector32 cellTeams = cell.TeamsInCell;
-					mAttackerCells[cellIndex] = cellTeams[(int)Team.Attacker.ToBitIndex()];
-					mDefenderCells[cellIndex] = cellTeams[(int)Team.Defender.ToBitIndex()];
+					mAttackerCells[cellIndex] = cellTeams[Team.Attacker.ToBitIndex()];
+					mDefenderCells[cellIndex] = cellTeams[Team.Defender.ToBitIndex()];
 				}
 			}
 
