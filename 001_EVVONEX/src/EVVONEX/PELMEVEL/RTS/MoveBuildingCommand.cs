@@ -79,7 +79,7 @@ namespace EVVONEX.PELMEVEL.RTS
             else
             {
                 // Check the building exists and that it is movable.
-                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(BuildingId) as RTSBuilderObject;
+                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(BuildingId);
                 if (building == null)
                 {
                     errors.ConditionallyAdd("Failed getting building by id (" + BuildingId + ").");
@@ -109,7 +109,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 return;
             }
 
-            RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(BuildingId) as RTSBuilderObject;
+            RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(BuildingId);
             if (building == null)
             {
                 BFDebug.Assert("building == null");

@@ -82,7 +82,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 else
                 {
                     // Check the wall exists and that it is movable.
-                    RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID) as RTSBuilderObject;
+                    RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID);
                     if (building == null)
                     {
                         errors.ConditionallyAdd("Failed getting wall by id (" + simID + ").");
@@ -115,7 +115,7 @@ namespace EVVONEX.PELMEVEL.RTS
             FVector2 offset = Offset.ToFVector2();
             foreach (int simID in WallSegmentSimIDs)
             {
-                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID) as RTSBuilderObject;
+                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID);
                 if (building != null)
                 {
                     builderSim.Grid.Remove(building);
@@ -123,7 +123,7 @@ namespace EVVONEX.PELMEVEL.RTS
             }
             foreach (int simID in WallSegmentSimIDs)
             {
-                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID) as RTSBuilderObject;
+                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID);
                 if (building != null)
                 {
                     building.Position += offset;
