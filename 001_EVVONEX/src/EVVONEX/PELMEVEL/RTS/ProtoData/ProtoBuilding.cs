@@ -249,7 +249,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
             // The modifier insets each side. For example, footprint 6x6 with modifier 1 gives
             // position +1,+1 and footprint 4x4.
             Vec2i16 PathingModOffset = PathingObstructionFootprint;
-            Vec2i16 newFootPrint = Footprint - (PathingModOffset * (short)2);
+            Vec2i16 newFootPrint = Footprint - (PathingModOffset * 2);
             Vec2i16 adjustedWorldPos = position + PathingModOffset;
             return new KeyValuePair<Vec2i16, Vec2i16>(adjustedWorldPos, newFootPrint);
         }
@@ -266,7 +266,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
                 return new KeyValuePair<Vec2i16, Vec2i16>(position, Footprint);
 
             Vec2i16 gutterOffset = new Vec2i16(GutterSize, GutterSize);
-            Vec2i16 newFootPrint = Footprint + (gutterOffset * (short)2);
+            Vec2i16 newFootPrint = Footprint + (gutterOffset * 2);
             Vec2i16 adjustedWorldPos = position - gutterOffset;
             return new KeyValuePair<Vec2i16, Vec2i16>(adjustedWorldPos, newFootPrint);
         }
@@ -424,7 +424,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
                 //upscale: newPos = oldPos + ((old.footPrint - new.footPrint) / 2)
 
                 Vec2i16 halfFootprint = from.Footprint - to.Footprint;
-                halfFootprint /= (short)2;
+                halfFootprint /= 2;
 
                 retval = ((upSize)) ? position + halfFootprint : position - halfFootprint;
             }
