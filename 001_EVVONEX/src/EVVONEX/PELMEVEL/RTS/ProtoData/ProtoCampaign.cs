@@ -60,7 +60,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
             if (totalMaps == 0)
                 return 0f;
 
-            return (float)completeMaps / (float)totalMaps;
+            return (float)completeMaps / totalMaps;
         }
 
         /// <summary>
