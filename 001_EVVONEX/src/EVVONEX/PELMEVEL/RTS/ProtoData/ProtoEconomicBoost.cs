@@ -37,7 +37,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
                 // always has one entry per token.
                 RTSResource rtsResource = RTSResource.cMaxResources;
                 tokens[i].TryParseEnumOpt<RTSResource>(ref rtsResource, true);
-                ResourcesToAffect.Add((RTSResource)rtsResource);
+                ResourcesToAffect.Add(rtsResource);
             }
             Amount = reader.Read<FixedPointNumber>();
 
