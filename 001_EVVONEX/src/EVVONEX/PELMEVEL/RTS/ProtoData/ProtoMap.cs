@@ -1282,7 +1282,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 				}
 
 				writer.Write<global::EVVONEX.PELMEVEL.RTS.ProtoData.ProtoId>(ExpansionTier);
-				writer.Write7BitEncodedInt32((int)GatehouseCorners);
+				writer.Write7BitEncodedInt32(GatehouseCorners);
 			}
 
 			public void Load(global::System.IO.BinaryReader reader)
