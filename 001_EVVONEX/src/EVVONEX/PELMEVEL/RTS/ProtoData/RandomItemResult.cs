@@ -132,7 +132,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData {
 
 			// Each field is read only if its version wrote it. Data older than version 3 keeps
 			// Star at 1, and data older than 4 keeps Unfusable false.
-			ushort version = (ushort)reader.ReadVersion(cVersion);
+			ushort version = reader.ReadVersion(cVersion);
 
 			if (version >= 1) {
 				ProtoId = reader.Read<ProtoId>();
