@@ -262,7 +262,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
         /// <summary>
         /// Built fresh on each access, with zero stars and zero sub-level.
         /// </summary>
-        public static RuntimeCardReference Null { get { return new RuntimeCardReference((ProtoBase)null, 0, 0); } }
+        public static RuntimeCardReference Null { get { return new RuntimeCardReference(null, 0, 0); } }
 
         #region Stat Calculations
         /// <summary>
