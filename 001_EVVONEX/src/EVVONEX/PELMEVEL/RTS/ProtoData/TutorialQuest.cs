@@ -112,9 +112,9 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
 
             // Times are stored as whole hundredths. Example: a stored 150 gives a delay of 1.5
             // seconds.
-            Delay = ((float)reader.Read7BitEncodedInt32()) / 100f;
-            AnimationInTime = ((float)reader.Read7BitEncodedInt32()) / 100f;
-            AnimationOutTime = ((float)reader.Read7BitEncodedInt32()) / 100f;
+            Delay = reader.Read7BitEncodedInt32() / 100f;
+            AnimationInTime = reader.Read7BitEncodedInt32() / 100f;
+            AnimationOutTime = reader.Read7BitEncodedInt32() / 100f;
 
             Location = (DialogLocations)reader.Read7BitEncodedInt32();
             AnimateFrom = (DialogLocations)reader.Read7BitEncodedInt32();
@@ -156,10 +156,10 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
         {
             TargetName = reader.ReadString();
             // Stored in hundredths, so 75 becomes 0.75.
-            DarkenValue = ((float)reader.Read7BitEncodedInt32())/ 100f;
+            DarkenValue = reader.Read7BitEncodedInt32()/ 100f;
             WaitForDialog = reader.ReadString();
             SelectedObject = reader.ReadString();
-            Delay = ((float)reader.Read7BitEncodedInt32()) / 100f;
+            Delay = reader.Read7BitEncodedInt32() / 100f;
         }
 
 
@@ -189,11 +189,11 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
             TargetName = reader.ReadString();
             // Zoom, time, delay and the two percents are all hundredths; for example 50 gives 0.5
             // for XPercent. TargetX and TargetY are whole values.
-            DesiredZoom = ((float)reader.Read7BitEncodedInt32()) / 100f;
-            MoveTime = ((float)reader.Read7BitEncodedInt32()) / 100f;
-            Delay = ((float)reader.Read7BitEncodedInt32()) / 100f;
-            XPercent = ((float)reader.Read7BitEncodedInt32()) / 100f;
-            YPercent = ((float)reader.Read7BitEncodedInt32()) / 100f;
+            DesiredZoom = reader.Read7BitEncodedInt32() / 100f;
+            MoveTime = reader.Read7BitEncodedInt32() / 100f;
+            Delay = reader.Read7BitEncodedInt32() / 100f;
+            XPercent = reader.Read7BitEncodedInt32() / 100f;
+            YPercent = reader.Read7BitEncodedInt32() / 100f;
             TargetX = reader.Read7BitEncodedInt32();
             TargetY = reader.Read7BitEncodedInt32();
         }
