@@ -512,7 +512,7 @@ namespace EVVONEX.PELMEVEL.RTS {
       // A quest marked as in-battle is activated against the battle simulation when one exists,
       // and against the builder simulation otherwise.
       if (protoQuest.InBattle && Anvil.Anvil.BattleSim != null) {
-        activationSim = (RTSSimulation)Anvil.Anvil.BattleSim;
+        activationSim = Anvil.Anvil.BattleSim;
       }      
       instance.OnActivation(activationSim);
 
@@ -541,7 +541,7 @@ namespace EVVONEX.PELMEVEL.RTS {
 
       RTSSimulation activationSim = mSimulation;
       if (protoQuest.InBattle && Anvil.Anvil.BattleSim != null) {
-        activationSim = (RTSSimulation)Anvil.Anvil.BattleSim;
+        activationSim = Anvil.Anvil.BattleSim;
       }
 
       
@@ -1106,7 +1106,7 @@ namespace EVVONEX.PELMEVEL.RTS {
     private void CompleteQuest(QuestInstance activeQuest) {
       RTSSimulation completionSim = mSimulation;
       if (activeQuest.Proto.InBattle && Anvil.Anvil.BattleSim != null) {
-        completionSim = (RTSSimulation)Anvil.Anvil.BattleSim;
+        completionSim = Anvil.Anvil.BattleSim;
       }
       RTSBuilderEvents.SimEventQuestMessage(completionSim, false, ProtoId.Null);
 
@@ -1239,7 +1239,7 @@ namespace EVVONEX.PELMEVEL.RTS {
           mDisableGameFeed = false;
 
           // store the god choice to restore when we "go live"
-          RTSBuilderSim builder_sim = mSimulation as RTSBuilderSim;
+          RTSBuilderSim builder_sim = mSimulation;
           if(builder_sim != null) {
             // The god chosen during the FTUE is recorded before the god manager is reset. Reset
             // followed by InitializeGod puts the current god back to its starting state.
