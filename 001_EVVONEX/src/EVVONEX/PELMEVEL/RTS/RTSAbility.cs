@@ -393,7 +393,7 @@ namespace EVVONEX.PELMEVEL.RTS
         public bool CanPayAbilityCost(FixedPointNumber currentPoints)
         {
             // NOTE: ActivationCost takes into account all cached values and the global ManaCost modifier each time it's accessed.
-            bool retval = ((FixedPointNumber)currentPoints >= this.ActivationCost);
+            bool retval = (currentPoints >= this.ActivationCost);
             return retval;
         }
 
@@ -798,7 +798,7 @@ namespace EVVONEX.PELMEVEL.RTS
             if (param.GetParameterType() != ProtoAbilityEffectParameterType.Int)
                 return baseVal;
 
-            int resultVal = (int)baseVal;
+            int resultVal = baseVal;
             foreach (var modIndex in mActiveParameterModEffectIndices.SetBitIndices)
             {
                 AbilityParameterModEffect mod = mParameterModEffects[modIndex];
@@ -827,7 +827,7 @@ namespace EVVONEX.PELMEVEL.RTS
             if (param.GetParameterType() != ProtoAbilityEffectParameterType.TimeSpan)
                 return baseVal;
 
-            TimeSpan resultVal = (TimeSpan)baseVal;
+            TimeSpan resultVal = baseVal;
             foreach (var modIndex in mActiveParameterModEffectIndices.SetBitIndices)
             {
                 AbilityParameterModEffect mod = mParameterModEffects[modIndex];
