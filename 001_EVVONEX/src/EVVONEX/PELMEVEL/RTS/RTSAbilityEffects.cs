@@ -161,7 +161,7 @@ namespace EVVONEX.PELMEVEL.RTS
         {
             Operation = protoEffect.Operation;
             // Remove is accepted from data but changes nothing and reports failure.
-            OperationAbility = (ProtoAbility)protoEffect.Ability;
+            OperationAbility = protoEffect.Ability;
         }
 
         protected override bool Execute(RTSBattleSim sim, RTSEffectArgs args)
