@@ -19,7 +19,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
     public RTSAbilityHandleTarget Target => this.mTarget;
 
-    public int Index => (int) this.mIndex;
+    public int Index => this.mIndex;
 
     public Team Team => this.mTeam;
 
@@ -40,7 +40,7 @@ namespace EVVONEX.PELMEVEL.RTS
     /// or all god powers) rather than one ability. Null and the For* factories leave it at -1, so
     /// GetAbility returns null for them and only GetAbilities resolves them.
     /// </summary>
-    public bool IsEnumeratorOnly => (int) this.mIndex == -1;
+    public bool IsEnumeratorOnly => this.mIndex == -1;
 
     public bool IsNull => this.mTarget == RTSAbilityHandleTarget.Invalid;
 
@@ -49,13 +49,13 @@ namespace EVVONEX.PELMEVEL.RTS
     public RTSAbility GetAbility(RTSBattleSim sim)
     {
       if (sim == null || this.IsNull || this.IsEnumeratorOnly)
-        return (RTSAbility) null;
-      RTSAbility rtsAbility = (RTSAbility) null;
+        return null;
+      RTSAbility rtsAbility = null;
       switch (this.mTarget)
       {
         case RTSAbilityHandleTarget.Unit:
           RTSBattleObject unitByInstanceId = sim.InstanceTable.GetUnitByInstanceID(this.mUnitId);
-          rtsAbility = unitByInstanceId?.Abilities[(int) this.mIndex];
+          rtsAbility = unitByInstanceId?.Abilities[this.mIndex];
           break;
         case RTSAbilityHandleTarget.Spell:
           // Spell handles are only built for Team.Attacker, whose cards come from
@@ -71,15 +71,15 @@ namespace EVVONEX.PELMEVEL.RTS
           switch (this.mTeam)
           {
             case Team.Defender:
-              rtsAbility = sim.DefenderGodAbilities[(int) this.mIndex];
+              rtsAbility = sim.DefenderGodAbilities[this.mIndex];
               break;
             case Team.Attacker:
-              rtsAbility = sim.AttackerGodAbilities[(int) this.mIndex];
+              rtsAbility = sim.AttackerGodAbilities[this.mIndex];
               break;
           }
           break;
         default:
-          return (RTSAbility) null;
+          return null;
       }
       return rtsAbility;
     }
@@ -87,9 +87,9 @@ namespace EVVONEX.PELMEVEL.RTS
     public List<RTSAbility> GetSpellPassiveAbilities(RTSBattleSim sim)
     {
       if (sim == null || this.Target != RTSAbilityHandleTarget.Spell)
-        return (List<RTSAbility>) null;
+        return null;
       BattleCardData battleCard = sim.mAttackingArmy.GetBattleCard(this.mIndex, true);
-      return battleCard == null ? (List<RTSAbility>) null : battleCard.PassiveAbilities;
+      return battleCard == null ? null : battleCard.PassiveAbilities;
     }
 
     public RTSAbilityHandle.AllAbilitiesEnumerator GetAbilities(RTSBattleSim sim)
@@ -247,7 +247,7 @@ namespace EVVONEX.PELMEVEL.RTS
       // Index, Team and UnitId can be -1 on Null or set handles, so they use the none-or-positive
       // form.
       writer.WritePositiveInt32((int) this.mTarget);
-      writer.WriteNoneOrPositiveInt32((int) this.mIndex);
+      writer.WriteNoneOrPositiveInt32(this.mIndex);
       writer.WriteNoneOrPositiveInt32((int) this.Team);
       writer.WriteNoneOrPositiveInt32(this.mUnitId);
     }
@@ -275,26 +275,26 @@ namespace EVVONEX.PELMEVEL.RTS
       public AllAbilitiesEnumerator(List<RTSAbility> abilities)
       {
         this.mAbilities = abilities;
-        this.mBattleAbilities = (List<BattleCardData>) null;
-        this.mCurrent = (RTSAbility) null;
+        this.mBattleAbilities = null;
+        this.mCurrent = null;
         this.mNextIndex = 0;
         // An empty list is dropped and the index set to -1, so MoveNext ends immediately without
         // indexing. A null list is kept as null, which also yields nothing.
         if (this.mAbilities == null || this.mAbilities.Count != 0)
           return;
-        this.mAbilities = (List<RTSAbility>) null;
+        this.mAbilities = null;
         this.mNextIndex = -1;
       }
 
       public AllAbilitiesEnumerator(List<BattleCardData> abilities)
       {
-        this.mAbilities = (List<RTSAbility>) null;
+        this.mAbilities = null;
         this.mBattleAbilities = abilities;
-        this.mCurrent = (RTSAbility) null;
+        this.mCurrent = null;
         this.mNextIndex = 0;
         if (this.mBattleAbilities == null || this.mBattleAbilities.Count != 0)
           return;
-        this.mBattleAbilities = (List<BattleCardData>) null;
+        this.mBattleAbilities = null;
         this.mNextIndex = -1;
       }
 
@@ -302,7 +302,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
       public RTSAbility Current => this.mCurrent;
 
-      object IEnumerator.Current => (object) this.mCurrent;
+      object IEnumerator.Current => this.mCurrent;
 
       public bool MoveNext()
       {
