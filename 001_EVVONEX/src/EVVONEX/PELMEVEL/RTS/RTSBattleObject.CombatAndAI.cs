@@ -1352,7 +1352,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			// Update spawning
 			if (AIState == AIStateType.None && !IsDead)
 			{
-				if (mSpawnFinishTime.GameTimerHasFinished((RTSSimulation)mSimulation))
+				if (mSpawnFinishTime.GameTimerHasFinished(mSimulation))
 				{
 					AIState = AIStateType.Idle;
 				}

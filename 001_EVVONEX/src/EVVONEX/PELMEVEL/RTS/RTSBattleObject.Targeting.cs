@@ -104,7 +104,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
         private void UpdateTowerSummonPauseState()
         {
-            if (mSpawnFinishTime.GameTimerHasFinished((RTSSimulation)mSimulation))
+            if (mSpawnFinishTime.GameTimerHasFinished(mSimulation))
             {
                 AIState = AIStateType.Idle;
             }

@@ -229,7 +229,7 @@ public sealed partial class RTSBattleObject :
         
         // Nothing happens until the spawn timer ends. A unit spawned outside a defense building
         // goes straight to Idle; one spawned inside first walks out to its guard position.
-        if(!mSpawnFinishTime.GameTimerHasFinished((RTSSimulation) mSimulation)) {
+        if(!mSpawnFinishTime.GameTimerHasFinished(mSimulation)) {
             return;
         }
         
@@ -835,7 +835,7 @@ public sealed partial class RTSBattleObject :
         }
 
         // Minions go to Idle as soon as the spawn timer finishes, without walking anywhere.
-        if(mSpawnFinishTime.GameTimerHasFinished((RTSSimulation) mSimulation)) {
+        if(mSpawnFinishTime.GameTimerHasFinished(mSimulation)) {
             AIState = AIStateType.Idle;
         }
     }
