@@ -1156,10 +1156,10 @@ namespace EVVONEX.PELMEVEL.RTS
 			// rowCount 2, spacing 2, and an offset of spacing * rowCount / spacing = 2, so the
 			// formation starts 2 cells left of and above the location.
 			int rowCount = (count - 1) / 4;
-			FixedPointNumber spacing = (long)protoUnit.Footprint.x * FixedPointNumber.Two;
-			FixedPointNumber offset = spacing * (long)rowCount / spacing;
-			FixedPointNumber originX = (long)location.x - offset;
-			FixedPointNumber originY = (long)location.y - offset;
+			FixedPointNumber spacing = protoUnit.Footprint.x * FixedPointNumber.Two;
+			FixedPointNumber offset = spacing * rowCount / spacing;
+			FixedPointNumber originX = location.x - offset;
+			FixedPointNumber originY = location.y - offset;
 			FVector2 lastPoint = location.ToFVector2();
 
 			for (int i = 0; i < count; i++)
@@ -1168,8 +1168,8 @@ namespace EVVONEX.PELMEVEL.RTS
 				// column 1 and row 3, so with spacing 2 the candidate is (originX + 2, originY +
 				// 6).
 				int slot = i % 4;
-				FixedPointNumber column = FixedPointNumber.Create((long)(i / 4));
-				FixedPointNumber row = 4L - FixedPointNumber.Create((long)slot);
+				FixedPointNumber column = FixedPointNumber.Create(i / 4);
+				FixedPointNumber row = 4L - FixedPointNumber.Create(slot);
 				FVector2 candidate = new FVector2(originX + column * spacing, originY + row * spacing);
 
 				Vec2i16 cellCoords;
@@ -3201,9 +3201,9 @@ namespace EVVONEX.PELMEVEL.RTS
 
 			foreach (BattleCardData card in mAttackingArmy.BattleAbilities)
 			{
-				if ((long)card.Ability.ActivationCost < LowestManaAbility)
+				if (card.Ability.ActivationCost < LowestManaAbility)
 				{
-					LowestManaAbility = FixedPointNumber.Create((long)card.Ability.ActivationCost);
+					LowestManaAbility = FixedPointNumber.Create(card.Ability.ActivationCost);
 				}
 			}
 
@@ -4279,7 +4279,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
 		private bool BuildLandingCellStatesForNewUnitSpawnerFilter(ProtoUnit spawnedUnit){
 			// Spawner masks are cached by reference to the unit proto.
-			if((object)spawnedUnit == (object)mUnitSpawnerUnitFilter){
+			if(spawnedUnit == mUnitSpawnerUnitFilter){
 				return false;
 			}
 			// We got a new filter, but not a cached value
