@@ -817,7 +817,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 }
                 else
                 {
-	                ProtoBuilding cardProto = card.GetAssociatedProtoBuilding() as ProtoBuilding;
+	                ProtoBuilding cardProto = card.GetAssociatedProtoBuilding();
 					if (cardProto == null)
 					{
 						errors.ConditionallyAdd("ProtoBuilding is null.");

@@ -360,7 +360,7 @@ namespace EVVONEX.PELMEVEL.RTS
 				}
 			}
 
-			if( isValid && Grid.HasObjectsInCells( (int)position.x, (int)position.y, footprint.ToFVector2(), null ) )
+			if( isValid && Grid.HasObjectsInCells( position.x, position.y, footprint.ToFVector2(), null ) )
 			{
 				isValid = false;
 			}

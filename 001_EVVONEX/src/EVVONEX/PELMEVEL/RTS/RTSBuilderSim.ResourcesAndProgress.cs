@@ -43,7 +43,7 @@ namespace EVVONEX.PELMEVEL.RTS
                     }
                 }
             }
-            SessionNumFriends = (long)friends;
+            SessionNumFriends = friends;
 
             // get accumulated likes and comments;
             SessionNumLikes = 0;
@@ -686,7 +686,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
                 // This is reference equality on the proto object, not a comparison by id.
                 if (buildingsCard != null
-                    && (object)buildingsCard.Proto == (object)protoCard)
+                    && buildingsCard.Proto == protoCard)
                 {
                     ++numberOfBuildings;
                 }
@@ -957,7 +957,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
                     // Storage from every counted building adds up. Example: two stores of 500 gold
                     // on top of a zero base give a gold cap of 1000 before the HQ adds its share.
-                    ResourceCap[(int)(byte)pair.Key] += pair.Value;
+                    ResourceCap[(byte)pair.Key] += pair.Value;
                 }
 
                 // Only the headquarters adds the rank's gold, wood and food caps.
