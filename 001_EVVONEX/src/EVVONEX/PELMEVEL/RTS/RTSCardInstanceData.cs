@@ -342,7 +342,7 @@ namespace EVVONEX.PELMEVEL.RTS
 		public float GetCurrentXPPercent()
 		{
 			// Gives NaN or infinity when the next level needs zero xp.
-			return (float)GetCurrentXP() / (float)GetNextLevelXP();
+			return (float)GetCurrentXP() / GetNextLevelXP();
 		}
 
 		public int GetCurrentXP()
