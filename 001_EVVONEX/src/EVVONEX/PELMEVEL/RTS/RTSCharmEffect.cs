@@ -60,7 +60,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
             // Charm swaps the unit between Attacker and Defender, so undoing it flips the team
             // again; a unit already dead or gone is simply skipped.
-            var newTeam =  ((Team)target.Team == Team.Attacker ? Team.Defender : Team.Attacker);
+            var newTeam =  (target.Team == Team.Attacker ? Team.Defender : Team.Attacker);
             target.ChangeCharmStatus(false, newTeam, args.Effect);
         }
 

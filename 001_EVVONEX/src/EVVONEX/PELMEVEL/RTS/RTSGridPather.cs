@@ -1593,7 +1593,7 @@ namespace EVVONEX.PELMEVEL.RTS {
             mFindOtherAttackedTargetsQuery.RelationTypes.Clear();
             mFindOtherAttackedTargetsQuery.ToggleRelation(RelationType.Enemy, true);
 
-            if (mGrid.GetObjectsInCells(mFindOtherAttackedTargetsQuery, mFoundOtherAttackedTargetIds, (List<int>)null) <= 0) {
+            if (mGrid.GetObjectsInCells(mFindOtherAttackedTargetsQuery, mFoundOtherAttackedTargetIds, null) <= 0) {
                 return closestNodeIndex;
             }
 

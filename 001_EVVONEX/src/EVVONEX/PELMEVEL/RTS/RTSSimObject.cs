@@ -57,7 +57,7 @@ namespace EVVONEX.PELMEVEL.RTS
 		/// All four corners are set by default. Load sets it to 0 when the stream has no corner
 		/// byte.
 		/// </summary>
-		public byte GatehouseCorners = (byte)(cGatehouseNE | cGatehouseSE | cGatehouseNW | cGatehouseSW);
+		public byte GatehouseCorners = cGatehouseNE | cGatehouseSE | cGatehouseNW | cGatehouseSW;
 
 		protected RTSSimObject	()
 		{

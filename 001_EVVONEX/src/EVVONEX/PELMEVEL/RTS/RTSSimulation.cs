@@ -268,7 +268,7 @@ namespace EVVONEX.PELMEVEL.RTS
             // Number of whole fixed steps owed, e.g. 250ms accumulated with a 100ms step gives 2
             // steps; the 50ms remainder stays in the accumulator because CurrentGameTime advances
             // only by whole steps.
-            var numDeltaUpdates = (Int64)(timeDelta.Ticks / GameTimeDelta.Ticks);
+            var numDeltaUpdates = timeDelta.Ticks / GameTimeDelta.Ticks;
 
             while (numDeltaUpdates-- > 0)
             {
