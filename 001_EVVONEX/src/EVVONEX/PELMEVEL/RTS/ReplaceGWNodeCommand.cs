@@ -147,7 +147,7 @@ namespace EVVONEX.PELMEVEL.RTS
         {
             base.Load(registry, reader);
             ushort version = reader.ReadVersion(cVersion);
-            if (version >= (ushort) 1)
+            if (version >= 1)
             {
                 mNodeID = reader.Read(new ProtoId());
                 mKey = reader.ReadString();

@@ -178,12 +178,12 @@ namespace EVVONEX.PELMEVEL.RTS
             base.Load(registry, reader);
             ushort version = reader.ReadVersion(cVersion);
             // This used to be a wildly broken command that sent world data with it. Don't even try to load it
-            if (version >= (ushort) 1 && version < (ushort) 2)
+            if (version >= 1 && version < 2)
             {
                 var id = reader.Read(new ProtoId());
                 long oppBFID = reader.ReadInt64();
             }
-            if (version >= (ushort) 3)
+            if (version >= 3)
             {
                 mKey = reader.ReadString();
             }
