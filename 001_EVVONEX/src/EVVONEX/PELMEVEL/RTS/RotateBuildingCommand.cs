@@ -88,7 +88,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 return;
             }
 
-            RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(InstanceID) as RTSBuilderObject;
+            RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(InstanceID);
             if (building == null)
             {
                 BFDebug.Assert("building == null");

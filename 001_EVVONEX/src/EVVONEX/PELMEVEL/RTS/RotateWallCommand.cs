@@ -73,7 +73,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 else
                 {
                     // Check the wall exists and that it is movable.
-                    RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID) as RTSBuilderObject;
+                    RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID);
                     if (building == null)
                     {
                         errors.ConditionallyAdd("Failed getting wall by id (" + simID + ").");
@@ -91,7 +91,7 @@ namespace EVVONEX.PELMEVEL.RTS
             FVector2 max = new FVector2(FixedPointNumber.MinValue, FixedPointNumber.MinValue);
             foreach (int simID in WallSegmentSimIDs)
             {
-                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID) as RTSBuilderObject;
+                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID);
                 if (building != null)
                 {
                     FVector2 pos = building.Position;
@@ -111,13 +111,13 @@ namespace EVVONEX.PELMEVEL.RTS
             }
             foreach (int simID in WallSegmentSimIDs)
             {
-                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID) as RTSBuilderObject;
+                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID);
                 if (building != null)
                 {
                     var newYInt = building.Position.y - midpoint.y + midpoint.x;
                     var newXInt = building.Position.x - midpoint.x + midpoint.y;
                     var rotatedPos = new FVector2(newYInt, newXInt);
-                    var objects = builderSim.Grid.GetObjectInCellsFromFootprint((int)rotatedPos.ToVec2i16().x, (int)rotatedPos.ToVec2i16().y, building.ProtoBuilding.Footprint.ToFVector2(), null);
+                    var objects = builderSim.Grid.GetObjectInCellsFromFootprint(rotatedPos.ToVec2i16().x, rotatedPos.ToVec2i16().y, building.ProtoBuilding.Footprint.ToFVector2(), null);
                     foreach (var obj in objects)
                     {
                         if (!selectedWalls.Contains(obj.InstanceID))
@@ -156,7 +156,7 @@ namespace EVVONEX.PELMEVEL.RTS
             FVector2 max = new FVector2(FixedPointNumber.MinValue, FixedPointNumber.MinValue);
             foreach (int simID in WallSegmentSimIDs)
             {
-                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID) as RTSBuilderObject;
+                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID);
                 if (building != null)
                 {
                     FVector2 pos = building.Position;
@@ -172,7 +172,7 @@ namespace EVVONEX.PELMEVEL.RTS
             midpoint.y = FixedPointNumber.Create(midpoint.y.ToInt() - (midpoint.y.ToInt() & 1));
             foreach (int simID in WallSegmentSimIDs)
             {
-                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID) as RTSBuilderObject;
+                RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(simID);
                 if (building != null)
                 {
                     var newYInt = building.Position.y - midpoint.y + midpoint.x;
