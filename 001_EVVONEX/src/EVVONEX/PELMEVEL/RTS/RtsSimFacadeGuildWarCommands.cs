@@ -57,12 +57,12 @@ namespace EVVONEX.PELMEVEL.RTS
 				writer.Write7BitEncodedInt64( LastConquerorBFID );
                 writer.Write7BitEncodedInt64( LastConquerorGID );
 				writer.Write7BitEncodedInt64( LockedByBFID );
-				writer.Write( (bool)FlagPlaced[0] );
-				writer.Write( (bool)FlagPlaced[1] );
-				writer.Write7BitEncodedInt32( (int)TeamPoints[0] );
-				writer.Write7BitEncodedInt32( (int)TeamPoints[1] );
-                writer.Write( (bool)Attackable[0] );
-				writer.Write( (bool)Attackable[1] );
+				writer.Write( FlagPlaced[0] );
+				writer.Write( FlagPlaced[1] );
+				writer.Write7BitEncodedInt32( TeamPoints[0] );
+				writer.Write7BitEncodedInt32( TeamPoints[1] );
+                writer.Write( Attackable[0] );
+				writer.Write( Attackable[1] );
 			}
 			if( cVersion > 1 )
 			{
@@ -219,8 +219,8 @@ namespace EVVONEX.PELMEVEL.RTS
 				writer.Write7BitEncodedInt64( EventId );
 				writer.Write7BitEncodedInt64( AttackerBFID );
 				writer.Write7BitEncodedInt32( (int) Type );
-				writer.Write7BitEncodedInt32( (int) PointsWon );
-				writer.Write7BitEncodedInt32( (int) TeamIndex );
+				writer.Write7BitEncodedInt32( PointsWon );
+				writer.Write7BitEncodedInt32( TeamIndex );
 			}
 		}
 
@@ -232,8 +232,8 @@ namespace EVVONEX.PELMEVEL.RTS
 				EventId = reader.Read7BitEncodedInt64();
 				AttackerBFID = reader.Read7BitEncodedInt64();
 				Type = ( GWEventType )reader.Read7BitEncodedInt32();
-				PointsWon = ( int )reader.Read7BitEncodedInt32();
-				TeamIndex = ( int )reader.Read7BitEncodedInt32();
+				PointsWon = reader.Read7BitEncodedInt32();
+				TeamIndex = reader.Read7BitEncodedInt32();
 			}
 		}
     }
