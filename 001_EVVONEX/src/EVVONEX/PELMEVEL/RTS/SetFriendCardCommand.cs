@@ -131,7 +131,7 @@ namespace EVVONEX.PELMEVEL.RTS
           return new Cost[]
           {
             new BuilderResourceCost(RTSResource.Mana,
-              RTSData.ProtoGlobals.ReuseFriendCardCost * (long) sharedCardUsageData.NumUses)
+              RTSData.ProtoGlobals.ReuseFriendCardCost * sharedCardUsageData.NumUses)
           };
         }
         return null;

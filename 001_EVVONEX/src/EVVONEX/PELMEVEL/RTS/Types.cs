@@ -351,7 +351,7 @@ namespace EVVONEX.PELMEVEL.RTS
         /// </summary>
         public void Save(SerializationTypeRegistry registry, System.IO.BinaryWriter writer) {
             var unneeded = RemoveUnneeded(mIDTable);
-            writer.Write((ushort)cVersion);
+            writer.Write(cVersion);
             registry.WriteDictionary(writer,unneeded);
         }
 

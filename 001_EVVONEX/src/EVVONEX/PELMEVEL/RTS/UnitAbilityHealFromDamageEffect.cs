@@ -66,7 +66,7 @@ namespace EVVONEX.PELMEVEL.RTS {
 				if (targetUnitIds.Count > 1) {
 					// When spreading, the total is split evenly. For example, 90 healing across 3
 					// targets gives 30 each. A single target keeps the full amount.
-					amount = amount / ((Int64)targetUnitIds.Count);
+					amount = amount / targetUnitIds.Count;
 				}
 			}
 			DamageValue damage = new DamageValue(amount);
