@@ -125,7 +125,7 @@ namespace EVVONEX.Server
 			else if( _form != null )
 				www = new WWW( _url, _form.data, _headers );
 			else
-				www = new WWW( _url, (byte[])null, _headers );
+				www = new WWW( _url, null, _headers );
 
 			// Each frame, first check whether Abort or MarkAsTimedOut was called from outside.
 			// Those states end the wait even if the transfer is still in progress.

@@ -846,7 +846,7 @@ namespace EVVONEX.Session
                     obj is Dictionary<string, object>)
                 {
                     var config = (obj as Dictionary<string, object>);
-                    _maxQueueSize = config.GetOrDefaultAs("queue_size", (int)_maxQueueSize);
+                    _maxQueueSize = config.GetOrDefaultAs("queue_size", _maxQueueSize);
                     double secs = config.GetOrDefaultAs("send_interval_secs",
                         (double)_maxSendInterval.TotalSeconds);
                     _maxSendInterval = TimeSpan.FromSeconds(secs);
@@ -919,7 +919,7 @@ namespace EVVONEX.Session
                 {
                     var json = RequestManager.ToJsonData(responseErrors, false, true);
                     if (!string.IsNullOrEmpty(json))
-                        Debug.LogFormat("RequestManager.GetSavedResponseErrors:\n{0}", (object)json);
+                        Debug.LogFormat("RequestManager.GetSavedResponseErrors:\n{0}", json);
                 }
 
                 // Client metrics
@@ -931,7 +931,7 @@ namespace EVVONEX.Session
                 else
                 {
                     var level = (TimedMetricTracker.LogLevels)(long)obj;
-                    level = (TimedMetricTracker.LogLevels)(level > TimedMetricTracker.LogLevels.Verbose ? TimedMetricTracker.LogLevels.Verbose : level < TimedMetricTracker.LogLevels.None ? TimedMetricTracker.LogLevels.None : level);
+                    level = level > TimedMetricTracker.LogLevels.Verbose ? TimedMetricTracker.LogLevels.Verbose : level < TimedMetricTracker.LogLevels.None ? TimedMetricTracker.LogLevels.None : level;
                     ClientMetrics.LogLevel = level;
                 }
                 if (res.JSONObject.TryGetValue("sid", out obj) && obj is string)
