@@ -679,7 +679,7 @@ namespace EVVONEX.UX.RTS
 				// Builder overlays keep indicators under their BuildingIndicators panel. Other
 				// overlays take them on the dialog root. If no overlay is set, the indicator is
 				// only tracked here and gets parented later by SetOverlayDialog.
-				Transform indicatorParent = ((RectTransform)mOverlayDialog.GetComponent<RectTransform>());
+				Transform indicatorParent = mOverlayDialog.GetComponent<RectTransform>();
 
 				if (mOverlayDialog is BuilderOverlay)
 				{
@@ -715,7 +715,7 @@ namespace EVVONEX.UX.RTS
 			
 			if (mOverlayDialog != null)
 			{
-				Transform indicatorParent = ((RectTransform)mOverlayDialog.GetComponent<RectTransform>());
+				Transform indicatorParent = mOverlayDialog.GetComponent<RectTransform>();
 				
 				if (mOverlayDialog is BuilderOverlay)
 				{
@@ -737,7 +737,7 @@ namespace EVVONEX.UX.RTS
 			
 			if (mOverlayDialog != null)
 			{
-				Transform indicatorParent = ((RectTransform)mOverlayDialog.GetComponent<RectTransform>());
+				Transform indicatorParent = mOverlayDialog.GetComponent<RectTransform>();
 				
 				if (mOverlayDialog is BuilderOverlay)
 				{
@@ -792,7 +792,7 @@ namespace EVVONEX.UX.RTS
 		{
 			mOverlayDialog = overlay;
 
-			RectTransform indicatorParent = ((RectTransform)mOverlayDialog.GetComponent<RectTransform>());
+			RectTransform indicatorParent = mOverlayDialog.GetComponent<RectTransform>();
 			
 			if (mOverlayDialog is BuilderOverlay)
 			{
@@ -1630,7 +1630,7 @@ namespace EVVONEX.UX.RTS
 								flySpeed = 2.5f,
 								sizeOfFlyOff = 2.0f,
 								DontDestroyWithParent = true,
-								itemImage = sprite as Sprite,
+								itemImage = sprite,
 								worldLocation = position
 							});
 						}else if (parent.Find ("Health_Offset"))
@@ -1641,7 +1641,7 @@ namespace EVVONEX.UX.RTS
                                 flySpeed = 2.5f,
                                 sizeOfFlyOff = 2.0f,
                                 DontDestroyWithParent = true,
-                                itemImage = sprite as Sprite,
+                                itemImage = sprite,
                                 worldLocation = parent.Find("Health_Offset").position
                             });
                         }
@@ -1653,7 +1653,7 @@ namespace EVVONEX.UX.RTS
                                 flySpeed = 2.5f,
                                 sizeOfFlyOff = 2.0f,
                                 DontDestroyWithParent = true,
-                                itemImage = sprite as Sprite,
+                                itemImage = sprite,
                                 worldLocation = parent.position
                             });
                         }
@@ -1676,7 +1676,7 @@ namespace EVVONEX.UX.RTS
 						flySpeed = 3.0f,
 						sizeOfFlyOff = 2.0f,
 						DontDestroyWithParent = true,
-						itemImage = sprite as Sprite,
+						itemImage = sprite,
 						worldLocation = position,
 						text = "+ " + amount
 					});
@@ -1689,7 +1689,7 @@ namespace EVVONEX.UX.RTS
                             flySpeed = 3.0f,
                             sizeOfFlyOff = 2.0f,
                             DontDestroyWithParent = true,
-                            itemImage = sprite as Sprite,
+                            itemImage = sprite,
                             worldLocation = parent.Find("Health_Offset").position,
                             text = "+ " + amount
                         });
@@ -1702,7 +1702,7 @@ namespace EVVONEX.UX.RTS
                             flySpeed = 3.0f,
                             sizeOfFlyOff = 2.0f,
                             DontDestroyWithParent = true,
-                            itemImage = sprite as Sprite,
+                            itemImage = sprite,
                             worldLocation = parent.position,
                             text = "+ " + amount
                         });
