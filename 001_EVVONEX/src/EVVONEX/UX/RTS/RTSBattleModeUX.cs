@@ -567,7 +567,7 @@ namespace EVVONEX.UX.RTS
 				}
 				else if (!string.IsNullOrEmpty(args.AttachName))
 				{
-					GameObject parent = Utility.GetNamedChild(attacker.Visual.gameObject, args.AttachName) as GameObject;
+					GameObject parent = Utility.GetNamedChild(attacker.Visual.gameObject, args.AttachName);
 					if (parent != null)
 					{
 						newProj.Visual.transform.position = parent.transform.position;
@@ -586,7 +586,7 @@ namespace EVVONEX.UX.RTS
 					newProj.TrackTarget = args.TrackTarget;
 					newProj.EndPos = targetObj.transform.position;
 
-					GameObject targetAttach = Utility.GetNamedChild(targetObj, "chest") as GameObject;
+					GameObject targetAttach = Utility.GetNamedChild(targetObj, "chest");
 					if (targetAttach != null)
 					{
 						// Projectiles aim at the target's "chest" bone if it has one. Otherwise
@@ -1515,7 +1515,7 @@ namespace EVVONEX.UX.RTS
 							// A cyclone victim follows its thrower's "attach0" bone, or the
 							// thrower's root if that bone is missing, for 3 seconds.
 							unitStunned.CycloneTimeLeft = 3f;
-							GameObject anchor = Utility.GetNamedChild(unitStunned.AnimSyncPartner.Visual.gameObject, "attach0") as GameObject;
+							GameObject anchor = Utility.GetNamedChild(unitStunned.AnimSyncPartner.Visual.gameObject, "attach0");
 							if (anchor != null)
 							{
 								unitStunned.AnimSyncGO = anchor;

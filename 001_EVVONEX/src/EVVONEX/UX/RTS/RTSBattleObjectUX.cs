@@ -1230,7 +1230,7 @@ namespace EVVONEX.UX.RTS
                 }
                 else if ( Unit.mLastAttackTime.TotalSeconds > 0)
                 {
-                    CooldownBar.UpdateValue( (float)(battleSim.CurrentGameTime - Unit.mLastAttackTime).Seconds, false );
+                    CooldownBar.UpdateValue( (battleSim.CurrentGameTime - Unit.mLastAttackTime).Seconds, false );
                 }
             }
         }
@@ -1619,7 +1619,7 @@ namespace EVVONEX.UX.RTS
                 return;
             }
 
-            RTSBattleObjectUX target = ParentBattleUX.GetUnitByInstanceID(LastAttackTarget) as RTSBattleObjectUX;
+            RTSBattleObjectUX target = ParentBattleUX.GetUnitByInstanceID(LastAttackTarget);
             if ( target == null )
             {
                 return;
