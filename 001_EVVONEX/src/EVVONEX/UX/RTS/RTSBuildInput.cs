@@ -188,9 +188,9 @@ namespace EVVONEX.UX.RTS
             // Steps of one footprint to the left, right, down and up, so each step lands on the
             // next wall slot along a line.
             Vec2i16 n = new Vec2i16((short)-foot.x, (short)0);
-            Vec2i16 p = new Vec2i16((short)foot.x, (short)0);
+            Vec2i16 p = new Vec2i16(foot.x, (short)0);
             Vec2i16 d = new Vec2i16((short)0, (short)-foot.y);
-            Vec2i16 u = new Vec2i16((short)0, (short)foot.y);
+            Vec2i16 u = new Vec2i16((short)0, foot.y);
 
             short horiz = 0;
             short vert = 0;
@@ -221,7 +221,7 @@ namespace EVVONEX.UX.RTS
                             if (one.IsWall && one.ProtoBuilding == selObj.ProtoBuilding)
                             {
                                 // Found a building!
-                                RTSBuilderObjectUX take = (RTSBuilderObjectUX)BuildModeUX.GetBuildingByInstanceID(one.InstanceID);
+                                RTSBuilderObjectUX take = BuildModeUX.GetBuildingByInstanceID(one.InstanceID);
 
                                 if (take != null)
                                 {
@@ -303,7 +303,7 @@ namespace EVVONEX.UX.RTS
                         if (one.IsWall && one.ProtoBuilding == currentWall.ProtoBuilding)
                         {
                             // Found a building!
-                            RTSBuilderObjectUX take = (RTSBuilderObjectUX)BuildModeUX.GetBuildingByInstanceID(one.InstanceID);
+                            RTSBuilderObjectUX take = BuildModeUX.GetBuildingByInstanceID(one.InstanceID);
                             if (take != null && !mWallSegments.ContainsKey(take))
                             {
                                 return true;
@@ -358,7 +358,7 @@ namespace EVVONEX.UX.RTS
                         if (one.IsWall && one.ProtoBuilding == currentWall.ProtoBuilding)
                         {
                             // Found a building!
-                            RTSBuilderObjectUX take = (RTSBuilderObjectUX)BuildModeUX.GetBuildingByInstanceID(one.InstanceID);
+                            RTSBuilderObjectUX take = BuildModeUX.GetBuildingByInstanceID(one.InstanceID);
                             if (take != null && !mWallSegments.ContainsKey(take))
                             {
                                 // The offset is measured from the selected object, which keeps it
