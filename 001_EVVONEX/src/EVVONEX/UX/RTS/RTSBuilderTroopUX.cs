@@ -1111,7 +1111,7 @@ namespace EVVONEX.UX.RTS
                             BFDebug.Assert(assetName + " failed to load");
                             return;
                         }
-                        var go = UnityEngine.Object.Instantiate(asset) as UnityEngine.GameObject;
+                        var go = UnityEngine.Object.Instantiate(asset);
                         go.SetActive(false);
 
                         RTSBaseObjectVisual visual = go.GetComponent<RTSBaseObjectVisual>();
@@ -1363,7 +1363,7 @@ namespace EVVONEX.UX.RTS
                         // early.
                         if (baseMode == null || baseMode.TerrainVisual == null || baseMode.TerrainVisual.CitizensParent == null) return;
                         
-                        GameObject go = UnityEngine.Object.Instantiate(asset) as GameObject;
+                        GameObject go = UnityEngine.Object.Instantiate(asset);
 
                         InitializeVisual(go);
                         InitializeAnimator(go);

@@ -387,7 +387,7 @@ public class RTSCitizenUX : RTSBaseObjectUX
 				// The fallback ring lies 2 units outside half the footprint width. For example, a
 				// footprint of 4 with a square size of 1 gives a radius of 4.
 				float radius = (protoBuilding.Footprint.x * BaseModeUX.TerrainVisual.Grid.SquareSize.x / 2) + 2;
-				float angle = Mathf.PI * 2 * ((float)mBuildingCitizenIndex / (float)maxCitizens);
+				float angle = Mathf.PI * 2 * ((float)mBuildingCitizenIndex / maxCitizens);
 				position = forObj.transform.TransformPoint(new 
 				                              Vector3(Mathf.Cos(angle) * radius, 0, Mathf.Sin(angle) * radius));
 				
@@ -418,7 +418,7 @@ public class RTSCitizenUX : RTSBaseObjectUX
 				// Same ring as above, spread evenly by citizen index around the building. For
 				// example, with 4 citizens, index 1 sits at 90 degrees.
 				float radius = (mAssignedBuilderObj.ProtoBuilding.Footprint.x * BaseModeUX.TerrainVisual.Grid.SquareSize.x / 2) + 2;
-				float angle = Mathf.PI * 2 * ((float)mBuildingCitizenIndex / (float)maxCitizens);
+				float angle = Mathf.PI * 2 * ((float)mBuildingCitizenIndex / maxCitizens);
 				position = forObj.transform.TransformPoint(new  
 				                              Vector3(Mathf.Cos(angle) * radius, 0, Mathf.Sin(angle) * radius));
 				
@@ -847,7 +847,7 @@ public class RTSCitizenUX : RTSBaseObjectUX
 			Quaternion	rotation = Visual.gameObject.transform.rotation;
 			GameObject.Destroy(Visual.gameObject);
 			
-			var go = GameObject.Instantiate(asset) as GameObject;
+			var go = GameObject.Instantiate(asset);
 			InitializeVisual(go);
 			InitializeAnimator(go);
 			
@@ -874,7 +874,7 @@ public class RTSCitizenUX : RTSBaseObjectUX
 			// mSim is only set once the model loads, and pathfinding reads it. Update's Visual
 			// check keeps movement from running earlier.
 			mSim = baseMode.mSimulation;
-			var go = GameObject.Instantiate(asset) as GameObject;
+			var go = GameObject.Instantiate(asset);
 			InitializeVisual(go);
 			InitializeAnimator(go);
 			// Set the parent so that it scales with the board
