@@ -58,10 +58,10 @@ public class FX_UV_Scroll : MonoBehaviour {
             for (int i = tilesY - 1; i >= 0; i--)
             {
                 // With 2 rows the offsets are 0.5 then 0.
-                y = (float)i / (float)tilesY;
+                y = (float)i / tilesY;
                 for (int j = 0; j <= tilesX - 1; j++)
                 {
-                    x = (float)j / (float)tilesX;
+                    x = (float)j / tilesX;
                     offset.Set(x, y);
                     render.sharedMaterial.SetTextureOffset(textureID, offset);
                     yield return new WaitForSeconds(1f / fps);

@@ -192,7 +192,7 @@ public class LeaderboardDialog : DialogBaseWithListener
         Scrollbar vertScroll = this.gameObject.GetComponentInChildren<Scrollbar>();
         // place 1 maps to 1 (the top) and place mNumPlayers to 0; e.g. place 3 of 5 gives 1 - 2/4
         // = 0.5. A single player divides by zero.
-        vertScroll.value = 1 - (float)(place - 1) / (float)(mNumPlayers - 1);
+        vertScroll.value = 1 - (float)(place - 1) / (mNumPlayers - 1);
 
         // Assumes the children are in place order, with card N at index N-1.
         RectTransform playerRTransform = LeaderboardContainer.GetChild(place - 1).GetChild(0).GetComponent<RectTransform>();

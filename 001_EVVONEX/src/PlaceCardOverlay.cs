@@ -150,7 +150,7 @@ public partial class PlaceCardOverlay : DialogBase
         // Ratio of unused to purchased walls drives the slider; 3 purchased with 1 used gives 2/3
         // = 0.67. With 0 purchased this is 0/0 and yields NaN rather than throwing, because it is
         // float division.
-        WallSlider.value = (float)(sim.NumInteriorWallsPurchased - used) / (float)sim.NumInteriorWallsPurchased;
+        WallSlider.value = (float)(sim.NumInteriorWallsPurchased - used) / sim.NumInteriorWallsPurchased;
 
         int purchased = sim.NumInteriorWallsPurchased;
 

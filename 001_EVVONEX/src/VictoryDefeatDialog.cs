@@ -145,11 +145,11 @@ public class VictoryDefeatDialog : DialogBaseWorld
 
             // Bar fraction of the next level, e.g. 40 of 100 XP with 30 gained animates from 0.4
             // to 0.7.
-            start = (float)newTotal / (float)nextLevel;
+            start = (float)newTotal / nextLevel;
 
             newTotal = oldTotal + Anvil.Anvil.BuilderSim.GodXPGained.ToInt();
 
-            float end = (float)newTotal / (float)nextLevel;
+            float end = (float)newTotal / nextLevel;
 
             // The bar completion also runs this command while XP remains, so the same consume can
             // be issued twice.
@@ -187,11 +187,11 @@ public class VictoryDefeatDialog : DialogBaseWorld
         int newTotal = oldTotal;
         int nextLevel = Anvil.Anvil.BuilderSim.GetNextGodLevelXP();
 
-        start = (float)newTotal / (float)nextLevel;
+        start = (float)newTotal / nextLevel;
 
         newTotal = oldTotal + Anvil.Anvil.BuilderSim.GodXPGained.ToInt();
 
-        float end = (float)newTotal / (float)nextLevel;
+        float end = (float)newTotal / nextLevel;
 
         // Gained XP waits 0.7 seconds before filling; with none gained start equals end.
         if( Anvil.Anvil.BuilderSim.GodXPGained > 0 )
