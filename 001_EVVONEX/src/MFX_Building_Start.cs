@@ -45,17 +45,17 @@ public class MFX_Building_Start : StateMachineBehaviour {
 					i = Random.Range(0, smallDeco.Length);
 					if (smallDeco[i] != null) {
 						//Instantiate prefab
-						qq = Instantiate(smallDeco[i]) as GameObject;
+						qq = Instantiate(smallDeco[i]);
 					}
 				} else if (objProps.GetChild(j).name.Contains("med") && mediumDeco.Length > 0) {
 					i = Random.Range(0, mediumDeco.Length);
 					if (mediumDeco[i] != null) {
-						qq = Instantiate(mediumDeco[i]) as GameObject;
+						qq = Instantiate(mediumDeco[i]);
 					}
 				} else if (objProps.GetChild(j).name.Contains("lrg") && largeDeco.Length > 0) {
 					i = Random.Range(0, largeDeco.Length);
 					if (largeDeco[i] != null) {
-						qq = Instantiate(largeDeco[i]) as GameObject;
+						qq = Instantiate(largeDeco[i]);
 					}
 				} else {
 					// Slots with no size match, or whose array is empty, are skipped.

@@ -110,7 +110,7 @@ public static class MFX_Prefab
             boneRotation.eulerAngles = bone.transform.eulerAngles;
         }
 
-        GameObject fxInstance = (GameObject)UnityEngine.Object.Instantiate(fxPrefab, boneLocation, boneRotation);
+        GameObject fxInstance = UnityEngine.Object.Instantiate(fxPrefab, boneLocation, boneRotation);
 
         if (parent)
         {
@@ -166,7 +166,7 @@ public static class MFX_Prefab
     /// <param name="rubblePrefab">Rubble Prefab</param>
     public static void SpawnRubble(Transform parent, GameObject rubblePrefab, Vector3 scale, float time)
     {
-        GameObject rubble = GameObject.Instantiate(rubblePrefab) as GameObject;
+        GameObject rubble = GameObject.Instantiate(rubblePrefab);
         // Rubble becomes a sibling of parent, so it survives parent being hidden or destroyed.
         rubble.transform.parent = parent.transform.parent;
         rubble.transform.position = parent.position;
@@ -189,7 +189,7 @@ public static class MFX_Prefab
         rubble.transform.position = parent.transform.localPosition;
         for (int i = 0; i < num; i++)
         {
-            GameObject rubbleChild = GameObject.Instantiate(rubblePrefab) as GameObject;
+            GameObject rubbleChild = GameObject.Instantiate(rubblePrefab);
             rubbleChild.transform.parent = rubble.transform;
             // Each piece starts 3 units below the group and rises to 0; x and z share one spread
             // range, e.g. spread (-2,2) gives a 4x4 square.
@@ -224,7 +224,7 @@ public static class MFX_Prefab
         rubble.transform.parent = anim.transform.root;
         for (int i = 0; i < num; i++)
         {
-            GameObject rubbleChild = GameObject.Instantiate(rubblePrefab) as GameObject;
+            GameObject rubbleChild = GameObject.Instantiate(rubblePrefab);
             rubbleChild.transform.parent = rubble.transform;
             rubbleChild.transform.position = new Vector3(spawn.x + UnityEngine.Random.Range(pRange.x, pRange.y), -3f, spawn.z + UnityEngine.Random.Range(pRange.x, pRange.y));
             float size = UnityEngine.Random.Range(sRange.x, sRange.y);

@@ -57,7 +57,7 @@ public class PlayerLevelUpDialog : DialogBaseWorld
             var item = mySetup.Rewards[i];
             if (item.Type == ProtoRandomItem.ItemType.card && cardAlreadyLoaded)
                 continue;
-            GameObject prefab = Instantiate(GiftPrefab) as GameObject;
+            GameObject prefab = Instantiate(GiftPrefab);
             var gift = prefab.GetComponent<GiftItem>();
             prefab.transform.SetParent(RewardContainer, false);
             gift.Count.text = item.ItemQty.ToString();
@@ -137,7 +137,7 @@ public class PlayerLevelUpDialog : DialogBaseWorld
 
     private void AddStat(string title, int oldStat, int newStat, int totalStats)
     {
-        GameObject prefab = Instantiate(StatUpSlideInPrefab) as GameObject;
+        GameObject prefab = Instantiate(StatUpSlideInPrefab);
         prefab.transform.SetParent(StatUpSlideInContainer, false);
         BFFader fader = prefab.GetComponent<BFFader>();
         BFSlider slider = prefab.GetComponent<BFSlider>();
