@@ -38,7 +38,7 @@ public class MapGridUX : MonoBehaviour
 	public Color SquareIsPlacementInvalidColor = Color.red;
 
 	[Tooltip("Color used to signal that a unit can be deployed in the underlying square(s)")]
-	public Color SquareIsLandingColor = new Color32( ( byte )210, ( byte )180, ( byte )140, ( byte )255 );
+	public Color SquareIsLandingColor = new Color32( 210, 180, 140, 255 );
 
 	[Tooltip("Color used to signal that the underlying square(s) are part of the grid designer's selected area")]
 	public Color SquareIsSelectedAreaColor = Color.blue;
