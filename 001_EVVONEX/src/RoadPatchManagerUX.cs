@@ -127,7 +127,7 @@ public class RoadPatchManagerUX : MonoBehaviour
             {
                 if (asset == null)
                     return;
-                newSpawn.GO = (GameObject)GameObject.Instantiate(asset);
+                newSpawn.GO = GameObject.Instantiate(asset);
                 newSpawn.GO.SetActive(false);
                 newSpawn.GO.transform.parent = mBaseModeUX.TerrainVisual.BuildingsParent.transform;
                 mAmbientSpawns[handle] = newSpawn;
@@ -257,8 +257,8 @@ public class RoadPatchManagerUX : MonoBehaviour
         building.GetGridPosition(out buildingWorldPos);
         Vec2i16 footprint = building.Footprint;
         // Approximation of the central position
-        Vector2 buildingPos = new Vector2((float)buildingWorldPos.x + (float)footprint.x * 0.5f,
-                                          (float)buildingWorldPos.y + (float)footprint.y * 0.5f);
+        Vector2 buildingPos = new Vector2(buildingWorldPos.x + footprint.x * 0.5f,
+                                          buildingWorldPos.y + footprint.y * 0.5f);
 
         GameObject entranceGO = Utility.GetNamedChild(building.Visual.gameObject, "entrance");
         if ( entranceGO != null )
@@ -282,8 +282,8 @@ public class RoadPatchManagerUX : MonoBehaviour
         building.GetGridPosition(out buildingWorldPos);
         Vec2i16 footprint = building.Footprint;
         // Approximation of the central position
-        Vector2 buildingPos = new Vector2((float)buildingWorldPos.x + (float)footprint.x * 0.5f,
-                                          (float)buildingWorldPos.y + (float)footprint.y * 0.5f);
+        Vector2 buildingPos = new Vector2(buildingWorldPos.x + footprint.x * 0.5f,
+                                          buildingWorldPos.y + footprint.y * 0.5f);
 
         GameObject roadNode = building.RoadNode;
         if ( roadNode != null )
@@ -737,7 +737,7 @@ public class RoadPatchManagerUX : MonoBehaviour
             // footprintSize is under 0.4 numPoints is zero and the division gives a non-finite
             // offset, though the loop then adds nothing.
             int numPoints = (int)(footprintSize / FootpringVertexSpacing);
-            Vector3 pathOffset = splineDir * (footprintSize / (float)numPoints);
+            Vector3 pathOffset = splineDir * (footprintSize / numPoints);
             for (int i=0; i<numPoints; i++)
             {
                 walker.y = RoadYOffset;
@@ -1231,7 +1231,7 @@ public class RoadPatchManagerUX : MonoBehaviour
                         // Indicator
                         if ( spawn.Indicator == null )
                         {
-                            GameObject indicator = (GameObject)GameObject.Instantiate(buildModeUX.HarvestableIndicatorPrefab);
+                            GameObject indicator = GameObject.Instantiate(buildModeUX.HarvestableIndicatorPrefab);
                             spawn.Indicator = indicator.GetComponent<HarvestableIndicator>();
                             spawn.Indicator.SetHarvestable( spawn, buildModeUX.TerrainVisual, simulation );
                             mBaseModeUX.AddHarvestableIndicator(spawn.Indicator);
