@@ -1156,11 +1156,11 @@ public class RoadPatchManagerUX : MonoBehaviour
                     // mMapSize is never set in this class, so with its default value the check
                     // below skips all blocker marking.
                     int startIndex = buildingPos.y * mMapSize.x + buildingPos.x;
-                    int pos2 = adjacency.y * mMapSize.x + adjacency.x;
+                    int endIndex = adjacency.y * mMapSize.x + adjacency.x;
 
                     // Only the start and end linear indices are checked; a rectangle that crosses
                     // the map's side edge is not rejected by this.
-                    if (startIndex >= 0 && pos2 < mMapSize.x * mMapSize.y)
+                    if (startIndex >= 0 && endIndex < mMapSize.x * mMapSize.y)
                     {
                         for (int y = buildingPos.y; y <= adjacency.y; ++y)
                         {
@@ -1179,9 +1179,9 @@ public class RoadPatchManagerUX : MonoBehaviour
 
                     // Generate Deco Blockers
                     int startIndex = buildingPos.y * mMapSize.x + buildingPos.x;
-                    int pos2 = adjacency.y * mMapSize.x + adjacency.x;
+                    int endIndex = adjacency.y * mMapSize.x + adjacency.x;
 
-                    if (startIndex >= 0 && pos2 < mMapSize.x * mMapSize.y)
+                    if (startIndex >= 0 && endIndex < mMapSize.x * mMapSize.y)
                     {
                         for (int y = buildingPos.y; y <= adjacency.y; ++y)
                         {
