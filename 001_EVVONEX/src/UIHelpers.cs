@@ -1689,7 +1689,7 @@ public class UIHelpers : MonoBehaviour
         }
         if (seconds >= cSecondsPerMinute)
         {
-            return string.Format("{0}m {1}s", (int) (seconds / cSecondsPerMinute), (int) (seconds % cSecondsPerMinute));
+            return string.Format("{0}m {1}s", seconds / cSecondsPerMinute, seconds % cSecondsPerMinute);
         }
 
         // Negative input is clamped to "0s" rather than formatted with a minus sign.
@@ -1916,7 +1916,7 @@ public class UIHelpers : MonoBehaviour
             // outside that rank's band gives a value below 0 or above 1.
             int levelXP = xp - currentRank.RequiredXp;
             int xpUntilNextLevel = nextRank.RequiredXp - currentRank.RequiredXp;
-            sliderNormalized = ((float)levelXP) / ((float)xpUntilNextLevel);
+            sliderNormalized = ((float)levelXP) / xpUntilNextLevel;
         }
         return sliderNormalized;
     }
@@ -1944,7 +1944,7 @@ public class UIHelpers : MonoBehaviour
     public static string GetTimeRemaining(int seconds)
     {
         // For example, 125 seconds gives "2:05".
-        int minutes = (int)(seconds / cSecondsPerMinute);
+        int minutes = seconds / cSecondsPerMinute;
         int balanceSeconds = seconds - minutes * cSecondsPerMinute;
 
         return (minutes >= 1) ? String.Format("{0}:{1:D2}", minutes, balanceSeconds) : String.Format("0:{0:D2}", balanceSeconds);
