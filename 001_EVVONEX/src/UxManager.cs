@@ -722,7 +722,7 @@ public sealed class UxManager
         // OnBattleSimEmulationStopped faking like our stuff has cleaned up in a battle
         foreach (var uxObj in Anvil.Anvil.ActiveUX.SimIDToUnityMap)
         {
-            var uxElement = uxObj.Value as RTSBaseObjectUX;
+            var uxElement = uxObj.Value;
             // Calling the stopped handler first resets every building UX before the new preview's
             // effects begin.
             uxElement.OnBattleSimEmulationStopped(EmulatedBattleSim);
@@ -753,7 +753,7 @@ public sealed class UxManager
 
         foreach (var uxObj in Anvil.Anvil.ActiveUX.SimIDToUnityMap)
         {
-            var uxElement = uxObj.Value as RTSBaseObjectUX;
+            var uxElement = uxObj.Value;
             uxElement.OnBattleSimEmulationStopped(EmulatedBattleSim);
         }
 
