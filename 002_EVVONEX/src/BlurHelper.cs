@@ -36,7 +36,7 @@ public class BlurHelper
 		int k = 0;
 		for (int i = 0; i < sampleCount; i++) 
 		{
-			float weight = ComputeGaussianSample(((float)i) - (float)filterWidth,sigma);
+			float weight = ComputeGaussianSample(((float)i) - filterWidth,sigma);
 			// Kept weights are packed at the front of the array in order.
 			if (weight < 0.000125f)
 				continue;
@@ -99,8 +99,8 @@ public class BlurHelper
 			float x_off = i*2 - filterWidth + p;
 			float y_off = i*2 - filterWidth + p;
 			
-			y_off = y_off / (float)textureWidth;
-			x_off = x_off / (float)textureHeight;
+			y_off = y_off / textureWidth;
+			x_off = x_off / textureHeight;
 			
 			horizontal[i].x = y_off;
 			horizontal[i].y = 0;
