@@ -360,9 +360,9 @@ namespace GameServer
 					case "/game/guild/load":
 						long gid = LongField(fields, "gid");
 						guild = gid > 0 ? (sGuilds.TryGetValue(gid, out guild) ? guild : null) : myGuild;
-						return guild == null ? Error("NoGuild") : (object)GuildJson(guild);
+						return guild == null ? Error("NoGuild") : GuildJson(guild);
 					case "/game/guild/info":
-						return sGuilds.TryGetValue(LongField(fields, "gid"), out guild) ? (object)GuildSummary(guild) : Error("NoGuild");
+						return sGuilds.TryGetValue(LongField(fields, "gid"), out guild) ? GuildSummary(guild) : Error("NoGuild");
 					case "/game/guild/find":
 						string byName = Field(fields, "guild");
 						string byPlayer = Field(fields, "player");
