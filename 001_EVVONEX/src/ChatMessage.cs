@@ -46,7 +46,7 @@ public class ChatMessage : IEquatable<ChatMessage>
 
     public bool Equals(ChatMessage other)
     {
-        if ((object)other == null)
+        if (other == null)
         {
             return false;
         }

@@ -222,7 +222,7 @@ public class FeedMessage : IRegisteredSerializable, IEquatable<FeedMessage>
 
     public bool Equals(FeedMessage other)
     {
-        if ((object)other == null)
+        if (other == null)
         {
             return false;
         }
