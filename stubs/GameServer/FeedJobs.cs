@@ -155,10 +155,10 @@ namespace GameServer
 				case "/game/feed/timeline/user/get":
 					return FeedOf(new[] { LongField(fields, "bfid") }, me);
 				case "/game/feed/timeline/guild/get":
-					GuildEntry of;
-					if (!sGuilds.TryGetValue(LongField(fields, "gid"), out of))
+					GuildEntry timelineGuild;
+					if (!sGuilds.TryGetValue(LongField(fields, "gid"), out timelineGuild))
 						return Error("NoGuild");
-					return FeedOf(of.Members.Keys, me);
+					return FeedOf(timelineGuild.Members.Keys, me);
 				case "/game/feed/feedback/user/get":
 				case "/game/feed/feedback/guild/get":
 					FeedEntry entry = sFeed.FirstOrDefault(e => e.Id == Field(fields, "entry") && e.Owner == LongField(fields, "owner"));

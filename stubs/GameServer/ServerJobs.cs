@@ -332,8 +332,8 @@ namespace GameServer
 					case "/game/feed/follow/followers":
 						return sFollows.Where(p => p.Key != me && p.Value.Contains(me)).Select(p => (object)UserJson(p.Key, me)).ToList();
 					case "/game/feed/follow/followed":
-						long of = LongField(fields, "bfid");
-						return FollowedBy(of > 0 ? of : me).Select(b => (object)UserJson(b, me)).ToList();
+						long follower = LongField(fields, "bfid");
+						return FollowedBy(follower > 0 ? follower : me).Select(b => (object)UserJson(b, me)).ToList();
 					case "/game/feed/suggestions":
 						long size = Math.Max(0, LongField(fields, "size"));
 						return sNames.Keys.Where(b => b != me && !FollowedBy(me).Contains(b)).Take((int)size).Select(b => (object)UserJson(b, me)).ToList();
