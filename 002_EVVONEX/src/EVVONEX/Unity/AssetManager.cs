@@ -451,16 +451,16 @@ namespace EVVONEX.Unity
 				}
 			}
 
-			var finishedKeys = new List<string>();
+			var unheldKeys = new List<string>();
 			foreach (var pair in sRequests)
 			{
 				if (pair.Value.refCount <= 0)
 				{
-					finishedKeys.Add(pair.Key);
+					unheldKeys.Add(pair.Key);
 				}
 			}
 			var unheldRequests = new List<IAssetRequest>();
-			foreach (var key in finishedKeys)
+			foreach (var key in unheldKeys)
 			{
 				unheldRequests.Add(sRequests[key]);
 				sRequests.Remove(key);
