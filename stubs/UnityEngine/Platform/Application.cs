@@ -57,18 +57,18 @@ namespace UnityEngine
 		{
 			if (s_InLogHandler)
 				return;
-			LogCallback main;
+			LogCallback handlers;
 			lock (s_LogLock)
-				main = s_LogHandlers;
+				handlers = s_LogHandlers;
 			s_InLogHandler = true;
 			try
 			{
-				if (main != null)
+				if (handlers != null)
 				{
 					if (Engine.IsMainThread)
-						main(condition, stackTrace, type);
+						handlers(condition, stackTrace, type);
 					else
-						Engine.Post(() => main(condition, stackTrace, type));
+						Engine.Post(() => handlers(condition, stackTrace, type));
 				}
 			}
 			catch (Exception e)
