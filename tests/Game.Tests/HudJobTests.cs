@@ -64,12 +64,12 @@ namespace Game.Tests
 			// (BFDebug.Assert, "<model> failed to load"), which is as far as a citizen gets here.
 			var reported = new List<string>();
 			var exceptions = new List<string>();
-			BFDebug.ClientAssertDelegate report = BFDebug.ClientAssertCallback;
+			BFDebug.ClientAssertDelegate previousCallback = BFDebug.ClientAssertCallback;
 			BFDebug.ClientAssertCallback = (code, message, sim, ux, replay, logs) =>
 			{
 				int start = message.IndexOf(": ") + 2;
 				reported.Add(message.Substring(start, message.IndexOf("  callstack:") - start));
-				return report == null || report(code, message, sim, ux, replay, logs);
+				return previousCallback == null || previousCallback(code, message, sim, ux, replay, logs);
 			};
 			Application.LogCallback log = (message, trace, type) =>
 			{
@@ -83,7 +83,7 @@ namespace Game.Tests
 			}
 			finally
 			{
-				BFDebug.ClientAssertCallback = report;
+				BFDebug.ClientAssertCallback = previousCallback;
 				Application.logMessageReceived -= log;
 			}
 			Assert.Empty(exceptions);
