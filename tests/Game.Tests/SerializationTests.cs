@@ -35,20 +35,20 @@ namespace Game.Tests
             List<UserCommand> read = ReadCommands(base64);
 
             Assert.Equal(3, read.Count);
-            var move2 = Assert.IsType<MoveBuildingCommand>(read[0]);
-            Assert.Equal(17, move2.BuildingId);
-            Assert.Equal(move.Location, move2.Location);
-            Assert.True(move2.EditorMove);
-            Assert.Equal(move.RealTime, move2.RealTime);
-            Assert.Equal(move.GameTime, move2.GameTime);
-            Assert.Equal(4, move2.Type);
+            var readMove = Assert.IsType<MoveBuildingCommand>(read[0]);
+            Assert.Equal(17, readMove.BuildingId);
+            Assert.Equal(move.Location, readMove.Location);
+            Assert.True(readMove.EditorMove);
+            Assert.Equal(move.RealTime, readMove.RealTime);
+            Assert.Equal(move.GameTime, readMove.GameTime);
+            Assert.Equal(4, readMove.Type);
             Assert.Null(read[1]);
-            var place2 = Assert.IsType<PlaceBuildingCardCommand>(read[2]);
-            Assert.Equal(300, place2.CardId);
-            Assert.Equal(place.Location, place2.Location);
-            Assert.True(place2.SelectAfterPlacement);
-            Assert.True(place2.GameTimeIsInvalid);                  // no game time stays none
-            Assert.Equal(place.RealTime, place2.RealTime);
+            var readPlace = Assert.IsType<PlaceBuildingCardCommand>(read[2]);
+            Assert.Equal(300, readPlace.CardId);
+            Assert.Equal(place.Location, readPlace.Location);
+            Assert.True(readPlace.SelectAfterPlacement);
+            Assert.True(readPlace.GameTimeIsInvalid);               // no game time stays none
+            Assert.Equal(place.RealTime, readPlace.RealTime);
 
             // Damaged data gives no commands instead of an exception: cut short, not base64,
             // or a command saved by a newer build (version 4 of the command base).
