@@ -105,7 +105,7 @@ namespace Game.Tests
             Assert.False(c.IsRunning || d.IsRunning || e.IsRunning);
             Assert.True(b.IsRunning);
 
-            var f = timers.ScheduleCallback(TimeSpan.Zero, fire, "f");
+            timers.ScheduleCallback(TimeSpan.Zero, fire, "f");
             timers.Update();
             Assert.Equal(new[] { "d", "c", "e", "f" }, fired);
             Assert.True(timers.Contains(b));
