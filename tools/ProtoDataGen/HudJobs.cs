@@ -36,9 +36,8 @@ namespace ProtoDataGen
 			// speed (RTSCitizenUX.Update), and have no card, abilities, health or damage.
 			foreach (string name in RTSCitizenUX.CitizenProtoNames)
 			{
-				string unit = name;
-				f.Add("unit_ux", unit, b => WriteUnitUx(b, "Units/" + unit));
-				f.Add("units", unit, b => WriteUnit(b, null, unit, "civilian", "civilian", false, null, null, null));
+				f.Add("unit_ux", name, b => WriteUnitUx(b, "Units/" + name));
+				f.Add("units", name, b => WriteUnit(b, null, name, "civilian", "civilian", false, null, null, null));
 			}
 		}
 	}

@@ -253,10 +253,9 @@ namespace UnityEngine
 				AndroidJavaDelegatePeer builder = new AndroidJavaDelegatePeer("android.support.v4.app.NotificationCompat$Builder");
 				foreach (string setter in new[] { "setSmallIcon", "setContentTitle", "setContentText", "setAutoCancel", "setContentIntent" })
 				{
-					string name = setter;
-					builder.Methods[name] = b =>
+					builder.Methods[setter] = b =>
 					{
-						builder.Fields[name] = b[0];
+						builder.Fields[setter] = b[0];
 						return builder;
 					};
 				}
