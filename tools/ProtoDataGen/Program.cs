@@ -300,7 +300,7 @@ namespace ProtoDataGen
 
 			// ProtoUnitBehavior.Load: flags, AI type, pathable areas (bit per TerrainType), wall cost, wall time, perception radius, knockback stun.
 			f.Add("unit_behaviors", "melee", b => { b.Bits(); b.Int((int)ProtoAIType.Fighter); b.Bits((int)TerrainType.Land); b.Fixed(1); b.Fixed(1); b.Fixed(6); b.Fixed(0); });
-			f.Add("unit_behaviors", "building", b => { b.Bits(); b.Int(0); b.Bits(); b.Fixed(0); b.Fixed(0); b.Fixed(0); b.Fixed(0); });
+			f.Add("unit_behaviors", "building", b => { b.Bits(); b.Int((int)ProtoAIType.None); b.Bits(); b.Fixed(0); b.Fixed(0); b.Fixed(0); b.Fixed(0); });
 
 			// Buildings: each has its unit (the building's body in battle), its look, its card and the card's look.
 			AddBuilding(f, "town_center", "Town Center", "headquarters", 4, 4, "health_building", Tag("Headquarters"));
@@ -612,7 +612,7 @@ namespace ProtoDataGen
 			b.Fixed(0); // altitude
 			b.Id(null); // garrison icon
 			b.Fixed(1); // rotation speed scalar
-			b.Int(0); // target hot spot
+			b.Int((int)HotSpotHeight.Any); // target hot spot
 			b.Str(""); // defense material
 			b.Bool(false); b.Bool(false); // suppress fade-out, disable battle rotation
 		}
