@@ -3,6 +3,7 @@
 // gift grants, and the guild creation cost; the feed types the feed jobs share and show, with the
 // quests of the feed items. Each body mirrors its class's Load.
 using System;
+using EVVONEX.PELMEVEL.RTS.ProtoData;
 
 namespace ProtoDataGen
 {
@@ -17,9 +18,9 @@ namespace ProtoDataGen
 			// Type 1 resource, 3 random table; recipient 0 self, 1 friends; cost type 0 store, 1 resource.
 			// A pile of gold for 10 gems; 100 gems from the store (product "gems_small", in the gems category of
 			// SocialJobs.cs); a gift of gold for 5 gems.
-			f.Add("shop_item", "gold_small", b => WriteShopItem(b, "Pile of Gold", "shop_category/resources", 1, 0, "resources/gold", 500, 1, "resources/gems", 10, ""));
-			f.Add("shop_item", "gems_small", b => WriteShopItem(b, "Sack of Gems", "shop_category/gems", 1, 0, "resources/gems", 100, 0, null, 1, "gems_small"));
-			f.Add("shop_item", "gift_gold", b => WriteShopItem(b, "Gift of Gold", "shop_category/gifts", 3, 1, "random_tables/gift_gold", 1, 1, "resources/gems", 5, ""));
+			f.Add("shop_item", "gold_small", b => WriteShopItem(b, "Pile of Gold", "shop_category/resources", (int)ProtoShopItem.ProtoShopItemType.resource, (int)ProtoShopItem.ProtoShopRecipient.self, "resources/gold", 500, (int)ProtoShopItem.ProtoShopItemCostType.resource, "resources/gems", 10, ""));
+			f.Add("shop_item", "gems_small", b => WriteShopItem(b, "Sack of Gems", "shop_category/gems", (int)ProtoShopItem.ProtoShopItemType.resource, (int)ProtoShopItem.ProtoShopRecipient.self, "resources/gems", 100, (int)ProtoShopItem.ProtoShopItemCostType.IAP, null, 1, "gems_small"));
+			f.Add("shop_item", "gift_gold", b => WriteShopItem(b, "Gift of Gold", "shop_category/gifts", (int)ProtoShopItem.ProtoShopItemType.randomtable, (int)ProtoShopItem.ProtoShopRecipient.friends, "random_tables/gift_gold", 1, (int)ProtoShopItem.ProtoShopItemCostType.resource, "resources/gems", 5, ""));
 
 			// The gift's table: 200 gold.
 			AddGoldTable(f, "gift_gold", "gold", 200);

@@ -34,9 +34,9 @@ namespace ProtoDataGen
 			// self; cost type 1 resource): specials offers only while the FTUE runs (FTUEOnly) 500 wood for
 			// 5 gems; social 3 connection slots for 20 gems (PurchaseShopItemCommand: AddConnectionSlots);
 			// card packs a chest rolled twice for 20 gems.
-			f.Add("shop_item", "starter_wood", b => WriteShopItem(b, "Starter Wood", "shop_category/specials", 1, 0, "resources/wood", 500, 1, "resources/gems", 5, "", ftueOnly: true));
-			f.Add("shop_item", "connection_slots", b => WriteShopItem(b, "Connection Slots", "shop_category/social", 0, 0, null, 3, 1, "resources/gems", 20, ""));
-			f.Add("shop_item", "card_pack", b => WriteShopItem(b, "Card Pack", "shop_category/cardpacks", 4, 0, "chest/card_pack", 2, 1, "resources/gems", 20, ""));
+			f.Add("shop_item", "starter_wood", b => WriteShopItem(b, "Starter Wood", "shop_category/specials", (int)ProtoShopItem.ProtoShopItemType.resource, (int)ProtoShopItem.ProtoShopRecipient.self, "resources/wood", 500, (int)ProtoShopItem.ProtoShopItemCostType.resource, "resources/gems", 5, "", ftueOnly: true));
+			f.Add("shop_item", "connection_slots", b => WriteShopItem(b, "Connection Slots", "shop_category/social", (int)ProtoShopItem.ProtoShopItemType.connections, (int)ProtoShopItem.ProtoShopRecipient.self, null, 3, (int)ProtoShopItem.ProtoShopItemCostType.resource, "resources/gems", 20, ""));
+			f.Add("shop_item", "card_pack", b => WriteShopItem(b, "Card Pack", "shop_category/cardpacks", (int)ProtoShopItem.ProtoShopItemType.chest, (int)ProtoShopItem.ProtoShopRecipient.self, "chest/card_pack", 2, (int)ProtoShopItem.ProtoShopItemCostType.resource, "resources/gems", 20, ""));
 
 			// ProtoChest.Load: name, icon (blank), seconds to unlock, table, chest and buckle prefabs (blank), key
 			// cost, and the cost BuyCardPackCommand reads (resource, amount): the row's.
