@@ -383,7 +383,7 @@ public class CardImprove : MonoBehaviour
 				// amount; the last-copy warning also ignores them.
 				if (instance2.Proto.TagBits[6])
 				{
-					zero = FixedPointNumber.Create((long)instance2.Proto.mXPValue);
+					zero = FixedPointNumber.Create(instance2.Proto.mXPValue);
 				}
 				else
 				{
@@ -392,11 +392,11 @@ public class CardImprove : MonoBehaviour
 					// level's base and max grant. Example: base 100, max 300, sublevel 3 of 5
 					// gives 100 + 200 * 2/4 = 200. A card whose max sublevel is 1 divides 0 by 0
 					// here.
-					zero = (starLevel.MaxXPGrant - starLevel.BaseXPGrant) * FixedPointNumber.Create(((float)instance2.GetSublevel() - 1f) / ((float)instance2.GetMaxSubLevel() - 1f)) + starLevel.BaseXPGrant;
+					zero = (starLevel.MaxXPGrant - starLevel.BaseXPGrant) * FixedPointNumber.Create((instance2.GetSublevel() - 1f) / (instance2.GetMaxSubLevel() - 1f)) + starLevel.BaseXPGrant;
 				}
 				// The bonus applies only when the material has the same proto object as the card
 				// being upgraded.
-				if ((object)instance2.Proto == (object)CardData.Proto)
+				if (instance2.Proto == CardData.Proto)
 				{
 					zero *= RTSData.ProtoGlobals.SameCardXPBonus;
 				}
