@@ -433,7 +433,7 @@ public class ResourceWidgetAnvil : MonoBehaviour
 		{
 			if (force_)
 			{
-				this.mPreviousValue = (float)newValue;
+				this.mPreviousValue = newValue;
 			}
 			else
 			{
@@ -442,10 +442,10 @@ public class ResourceWidgetAnvil : MonoBehaviour
 				LeanTween.cancel(base.gameObject);
 				// The roll starts from the currently shown value, so a new target mid-roll carries
 				// on from where the number is.
-				LeanTween.value(base.gameObject, this.mPreviousValue, (float)newValue, this.mRollSpeed).setOnUpdate(new Action<float>(this.UpdateTween)).onComplete = new Action(this.FinishTween);
+				LeanTween.value(base.gameObject, this.mPreviousValue, newValue, this.mRollSpeed).setOnUpdate(new Action<float>(this.UpdateTween)).onComplete = new Action(this.FinishTween);
 			}
-			this.mTargetValue = (float)newValue;
-			this.mPreviousLimit = (float)newLimit;
+			this.mTargetValue = newValue;
+			this.mPreviousLimit = newLimit;
 			// Without force the text is left to the tween callbacks.
 			if (this.ResourceValue != null && force_ && this.mPreviousLimit != -1f)
 			{
@@ -541,14 +541,14 @@ public class ResourceWidgetAnvil : MonoBehaviour
 		{
 			if (force_)
 			{
-				this.mPreviousValue = (float)newValue;
+				this.mPreviousValue = newValue;
 			}
 			else
 			{
 				LeanTween.cancel(base.gameObject);
-				LeanTween.value(base.gameObject, this.mPreviousValue, (float)newValue, this.mRollSpeed).setOnUpdate(new Action<float>(this.UpdateTween)).onComplete = new Action(this.FinishTween);
+				LeanTween.value(base.gameObject, this.mPreviousValue, newValue, this.mRollSpeed).setOnUpdate(new Action<float>(this.UpdateTween)).onComplete = new Action(this.FinishTween);
 			}
-			this.mTargetValue = (float)newValue;
+			this.mTargetValue = newValue;
 			if (this.ResourceValue != null && force_)
 			{
 				this.ResourceValue.text = newValue.ToString();
@@ -582,11 +582,11 @@ public class ResourceWidgetAnvil : MonoBehaviour
 					return;
 				}
 				int num = sim.PlayerXp;
-				if ((float)num == this.mPreviousValue)
+				if (num == this.mPreviousValue)
 				{
 					return;
 				}
-				this.mPreviousValue = (float)num;
+				this.mPreviousValue = num;
 				ProtoPlayerRank playerRankForXp = RTSData.LoadedData.GetPlayerRankForXp(num);
 				if (this.ResourceSubValue != null)
 				{
@@ -619,11 +619,11 @@ public class ResourceWidgetAnvil : MonoBehaviour
 					return;
 				}
 				int currentGodXP = Anvil.BuilderSim.GetCurrentGodXP();
-				if ((float)currentGodXP == this.mPreviousValue)
+				if (currentGodXP == this.mPreviousValue)
 				{
 					return;
 				}
-				this.mPreviousValue = (float)currentGodXP;
+				this.mPreviousValue = currentGodXP;
 				if (this.ResourceSubValue != null)
 				{
 					this.ResourceSubValue.text = string.Format("{0}", Anvil.BuilderSim.GetCurrentGodLevel());
