@@ -150,7 +150,7 @@ public static class SerializationExtensions {
                 throw new EndOfStreamException();
             }
             byte b = (byte)r;
-            num |= (int)((b & 127) << num2);
+            num |= (b & 127) << num2;
             num2 += 7;
             if ((b & 128) == 0) {
                 // Sign-extend from bit 6 of the last byte. Once 35 bits have been read, the shift
@@ -174,7 +174,7 @@ public static class SerializationExtensions {
         int num3 = 0;
         while (true) {
             byte b = buffer[offset + num3++];
-            num |= (int)((b & 127) << num2);
+            num |= (b & 127) << num2;
             num2 += 7;
             if ((b & 128) == 0) {
                 if (num2 < 32 && (b & 64) == 64) {
@@ -198,7 +198,7 @@ public static class SerializationExtensions {
                 throw new EndOfStreamException();
             }
             byte b = (byte)r;
-            num |= (long)(b & 127L) << num2;
+            num |= (b & 127L) << num2;
             num2 += 7;
             if ((b & 128) == 0) {
                 if (num2 < 64 && (b & 64) == 64) {
@@ -216,7 +216,7 @@ public static class SerializationExtensions {
         int num3 = 0;
         while (true) {
             byte b = buffer[offset + num3++];
-            num |= (long)(b & 127L) << num2;
+            num |= (b & 127L) << num2;
             num2 += 7;
             if ((b & 128) == 0) {
                 if (num2 < 64 && (b & 64) == 64) {
@@ -240,7 +240,7 @@ public static class SerializationExtensions {
                 throw new EndOfStreamException();
             }
             byte b = (byte)r;
-            num |= (uint)((uint)(b & 127u) << num2);
+            num |= (b & 127u) << num2;
             num2 += 7;
             if ((b & 128) == 0) {
                 break;
@@ -261,7 +261,7 @@ public static class SerializationExtensions {
                 throw new EndOfStreamException();
             }
             byte b = (byte)r;
-            num |= (ulong)((ulong)(b & 127uL) << num2);
+            num |= (b & 127uL) << num2;
             num2 += 7;
             if ((b & 128) == 0) {
                 break;
@@ -329,7 +329,7 @@ public static class SerializationExtensions {
             return 0;
         }
         long remaining = s.Length - s.Position;
-        return (int)Math.Min((long)count, Math.Max(0L, remaining));
+        return (int)Math.Min(count, Math.Max(0L, remaining));
     }
 
     /// <summary>
@@ -742,7 +742,7 @@ public static class SerializationExtensions {
                 BFDebug.Assert("invalid 7bit uint32");
             }
             b = reader.ReadByte();
-            num |= (uint)((uint)(b & 127u) << num2);
+            num |= (b & 127u) << num2;
             num2 += 7;
         }
         while ((b & 128) != 0);
@@ -758,7 +758,7 @@ public static class SerializationExtensions {
                 BFDebug.Assert("invalid 7bit uint64");
             }
             b = reader.ReadByte();
-            num |= (ulong)((ulong)((long)(b & 127)) << num2);
+            num |= (ulong)((long)(b & 127)) << num2;
             num2 += 7;
         }
         while ((b & 128) != 0);
