@@ -41,7 +41,7 @@ public class QuickLevelDialog : DialogBase
 		int num = CardData.XPToMaxLevel - CardData.Xp;
 		// The allowed excess is PercentOverageAutoLevel percent of the XP needed. For example, 10%
 		// of 400 gives 40.
-		int num2 = ((long)num * (RTSData.ProtoGlobals.PercentOverageAutoLevel / FixedPointNumber.OneHundred)).ToInt();
+		int num2 = (num * (RTSData.ProtoGlobals.PercentOverageAutoLevel / FixedPointNumber.OneHundred)).ToInt();
 		List<RTSCardInstanceData> list = new List<RTSCardInstanceData>();
 		List<int> list2 = new List<int>();
 		List<int> list3 = new List<int>();
