@@ -185,7 +185,7 @@ public class QuestToaster : DialogBase
 				// The panel sits at newPos - offsetTween when a = 1 and at newPos when a = 0. As
 				// it fades out, it slides by offsetTween.
 				VisiblePanel.anchoredPosition = newPos - a * offsetTween;
-			}, 1f, 0f, mState.protoQuest.DialogToShowOnActivation.AnimationOutTime).setEase(LeanTweenType.easeInOutQuart).setOnComplete((Action)delegate
+			}, 1f, 0f, mState.protoQuest.DialogToShowOnActivation.AnimationOutTime).setEase(LeanTweenType.easeInOutQuart).setOnComplete(delegate
 			{
 				// The dialog is really hidden only after the tween finishes.
 				base.Hide();
