@@ -301,7 +301,7 @@ namespace EVVONEX.PELMEVEL.RTS
 								FVector2 fVector = buildingPlacementData.Coords.ToFVector2() + buildingPlacementData.RuntimeCardReference.ProtoBuilding.Footprint.ToFVector2() * FixedPointNumber.OneHalf - ((ProtoBuilding)protoExpansionPriceTier.ReplacementBuildingId.Proto).Footprint.ToFVector2() * FixedPointNumber.OneHalf;
 								ProtoMap.BuildingPlacementData data = new ProtoMap.BuildingPlacementData
 								{
-									RuntimeCardReference = new RuntimeCardReference((ProtoBase)(protoExpansionPriceTier.ReplacementBuildingId.Proto as ProtoBuilding), 1, 1),
+									RuntimeCardReference = new RuntimeCardReference(protoExpansionPriceTier.ReplacementBuildingId.Proto as ProtoBuilding, 1, 1),
 									Coords = fVector.ToVec2i16()
 								};
 								RTSBuilderSim.FillBuilding(this, i, data, false, false, mapPlacementDataIndex);
@@ -729,7 +729,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			// the attacker trophy change is applied locally before publishing.
 			int attackerTrophyDelta = this.mGeneratedBattle.OpponentData.GetAttackerTrophyDelta(battleSummary.DamagePercent);
 			int defenderTrophyDelta = this.mGeneratedBattle.OpponentData.GetDefenderTrophyDelta(battleSummary.DamagePercent);
-			this.AddResource(RTSResource.trophies, FixedPointNumber.Create((long)attackerTrophyDelta), false);
+			this.AddResource(RTSResource.trophies, FixedPointNumber.Create(attackerTrophyDelta), false);
 			this.PublishPvpAttackRecord(null, this.mGeneratedBattle.OpponentData.User, attackerTrophyDelta, defenderTrophyDelta, resourcesStolen, battleSummary, -1L, false);
 		}
 
