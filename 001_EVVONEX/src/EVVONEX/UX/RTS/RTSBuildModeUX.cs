@@ -3156,14 +3156,14 @@ namespace EVVONEX.UX.RTS
 
             result = this.mBuilderSim.Grid.GetObjectInCellsFromFootprint(wall.Position.x.ToInt() - footprint.x, wall.Position.y.ToInt(), footprint.ToFVector2());
 
-            if (result.Count == 1 && result[0].IsWall && result[0].Position.x == wall.Position.x - (long)footprint.x && result[0].Position.y == (long)wall.Position.y.ToInt())
+            if (result.Count == 1 && result[0].IsWall && result[0].Position.x == wall.Position.x - footprint.x && result[0].Position.y == wall.Position.y.ToInt())
             {
                 left = true;
             }
 
             result = this.mBuilderSim.Grid.GetObjectInCellsFromFootprint(wall.Position.x.ToInt() + wall.ProtoBuilding.Footprint.x, wall.Position.y.ToInt(), footprint.ToFVector2());
 
-            if (result.Count == 1 && result[0].IsWall && result[0].Position.x == wall.Position.x + (long)wall.ProtoBuilding.Footprint.x && result[0].Position.y.ToInt() == wall.Position.y.ToInt())
+            if (result.Count == 1 && result[0].IsWall && result[0].Position.x == wall.Position.x + wall.ProtoBuilding.Footprint.x && result[0].Position.y.ToInt() == wall.Position.y.ToInt())
             {
                 right = true;
             }
@@ -3391,7 +3391,7 @@ namespace EVVONEX.UX.RTS
             foreach (KeyValuePair<int, RTSBaseObjectUX> obj in SimIDToUnityMap)
             {
                 RTSBuilderObjectUX uxObj = obj.Value as RTSBuilderObjectUX;
-                RTSBuilderObject simObj = uxObj.Building as RTSBuilderObject;
+                RTSBuilderObject simObj = uxObj.Building;
                 if (simObj != null)
                 {
                     if (simObj.ProtoUnit.Tags[ProtoUnitTag.GateHouse])
