@@ -89,20 +89,20 @@ public class ToasterMessage : MonoBehaviour
 			// Start x puts the toaster fully off the left edge and end x sits flush inside it.
 			// With a parent of 1920x1080, a toaster of 400x100 and slot 1: start x is -1160, end x
 			// is -760, and y is 540-50-100 = 390.
-			mStartPos = new Vector3(0 - ((RectTransform)base.transform.parent).rect.size.x / 2 - ((RectTransform)base.transform).rect.size.x / 2, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - (float)slot * ((RectTransform)base.transform).rect.size.y, 0f);
-			mEndPos = new Vector3(0 - ((RectTransform)base.transform.parent).rect.size.x / 2 + ((RectTransform)base.transform).rect.size.x / 2, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - (float)slot * ((RectTransform)base.transform).rect.size.y, 0f);
+			mStartPos = new Vector3(0 - ((RectTransform)base.transform.parent).rect.size.x / 2 - ((RectTransform)base.transform).rect.size.x / 2, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - slot * ((RectTransform)base.transform).rect.size.y, 0f);
+			mEndPos = new Vector3(0 - ((RectTransform)base.transform.parent).rect.size.x / 2 + ((RectTransform)base.transform).rect.size.x / 2, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - slot * ((RectTransform)base.transform).rect.size.y, 0f);
 			break;
 		case ScreenSide.right:
-			mStartPos = new Vector3(((RectTransform)base.transform.parent).rect.size.x / 2f + ((RectTransform)((Component)base.transform).GetComponent<RectTransform>()).rect.size.x / 2f, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - (float)slot * ((RectTransform)base.transform).rect.size.y, 0f);
-			mEndPos = new Vector3(((RectTransform)base.transform.parent).rect.size.x / 2f - ((RectTransform)((Component)base.transform).GetComponent<RectTransform>()).rect.size.x / 2f, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - (float)slot * ((RectTransform)base.transform).rect.size.y, 0f);
+			mStartPos = new Vector3(((RectTransform)base.transform.parent).rect.size.x / 2f + base.transform.GetComponent<RectTransform>().rect.size.x / 2f, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - slot * ((RectTransform)base.transform).rect.size.y, 0f);
+			mEndPos = new Vector3(((RectTransform)base.transform.parent).rect.size.x / 2f - base.transform.GetComponent<RectTransform>().rect.size.x / 2f, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - slot * ((RectTransform)base.transform).rect.size.y, 0f);
 			break;
 		case ScreenSide.bottom:
 			mStartPos = new Vector3(0f, (0f - ((RectTransform)base.transform.parent).rect.size.y) / 2f - 65f, 0f);
 			mEndPos = new Vector3(0f, (0f - ((RectTransform)base.transform.parent).rect.size.y) / 2f + 65f, 0f);
 			break;
 		default:
-			mStartPos = new Vector3(0 - ((RectTransform)base.transform.parent).rect.size.x / 2 - ((RectTransform)((Component)base.transform).GetComponent<RectTransform>()).rect.size.x / 2, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - (float)slot * ((RectTransform)base.transform).rect.size.y, 0f);
-			mEndPos = new Vector3(0 - ((RectTransform)base.transform.parent).rect.size.x / 2 + ((RectTransform)((Component)base.transform).GetComponent<RectTransform>()).rect.size.x / 2, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - (float)slot * ((RectTransform)base.transform).rect.size.y, 0f);
+			mStartPos = new Vector3(0 - ((RectTransform)base.transform.parent).rect.size.x / 2 - base.transform.GetComponent<RectTransform>().rect.size.x / 2, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - slot * ((RectTransform)base.transform).rect.size.y, 0f);
+			mEndPos = new Vector3(0 - ((RectTransform)base.transform.parent).rect.size.x / 2 + base.transform.GetComponent<RectTransform>().rect.size.x / 2, ((RectTransform)base.transform.parent).rect.size.y / 2f - ((RectTransform)base.transform).rect.size.y / 2f - slot * ((RectTransform)base.transform).rect.size.y, 0f);
 			break;
 		}
 		base.gameObject.transform.localPosition = mStartPos;
@@ -118,8 +118,8 @@ public class ToasterMessage : MonoBehaviour
 		{
 			CompleteImage.SetActive(value: false);
 		}
-		((Component)MessageImage).gameObject.SetActive(mMessage.itemImage != null);
-		((Component)MessageText).gameObject.SetActive(value: true);
+		MessageImage.gameObject.SetActive(mMessage.itemImage != null);
+		MessageText.gameObject.SetActive(value: true);
 		base.gameObject.SetActive(value: true);
 		// The slide-in takes 1 second in total: 0.25 s of delay, then a 0.75 s tween.
 		LeanTween.moveLocal(base.gameObject, mEndPos, 0.75f).setEase(LeanTweenType.easeOutBack).setDelay(0.25f);
@@ -143,8 +143,8 @@ public class ToasterMessage : MonoBehaviour
 		{
 			CompleteImage.SetActive(value: false);
 		}
-		((Component)MessageImage).gameObject.SetActive(mMessage.itemImage != null);
-		((Component)MessageText).gameObject.SetActive(value: true);
+		MessageImage.gameObject.SetActive(mMessage.itemImage != null);
+		MessageText.gameObject.SetActive(value: true);
 		base.gameObject.SetActive(value: true);
 	}
 
@@ -185,7 +185,7 @@ public class ToasterMessage : MonoBehaviour
 	private void Deactivate()
 	{
 		base.gameObject.SetActive(value: false);
-		((Component)MessageText).gameObject.SetActive(value: false);
+		MessageText.gameObject.SetActive(value: false);
 		base.gameObject.transform.SetParent(null);
 		active = false;
 		finished = true;
@@ -199,7 +199,7 @@ public class ToasterMessage : MonoBehaviour
 	public void DeactivateNoShifting()
 	{
 		base.gameObject.SetActive(value: false);
-		((Component)MessageText).gameObject.SetActive(value: false);
+		MessageText.gameObject.SetActive(value: false);
 		base.gameObject.transform.SetParent(null);
 		active = false;
 		finished = true;
@@ -216,10 +216,10 @@ public class ToasterMessage : MonoBehaviour
 	{
 		// Slides back to the start position. The cleanup matches Deactivate, except that
 		// slotOneEmpty is left unchanged.
-		LeanTween.move((RectTransform)base.gameObject.transform, mStartPos, 0.25f).setOnComplete((System.Action)delegate
+		LeanTween.move((RectTransform)base.gameObject.transform, mStartPos, 0.25f).setOnComplete(delegate
 		{
 			base.gameObject.SetActive(value: false);
-			((Component)MessageText).gameObject.SetActive(value: false);
+			MessageText.gameObject.SetActive(value: false);
 			base.gameObject.transform.SetParent(null);
 			active = false;
 			finished = true;
@@ -249,7 +249,7 @@ public class ToasterMessage : MonoBehaviour
 		finished = true;
 		if (!LeanTween.isTweening(base.gameObject))
 		{
-			LeanTween.move((RectTransform)base.gameObject.transform, mStartPos, 0.75f).setOnComplete((System.Action)Deactivate).setEase(LeanTweenType.easeInBack);
+			LeanTween.move((RectTransform)base.gameObject.transform, mStartPos, 0.75f).setOnComplete(Deactivate).setEase(LeanTweenType.easeInBack);
 			BFAudioManager.PlaySound("ui_slide_in");
 		}
 	}
