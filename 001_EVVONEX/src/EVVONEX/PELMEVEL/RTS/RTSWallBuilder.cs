@@ -85,7 +85,7 @@ namespace EVVONEX.PELMEVEL.RTS
                     Vec2i16 current = enumerator.Current;
                     // Full-grid index of the plot origin. This is what the edge lists store, not
                     // the coarse plot index.
-                    int num = (int)current.x + (int)current.y * map.GridWidth;
+                    int num = current.x + current.y * map.GridWidth;
                     // Converts to plot coordinates. Example: origin (16,24) / 8 gives plot (2,3),
                     // whose north neighbour is (2,4).
                     current /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
@@ -97,10 +97,10 @@ namespace EVVONEX.PELMEVEL.RTS
                     vec2i3.x += 1;
                     Vec2i16 vec2i4 = current;
                     vec2i4.x -= 1;
-                    int cellIndex = (int)vec2i.x + (int)vec2i.y * RTSWallBuilder.mClearMapWidth;
-                    int cellIndex2 = (int)vec2i2.x + (int)vec2i2.y * RTSWallBuilder.mClearMapWidth;
-                    int cellIndex3 = (int)vec2i3.x + (int)vec2i3.y * RTSWallBuilder.mClearMapWidth;
-                    int cellIndex4 = (int)vec2i4.x + (int)vec2i4.y * RTSWallBuilder.mClearMapWidth;
+                    int cellIndex = vec2i.x + vec2i.y * RTSWallBuilder.mClearMapWidth;
+                    int cellIndex2 = vec2i2.x + vec2i2.y * RTSWallBuilder.mClearMapWidth;
+                    int cellIndex3 = vec2i3.x + vec2i3.y * RTSWallBuilder.mClearMapWidth;
+                    int cellIndex4 = vec2i4.x + vec2i4.y * RTSWallBuilder.mClearMapWidth;
                     // A neighbour bit that is clear means the land next door is not owned, so this
                     // side of the plot gets a wall. Two cleared plots side by side get no wall
                     // between them.
@@ -133,9 +133,9 @@ namespace EVVONEX.PELMEVEL.RTS
                     // x=14,16,18,20,22. Starting at x-2 and stopping at x+6 covers both corners,
                     // so runs on neighbouring plots join up.
                     gridCoords.y -= RTSWallBuilder.WallSpacing;
-                    int num2 = (int)gridCoords.x + RTSWallBuilder.ExpansionSpacing;
+                    int num2 = gridCoords.x + RTSWallBuilder.ExpansionSpacing;
                     gridCoords.x -= RTSWallBuilder.WallSpacing;
-                    while ((int)gridCoords.x <= num2)
+                    while (gridCoords.x <= num2)
                     {
                         int num3 = map.ConvertGridCoordsToGridIndex(gridCoords);
                         // Plots next to each other share corner cells. The set removes duplicates,
@@ -157,9 +157,9 @@ namespace EVVONEX.PELMEVEL.RTS
                     // The north run sits at y+6, the first gap row past the plot's 6 cells, and
                     // spans the same x-2..x+6 range as the south run.
                     gridCoords2.y += RTSWallBuilder.ExpansionSpacing;
-                    int num4 = (int)gridCoords2.x + RTSWallBuilder.ExpansionSpacing;
+                    int num4 = gridCoords2.x + RTSWallBuilder.ExpansionSpacing;
                     gridCoords2.x -= RTSWallBuilder.WallSpacing;
-                    while ((int)gridCoords2.x <= num4)
+                    while (gridCoords2.x <= num4)
                     {
                         int num5 = map.ConvertGridCoordsToGridIndex(gridCoords2);
                         if (!RTSWallBuilder.mWallPoints.Contains(num5))
@@ -179,9 +179,9 @@ namespace EVVONEX.PELMEVEL.RTS
                     // The west run sits at x-2 and spans y-2..y+6. It shares its end cells with
                     // the north and south runs.
                     gridCoords3.x -= RTSWallBuilder.WallSpacing;
-                    int num6 = (int)gridCoords3.y + RTSWallBuilder.ExpansionSpacing;
+                    int num6 = gridCoords3.y + RTSWallBuilder.ExpansionSpacing;
                     gridCoords3.y -= RTSWallBuilder.WallSpacing;
-                    while ((int)gridCoords3.y <= num6)
+                    while (gridCoords3.y <= num6)
                     {
                         int num7 = map.ConvertGridCoordsToGridIndex(gridCoords3);
                         if (!RTSWallBuilder.mWallPoints.Contains(num7))
@@ -200,9 +200,9 @@ namespace EVVONEX.PELMEVEL.RTS
                     map.ConvertGridIndexToGridCoords(item4, out Vec2i16 gridCoords4);
                     // The east run sits at x+6 and spans y-2..y+6.
                     gridCoords4.x += RTSWallBuilder.ExpansionSpacing;
-                    int num8 = (int)gridCoords4.y + RTSWallBuilder.ExpansionSpacing;
+                    int num8 = gridCoords4.y + RTSWallBuilder.ExpansionSpacing;
                     gridCoords4.y -= RTSWallBuilder.WallSpacing;
-                    while ((int)gridCoords4.y <= num8)
+                    while (gridCoords4.y <= num8)
                     {
                         int num9 = map.ConvertGridCoordsToGridIndex(gridCoords4);
                         if (!RTSWallBuilder.mWallPoints.Contains(num9))
@@ -225,7 +225,7 @@ namespace EVVONEX.PELMEVEL.RTS
                         Vec2i16 start = current2.start;
                         // The end point is exclusive and the step is 2. A line 10 cells long,
                         // ExpansionSpacing + 2*WallSpacing, gives 5 pieces starting at start.
-                        while ((int)start.x < (int)current2.end.x)
+                        while (start.x < current2.end.x)
                         {
                             int num10 = map.ConvertGridCoordsToGridIndex(start);
                             if (!RTSWallBuilder.mWallPoints.Contains(num10))
@@ -245,7 +245,7 @@ namespace EVVONEX.PELMEVEL.RTS
                     {
                         RTSBuilderSim.WallLine current3 = enumerator7.Current;
                         Vec2i16 start = current3.start;
-                        while ((int)start.y < (int)current3.end.y)
+                        while (start.y < current3.end.y)
                         {
                             int num11 = map.ConvertGridCoordsToGridIndex(start);
                             if (!RTSWallBuilder.mWallPoints.Contains(num11))
@@ -278,7 +278,7 @@ namespace EVVONEX.PELMEVEL.RTS
             ProtoMap map = builderSim.Map;
             MapGrid grid = builderSim.Grid;
             // Midpoint example: start (23,38) and end (23,48) give (23,43).
-            Vec2i16 gridCoords = (wallLine.start + wallLine.end) / (short)2;
+            Vec2i16 gridCoords = (wallLine.start + wallLine.end) / 2;
             int num = map.ConvertGridCoordsToGridIndex(gridCoords);
             if (RTSWallBuilder.mWallPoints.Contains(num))
             {
@@ -366,7 +366,7 @@ namespace EVVONEX.PELMEVEL.RTS
                         Vec2i16 v = ProtoExpansionPriceTier.IdToCoordinate(current, builderSim.Grid);
                         RTSWallBuilder.mClearedExpansionPos.Add(v);
                         v /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
-                        int cellIndex = (int)v.x + (int)v.y * RTSWallBuilder.mClearMapWidth;
+                        int cellIndex = v.x + v.y * RTSWallBuilder.mClearMapWidth;
                         RTSWallBuilder.mClearMap.Set(cellIndex, true);
                     }
                 }
@@ -377,7 +377,7 @@ namespace EVVONEX.PELMEVEL.RTS
                         Vec2i16 item3 = enumerator2.Current;
                         RTSWallBuilder.mClearedExpansionPos.Add(item3);
                         item3 /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
-                        int cellIndex2 = (int)item3.x + (int)item3.y * RTSWallBuilder.mClearMapWidth;
+                        int cellIndex2 = item3.x + item3.y * RTSWallBuilder.mClearMapWidth;
                         RTSWallBuilder.mClearMap.Set(cellIndex2, true);
                     }
                 }
@@ -396,7 +396,7 @@ namespace EVVONEX.PELMEVEL.RTS
                             wallLine.start = buildingByInstanceID.Position.ToVec2i16();
                             // Centres a 6-cell span inside the building footprint. The same offset
                             // is added to both axes. For footprint 8 the offset is (8-6)/2 = 1.
-                            wallLine.start += (short)((int)(buildingByInstanceID.ProtoBuilding.Footprint.x - RTSWallBuilder.ExpansionSpacing) / 2);
+                            wallLine.start += (short)((buildingByInstanceID.ProtoBuilding.Footprint.x - RTSWallBuilder.ExpansionSpacing) / 2);
                             wallLine.start.y -= RTSWallBuilder.WallSpacing;
                             // The line runs along the east gap column, 6 cells past the centred
                             // start, beginning 2 cells below it and covering 10 cells in y.
@@ -426,7 +426,7 @@ namespace EVVONEX.PELMEVEL.RTS
                         {
                             RTSBuilderSim.WallLine wallLine2 = new RTSBuilderSim.WallLine();
                             wallLine2.start = buildingByInstanceID2.Position.ToVec2i16();
-                            wallLine2.start += (short)((int)(buildingByInstanceID2.ProtoBuilding.Footprint.x - RTSWallBuilder.ExpansionSpacing) / 2);
+                            wallLine2.start += (short)((buildingByInstanceID2.ProtoBuilding.Footprint.x - RTSWallBuilder.ExpansionSpacing) / 2);
                             wallLine2.start.y -= RTSWallBuilder.WallSpacing;
                             // The west-side line lies in the gap column 2 cells to the left. It is
                             // a vertical line, so it goes into the same vertical list as east
@@ -455,7 +455,7 @@ namespace EVVONEX.PELMEVEL.RTS
                         {
                             RTSBuilderSim.WallLine wallLine3 = new RTSBuilderSim.WallLine();
                             wallLine3.start = buildingByInstanceID3.Position.ToVec2i16();
-                            wallLine3.start += (short)((int)(buildingByInstanceID3.ProtoBuilding.Footprint.y - RTSWallBuilder.ExpansionSpacing) / 2);
+                            wallLine3.start += (short)((buildingByInstanceID3.ProtoBuilding.Footprint.y - RTSWallBuilder.ExpansionSpacing) / 2);
                             wallLine3.start.x -= RTSWallBuilder.WallSpacing;
                             // The north-side line lies in the gap row 6 cells up and runs 10 cells
                             // in x from 2 left of the centred start.
@@ -483,7 +483,7 @@ namespace EVVONEX.PELMEVEL.RTS
                         {
                             RTSBuilderSim.WallLine wallLine4 = new RTSBuilderSim.WallLine();
                             wallLine4.start = buildingByInstanceID4.Position.ToVec2i16();
-                            wallLine4.start += (short)((int)(buildingByInstanceID4.ProtoBuilding.Footprint.y - RTSWallBuilder.ExpansionSpacing) / 2);
+                            wallLine4.start += (short)((buildingByInstanceID4.ProtoBuilding.Footprint.y - RTSWallBuilder.ExpansionSpacing) / 2);
                             wallLine4.start.x -= RTSWallBuilder.WallSpacing;
                             // The south-side line lies in the gap row 2 cells below. It is a
                             // horizontal line, so it goes into the same horizontal list as north
@@ -535,8 +535,8 @@ namespace EVVONEX.PELMEVEL.RTS
                             // A cell exactly on the centre line counts as the lower half. This
                             // test and the one below must use the same split, or corner bits and
                             // the claimed quadrants will not line up.
-                            bool num5 = (long)item4.Coords.y > centerPoint.y;
-                            bool num6 = (long)item4.Coords.x > centerPoint.x;
+                            bool num5 = item4.Coords.y > centerPoint.y;
+                            bool num6 = item4.Coords.x > centerPoint.x;
                             if (num5)
                             {
                                 if (num6)
@@ -573,8 +573,8 @@ namespace EVVONEX.PELMEVEL.RTS
                         RTSWallBuilder.mGatehousePoints.Add(index2);
                         if (flag5)
                         {
-                            bool num7 = (long)item5.Coords.y > centerPoint.y;
-                            bool num8 = (long)item5.Coords.x > centerPoint.x;
+                            bool num7 = item5.Coords.y > centerPoint.y;
+                            bool num8 = item5.Coords.x > centerPoint.x;
                             if (num7)
                             {
                                 if (num8)
@@ -651,7 +651,7 @@ namespace EVVONEX.PELMEVEL.RTS
                     foreach (int mWallPoint in RTSWallBuilder.mWallPoints)
                     {
                         map.ConvertGridIndexToGridCoords(mWallPoint, out Vec2i16 gridCoords);
-                        RTSBuilderObject rTSBuilderObject = builderSim.FillBuilding(instance.CardReference, new FVector2((long)gridCoords.x, (long)gridCoords.y));
+                        RTSBuilderObject rTSBuilderObject = builderSim.FillBuilding(instance.CardReference, new FVector2(gridCoords.x, gridCoords.y));
                         rTSBuilderObject.AssociatedCardIdx = instance.mInventoryIdx;
                     }
                     // Inner walls are placed only when the wall's building defines an interior
@@ -663,7 +663,7 @@ namespace EVVONEX.PELMEVEL.RTS
                         foreach (int mInteriorWallPoint in RTSWallBuilder.mInteriorWallPoints)
                         {
                             map.ConvertGridIndexToGridCoords(mInteriorWallPoint, out Vec2i16 gridCoords2);
-                            RTSBuilderObject rTSBuilderObject2 = builderSim.FillBuilding(runtimeCardReference, new FVector2((long)gridCoords2.x, (long)gridCoords2.y));
+                            RTSBuilderObject rTSBuilderObject2 = builderSim.FillBuilding(runtimeCardReference, new FVector2(gridCoords2.x, gridCoords2.y));
                             if (rTSBuilderObject2 != null)
                             {
                                 rTSBuilderObject2.AssociatedCardIdx = -1;
@@ -727,7 +727,7 @@ namespace EVVONEX.PELMEVEL.RTS
                     Vec2i16 v = ProtoExpansionPriceTier.IdToCoordinate(current, battleSim.Grid);
                     RTSWallBuilder.mClearedExpansionPos.Add(v);
                     v /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
-                    int cellIndex = (int)v.x + (int)v.y * RTSWallBuilder.mClearMapWidth;
+                    int cellIndex = v.x + v.y * RTSWallBuilder.mClearMapWidth;
                     RTSWallBuilder.mClearMap.Set(cellIndex, true);
                 }
             }
@@ -738,7 +738,7 @@ namespace EVVONEX.PELMEVEL.RTS
                     Vec2i16 item = enumerator2.Current;
                     RTSWallBuilder.mClearedExpansionPos.Add(item);
                     item /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
-                    int cellIndex2 = (int)item.x + (int)item.y * RTSWallBuilder.mClearMapWidth;
+                    int cellIndex2 = item.x + item.y * RTSWallBuilder.mClearMapWidth;
                     RTSWallBuilder.mClearMap.Set(cellIndex2, true);
                 }
             }
@@ -766,8 +766,8 @@ namespace EVVONEX.PELMEVEL.RTS
                     int index = item2.Index;
                     if (RTSWallBuilder.mGatehousePoints.Contains(index))
                     {
-                        bool num = (long)item2.Coords.y > centerPoint.y;
-                        bool num2 = (long)item2.Coords.x > centerPoint.x;
+                        bool num = item2.Coords.y > centerPoint.y;
+                        bool num2 = item2.Coords.x > centerPoint.x;
                         if (num)
                         {
                             if (num2)
@@ -801,8 +801,8 @@ namespace EVVONEX.PELMEVEL.RTS
                     RTSWallBuilder.mGatehousePoints.Add(index2);
                     if (flag5)
                     {
-                        bool num3 = (long)item3.Coords.y > centerPoint.y;
-                        bool num4 = (long)item3.Coords.x > centerPoint.x;
+                        bool num3 = item3.Coords.y > centerPoint.y;
+                        bool num4 = item3.Coords.x > centerPoint.x;
                         if (num3)
                         {
                             if (num4)
@@ -840,7 +840,7 @@ namespace EVVONEX.PELMEVEL.RTS
             foreach (RTSBuilderSim.WallLine wallLine in array)
             {
                 Vec2i16 start = wallLine.start;
-                while ((int)start.x < (int)wallLine.end.x)
+                while (start.x < wallLine.end.x)
                 {
                     int num5 = map.ConvertGridCoordsToGridIndex(start);
                     if (!RTSWallBuilder.mWallPoints.Contains(num5) && !interiorWallCellIndices.Contains(num5))
@@ -854,7 +854,7 @@ namespace EVVONEX.PELMEVEL.RTS
             foreach (RTSBuilderSim.WallLine wallLine2 in array)
             {
                 Vec2i16 start = wallLine2.start;
-                while ((int)start.y < (int)wallLine2.end.y)
+                while (start.y < wallLine2.end.y)
                 {
                     int num6 = map.ConvertGridCoordsToGridIndex(start);
                     if (!RTSWallBuilder.mWallPoints.Contains(num6) && !interiorWallCellIndices.Contains(num6))
