@@ -82,134 +82,134 @@ namespace EVVONEX.PELMEVEL.RTS
             {
                 while (enumerator.MoveNext())
                 {
-                    Vec2i16 current = enumerator.Current;
+                    Vec2i16 plotPos = enumerator.Current;
                     // Full-grid index of the plot origin. This is what the edge lists store, not
                     // the coarse plot index.
-                    int num = current.x + current.y * map.GridWidth;
+                    int originIndex = plotPos.x + plotPos.y * map.GridWidth;
                     // Converts to plot coordinates. Example: origin (16,24) / 8 gives plot (2,3),
                     // whose north neighbour is (2,4).
-                    current /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
-                    Vec2i16 vec2i = current;
-                    vec2i.y += 1;
-                    Vec2i16 vec2i2 = current;
-                    vec2i2.y -= 1;
-                    Vec2i16 vec2i3 = current;
-                    vec2i3.x += 1;
-                    Vec2i16 vec2i4 = current;
-                    vec2i4.x -= 1;
-                    int cellIndex = vec2i.x + vec2i.y * RTSWallBuilder.mClearMapWidth;
-                    int cellIndex2 = vec2i2.x + vec2i2.y * RTSWallBuilder.mClearMapWidth;
-                    int cellIndex3 = vec2i3.x + vec2i3.y * RTSWallBuilder.mClearMapWidth;
-                    int cellIndex4 = vec2i4.x + vec2i4.y * RTSWallBuilder.mClearMapWidth;
+                    plotPos /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
+                    Vec2i16 northPlot = plotPos;
+                    northPlot.y += 1;
+                    Vec2i16 southPlot = plotPos;
+                    southPlot.y -= 1;
+                    Vec2i16 eastPlot = plotPos;
+                    eastPlot.x += 1;
+                    Vec2i16 westPlot = plotPos;
+                    westPlot.x -= 1;
+                    int northIndex = northPlot.x + northPlot.y * RTSWallBuilder.mClearMapWidth;
+                    int southIndex = southPlot.x + southPlot.y * RTSWallBuilder.mClearMapWidth;
+                    int eastIndex = eastPlot.x + eastPlot.y * RTSWallBuilder.mClearMapWidth;
+                    int westIndex = westPlot.x + westPlot.y * RTSWallBuilder.mClearMapWidth;
                     // A neighbour bit that is clear means the land next door is not owned, so this
                     // side of the plot gets a wall. Two cleared plots side by side get no wall
                     // between them.
-                    if (!RTSWallBuilder.mClearMap[cellIndex])
+                    if (!RTSWallBuilder.mClearMap[northIndex])
                     {
-                        RTSWallBuilder.mClearNorth.Add(num);
+                        RTSWallBuilder.mClearNorth.Add(originIndex);
                     }
-                    if (!RTSWallBuilder.mClearMap[cellIndex2])
+                    if (!RTSWallBuilder.mClearMap[southIndex])
                     {
-                        RTSWallBuilder.mClearSouth.Add(num);
+                        RTSWallBuilder.mClearSouth.Add(originIndex);
                     }
-                    if (!RTSWallBuilder.mClearMap[cellIndex3])
+                    if (!RTSWallBuilder.mClearMap[eastIndex])
                     {
-                        RTSWallBuilder.mClearEast.Add(num);
+                        RTSWallBuilder.mClearEast.Add(originIndex);
                     }
-                    if (!RTSWallBuilder.mClearMap[cellIndex4])
+                    if (!RTSWallBuilder.mClearMap[westIndex])
                     {
-                        RTSWallBuilder.mClearWest.Add(num);
+                        RTSWallBuilder.mClearWest.Add(originIndex);
                     }
                 }
             }
-            using (List<int>.Enumerator enumerator2 = RTSWallBuilder.mClearSouth.GetEnumerator())
+            using (List<int>.Enumerator enumerator = RTSWallBuilder.mClearSouth.GetEnumerator())
             {
-                while (enumerator2.MoveNext())
+                while (enumerator.MoveNext())
                 {
-                    int item = enumerator2.Current;
-                    map.ConvertGridIndexToGridCoords(item, out Vec2i16 gridCoords);
+                    int originIndex = enumerator.Current;
+                    map.ConvertGridIndexToGridCoords(originIndex, out Vec2i16 wallCoords);
                     // The south run sits in the gap row 2 cells below the plot. It goes from x-2
                     // to x+6 in steps of 2, giving 5 pieces. For origin (16,24) that is y=22 and
                     // x=14,16,18,20,22. Starting at x-2 and stopping at x+6 covers both corners,
                     // so runs on neighbouring plots join up.
-                    gridCoords.y -= RTSWallBuilder.WallSpacing;
-                    int num2 = gridCoords.x + RTSWallBuilder.ExpansionSpacing;
-                    gridCoords.x -= RTSWallBuilder.WallSpacing;
-                    while (gridCoords.x <= num2)
+                    wallCoords.y -= RTSWallBuilder.WallSpacing;
+                    int runEndX = wallCoords.x + RTSWallBuilder.ExpansionSpacing;
+                    wallCoords.x -= RTSWallBuilder.WallSpacing;
+                    while (wallCoords.x <= runEndX)
                     {
-                        int num3 = map.ConvertGridCoordsToGridIndex(gridCoords);
+                        int wallIndex = map.ConvertGridCoordsToGridIndex(wallCoords);
                         // Plots next to each other share corner cells. The set removes duplicates,
                         // so a corner gets only one piece.
-                        if (!RTSWallBuilder.mWallPoints.Contains(num3))
+                        if (!RTSWallBuilder.mWallPoints.Contains(wallIndex))
                         {
-                            RTSWallBuilder.mWallPoints.Add(num3);
+                            RTSWallBuilder.mWallPoints.Add(wallIndex);
                         }
-                        gridCoords.x += RTSWallBuilder.WallSpacing;
+                        wallCoords.x += RTSWallBuilder.WallSpacing;
                     }
                 }
             }
-            using (List<int>.Enumerator enumerator3 = RTSWallBuilder.mClearNorth.GetEnumerator())
+            using (List<int>.Enumerator enumerator = RTSWallBuilder.mClearNorth.GetEnumerator())
             {
-                while (enumerator3.MoveNext())
+                while (enumerator.MoveNext())
                 {
-                    int item2 = enumerator3.Current;
-                    map.ConvertGridIndexToGridCoords(item2, out Vec2i16 gridCoords2);
+                    int originIndex = enumerator.Current;
+                    map.ConvertGridIndexToGridCoords(originIndex, out Vec2i16 wallCoords);
                     // The north run sits at y+6, the first gap row past the plot's 6 cells, and
                     // spans the same x-2..x+6 range as the south run.
-                    gridCoords2.y += RTSWallBuilder.ExpansionSpacing;
-                    int num4 = gridCoords2.x + RTSWallBuilder.ExpansionSpacing;
-                    gridCoords2.x -= RTSWallBuilder.WallSpacing;
-                    while (gridCoords2.x <= num4)
+                    wallCoords.y += RTSWallBuilder.ExpansionSpacing;
+                    int runEndX = wallCoords.x + RTSWallBuilder.ExpansionSpacing;
+                    wallCoords.x -= RTSWallBuilder.WallSpacing;
+                    while (wallCoords.x <= runEndX)
                     {
-                        int num5 = map.ConvertGridCoordsToGridIndex(gridCoords2);
-                        if (!RTSWallBuilder.mWallPoints.Contains(num5))
+                        int wallIndex = map.ConvertGridCoordsToGridIndex(wallCoords);
+                        if (!RTSWallBuilder.mWallPoints.Contains(wallIndex))
                         {
-                            RTSWallBuilder.mWallPoints.Add(num5);
+                            RTSWallBuilder.mWallPoints.Add(wallIndex);
                         }
-                        gridCoords2.x += RTSWallBuilder.WallSpacing;
+                        wallCoords.x += RTSWallBuilder.WallSpacing;
                     }
                 }
             }
-            using (List<int>.Enumerator enumerator4 = RTSWallBuilder.mClearWest.GetEnumerator())
+            using (List<int>.Enumerator enumerator = RTSWallBuilder.mClearWest.GetEnumerator())
             {
-                while (enumerator4.MoveNext())
+                while (enumerator.MoveNext())
                 {
-                    int item3 = enumerator4.Current;
-                    map.ConvertGridIndexToGridCoords(item3, out Vec2i16 gridCoords3);
+                    int originIndex = enumerator.Current;
+                    map.ConvertGridIndexToGridCoords(originIndex, out Vec2i16 wallCoords);
                     // The west run sits at x-2 and spans y-2..y+6. It shares its end cells with
                     // the north and south runs.
-                    gridCoords3.x -= RTSWallBuilder.WallSpacing;
-                    int num6 = gridCoords3.y + RTSWallBuilder.ExpansionSpacing;
-                    gridCoords3.y -= RTSWallBuilder.WallSpacing;
-                    while (gridCoords3.y <= num6)
+                    wallCoords.x -= RTSWallBuilder.WallSpacing;
+                    int runEndY = wallCoords.y + RTSWallBuilder.ExpansionSpacing;
+                    wallCoords.y -= RTSWallBuilder.WallSpacing;
+                    while (wallCoords.y <= runEndY)
                     {
-                        int num7 = map.ConvertGridCoordsToGridIndex(gridCoords3);
-                        if (!RTSWallBuilder.mWallPoints.Contains(num7))
+                        int wallIndex = map.ConvertGridCoordsToGridIndex(wallCoords);
+                        if (!RTSWallBuilder.mWallPoints.Contains(wallIndex))
                         {
-                            RTSWallBuilder.mWallPoints.Add(num7);
+                            RTSWallBuilder.mWallPoints.Add(wallIndex);
                         }
-                        gridCoords3.y += RTSWallBuilder.WallSpacing;
+                        wallCoords.y += RTSWallBuilder.WallSpacing;
                     }
                 }
             }
-            using (List<int>.Enumerator enumerator5 = RTSWallBuilder.mClearEast.GetEnumerator())
+            using (List<int>.Enumerator enumerator = RTSWallBuilder.mClearEast.GetEnumerator())
             {
-                while (enumerator5.MoveNext())
+                while (enumerator.MoveNext())
                 {
-                    int item4 = enumerator5.Current;
-                    map.ConvertGridIndexToGridCoords(item4, out Vec2i16 gridCoords4);
+                    int originIndex = enumerator.Current;
+                    map.ConvertGridIndexToGridCoords(originIndex, out Vec2i16 wallCoords);
                     // The east run sits at x+6 and spans y-2..y+6.
-                    gridCoords4.x += RTSWallBuilder.ExpansionSpacing;
-                    int num8 = gridCoords4.y + RTSWallBuilder.ExpansionSpacing;
-                    gridCoords4.y -= RTSWallBuilder.WallSpacing;
-                    while (gridCoords4.y <= num8)
+                    wallCoords.x += RTSWallBuilder.ExpansionSpacing;
+                    int runEndY = wallCoords.y + RTSWallBuilder.ExpansionSpacing;
+                    wallCoords.y -= RTSWallBuilder.WallSpacing;
+                    while (wallCoords.y <= runEndY)
                     {
-                        int num9 = map.ConvertGridCoordsToGridIndex(gridCoords4);
-                        if (!RTSWallBuilder.mWallPoints.Contains(num9))
+                        int wallIndex = map.ConvertGridCoordsToGridIndex(wallCoords);
+                        if (!RTSWallBuilder.mWallPoints.Contains(wallIndex))
                         {
-                            RTSWallBuilder.mWallPoints.Add(num9);
+                            RTSWallBuilder.mWallPoints.Add(wallIndex);
                         }
-                        gridCoords4.y += RTSWallBuilder.WallSpacing;
+                        wallCoords.y += RTSWallBuilder.WallSpacing;
                     }
                 }
             }
@@ -217,42 +217,42 @@ namespace EVVONEX.PELMEVEL.RTS
             // expand them on their own later.
             if (builderSim != null)
             {
-                using (List<RTSBuilderSim.WallLine>.Enumerator enumerator6 = builderSim.mInteriorNorthWallLines.GetEnumerator())
+                using (List<RTSBuilderSim.WallLine>.Enumerator enumerator = builderSim.mInteriorNorthWallLines.GetEnumerator())
                 {
-                    while (enumerator6.MoveNext())
+                    while (enumerator.MoveNext())
                     {
-                        RTSBuilderSim.WallLine current2 = enumerator6.Current;
-                        Vec2i16 start = current2.start;
+                        RTSBuilderSim.WallLine wallLine = enumerator.Current;
+                        Vec2i16 start = wallLine.start;
                         // The end point is exclusive and the step is 2. A line 10 cells long,
                         // ExpansionSpacing + 2*WallSpacing, gives 5 pieces starting at start.
-                        while (start.x < current2.end.x)
+                        while (start.x < wallLine.end.x)
                         {
-                            int num10 = map.ConvertGridCoordsToGridIndex(start);
-                            if (!RTSWallBuilder.mWallPoints.Contains(num10))
+                            int cellIndex = map.ConvertGridCoordsToGridIndex(start);
+                            if (!RTSWallBuilder.mWallPoints.Contains(cellIndex))
                             {
-                                if (!RTSWallBuilder.mInteriorWallPoints.Contains(num10))
+                                if (!RTSWallBuilder.mInteriorWallPoints.Contains(cellIndex))
                                 {
-                                    RTSWallBuilder.mInteriorWallPoints.Add(num10);
+                                    RTSWallBuilder.mInteriorWallPoints.Add(cellIndex);
                                 }
                             }
                             start.x += RTSWallBuilder.WallSpacing;
                         }
                     }
                 }
-                using (List<RTSBuilderSim.WallLine>.Enumerator enumerator7 = builderSim.mInteriorEastWallLines.GetEnumerator())
+                using (List<RTSBuilderSim.WallLine>.Enumerator enumerator = builderSim.mInteriorEastWallLines.GetEnumerator())
                 {
-                    while (enumerator7.MoveNext())
+                    while (enumerator.MoveNext())
                     {
-                        RTSBuilderSim.WallLine current3 = enumerator7.Current;
-                        Vec2i16 start = current3.start;
-                        while (start.y < current3.end.y)
+                        RTSBuilderSim.WallLine wallLine = enumerator.Current;
+                        Vec2i16 start = wallLine.start;
+                        while (start.y < wallLine.end.y)
                         {
-                            int num11 = map.ConvertGridCoordsToGridIndex(start);
-                            if (!RTSWallBuilder.mWallPoints.Contains(num11))
+                            int cellIndex = map.ConvertGridCoordsToGridIndex(start);
+                            if (!RTSWallBuilder.mWallPoints.Contains(cellIndex))
                             {
-                                if (!RTSWallBuilder.mInteriorWallPoints.Contains(num11))
+                                if (!RTSWallBuilder.mInteriorWallPoints.Contains(cellIndex))
                                 {
-                                    RTSWallBuilder.mInteriorWallPoints.Add(num11);
+                                    RTSWallBuilder.mInteriorWallPoints.Add(cellIndex);
                                 }
                             }
                             start.y += RTSWallBuilder.WallSpacing;
@@ -278,19 +278,19 @@ namespace EVVONEX.PELMEVEL.RTS
             ProtoMap map = builderSim.Map;
             MapGrid grid = builderSim.Grid;
             // Midpoint example: start (23,38) and end (23,48) give (23,43).
-            Vec2i16 gridCoords = (wallLine.start + wallLine.end) / 2;
-            int num = map.ConvertGridCoordsToGridIndex(gridCoords);
-            if (RTSWallBuilder.mWallPoints.Contains(num))
+            Vec2i16 midpoint = (wallLine.start + wallLine.end) / 2;
+            int midpointIndex = map.ConvertGridCoordsToGridIndex(midpoint);
+            if (RTSWallBuilder.mWallPoints.Contains(midpointIndex))
             {
                 return false;
             }
-            MapGridCell cell = grid.GetCell(gridCoords);
+            MapGridCell cell = grid.GetCell(midpoint);
             if (cell != null)
             {
                 foreach (RTSSimObject simObject in cell)
                 {
-                    RTSBuilderObject rTSBuilderObject = simObject as RTSBuilderObject;
-                    if (rTSBuilderObject != null && !rTSBuilderObject.IsInteriorWall)
+                    RTSBuilderObject builderObject = simObject as RTSBuilderObject;
+                    if (builderObject != null && !builderObject.IsInteriorWall)
                     {
                         return false;
                     }
@@ -333,24 +333,24 @@ namespace EVVONEX.PELMEVEL.RTS
                         RTSWallBuilder.mBuildingsToRemove.Add(building);
                     }
                 }
-                foreach (RTSBuilderObject item in RTSWallBuilder.mBuildingsToRemove)
+                foreach (RTSBuilderObject interiorWall in RTSWallBuilder.mBuildingsToRemove)
                 {
-                    builderSim.UnregisterBuilding(item);
+                    builderSim.UnregisterBuilding(interiorWall);
                 }
             }
             if (clearExteriorWalls)
             {
                 RTSWallBuilder.mBuildingsToRemove.Clear();
-                foreach (RTSBuilderObject building2 in builderSim.Buildings)
+                foreach (RTSBuilderObject building in builderSim.Buildings)
                 {
-                    if (building2.IsWall && !building2.IsInteriorWall)
+                    if (building.IsWall && !building.IsInteriorWall)
                     {
-                        RTSWallBuilder.mBuildingsToRemove.Add(building2);
+                        RTSWallBuilder.mBuildingsToRemove.Add(building);
                     }
                 }
-                foreach (RTSBuilderObject item2 in RTSWallBuilder.mBuildingsToRemove)
+                foreach (RTSBuilderObject exteriorWall in RTSWallBuilder.mBuildingsToRemove)
                 {
-                    builderSim.UnregisterBuilding(item2);
+                    builderSim.UnregisterBuilding(exteriorWall);
                 }
             }
             if (associatedWall != -1)
@@ -359,26 +359,26 @@ namespace EVVONEX.PELMEVEL.RTS
                 {
                     while (enumerator.MoveNext())
                     {
-                        int current = enumerator.Current;
+                        int expansionId = enumerator.Current;
                         // Both player-cleared plots and the fixed starting-city plots count as
                         // owned land. The full-grid origin is kept for building wall runs, and the
                         // plot bit is set for neighbour tests.
-                        Vec2i16 v = ProtoExpansionPriceTier.IdToCoordinate(current, builderSim.Grid);
-                        RTSWallBuilder.mClearedExpansionPos.Add(v);
-                        v /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
-                        int cellIndex = v.x + v.y * RTSWallBuilder.mClearMapWidth;
-                        RTSWallBuilder.mClearMap.Set(cellIndex, true);
+                        Vec2i16 expansionPos = ProtoExpansionPriceTier.IdToCoordinate(expansionId, builderSim.Grid);
+                        RTSWallBuilder.mClearedExpansionPos.Add(expansionPos);
+                        expansionPos /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
+                        int plotIndex = expansionPos.x + expansionPos.y * RTSWallBuilder.mClearMapWidth;
+                        RTSWallBuilder.mClearMap.Set(plotIndex, true);
                     }
                 }
-                using (List<Vec2i16>.Enumerator enumerator2 = EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.ProtoGlobals.StartingCityExpansions.GetEnumerator())
+                using (List<Vec2i16>.Enumerator enumerator = EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.ProtoGlobals.StartingCityExpansions.GetEnumerator())
                 {
-                    while (enumerator2.MoveNext())
+                    while (enumerator.MoveNext())
                     {
-                        Vec2i16 item3 = enumerator2.Current;
-                        RTSWallBuilder.mClearedExpansionPos.Add(item3);
-                        item3 /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
-                        int cellIndex2 = item3.x + item3.y * RTSWallBuilder.mClearMapWidth;
-                        RTSWallBuilder.mClearMap.Set(cellIndex2, true);
+                        Vec2i16 expansionPos = enumerator.Current;
+                        RTSWallBuilder.mClearedExpansionPos.Add(expansionPos);
+                        expansionPos /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
+                        int plotIndex = expansionPos.x + expansionPos.y * RTSWallBuilder.mClearMapWidth;
+                        RTSWallBuilder.mClearMap.Set(plotIndex, true);
                     }
                 }
                 if (builderSim.InteriorWallsEast != null)
@@ -386,17 +386,17 @@ namespace EVVONEX.PELMEVEL.RTS
                     // Walks backwards so that RemoveAt on a rejected entry does not shift entries
                     // that have not been visited yet. Ids with no matching building stay in the
                     // list untouched.
-                    for (int num = builderSim.InteriorWallsEast.Count - 1; num >= 0; num--)
+                    for (int i = builderSim.InteriorWallsEast.Count - 1; i >= 0; i--)
                     {
-                        int id = builderSim.InteriorWallsEast[num];
-                        RTSBuilderObject buildingByInstanceID = builderSim.InstanceTable.GetBuildingByInstanceID(id);
-                        if (buildingByInstanceID != null)
+                        int id = builderSim.InteriorWallsEast[i];
+                        RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(id);
+                        if (building != null)
                         {
                             RTSBuilderSim.WallLine wallLine = new RTSBuilderSim.WallLine();
-                            wallLine.start = buildingByInstanceID.Position.ToVec2i16();
+                            wallLine.start = building.Position.ToVec2i16();
                             // Centres a 6-cell span inside the building footprint. The same offset
                             // is added to both axes. For footprint 8 the offset is (8-6)/2 = 1.
-                            wallLine.start += (short)((buildingByInstanceID.ProtoBuilding.Footprint.x - RTSWallBuilder.ExpansionSpacing) / 2);
+                            wallLine.start += (short)((building.ProtoBuilding.Footprint.x - RTSWallBuilder.ExpansionSpacing) / 2);
                             wallLine.start.y -= RTSWallBuilder.WallSpacing;
                             // The line runs along the east gap column, 6 cells past the centred
                             // start, beginning 2 cells below it and covering 10 cells in y.
@@ -411,93 +411,93 @@ namespace EVVONEX.PELMEVEL.RTS
                             {
                                 // A rejected line is dropped from the stored list too, so it is
                                 // not tried again on later updates.
-                                builderSim.InteriorWallsEast.RemoveAt(num);
+                                builderSim.InteriorWallsEast.RemoveAt(i);
                             }
                         }
                     }
                 }
                 if (builderSim.InteriorWallsWest != null)
                 {
-                    for (int num2 = builderSim.InteriorWallsWest.Count - 1; num2 >= 0; num2--)
+                    for (int i = builderSim.InteriorWallsWest.Count - 1; i >= 0; i--)
                     {
-                        int id2 = builderSim.InteriorWallsWest[num2];
-                        RTSBuilderObject buildingByInstanceID2 = builderSim.InstanceTable.GetBuildingByInstanceID(id2);
-                        if (buildingByInstanceID2 != null)
+                        int id = builderSim.InteriorWallsWest[i];
+                        RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(id);
+                        if (building != null)
                         {
-                            RTSBuilderSim.WallLine wallLine2 = new RTSBuilderSim.WallLine();
-                            wallLine2.start = buildingByInstanceID2.Position.ToVec2i16();
-                            wallLine2.start += (short)((buildingByInstanceID2.ProtoBuilding.Footprint.x - RTSWallBuilder.ExpansionSpacing) / 2);
-                            wallLine2.start.y -= RTSWallBuilder.WallSpacing;
+                            RTSBuilderSim.WallLine wallLine = new RTSBuilderSim.WallLine();
+                            wallLine.start = building.Position.ToVec2i16();
+                            wallLine.start += (short)((building.ProtoBuilding.Footprint.x - RTSWallBuilder.ExpansionSpacing) / 2);
+                            wallLine.start.y -= RTSWallBuilder.WallSpacing;
                             // The west-side line lies in the gap column 2 cells to the left. It is
                             // a vertical line, so it goes into the same vertical list as east
                             // lines.
-                            wallLine2.start.x -= RTSWallBuilder.WallSpacing;
-                            wallLine2.end = wallLine2.start;
-                            wallLine2.end.y += (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing * 2);
-                            if (RTSWallBuilder.TestInteriorWallLine(builderSim, wallLine2))
+                            wallLine.start.x -= RTSWallBuilder.WallSpacing;
+                            wallLine.end = wallLine.start;
+                            wallLine.end.y += (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing * 2);
+                            if (RTSWallBuilder.TestInteriorWallLine(builderSim, wallLine))
                             {
-                                builderSim.mInteriorEastWallLines.Add(wallLine2);
+                                builderSim.mInteriorEastWallLines.Add(wallLine);
                             }
                             else
                             {
-                                builderSim.InteriorWallsWest.RemoveAt(num2);
+                                builderSim.InteriorWallsWest.RemoveAt(i);
                             }
                         }
                     }
                 }
                 if (builderSim.InteriorWallsNorth != null)
                 {
-                    for (int num3 = builderSim.InteriorWallsNorth.Count - 1; num3 >= 0; num3--)
+                    for (int i = builderSim.InteriorWallsNorth.Count - 1; i >= 0; i--)
                     {
-                        int id3 = builderSim.InteriorWallsNorth[num3];
-                        RTSBuilderObject buildingByInstanceID3 = builderSim.InstanceTable.GetBuildingByInstanceID(id3);
-                        if (buildingByInstanceID3 != null)
+                        int id = builderSim.InteriorWallsNorth[i];
+                        RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(id);
+                        if (building != null)
                         {
-                            RTSBuilderSim.WallLine wallLine3 = new RTSBuilderSim.WallLine();
-                            wallLine3.start = buildingByInstanceID3.Position.ToVec2i16();
-                            wallLine3.start += (short)((buildingByInstanceID3.ProtoBuilding.Footprint.y - RTSWallBuilder.ExpansionSpacing) / 2);
-                            wallLine3.start.x -= RTSWallBuilder.WallSpacing;
+                            RTSBuilderSim.WallLine wallLine = new RTSBuilderSim.WallLine();
+                            wallLine.start = building.Position.ToVec2i16();
+                            wallLine.start += (short)((building.ProtoBuilding.Footprint.y - RTSWallBuilder.ExpansionSpacing) / 2);
+                            wallLine.start.x -= RTSWallBuilder.WallSpacing;
                             // The north-side line lies in the gap row 6 cells up and runs 10 cells
                             // in x from 2 left of the centred start.
-                            wallLine3.start.y += RTSWallBuilder.ExpansionSpacing;
-                            wallLine3.end = wallLine3.start;
-                            wallLine3.end.x += (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing * 2);
-                            if (RTSWallBuilder.TestInteriorWallLine(builderSim, wallLine3))
+                            wallLine.start.y += RTSWallBuilder.ExpansionSpacing;
+                            wallLine.end = wallLine.start;
+                            wallLine.end.x += (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing * 2);
+                            if (RTSWallBuilder.TestInteriorWallLine(builderSim, wallLine))
                             {
-                                builderSim.mInteriorNorthWallLines.Add(wallLine3);
+                                builderSim.mInteriorNorthWallLines.Add(wallLine);
                             }
                             else
                             {
-                                builderSim.InteriorWallsNorth.RemoveAt(num3);
+                                builderSim.InteriorWallsNorth.RemoveAt(i);
                             }
                         }
                     }
                 }
                 if (builderSim.InteriorWallsSouth != null)
                 {
-                    for (int num4 = builderSim.InteriorWallsSouth.Count - 1; num4 >= 0; num4--)
+                    for (int i = builderSim.InteriorWallsSouth.Count - 1; i >= 0; i--)
                     {
-                        int id4 = builderSim.InteriorWallsSouth[num4];
-                        RTSBuilderObject buildingByInstanceID4 = builderSim.InstanceTable.GetBuildingByInstanceID(id4);
-                        if (buildingByInstanceID4 != null)
+                        int id = builderSim.InteriorWallsSouth[i];
+                        RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(id);
+                        if (building != null)
                         {
-                            RTSBuilderSim.WallLine wallLine4 = new RTSBuilderSim.WallLine();
-                            wallLine4.start = buildingByInstanceID4.Position.ToVec2i16();
-                            wallLine4.start += (short)((buildingByInstanceID4.ProtoBuilding.Footprint.y - RTSWallBuilder.ExpansionSpacing) / 2);
-                            wallLine4.start.x -= RTSWallBuilder.WallSpacing;
+                            RTSBuilderSim.WallLine wallLine = new RTSBuilderSim.WallLine();
+                            wallLine.start = building.Position.ToVec2i16();
+                            wallLine.start += (short)((building.ProtoBuilding.Footprint.y - RTSWallBuilder.ExpansionSpacing) / 2);
+                            wallLine.start.x -= RTSWallBuilder.WallSpacing;
                             // The south-side line lies in the gap row 2 cells below. It is a
                             // horizontal line, so it goes into the same horizontal list as north
                             // lines.
-                            wallLine4.start.y -= RTSWallBuilder.WallSpacing;
-                            wallLine4.end = wallLine4.start;
-                            wallLine4.end.x += (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing * 2);
-                            if (RTSWallBuilder.TestInteriorWallLine(builderSim, wallLine4))
+                            wallLine.start.y -= RTSWallBuilder.WallSpacing;
+                            wallLine.end = wallLine.start;
+                            wallLine.end.x += (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing * 2);
+                            if (RTSWallBuilder.TestInteriorWallLine(builderSim, wallLine))
                             {
-                                builderSim.mInteriorNorthWallLines.Add(wallLine4);
+                                builderSim.mInteriorNorthWallLines.Add(wallLine);
                             }
                             else
                             {
-                                builderSim.InteriorWallsSouth.RemoveAt(num4);
+                                builderSim.InteriorWallsSouth.RemoveAt(i);
                             }
                         }
                     }
@@ -508,134 +508,134 @@ namespace EVVONEX.PELMEVEL.RTS
                 // Gatehouses are handled in Buildings order. The first gatehouse to claim a cell
                 // owns it, and later ones see it in mGatehousePoints.
                 RTSWallBuilder.mGatehousePoints.Clear();
-                foreach (RTSBuilderObject building3 in builderSim.Buildings)
+                foreach (RTSBuilderObject building in builderSim.Buildings)
                 {
-                    if (!building3.ProtoUnit.Tags[ProtoUnitTag.GateHouse])
+                    if (!building.ProtoUnit.Tags[ProtoUnitTag.GateHouse])
                     {
                         continue;
                     }
-                    Vec2i16 vec2i = building3.Position.ToVec2i16();
+                    Vec2i16 position = building.Position.ToVec2i16();
                     // Bits 0x1, 0x2, 0x4 and 0x8 mark quadrants of the gatehouse box where this
                     // gatehouse replaced wall cells and no earlier gatehouse had a claim. The
                     // quadrants are split by the building's centre point, with y above or below
                     // and x above or below.
-                    building3.GatehouseCorners = 0;
-                    FVector2 centerPoint = building3.CenterPoint;
-                    bool flag = false;
-                    bool flag2 = false;
-                    bool flag3 = false;
-                    bool flag4 = false;
+                    building.GatehouseCorners = 0;
+                    FVector2 centerPoint = building.CenterPoint;
+                    bool claimedCorner1 = false;
+                    bool claimedCorner4 = false;
+                    bool claimedCorner2 = false;
+                    bool claimedCorner8 = false;
                     // The box runs from the position to position + 8 on both axes, one full plot
                     // pitch, so it takes in the gap cells on all sides.
-                    foreach (GridCellPosition item4 in map.CellsInBox(vec2i, vec2i + RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing))
+                    foreach (GridCellPosition cell in map.CellsInBox(position, position + RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing))
                     {
-                        int index = item4.Index;
+                        int index = cell.Index;
                         if (RTSWallBuilder.mGatehousePoints.Contains(index))
                         {
                             // A cell exactly on the centre line counts as the lower half. This
                             // test and the one below must use the same split, or corner bits and
                             // the claimed quadrants will not line up.
-                            bool num5 = item4.Coords.y > centerPoint.y;
-                            bool num6 = item4.Coords.x > centerPoint.x;
-                            if (num5)
+                            bool aboveY = cell.Coords.y > centerPoint.y;
+                            bool aboveX = cell.Coords.x > centerPoint.x;
+                            if (aboveY)
                             {
-                                if (num6)
+                                if (aboveX)
                                 {
-                                    flag = true;
+                                    claimedCorner1 = true;
                                 }
                                 else
                                 {
-                                    flag2 = true;
+                                    claimedCorner4 = true;
                                 }
                             }
-                            else if (num6)
+                            else if (aboveX)
                             {
-                                flag3 = true;
+                                claimedCorner2 = true;
                             }
                             else
                             {
-                                flag4 = true;
+                                claimedCorner8 = true;
                             }
                         }
                     }
                     // Second pass: it takes wall cells out of the box so a gatehouse stands there
                     // instead of a wall piece, and claims every cell in the box whether or not a
                     // wall was there.
-                    foreach (GridCellPosition item5 in map.CellsInBox(vec2i, vec2i + RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing))
+                    foreach (GridCellPosition cell in map.CellsInBox(position, position + RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing))
                     {
-                        int index2 = item5.Index;
-                        bool flag5 = false;
-                        if (RTSWallBuilder.mWallPoints.Contains(index2))
+                        int index = cell.Index;
+                        bool removedWall = false;
+                        if (RTSWallBuilder.mWallPoints.Contains(index))
                         {
-                            RTSWallBuilder.mWallPoints.Remove(index2);
-                            flag5 = true;
+                            RTSWallBuilder.mWallPoints.Remove(index);
+                            removedWall = true;
                         }
-                        RTSWallBuilder.mGatehousePoints.Add(index2);
-                        if (flag5)
+                        RTSWallBuilder.mGatehousePoints.Add(index);
+                        if (removedWall)
                         {
-                            bool num7 = item5.Coords.y > centerPoint.y;
-                            bool num8 = item5.Coords.x > centerPoint.x;
-                            if (num7)
+                            bool aboveY = cell.Coords.y > centerPoint.y;
+                            bool aboveX = cell.Coords.x > centerPoint.x;
+                            if (aboveY)
                             {
-                                if (num8)
+                                if (aboveX)
                                 {
-                                    if (!flag)
+                                    if (!claimedCorner1)
                                     {
                                         // 0x1 means above centre in both x and y. 0x4 means above
                                         // in y only, 0x2 above in x only, and 0x8 neither.
-                                        building3.GatehouseCorners |= 0x1;
+                                        building.GatehouseCorners |= 0x1;
                                     }
                                 }
-                                else if (!flag2)
+                                else if (!claimedCorner4)
                                 {
-                                    building3.GatehouseCorners |= 0x4;
+                                    building.GatehouseCorners |= 0x4;
                                 }
                             }
-                            else if (num8)
+                            else if (aboveX)
                             {
-                                if (!flag3)
+                                if (!claimedCorner2)
                                 {
-                                    building3.GatehouseCorners |= 0x2;
+                                    building.GatehouseCorners |= 0x2;
                                 }
                             }
-                            else if (!flag4)
+                            else if (!claimedCorner8)
                             {
-                                building3.GatehouseCorners |= 0x8;
+                                building.GatehouseCorners |= 0x8;
                             }
                         }
                     }
                     // Runs after the corner bits are set, so pathing blockage takes in the final
                     // opening shape.
-                    builderSim.Grid.UpdateBuildingObstruction(building3);
+                    builderSim.Grid.UpdateBuildingObstruction(building);
                 }
             }
             // Matches existing wall pieces against the wanted cells. A match is taken out of the
             // set so it is not built again. A piece with no match is unregistered. Outer cells are
             // checked before inner ones.
             RTSWallBuilder.mBuildingsToRemove.Clear();
-            foreach (RTSBuilderObject building4 in builderSim.Buildings)
+            foreach (RTSBuilderObject building in builderSim.Buildings)
             {
-                if (!building4.IsWall)
+                if (!building.IsWall)
                 {
                     continue;
                 }
-                int cellIndex3 = map.GetCellIndex(building4.Position);
-                if (RTSWallBuilder.mWallPoints.Contains(cellIndex3))
+                int cellIndex = map.GetCellIndex(building.Position);
+                if (RTSWallBuilder.mWallPoints.Contains(cellIndex))
                 {
-                    RTSWallBuilder.mWallPoints.Remove(cellIndex3);
+                    RTSWallBuilder.mWallPoints.Remove(cellIndex);
                 }
-                else if (RTSWallBuilder.mInteriorWallPoints.Contains(cellIndex3))
+                else if (RTSWallBuilder.mInteriorWallPoints.Contains(cellIndex))
                 {
-                    RTSWallBuilder.mInteriorWallPoints.Remove(cellIndex3);
+                    RTSWallBuilder.mInteriorWallPoints.Remove(cellIndex);
                 }
                 else
                 {
-                    RTSWallBuilder.mBuildingsToRemove.Add(building4);
+                    RTSWallBuilder.mBuildingsToRemove.Add(building);
                 }
             }
-            foreach (RTSBuilderObject item6 in RTSWallBuilder.mBuildingsToRemove)
+            foreach (RTSBuilderObject wall in RTSWallBuilder.mBuildingsToRemove)
             {
-                builderSim.UnregisterBuilding(item6);
+                builderSim.UnregisterBuilding(wall);
             }
             RTSWallBuilder.mBuildingsToRemove.Clear();
             if (associatedWall != -1)
@@ -644,29 +644,29 @@ namespace EVVONEX.PELMEVEL.RTS
                 ProtoBuilding protoBuilding = instance.GetAssociatedProtoBuilding();
                 if (protoBuilding != null)
                 {
-                    ProtoBuilding protoBuilding2 = protoBuilding.InteriorWallProto.Proto as ProtoBuilding;
+                    ProtoBuilding interiorWallBuilding = protoBuilding.InteriorWallProto.Proto as ProtoBuilding;
                     // Every remaining outer cell gets a new piece from the associated wall card.
                     // The result is used without a null check, unlike the interior placement
                     // below.
-                    foreach (int mWallPoint in RTSWallBuilder.mWallPoints)
+                    foreach (int wallPoint in RTSWallBuilder.mWallPoints)
                     {
-                        map.ConvertGridIndexToGridCoords(mWallPoint, out Vec2i16 gridCoords);
-                        RTSBuilderObject rTSBuilderObject = builderSim.FillBuilding(instance.CardReference, new FVector2(gridCoords.x, gridCoords.y));
-                        rTSBuilderObject.AssociatedCardIdx = instance.mInventoryIdx;
+                        map.ConvertGridIndexToGridCoords(wallPoint, out Vec2i16 wallCoords);
+                        RTSBuilderObject wall = builderSim.FillBuilding(instance.CardReference, new FVector2(wallCoords.x, wallCoords.y));
+                        wall.AssociatedCardIdx = instance.mInventoryIdx;
                     }
                     // Inner walls are placed only when the wall's building defines an interior
                     // wall building. They are tied to no inventory card, so AssociatedCardIdx is
                     // -1.
-                    if (protoBuilding2 != null)
+                    if (interiorWallBuilding != null)
                     {
-                        RuntimeCardReference runtimeCardReference = new RuntimeCardReference(protoBuilding2.AssociatedProtoCard, 1, 1);
-                        foreach (int mInteriorWallPoint in RTSWallBuilder.mInteriorWallPoints)
+                        RuntimeCardReference runtimeCardReference = new RuntimeCardReference(interiorWallBuilding.AssociatedProtoCard, 1, 1);
+                        foreach (int interiorWallPoint in RTSWallBuilder.mInteriorWallPoints)
                         {
-                            map.ConvertGridIndexToGridCoords(mInteriorWallPoint, out Vec2i16 gridCoords2);
-                            RTSBuilderObject rTSBuilderObject2 = builderSim.FillBuilding(runtimeCardReference, new FVector2(gridCoords2.x, gridCoords2.y));
-                            if (rTSBuilderObject2 != null)
+                            map.ConvertGridIndexToGridCoords(interiorWallPoint, out Vec2i16 wallCoords);
+                            RTSBuilderObject interiorWall = builderSim.FillBuilding(runtimeCardReference, new FVector2(wallCoords.x, wallCoords.y));
+                            if (interiorWall != null)
                             {
-                                rTSBuilderObject2.AssociatedCardIdx = -1;
+                                interiorWall.AssociatedCardIdx = -1;
                             }
                         }
                     }
@@ -723,23 +723,23 @@ namespace EVVONEX.PELMEVEL.RTS
             {
                 while (enumerator.MoveNext())
                 {
-                    int current = enumerator.Current;
-                    Vec2i16 v = ProtoExpansionPriceTier.IdToCoordinate(current, battleSim.Grid);
-                    RTSWallBuilder.mClearedExpansionPos.Add(v);
-                    v /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
-                    int cellIndex = v.x + v.y * RTSWallBuilder.mClearMapWidth;
-                    RTSWallBuilder.mClearMap.Set(cellIndex, true);
+                    int expansionId = enumerator.Current;
+                    Vec2i16 expansionPos = ProtoExpansionPriceTier.IdToCoordinate(expansionId, battleSim.Grid);
+                    RTSWallBuilder.mClearedExpansionPos.Add(expansionPos);
+                    expansionPos /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
+                    int plotIndex = expansionPos.x + expansionPos.y * RTSWallBuilder.mClearMapWidth;
+                    RTSWallBuilder.mClearMap.Set(plotIndex, true);
                 }
             }
-            using (List<Vec2i16>.Enumerator enumerator2 = EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.ProtoGlobals.StartingCityExpansions.GetEnumerator())
+            using (List<Vec2i16>.Enumerator enumerator = EVVONEX.PELMEVEL.RTS.ProtoData.RTSData.ProtoGlobals.StartingCityExpansions.GetEnumerator())
             {
-                while (enumerator2.MoveNext())
+                while (enumerator.MoveNext())
                 {
-                    Vec2i16 item = enumerator2.Current;
-                    RTSWallBuilder.mClearedExpansionPos.Add(item);
-                    item /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
-                    int cellIndex2 = item.x + item.y * RTSWallBuilder.mClearMapWidth;
-                    RTSWallBuilder.mClearMap.Set(cellIndex2, true);
+                    Vec2i16 expansionPos = enumerator.Current;
+                    RTSWallBuilder.mClearedExpansionPos.Add(expansionPos);
+                    expansionPos /= (short)(RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing);
+                    int plotIndex = expansionPos.x + expansionPos.y * RTSWallBuilder.mClearMapWidth;
+                    RTSWallBuilder.mClearMap.Set(plotIndex, true);
                 }
             }
             // Interior wall lines are not passed in here. They are expanded after the gatehouse
@@ -754,77 +754,77 @@ namespace EVVONEX.PELMEVEL.RTS
                 {
                     continue;
                 }
-                Vec2i16 vec2i = unit.Position.ToVec2i16();
+                Vec2i16 position = unit.Position.ToVec2i16();
                 FVector2 centerPoint = unit.CenterPoint;
                 unit.GatehouseCorners = 0;
-                bool flag = false;
-                bool flag2 = false;
-                bool flag3 = false;
-                bool flag4 = false;
-                foreach (GridCellPosition item2 in map.CellsInBox(vec2i, vec2i + RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing))
+                bool claimedCorner1 = false;
+                bool claimedCorner4 = false;
+                bool claimedCorner2 = false;
+                bool claimedCorner8 = false;
+                foreach (GridCellPosition cell in map.CellsInBox(position, position + RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing))
                 {
-                    int index = item2.Index;
+                    int index = cell.Index;
                     if (RTSWallBuilder.mGatehousePoints.Contains(index))
                     {
-                        bool num = item2.Coords.y > centerPoint.y;
-                        bool num2 = item2.Coords.x > centerPoint.x;
-                        if (num)
+                        bool aboveY = cell.Coords.y > centerPoint.y;
+                        bool aboveX = cell.Coords.x > centerPoint.x;
+                        if (aboveY)
                         {
-                            if (num2)
+                            if (aboveX)
                             {
-                                flag = true;
+                                claimedCorner1 = true;
                             }
                             else
                             {
-                                flag2 = true;
+                                claimedCorner4 = true;
                             }
                         }
-                        else if (num2)
+                        else if (aboveX)
                         {
-                            flag3 = true;
+                            claimedCorner2 = true;
                         }
                         else
                         {
-                            flag4 = true;
+                            claimedCorner8 = true;
                         }
                     }
                 }
-                foreach (GridCellPosition item3 in map.CellsInBox(vec2i, vec2i + RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing))
+                foreach (GridCellPosition cell in map.CellsInBox(position, position + RTSWallBuilder.ExpansionSpacing + RTSWallBuilder.WallSpacing))
                 {
-                    int index2 = item3.Index;
-                    bool flag5 = false;
-                    if (RTSWallBuilder.mWallPoints.Contains(index2))
+                    int index = cell.Index;
+                    bool removedWall = false;
+                    if (RTSWallBuilder.mWallPoints.Contains(index))
                     {
-                        RTSWallBuilder.mWallPoints.Remove(index2);
-                        flag5 = true;
+                        RTSWallBuilder.mWallPoints.Remove(index);
+                        removedWall = true;
                     }
-                    RTSWallBuilder.mGatehousePoints.Add(index2);
-                    if (flag5)
+                    RTSWallBuilder.mGatehousePoints.Add(index);
+                    if (removedWall)
                     {
-                        bool num3 = item3.Coords.y > centerPoint.y;
-                        bool num4 = item3.Coords.x > centerPoint.x;
-                        if (num3)
+                        bool aboveY = cell.Coords.y > centerPoint.y;
+                        bool aboveX = cell.Coords.x > centerPoint.x;
+                        if (aboveY)
                         {
-                            if (num4)
+                            if (aboveX)
                             {
-                                if (!flag)
+                                if (!claimedCorner1)
                                 {
                                     unit.GatehouseCorners |= 0x1;
                                 }
                             }
-                            else if (!flag2)
+                            else if (!claimedCorner4)
                             {
                                 unit.GatehouseCorners |= 0x4;
                             }
                         }
-                        else if (num4)
+                        else if (aboveX)
                         {
-                            if (!flag3)
+                            if (!claimedCorner2)
                             {
                                 unit.GatehouseCorners |= 0x2;
                             }
                         }
-                        else if (!flag4)
+                        else if (!claimedCorner8)
                         {
                             unit.GatehouseCorners |= 0x8;
                         }
@@ -836,39 +836,39 @@ namespace EVVONEX.PELMEVEL.RTS
             // freed by a gatehouse is therefore no longer in mWallPoints and can take an inner
             // wall. Duplicates are skipped with a linear List.Contains.
             interiorWallCellIndices.Clear();
-            RTSBuilderSim.WallLine[] array = interiorNorthWallLines;
-            foreach (RTSBuilderSim.WallLine wallLine in array)
+            RTSBuilderSim.WallLine[] wallLines = interiorNorthWallLines;
+            foreach (RTSBuilderSim.WallLine wallLine in wallLines)
             {
                 Vec2i16 start = wallLine.start;
                 while (start.x < wallLine.end.x)
                 {
-                    int num5 = map.ConvertGridCoordsToGridIndex(start);
-                    if (!RTSWallBuilder.mWallPoints.Contains(num5) && !interiorWallCellIndices.Contains(num5))
+                    int cellIndex = map.ConvertGridCoordsToGridIndex(start);
+                    if (!RTSWallBuilder.mWallPoints.Contains(cellIndex) && !interiorWallCellIndices.Contains(cellIndex))
                     {
-                        interiorWallCellIndices.Add(num5);
+                        interiorWallCellIndices.Add(cellIndex);
                     }
                     start.x += RTSWallBuilder.WallSpacing;
                 }
             }
-            array = interiorEastWallLines;
-            foreach (RTSBuilderSim.WallLine wallLine2 in array)
+            wallLines = interiorEastWallLines;
+            foreach (RTSBuilderSim.WallLine wallLine in wallLines)
             {
-                Vec2i16 start = wallLine2.start;
-                while (start.y < wallLine2.end.y)
+                Vec2i16 start = wallLine.start;
+                while (start.y < wallLine.end.y)
                 {
-                    int num6 = map.ConvertGridCoordsToGridIndex(start);
-                    if (!RTSWallBuilder.mWallPoints.Contains(num6) && !interiorWallCellIndices.Contains(num6))
+                    int cellIndex = map.ConvertGridCoordsToGridIndex(start);
+                    if (!RTSWallBuilder.mWallPoints.Contains(cellIndex) && !interiorWallCellIndices.Contains(cellIndex))
                     {
-                        interiorWallCellIndices.Add(num6);
+                        interiorWallCellIndices.Add(cellIndex);
                     }
                     start.y += RTSWallBuilder.WallSpacing;
                 }
             }
             // Copied from a HashSet, so the order of wall cells is not guaranteed.
             wallCellIndices.Clear();
-            foreach (int mWallPoint in RTSWallBuilder.mWallPoints)
+            foreach (int wallPoint in RTSWallBuilder.mWallPoints)
             {
-                wallCellIndices.Add(mWallPoint);
+                wallCellIndices.Add(wallPoint);
             }
             RTSWallBuilder.UpdateWallsCleanup();
         }
