@@ -25,15 +25,15 @@ public static class SerializationExtensions {
     /// same name, so data must be read back through the matching Stream or byte[] reader.
     /// </summary>
     public static int Write7BitEncodedInt32(this Stream s, int value) {
-        bool flag = true;
+        bool more = true;
         int result = 0;
-        while (flag) {
+        while (more) {
             byte b = (byte)(value & 127);
             value >>= 7;
             // Stop only once the remaining bits are pure sign (0 or -1) and bit 6 of this byte
             // already shows that sign. Otherwise the reader would extend the wrong sign.
             if ((value == 0 && (b & 64) == 0) || (value == -1 && (b & 64) == 64)) {
-                flag = false;
+                more = false;
             } else {
                 b |= 128;
             }
@@ -48,13 +48,13 @@ public static class SerializationExtensions {
     /// count, at most 5, so the caller can advance its offset. The buffer must have room for it.
     /// </summary>
     public static int Write7BitEncodedInt32(this byte[] buffer, int value, int offset = 0) {
-        bool flag = true;
+        bool more = true;
         int result = 0;
-        while (flag) {
+        while (more) {
             byte b = (byte)(value & 127);
             value >>= 7;
             if ((value == 0 && (b & 64) == 0) || (value == -1 && (b & 64) == 64)) {
-                flag = false;
+                more = false;
             } else {
                 b |= 128;
             }
@@ -67,13 +67,13 @@ public static class SerializationExtensions {
     /// 64-bit form of the signed, sign-extended layout. Takes up to 10 bytes.
     /// </summary>
     public static int Write7BitEncodedInt64(this Stream s, long value) {
-        bool flag = true;
+        bool more = true;
         int result = 0;
-        while (flag) {
+        while (more) {
             byte b = (byte)(value & 127L);
             value >>= 7;
             if ((value == 0L && (b & 64) == 0) || (value == -1L && (b & 64) == 64)) {
-                flag = false;
+                more = false;
             } else {
                 b |= 128;
             }
@@ -84,13 +84,13 @@ public static class SerializationExtensions {
     }
 
     public static int Write7BitEncodedInt64(this byte[] buffer, long value, int offset = 0) {
-        bool flag = true;
+        bool more = true;
         int result = 0;
-        while (flag) {
+        while (more) {
             byte b = (byte)(value & 127L);
             value >>= 7;
             if ((value == 0L && (b & 64) == 0) || (value == -1L && (b & 64) == 64)) {
-                flag = false;
+                more = false;
             } else {
                 b |= 128;
             }
@@ -103,15 +103,15 @@ public static class SerializationExtensions {
     /// Plain unsigned layout with no sign bit. Zero still writes one byte.
     /// </summary>
     public static int Write7BitEncodedUInt32(this Stream s, uint value) {
-        bool flag = true;
+        bool more = true;
         int result = 0;
-        while (flag) {
+        while (more) {
             byte b = (byte)(value & 127u);
             value >>= 7;
             if (value != 0u) {
                 b |= 128;
             } else {
-                flag = false;
+                more = false;
             }
             s.WriteByte(b);
             result++;
@@ -120,15 +120,15 @@ public static class SerializationExtensions {
     }
 
     public static int Write7BitEncodedUInt64(this Stream s, ulong value) {
-        bool flag = true;
+        bool more = true;
         int result = 0;
-        while (flag) {
+        while (more) {
             byte b = (byte)(value & 127uL);
             value >>= 7;
             if (value != 0uL) {
                 b |= 128;
             } else {
-                flag = false;
+                more = false;
             }
             s.WriteByte(b);
             result++;
@@ -137,12 +137,12 @@ public static class SerializationExtensions {
     }
 
     public static int Read7BitEncodedInt32(this Stream s) {
-        int num = 0;
-        int num2 = 0;
+        int value = 0;
+        int shift = 0;
         while (true) {
             // Five 7-bit groups already cover 32 bits, so a sixth continuation byte is malformed
             // input.
-            if (num2 >= 32) {
+            if (shift >= 32) {
                 BFDebug.Assert("invalid 7bit int32");
             }
             int r = s.ReadByte();
@@ -150,18 +150,18 @@ public static class SerializationExtensions {
                 throw new EndOfStreamException();
             }
             byte b = (byte)r;
-            num |= (b & 127) << num2;
-            num2 += 7;
+            value |= (b & 127) << shift;
+            shift += 7;
             if ((b & 128) == 0) {
                 // Sign-extend from bit 6 of the last byte. Once 35 bits have been read, the shift
                 // has already filled every bit, so no extension is needed.
-                if (num2 < 32 && (b & 64) == 64) {
-                    num |= -(1 << num2);
+                if (shift < 32 && (b & 64) == 64) {
+                    value |= -(1 << shift);
                 }
                 break;
             }
         }
-        return num;
+        return value;
     }
 
     /// <summary>
@@ -169,28 +169,28 @@ public static class SerializationExtensions {
     /// not report how many bytes it used.
     /// </summary>
     public static int Read7BitEncodedInt32(this byte[] buffer, int offset = 0) {
-        int num = 0;
-        int num2 = 0;
-        int num3 = 0;
+        int value = 0;
+        int shift = 0;
+        int bytesRead = 0;
         while (true) {
-            byte b = buffer[offset + num3++];
-            num |= (b & 127) << num2;
-            num2 += 7;
+            byte b = buffer[offset + bytesRead++];
+            value |= (b & 127) << shift;
+            shift += 7;
             if ((b & 128) == 0) {
-                if (num2 < 32 && (b & 64) == 64) {
-                    num |= -(1 << num2);
+                if (shift < 32 && (b & 64) == 64) {
+                    value |= -(1 << shift);
                 }
                 break;
             }
         }
-        return num;
+        return value;
     }
 
     public static long Read7BitEncodedInt64(this Stream s) {
-        long num = 0L;
-        int num2 = 0;
+        long value = 0L;
+        int shift = 0;
         while (true) {
-            if (num2 >= 64) {
+            if (shift >= 64) {
                 BFDebug.Assert("invalid 7bit int64");
             }
             int r = s.ReadByte();
@@ -198,41 +198,41 @@ public static class SerializationExtensions {
                 throw new EndOfStreamException();
             }
             byte b = (byte)r;
-            num |= (b & 127L) << num2;
-            num2 += 7;
+            value |= (b & 127L) << shift;
+            shift += 7;
             if ((b & 128) == 0) {
-                if (num2 < 64 && (b & 64) == 64) {
-                    num |= -(1L << num2);
+                if (shift < 64 && (b & 64) == 64) {
+                    value |= -(1L << shift);
                 }
                 break;
             }
         }
-        return num;
+        return value;
     }
 
     public static long Read7BitEncodedInt64(this byte[] buffer, int offset = 0) {
-        long num = 0L;
-        int num2 = 0;
-        int num3 = 0;
+        long value = 0L;
+        int shift = 0;
+        int bytesRead = 0;
         while (true) {
-            byte b = buffer[offset + num3++];
-            num |= (b & 127L) << num2;
-            num2 += 7;
+            byte b = buffer[offset + bytesRead++];
+            value |= (b & 127L) << shift;
+            shift += 7;
             if ((b & 128) == 0) {
-                if (num2 < 64 && (b & 64) == 64) {
-                    num |= -(1L << num2);
+                if (shift < 64 && (b & 64) == 64) {
+                    value |= -(1L << shift);
                 }
                 break;
             }
         }
-        return num;
+        return value;
     }
 
     public static uint Read7BitEncodedUInt32(this Stream s) {
-        uint num = 0u;
-        int num2 = 0;
+        uint value = 0u;
+        int shift = 0;
         while (true) {
-            if (num2 >= 32) {
+            if (shift >= 32) {
                 BFDebug.Assert("invalid 7bit uint32");
             }
             int r = s.ReadByte();
@@ -240,20 +240,20 @@ public static class SerializationExtensions {
                 throw new EndOfStreamException();
             }
             byte b = (byte)r;
-            num |= (b & 127u) << num2;
-            num2 += 7;
+            value |= (b & 127u) << shift;
+            shift += 7;
             if ((b & 128) == 0) {
                 break;
             }
         }
-        return num;
+        return value;
     }
 
     public static ulong Read7BitEncodedUInt64(this Stream s) {
-        ulong num = 0uL;
-        int num2 = 0;
+        ulong value = 0uL;
+        int shift = 0;
         while (true) {
-            if (num2 >= 64) {
+            if (shift >= 64) {
                 BFDebug.Assert("invalid 7bit uint64");
             }
             int r = s.ReadByte();
@@ -261,13 +261,13 @@ public static class SerializationExtensions {
                 throw new EndOfStreamException();
             }
             byte b = (byte)r;
-            num |= (b & 127uL) << num2;
-            num2 += 7;
+            value |= (b & 127uL) << shift;
+            shift += 7;
             if ((b & 128) == 0) {
                 break;
             }
         }
-        return num;
+        return value;
     }
 
     /// <summary>
@@ -498,14 +498,14 @@ public static class SerializationExtensions {
     /// list makes a new one. Each element is freshly created through Read&lt;T&gt;.
     /// </summary>
     public static List<T> ReadList<T>(this BinaryReader reader, List<T> list = null) where T : IStreamSerializable, new() {
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         if (list == null) {
-            list = new List<T>(InitialCapacity(reader, num));
+            list = new List<T>(InitialCapacity(reader, count));
         } else {
             list.Clear();
-            list.Capacity = InitialCapacity(reader, num);
+            list.Capacity = InitialCapacity(reader, count);
         }
-        while (list.Count < num) {
+        while (list.Count < count) {
             list.Add(reader.Read<T>(default(T)));
         }
         return list;
@@ -525,14 +525,14 @@ public static class SerializationExtensions {
             BFDebug.Assert("createFunc != null");
             return list;
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         if (list == null) {
-            list = new List<T>(InitialCapacity(reader, num));
+            list = new List<T>(InitialCapacity(reader, count));
         } else {
             list.Clear();
-            list.Capacity = InitialCapacity(reader, num);
+            list.Capacity = InitialCapacity(reader, count);
         }
-        while (list.Count < num) {
+        while (list.Count < count) {
             T item = createFunc(reader);
             // The factory only creates the instance. Load is always called here afterwards, so the
             // factory must not read the item's body itself.
@@ -547,14 +547,14 @@ public static class SerializationExtensions {
     /// For example, 2 stored items with minLength 5 give {a, b, default, default, default}.
     /// </summary>
     public static T[] ReadArray<T>(this BinaryReader reader, int minLength = 0) where T : IStreamSerializable, new() {
-        int num = reader.ReadCount();
-        List<T> items = new List<T>(InitialCapacity(reader, num));
-        while (items.Count < num) {
+        int count = reader.ReadCount();
+        List<T> items = new List<T>(InitialCapacity(reader, count));
+        while (items.Count < count) {
             items.Add(reader.Read<T>(default(T)));
         }
-        T[] array = new T[Math.Max(num, minLength)];
+        T[] array = new T[Math.Max(count, minLength)];
         items.CopyTo(array);
-        int i = num;
+        int i = count;
         while (i < minLength) {
             array[i++] = default(T);
         }
@@ -568,10 +568,10 @@ public static class SerializationExtensions {
         if (list == null) {
             list = new List<string>();
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         list.Clear();
-        list.Capacity = InitialCapacity(reader, num);
-        while (list.Count < num) {
+        list.Capacity = InitialCapacity(reader, count);
+        while (list.Count < count) {
             list.Add(reader.ReadString());
         }
         return list;
@@ -581,10 +581,10 @@ public static class SerializationExtensions {
         if (list == null) {
             list = new List<int>();
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         list.Clear();
-        list.Capacity = InitialCapacity(reader, num);
-        while (list.Count < num) {
+        list.Capacity = InitialCapacity(reader, count);
+        while (list.Count < count) {
             list.Add(reader.ReadInt32());
         }
         return list;
@@ -594,10 +594,10 @@ public static class SerializationExtensions {
         if (list == null) {
             list = new List<long>();
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         list.Clear();
-        list.Capacity = InitialCapacity(reader, num);
-        while (list.Count < num) {
+        list.Capacity = InitialCapacity(reader, count);
+        while (list.Count < count) {
             list.Add(reader.ReadInt64());
         }
         return list;
@@ -607,10 +607,10 @@ public static class SerializationExtensions {
         if (list == null) {
             list = new List<int>();
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         list.Clear();
-        list.Capacity = InitialCapacity(reader, num);
-        while (list.Count < num) {
+        list.Capacity = InitialCapacity(reader, count);
+        while (list.Count < count) {
             list.Add(reader.ReadPositiveInt32());
         }
         return list;
@@ -623,9 +623,9 @@ public static class SerializationExtensions {
         if (set == null) {
             set = new HashSet<int>();
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         set.Clear();
-        while (set.Count < num) {
+        while (set.Count < count) {
             set.Add(reader.ReadInt32());
         }
         return set;
@@ -635,9 +635,9 @@ public static class SerializationExtensions {
         if (set == null) {
             set = new HashSet<ProtoId>();
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         set.Clear();
-        while (set.Count < num) {
+        while (set.Count < count) {
             set.Add(reader.Read<ProtoId>(default(ProtoId)));
         }
         return set;
@@ -647,10 +647,10 @@ public static class SerializationExtensions {
         if (list == null) {
             list = new List<float>();
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         list.Clear();
-        list.Capacity = InitialCapacity(reader, num);
-        while (list.Count < num) {
+        list.Capacity = InitialCapacity(reader, count);
+        while (list.Count < count) {
             list.Add(reader.ReadSingle());
         }
         return list;
@@ -660,10 +660,10 @@ public static class SerializationExtensions {
         if (list == null) {
             list = new List<bool>();
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         list.Clear();
-        list.Capacity = InitialCapacity(reader, num);
-        while (list.Count < num) {
+        list.Capacity = InitialCapacity(reader, count);
+        while (list.Count < count) {
             list.Add(reader.ReadBoolean());
         }
         return list;
@@ -673,10 +673,10 @@ public static class SerializationExtensions {
         if (list == null) {
             list = new List<BitSet>();
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         list.Clear();
-        list.Capacity = InitialCapacity(reader, num);
-        while (list.Count < num) {
+        list.Capacity = InitialCapacity(reader, count);
+        while (list.Count < count) {
             BitSet bitset = new BitSet();
             reader.ReadBitSet(bitset, false);
             list.Add(bitset);
@@ -688,10 +688,10 @@ public static class SerializationExtensions {
         if (list == null) {
             list = new List<string>();
         }
-        int num = reader.ReadCount();
+        int count = reader.ReadCount();
         list.Clear();
-        list.Capacity = InitialCapacity(reader, num);
-        while (list.Count < num) {
+        list.Capacity = InitialCapacity(reader, count);
+        while (list.Count < count) {
             list.Add(reader.ReadId());
         }
         return list;
@@ -722,8 +722,8 @@ public static class SerializationExtensions {
     /// created and loaded.
     /// </summary>
     public static T ReadNullable<T>(this BinaryReader reader, out T item) where T : class, IStreamSerializable, new() {
-        bool flag = reader.ReadBoolean();
-        if (flag) {
+        bool hasValue = reader.ReadBoolean();
+        if (hasValue) {
             item = Activator.CreateInstance<T>();
             item.Load(reader);
         } else {
@@ -733,36 +733,36 @@ public static class SerializationExtensions {
     }
 
     public static uint Read7BitEncodedUInt32(this BinaryReader reader) {
-        uint num = 0u;
-        int num2 = 0;
+        uint value = 0u;
+        int shift = 0;
         byte b;
         do {
             // Malformed input gives more than five continuation bytes for a 32-bit value.
-            if (num2 >= 32) {
+            if (shift >= 32) {
                 BFDebug.Assert("invalid 7bit uint32");
             }
             b = reader.ReadByte();
-            num |= (b & 127u) << num2;
-            num2 += 7;
+            value |= (b & 127u) << shift;
+            shift += 7;
         }
         while ((b & 128) != 0);
-        return num;
+        return value;
     }
 
     public static ulong Read7BitEncodedUInt64(this BinaryReader reader) {
-        ulong num = 0uL;
-        int num2 = 0;
+        ulong value = 0uL;
+        int shift = 0;
         byte b;
         do {
-            if (num2 >= 64) {
+            if (shift >= 64) {
                 BFDebug.Assert("invalid 7bit uint64");
             }
             b = reader.ReadByte();
-            num |= (ulong)((long)(b & 127)) << num2;
-            num2 += 7;
+            value |= (ulong)((long)(b & 127)) << shift;
+            shift += 7;
         }
         while ((b & 128) != 0);
-        return num;
+        return value;
     }
 
     /// <summary>
@@ -849,13 +849,13 @@ public static class SerializationExtensions {
     /// </summary>
     public static bool ReadNullable(this BinaryReader reader, out bool? nullable) {
         nullable = null;
-        bool flag = reader.ReadBoolean();
-        if (!flag) {
+        bool hasValue = reader.ReadBoolean();
+        if (!hasValue) {
             return false;
         }
-        bool flag2 = reader.ReadBoolean();
-        nullable = flag2;
-        return flag2;
+        bool value = reader.ReadBoolean();
+        nullable = value;
+        return value;
     }
     #endregion
 
