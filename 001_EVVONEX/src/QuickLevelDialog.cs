@@ -36,122 +36,122 @@ public class QuickLevelDialog : DialogBase
 	public override void Setup(object state, Action callback)
 	{
 		CardData = state as RTSCardInstanceData;
-		// num is the XP still needed. It goes negative when the chosen cards overshoot, and its
+		// xpNeeded is the XP still needed. It goes negative when the chosen cards overshoot, and its
 		// negative is the excess.
-		int num = CardData.XPToMaxLevel - CardData.Xp;
+		int xpNeeded = CardData.XPToMaxLevel - CardData.Xp;
 		// The allowed excess is PercentOverageAutoLevel percent of the XP needed. For example, 10%
 		// of 400 gives 40.
-		int num2 = (num * (RTSData.ProtoGlobals.PercentOverageAutoLevel / FixedPointNumber.OneHundred)).ToInt();
-		List<RTSCardInstanceData> list = new List<RTSCardInstanceData>();
-		List<int> list2 = new List<int>();
-		List<int> list3 = new List<int>();
-		list = Anvil.BuilderSim.CardManager.GetUnlockedCardsWithTag(ProtoCard.Tags.xp, list);
+		int allowedExcess = (xpNeeded * (RTSData.ProtoGlobals.PercentOverageAutoLevel / FixedPointNumber.OneHundred)).ToInt();
+		List<RTSCardInstanceData> xpCards = new List<RTSCardInstanceData>();
+		List<int> xpValues = new List<int>();
+		List<int> xpValueCounts = new List<int>();
+		xpCards = Anvil.BuilderSim.CardManager.GetUnlockedCardsWithTag(ProtoCard.Tags.xp, xpCards);
 		// Iterates backwards so RemoveAt does not skip elements.
-		for (int num3 = list.Count - 1; num3 >= 0; num3--)
+		for (int i = xpCards.Count - 1; i >= 0; i--)
 		{
-			if (list[num3].Proto.IsStarUpMaterial || list[num3].Proto.mXPValue <= 0)
+			if (xpCards[i].Proto.IsStarUpMaterial || xpCards[i].Proto.mXPValue <= 0)
 			{
-				list.RemoveAt(num3);
+				xpCards.RemoveAt(i);
 			}
 		}
 		// Ascending sort, so equal XP values sit next to each other for the grouping below.
-		list.Sort((RTSCardInstanceData a, RTSCardInstanceData b) => a.Proto.mXPValue.CompareTo(b.Proto.mXPValue));
-		int num4 = 0;
-		// list2 gets the distinct XP values and list3 gets how many cards have each, at the same
-		// index. For example, values 10, 10, 25 give [10, 25] and [2, 1].
-		for (int i = 0; i < list.Count; i++)
+		xpCards.Sort((RTSCardInstanceData a, RTSCardInstanceData b) => a.Proto.mXPValue.CompareTo(b.Proto.mXPValue));
+		int runCount = 0;
+		// xpValues gets the distinct XP values and xpValueCounts gets how many cards have each, at the
+		// same index. For example, values 10, 10, 25 give [10, 25] and [2, 1].
+		for (int i = 0; i < xpCards.Count; i++)
 		{
-			if (list2.Contains(list[i].Proto.mXPValue))
+			if (xpValues.Contains(xpCards[i].Proto.mXPValue))
 			{
-				num4++;
+				runCount++;
 				continue;
 			}
-			if (num4 != 0)
+			if (runCount != 0)
 			{
-				list3.Add(num4);
+				xpValueCounts.Add(runCount);
 			}
-			list2.Add(list[i].Proto.mXPValue);
-			num4 = 1;
+			xpValues.Add(xpCards[i].Proto.mXPValue);
+			runCount = 1;
 		}
 		// The count for the last run is added after the loop ends.
-		if (list3.Count < list2.Count)
+		if (xpValueCounts.Count < xpValues.Count)
 		{
-			list3.Add(num4);
+			xpValueCounts.Add(runCount);
 		}
 		Dictionary<int, int> xpToUse = new Dictionary<int, int>();
 		// Greedy pass that keeps taking the largest card that still fits. With a need of 35 and
 		// cards 10, 10, 25, it takes 25 and then 10, ending at 0.
-		while (SelectLargestXPIndexUnderAmount(list2, list3, ref num, ref xpToUse) != -1)
+		while (SelectLargestXPIndexUnderAmount(xpValues, xpValueCounts, ref xpNeeded, ref xpToUse) != -1)
 		{
 		}
-		if (num > 0)
+		if (xpNeeded > 0)
 		{
 			// Any remainder is covered by adding the smallest card that exceeds it, which may
 			// overshoot.
-			while (SelectSmallestXPIndexOverAmount(list2, list3, ref num, ref xpToUse) != -1)
+			while (SelectSmallestXPIndexOverAmount(xpValues, xpValueCounts, ref xpNeeded, ref xpToUse) != -1)
 			{
 			}
 		}
 		// Whenever the result still falls short or wastes more than the allowance, a single
 		// smallest card covering the whole need is tried.
-		if (num > 0 || num * -1 > num2)
+		if (xpNeeded > 0 || xpNeeded * -1 > allowedExcess)
 		{
-			if (num * -1 > num2)
+			if (xpNeeded * -1 > allowedExcess)
 			{
 				_overTolerance = true;
 			}
 			int AmountNeeded = CardData.XPToMaxLevel - CardData.GetCurrentXP();
-			Dictionary<int, int> xpToUse2 = new Dictionary<int, int>();
-			if (SelectSmallestXPIndexOverAmount(list2, list3, ref AmountNeeded, ref xpToUse2) != -1)
+			Dictionary<int, int> singleCardXpToUse = new Dictionary<int, int>();
+			if (SelectSmallestXPIndexOverAmount(xpValues, xpValueCounts, ref AmountNeeded, ref singleCardXpToUse) != -1)
 			{
 				// Even when over the allowance, that single card is used if it wastes less than
 				// the greedy result.
-				if (AmountNeeded * -1 > num2)
+				if (AmountNeeded * -1 > allowedExcess)
 				{
-					if (AmountNeeded * -1 < num * -1)
+					if (AmountNeeded * -1 < xpNeeded * -1)
 					{
-						xpToUse = xpToUse2;
-						num = AmountNeeded;
+						xpToUse = singleCardXpToUse;
+						xpNeeded = AmountNeeded;
 					}
 				}
 				else
 				{
 					_overTolerance = false;
-					xpToUse = xpToUse2;
-					num = AmountNeeded;
+					xpToUse = singleCardXpToUse;
+					xpNeeded = AmountNeeded;
 				}
 			}
 		}
 		// Turns the chosen count per XP value into concrete inventory indices, taking the
 		// lower-valued cards first in sorted order.
-		for (int j = 0; j < list.Count; j++)
+		for (int j = 0; j < xpCards.Count; j++)
 		{
-			if (xpToUse.ContainsKey(list[j].Proto.mXPValue))
+			if (xpToUse.ContainsKey(xpCards[j].Proto.mXPValue))
 			{
-				_listToConsume.Add(list[j].mInventoryIdx);
-				xpToUse[list[j].Proto.mXPValue]--;
-				if (xpToUse[list[j].Proto.mXPValue] == 0)
+				_listToConsume.Add(xpCards[j].mInventoryIdx);
+				xpToUse[xpCards[j].Proto.mXPValue]--;
+				if (xpToUse[xpCards[j].Proto.mXPValue] == 0)
 				{
-					xpToUse.Remove(list[j].Proto.mXPValue);
+					xpToUse.Remove(xpCards[j].Proto.mXPValue);
 				}
 			}
 		}
 		// A shortfall shows only the XP actually gained, and an excess shows the XP needed to max.
-		int amount = ((num > 0) ? (CardData.XPToMaxLevel - num - CardData.Xp) : (CardData.XPToMaxLevel - CardData.Xp));
+		int amount = ((xpNeeded > 0) ? (CardData.XPToMaxLevel - xpNeeded - CardData.Xp) : (CardData.XPToMaxLevel - CardData.Xp));
 		XPGainedText.text = $"+{amount} XP";
-		XPExcessText.text = ((num >= 0) ? string.Empty : $"{-1 * num} Excess");
+		XPExcessText.text = ((xpNeeded >= 0) ? string.Empty : $"{-1 * xpNeeded} Excess");
 		Name.text = CardData.ProtoUX.FriendlyName;
 		FuseCardCommand fuseCardCommand = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, isStarUp: false);
 		Cost[] costs = fuseCardCommand.GetCosts(Anvil.BuilderSim);
 		if (costs != null && costs.Length > 0)
 		{
-			BuilderResourceCost obj = costs[0] as BuilderResourceCost;
-			CostToImprove.Setup(obj.Resource, obj.Amount);
+			BuilderResourceCost resourceCost = costs[0] as BuilderResourceCost;
+			CostToImprove.Setup(resourceCost.Resource, resourceCost.Amount);
 		}
 		// The preview shows the card at the sublevel it would reach after gaining this XP.
-		RuntimeCardReference r = new RuntimeCardReference(CardData.Proto.Id, CardData.Stars, RTSCardInstanceData.GetSublevel((CardData.GetAssociatedProto() as IProtoAssociatedWithCard).XPCurve, CardData.Xp + amount));
-		CardToImprove.SetupForInfo(r.CardProto, r);
-		_wastedXP = num;
+		RuntimeCardReference preview = new RuntimeCardReference(CardData.Proto.Id, CardData.Stars, RTSCardInstanceData.GetSublevel((CardData.GetAssociatedProto() as IProtoAssociatedWithCard).XPCurve, CardData.Xp + amount));
+		CardToImprove.SetupForInfo(preview.CardProto, preview);
+		_wastedXP = xpNeeded;
 		base.Setup(state, callback);
 	}
 
@@ -189,10 +189,10 @@ public class QuickLevelDialog : DialogBase
 						callback = delegate
 						{
 							OnExitButtonClicked();
-							CardCollectionDialog topDialog2 = UIManager.Instance.GetTopDialog<CardCollectionDialog>();
-							if (topDialog2 != null)
+							CardCollectionDialog topDialog = UIManager.Instance.GetTopDialog<CardCollectionDialog>();
+							if (topDialog != null)
 							{
-								topDialog2.SetupCardInfo(CardData);
+								topDialog.SetupCardInfo(CardData);
 							}
 						}
 					}, null);
@@ -204,33 +204,33 @@ public class QuickLevelDialog : DialogBase
 				// first.
 				UIManager.Instance.ShowMessageBox(MessageBox.ButtonState.CheckAndX, "Are you sure?", $"Doing this is going to waste {-1 * _wastedXP} XP, Continue?", "Yes", "Cancel", delegate
 				{
-					FuseCardCommand command2 = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, isStarUp: false);
-					List<string> failureReasons2 = new List<string>();
-					if (command2.CanExecute(Anvil.BuilderSim, failureReasons2))
+					FuseCardCommand command = new FuseCardCommand(CardData.mInventoryIdx, _listToConsume, isStarUp: false);
+					List<string> failureReasons = new List<string>();
+					if (command.CanExecute(Anvil.BuilderSim, failureReasons))
 					{
 						OnExitButtonClicked();
-						Anvil.UxManager.ProcessBuilderCommand(command2, null, null);
-						CardCollectionDialog topDialog3 = UIManager.Instance.GetTopDialog<CardCollectionDialog>();
-						if (topDialog3 != null)
+						Anvil.UxManager.ProcessBuilderCommand(command, null, null);
+						CardCollectionDialog topDialog = UIManager.Instance.GetTopDialog<CardCollectionDialog>();
+						if (topDialog != null)
 						{
-							topDialog3.SetupCardInfo(CardData);
+							topDialog.SetupCardInfo(CardData);
 						}
 					}
-					else if (command2.RequirementsMet(Anvil.BuilderSim, null))
+					else if (command.RequirementsMet(Anvil.BuilderSim, null))
 					{
 						UIManager.Instance.PushDialog<GemUseDialog>(new GemUseDialog.SetupData
 						{
 							type = GemUseDialog.GemUseCases.NeedResources,
-							CommandToExecute = command2,
+							CommandToExecute = command,
 							GetResourceFirst = true,
 							ResourceType = RTSResource.cMaxResources,
 							callback = delegate
 							{
 								OnExitButtonClicked();
-								CardCollectionDialog topDialog4 = UIManager.Instance.GetTopDialog<CardCollectionDialog>();
-								if (topDialog4 != null)
+								CardCollectionDialog topDialog = UIManager.Instance.GetTopDialog<CardCollectionDialog>();
+								if (topDialog != null)
 								{
-									topDialog4.SetupCardInfo(CardData);
+									topDialog.SetupCardInfo(CardData);
 								}
 							}
 						}, null);
@@ -279,20 +279,20 @@ public class QuickLevelDialog : DialogBase
 	/// </summary>
 	public int SelectLargestXPIndexUnderAmount(List<int> Amounts, List<int> Counts, ref int AmountNeeded, ref Dictionary<int, int> xpToUse)
 	{
-		for (int num = Amounts.Count - 1; num >= 0; num--)
+		for (int i = Amounts.Count - 1; i >= 0; i--)
 		{
-			if (Amounts[num] <= AmountNeeded && (!xpToUse.ContainsKey(Amounts[num]) || Counts[num] - xpToUse[Amounts[num]] > 0))
+			if (Amounts[i] <= AmountNeeded && (!xpToUse.ContainsKey(Amounts[i]) || Counts[i] - xpToUse[Amounts[i]] > 0))
 			{
-				if (xpToUse.ContainsKey(Amounts[num]))
+				if (xpToUse.ContainsKey(Amounts[i]))
 				{
-					xpToUse[Amounts[num]]++;
+					xpToUse[Amounts[i]]++;
 				}
 				else
 				{
-					xpToUse.Add(Amounts[num], 1);
+					xpToUse.Add(Amounts[i], 1);
 				}
-				AmountNeeded -= Amounts[num];
-				return num;
+				AmountNeeded -= Amounts[i];
+				return i;
 			}
 		}
 		return -1;
