@@ -178,29 +178,29 @@ public class CardImprove : MonoBehaviour
 	/// </summary>
 	private bool LastCardWarningCheck(bool isFusion, bool useGems = false)
 	{
-		Dictionary<ProtoId, int> dictionary = new Dictionary<ProtoId, int>();
+		Dictionary<ProtoId, int> pickCounts = new Dictionary<ProtoId, int>();
 		for (int i = 0; i < _selectedCards.Count; i++)
 		{
 			if (_selectedCards[i] != -1)
 			{
 				RTSCardInstanceData instance = Anvil.BuilderSim.CardManager.GetInstance(_selectedCards[i]);
-				if (dictionary.ContainsKey(instance.Proto.Id))
+				if (pickCounts.ContainsKey(instance.Proto.Id))
 				{
-					dictionary.Increment(instance.Proto.Id, 1);
+					pickCounts.Increment(instance.Proto.Id, 1);
 				}
 				else
 				{
-					dictionary.Add(instance.Proto.Id, 1);
+					pickCounts.Add(instance.Proto.Id, 1);
 				}
 			}
 		}
-		using (Dictionary<ProtoId, int>.Enumerator enumerator = dictionary.GetEnumerator())
+		using (Dictionary<ProtoId, int>.Enumerator enumerator = pickCounts.GetEnumerator())
 		{
 			while (enumerator.MoveNext())
 			{
 				// Count is read from the card manager before fusing, so count minus picks above 0
 				// means at least one copy stays.
-				if (Anvil.BuilderSim.CardManager.GetCountOfCardsOfProtoId(enumerator.Current.Key) != 1 && Anvil.BuilderSim.CardManager.GetCountOfCardsOfProtoId(enumerator.Current.Key) - dictionary[enumerator.Current.Key] > 0)
+				if (Anvil.BuilderSim.CardManager.GetCountOfCardsOfProtoId(enumerator.Current.Key) != 1 && Anvil.BuilderSim.CardManager.GetCountOfCardsOfProtoId(enumerator.Current.Key) - pickCounts[enumerator.Current.Key] > 0)
 				{
 					continue;
 				}
@@ -272,13 +272,13 @@ public class CardImprove : MonoBehaviour
 		// amount held. Confirming runs the last-card check again in gem mode.
 		if (error.Contains("gold") || error.Contains("wood"))
 		{
-			BuilderResourceCost builderResourceCost2 = (BuilderResourceCost)fuseCardCommand.GetCosts(Anvil.BuilderSim)[0];
+			BuilderResourceCost builderResourceCost = (BuilderResourceCost)fuseCardCommand.GetCosts(Anvil.BuilderSim)[0];
 			fuseCardCommand.UseGems = true;
 			UIManager.Instance.PushDialog<GemUseDialog>(new GemUseDialog.SetupData
 			{
 				type = GemUseDialog.GemUseCases.NeedResources,
-				ResourceType = builderResourceCost2.Resource,
-				ResourcesNeeded = builderResourceCost2.Amount - Anvil.BuilderSim.GetResourceAmount(builderResourceCost2.Resource),
+				ResourceType = builderResourceCost.Resource,
+				ResourcesNeeded = builderResourceCost.Amount - Anvil.BuilderSim.GetResourceAmount(builderResourceCost.Resource),
 				callback = delegate
 				{
 					if (LastCardWarningCheck(isFusion, useGems: true))
@@ -290,16 +290,16 @@ public class CardImprove : MonoBehaviour
 		}
 		else
 		{
-			string text = "Unable to Promote";
+			string title = "Unable to Promote";
 			if (isFusion)
 			{
-				text = "Unable to Level Up";
+				title = "Unable to Level Up";
 			}
 			if (CardData.IsMaxStars())
 			{
-				text = "Unable to Evolve";
+				title = "Unable to Evolve";
 			}
-			UIManager.Instance.ShowMessageBox(MessageBox.ButtonState.CheckOnly, (LocalizedString)text, (LocalizedString)error[0], null, null);
+			UIManager.Instance.ShowMessageBox(MessageBox.ButtonState.CheckOnly, (LocalizedString)title, (LocalizedString)error[0], null, null);
 		}
 	}
 
@@ -327,21 +327,21 @@ public class CardImprove : MonoBehaviour
 	private void SetupFusionStats()
 	{
 		RTSCardInstanceData instance = Anvil.BuilderSim.CardManager.GetInstance(_currentCardIdx);
-		FuseCardCommand fuseCardCommand = new FuseCardCommand(_currentCardIdx, GetFusingCardIds(), isStarUp: false);
-		if (fuseCardCommand.GetCosts(Anvil.BuilderSim) != null)
+		FuseCardCommand levelUpCommand = new FuseCardCommand(_currentCardIdx, GetFusingCardIds(), isStarUp: false);
+		if (levelUpCommand.GetCosts(Anvil.BuilderSim) != null)
 		{
-			BuilderResourceCost builderResourceCost = fuseCardCommand.GetCosts(Anvil.BuilderSim)[0] as BuilderResourceCost;
-			PowerupButton.Init("Level Up", builderResourceCost.Resource, builderResourceCost.Amount);
+			BuilderResourceCost levelUpCost = levelUpCommand.GetCosts(Anvil.BuilderSim)[0] as BuilderResourceCost;
+			PowerupButton.Init("Level Up", levelUpCost.Resource, levelUpCost.Amount);
 		}
-		FuseCardCommand fuseCardCommand2 = new FuseCardCommand(_currentCardIdx, GetFusingCardIds(), isStarUp: true);
-		if (fuseCardCommand2.GetCosts(Anvil.BuilderSim) != null)
+		FuseCardCommand starUpCommand = new FuseCardCommand(_currentCardIdx, GetFusingCardIds(), isStarUp: true);
+		if (starUpCommand.GetCosts(Anvil.BuilderSim) != null)
 		{
-			Cost[] costs = fuseCardCommand2.GetCosts(Anvil.BuilderSim);
-			BuilderResourceCost builderResourceCost2 = costs[0] as BuilderResourceCost;
-			StarupButton.Init("Promote", builderResourceCost2.Resource, builderResourceCost2.Amount);
+			Cost[] costs = starUpCommand.GetCosts(Anvil.BuilderSim);
+			BuilderResourceCost starUpCost = costs[0] as BuilderResourceCost;
+			StarupButton.Init("Promote", starUpCost.Resource, starUpCost.Amount);
 			if (instance.IsMaxLevel() && instance.IsMaxStars())
 			{
-				StarupButton.Init("Evolve", builderResourceCost2.Resource, builderResourceCost2.Amount);
+				StarupButton.Init("Evolve", starUpCost.Resource, starUpCost.Amount);
 				Collection.StarUpHintText.text = RTSData.ProtoGlobals.PromoteHintText;
 			}
 			else
@@ -351,10 +351,10 @@ public class CardImprove : MonoBehaviour
 			// A second cost is shown as a separate wood cost, and only when it is above zero.
 			if (costs.Length > 1)
 			{
-				builderResourceCost2 = (costs[1] as BuilderResourceCost);
-				if (builderResourceCost2.Amount > FixedPointNumber.Zero)
+				starUpCost = (costs[1] as BuilderResourceCost);
+				if (starUpCost.Amount > FixedPointNumber.Zero)
 				{
-					SocialStarUpCostText.Setup(RTSResource.Wood, builderResourceCost2.Amount);
+					SocialStarUpCostText.Setup(RTSResource.Wood, starUpCost.Amount);
 					SocialStarUpCostText.gameObject.SetActive(value: true);
 				}
 				else
@@ -367,58 +367,58 @@ public class CardImprove : MonoBehaviour
 				SocialStarUpCostText.gameObject.SetActive(value: false);
 			}
 		}
-		int num = 0;
-		bool flag = false;
+		int gainedXp = 0;
+		bool hasMaterial = false;
 		for (int i = 0; i < _selectedCards.Count; i++)
 		{
 			if (_selectedCards[i] == -1)
 			{
 				continue;
 			}
-			RTSCardInstanceData instance2 = Anvil.BuilderSim.CardManager.GetInstance(_selectedCards[i]);
-			if (instance2 != null)
+			RTSCardInstanceData material = Anvil.BuilderSim.CardManager.GetInstance(_selectedCards[i]);
+			if (material != null)
 			{
-				FixedPointNumber zero = FixedPointNumber.Zero;
+				FixedPointNumber materialXp = FixedPointNumber.Zero;
 				// Cards with tag bit 6 grant a flat XP value instead of the sublevel-scaled
 				// amount; the last-copy warning also ignores them.
-				if (instance2.Proto.TagBits[6])
+				if (material.Proto.TagBits[6])
 				{
-					zero = FixedPointNumber.Create(instance2.Proto.mXPValue);
+					materialXp = FixedPointNumber.Create(material.Proto.mXPValue);
 				}
 				else
 				{
-					ProtoStarLevel starLevel = RTSData.ProtoGlobals.GetStarLevel(instance2.Stars);
+					ProtoStarLevel starLevel = RTSData.ProtoGlobals.GetStarLevel(material.Stars);
 					// XP a material grants scales linearly with its sublevel between the star
 					// level's base and max grant. Example: base 100, max 300, sublevel 3 of 5
 					// gives 100 + 200 * 2/4 = 200. A card whose max sublevel is 1 divides 0 by 0
 					// here.
-					zero = (starLevel.MaxXPGrant - starLevel.BaseXPGrant) * FixedPointNumber.Create((instance2.GetSublevel() - 1f) / (instance2.GetMaxSubLevel() - 1f)) + starLevel.BaseXPGrant;
+					materialXp = (starLevel.MaxXPGrant - starLevel.BaseXPGrant) * FixedPointNumber.Create((material.GetSublevel() - 1f) / (material.GetMaxSubLevel() - 1f)) + starLevel.BaseXPGrant;
 				}
 				// The bonus applies only when the material has the same proto object as the card
 				// being upgraded.
-				if (instance2.Proto == CardData.Proto)
+				if (material.Proto == CardData.Proto)
 				{
-					zero *= RTSData.ProtoGlobals.SameCardXPBonus;
+					materialXp *= RTSData.ProtoGlobals.SameCardXPBonus;
 				}
-				num += zero.ToInt();
-				flag = true;
+				gainedXp += materialXp.ToInt();
+				hasMaterial = true;
 			}
 		}
-		PowerupButton.SetValid(flag);
+		PowerupButton.SetValid(hasMaterial);
 		// Promote needs at least one material and either room for more stars or an upgrade target.
-		StarupButton.SetValid(flag && (instance.Stars < instance.Proto.MaxStars || instance.Proto.UpgradeToId.IsNotNull));
-		// Cumulative XP at the start of the current sublevel, 0 on sublevel 1. With num3 it gives
-		// the size of the current sublevel, so the projected bar and percentage show progress
-		// within that sublevel.
-		int num2 = ((instance.GetSublevel() > 1) ? instance.Proto.GetXPRequiredForNextSublevelCumulative(instance.Stars, instance.GetSublevel() - 1) : 0);
+		StarupButton.SetValid(hasMaterial && (instance.Stars < instance.Proto.MaxStars || instance.Proto.UpgradeToId.IsNotNull));
+		// Cumulative XP at the start of the current sublevel, 0 on sublevel 1. Taken from the XP at
+		// its end it gives sublevelSize, so the projected bar and percentage show progress within
+		// that sublevel.
+		int sublevelStartXp = ((instance.GetSublevel() > 1) ? instance.Proto.GetXPRequiredForNextSublevelCumulative(instance.Stars, instance.GetSublevel() - 1) : 0);
 		int xPRequiredForNextSublevelCumulative = instance.Proto.GetXPRequiredForNextSublevelCumulative(instance.Stars, instance.GetSublevel());
-		int num3 = xPRequiredForNextSublevelCumulative - num2;
-		int num4 = instance.Xp - num2;
-		int num5 = num4 + num;
+		int sublevelSize = xPRequiredForNextSublevelCumulative - sublevelStartXp;
+		int xpIntoSublevel = instance.Xp - sublevelStartXp;
+		int projectedXpIntoSublevel = xpIntoSublevel + gainedXp;
 		// At max level there is no next sublevel to fill, so the projected bar stays empty.
-		Collection.XPSliderProjected.value = (instance.IsMaxLevel() ? 0f : ((float)num5 / (float)num3));
+		Collection.XPSliderProjected.value = (instance.IsMaxLevel() ? 0f : ((float)projectedXpIntoSublevel / (float)sublevelSize));
 		Collection.XPSliderProjected.fillRect.gameObject.SetActive(Collection.XPSliderProjected.value > 0f);
-		ExperienceGained.text = $"+{(int)((float)num5 / (float)num3 * 100f)}%";
+		ExperienceGained.text = $"+{(int)((float)projectedXpIntoSublevel / (float)sublevelSize * 100f)}%";
 		for (int j = 0; j < CardData.Proto.Skills.Count; j++)
 		{
 			if (((ProtoSkill)CardData.Proto.Skills[j].Proto).IsNotShown)
@@ -427,23 +427,23 @@ public class CardImprove : MonoBehaviour
 			}
 			Collection.SkillXPSliders[j].ProjectedXPSlider.value = 0f;
 		}
-		int num6 = instance.Xp + num;
+		int projectedXp = instance.Xp + gainedXp;
 		int xPToMaxLevel = instance.XPToMaxLevel;
 		// Projected sublevel from total XP after fusing, capped at the max sublevel. A card
 		// needing no more XP is treated as sublevel 1 for this projection.
-		int sublevel = ((xPToMaxLevel > 0) ? RTSCardInstanceData.GetSublevel(((IProtoAssociatedWithCard)CardData.GetAssociatedProto()).XPCurve, num6) : 1);
+		int sublevel = ((xPToMaxLevel > 0) ? RTSCardInstanceData.GetSublevel(((IProtoAssociatedWithCard)CardData.GetAssociatedProto()).XPCurve, projectedXp) : 1);
 		sublevel = Math.Min(sublevel, instance.GetMaxSubLevel());
 		CardToImproveLevelAfter = sublevel;
 		CardToImproveLevelBefore = CardData.GetSublevel();
 		// The XP and excess labels set here are overwritten further down with the same values; the
 		// later writes are what the player sees.
-		ExperienceGained.text = ((num > 0) ? $"XP +{num}" : string.Empty);
+		ExperienceGained.text = ((gainedXp > 0) ? $"XP +{gainedXp}" : string.Empty);
 		if (sublevel == instance.GetMaxSubLevel())
 		{
 			int num7 = xPToMaxLevel;
 			// XP past the amount needed for max level is shown as excess.
-			int num8 = Math.Abs(instance.Xp + num - num7);
-			ExperienceLost.text = ((num8 > 0) ? $"Excess: {num8}" : string.Empty);
+			int excessXp = Math.Abs(instance.Xp + gainedXp - num7);
+			ExperienceLost.text = ((excessXp > 0) ? $"Excess: {excessXp}" : string.Empty);
 		}
 		else
 		{
@@ -465,7 +465,7 @@ public class CardImprove : MonoBehaviour
 		}
 		else
 		{
-			SublevelToLevelText.text = $"{num + instance.GetCurrentXP()}/{instance.GetNextLevelXP()}";
+			SublevelToLevelText.text = $"{gainedXp + instance.GetCurrentXP()}/{instance.GetNextLevelXP()}";
 		}
 		// Below max sublevel the preview compares sublevels; at max it compares stars, moving up
 		// one star only once a material is chosen.
@@ -481,12 +481,12 @@ public class CardImprove : MonoBehaviour
 		{
 			SetupStarStats(instance, instance.Stars, instance.Stars);
 		}
-		ExperienceGained.text = $"XP +{num}";
+		ExperienceGained.text = $"XP +{gainedXp}";
 		if (sublevel == instance.GetMaxSubLevel())
 		{
 			int num7 = xPToMaxLevel;
-			int num9 = Math.Abs(instance.Xp + num - num7);
-			ExperienceLost.text = $"Excess: {num9}";
+			int excessXp = Math.Abs(instance.Xp + gainedXp - num7);
+			ExperienceLost.text = $"Excess: {excessXp}";
 		}
 		else
 		{
@@ -548,9 +548,9 @@ public class CardImprove : MonoBehaviour
 		// text again for the chosen mode.
 		RefreshCards();
 		FusionHappened = false;
-		bool flag = card.IsMaxLevel();
-		bool flag2 = card.IsMaxStars();
-		StarupButton.SetAvailable(flag && (!flag2 || card.Proto.UpgradeToId.IsNotNull), null);
+		bool isMaxLevel = card.IsMaxLevel();
+		bool isMaxStars = card.IsMaxStars();
+		StarupButton.SetAvailable(isMaxLevel && (!isMaxStars || card.Proto.UpgradeToId.IsNotNull), null);
 		if (forStarUp)
 		{
 			SetupForStars();
