@@ -440,9 +440,8 @@ public class CardImprove : MonoBehaviour
 		ExperienceGained.text = ((gainedXp > 0) ? $"XP +{gainedXp}" : string.Empty);
 		if (sublevel == instance.GetMaxSubLevel())
 		{
-			int num7 = xPToMaxLevel;
 			// XP past the amount needed for max level is shown as excess.
-			int excessXp = Math.Abs(instance.Xp + gainedXp - num7);
+			int excessXp = Math.Abs(instance.Xp + gainedXp - xPToMaxLevel);
 			ExperienceLost.text = ((excessXp > 0) ? $"Excess: {excessXp}" : string.Empty);
 		}
 		else
@@ -484,8 +483,7 @@ public class CardImprove : MonoBehaviour
 		ExperienceGained.text = $"XP +{gainedXp}";
 		if (sublevel == instance.GetMaxSubLevel())
 		{
-			int num7 = xPToMaxLevel;
-			int excessXp = Math.Abs(instance.Xp + gainedXp - num7);
+			int excessXp = Math.Abs(instance.Xp + gainedXp - xPToMaxLevel);
 			ExperienceLost.text = $"Excess: {excessXp}";
 		}
 		else
