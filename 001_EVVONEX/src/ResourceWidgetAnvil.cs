@@ -239,48 +239,48 @@ public class ResourceWidgetAnvil : MonoBehaviour
 				}
 				case ResourceWidgetAnvil.ResourceTypes.Keys:
 				{
-					int value2 = builderSim.GetResourceAmount(RTSResource.keys).ToInt();
-					this.UpdateValue(value2, force);
+					int value = builderSim.GetResourceAmount(RTSResource.keys).ToInt();
+					this.UpdateValue(value, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.Social:
 				{
-					int value3 = builderSim.GetResourceAmount(RTSResource.honor).ToInt();
-					this.UpdateValue(value3, force);
+					int value = builderSim.GetResourceAmount(RTSResource.honor).ToInt();
+					this.UpdateValue(value, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.Ichor:
 				{
-					int value4 = builderSim.GetResourceAmount(RTSResource.ichor).ToInt();
+					int value = builderSim.GetResourceAmount(RTSResource.ichor).ToInt();
 					int newLimit = builderSim.GetResourceCap(RTSResource.ichor).ToInt();
-					this.UpdateValue(value4, newLimit, force);
+					this.UpdateValue(value, newLimit, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.Gold:
 				{
-					int value5 = builderSim.GetResourceAmount(RTSResource.gold).ToInt();
-					int newLimit2 = builderSim.GetResourceCap(RTSResource.gold).ToInt();
-					this.UpdateValue(value5, newLimit2, force);
+					int value = builderSim.GetResourceAmount(RTSResource.gold).ToInt();
+					int newLimit = builderSim.GetResourceCap(RTSResource.gold).ToInt();
+					this.UpdateValue(value, newLimit, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.Wood:
 				{
-					int value6 = builderSim.GetResourceAmount(RTSResource.wood).ToInt();
-					int newLimit3 = builderSim.GetResourceCap(RTSResource.wood).ToInt();
-					this.UpdateValue(value6, newLimit3, force);
+					int value = builderSim.GetResourceAmount(RTSResource.wood).ToInt();
+					int newLimit = builderSim.GetResourceCap(RTSResource.wood).ToInt();
+					this.UpdateValue(value, newLimit, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.Stone:
 				{
-					int value7 = builderSim.GetResourceAmount(RTSResource.stone).ToInt();
-					int newLimit4 = builderSim.GetResourceCap(RTSResource.stone).ToInt();
-					this.UpdateValue(value7, newLimit4, force);
+					int value = builderSim.GetResourceAmount(RTSResource.stone).ToInt();
+					int newLimit = builderSim.GetResourceCap(RTSResource.stone).ToInt();
+					this.UpdateValue(value, newLimit, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.Trophies:
 				{
-					int value8 = builderSim.GetResourceAmount(RTSResource.trophies).ToInt();
-					this.UpdateValue(value8, force);
+					int value = builderSim.GetResourceAmount(RTSResource.trophies).ToInt();
+					this.UpdateValue(value, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.PlayerXP:
@@ -288,9 +288,9 @@ public class ResourceWidgetAnvil : MonoBehaviour
 					break;
 				case ResourceWidgetAnvil.ResourceTypes.Food:
 				{
-					int value9 = builderSim.GetResourceAmount(RTSResource.food).ToInt();
-					int newLimit5 = builderSim.GetResourceCap(RTSResource.food).ToInt();
-					this.UpdateValue(value9, newLimit5, force);
+					int value = builderSim.GetResourceAmount(RTSResource.food).ToInt();
+					int newLimit = builderSim.GetResourceCap(RTSResource.food).ToInt();
+					this.UpdateValue(value, newLimit, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.Mana:
@@ -298,11 +298,11 @@ public class ResourceWidgetAnvil : MonoBehaviour
 					// Mana, StolenGold and StolenWood read the battle sim, which is not
 					// null-checked here, so these widgets need a battle in progress.
 					FixedPointNumber newValue = battleSim.mAttackingArmy.CurrentPowerPoints;
-					FixedPointNumber newLimit6 = battleSim.mAttackingArmy.MaxPowerPoints;
+					FixedPointNumber newLimit = battleSim.mAttackingArmy.MaxPowerPoints;
 					// Battle counters roll in 0.2 s instead of the default 1 s; the speed stays
 					// changed for later rolls.
 					this.mRollSpeed = 0.2f;
-					this.UpdateValue(newValue, newLimit6, force);
+					this.UpdateValue(newValue, newLimit, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.StolenGold:
@@ -310,17 +310,17 @@ public class ResourceWidgetAnvil : MonoBehaviour
 					// In the stolen cases the battle's total award is passed as the limit, so the
 					// bar shows how much of the loot has been taken.
 					int totalGoldAwarded = battleSim.GeneratedBattle.TotalGoldAwarded;
-					int newValue2 = battleSim.TotalGoldRewarded.ToInt();
+					int newValue = battleSim.TotalGoldRewarded.ToInt();
 					this.mRollSpeed = 0.2f;
-					this.UpdateValue(newValue2, totalGoldAwarded, force);
+					this.UpdateValue(newValue, totalGoldAwarded, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.StolenWood:
 				{
 					int totalWoodAwarded = battleSim.GeneratedBattle.TotalWoodAwarded;
-					int newValue3 = battleSim.TotalWoodRewarded.ToInt();
+					int newValue = battleSim.TotalWoodRewarded.ToInt();
 					this.mRollSpeed = 0.2f;
-					this.UpdateValue(newValue3, totalWoodAwarded, force);
+					this.UpdateValue(newValue, totalWoodAwarded, force);
 					break;
 				}
 				case ResourceWidgetAnvil.ResourceTypes.Connections:
@@ -411,8 +411,8 @@ public class ResourceWidgetAnvil : MonoBehaviour
 			}
 			if (this.ProgressBar != null)
 			{
-				float num = this.mPreviousValue / this.mPreviousLimit;
-				this.ProgressBar.value = num;
+				float fill = this.mPreviousValue / this.mPreviousLimit;
+				this.ProgressBar.value = fill;
 				// Glow is shown only while counting up, since the target is above the shown value.
 				if (this.GlowImage != null && this.mTargetValue > this.mPreviousValue)
 				{
@@ -581,13 +581,13 @@ public class ResourceWidgetAnvil : MonoBehaviour
 				{
 					return;
 				}
-				int num = sim.PlayerXp;
-				if (num == this.mPreviousValue)
+				int playerXp = sim.PlayerXp;
+				if (playerXp == this.mPreviousValue)
 				{
 					return;
 				}
-				this.mPreviousValue = num;
-				ProtoPlayerRank playerRankForXp = RTSData.LoadedData.GetPlayerRankForXp(num);
+				this.mPreviousValue = playerXp;
+				ProtoPlayerRank playerRankForXp = RTSData.LoadedData.GetPlayerRankForXp(playerXp);
 				if (this.ResourceSubValue != null)
 				{
 					this.ResourceSubValue.text = string.Format("{0}", playerRankForXp.Level);
@@ -595,14 +595,14 @@ public class ResourceWidgetAnvil : MonoBehaviour
 				if (this.ProgressBar != null)
 				{
 					float value = 1f;
-					ProtoPlayerRank nextPlayerRankForXp = RTSData.LoadedData.GetNextPlayerRankForXp(num);
+					ProtoPlayerRank nextPlayerRankForXp = RTSData.LoadedData.GetNextPlayerRankForXp(playerXp);
 					// At the top rank there is no next rank, so the bar stays full. Otherwise e.g.
 					// thresholds 100 and 300 with 150 XP give (150-100)/(300-100) = 0.25.
 					if (nextPlayerRankForXp != null)
 					{
-						int num2 = num - playerRankForXp.RequiredXp;
-						int num3 = nextPlayerRankForXp.RequiredXp - playerRankForXp.RequiredXp;
-						value = (float)num2 / (float)num3;
+						int xpIntoRank = playerXp - playerRankForXp.RequiredXp;
+						int rankSize = nextPlayerRankForXp.RequiredXp - playerRankForXp.RequiredXp;
+						value = (float)xpIntoRank / (float)rankSize;
 					}
 					this.ProgressBar.value = value;
 				}
@@ -630,11 +630,11 @@ public class ResourceWidgetAnvil : MonoBehaviour
 				}
 				if (this.ProgressBar != null)
 				{
-					float num = 1f;
+					float fill = 1f;
 					int num2 = currentGodXP;
 					int nextGodLevelXP = Anvil.BuilderSim.GetNextGodLevelXP();
-					num = (float)num2 / (float)nextGodLevelXP;
-					this.ProgressBar.value = num;
+					fill = (float)num2 / (float)nextGodLevelXP;
+					this.ProgressBar.value = fill;
 				}
 			}
 
