@@ -631,9 +631,8 @@ public class ResourceWidgetAnvil : MonoBehaviour
 				if (this.ProgressBar != null)
 				{
 					float fill = 1f;
-					int num2 = currentGodXP;
 					int nextGodLevelXP = Anvil.BuilderSim.GetNextGodLevelXP();
-					fill = (float)num2 / (float)nextGodLevelXP;
+					fill = (float)currentGodXP / (float)nextGodLevelXP;
 					this.ProgressBar.value = fill;
 				}
 			}
