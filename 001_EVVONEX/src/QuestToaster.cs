@@ -139,26 +139,26 @@ public class QuestToaster : DialogBase
 		// hides at once with no tween.
 		if (mState != null && mState.protoQuest != null && mState.protoQuest.DialogToShowOnActivation != null && VisiblePanel.GetComponent<CanvasGroup>().alpha == 1f)
 		{
-			int num = (int)mState.protoQuest.DialogToShowOnActivation.Location;
-			VisiblePanel.anchorMax = new Vector2(values[num, 0], values[num, 1]);
+			int locationRow = (int)mState.protoQuest.DialogToShowOnActivation.Location;
+			VisiblePanel.anchorMax = new Vector2(values[locationRow, 0], values[locationRow, 1]);
 			VisiblePanel.anchorMin = VisiblePanel.anchorMax;
 			// Maps anchor x 0, 0.5, 1 to 1, 0, -1, which moves the panel inward by half its width
 			// from a side edge. For a left anchor of width 300, this gives +150.
-			float num2 = (0f - values[num, 0]) * 2f + 1f;
+			float xFactor = (0f - values[locationRow, 0]) * 2f + 1f;
 			// A top anchor (y = 1) moves the panel down by its full height, and a bottom anchor
 			// leaves it in place.
-			float num3 = 0f - values[num, 1];
-			int num4 = (int)mState.protoQuest.DialogToShowOnActivation.AnimateOutTo;
-			float num5 = 1f;
+			float yFactor = 0f - values[locationRow, 1];
+			int outRow = (int)mState.protoQuest.DialogToShowOnActivation.AnimateOutTo;
+			float ySign = 1f;
 			// Offsets from top rows point the other way vertically, so their y sign is flipped.
-			if (values[num4, 1] == 1f)
+			if (values[outRow, 1] == 1f)
 			{
-				num5 = -1f;
+				ySign = -1f;
 			}
 			// The slide direction and distance come from the AnimateOutTo row, not from the
 			// panel's own location row.
-			Vector2 offsetTween = new Vector2(-1f * values[num4, 2], num5 * values[num4, 3]);
-			Vector2 newPos = new Vector2(VisiblePanel.rect.width / 2f * num2 + values[num, 2], VisiblePanel.rect.height * num3 + values[num, 3]) + offsetTween;
+			Vector2 offsetTween = new Vector2(-1f * values[outRow, 2], ySign * values[outRow, 3]);
+			Vector2 newPos = new Vector2(VisiblePanel.rect.width / 2f * xFactor + values[locationRow, 2], VisiblePanel.rect.height * yFactor + values[locationRow, 3]) + offsetTween;
 			switch (mState.protoQuest.DialogToShowOnActivation.Location)
 			{
 			case DialogLocations.TopLeft:
@@ -167,7 +167,7 @@ public class QuestToaster : DialogBase
 				// Makes room for the side image only when it sits on the same side as the anchor.
 				if (mState.protoQuest.DialogToShowOnActivation.ImagePosition == DialogLocations.CenterLeft)
 				{
-					newPos = new Vector2(newPos.x + num2 * QuestImageLeft.GetComponent<RectTransform>().rect.width, newPos.y);
+					newPos = new Vector2(newPos.x + xFactor * QuestImageLeft.GetComponent<RectTransform>().rect.width, newPos.y);
 				}
 				break;
 			case DialogLocations.TopRight:
@@ -175,16 +175,16 @@ public class QuestToaster : DialogBase
 			case DialogLocations.BottomRight:
 				if (mState.protoQuest.DialogToShowOnActivation.ImagePosition == DialogLocations.CenterRight)
 				{
-					newPos = new Vector2(newPos.x + num2 * QuestImageRight.GetComponent<RectTransform>().rect.width, newPos.y);
+					newPos = new Vector2(newPos.x + xFactor * QuestImageRight.GetComponent<RectTransform>().rect.width, newPos.y);
 				}
 				break;
 			}
-			LeanTween.value(VisiblePanel.gameObject, delegate(float a)
+			LeanTween.value(VisiblePanel.gameObject, delegate(float alpha)
 			{
-				VisiblePanel.GetComponent<CanvasGroup>().alpha = a;
-				// The panel sits at newPos - offsetTween when a = 1 and at newPos when a = 0. As
-				// it fades out, it slides by offsetTween.
-				VisiblePanel.anchoredPosition = newPos - a * offsetTween;
+				VisiblePanel.GetComponent<CanvasGroup>().alpha = alpha;
+				// The panel sits at newPos - offsetTween when alpha = 1 and at newPos when alpha = 0.
+				// As it fades out, it slides by offsetTween.
+				VisiblePanel.anchoredPosition = newPos - alpha * offsetTween;
 			}, 1f, 0f, mState.protoQuest.DialogToShowOnActivation.AnimationOutTime).setEase(LeanTweenType.easeInOutQuart).setOnComplete(delegate
 			{
 				// The dialog is really hidden only after the tween finishes.
@@ -215,21 +215,21 @@ public class QuestToaster : DialogBase
 		{
 			Message.text = mState.protoQuest.DialogToShowOnActivation.Action;
 		}
-		int i = (int)mState.protoQuest.DialogToShowOnActivation.Location;
-		VisiblePanel.anchorMax = new Vector2(values[i, 0], values[i, 1]);
+		int locationRow = (int)mState.protoQuest.DialogToShowOnActivation.Location;
+		VisiblePanel.anchorMax = new Vector2(values[locationRow, 0], values[locationRow, 1]);
 		VisiblePanel.anchorMin = VisiblePanel.anchorMax;
-		float num = (0f - values[i, 0]) * 2f + 1f;
-		float num2 = 0f - values[i, 1];
-		int j = (int)mState.protoQuest.DialogToShowOnActivation.AnimateFrom;
-		float num3 = 1f;
-		if (values[j, 1] == 1f)
+		float xFactor = (0f - values[locationRow, 0]) * 2f + 1f;
+		float yFactor = 0f - values[locationRow, 1];
+		int fromRow = (int)mState.protoQuest.DialogToShowOnActivation.AnimateFrom;
+		float ySign = 1f;
+		if (values[fromRow, 1] == 1f)
 		{
-			num3 = -1f;
+			ySign = -1f;
 		}
-		Vector2 offsetTween = new Vector2(-1f * values[j, 2], num3 * values[j, 3]);
+		Vector2 offsetTween = new Vector2(-1f * values[fromRow, 2], ySign * values[fromRow, 3]);
 		// Start position for the slide-in, without the side-image shift applied to newPos below.
-		Vector2 vector = new Vector2(VisiblePanel.rect.width / 2f * num + values[i, 2], VisiblePanel.rect.height * num2 + values[i, 3]) + offsetTween;
-		Vector2 newPos = new Vector2(VisiblePanel.rect.width / 2f * num + values[i, 2], VisiblePanel.rect.height * num2 + values[i, 3]) + offsetTween;
+		Vector2 startPos = new Vector2(VisiblePanel.rect.width / 2f * xFactor + values[locationRow, 2], VisiblePanel.rect.height * yFactor + values[locationRow, 3]) + offsetTween;
+		Vector2 newPos = new Vector2(VisiblePanel.rect.width / 2f * xFactor + values[locationRow, 2], VisiblePanel.rect.height * yFactor + values[locationRow, 3]) + offsetTween;
 		switch (mState.protoQuest.DialogToShowOnActivation.Location)
 		{
 		case DialogLocations.TopLeft:
@@ -237,7 +237,7 @@ public class QuestToaster : DialogBase
 		case DialogLocations.BottomLeft:
 			if (mState.protoQuest.DialogToShowOnActivation.ImagePosition == DialogLocations.CenterLeft)
 			{
-				newPos = new Vector2(newPos.x + num * QuestImageLeft.GetComponent<RectTransform>().rect.width, newPos.y);
+				newPos = new Vector2(newPos.x + xFactor * QuestImageLeft.GetComponent<RectTransform>().rect.width, newPos.y);
 			}
 			break;
 		case DialogLocations.TopRight:
@@ -245,16 +245,16 @@ public class QuestToaster : DialogBase
 		case DialogLocations.BottomRight:
 			if (mState.protoQuest.DialogToShowOnActivation.ImagePosition == DialogLocations.CenterRight)
 			{
-				newPos = new Vector2(newPos.x + num * QuestImageRight.GetComponent<RectTransform>().rect.width, newPos.y);
+				newPos = new Vector2(newPos.x + xFactor * QuestImageRight.GetComponent<RectTransform>().rect.width, newPos.y);
 			}
 			break;
 		}
 		// Placed before the tween starts so the first frame does not jump.
-		VisiblePanel.anchoredPosition = vector;
-		LeanTween.value(VisiblePanel.gameObject, delegate(float a)
+		VisiblePanel.anchoredPosition = startPos;
+		LeanTween.value(VisiblePanel.gameObject, delegate(float alpha)
 		{
-			VisiblePanel.GetComponent<CanvasGroup>().alpha = a;
-			VisiblePanel.anchoredPosition = newPos - a * offsetTween;
+			VisiblePanel.GetComponent<CanvasGroup>().alpha = alpha;
+			VisiblePanel.anchoredPosition = newPos - alpha * offsetTween;
 		}, 0f, 1f, mState.protoQuest.DialogToShowOnActivation.AnimationInTime).setEase(LeanTweenType.easeInOutQuart);
 		if (!string.IsNullOrEmpty(mState.protoQuest.DialogToShowOnActivation.VoiceClip))
 		{
