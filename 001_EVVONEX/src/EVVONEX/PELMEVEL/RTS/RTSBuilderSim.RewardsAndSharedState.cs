@@ -16,16 +16,16 @@ namespace EVVONEX.PELMEVEL.RTS
 	{
 		public List<ProtoRandomTable> RetrieveCurrentCalendarRewardMonth()
 		{
-			List<ProtoRandomTable> list = new List<ProtoRandomTable>();
+			List<ProtoRandomTable> dayTables = new List<ProtoRandomTable>();
 			for (int i = 1; i <= RTSData.ProtoGlobals.DaysInCalendarReward; i++)
 			{
 				// Ids take the form m{month}d{day}, with the month stored zero-based and shifted
 				// by one; month 0, day 3 gives "m1d3". A missing table is added as is, so the list
 				// always has DaysInCalendarReward entries.
 				string id = "m" + (this.CalendarRewardMonth + 1) + "d" + i;
-				list.Add(RTSData.LoadedData.GetProtoObject<ProtoRandomTable>(id, false));
+				dayTables.Add(RTSData.LoadedData.GetProtoObject<ProtoRandomTable>(id, false));
 			}
-			return list;
+			return dayTables;
 		}
 
 		public bool ConsumeCalendarReward()
@@ -36,42 +36,42 @@ namespace EVVONEX.PELMEVEL.RTS
 				List<RandomItemResult> cards = null;
 				EVVONEX.Stats.StatsTracking.BumpEventID();
 				cards = new List<RandomItemResult>();
-				List<RandomItemResult> list = protoRandomTable.Roll(this, 1, false, false, false, null);
-				for (int i = 0; i < list.Count; i++)
+				List<RandomItemResult> rolledItems = protoRandomTable.Roll(this, 1, false, false, false, null);
+				for (int i = 0; i < rolledItems.Count; i++)
 				{
 					// Food rewards pass true to GrantItem and everything else passes false; the
 					// flag is specific to food among resources.
-					if (list[i].Type == ProtoRandomItem.ItemType.resource && list[i].ProtoAsResource.ResourceType == RTSResource.food)
+					if (rolledItems[i].Type == ProtoRandomItem.ItemType.resource && rolledItems[i].ProtoAsResource.ResourceType == RTSResource.food)
 					{
-						this.GrantItem(list[i], ref cards, default(FVector2), true);
+						this.GrantItem(rolledItems[i], ref cards, default(FVector2), true);
 					}
 					else
 					{
-						this.GrantItem(list[i], ref cards, default(FVector2), false);
+						this.GrantItem(rolledItems[i], ref cards, default(FVector2), false);
 					}
-					if (list[i].Type == ProtoRandomItem.ItemType.resource)
+					if (rolledItems[i].Type == ProtoRandomItem.ItemType.resource)
 					{
 						// Stats logging matches on the item's string value, so a resource whose
 						// value is not one of these five names is granted but not logged.
-						if (list[i].Value == "gold")
+						if (rolledItems[i].Value == "gold")
 						{
-							EVVONEX.Stats.StatsTracking.LogBFEGoldAdd(null, true, false, false, list[i].ItemQty);
+							EVVONEX.Stats.StatsTracking.LogBFEGoldAdd(null, true, false, false, rolledItems[i].ItemQty);
 						}
-						else if (list[i].Value == "gems")
+						else if (rolledItems[i].Value == "gems")
 						{
-							EVVONEX.Stats.StatsTracking.LogBFEGemsAdd(null, true, false, false, list[i].ItemQty);
+							EVVONEX.Stats.StatsTracking.LogBFEGemsAdd(null, true, false, false, rolledItems[i].ItemQty);
 						}
-						else if (list[i].Value == "wood")
+						else if (rolledItems[i].Value == "wood")
 						{
-							EVVONEX.Stats.StatsTracking.LogBFEWoodAdd(null, true, false, false, list[i].ItemQty);
+							EVVONEX.Stats.StatsTracking.LogBFEWoodAdd(null, true, false, false, rolledItems[i].ItemQty);
 						}
-						else if (list[i].Value == "food")
+						else if (rolledItems[i].Value == "food")
 						{
-							EVVONEX.Stats.StatsTracking.LogBFEFoodAdd(null, true, false, false, list[i].ItemQty);
+							EVVONEX.Stats.StatsTracking.LogBFEFoodAdd(null, true, false, false, rolledItems[i].ItemQty);
 						}
-						else if (list[i].Value == "aether")
+						else if (rolledItems[i].Value == "aether")
 						{
-							EVVONEX.Stats.StatsTracking.LogBFEAetherAdd(null, true, false, false, list[i].ItemQty);
+							EVVONEX.Stats.StatsTracking.LogBFEAetherAdd(null, true, false, false, rolledItems[i].ItemQty);
 						}
 					}
 				}
@@ -80,10 +80,10 @@ namespace EVVONEX.PELMEVEL.RTS
 				{
 					// Card gains are stamped in whole seconds since the Unix epoch, taken from the
 					// local clock rather than the simulation clock.
-					long num = TimeUtils.ToMillisecondsSinceUnixEpoch(DateTime.Now) / 1000L;
-					foreach (RTSCardInstanceData item in cardResult)
+					long nowSeconds = TimeUtils.ToMillisecondsSinceUnixEpoch(DateTime.Now) / 1000L;
+					foreach (RTSCardInstanceData gainedCard in cardResult)
 					{
-						EVVONEX.Stats.StatsTracking.LogBFECardGain(item, num, EVVONEX.Stats.StatsTracking.transactionType.DailyReward, null);
+						EVVONEX.Stats.StatsTracking.LogBFECardGain(gainedCard, nowSeconds, EVVONEX.Stats.StatsTracking.transactionType.DailyReward, null);
 					}
 				}
 				// The next calendar reward opens at the next midnight of simulation time, not 24
@@ -117,18 +117,18 @@ namespace EVVONEX.PELMEVEL.RTS
 		{
 			if (this.IsDailyRewardReady())
 			{
-				FixedPointNumber resourceAmount = this.GetResourceAmount(RTSResource.trophies);
+				FixedPointNumber trophies = this.GetResourceAmount(RTSResource.trophies);
 				ProtoDailyReward protoDailyReward = null;
 				// Picks the reward with the highest laurel requirement the player's trophies meet;
 				// with trophies below every requirement the result is null and nothing can be
 				// claimed.
-				foreach (ProtoDailyReward current in RTSData.LoadedData.GetProtoInstances<EVVONEX.PELMEVEL.RTS.ProtoData.ProtoDailyReward>())
+				foreach (ProtoDailyReward reward in RTSData.LoadedData.GetProtoInstances<EVVONEX.PELMEVEL.RTS.ProtoData.ProtoDailyReward>())
 				{
-					if (resourceAmount >= current.LaurelsRequired)
+					if (trophies >= reward.LaurelsRequired)
 					{
-						if (protoDailyReward == null || current.LaurelsRequired > protoDailyReward.LaurelsRequired)
+						if (protoDailyReward == null || reward.LaurelsRequired > protoDailyReward.LaurelsRequired)
 						{
-							protoDailyReward = current;
+							protoDailyReward = reward;
 						}
 					}
 				}
@@ -169,9 +169,9 @@ namespace EVVONEX.PELMEVEL.RTS
 			// The ten-minute threshold splits sessions: when both the gap since the last processed
 			// time and the time since session start exceed 600 seconds, the old session is stored
 			// and a new one begins. The MinValue check skips this on the very first update.
-			double totalSeconds = (now - this.mCurrentRealTime).TotalSeconds;
-			double totalSeconds2 = (now - this.SimStats.SessionStartTime).TotalSeconds;
-			if (totalSeconds > 600.0 && totalSeconds2 > 600.0 && this.mCurrentRealTime != DateTime.MinValue)
+			double secondsSinceLastUpdate = (now - this.mCurrentRealTime).TotalSeconds;
+			double secondsSinceSessionStart = (now - this.SimStats.SessionStartTime).TotalSeconds;
+			if (secondsSinceLastUpdate > 600.0 && secondsSinceSessionStart > 600.0 && this.mCurrentRealTime != DateTime.MinValue)
 			{
 				this.SimStats.StoreLastSessionInfo(this.mCurrentRealTime);
 				this.SimStats.StoreThisSessionInfo(now, this.SimStats.SessionId);
@@ -180,12 +180,12 @@ namespace EVVONEX.PELMEVEL.RTS
 			// ones stay queued for a future update.
 			while (this.Commands.Count > 0 && this.Commands.First.Value.RealTime <= now)
 			{
-				RTSSimCommand rTSSimCommand = this.Commands.Shift<RTSSimCommand>();
+				RTSSimCommand command = this.Commands.Shift<RTSSimCommand>();
 				// The current real time is advanced to each command's own time before processing,
 				// so quest and ambient updates see the command's moment rather than the wall
 				// clock.
-				this.mCurrentRealTime = rTSSimCommand.RealTime;
-				this.ProcessCommand(rTSSimCommand);
+				this.mCurrentRealTime = command.RealTime;
+				this.ProcessCommand(command);
 				if (this.QuestManager != null)
 				{
 					this.QuestManager.Update(this.mCurrentRealTime);
@@ -211,13 +211,13 @@ namespace EVVONEX.PELMEVEL.RTS
 				{
 					streamWriter.Write("MapID,{0}\n", sim.Map.Name);
 
-					foreach (RTSBuilderObject current in sim.Buildings)
+					foreach (RTSBuilderObject building in sim.Buildings)
 					{
 						// Exports non-clearable buildings plus any expansion building, even if
 						// clearable; other clearables are left out of the layout.
-						if (!current.IsClearable || current.ProtoBuilding.Family.Contains("expansion"))
+						if (!building.IsClearable || building.ProtoBuilding.Family.Contains("expansion"))
 						{
-							streamWriter.Write("{0},{1},{2}\n", current.Proto.Name, current.Position.x, current.Position.y);
+							streamWriter.Write("{0},{1},{2}\n", building.Proto.Name, building.Position.x, building.Position.y);
 						}
 					}
 				}
@@ -226,38 +226,38 @@ namespace EVVONEX.PELMEVEL.RTS
 
 		public static RTSBuilderSim CreateBuilderFromMap(ProtoMap map, EVVONEX.Core.Random rand, EVVONEX.Core.Random slotRand, bool fromCards = false)
 		{
-			RTSBuilderSim rTSBuilderSim = new RTSBuilderSim();
-			rTSBuilderSim.SetupMap(map);
-			rTSBuilderSim.mRand = rand;
-			rTSBuilderSim.mSlotMachineRand = slotRand;
+			RTSBuilderSim builderSim = new RTSBuilderSim();
+			builderSim.SetupMap(map);
+			builderSim.mRand = rand;
+			builderSim.mSlotMachineRand = slotRand;
 			// The map, random sources and buildings must be in place before the god is initialised
 			// and levelled.
-			RTSBuilderSim.FillBuilderFromMap(rTSBuilderSim, map, fromCards, false, false);
-			rTSBuilderSim.GodManager.InitializeGod(map.God);
-			rTSBuilderSim.GodManager.SetGodLevel(map.GodId, map.GodLevel, rTSBuilderSim);
-			return rTSBuilderSim;
+			RTSBuilderSim.FillBuilderFromMap(builderSim, map, fromCards, false, false);
+			builderSim.GodManager.InitializeGod(map.God);
+			builderSim.GodManager.SetGodLevel(map.GodId, map.GodLevel, builderSim);
+			return builderSim;
 		}
 
 		public List<Vec2i16> GetListOfFilledCoordinates()
 		{
-			List<Vec2i16> list = new List<Vec2i16>();
+			List<Vec2i16> filledCoordinates = new List<Vec2i16>();
 			for (int i = 0; i < this.Buildings.Count; i++)
 			{
-				Vec2i16 vec2i = this.Buildings[i].Position.ToVec2i16();
+				Vec2i16 position = this.Buildings[i].Position.ToVec2i16();
 				// A building sitting on a foundation is recorded by its socket position, otherwise
 				// by its own position, so foundation slots already taken can be matched by
 				// coordinate.
-				Vec2i16 item = ProtoBuilding.CalculateSocketPosition(vec2i, this.Buildings[i].ProtoBuilding, this.Buildings[i].ProtoBuilding.Foundation);
-				if (item != Vec2i16.NegativeOne)
+				Vec2i16 socketPosition = ProtoBuilding.CalculateSocketPosition(position, this.Buildings[i].ProtoBuilding, this.Buildings[i].ProtoBuilding.Foundation);
+				if (socketPosition != Vec2i16.NegativeOne)
 				{
-					list.Add(item);
+					filledCoordinates.Add(socketPosition);
 				}
 				else
 				{
-					list.Add(vec2i);
+					filledCoordinates.Add(position);
 				}
 			}
-			return list;
+			return filledCoordinates;
 		}
 
 		public void FillBuilderWithExpansionsAndFoundations()
@@ -298,11 +298,11 @@ namespace EVVONEX.PELMEVEL.RTS
 								// Centres the replacement on the blocker: blocker origin plus half
 								// its footprint, minus half the replacement footprint. A 4x4
 								// blocker at (10,10) with a 2x2 replacement gives (11,11).
-								FVector2 fVector = buildingPlacementData.Coords.ToFVector2() + buildingPlacementData.RuntimeCardReference.ProtoBuilding.Footprint.ToFVector2() * FixedPointNumber.OneHalf - ((ProtoBuilding)protoExpansionPriceTier.ReplacementBuildingId.Proto).Footprint.ToFVector2() * FixedPointNumber.OneHalf;
+								FVector2 replacementPos = buildingPlacementData.Coords.ToFVector2() + buildingPlacementData.RuntimeCardReference.ProtoBuilding.Footprint.ToFVector2() * FixedPointNumber.OneHalf - ((ProtoBuilding)protoExpansionPriceTier.ReplacementBuildingId.Proto).Footprint.ToFVector2() * FixedPointNumber.OneHalf;
 								ProtoMap.BuildingPlacementData data = new ProtoMap.BuildingPlacementData
 								{
 									RuntimeCardReference = new RuntimeCardReference(protoExpansionPriceTier.ReplacementBuildingId.Proto as ProtoBuilding, 1, 1),
-									Coords = fVector.ToVec2i16()
+									Coords = replacementPos.ToVec2i16()
 								};
 								RTSBuilderSim.FillBuilding(this, i, data, false, false, mapPlacementDataIndex);
 							}
@@ -320,7 +320,7 @@ namespace EVVONEX.PELMEVEL.RTS
 			for (int i = 0; i < src.PlacedBuildings.Count; i++)
 			{
 				ProtoMap.BuildingPlacementData buildingPlacementData = src.PlacedBuildings[i];
-				int num = -1;
+				int cardIndex = -1;
 				if (createCards)
 				{
 					ProtoBuilding protoBuilding = buildingPlacementData.RuntimeCardReference.ProtoBuilding;
@@ -332,14 +332,14 @@ namespace EVVONEX.PELMEVEL.RTS
 						// every other building gets its own new card.
 						if (protoBuilding.IsWall && builderSim.CardManager.GetFirstInstanceofProtoID(associatedProtoCard.Id) != null)
 						{
-							num = builderSim.CardManager.GetFirstInstanceofProtoID(associatedProtoCard.Id).mInventoryIdx;
+							cardIndex = builderSim.CardManager.GetFirstInstanceofProtoID(associatedProtoCard.Id).mInventoryIdx;
 						}
 						else
 						{
-							RTSCardInstanceData rTSCardInstanceData = new RTSCardInstanceData(associatedProtoCard.Id);
-							rTSCardInstanceData.SetStar(protoBuilding.Stars, builderSim);
-							builderSim.CardManager.AddCardInstance(rTSCardInstanceData);
-							num = rTSCardInstanceData.mInventoryIdx;
+							RTSCardInstanceData card = new RTSCardInstanceData(associatedProtoCard.Id);
+							card.SetStar(protoBuilding.Stars, builderSim);
+							builderSim.CardManager.AddCardInstance(card);
+							cardIndex = card.mInventoryIdx;
 						}
 					}
 					if (protoBuilding.IsWall)
@@ -348,7 +348,7 @@ namespace EVVONEX.PELMEVEL.RTS
 						// interior walls do not change it.
 						if (!protoUnit.Tags[ProtoUnitTag.InteriorWall])
 						{
-							builderSim.AssociatedWall = num;
+							builderSim.AssociatedWall = cardIndex;
 						}
 					}
 				}
@@ -356,7 +356,7 @@ namespace EVVONEX.PELMEVEL.RTS
 				// FillBuilderWithExpansionsAndFoundations.
 				if (!buildingPlacementData.RuntimeCardReference.ProtoBuilding.IsFoundation && !buildingPlacementData.RuntimeCardReference.ProtoBuilding.IsExpansionBlocker)
 				{
-					RTSBuilderSim.FillBuilding(builderSim, i, buildingPlacementData, fromCards, useCommands, num);
+					RTSBuilderSim.FillBuilding(builderSim, i, buildingPlacementData, fromCards, useCommands, cardIndex);
 				}
 			}
 			builderSim.Grid.RefreshFringeExpansionCellStates();
@@ -364,44 +364,44 @@ namespace EVVONEX.PELMEVEL.RTS
 
 		private static void FillBuilding(RTSBuilderSim builderSim, int placementDataIndex, ProtoMap.BuildingPlacementData data, bool fromCards = false, bool useCommands = false, int cardIndex = -1)
 		{
-			RTSBuilderObject rTSBuilderObject = null;
+			RTSBuilderObject building = null;
 			ProtoBuilding protoBuilding = data.RuntimeCardReference.ProtoBuilding;
 			FVector2 position = data.Coords.ToFVector2();
 			if (fromCards)
 			{
 				if (useCommands)
 				{
-					DebugPlaceBuildingCommand dataObject = new DebugPlaceBuildingCommand(protoBuilding.Id, position, -1, false);
-					EVVONEX.Anvil.Anvil.UxManager.ProcessBuilderCommand(dataObject, null, null);
+					DebugPlaceBuildingCommand command = new DebugPlaceBuildingCommand(protoBuilding.Id, position, -1, false);
+					EVVONEX.Anvil.Anvil.UxManager.ProcessBuilderCommand(command, null, null);
 				}
 				else
 				{
-					RTSCardInstanceData rTSCardInstanceData = null;
+					RTSCardInstanceData card = null;
 					// With no card index given, the first inventory card matching both the
 					// building proto and its star count is used; without a match the building is
 					// placed directly.
 					if (cardIndex == -1)
 					{
-						foreach (KeyValuePair<int, RTSCardInstanceData> current in builderSim.CardManager.CardInventory)
+						foreach (KeyValuePair<int, RTSCardInstanceData> entry in builderSim.CardManager.CardInventory)
 						{
-							if (current.Value.GetAssociatedProto() == protoBuilding && current.Value.Stars == protoBuilding.Stars)
+							if (entry.Value.GetAssociatedProto() == protoBuilding && entry.Value.Stars == protoBuilding.Stars)
 							{
-								rTSCardInstanceData = current.Value;
+								card = entry.Value;
 								break;
 							}
 						}
 					}
 					else
 					{
-						rTSCardInstanceData = builderSim.CardManager.CardInventory[cardIndex];
+						card = builderSim.CardManager.CardInventory[cardIndex];
 					}
-					if (rTSCardInstanceData != null)
+					if (card != null)
 					{
-						rTSBuilderObject = builderSim.PlaceBuildingCard(rTSCardInstanceData.mInventoryIdx, true, position, false, true, false);
+						building = builderSim.PlaceBuildingCard(card.mInventoryIdx, true, position, false, true, false);
 					}
 					else
 					{
-						rTSBuilderObject = builderSim.FillBuilding(new RuntimeCardReference(protoBuilding.Id, 1, 1), position);
+						building = builderSim.FillBuilding(new RuntimeCardReference(protoBuilding.Id, 1, 1), position);
 					}
 				}
 			}
@@ -410,41 +410,41 @@ namespace EVVONEX.PELMEVEL.RTS
 				ProtoCard associatedProtoCard = protoBuilding.AssociatedProtoCard;
 				if (associatedProtoCard != null && fromCards)
 				{
-					RTSCardInstanceData rTSCardInstanceData = new RTSCardInstanceData(associatedProtoCard.Id);
-					rTSCardInstanceData.SetStar(protoBuilding.Stars, builderSim);
-					builderSim.CardManager.AddCardInstance(rTSCardInstanceData);
-					rTSBuilderObject = builderSim.PlaceBuildingCard(rTSCardInstanceData.mInventoryIdx, true, position, false, false, useCommands);
+					RTSCardInstanceData card = new RTSCardInstanceData(associatedProtoCard.Id);
+					card.SetStar(protoBuilding.Stars, builderSim);
+					builderSim.CardManager.AddCardInstance(card);
+					building = builderSim.PlaceBuildingCard(card.mInventoryIdx, true, position, false, false, useCommands);
 				}
 				else
 				{
-					RuntimeCardReference r = data.RuntimeCardReference;
-					rTSBuilderObject = builderSim.PositionAndRegisterBuilding(r, position, false);
+					RuntimeCardReference cardReference = data.RuntimeCardReference;
+					building = builderSim.PositionAndRegisterBuilding(cardReference, position, false);
 					// The first temple family match records the associated temple here; the later
 					// check only sets it when still unset (-1).
-					if (rTSBuilderObject.ProtoBuilding.Family.Contains("temple"))
+					if (building.ProtoBuilding.Family.Contains("temple"))
 					{
-						builderSim.mAssociatedTemple = rTSBuilderObject.InstanceID;
+						builderSim.mAssociatedTemple = building.InstanceID;
 					}
 				}
 			}
 			else
 			{
-				rTSBuilderObject = builderSim.FillBuilding(data.RuntimeCardReference, position);
+				building = builderSim.FillBuilding(data.RuntimeCardReference, position);
 			}
-			if (rTSBuilderObject != null)
+			if (building != null)
 			{
-				rTSBuilderObject.SetRotation(data.Rotation);
-				if (rTSBuilderObject.IsExpansionBlocker)
+				building.SetRotation(data.Rotation);
+				if (building.IsExpansionBlocker)
 				{
-					rTSBuilderObject.SetExpansionTier(data.ExpansionTier);
+					building.SetExpansionTier(data.ExpansionTier);
 				}
 				// Rotation, gatehouse corners and the placement index are applied after placement
 				// whichever path created the object.
-				rTSBuilderObject.GatehouseCorners = data.GatehouseCorners;
-				rTSBuilderObject.MapPlacementDataIndex = placementDataIndex;
-				if (rTSBuilderObject.ProtoBuilding.Family.Equals("temple") && builderSim.mAssociatedTemple == -1)
+				building.GatehouseCorners = data.GatehouseCorners;
+				building.MapPlacementDataIndex = placementDataIndex;
+				if (building.ProtoBuilding.Family.Equals("temple") && builderSim.mAssociatedTemple == -1)
 				{
-					builderSim.mAssociatedTemple = rTSBuilderObject.InstanceID;
+					builderSim.mAssociatedTemple = building.InstanceID;
 				}
 			}
 		}
@@ -468,8 +468,8 @@ namespace EVVONEX.PELMEVEL.RTS
 
 		public Dictionary<string, object> GetSocialState()
 		{
-			RuntimeCardReference r;
-			Dictionary<string, object> dictionary = new Dictionary<string, object>
+			RuntimeCardReference sharedCard;
+			Dictionary<string, object> state = new Dictionary<string, object>
 			{
 
 				{
@@ -493,15 +493,15 @@ namespace EVVONEX.PELMEVEL.RTS
 					this.ConnectionSlots
 				}
 			};
-			if (this.GetSharedCard(out r))
+			if (this.GetSharedCard(out sharedCard))
 			{
 				string value = SimSerializationTypeRegistry.Instance.SerializeAndBase64Encode(delegate(SerializationTypeRegistry reg, BinaryWriter writer)
 				{
-					writer.Write<RuntimeCardReference>(r);
+					writer.Write<RuntimeCardReference>(sharedCard);
 				});
-				dictionary.Add("shared_card", value);
+				state.Add("shared_card", value);
 			}
-			return dictionary;
+			return state;
 		}
 
 		public bool GetSharedCard(out RuntimeCardReference r)
@@ -510,45 +510,45 @@ namespace EVVONEX.PELMEVEL.RTS
 			// neither a pinned god card nor a flare card is chosen and remembered.
 			if (this.SharedCardIndex == -1)
 			{
-				foreach (KeyValuePair<int, RTSCardInstanceData> current in this.CardManager.CardInventory)
+				foreach (KeyValuePair<int, RTSCardInstanceData> entry in this.CardManager.CardInventory)
 				{
-					if (!current.Value.Proto.IsPinnedGodCard && current.Value.Proto.TagBits[2] && !current.Value.Proto.IsFlareCard)
+					if (!entry.Value.Proto.IsPinnedGodCard && entry.Value.Proto.TagBits[2] && !entry.Value.Proto.IsFlareCard)
 					{
-						this.SharedCardIndex = current.Value.mInventoryIdx;
+						this.SharedCardIndex = entry.Value.mInventoryIdx;
 						break;
 					}
 				}
 			}
-			RTSCardInstanceData rTSCardInstanceData = null;
-			this.CardManager.CardInventory.TryGetValue(this.SharedCardIndex, out rTSCardInstanceData);
+			RTSCardInstanceData card = null;
+			this.CardManager.CardInventory.TryGetValue(this.SharedCardIndex, out card);
 			// An index that no longer exists in the inventory yields an empty reference and false.
-			if (rTSCardInstanceData == null)
+			if (card == null)
 			{
 				r = new RuntimeCardReference();
 				return false;
 			}
-			r = rTSCardInstanceData.CardReference;
+			r = card.CardReference;
 			return true;
 		}
 
 		public int GetPvpStateSansBuilderHash()
 		{
-			int num = (int)this.mPlayer.BFID;
+			int hash = (int)this.mPlayer.BFID;
 			// Combines identity, level, battle cards, slots and shared card with a multiply-by-17
 			// hash; the buildings are not part of it.
-			num = num * 17 + this.mPlayer.Name.GetHashCode();
-			num = num * 17 + this.GetPlayerLevel();
-			foreach (BattleCardData current in this.Army.BattleAbilities)
+			hash = hash * 17 + this.mPlayer.Name.GetHashCode();
+			hash = hash * 17 + this.GetPlayerLevel();
+			foreach (BattleCardData card in this.Army.BattleAbilities)
 			{
-				num = num * 17 + current.GetHashCode();
+				hash = hash * 17 + card.GetHashCode();
 			}
-			num = num * 17 + this.ConnectionSlots;
-			RuntimeCardReference runtimeCardReference;
-			if (this.GetSharedCard(out runtimeCardReference))
+			hash = hash * 17 + this.ConnectionSlots;
+			RuntimeCardReference sharedCard;
+			if (this.GetSharedCard(out sharedCard))
 			{
-				num = num * 17 + runtimeCardReference.GetHashCode();
+				hash = hash * 17 + sharedCard.GetHashCode();
 			}
-			return num;
+			return hash;
 		}
 
 		public void PublishPvpState()
@@ -559,7 +559,7 @@ namespace EVVONEX.PELMEVEL.RTS
 		{
 			// Base data is sent as null unless the state holds a headquarters and a real map.
 			string value = (this.StateIsValidForPvp() ? OpponentBuilderData.CreateFromSim(this).SerializeAndBase64Encode() : null);
-			Dictionary<string, object> dictionary = new Dictionary<string, object>
+			Dictionary<string, object> state = new Dictionary<string, object>
 			{
 
 				{
@@ -595,7 +595,7 @@ namespace EVVONEX.PELMEVEL.RTS
 					this.ConnectionSlots
 				}
 			};
-			return dictionary;
+			return state;
 		}
 
 		public bool StateIsValidForPvp()
@@ -617,19 +617,19 @@ namespace EVVONEX.PELMEVEL.RTS
 
 		public void SetPvpOpponentData(Dictionary<string, object> data)
 		{
-			int num = 0;
-			FixedPointNumber x = FixedPointNumber.One;
-			this.GetTrophiesAndRating(data, out num, out x);
-			List<object> list = (data.GetOrDefault("towns", null) as List<object>);
+			int attackerTrophies = 0;
+			FixedPointNumber attackerRating = FixedPointNumber.One;
+			this.GetTrophiesAndRating(data, out attackerTrophies, out attackerRating);
+			List<object> towns = (data.GetOrDefault("towns", null) as List<object>);
 			// Only a response with exactly one town is used; any other count leaves the current
 			// node unchanged.
-			if (list == null || list.Count != 1)
+			if (towns == null || towns.Count != 1)
 			{
 			}
 			else
 			{
-				Dictionary<string, object> dictionary = list[0] as Dictionary<string, object>;
-				if (dictionary == null)
+				Dictionary<string, object> town = towns[0] as Dictionary<string, object>;
+				if (town == null)
 				{
 					BFDebug.Assert("opponent data entry is invalid.");
 				}
@@ -637,18 +637,18 @@ namespace EVVONEX.PELMEVEL.RTS
 				{
 					try
 					{
-						long orDefaultAs = dictionary.GetOrDefaultAs<long>("bfid", 0L);
-						string orDefaultAs2 = dictionary.GetOrDefaultAs<string>("data", null);
-						OpponentBuilderData opponentBuilderData = OpponentBuilderData.Base64DecodeAndDeserialize(orDefaultAs2, this);
+						long opponentBfid = town.GetOrDefaultAs<long>("bfid", 0L);
+						string encodedTown = town.GetOrDefaultAs<string>("data", null);
+						OpponentBuilderData opponentBuilderData = OpponentBuilderData.Base64DecodeAndDeserialize(encodedTown, this);
 						RaidableResources totalExposedResources = opponentBuilderData.GetTotalExposedResources();
-						int num2 = 0;
-						FixedPointNumber x2 = FixedPointNumber.One;
-						this.GetTrophiesAndRating(dictionary, out num2, out x2);
+						int defenderTrophies = 0;
+						FixedPointNumber defenderRating = FixedPointNumber.One;
+						this.GetTrophiesAndRating(town, out defenderTrophies, out defenderRating);
 						// Set the trophies and ratings
-						opponentBuilderData.AttackerTrophies = num;
-						opponentBuilderData.DefenderTrophies = num2;						
-						opponentBuilderData.AttackerRating = x;
-						opponentBuilderData.DefenderRating = x2;
+						opponentBuilderData.AttackerTrophies = attackerTrophies;
+						opponentBuilderData.DefenderTrophies = defenderTrophies;						
+						opponentBuilderData.AttackerRating = attackerRating;
+						opponentBuilderData.DefenderRating = defenderRating;
 						System.Console.WriteLine(string.Format ("OpponentData:  AttackerTrophies {0},  DefenderTrophies {1}, AttackerRating {2}, DefenderRating {3}", opponentBuilderData.AttackerTrophies, opponentBuilderData.DefenderTrophies, opponentBuilderData.AttackerRating, opponentBuilderData.DefenderRating));
 						if (this.BuildingListIsValidForPvp(opponentBuilderData.Buildings) && opponentBuilderData.Map != null && opponentBuilderData.Map.Id != ProtoId.Null)
 						{
@@ -656,9 +656,9 @@ namespace EVVONEX.PELMEVEL.RTS
 							this.PopulatedPVPNode.GodType = opponentBuilderData.User.Patron;
 							this.PopulatedPVPNode.Level = opponentBuilderData.User.Level;
 							this.PopulatedPVPNode.BuilderData = opponentBuilderData;
-							this.PopulatedPVPNode.OpponentBFID = orDefaultAs;
+							this.PopulatedPVPNode.OpponentBFID = opponentBfid;
 							this.PopulatedPVPNode.Completed = false;
-							this.RecentPVPOpponents.Add(orDefaultAs);
+							this.RecentPVPOpponents.Add(opponentBfid);
 							this.AutomaticPVPRefreshTime = this.Now;
 							// Recent opponents are capped at ten, dropping the oldest first.
 							if (this.RecentPVPOpponents.Count > 10)
@@ -670,7 +670,7 @@ namespace EVVONEX.PELMEVEL.RTS
 						{
 							BFDebug.Assert("opponent builder info has bad data.  bfid:{0}", new object[]
 							{
-								orDefaultAs
+								opponentBfid
 							});
 						}
 					}
@@ -689,30 +689,30 @@ namespace EVVONEX.PELMEVEL.RTS
 		{
 			trophies = 0;
 			rating = FixedPointNumber.One;
-			bool flag = true;
-			object obj = null;
-			if (data.TryGetValue("trophies", out obj) && obj != null)
+			bool allFound = true;
+			object value = null;
+			if (data.TryGetValue("trophies", out value) && value != null)
 			{
 				// Values arrive as boxed longs; another boxed type would throw on this cast.
-				trophies = (int)((long)obj);
+				trophies = (int)((long)value);
 			}
 			else
 			{
 				BFDebug.Assert("GetTrophiesAndRating - No trophies defined");
-				flag = false;
+				allFound = false;
 			}
-			if (data.TryGetValue("rating", out obj) && obj != null)
+			if (data.TryGetValue("rating", out value) && value != null)
 			{
 				// Ratings arrive scaled by one hundred: 150 becomes 1.5. A missing value leaves
 				// the rating at one and the result false.
-				rating = FixedPointNumber.Create((long)obj) / FixedPointNumber.OneHundred;
+				rating = FixedPointNumber.Create((long)value) / FixedPointNumber.OneHundred;
 			}
 			else
 			{
 				BFDebug.Assert("SetPvpOpponentData - No opponent rating received from server");
-				flag = false;
+				allFound = false;
 			}
-			return flag;
+			return allFound;
 		}
 
 		private void PublishPvpAttackRecordForIncompleteGeneratedBattle()
@@ -757,11 +757,11 @@ namespace EVVONEX.PELMEVEL.RTS
 			// The simulation time in ticks serves as the record id and the key in the record
 			// manager.
 			long ticks = this.Now.Ticks;
-			long num = (defender != null) ? defender.BFID : -1L;
-			string text = (defender != null) ? defender.Name : map.FriendlyName;
-			int num2 = (defender != null) ? defender.Level : map.PlayerRank;
-			int num3 = (defender != null) ? defender.Trophies : 0;
-			string text2 = (defender != null) ? defender.Patron : map.GodName;
+			long defenderBfid = (defender != null) ? defender.BFID : -1L;
+			string defenderName = (defender != null) ? defender.Name : map.FriendlyName;
+			int defenderLevel = (defender != null) ? defender.Level : map.PlayerRank;
+			int defenderTrophies = (defender != null) ? defender.Trophies : 0;
+			string defenderPatron = (defender != null) ? defender.Patron : map.GodName;
 			AttackRecord record = new AttackRecord
 			{
 				RecordId = ticks,
@@ -773,11 +773,11 @@ namespace EVVONEX.PELMEVEL.RTS
 				StartTime = summary.StartTime,
 				ProtoDataVersion = this.ProtoDataVersion
 			};
-			record.DefenderInfo.BFID = num;
-			record.DefenderInfo.Name = text;
-			record.DefenderInfo.Level = num2;
-			record.DefenderInfo.Trophies = num3;
-			record.DefenderInfo.Patron = text2;
+			record.DefenderInfo.BFID = defenderBfid;
+			record.DefenderInfo.Name = defenderName;
+			record.DefenderInfo.Level = defenderLevel;
+			record.DefenderInfo.Trophies = defenderTrophies;
+			record.DefenderInfo.Patron = defenderPatron;
 			record.AttackerInfo.BFID = this.mPlayer.BFID;
 			record.IsFTUE = !ftueComplete;
 			// Avenge records are for the avenged player, so they are not added to this player's
@@ -790,16 +790,16 @@ namespace EVVONEX.PELMEVEL.RTS
 			// single-player records.
 			bool isPvp = defender != null && !forTheAvenged;
 			string damageMapStr = AttackRecordManager.ConvertDamageMapToString(summary.BuildingHealthPercents);
-			Dictionary<string, object> dictionary = new Dictionary<string, object>
+			Dictionary<string, object> defenderEntry = new Dictionary<string, object>
 			{
 
 				{
 					"bfid",
-					num
+					defenderBfid
 				},
 				{
 					"level",
-					num2
+					defenderLevel
 				},
 				{
 					"tc_level",
@@ -807,19 +807,19 @@ namespace EVVONEX.PELMEVEL.RTS
 				},
 				{
 					"name",
-					text
+					defenderName
 				},
 				{
 					"trophies",
-					num3
+					defenderTrophies
 				},
 				{
 					"patron",
-					text2
+					defenderPatron
 				}
 			};
 			int playerLevel = this.GetPlayerLevel();
-			Dictionary<string, object> dictionary2 = new Dictionary<string, object>
+			Dictionary<string, object> attackerEntry = new Dictionary<string, object>
 			{
 
 				{
@@ -849,10 +849,10 @@ namespace EVVONEX.PELMEVEL.RTS
 			};
 			if (isPvp)
 			{
-				dictionary.Add("trophy_dt", defTrophyDT);
-				dictionary2.Add("trophy_dt", attTrophyDT);
+				defenderEntry.Add("trophy_dt", defTrophyDT);
+				attackerEntry.Add("trophy_dt", attTrophyDT);
 			}
-			Dictionary<string, object> dictionary3 = new Dictionary<string, object>
+			Dictionary<string, object> results = new Dictionary<string, object>
 			{
 
 				{
@@ -892,14 +892,14 @@ namespace EVVONEX.PELMEVEL.RTS
 			if (forTheAvenged)
 			{
 				msgType = "attack_record_avenge";
-				dictionary3.Add("real_defender_id", num);
+				results.Add("real_defender_id", defenderBfid);
 				// For avenge records the defender entry carries the avenged player's id while the
 				// real defender goes in the results.
-				dictionary["bfid"] = avengedBFID;
+				defenderEntry["bfid"] = avengedBFID;
 			}
 			else if (avengedBFID != -1L)
 			{
-				dictionary3.Add("disallowAvenge", 1);
+				results.Add("disallowAvenge", 1);
 			}
 		}
 
@@ -912,8 +912,8 @@ namespace EVVONEX.PELMEVEL.RTS
 			{
 				return result;
 			}
-			string text = (replay != null) ? newRecord.ToReplayKey() : null;
-			if (string.IsNullOrEmpty(text))
+			string replayKey = (replay != null) ? newRecord.ToReplayKey() : null;
+			if (string.IsNullOrEmpty(replayKey))
 			{
 				return result;
 			}
@@ -921,8 +921,8 @@ namespace EVVONEX.PELMEVEL.RTS
 			{
 				return result;
 			}
-			string text2 = replay.SerializeToBase64();
-			if (string.IsNullOrEmpty(text2))
+			string replayStream = replay.SerializeToBase64();
+			if (string.IsNullOrEmpty(replayStream))
 			{
 				return result;
 			}
@@ -934,11 +934,11 @@ namespace EVVONEX.PELMEVEL.RTS
 				},
 				{
 					"replay_key",
-					text
+					replayKey
 				},
 				{
 					"replay_stream",
-					text2
+					replayStream
 				}
 			};
 		}
