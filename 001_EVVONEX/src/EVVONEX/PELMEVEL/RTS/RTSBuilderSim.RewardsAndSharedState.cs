@@ -945,8 +945,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
 		public bool AppendAttackRecordsFromServer(Dictionary<string, object> data)
 		{
-			bool flag = this.AttackRecordManager.AppendAttackRecordsFromServer(data);
-			return flag;
+			return this.AttackRecordManager.AppendAttackRecordsFromServer(data);
 		}
 	}
 }
