@@ -534,31 +534,31 @@ namespace EVVONEX.PELMEVEL.RTS
             // level 30 gives 180 / 50 = 3, and any level from 42 upward gives 5.
             int intendedUpgrades = Math.Min(Math.Max(0, (level * 6) / 50), 5);
             int numFilledFoundations = 0;
-            foreach (RTSBuilderObject building2 in this.Buildings)
+            foreach (RTSBuilderObject building in this.Buildings)
             {
-                if (building2.ProtoBuilding.IsFoundation)
+                if (building.ProtoBuilding.IsFoundation)
                     ++numFilledFoundations;
             }
             // The number of expansions to clear is random, then limited to the cards left after
             // the filled foundations, and never goes below zero.
-            int num = Rand.Range(0, expansionsToClear.Count);
-            int num2 = placeableBuildings.Count - numFilledFoundations;
-            if (num > num2) {
-                num = num2;
+            int clearCount = Rand.Range(0, expansionsToClear.Count);
+            int spareCards = placeableBuildings.Count - numFilledFoundations;
+            if (clearCount > spareCards) {
+                clearCount = spareCards;
             }
-            if (num < 0) {
-                num = 0;
+            if (clearCount < 0) {
+                clearCount = 0;
             }
-            List<RTSBuilderObject> list2 = new List<RTSBuilderObject>();
-            foreach (RTSBuilderObject building4 in this.Buildings) {
+            List<RTSBuilderObject> buildingFoundations = new List<RTSBuilderObject>();
+            foreach (RTSBuilderObject building in this.Buildings) {
                 // Foundations whose name contains "wall" are skipped so that building cards go
                 // only onto building foundations.
-                if (((building4 != null && building4.ProtoBuilding != null) && (building4.ProtoBuilding.IsFoundation && !building4.ProtoBuilding.Name.Contains("wall")))) {
-                    list2.Add(building4);
+                if (((building != null && building.ProtoBuilding != null) && (building.ProtoBuilding.IsFoundation && !building.ProtoBuilding.Name.Contains("wall")))) {
+                    buildingFoundations.Add(building);
                 }
             }
             if (placeableBuildings.Count > 0) {
-                foreach (RTSBuilderObject foundation in list2) {
+                foreach (RTSBuilderObject foundation in buildingFoundations) {
                     // Cards are drawn at random and removed whether or not they can be placed, so
                     // a foundation may consume several cards before one fits, or none at all.
                     while (placeableBuildings.Count > 0) {
@@ -583,36 +583,36 @@ namespace EVVONEX.PELMEVEL.RTS
             // Each pass clears one randomly chosen fringe expansion and tries to place a card on
             // the spot it frees. The counter decrements every pass, so the loop ends even when no
             // fringe expansion remains.
-            while (((expansionsToClear.Count != 0) && (num-- > 0)) && (placeableBuildings.Count > 0)) {
-                int num4 = 0;
+            while (((expansionsToClear.Count != 0) && (clearCount-- > 0)) && (placeableBuildings.Count > 0)) {
+                int fringeCount = 0;
                 for (int i = 0; i < expansionsToClear.Count; i++) {
-                    RTSBuilderObject building7 = expansionsToClear[i];
-                    if (building7.ExpansionData.IsFringeExpansion) {
-                        num4++;
+                    RTSBuilderObject expansion = expansionsToClear[i];
+                    if (expansion.ExpansionData.IsFringeExpansion) {
+                        fringeCount++;
                     }
                 }
-                int num5 = Rand.Range(0, num4);
+                int fringePick = Rand.Range(0, fringeCount);
                 for (int i = 0; i < expansionsToClear.Count; i++) {
-                    RTSBuilderObject building8 = expansionsToClear[i];
-                    if (!building8.ExpansionData.IsFringeExpansion)
+                    RTSBuilderObject expansion = expansionsToClear[i];
+                    if (!expansion.ExpansionData.IsFringeExpansion)
                         continue;
-                    if (num5-- > 0)
+                    if (fringePick-- > 0)
                         continue;
                     // The expansion is removed from the candidate list before it is cleared, so it
                     // can never be picked twice.
                     expansionsToClear.RemoveAt(i);
-                    this.ClearExpansion(building8);
+                    this.ClearExpansion(expansion);
                     while (placeableBuildings.Count > 0) {
-                        int num6 = Rand.Range(0, placeableBuildings.Count);
-                        RTSCardInstanceData card2 = placeableBuildings[num6];
+                        int index = Rand.Range(0, placeableBuildings.Count);
+                        RTSCardInstanceData card = placeableBuildings[index];
                         for (int j = 0; j < intendedUpgrades; j++) {
-                            card2.Upgrade(this, -1, true);
+                            card.Upgrade(this, -1, true);
                         }
-                        placeableBuildings.RemoveAt(num6);
-                        PlaceCardOnFoundationCommand placeInFoundation2 = new PlaceCardOnFoundationCommand(building8.InstanceID, card2.mInventoryIdx);
+                        placeableBuildings.RemoveAt(index);
+                        PlaceCardOnFoundationCommand placeInFoundation = new PlaceCardOnFoundationCommand(expansion.InstanceID, card.mInventoryIdx);
                         List<string> failureReasons = new List<string>();
-                        if (placeInFoundation2.CanExecute(this, failureReasons)) {
-                            this.ProcessCommand(placeInFoundation2);
+                        if (placeInFoundation.CanExecute(this, failureReasons)) {
+                            this.ProcessCommand(placeInFoundation);
                             break;
                         }
                     }
@@ -622,8 +622,8 @@ namespace EVVONEX.PELMEVEL.RTS
             ProtoPlayerRank protoPlayerRank = RTSData.LoadedData.GetPlayerRankForXp(this.PlayerXp);
             if (protoPlayerRank != null) {
                 int numBuildings = 0;
-                foreach (RTSBuilderObject building8 in this.Buildings) {
-                    if (building8.IsExpansionBlocker || building8.IsWall) {
+                foreach (RTSBuilderObject building in this.Buildings) {
+                    if (building.IsExpansionBlocker || building.IsWall) {
                         continue;
                     }
                     numBuildings++;
@@ -635,34 +635,34 @@ namespace EVVONEX.PELMEVEL.RTS
                     NumInteriorWallsPurchased = Rand.Range(0, protoPlayerRank.InteriorWallCap + 1);
                     for (int i = 0; i < NumInteriorWallsPurchased; i++) {
                         int buildingRand = Rand.Range(0, numBuildings);
-                        RTSBuilderObject building9 = null;
-                        foreach (RTSBuilderObject building10 in this.Buildings) {
-                            if (building10.IsExpansionBlocker) {
+                        RTSBuilderObject chosenBuilding = null;
+                        foreach (RTSBuilderObject building in this.Buildings) {
+                            if (building.IsExpansionBlocker) {
                                 continue;
                             }
                             if ((--buildingRand) > 0) {
-                                building9 = building10;
+                                chosenBuilding = building;
                             }
                         }
-                        if (building9 == null) {
+                        if (chosenBuilding == null) {
                             break;
                         }
                         switch (Rand.Range(0, 4)) {
                             case 0:
-                                if (!InteriorWallsNorth.Contains(building9.InstanceID))
-                                    InteriorWallsNorth.Add(building9.InstanceID);
+                                if (!InteriorWallsNorth.Contains(chosenBuilding.InstanceID))
+                                    InteriorWallsNorth.Add(chosenBuilding.InstanceID);
                                 break;
                             case 1:
-                                if (!InteriorWallsEast.Contains(building9.InstanceID))
-                                    InteriorWallsEast.Add(building9.InstanceID);
+                                if (!InteriorWallsEast.Contains(chosenBuilding.InstanceID))
+                                    InteriorWallsEast.Add(chosenBuilding.InstanceID);
                                 break;
                             case 2:
-                                if (!InteriorWallsSouth.Contains(building9.InstanceID))
-                                    InteriorWallsSouth.Add(building9.InstanceID);
+                                if (!InteriorWallsSouth.Contains(chosenBuilding.InstanceID))
+                                    InteriorWallsSouth.Add(chosenBuilding.InstanceID);
                                 break;
                             case 3:
-                                if (!InteriorWallsWest.Contains(building9.InstanceID))
-                                    InteriorWallsWest.Add(building9.InstanceID);
+                                if (!InteriorWallsWest.Contains(chosenBuilding.InstanceID))
+                                    InteriorWallsWest.Add(chosenBuilding.InstanceID);
                                 break;
                         }
                     }
