@@ -36,8 +36,8 @@ public class HealthIndicator : MonoBehaviour
     {
         get
         {
-            bool? flag = HealthIndicator.gAlwaysShowHealth;
-            if (!flag.HasValue)
+            bool? cached = HealthIndicator.gAlwaysShowHealth;
+            if (!cached.HasValue)
             {
                 HealthIndicator.gAlwaysShowHealth = (PlayerPrefs.GetInt("ShowHealth", 0) != 0);
             }
@@ -45,8 +45,8 @@ public class HealthIndicator : MonoBehaviour
         }
         set
         {
-            bool? flag = HealthIndicator.gAlwaysShowHealth;
-            if (flag.GetValueOrDefault() == value && flag.HasValue)
+            bool? cached = HealthIndicator.gAlwaysShowHealth;
+            if (cached.GetValueOrDefault() == value && cached.HasValue)
             {
                 return;
             }
@@ -101,28 +101,28 @@ public class HealthIndicator : MonoBehaviour
         {
             return;
         }
-        Vector3 a = Vector3.zero;
+        Vector3 position = Vector3.zero;
         if (this.mUsingHealthOffset)
         {
-            Vector2 vector = mTerrain.ActiveCamera.WorldToViewportPoint(HealthOffset.position);
-            vector.x *= base.transform.parent.GetComponent<RectTransform>().sizeDelta.x;
-            vector.y *= base.transform.parent.GetComponent<RectTransform>().sizeDelta.y;
-            vector.x -= base.transform.parent.GetComponent<RectTransform>().sizeDelta.x * base.transform.parent.GetComponent<RectTransform>().pivot.x;
-            vector.y -= base.transform.parent.GetComponent<RectTransform>().sizeDelta.y * base.transform.parent.GetComponent<RectTransform>().pivot.y;
-            a = vector;
+            Vector2 localPos = mTerrain.ActiveCamera.WorldToViewportPoint(HealthOffset.position);
+            localPos.x *= base.transform.parent.GetComponent<RectTransform>().sizeDelta.x;
+            localPos.y *= base.transform.parent.GetComponent<RectTransform>().sizeDelta.y;
+            localPos.x -= base.transform.parent.GetComponent<RectTransform>().sizeDelta.x * base.transform.parent.GetComponent<RectTransform>().pivot.x;
+            localPos.y -= base.transform.parent.GetComponent<RectTransform>().sizeDelta.y * base.transform.parent.GetComponent<RectTransform>().pivot.y;
+            position = localPos;
             mRectTransform.localScale = HealthOffset.localScale;
         }
         else
         {
-            Vector2 vector2 = mTerrain.ActiveCamera.WorldToViewportPoint(mObject.GetVisualPosition());
-            vector2.x *= base.transform.parent.GetComponent<RectTransform>().sizeDelta.x;
-            vector2.y *= base.transform.parent.GetComponent<RectTransform>().sizeDelta.y;
-            vector2.x -= base.transform.parent.GetComponent<RectTransform>().sizeDelta.x * base.transform.parent.GetComponent<RectTransform>().pivot.x;
-            vector2.y -= base.transform.parent.GetComponent<RectTransform>().sizeDelta.y * base.transform.parent.GetComponent<RectTransform>().pivot.y;
-            a = vector2;
+            Vector2 localPos = mTerrain.ActiveCamera.WorldToViewportPoint(mObject.GetVisualPosition());
+            localPos.x *= base.transform.parent.GetComponent<RectTransform>().sizeDelta.x;
+            localPos.y *= base.transform.parent.GetComponent<RectTransform>().sizeDelta.y;
+            localPos.x -= base.transform.parent.GetComponent<RectTransform>().sizeDelta.x * base.transform.parent.GetComponent<RectTransform>().pivot.x;
+            localPos.y -= base.transform.parent.GetComponent<RectTransform>().sizeDelta.y * base.transform.parent.GetComponent<RectTransform>().pivot.y;
+            position = localPos;
             mRectTransform.localScale = Vector3.one;
         }
-        this.mRectTransform.anchoredPosition = a;
+        this.mRectTransform.anchoredPosition = position;
         // Zeroes z so the bar sits flat on the canvas plane.
         mRectTransform.localPosition = new Vector3(mRectTransform.localPosition.x, mRectTransform.localPosition.y, 0f);
     }
@@ -170,15 +170,15 @@ public class HealthIndicator : MonoBehaviour
         {
             return;
         }
-        RTSBattleObject rTSBattleObject = this.mObject.SimObject as RTSBattleObject;
-        if (rTSBattleObject != null)
+        RTSBattleObject battleObject = this.mObject.SimObject as RTSBattleObject;
+        if (battleObject != null)
         {
-            float num = rTSBattleObject.MaxHP.ToFloat();
-            float num2 = rTSBattleObject.Hitpoints.ToFloat();
+            float maxHp = battleObject.MaxHP.ToFloat();
+            float hp = battleObject.Hitpoints.ToFloat();
             // A MaxHP of 0 would give a NaN or infinite value.
-            this.HealthBarSlider.value = num2 / num;
+            this.HealthBarSlider.value = hp / maxHp;
             // Dead units and walls never show a bar unless the always-show setting overrides it.
-            bool showHealth = (this.HealthBarSlider.value < 1f || rTSBattleObject.mSimulation.SandboxMode) && !rTSBattleObject.IsDead && !rTSBattleObject.IsWall;
+            bool showHealth = (this.HealthBarSlider.value < 1f || battleObject.mSimulation.SandboxMode) && !battleObject.IsDead && !battleObject.IsWall;
             if (HealthIndicator.AlwaysShowHealth)
             {
                 showHealth = true;
