@@ -171,15 +171,15 @@ public class ToasterMessage : MonoBehaviour
 
 	public static ToasterMessage GetToaster(EVVONEX.UX.RTS.RTSBaseModeUX baseModeUx, GameObject container)
 	{
-		GameObject gameObject = Object.Instantiate(baseModeUx.ToasterMessagePrefab, container.transform.position, Quaternion.identity);
-		gameObject.GetComponent<RectTransform>().SetParent(container.GetComponent<RectTransform>(), worldPositionStays: false);
-		ToasterMessage component = gameObject.GetComponent<ToasterMessage>();
+		GameObject toasterObject = Object.Instantiate(baseModeUx.ToasterMessagePrefab, container.transform.position, Quaternion.identity);
+		toasterObject.GetComponent<RectTransform>().SetParent(container.GetComponent<RectTransform>(), worldPositionStays: false);
+		ToasterMessage toaster = toasterObject.GetComponent<ToasterMessage>();
 		// Instances are deactivated right after creation, so Update does not run before
 		// SendToaster sets mMessage.
-		gameObject.SetActive(value: false);
-		component.active = false;
-		component.finished = false;
-		return component;
+		toasterObject.SetActive(value: false);
+		toaster.active = false;
+		toaster.finished = false;
+		return toaster;
 	}
 
 	private void Deactivate()
