@@ -1301,10 +1301,10 @@ namespace EVVONEX.UX.RTS
                 {
                     foreach (KeyValuePair<int, RTSBaseObjectUX> obj in SimIDToUnityMap)
                     {
-                        RTSBuilderObjectUX butilderOject = obj.Value as RTSBuilderObjectUX;
-                        if (butilderOject != null)
+                        RTSBuilderObjectUX builderObject = obj.Value as RTSBuilderObjectUX;
+                        if (builderObject != null)
                         {
-                            butilderOject.UpdateContinuousAudio();
+                            builderObject.UpdateContinuousAudio();
                         }
                     }
 
@@ -1555,11 +1555,11 @@ namespace EVVONEX.UX.RTS
                         // The facing is built from new-to-old position, so LookRotation points
                         // opposite to travel. A zero vector (no movement) is skipped, since
                         // LookRotation cannot use it.
-                        Vector3 vector2 = (this.ResourceCollectionBoat.Visual.gameObject.transform.position - position).normalized;
+                        Vector3 facing = (this.ResourceCollectionBoat.Visual.gameObject.transform.position - position).normalized;
 
-                        if (vector2 != Vector3.zero)
+                        if (facing != Vector3.zero)
                         {
-                            this.ResourceCollectionBoat.Visual.gameObject.transform.rotation = Quaternion.RotateTowards(this.ResourceCollectionBoat.Visual.gameObject.transform.rotation, Quaternion.LookRotation(vector2), Time.deltaTime * 60f);
+                            this.ResourceCollectionBoat.Visual.gameObject.transform.rotation = Quaternion.RotateTowards(this.ResourceCollectionBoat.Visual.gameObject.transform.rotation, Quaternion.LookRotation(facing), Time.deltaTime * 60f);
                         }
 
                         this.ResourceCollectionBoat.Visual.gameObject.transform.position = position;
