@@ -107,24 +107,24 @@ public class GodPowerCard : MonoBehaviour
     public void RefreshCooldownStates()
     {
         RTSBattleSim battleSim = Anvil.BattleSim;
-        float num = 0f;
+        float fill = 0f;
         // Fill is the remaining share of the cooldown: 3 seconds left of a 12 second cooldown
         // gives 0.25, then the fill tweens down to 0 over those 3 seconds.
         if (battleSim.mAttackingArmy.IsAbilityOnCooldown(PowerIndex, battleSim.CurrentGameTime))
         {
             RTSAbility abilityForIdx = battleSim.mAttackingArmy.GetAbilityForIdx(PowerIndex, true);
-            num = Mathf.Max(num, (float)(abilityForIdx.ReadyTime - battleSim.CurrentGameTime).TotalSeconds / (float)abilityForIdx.CooldownTimeSpan.TotalSeconds);
+            fill = Mathf.Max(fill, (float)(abilityForIdx.ReadyTime - battleSim.CurrentGameTime).TotalSeconds / (float)abilityForIdx.CooldownTimeSpan.TotalSeconds);
             InUsePanel.SetActive(true);
             // Before the game starts the fill is set once, with no tween.
             if (Anvil.BattleSim.GameHasStarted)
             {
-                LeanTween.value(InUsePanel.gameObject, delegate (float a)
+                LeanTween.value(InUsePanel.gameObject, delegate (float amount)
                 {
-                    InUsePanel.GetComponent<UnityEngine.UI.Image>().fillAmount = a ;
-                }, num, 0f, (float)(abilityForIdx.ReadyTime - battleSim.CurrentGameTime).TotalSeconds);
+                    InUsePanel.GetComponent<UnityEngine.UI.Image>().fillAmount = amount ;
+                }, fill, 0f, (float)(abilityForIdx.ReadyTime - battleSim.CurrentGameTime).TotalSeconds);
             } else
             {
-                InUsePanel.GetComponent<UnityEngine.UI.Image>().fillAmount = num;
+                InUsePanel.GetComponent<UnityEngine.UI.Image>().fillAmount = fill;
             }
         }
     }
@@ -224,13 +224,13 @@ public class GodPowerCard : MonoBehaviour
             }
             else if (CardProto.IsSpellCard)
             {
-                int activationCost2 = CardProto.TryGetSpellForLevel(1).ActivationCost;
-                Cost.text = activationCost2 == -1 ? string.Empty : activationCost2.ToString();
+                int activationCost = CardProto.TryGetSpellForLevel(1).ActivationCost;
+                Cost.text = activationCost == -1 ? string.Empty : activationCost.ToString();
             }
             else if (CardProto.IsUnitCard)
             {
-                int activationCost3 = CardProto.TryGetUnitForLevel(1).ActivationCost;
-                Cost.text = activationCost3 == -1 ? string.Empty : activationCost3.ToString();
+                int activationCost = CardProto.TryGetUnitForLevel(1).ActivationCost;
+                Cost.text = activationCost == -1 ? string.Empty : activationCost.ToString();
             }
             else
             {
@@ -297,8 +297,8 @@ public class GodPowerCard : MonoBehaviour
             }
             else if (CardProto.IsUnitCard)
             {
-                int activationCost2 = CardProto.TryGetUnitForLevel(1).ActivationCost;
-                Cost.text = activationCost2 == -1 ? string.Empty : activationCost2.ToString();
+                int activationCost = CardProto.TryGetUnitForLevel(1).ActivationCost;
+                Cost.text = activationCost == -1 ? string.Empty : activationCost.ToString();
             }
             else
             {
@@ -426,13 +426,13 @@ public class GodPowerCard : MonoBehaviour
         LeanTween.cancel(base.gameObject, _highlightTweenId);
         RectTransform rectTransform = base.GetComponent<RectTransform>();
         Vector2 anchoredPosition = rectTransform.anchoredPosition;
-        Vector2 a = new Vector2(0f, 30f);
-        Vector2 vector = _highlightBasePosition.Value + a;
-        Vector2 endScale = (!on) ? _highlightBasePosition.Value : vector;
+        Vector2 raise = new Vector2(0f, 30f);
+        Vector2 raisedPosition = _highlightBasePosition.Value + raise;
+        Vector2 endPosition = (!on) ? _highlightBasePosition.Value : raisedPosition;
         _highlightTweenId = LeanTween.value(base.gameObject, delegate (Vector2 value)
         {
             rectTransform.anchoredPosition = value;
-        }, anchoredPosition, endScale, 0.25f).setEase((!on) ? LeanTweenType.easeOutQuart : LeanTweenType.easeOutBack).id;
+        }, anchoredPosition, endPosition, 0.25f).setEase((!on) ? LeanTweenType.easeOutQuart : LeanTweenType.easeOutBack).id;
         _isHighlighted = on;
     }
 
@@ -477,12 +477,12 @@ public class GodPowerCard : MonoBehaviour
         {
             _originalScale = transform.localScale;
         }
-        RectTransform component = CardPanel.GetComponent<RectTransform>();
-        Vector3 b = new Vector3(0.2f, 0.2f, 0.2f);
+        RectTransform panel = CardPanel.GetComponent<RectTransform>();
+        Vector3 growth = new Vector3(0.2f, 0.2f, 0.2f);
         Vector3? originalScale = _originalScale;
-        Vector3? nullable = (!originalScale.HasValue) ? null : (new Vector3?(originalScale.GetValueOrDefault() + b));
+        Vector3? nullable = (!originalScale.HasValue) ? null : (new Vector3?(originalScale.GetValueOrDefault() + growth));
         Vector3? endScale = nullable;
-        LeanTween.value(base.gameObject, delegate (Vector3 a)
+        LeanTween.value(base.gameObject, delegate (Vector3 scale)
         {
             // Activates the panel on the first frame of the tween, so a delayed pop can reveal a
             // hidden card.
@@ -490,12 +490,12 @@ public class GodPowerCard : MonoBehaviour
             {
                 CardPanel.gameObject.SetActive(true);
             }
-            component.localScale = a;
+            panel.localScale = scale;
         }, _originalScale.Value, endScale.Value, 0.09f).setDelay(delay).setOnComplete(delegate
         {
-            LeanTween.value(base.gameObject, delegate (Vector3 a)
+            LeanTween.value(base.gameObject, delegate (Vector3 scale)
             {
-                component.localScale = a;
+                panel.localScale = scale;
             }, endScale.Value, _originalScale.Value, 0.25f).setEase(LeanTweenType.easeOutBack);
         });
     }
