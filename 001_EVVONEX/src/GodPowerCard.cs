@@ -457,8 +457,7 @@ public class GodPowerCard : MonoBehaviour
         {
             _bumpBaseScale = localScale;
         }
-        Vector3 a = bumpAmount;
-        Vector3 endScale = (!up) ? _bumpBaseScale.Value : (_bumpBaseScale.Value + a);
+        Vector3 endScale = (!up) ? _bumpBaseScale.Value : (_bumpBaseScale.Value + bumpAmount);
         LeanTween.cancel(base.gameObject, _bumpTweenId);
         _bumpTweenId = LeanTween.value(base.gameObject, delegate (Vector3 value)
         {
@@ -480,8 +479,7 @@ public class GodPowerCard : MonoBehaviour
         RectTransform panel = CardPanel.GetComponent<RectTransform>();
         Vector3 growth = new Vector3(0.2f, 0.2f, 0.2f);
         Vector3? originalScale = _originalScale;
-        Vector3? nullable = (!originalScale.HasValue) ? null : (new Vector3?(originalScale.GetValueOrDefault() + growth));
-        Vector3? endScale = nullable;
+        Vector3? endScale = (!originalScale.HasValue) ? null : (new Vector3?(originalScale.GetValueOrDefault() + growth));
         LeanTween.value(base.gameObject, delegate (Vector3 scale)
         {
             // Activates the panel on the first frame of the tween, so a delayed pop can reveal a
