@@ -29,7 +29,7 @@ public class BuildingCategoryButton : MonoBehaviour
 
         // Check if a building of this category can be placed.
         int max = mLimit.BuildingLimitForLevel(level);
-        int num = EVVONEX.Anvil.Anvil.BuilderSim.GetNumBuildingsOfCategory(mLimit.Id);
+        int built = EVVONEX.Anvil.Anvil.BuilderSim.GetNumBuildingsOfCategory(mLimit.Id);
 
         // Cards already tied to a placed building instance are dropped so only unplaced cards
         // count; iterating backwards keeps RemoveAt from skipping entries.
@@ -59,7 +59,7 @@ public class BuildingCategoryButton : MonoBehaviour
         {
             // The pip needs both a free card and room under the level limit, e.g. limit 3 with 3
             // built gives 0 and hides it.
-            pip.SetActive(cards.Count > 0 && (max - num)  > 0);
+            pip.SetActive(cards.Count > 0 && (max - built)  > 0);
         }
 
         LimitText.text = string.Empty;
