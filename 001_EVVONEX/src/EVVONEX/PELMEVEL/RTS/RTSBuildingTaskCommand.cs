@@ -80,8 +80,8 @@ namespace EVVONEX.PELMEVEL.RTS
                             }
 
                             // The count includes this building, since it is already in the sim.
-                            int num = builderSim.GetBuildingsWithFamily(building.ProtoBuilding.Family, null).Count;
-                            builderSim.QuestManager.OnEventFired(new EventDescription("upgrade", building.ProtoBuilding.Name, building.ProtoBuilding.Stars.ToString(), num.ToString()));
+                            int familyCount = builderSim.GetBuildingsWithFamily(building.ProtoBuilding.Family, null).Count;
+                            builderSim.QuestManager.OnEventFired(new EventDescription("upgrade", building.ProtoBuilding.Name, building.ProtoBuilding.Stars.ToString(), familyCount.ToString()));
                             builderSim.QuestManager.OnEventFired(new EventDescription("buildingFamily", building.ProtoBuilding.Family, building.ProtoBuilding.Stars.ToString(), string.Empty));
 
                             if(building.ProtoBuilding.Family.Contains("god tower"))
@@ -172,7 +172,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
                             builderSim.UpdateResourceCaps();
 
-                            int num = builderSim.GetBuildingsWithFamily(building.ProtoBuilding.Family, null).Count;
+                            int familyCount = builderSim.GetBuildingsWithFamily(building.ProtoBuilding.Family, null).Count;
 
                             if(building.ProtoBuilding.Family.Contains("temple"))
                             {
@@ -198,7 +198,7 @@ namespace EVVONEX.PELMEVEL.RTS
                                 }
                             }
 
-                            builderSim.QuestManager.OnEventFired(new EventDescription("construct", building.ProtoBuilding.Name, building.ProtoBuilding.Stars.ToString(), num.ToString()));
+                            builderSim.QuestManager.OnEventFired(new EventDescription("construct", building.ProtoBuilding.Name, building.ProtoBuilding.Stars.ToString(), familyCount.ToString()));
                             builderSim.QuestManager.OnEventFired(new EventDescription("buildingFamily", building.ProtoBuilding.Family, building.ProtoBuilding.Stars.ToString(), string.Empty));
                         }
                         break;
