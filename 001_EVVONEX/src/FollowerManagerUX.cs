@@ -71,12 +71,12 @@ public class FollowerManagerUX {
     /// </summary>
     public int TotalFriends {
         get {
-            int num = 0;
+            int count = 0;
             foreach (var follow in Following) {
                 if (follow.Mutual || follow.FollowsUser)
-                    num++;
+                    count++;
             }
-            return num;
+            return count;
         }
 
     }
@@ -149,16 +149,16 @@ public class FollowerManagerUX {
     public void RemoveFollowing(long bfid) {
 
         _followingBFIDs.Remove(bfid);
-        var test = Following.Find((Follower a) => {
+        var follower = Following.Find((Follower a) => {
             return a.BFID == bfid;
         });
 
-        if (test != null) {
-            Following.Remove(test);
+        if (follower != null) {
+            Following.Remove(follower);
 
-            if (test.FollowsUser) {
-                test.Mutual = false;
-                Followers.Add(test);
+            if (follower.FollowsUser) {
+                follower.Mutual = false;
+                Followers.Add(follower);
             }
         }
     }
@@ -299,24 +299,24 @@ public class FollowerManagerUX {
         bool mutual = false;
         bool followsUser = false;
 
-        var test = obj as Dictionary<string, object>;
+        var fields = obj as Dictionary<string, object>;
 
         object val;
         // Missing keys keep their defaults: timestamp -1, mutual and followsUser false.
-        if (test.TryGetValue("timestamp", out val)) {
+        if (fields.TryGetValue("timestamp", out val)) {
             // Casts assume numbers arrive as long and flags as bool; any other type throws.
             timestamp = (long)val;
         }
 
-        if (test.TryGetValue("mutual", out val)) {
+        if (fields.TryGetValue("mutual", out val)) {
             mutual = (bool)val;
         }
 
-        if (test.TryGetValue("followed", out val)) {
-            var list = val as List<object>;
+        if (fields.TryGetValue("followed", out val)) {
+            var followedIds = val as List<object>;
             // "followed" lists the IDs this player follows; finding the local player's ID means
             // they follow the user back.
-            if (list.Contains(Anvil.BuilderSim.Player.BFID)) {
+            if (followedIds.Contains(Anvil.BuilderSim.Player.BFID)) {
                 followsUser = true;
             }
         }
