@@ -119,13 +119,13 @@ public class TemplateDialog : DialogBase
         // Runs once every sprite and font requested while building the panels has resolved.
         mAssetRequestCache.WaitForRequests((MultiAssetRequest requests) =>
             {
-                int num = DialogPanels.childCount;
+                int panelCount = DialogPanels.childCount;
                 // Moving the last panel to the front leaves the first template at slot 1, with a
                 // neighbour on its left. The strip is then offset by one dialog width to show slot
                 // 1.
-                if (num > 0)
+                if (panelCount > 0)
                 {
-                    var lastChild = DialogPanels.GetChild(num - 1).gameObject;
+                    var lastChild = DialogPanels.GetChild(panelCount - 1).gameObject;
                     lastChild.transform.SetAsFirstSibling();
                 }
 
@@ -426,15 +426,15 @@ public class TemplateDialog : DialogBase
                 button.color = obj.imageColor.ToUnityColor();
                 button.type = (Image.Type)obj.imageType;
 
-                BFButton b = newGameObject.AddComponent<BFButton>();
+                BFButton bfButton = newGameObject.AddComponent<BFButton>();
 
-                if (b != null && !string.IsNullOrEmpty(obj.buttonSound))
+                if (bfButton != null && !string.IsNullOrEmpty(obj.buttonSound))
                 {
-                    b.ButtonSound = BFButton.ButtonTypes.Other;
-                    b.ButtonSoundOverride = obj.buttonSound;
+                    bfButton.ButtonSound = BFButton.ButtonTypes.Other;
+                    bfButton.ButtonSoundOverride = obj.buttonSound;
                 }
 
-                TemplateDialog.AssignButtonAction(b, obj.actions);
+                TemplateDialog.AssignButtonAction(bfButton, obj.actions);
                 break;
             }
 
@@ -486,12 +486,12 @@ public class TemplateDialog : DialogBase
 
         if (obj.keepAspect)
         {
-            AspectRatioFitter f = newGameObject.AddComponent<AspectRatioFitter>();
+            AspectRatioFitter fitter = newGameObject.AddComponent<AspectRatioFitter>();
 
-            f.aspectMode = AspectRatioFitter.AspectMode.EnvelopeParent;
+            fitter.aspectMode = AspectRatioFitter.AspectMode.EnvelopeParent;
             // The template's width/height ratio fills the parent while keeping its shape. A zero
             // height gives an infinite ratio.
-            f.aspectRatio = obj.width.ToFloat() / obj.height.ToFloat();
+            fitter.aspectRatio = obj.width.ToFloat() / obj.height.ToFloat();
         }
 
         for (int j = 0; j < obj.children.Count; j++)
