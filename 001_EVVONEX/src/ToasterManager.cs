@@ -62,7 +62,7 @@ public class ToasterManager : MonoBehaviour
 
 	private void UpdateToasters()
 	{
-		int num = 0;
+		int index = 0;
 		// whereStartShift is rebuilt from scratch every frame and never carries over between
 		// frames.
 		whereStartShift = -1;
@@ -101,12 +101,12 @@ public class ToasterManager : MonoBehaviour
 			{
 				if (whereStartShift == -1)
 				{
-					whereStartShift = num;
+					whereStartShift = index;
 				}
 				mShift++;
 			}
 			toasterList = toasterList.nextMessage;
-			num++;
+			index++;
 		}
 	}
 
@@ -158,16 +158,16 @@ public class ToasterManager : MonoBehaviour
 
 	public void Clear(Transform dialog)
 	{
-		List<ToasterMessage> list = new List<ToasterMessage>();
+		List<ToasterMessage> toasters = new List<ToasterMessage>();
 		// Inactive children are counted too. Only the active ones lower mNumActiveToasters.
-		dialog.GetComponentsInChildren(includeInactive: true, list);
-		for (int i = 0; i < list.Count; i++)
+		dialog.GetComponentsInChildren(includeInactive: true, toasters);
+		for (int i = 0; i < toasters.Count; i++)
 		{
-			if (list[i].active)
+			if (toasters[i].active)
 			{
 				mNumActiveToasters--;
 			}
-			list[i].DeactivateNoShifting();
+			toasters[i].DeactivateNoShifting();
 		}
 	}
 
