@@ -42,27 +42,27 @@ public class CardImprove : MonoBehaviour
 	public Action<bool> CardsUpdated;
 	private void SetStatsSublevels(RTSCardInstanceData card, int sublevelFrom, int sublevelTo)
 	{
-		RuntimeCardReference from = new RuntimeCardReference(card.CardId, card.Stars, sublevelFrom);
-		RuntimeCardReference lastCard = new RuntimeCardReference(card.CardId, card.Stars, sublevelTo);
-		UIHelpers.SetupStatsForCardUpgrade(from, Collection.StatsContainer, UpgradeStatObject, lastCard, false);
+		RuntimeCardReference fromCard = new RuntimeCardReference(card.CardId, card.Stars, sublevelFrom);
+		RuntimeCardReference toCard = new RuntimeCardReference(card.CardId, card.Stars, sublevelTo);
+		UIHelpers.SetupStatsForCardUpgrade(fromCard, Collection.StatsContainer, UpgradeStatObject, toCard, false);
 	}
 
 	private void SetupStarStats(RTSCardInstanceData card, int from, int to)
 	{
-		RuntimeCardReference a = new RuntimeCardReference(card.CardId, from, card.GetMaxSubLevel());
-		RuntimeCardReference to2 = RuntimeCardReference.Null;
+		RuntimeCardReference fromCard = new RuntimeCardReference(card.CardId, from, card.GetMaxSubLevel());
+		RuntimeCardReference toCard = RuntimeCardReference.Null;
 		// At max stars with an upgrade target, the preview compares against the evolved card at
 		// its minimum stars and sublevel 1.
 		if (card.IsMaxStars() && card.Proto.UpgradeToId.IsNotNull)
 		{
 			ProtoCard protoCard = card.Proto.UpgradeToId.Proto as ProtoCard;
-			to2 = new RuntimeCardReference(card.Proto.UpgradeToId, protoCard.MinStars, 1);
+			toCard = new RuntimeCardReference(card.Proto.UpgradeToId, protoCard.MinStars, 1);
 		}
 		else
 		{
-			to2 = new RuntimeCardReference(card.CardId, to, 1);
+			toCard = new RuntimeCardReference(card.CardId, to, 1);
 		}
-		UIHelpers.SetupStatsForCardUpgrade(a, Collection.StatsContainer, UpgradeStatObject, to2, false);
+		UIHelpers.SetupStatsForCardUpgrade(fromCard, Collection.StatsContainer, UpgradeStatObject, toCard, false);
 	}
 
 	/// <summary>
