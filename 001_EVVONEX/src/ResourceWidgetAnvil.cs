@@ -702,11 +702,11 @@ public class ResourceWidgetAnvil : MonoBehaviour
 		{
 			// Aether text comes from the "ui_info_popups" property bag and only shows when the
 			// widget sits inside a DialogBase.
-			ProtoPropertyBag protoObject = RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>("ui_info_popups", false);
-			DialogBase componentInParent = base.GetComponentInParent<DialogBase>();
-			if (componentInParent != null)
+			ProtoPropertyBag popupTexts = RTSData.LoadedData.GetProtoObject<ProtoPropertyBag>("ui_info_popups", false);
+			DialogBase dialog = base.GetComponentInParent<DialogBase>();
+			if (dialog != null)
 			{
-				componentInParent.ShowTooltip(base.gameObject, "Aether", protoObject.GetString("social", null), false, TextAlignmentOptions.Center, false, null, false);
+				dialog.ShowTooltip(base.gameObject, "Aether", popupTexts.GetString("social", null), false, TextAlignmentOptions.Center, false, null, false);
 			}
 			break;
 		}
