@@ -503,15 +503,15 @@ public class CardImprove : MonoBehaviour
 	/// </summary>
 	private List<int> GetFusingCardIds()
 	{
-		List<int> list = new List<int>();
+		List<int> fusingIds = new List<int>();
 		for (int i = 0; i < _selectedCards.Count; i++)
 		{
 			if (_selectedCards[i] != -1)
 			{
-				list.Add(_selectedCards[i]);
+				fusingIds.Add(_selectedCards[i]);
 			}
 		}
-		return list;
+		return fusingIds;
 	}
 
 	private void RefreshCards()
