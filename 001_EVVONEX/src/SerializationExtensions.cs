@@ -32,7 +32,7 @@ public static class SerializationExtensions {
             value >>= 7;
             // Stop only once the remaining bits are pure sign (0 or -1) and bit 6 of this byte
             // already shows that sign. Otherwise the reader would extend the wrong sign.
-            if ((value == 0 && (b & 64) == 0) || (value == -1 && (b & 64) == 64)) {
+            if ((value == 0 && (b & c7BitIntSign) == 0) || (value == -1 && (b & c7BitIntSign) == c7BitIntSign)) {
                 more = false;
             } else {
                 b |= 128;
@@ -53,7 +53,7 @@ public static class SerializationExtensions {
         while (more) {
             byte b = (byte)(value & 127);
             value >>= 7;
-            if ((value == 0 && (b & 64) == 0) || (value == -1 && (b & 64) == 64)) {
+            if ((value == 0 && (b & c7BitIntSign) == 0) || (value == -1 && (b & c7BitIntSign) == c7BitIntSign)) {
                 more = false;
             } else {
                 b |= 128;
@@ -72,7 +72,7 @@ public static class SerializationExtensions {
         while (more) {
             byte b = (byte)(value & 127L);
             value >>= 7;
-            if ((value == 0L && (b & 64) == 0) || (value == -1L && (b & 64) == 64)) {
+            if ((value == 0L && (b & c7BitIntSign) == 0) || (value == -1L && (b & c7BitIntSign) == c7BitIntSign)) {
                 more = false;
             } else {
                 b |= 128;
@@ -89,7 +89,7 @@ public static class SerializationExtensions {
         while (more) {
             byte b = (byte)(value & 127L);
             value >>= 7;
-            if ((value == 0L && (b & 64) == 0) || (value == -1L && (b & 64) == 64)) {
+            if ((value == 0L && (b & c7BitIntSign) == 0) || (value == -1L && (b & c7BitIntSign) == c7BitIntSign)) {
                 more = false;
             } else {
                 b |= 128;
@@ -155,7 +155,7 @@ public static class SerializationExtensions {
             if ((b & 128) == 0) {
                 // Sign-extend from bit 6 of the last byte. Once 35 bits have been read, the shift
                 // has already filled every bit, so no extension is needed.
-                if (shift < 32 && (b & 64) == 64) {
+                if (shift < 32 && (b & c7BitIntSign) == c7BitIntSign) {
                     value |= -(1 << shift);
                 }
                 break;
@@ -177,7 +177,7 @@ public static class SerializationExtensions {
             value |= (b & 127) << shift;
             shift += 7;
             if ((b & 128) == 0) {
-                if (shift < 32 && (b & 64) == 64) {
+                if (shift < 32 && (b & c7BitIntSign) == c7BitIntSign) {
                     value |= -(1 << shift);
                 }
                 break;
@@ -201,7 +201,7 @@ public static class SerializationExtensions {
             value |= (b & 127L) << shift;
             shift += 7;
             if ((b & 128) == 0) {
-                if (shift < 64 && (b & 64) == 64) {
+                if (shift < 64 && (b & c7BitIntSign) == c7BitIntSign) {
                     value |= -(1L << shift);
                 }
                 break;
@@ -219,7 +219,7 @@ public static class SerializationExtensions {
             value |= (b & 127L) << shift;
             shift += 7;
             if ((b & 128) == 0) {
-                if (shift < 64 && (b & 64) == 64) {
+                if (shift < 64 && (b & c7BitIntSign) == c7BitIntSign) {
                     value |= -(1L << shift);
                 }
                 break;
