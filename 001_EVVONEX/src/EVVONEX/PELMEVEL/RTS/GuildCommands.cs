@@ -63,10 +63,9 @@ namespace EVVONEX.PELMEVEL.RTS
                 return;
             }
 
-            var player = builderSim;
-            if (player != null)
+            if (builderSim != null)
             {
-                player.QuestManager.OnEventFired(new EventDescription("join_guild", String.Empty, String.Empty, "1"));
+                builderSim.QuestManager.OnEventFired(new EventDescription("join_guild", String.Empty, String.Empty, "1"));
             }
         }
 
