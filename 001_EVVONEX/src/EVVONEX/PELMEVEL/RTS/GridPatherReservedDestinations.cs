@@ -49,15 +49,7 @@ namespace EVVONEX.PELMEVEL.RTS
 
       TeamData _copy = new TeamData();
       _copy.ReservedDestinationCounts = (sbyte[])src.ReservedDestinationCounts.Clone();
-      _copy.ReservedDestinationCells = new BitSet(mGrid.ProtoMap.CellCountTotal, false, true);
-      for (int i = 0; i < _copy.ReservedDestinationCounts.Length; i++)
-      {
-        if (_copy.ReservedDestinationCounts[i] > 0)
-        {
-          _copy.ReservedDestinationCells[i] = true;
-        }
-      }
-
+      _copy.ReservedDestinationCells = new BitSet(src.ReservedDestinationCells);
       return _copy;
     }
 
