@@ -114,10 +114,8 @@ public class FollowerManagerUX {
 
         var follower = new Follower(user) { FollowsUser = followsUser };
         var source = user as Follower;
-        if (source != null) {
-            follower.Mutual = source.Mutual;
+        if (source != null)
             follower.Timestamp = source.Timestamp;
-        }
         // Removing first swaps in the newest data for an entry Following already holds, so no
         // duplicate is added.
         if (Following.Contains(follower))
