@@ -148,7 +148,6 @@ public class ViewReplayDialog : DialogBase
             Anvil.Anvil.Session.GetUserInfoByBFID(isAttacker ? _record.DefenderInfo.BFID : _record.AttackerInfo.BFID,
                 (response) =>
                 {
-                    UIManager.Instance.PopDialog<ConnectingDialog>();
                     UserInfo user = UIHelpers.GetProfile(response);
                     if (user != null)
                     {
