@@ -143,7 +143,6 @@ public class BattleLogItem : MonoBehaviour
         // attacker.
         Anvil.Anvil.Session.GetUserInfoByBFID(_attacker ? _record.DefenderInfo.BFID : _record.AttackerInfo.BFID, (Response response) =>
         {
-            UIManager.Instance.PopDialog<ConnectingDialog>();
             UserInfo profile = UIHelpers.GetProfile(response);
             if (profile != null)
             {
