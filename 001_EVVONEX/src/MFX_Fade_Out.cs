@@ -124,9 +124,8 @@ public class MFX_Fade_Out : StateMachineBehaviour
 			lifetime += Time.deltaTime;
 		}
 
-		// duration is also compared with the state's elapsed time here, while the fade counts it
-		// from the delay; the two can finish at different moments.
-		if( stateInfo.normalizedTime * stateInfo.length >= duration && renderer.Length > 0 && renderer[0] != null ) {		// When fade out animaiton is complete
+		// The fade runs from delay to delay + duration, so the shadow step waits for its end.
+		if( stateInfo.normalizedTime * stateInfo.length >= delay + duration && renderer.Length > 0 && renderer[0] != null ) {		// When fade out animaiton is complete
 			// A blob shadow is removed if present; otherwise only the first renderer stops casting
 			// a shadow.
 			if( ux != null && ux.BlobShadow != null )
