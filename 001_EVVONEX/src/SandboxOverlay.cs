@@ -330,7 +330,7 @@ public class SandboxOverlay : DialogBase
             TopLevelOptionsPanelUnits.gameObject.SetActive(true);
             TopLevelOptionsPanelSummons.gameObject.SetActive(true);
 
-            HighlightButton(null, TopLevelOptionsPanel);
+            HighlightButton(null, TopLevelOptionsPanelUnits);
             mBuildModeUX.SetBuildMode(null);
         });
 
@@ -387,7 +387,7 @@ public class SandboxOverlay : DialogBase
             TopLevelOptionsPanelSummons.gameObject.SetActive(true);
             TopLevelOptionsPanelUnits.gameObject.SetActive(true);
 
-            HighlightButton(null, TopLevelOptionsPanel);
+            HighlightButton(null, TopLevelOptionsPanelSummons);
             mBuildModeUX.SetBuildMode(null);
         });
 
