@@ -738,6 +738,7 @@ namespace EVVONEX.PELMEVEL.RTS
 					var currentCard = new RTSCardInstanceData( godTowerProtoId );
 					CardManager.AddCardInstance( currentCard );
 					currentCard.SetStar( cardData.Stars );
+					currentCard.SetSublevel( cardData.GetSublevel() );
 					cardData.mAssociatedInstanceId = -1;
 
 					protoBuilding = currentCard.GetAssociatedProto() as ProtoBuilding;
