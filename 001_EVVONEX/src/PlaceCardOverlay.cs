@@ -325,7 +325,8 @@ public partial class PlaceCardOverlay : DialogBase
         card.InUsePanel.SetActive(false);
         // Ignoring parent groups keeps cards visible and clickable when a parent CanvasGroup fades
         // or blocks the drawer.
-        CanvasGroup cg = card.GetComponent<CanvasGroup>() ?? card.gameObject.AddComponent<CanvasGroup>();
+        CanvasGroup cg = card.GetComponent<CanvasGroup>();
+        if (cg == null) cg = card.gameObject.AddComponent<CanvasGroup>();
         cg.ignoreParentGroups = true;
     }
 

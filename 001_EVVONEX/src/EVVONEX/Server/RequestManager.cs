@@ -550,7 +550,8 @@ namespace EVVONEX.Server
 				// Reuses an existing object or component so that only one manager drives the
 				// queues.
 				var go = GameObject.Find(GAME_OBJECT_NAME) ?? new GameObject(GAME_OBJECT_NAME);
-				sInstance = go.GetComponent<RequestManager>() ?? go.AddComponent<RequestManager>();
+				sInstance = go.GetComponent<RequestManager>();
+				if (sInstance == null) sInstance = go.AddComponent<RequestManager>();
 				LoadResponseErrorsFromUnityPrefs();
 			}
 		}
