@@ -945,11 +945,16 @@ namespace EVVONEX.PELMEVEL.RTS
 
         /// <summary>
         /// Repaths toward the top stack entry and swaps in the new data, then restarts the state
-        /// machine via MovingToIdle. Requires a non-empty stack; the top index is read unchecked.
+        /// machine via MovingToIdle. A stack emptied since the unit was queued leaves nothing to repath.
         /// </summary>
         public bool HandleRepathForWallsRemovedThreshold()
         {
             RTSBattleObject target = this.Target;
+
+            if (this.HasTargetsInStack == false)
+            {
+                return true;
+            }
 
             int tsdeIndex = mTargetsStack.Count - 1;
             var tsde = mTargetsStack[tsdeIndex];
