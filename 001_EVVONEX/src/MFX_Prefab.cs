@@ -138,13 +138,10 @@ public static class MFX_Prefab
     }
 
     /// <summary>
-    /// The callback runs later, so the returned value is always the null set here; the spawned
-    /// instance is never handed back.
+    /// The callback runs later, so there is no instance to hand back when this returns.
     /// </summary>
-    public static GameObject DelayedSpawn(float time, GameObject fxPrefab, GameObject bone, bool parent, bool ignoreBoneRotation, bool constrainToFloor)
+    public static void DelayedSpawn(float time, GameObject fxPrefab, GameObject bone, bool parent, bool ignoreBoneRotation, bool constrainToFloor)
     {
-        GameObject fxInstance = null;
-
         LeanTween.delayedCall(time, delegate (object f)
         {
             // Skips the spawn if the bone was destroyed during the delay.
@@ -153,10 +150,8 @@ public static class MFX_Prefab
                 return;
             }
 
-            fxInstance = Spawn(fxPrefab, bone, parent, ignoreBoneRotation, constrainToFloor);
+            Spawn(fxPrefab, bone, parent, ignoreBoneRotation, constrainToFloor);
         });
-
-        return fxInstance;
     }
 
     /// <summary>
