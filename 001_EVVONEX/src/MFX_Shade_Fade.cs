@@ -127,12 +127,12 @@ public class MFX_Shade_Fade : StateMachineBehaviour
 
     public override void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
     {
-        // Steps by frame time, so one last frame at val just above 1 may be lerped after lifetime
-        // passes duration.
+        // Steps by frame time, so the last frame lerps at val past 1, which the lerps clamp to the
+        // end values.
         if (lifetime <= duration)
         {
-            Fade();
             lifetime += Time.deltaTime;
+            Fade();
         }
     }
 
