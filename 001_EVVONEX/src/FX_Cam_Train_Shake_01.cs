@@ -35,12 +35,12 @@ public class FX_Cam_Train_Shake_01 : MonoBehaviour
     IEnumerator Shake()
     {
         float elapsedTime = 0.0f;
+        // Read once as the shake starts, where the cutscene has the camera, so each offset is taken
+        // from it and the reset puts the camera back there.
+        originalPos = ShakeCamera.transform.localPosition;
 
         while (elapsedTime < duration)
         {
-            // Re-read every frame, so each offset builds on the previous shaken position, and the
-            // reset restores the last position read.
-            originalPos = ShakeCamera.transform.localPosition;
             // Uses scaled time, so the shake halts when timeScale is zero.
             elapsedTime += Time.deltaTime;
 

@@ -46,6 +46,45 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TrainShakeDuringACutsceneShakesAroundTheCameraAndPutsItBack()
+        {
+            Engine.Reset();
+            // The camera BFRenderMode makes from its prefab (not here), its control in a cutscene; the
+            // control is disabled, as its ground transform and the scene's event system are not here.
+            BFRenderMode.mCameraPrefabObj = new GameObject("CameraPrefab");
+            try
+            {
+                var camera = new GameObject("Camera");
+                camera.transform.SetParent(BFRenderMode.mCameraPrefabObj.transform);
+                camera.AddComponent<Camera>();
+                var control = camera.AddComponent<CameraControl>();
+                control.enabled = false;
+                control.CutsceneHappening = true;
+                var start = new Vector3(5f, 10f, -20f);
+                camera.transform.localPosition = start;
+
+                var shake = new GameObject("fx").AddComponent<FX_Cam_Train_Shake_01>();
+                shake.duration = 2f;
+                shake.magnitude = 0.5f;
+                int shaken = 0;
+                for (int i = 0; i < 30; i++)
+                {
+                    Engine.Step(0.1f);
+                    Vector3 offset = camera.transform.localPosition - start;
+                    Assert.True(Mathf.Abs(offset.x) <= 0.5f && Mathf.Abs(offset.y) <= 0.5f && offset.z == 0f, "shaken to " + offset);
+                    if (offset != Vector3.zero)
+                        shaken++;
+                }
+                Assert.InRange(shaken, 15, 20);                       // about 2 s of the 3 s run
+                Assert.Equal(start, camera.transform.localPosition);
+            }
+            finally
+            {
+                BFRenderMode.mCameraPrefabObj = null;
+            }
+        }
+
+        [Fact]
         public void DialogRunsAPreShowCallbackAfterStartAndAThrowingOneOnlyOnce()
         {
             Engine.Reset();
