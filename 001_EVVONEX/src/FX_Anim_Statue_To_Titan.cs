@@ -95,12 +95,12 @@ public class FX_Anim_Statue_To_Titan : StateMachineBehaviour
 
     public override void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
     {
-        // Stops once lifetime passes duration, so the last written blend may be short of 1, e.g.
-        // duration 2 with 0.3 s frames ends at lifetime 1.8, transAmount 0.9.
+        // Stops once lifetime passes duration; lifetime advances before the blend, so the last
+        // written blend reaches 1.
         if(lifetime <= duration)
         {
-            transition();
             lifetime += Time.deltaTime;
+            transition();
         }
     }
 

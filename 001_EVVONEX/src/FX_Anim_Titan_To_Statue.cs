@@ -71,8 +71,8 @@ public class FX_Anim_Titan_To_Statue : StateMachineBehaviour
     {
         if (lifetime <= duration)
         {
-            transition();
             lifetime += Time.deltaTime;
+            transition();
         }
     }
 
