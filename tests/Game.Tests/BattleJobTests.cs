@@ -354,6 +354,34 @@ namespace Game.Tests
 			Assert.True(GameHost.RunUntil(() => Anvil.BattleSim == null && Anvil.ActiveUX is RTSBuildModeUX, 300));
 		}
 
+		[Fact]
+		public void CampaignSquadTargetsWhatItCanReach()
+		{
+			GameHost.Boot();
+			GameHost.Give(RTSResource.food, 5);
+			RTSBattleModeUX battle = GameHost.ScoutWorldMapBattle(GameHost.CampaignMap());
+			RTSBattleSim sim = Anvil.BattleSim;
+			Anvil.UxManager.StartBattleCommand(Anvil.UxManager.StartBattleCmd);
+			battle.SetSelectedCard(0, false);
+			battle.InvokeSelectedCard();
+
+			// The squad's current targets as its AI picks them: a target walked to on the path found
+			// to it can be got in range of.
+			FieldInfo current = typeof(RTSBattleObject).GetField("mCurrentTargetStackData", BindingFlags.NonPublic | BindingFlags.Instance);
+			var walked = new List<RTSBattleObject.TargetStackData>();
+			Assert.True(Engine.RunUntil(() =>
+			{
+				foreach (RTSBattleObject unit in sim.InstanceTable.mIDTable.Values.OfType<RTSBattleObject>().Where(u => u.Team == Team.Attacker && !u.IsDead))
+				{
+					var target = (RTSBattleObject.TargetStackData)current.GetValue(unit);
+					if (target.IsUnitTarget && target.MoveOrder != null)
+						walked.Add(target);
+				}
+				return walked.Count > 0;
+			}, 60 * 600));
+			Assert.All(walked, t => Assert.False(t.CantGetInRangeWithOrder));
+		}
+
 		/// <summary>The text the load screen shows on leaving a battle ("ui_load_screen_text").</summary>
 		static string LoadScreenText()
 		{

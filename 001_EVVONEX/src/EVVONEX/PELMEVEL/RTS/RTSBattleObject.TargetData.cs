@@ -120,13 +120,13 @@ namespace EVVONEX.PELMEVEL.RTS
             }
 
             /// <summary>
-            /// The reachable-path builder sets CantGetInRangeWithOrder to true, and this clears it
-            /// again, so the two differ only in that flag.
+            /// The reachable-path builder clears CantGetInRangeWithOrder, and this sets it, so the
+            /// two differ only in that flag.
             /// </summary>
             public static TargetStackData ForUnitAndUnReachablePath(RTSBattleObject attacker, RTSBattleObject target, FixedPointNumber priority, GridPath unreachablePath)
             {
                 TargetStackData data = ForUnitAndReachablePath(attacker, target, priority, unreachablePath);
-                data.CantGetInRangeWithOrder = false;
+                data.CantGetInRangeWithOrder = true;
                 return data;
             }
 
@@ -157,7 +157,7 @@ namespace EVVONEX.PELMEVEL.RTS
                 }
 
                 TargetStackData data = ForUnit(attacker, target, priority, moveOrder, attacker.mSimulation.CurrentGameTime);
-                data.CantGetInRangeWithOrder = true;
+                data.CantGetInRangeWithOrder = false;
                 return data;
             }
 
