@@ -366,9 +366,10 @@ namespace Game.Tests
 			battle.InvokeSelectedCard();
 
 			// The squad's current targets as its AI picks them: a target walked to on the path found
-			// to it can be got in range of.
+			// to it can be got in range of; one already in range is aimed at with the unit's ability.
 			FieldInfo current = typeof(RTSBattleObject).GetField("mCurrentTargetStackData", BindingFlags.NonPublic | BindingFlags.Instance);
 			var walked = new List<RTSBattleObject.TargetStackData>();
+			var inRange = new List<RTSBattleObject.TargetStackData>();
 			Assert.True(Engine.RunUntil(() =>
 			{
 				foreach (RTSBattleObject unit in sim.InstanceTable.mIDTable.Values.OfType<RTSBattleObject>().Where(u => u.Team == Team.Attacker && !u.IsDead))
@@ -376,10 +377,13 @@ namespace Game.Tests
 					var target = (RTSBattleObject.TargetStackData)current.GetValue(unit);
 					if (target.IsUnitTarget && target.MoveOrder != null)
 						walked.Add(target);
+					else if (target.IsUnitTarget && target.IsAlreadyInRange)
+						inRange.Add(target);
 				}
-				return walked.Count > 0;
+				return walked.Count > 0 && inRange.Count > 0;
 			}, 60 * 600));
 			Assert.All(walked, t => Assert.False(t.CantGetInRangeWithOrder));
+			Assert.All(inRange, t => Assert.NotNull(t.Ability));
 		}
 
 		/// <summary>The text the load screen shows on leaving a battle ("ui_load_screen_text").</summary>

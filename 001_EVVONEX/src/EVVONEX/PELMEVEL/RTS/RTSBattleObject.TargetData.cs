@@ -108,9 +108,8 @@ namespace EVVONEX.PELMEVEL.RTS
 
             public static TargetStackData ForUnitWithoutPath(RTSBattleObject attacker, RTSBattleObject target, FixedPointNumber priority)
             {
-                // The null ability picks the ForUnit overload that takes an explicit ability; the
-                // unit's current or first non-passive ability is not looked up.
-                RTSAbility survivalAbility = null;
+                // As in ForUnit, the entry takes the unit's current or first non-passive ability.
+                RTSAbility survivalAbility = attacker.CurrentAbilityUsageOrFirstNonPassiveAbility;
                 return ForUnit(attacker, survivalAbility, target, priority, null, attacker.mSimulation.CurrentGameTime);
             }
 
