@@ -143,6 +143,9 @@ namespace Game.Tests
 			// RTSBuildModeUX: a building dragged to a new grid spot.
 			Assert.True(GameHost.Run(new MoveBuildingCommand(mine.InstanceID, new FVector2(2, 34), false)));
 			Assert.Equal(new FVector2(2, 34), mine.Position);
+			// A spot the house stands on, and one the mine would hang off the grid from, are refused.
+			Assert.Contains("Location is occupied.", Errors(new MoveBuildingCommand(mine.InstanceID, GameHost.Building("house").Position, false)));
+			Assert.Contains("Location is off the grid.", Errors(new MoveBuildingCommand(mine.InstanceID, new FVector2(Sim.Map.GridWidth - 1, 34), false)));
 
 			// The walls around the cleared plot: the top run of five moves down one cell, then turns.
 			ClearTheExpansion();

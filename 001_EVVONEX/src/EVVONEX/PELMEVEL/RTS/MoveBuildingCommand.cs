@@ -78,7 +78,7 @@ namespace EVVONEX.PELMEVEL.RTS
             }
             else
             {
-                // Check the building exists and that it is movable.
+                // Check the building exists, that it is movable and that its new location is free.
                 RTSBuilderObject building = builderSim.InstanceTable.GetBuildingByInstanceID(BuildingId);
                 if (building == null)
                 {
@@ -88,6 +88,16 @@ namespace EVVONEX.PELMEVEL.RTS
                 else if (!building.ProtoBuilding.Movable)
                 {
                     errors.ConditionallyAdd("Building is not movable.");
+                    result = false;
+                }
+                else if (!builderSim.Map.IsCellInGrid(Location.ToVec2i16()) || !builderSim.Map.IsCellInGrid(Location.ToVec2i16() + building.ProtoBuilding.Footprint - Vec2i16.One))
+                {
+                    errors.ConditionallyAdd("Location is off the grid.");
+                    result = false;
+                }
+                else if (builderSim.Grid.GetObjectInCellsFromFootprint(Location.ToVec2i16(), building.ProtoBuilding.Footprint.ToFVector2(), null, building).Count > 0)
+                {
+                    errors.ConditionallyAdd("Location is occupied.");
                     result = false;
                 }
             }
