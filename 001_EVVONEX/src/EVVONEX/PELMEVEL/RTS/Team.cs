@@ -207,9 +207,8 @@ namespace EVVONEX.PELMEVEL.RTS
 
             if (mFilterExcludeUnitTags)
             {
-                // This reads ProtoUnit.Tags before the null check below, so the tag exclusion
-                // assumes ProtoUnit is not null.
-                if (o.ProtoUnit.Tags.And(mExcludeUnitTags).Cardinality > 0)
+                // An object without a ProtoUnit has no tags to exclude.
+                if (o.ProtoUnit != null && o.ProtoUnit.Tags.And(mExcludeUnitTags).Cardinality > 0)
                 {
                     return false;
                 }
