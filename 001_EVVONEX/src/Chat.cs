@@ -241,9 +241,8 @@ public class Chat : MonoBehaviour
     }
 
     /// <summary>
-    /// Shows the player's own entry at once as the first sibling and bumps the populated count.
-    /// This keeps Update from counting it again, although the manager's list may also receive the
-    /// same message.
+    /// A sent line is shown by Update when the manager's poll brings it back, in its place in the
+    /// channel. An entry that is not sent is shown at once, last, and is not in the manager's list.
     /// </summary>
     public void SendChatMessage()
     {
@@ -256,25 +255,25 @@ public class Chat : MonoBehaviour
             if (PublicSelected)
             {
                 entryGO.transform.SetParent(ChatContainer, false);
-                entryGO.transform.SetAsFirstSibling();
+                entryGO.transform.SetAsLastSibling();
                 // Without a session, the entry is shown locally but nothing is sent.
                 if (Anvil.Session != null && Anvil.Session.SessionID != null)
                 {
                     ChatManagerUX.Instance.SendChatMessage(Anvil.BuilderSim.Player.Name, input.text, "english");
+                    Destroy(entryGO);
                 }
                 input.text = string.Empty;
-                ChatPopulated++;
             }
             else
             {
                 entryGO.transform.SetParent(GuildChatContainer, false);
-                entryGO.transform.SetAsFirstSibling();
+                entryGO.transform.SetAsLastSibling();
                 if (Anvil.Session != null && Anvil.Session.SessionID != null && GuildManagerUX.Instance.GuildChatManagerInstance != null)
                 {
                     GuildManagerUX.Instance.GuildChatManagerInstance.SendChatMessage(Anvil.BuilderSim.Player.Name, input.text, "english");
+                    Destroy(entryGO);
                 }
                 input.text = string.Empty;
-                GuildChatPopulated++;
             }
 
             LeanTween.delayedCall(Time.deltaTime, () =>

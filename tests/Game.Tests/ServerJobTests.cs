@@ -229,6 +229,27 @@ namespace Game.Tests
 			Assert.Equal("Nestor", theirs.userName);
 			Assert.True(theirs.idx > mine.idx);
 			Assert.Equal(theirs.idx + 1, chat._chatIndex);
+
+			// Chat, the side panel (on the fields its prefab holds), shows the channel's lines; one sent from
+			// it while another player's is on its way is shown once, after that one, as the channel has them.
+			Transform prefabs = new GameObject("Prefabs").transform;
+			prefabs.gameObject.SetActive(false);
+			ChatItem item = GameHost.Child<ChatItem>(prefabs, "ChatMessage");
+			item.Name = GameHost.Child<TextMeshProUGUI>(item, "Name");
+			item.Message = GameHost.Child<TextMeshProUGUI>(item, "Message");
+			RectTransform panel = GameHost.Child<RectTransform>(new GameObject("Canvas", typeof(RectTransform)).transform, "Panel");
+			Chat view = GameHost.Child<RectTransform>(panel, "Chat").gameObject.AddComponent<Chat>();
+			view.ChatMessagePrefab = item.gameObject;
+			view.ChatContainer = GameHost.Child<RectTransform>(view, "ChatContainer");
+			view.GuildChatContainer = GameHost.Child<RectTransform>(view, "GuildChatContainer");
+			view.input = GameHost.Child<InputField>(view, "Input");
+			Func<List<string>> shown = () => view.ChatContainer.Cast<Transform>().Select(t => t.GetComponent<ChatItem>().Message.text).ToList();
+			Assert.True(GameHost.RunUntil(() => shown().Count == chat._messageList.Count, 60));
+			GameHost.Post(other, "/game/chat", "bfid", other.Bfid.ToString(), "json", "{\"text\":\"Farewell, Ithaca\",\"type\":\"chat\",\"chan\":" + chat._chatChannel + ",\"lang\":\"english\"}");
+			view.input.text = "Farewell, Pylos";
+			view.SendChatMessage();
+			Assert.True(GameHost.RunUntil(() => chat._messageList.Any(m => m.message == "Farewell, Pylos") && shown().Count == chat._messageList.Count, 900));
+			Assert.Equal(chat._messageList.Select(m => m.message), shown());
 		}
 
 		[Fact]
