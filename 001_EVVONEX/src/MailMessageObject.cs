@@ -44,8 +44,8 @@ public class MailMessageObject : MonoBehaviour
             AssociatedGuild = null;
         }
 
-        // timestamp is read as TimeSpan ticks, giving the time elapsed.
-        Date.text = string.Format("{0} ago", UIHelpers.ToTimeString(new TimeSpan(mailMessage.timestamp)));
+        // timestamp is in milliseconds since the Unix epoch in UTC; the time elapsed since then is shown.
+        Date.text = string.Format("{0} ago", UIHelpers.ToTimeString(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(mailMessage.timestamp)));
 
         MyMailMessage = mailMessage;
 

@@ -278,6 +278,18 @@ namespace Game.Tests
 			Assert.False(message.Read);
 			Assert.Equal(1, mail.UnreadInInbox.Value);
 
+			// SocialDialog's mail row (MailMessageObject, on the fields its prefab holds) shows how long ago it was sent.
+			MailMessageObject row = new GameObject("MailItem").AddComponent<MailMessageObject>();
+			row.Name = GameHost.Child<TextMeshProUGUI>(row, "Name");
+			row.Message = GameHost.Child<TextMeshProUGUI>(row, "Message");
+			row.Date = GameHost.Child<TextMeshProUGUI>(row, "Date");
+			row.OpenMailImage = GameHost.Child<Image>(row, "OpenMailImage");
+			row.BGImage = GameHost.Child<Image>(row, "BGImage");
+			var dialog = new GameObject("SocialDialog");
+			dialog.SetActive(false);
+			row.Setup(dialog.AddComponent<SocialDialog>(), message);
+			Assert.Matches("^\\d+s ago$", row.Date.text);
+
 			// SocialDialog.OnMailClickOpen marks it read; OnMailDeleteClicked deletes it, on the server too.
 			mail.MarkMailRead(new[] { message.id });
 			Assert.Equal(0, mail.UnreadInInbox.Value);
