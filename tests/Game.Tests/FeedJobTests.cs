@@ -111,8 +111,11 @@ namespace Game.Tests
 			long old = Sim.Now.ToMillisecondsSinceUnixEpoch() - FeedManager.FEED_LIFETIME - 1000;
 			Assert.Contains("Game Feed too old to publish a response.", GameHost.Errors(new GameFeedResponseCommand("p0", 12345, old, "comment", "Late", "user", "progress", "old")));
 
-			// A comment on one's own entry goes through, and is listed as feedback of its type only.
-			Respond(posted, FeedManager.FeedTypeComment, "Thank you all");
+			// A comment on one's own entry goes through (its sender is answered with the server's result), and
+			// is listed as feedback of its type only.
+			Response sent = GameHost.Wait(cb => Anvil.Session.SendFeedback(posted.Id, posted.OwnerId, posted.Timestamp, false, FeedManager.FeedTypeComment, posted.FeedType, "Thank you all", cb));
+			Assert.Contains("ok", ((Dictionary<string, object>)sent.Data).Values);
+			WaitForFeedUploads();
 			FeedMessage commented = Assert.Single(Timeline(poster.Bfid));
 			Assert.Equal(0, commented.NumLikes);
 			Assert.Equal("Thank you all", Assert.Single(Feedback(posted, FeedManager.FeedTypeComment))["msg"]);

@@ -2215,7 +2215,7 @@ namespace EVVONEX.Session
             string ownerType = isGuildMessage ? "guild" : "user";
             string extra = String.Format("SendFeedback_{0}", sFeedbackIndex++);
             Anvil.Anvil.UxManager.ProcessBuilderCommand(new GameFeedResponseCommand(msgid, ownerBFID, timestamp, type, message,
-                ownerType, feedType.Category, extra), null, null);
+                ownerType, feedType.Category, extra), callback_, null);
             CommandResultCallbacks.Add(extra,
                 delegate (object obj)
                 {
