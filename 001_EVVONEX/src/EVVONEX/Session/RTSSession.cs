@@ -2722,7 +2722,7 @@ namespace EVVONEX.Session
                         {
                             error = new Error("PD version is invalid for " + replayKey, "GetReplay");
                         }
-                        else if (string.IsNullOrEmpty(replayPD))
+                        else if (replayPD != ProtodataAppVersion)
                         {
                             error = new Error("PD version not the same as runtime for " + replayKey, "GetReplay");
                         }
