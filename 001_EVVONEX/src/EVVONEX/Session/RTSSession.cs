@@ -1082,7 +1082,7 @@ namespace EVVONEX.Session
                                 {
                                     Stats.StatsTracking.LogContentDownloadComplete(
                                         StatsTracking.DownloadType.Protodata,
-                                        null, new TimeSpan(downloadTimer.ElapsedTicks));
+                                        null, downloadTimer.Elapsed);
                                     LoadingBar.Setup(() => 1,
                                     () => BuiltInStrings.Instance.DOWNLOAD_PROTODATA_STATUS_MESSAGE);
                                 }
