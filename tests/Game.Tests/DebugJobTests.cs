@@ -68,6 +68,30 @@ namespace Game.Tests
 			Assert.Equal(placed.InstanceID, Sim.CardManager.GetInstance(placed.AssociatedCardIdx).mAssociatedInstanceId);
 		}
 
+		[Fact]
+		public void SandboxBuildingKeepsItsTroopsAndTeamThroughTheSessionsSerializer()
+		{
+			GameHost.Boot();
+			var ux = (RTSBuildModeUX)Anvil.ActiveUX;
+			RTSBuilderObject mine = GameHost.Building("gold_mine");
+			ProtoBuilding proto = mine.ProtoBuilding;
+			ProtoId hoplite;
+			Assert.True(RTSData.LoadedData.TryParseProtoId("units/hoplite", out hoplite));
+			Vec2i16 spot = mine.Position.ToVec2i16();
+			Assert.True(ux.FindNearPosition(proto, ref spot));
+
+			// RTSBuildModeUX's sandbox unit button, through RTSSession.SerializeCommands' writing and
+			// ValidateSerializedCommands' reading, as for the upload or a replay.
+			var commands = new List<UserCommand> { new DebugPlaceSandboxBuildingCommand(proto.Id, hoplite, Team.Defender, spot.ToFVector2(), -1, true, 3) };
+			string base64 = SimSerializationTypeRegistry.Instance.SerializeAndBase64Encode((reg, writer) => reg.WriteList(writer, commands));
+			var read = SimSerializationTypeRegistry.Instance.Base64DecodeAndDeserialize<List<UserCommand>>(base64, (reg, reader) => reg.ReadList<UserCommand>(reader));
+			Assert.True(GameHost.Run(read[0]));
+			RTSBuilderObject placed = Sim.Buildings.Last();
+			Assert.Equal(hoplite, placed.SandboxUnitProto);
+			Assert.Equal(3, placed.SandboxUnitCount);
+			Assert.Equal(Team.Defender, placed.Team);
+		}
+
 		[Theory]
 		[InlineData(true)]
 		[InlineData(false)]

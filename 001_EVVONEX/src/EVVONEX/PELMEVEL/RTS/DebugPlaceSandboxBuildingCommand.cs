@@ -10,7 +10,7 @@ namespace EVVONEX.PELMEVEL.RTS
     /// </summary>
     public sealed class DebugPlaceSandboxBuildingCommand : UserCommand
     {
-        const ushort cVersion = 3;
+        const ushort cVersion = 4;
 
         public ProtoData.ProtoId UnitProtoId = ProtoData.ProtoId.Null;
         public ProtoData.ProtoId BuildingProtoId = ProtoData.ProtoId.Null;
@@ -120,6 +120,9 @@ namespace EVVONEX.PELMEVEL.RTS
             writer.Write(Location);
             writer.Write7BitEncodedInt32(CardInventoryIdx);
             writer.Write(UseRawProto);
+            writer.Write(UnitProtoId);
+            writer.Write7BitEncodedInt32(UnitCount);
+            writer.Write7BitEncodedInt32((int)UnitTeam);
         }
 
         public override void Load(Core.Serialization.SerializationTypeRegistry registry, BinaryReader reader)
@@ -140,6 +143,12 @@ namespace EVVONEX.PELMEVEL.RTS
             if (version >= 3)
             {
                 UseRawProto = reader.ReadBoolean();
+            }
+            if (version >= 4)
+            {
+                UnitProtoId = reader.Read<ProtoData.ProtoId>();
+                UnitCount = reader.Read7BitEncodedInt32();
+                UnitTeam = (Team)reader.Read7BitEncodedInt32();
             }
         }
     }
