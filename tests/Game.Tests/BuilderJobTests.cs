@@ -233,6 +233,9 @@ namespace Game.Tests
 			GameHost.Boot();
 			RTSBuilderObject plot = Sim.Buildings.First(b => b.IsExpansionBlocker);
 			Assert.True(plot.ExpansionData.IsFringeExpansion);
+			// the plot's tier (one plot, unlocked at rank 1)
+			Assert.Equal(0, ProtoExpansionPriceTier.ExpansionsAvailableAtPlayerLevel(0));
+			Assert.Equal(1, ProtoExpansionPriceTier.ExpansionsAvailableAtPlayerLevel(1));
 			var clear = new ClearExpansionCommand(plot.InstanceID);
 			Assert.Contains("Not enough gold. (0 / 50)", Errors(clear));
 			GameHost.Give(RTSResource.premium, 10);

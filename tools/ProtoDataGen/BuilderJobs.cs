@@ -34,8 +34,8 @@ namespace ProtoDataGen
 
 			AddCurve(f, "xp_house", 5, 5, 100);
 
-			// ProtoExpansionPriceTier.Load: gold, wood, player rank unlocked, replacement building.
-			f.Add("expansion", "tier_1", b => { b.Int(50); b.Int(0); b.Int(1); b.Ref("buildings/foundation_plot"); });
+			// ProtoExpansionPriceTier.Load: gold, wood, player rank unlocked, plots in the tier, replacement building.
+			f.Add("expansion", "tier_1", b => { b.Int(50); b.Int(0); b.Int(1); b.Int(1); b.Ref("buildings/foundation_plot"); });
 
 			// The gem prices (ProtoPropertyBag.Load: entries of key, kind, value): piecewise-linear
 			// tables keyed "0", "1", ... of seconds left / resource amount, and their gem costs.

@@ -73,8 +73,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
         }
 
         /// <summary>
-        /// The read order must match the binary layout; CountInTier is not read here, so it keeps
-        /// whatever value it already had.
+        /// The read order must match the binary layout.
         /// </summary>
         public override void Load(BinaryReader reader)
         {
@@ -83,6 +82,7 @@ namespace EVVONEX.PELMEVEL.RTS.ProtoData
             GoldCost = reader.Read7BitEncodedInt32();
             WoodCost = reader.Read7BitEncodedInt32();
             PlayerRankUnlocked = reader.Read7BitEncodedInt32();
+            CountInTier = reader.Read7BitEncodedInt32();
             ReplacementBuildingId = reader.Read<ProtoId>();
         }
     }
