@@ -805,7 +805,7 @@ namespace EVVONEX.PELMEVEL.RTS
             // DO NOT MODIFY THIS BLOCK
             // ADD ANY NEW SERIALIZED DATA SO Last is at the end in a different version check block...
             {
-                if (version >= cMaxBuilderResources) {
+                if (version >= 12) {
                     RecentPVPOpponents = reader.ReadList(RecentPVPOpponents);
                     AutomaticPVPRefreshTime = reader.ReadDateTime();
                 }
