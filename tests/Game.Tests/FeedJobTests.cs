@@ -83,6 +83,8 @@ namespace Game.Tests
 			Respond(seen, FeedManager.FeedTypeLike, string.Empty);
 			Assert.True(Sim.HaveRespondedToGameFeed(seen.Id, FeedManager.FeedTypeLike));
 			Assert.Contains("Already liked.", GameHost.Errors(new GameFeedResponseCommand(seen.Id, seen.OwnerId, seen.Timestamp, "like", "", "user", seen.FeedType.Category, "again")));
+			// The like is counted in the sim's stats, and kept by its save (RTSSession.SavePlayerDataToPlayerPrefs) read back.
+			Assert.Equal(1, RTSBuilderSim.Deserialize(Sim.SerializeToBase64()).SimStats.TotalGamefeedLikes);
 			FeedMessage liked = Assert.Single(Timeline(poster.Bfid));
 			Assert.Equal(1, liked.NumLikes);
 			Assert.True(liked.PlayerLiked);

@@ -664,8 +664,8 @@ namespace EVVONEX.PELMEVEL.RTS
 			{
 				mTotalGiftsClaimedByOthers = reader.Read7BitEncodedInt32();
 				mTotalFriendCardsUsed = reader.Read7BitEncodedInt32();
-				mTotalGamefeedShared = reader.Read7BitEncodedInt32();
 				mTotalGamefeedLikes = reader.Read7BitEncodedInt32();
+				mTotalGamefeedShared = reader.Read7BitEncodedInt32();
 				mTotalConsumableCardsUsed = reader.Read7BitEncodedInt32();
 			}
 			if (version >= 7)
