@@ -4,6 +4,7 @@ using UnityEngine.UI;
 using System;
 using EVVONEX.PELMEVEL.RTS;
 using EVVONEX.Anvil;
+using EVVONEX.Core.Time;
 
 public class MailMessageObject : MonoBehaviour
 {
@@ -45,7 +46,7 @@ public class MailMessageObject : MonoBehaviour
         }
 
         // timestamp is in milliseconds since the Unix epoch in UTC; the time elapsed since then is shown.
-        Date.text = string.Format("{0} ago", UIHelpers.ToTimeString(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(mailMessage.timestamp)));
+        Date.text = string.Format("{0} ago", UIHelpers.ToTimeString(DateTime.UtcNow - TimeUtils.FromMillisecondsSinceUnixEpoch(mailMessage.timestamp)));
 
         MyMailMessage = mailMessage;
 
