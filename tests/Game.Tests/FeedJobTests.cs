@@ -40,10 +40,11 @@ namespace Game.Tests
 		}
 
 		/// <summary>GameFeedElement.ClickLike (and a comment the same way): RTSSession.SendFeedback of a feed entry.</summary>
-		static void Respond(FeedMessage message, string type, string text)
+		static Response Respond(FeedMessage message, string type, string text)
 		{
-			Anvil.Session.SendFeedback(message.Id, message.OwnerId, message.Timestamp, false, type, message.FeedType, text, null);
+			Response sent = GameHost.Wait(cb => Anvil.Session.SendFeedback(message.Id, message.OwnerId, message.Timestamp, false, type, message.FeedType, text, cb));
 			WaitForFeedUploads();
+			return sent;
 		}
 
 		static List<Dictionary<string, object>> Feedback(FeedMessage message, string type)
@@ -115,9 +116,8 @@ namespace Game.Tests
 
 			// A comment on one's own entry goes through (its sender is answered with the server's result), and
 			// is listed as feedback of its type only.
-			Response sent = GameHost.Wait(cb => Anvil.Session.SendFeedback(posted.Id, posted.OwnerId, posted.Timestamp, false, FeedManager.FeedTypeComment, posted.FeedType, "Thank you all", cb));
+			Response sent = Respond(posted, FeedManager.FeedTypeComment, "Thank you all");
 			Assert.Contains("ok", ((Dictionary<string, object>)sent.Data).Values);
-			WaitForFeedUploads();
 			FeedMessage commented = Assert.Single(Timeline(poster.Bfid));
 			Assert.Equal(0, commented.NumLikes);
 			Assert.Equal("Thank you all", Assert.Single(Feedback(posted, FeedManager.FeedTypeComment))["msg"]);
